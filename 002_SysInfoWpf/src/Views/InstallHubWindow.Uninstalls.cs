@@ -1,0 +1,115 @@
+using System.Windows;
+using System.Windows.Controls;
+using SysInfoWpf.Services;
+using SysInfoWpf.Services.Uninstall;
+
+namespace SysInfoWpf.Views
+{
+    internal sealed partial class InstallHubWindow
+    {
+        // ───── UNINSTALL — gỡ PHẦN MỀM ĐÃ CÀI ────────────────────────────── //
+
+        /// <summary>
+        /// Đọc danh sách phần mềm đã cài; lỗi không ném ra ngoài mà trả về cùng kết quả.
+        /// </summary>
+        private static ((List<InstalledApp>? Apps, Dictionary<string, DateTime>? Prefetch) Data, Exception? Error) TryLoadUnApps(
+            Func<(List<InstalledApp> Apps, Dictionary<string, DateTime> Prefetch)> load)
+        {
+            try
+            {
+                return (load(), null);
+            }
+            catch (Exception ex)
+            {
+                // Both data parts are null on failure, so callers must test Error first.
+                return ((null, null), ex);
+            }
+        }
+
+        /// <summary>
+        /// Nhận kết quả đọc danh sách: lỗi thì ghi nhật ký chẩn đoán và báo trống,
+        /// thành công thì lưu danh sách rồi dựng lại màn Gỡ bỏ.
+        /// </summary>
+        private void ApplyUnLoad(((List<InstalledApp>? Apps, Dictionary<string, DateTime>? Prefetch) Data, Exception? Error) res)
+        {
+            // Cleared before branching, so a failed load also ends the loading state.
+            _unLoadingNow = false;
+            if (res.Error != null)
+            {
+                Diag.Log("Uninstall", "Error", "load", res.Error);
+                _unWiz?.Cards.ShowEmpty(true, L("Không đọc được danh sách phần mềm — chi tiết đã ghi vào nhật ký chẩn đoán. Bấm “Quét lại” để thử lại.", "Could not read the installed apps — details were written to the diagnostic log. Press “Rescan” to try again."), false);
+                PaintUnInfo();
+                return;
+            }
+            // A null app list becomes empty, but Prefetch may stay null.
+            _unApps = res.Data.Apps ?? new List<InstalledApp>();
+            _unPrefetch = res.Data.Prefetch;
+            _unLoaded = true;
+            _unLoadedAt = DateTime.Now;
+            SetUnItems();
+            // Off the uninstall view, the data is only stored and nothing is repainted.
+            if (IsUninstall)
+                PaintUninstall();
+        }
+
+        /// <summary>Thêm một dòng chữ vào thân màn xem lại gỡ bỏ.</summary>
+        private static TextBlock AddUnLine(StackPanel body, string t, string? brush = null, bool bold = false, double top = 0)
+        {
+            var line = new TextBlock
+            {
+                Text = t,
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 13,
+                Margin = new Thickness(0, top, 0, 2),
+                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal
+            };
+            if (brush != null)
+                line.SetResourceReference(TextBlock.ForegroundProperty, brush);
+            body.Children.Add(line);
+            return line;
+        }
+
+        /// <summary>
+        /// Viết lại cột "cách gỡ": mỗi phần mềm một dòng theo loại (Store, diệt virus,
+        /// ép gỡ, im lặng, tương tác); cảnh báo ép gỡ chỉ hiện khi có mục bị ép.
+        /// </summary>
+        private void RefreshUnHow(StackPanel how, List<InstalledApp> apps, TextBlock forceWarn, StackPanel stops)
+        {
+            // Clear first so repeated refreshes don't stack duplicate lines.
+            how.Children.Clear();
+            foreach (InstalledApp app in apps)
+            {
+                // Branch order sets precedence. A Store package keeps its Store note even when
+                // forcing. An antivirus app gets its own flow only while force is off. Force or a
+                // broken entry wins over the silent and interactive notes.
+                string note = app.Store ? L("gói Store, gỡ im lặng, lưu Hoàn tác", "Store package, silent, undo saved")
+                    : app.Av && !_unForce ? L("phần mềm diệt virus: luồng Gỡ sạch riêng, có thể khởi động lại 1–2 lần", "antivirus: separate clean-removal flow, may restart 1–2 times")
+                    : _unForce || app.Broken ? L("ép gỡ: không chạy trình gỡ, chỉ dọn tàn dư", "forced: no uninstaller, leftovers only")
+                    : app.Silent ? L("gỡ im lặng", "silent")
+                    : L("có thể cần bạn bấm trong trình gỡ", "may need clicks in the uninstaller");
+                how.Children.Add(new TextBlock
+                {
+                    Text = "• " + app.Name + "  —  " + note,
+                    TextWrapping = TextWrapping.Wrap,
+                    FontSize = 13,
+                    Margin = new Thickness(0, 0, 0, 2)
+                });
+            }
+            // The warning covers forcing, or any broken non-Store app. A broken antivirus app can
+            // raise it while its line still shows the antivirus note.
+            forceWarn.Visibility = _unForce || apps.Any(a => a.Broken && !a.Store)
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+            FillStops(stops, apps);
+        }
+
+        /// <summary>Bật/tắt ép gỡ rồi viết lại cột "cách gỡ".</summary>
+        private void SetUnForce(bool force, StackPanel how, List<InstalledApp> apps, TextBlock forceWarn, StackPanel stops)
+        {
+            // Set the flag first, because RefreshUnHow reads _unForce to pick each note and the
+            // warning.
+            _unForce = force;
+            RefreshUnHow(how, apps, forceWarn, stops);
+        }
+    }
+}
