@@ -174,6 +174,7 @@ namespace SysInfoWpf
                 || f.IndexOf("đang dùng", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
+#if false // repeat of RunSelfHealAsync(int) in MainWindow.9.xaml.cs, which is built
         /// <summary>Background self-verification: detect, route by confidence, repair, and
         /// re-verify only the affected data page instead of rebuilding the whole inventory.</summary>
         private async Task RunSelfHealAsync(int delaySeconds)
@@ -230,6 +231,7 @@ namespace SysInfoWpf
                 SysInfoWpf.Services.Diag.Silent("MainWindow.RunSelfHealAsync", ex);
             }
         }
+#endif
 
         /// <summary>Forces a fresh WMI scan with cache bypass. Used after the user
         /// acknowledges a "maybe-stale" detection so they actually see new data they

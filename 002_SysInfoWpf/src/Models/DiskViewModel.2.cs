@@ -446,7 +446,7 @@ public sealed class DiskViewModel : INotifyPropertyChanged
     /// cơ sở dữ liệu phỏng đoán theo model.</summary>
     private static SpecItem FormFactorItem(DiskDriveInfo d)
     {
-        if (d.FormFactorBasis != DiskFormFactorBasis.NotReported)
+        if (d.FormFactorBasis != FormFactorBasis.Unknown)
             return new("Kích thước ổ", d.FormFactorText);
 
         // A lookup failure is logged and treated like no match.

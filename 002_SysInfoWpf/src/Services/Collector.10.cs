@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using EVVOVO.Licensing;
 using SysInfoWpf.Models;
 
 namespace SysInfoWpf.Services;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SysInfoWpf.Models;
-using SysInfoWpf.Native;
+using static SysInfoWpf.Services.Native;
 
 namespace SysInfoWpf.Services;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
-using EVVOVO.Licensing;
 using SysInfoWpf.Models;
 
 namespace SysInfoWpf.Services

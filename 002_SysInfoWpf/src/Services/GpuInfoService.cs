@@ -4,11 +4,14 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using System.Management;
-using static GpuBurnInCore;
-using static GpuStress;
+using static SysInfoWpf.Services.GpuBurnInCore;
+using static SysInfoWpf.Services.GpuStress;
 
 namespace SysInfoWpf.Services
 {
+    // The inventory here is the burn-in classification of each video controller.
+    using GpuInfo = GpuBurnInCore.GpuInfo;
+
     /// <summary>GPU inventory via WMI Win32_VideoController.</summary>
     public static class GpuInfoService
     {

@@ -1,5 +1,3 @@
-using lunar;
-
 namespace SysInfoWpf.Services;
 
 /// <summary>

@@ -8,7 +8,7 @@ using System.Text;
 using SysInfoWpf.Models.RamDeepTest;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.RamDeepTest;
-using SysInfoWpf.Services.RamLabCore;
+using static SysInfoWpf.Services.RamLabCore;
 
 namespace SysInfoWpf.ViewModels;
 
@@ -290,8 +290,8 @@ public sealed class RamDeepTestViewModel : INotifyPropertyChanged
         // run as partial.
         var state = res.State switch
         {
-            "Errors" => RamDeepResultState.Errors,
-            "NoErrors" => RamDeepResultState.NoErrorsTestedBytes,
+            "Errors" => RamDeepResultState.ErrorsDetected,
+            "NoErrors" => RamDeepResultState.NoErrorsDetected,
             "Cancelled" => RamDeepResultState.Cancelled,
             _ => RamDeepResultState.Incomplete
         };

@@ -32,9 +32,9 @@ namespace SysInfoWpf.Views
 
         // ── UI ──
         private Button _btnHeroOneClick;
-        private Controls.HelpDot _helpTurbo;
-        private Controls.HelpDot _helpSaver;
-        private Controls.HelpDot _helpLowBat;
+        private SysInfoWpf.Controls.HelpDot _helpTurbo;
+        private SysInfoWpf.Controls.HelpDot _helpSaver;
+        private SysInfoWpf.Controls.HelpDot _helpLowBat;
 
         private Border _pillRegState;
         private TextBlock _txtRegState;
@@ -329,7 +329,7 @@ namespace SysInfoWpf.Views
             var title = new TextBlock { Text = L("1. Tắt tăng tốc CPU (Turbo Boost) khi dùng pin", "1. Disable CPU Turbo Boost on battery"), FontSize = 14, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             title.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
             titleRow.Children.Add(title);
-            _helpTurbo = new Controls.HelpDot { Key = "pwr.turboboost", Margin = new Thickness(6, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+            _helpTurbo = new SysInfoWpf.Controls.HelpDot { Key = "pwr.turboboost", Margin = new Thickness(6, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             titleRow.Children.Add(_helpTurbo);
             _pillRegState = CreateBadgePill(out _txtRegState);
             titleRow.Children.Add(_pillRegState);
@@ -426,7 +426,7 @@ namespace SysInfoWpf.Views
             var title = new TextBlock { Text = L("2. Tự động bật chế độ Tiết kiệm pin của Windows", "2. Automatic Windows Energy Saver"), FontSize = 14, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             title.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
             titleRow.Children.Add(title);
-            _helpSaver = new Controls.HelpDot { Key = "pwr.energysaver", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+            _helpSaver = new SysInfoWpf.Controls.HelpDot { Key = "pwr.energysaver", Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             titleRow.Children.Add(_helpSaver);
             leftColumn.Children.Add(titleRow);
 
@@ -528,7 +528,7 @@ namespace SysInfoWpf.Views
             var title = new TextBlock { Text = L("3. Báo pin yếu sớm & Tự tắt máy bảo vệ pin", "3. Early Low-Battery Alert & Safe Hibernate Protection"), FontSize = 14, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             title.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
             titleRow.Children.Add(title);
-            _helpLowBat = new Controls.HelpDot { Key = "pwr.lowbatprotect", Margin = new Thickness(6, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+            _helpLowBat = new SysInfoWpf.Controls.HelpDot { Key = "pwr.lowbatprotect", Margin = new Thickness(6, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             titleRow.Children.Add(_helpLowBat);
             _pillLowBatState = CreateBadgePill(out _txtLowBatState);
             titleRow.Children.Add(_pillLowBatState);

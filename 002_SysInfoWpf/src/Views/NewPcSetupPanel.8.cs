@@ -63,7 +63,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
         // The numbers that matter, reusing the wizard's stat strip.
         int doing = runnable.Count(t => t.State is NewPcState.Pending or NewPcState.UpdateAvailable
-                                                or NewPcState.Failed or NewPcState.RestartRequired);
+                                                or NewPcState.Failed or NewPcState.NeedsReboot);
         int already = runnable.Count(t => t.State is NewPcState.Present or NewPcState.Success);
         // Whatever is neither to do nor already there counts as manual, e.g. 10 runnable, 6 to do
         // and 3 present leaves 1 manual.

@@ -23,9 +23,9 @@ internal sealed partial class NewPcSetupPanel
         var allowStore = NewPcSystemLogic.AllowStore(t);
         var (st, snap) = await CheckWuAsync(allowStore);
         _wuSnap = snap;
-        // Only NotPresent goes on to write. Any other state from the check is returned as it is,
+        // Only Pending goes on to write. Any other state from the check is returned as it is,
         // but the snapshot above is still kept.
-        if (st.State != NewPcState.NotPresent) return st;
+        if (st.State != NewPcState.Pending) return st;
 
         ct.ThrowIfCancellationRequested();
         log?.Report(allowStore ? L("Windows Update: chặn, giữ Microsoft Store", "Windows Update: blocking, keeping Microsoft Store")

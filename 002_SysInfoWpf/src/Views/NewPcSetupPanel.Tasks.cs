@@ -137,9 +137,9 @@ internal sealed partial class NewPcSetupPanel
     {
         var inv = NewPcSystemLogic.FeatureOff(t.Id);
         var pres = members.Select(m => NewPcSystemLogic.TweakPrecheck(m, reg, admin)).ToList();
-        // Only members whose precheck gives Present or NotPresent count. Any other state is left
+        // Only members whose precheck gives Present or Pending count. Any other state is left
         // out.
-        var ok = Enumerable.Range(0, members.Count).Where(i => pres[i].State is NewPcState.Present or NewPcState.NotPresent).ToList();
+        var ok = Enumerable.Range(0, members.Count).Where(i => pres[i].State is NewPcState.Present or NewPcState.Pending).ToList();
         // With no usable member, the first member's result becomes the card's result and blocks
         // the toggle.
         if (ok.Count == 0) { _toggleBlock[t.Id] = pres[0]; return pres[0]; }

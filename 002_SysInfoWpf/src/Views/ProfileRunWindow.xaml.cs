@@ -130,7 +130,7 @@ sealed class ProfileRunWindow : Window
             if (p.Office is not null)
             {
                 summary.Children.Add(ProfileUi.Text($"• Office: {p.Office.Product} · {string.Join(", ", p.Office.Apps)} · {string.Join(", ", p.Office.Languages)} · {p.Office.Arch}", 13));
-                summary.Children.Add(ProfileUi.Text(L($"{Profile.OfficeLicense.vi}.", $"{Profile.OfficeLicense.en}."), 13, bold: true));
+                summary.Children.Add(ProfileUi.Text(L($"{Profile.OfficeLicense.Vi}.", $"{Profile.OfficeLicense.En}."), 13, bold: true));
             }
             foreach (var s in p.Settings)
                 summary.Children.Add(ProfileUi.Text("• " + s.Id, 13));

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using SysInfoWpf.Components;
 using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Views;

@@ -90,7 +90,7 @@ public sealed class HiddenAdminWindow : Window
         {
             var svc = ShopLicenseService.Instance;
             // A permanent license makes temporary activation pointless, so nothing is asked.
-            if (svc.Status.Kind == ShopStatusKind.Licensed)
+            if (svc.Status.Kind == ShopStatusKind.Perpetual)
             {
                 ToolsWindow.ShowFluentAlert(owner, "Kích hoạt tạm", "Đã có bản quyền vĩnh viễn",
                     "Máy đang có bản quyền vĩnh viễn — không cần kích hoạt tạm.", false);

@@ -18,10 +18,10 @@ public static class ShopLicenseUi
     {
         var svc = ShopLicenseService.Instance;
         FeatureState state;
-        // If the state lookup throws, the feature is treated as Unlicensed, so an error locks the
+        // If the state lookup throws, the feature is treated as Locked, so an error locks the
         // feature instead of opening it.
         try { state = svc.StateOf(featureId); }
-        catch (Exception ex) { Diag.Silent("ShopUi.State", ex); state = FeatureState.Unlicensed; }
+        catch (Exception ex) { Diag.Silent("ShopUi.State", ex); state = FeatureState.Locked; }
         if (ShopEvaluator.IsUsable(state)) return true;
 
         var msg = svc.MessageFor(featureId);
@@ -31,13 +31,13 @@ public static class ShopLicenseUi
         if (owner is { IsLoaded: false }) owner = null;
         try
         {
-            if (state == FeatureState.Revoked)
+            if (state == FeatureState.Off)
             {
                 ToolsFluentDialog.ShowAlert(owner, "Tính năng tạm ngưng", feature, msg, warn: true);
             }
             else
             {
-                var hint = state == FeatureState.ClockSuspect
+                var hint = state == FeatureState.ClockRollback
                     ? "Đồng hồ máy bị chỉnh — kết nối Internet để kiểm tra lại"
                     : "Chưa kích hoạt bản quyền — bấm Kích hoạt bản quyền để đăng nhập tài khoản EVVOVO";
                 if (ToolsFluentDialog.ShowConfirm(owner, "Cần bản quyền EVVOVO", feature, $"{msg}\n\n{hint}", "Kích hoạt bản quyền"))
@@ -66,9 +66,9 @@ public static class ShopLicenseUi
         try
         {
             if (owner is { IsLoaded: false }) owner = null;
-            // A Licensed status means activation can be attempted right away. Any other status
+            // A Perpetual status means activation can be attempted right away. Any other status
             // opens the account window to sign in.
-            if (ShopLicenseService.Instance.Status.Kind == ShopStatusKind.Licensed)
+            if (ShopLicenseService.Instance.Status.Kind == ShopStatusKind.Perpetual)
             {
                 var ok = false;
                 // ConfigureAwait(true) resumes on the UI thread, which the following alert needs.
@@ -85,7 +85,7 @@ public static class ShopLicenseUi
     /// <summary>Banner khóa có nút kích hoạt bản quyền.</summary>
     public static Border BuildLockBanner(FeatureState state, string message, Action? onRecheck)
     {
-        var isRevoked = state == FeatureState.Revoked;
+        var isRevoked = state == FeatureState.Off;
         var border = new Border
         {
             CornerRadius = new CornerRadius(8),
@@ -117,11 +117,11 @@ public static class ShopLicenseUi
 
         var title = isRevoked
             ? "Tính năng đang tạm ngưng"
-            : state == FeatureState.ClockSuspect ? "Đồng hồ máy bị chỉnh — trang đang khóa" : "Trang này cần bản quyền EVVOVO";
+            : state == FeatureState.ClockRollback ? "Đồng hồ máy bị chỉnh — trang đang khóa" : "Trang này cần bản quyền EVVOVO";
         var tb = new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, FontSize = 14, TextWrapping = TextWrapping.Wrap };
         tb.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
         var hint = isRevoked ? "" :
-            state == FeatureState.ClockSuspect
+            state == FeatureState.ClockRollback
                 ? "Đồng hồ máy bị chỉnh — kết nối Internet để kiểm tra lại"
                 : "Chưa kích hoạt bản quyền — bấm Kích hoạt bản quyền để đăng nhập tài khoản EVVOVO";
         var sub = new TextBlock
@@ -198,7 +198,7 @@ public static class ShopLicenseUi
         try
         {
             // A null status falls through to the day count and shows 0 days.
-            var msg = st != null && st.Kind == ShopStatusKind.Lifetime
+            var msg = st != null && st.Kind == ShopStatusKind.Perpetual
                 ? "Đã kích hoạt bản quyền EVVOVO — dùng vĩnh viễn"
                 : $"Đã kích hoạt bản quyền EVVOVO — dùng được {st?.DaysLeft ?? 0} ngày";
             // AllowsTransparency requires WindowStyle.None. ShowActivated false keeps the toast

@@ -251,8 +251,8 @@ public static class NewPcOrder
     /// </summary>
     public static bool Matches(NewPcRuleWhen w, NewPcState s)
     {
-        bool ok = s is NewPcState.Present or NewPcState.Ok or NewPcState.Wait;
-        bool bad = s is NewPcState.Fail or NewPcState.Risk or NewPcState.Cancelled;
+        bool ok = s is NewPcState.Present or NewPcState.Success or NewPcState.Waiting;
+        bool bad = s is NewPcState.Failed or NewPcState.NeedsAction or NewPcState.Skipped;
         return w switch { NewPcRuleWhen.Success => ok, NewPcRuleWhen.Failed => bad, _ => ok || bad };
     }
     /// <summary>

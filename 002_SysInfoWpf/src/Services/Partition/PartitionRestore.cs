@@ -77,7 +77,7 @@ public static class PartitionRestore
         {
             log("ⓘ Tạo mục bằng IOCTL không được (" + werr + ") → dùng New-Partition của Windows");
             var r = DiskPartitionManagerService.RunPs("New-Partition -DiskNumber " + disk + " -Offset " + off + " -Size " + size + " -ErrorAction Stop | Out-Null", -1);
-            if (r.exit != 0) return "Không tạo được mục phân vùng: " + r.err;
+            if (r.Code != 0) return "Không tạo được mục phân vùng: " + r.Error;
             // PartitionAt may return 0, and then no drive letter is assigned.
             pn = DiskPartitionManagerService.PartitionAt(disk, off);
         }

@@ -1,5 +1,4 @@
 using System.IO;
-using SysInfoWpf.Services.Phien4;
 
 namespace SysInfoWpf.Services.Phien5;
 

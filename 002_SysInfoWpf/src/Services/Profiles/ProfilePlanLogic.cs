@@ -2,7 +2,6 @@ using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Office;
 using SysInfoWpf.Services.SoftwareCenter.Install;
-using SysInfoWpf.Services.SysGuide;
 
 namespace SysInfoWpf.Services.Profiles;
 

@@ -6,13 +6,12 @@ namespace SysInfoWpf.Services.Profiles;
 public enum ProfilePreviewState
 {
     /// <summary>
-    /// As value 0, Eligible is also the state of any default-initialized row.
+    /// As value 0, WillInstall is also the state of any default-initialized row.
     /// </summary>
-    Eligible,
-    Advisory,
-    Unavailable,
-    InteractiveSkipped,
-    BestEffortSkipped
+    WillInstall,
+    Updatable,
+    Present,
+    NotApplicable
 }
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
@@ -222,6 +224,7 @@ public sealed partial class ShopLicenseService
 
     private static bool DirAclApplied;
 
+#if false // repeat of NCryptOpenStorageProvider, NCryptGetProperty, NCryptFreeObject in ShopLicenseService.2.cs
     [global::System.Runtime.InteropServices.DllImport("ncrypt.dll", EntryPoint = "NCryptOpenStorageProvider", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern int NCryptOpenStorageProvider(out nint p0, string p1, int p2);
 
@@ -230,6 +233,7 @@ public sealed partial class ShopLicenseService
 
     [global::System.Runtime.InteropServices.DllImport("ncrypt.dll", EntryPoint = "NCryptFreeObject")]
     private static extern int NCryptFreeObject(nint p0);
+#endif
 
     /// <summary>
     /// Private constructor; the only instance comes from Instance.

@@ -1,5 +1,4 @@
 using SysInfoWpf.Services.Licensing;
-using SysInfoWpf.Services.SoftwareCenter.Manifests;
 
 namespace SysInfoWpf.Services.SoftwareCenter.Trust;
 

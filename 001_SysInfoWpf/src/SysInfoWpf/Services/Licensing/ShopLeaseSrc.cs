@@ -1,0 +1,8 @@
+namespace SysInfoWpf.Services.Licensing;
+
+/// <summary>Values of a lease's source (ShopLease.Src).</summary>
+public static class ShopLeaseSrc
+{
+    /// <summary>A lease that comes from an account subscription; it lapses at its expiry.</summary>
+    public const string Account = "account";
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace SysInfoWpf.Services;
+
+/// <summary>Runs a process and returns its result; the real one is <c>RealProcRunner</c>, tests
+/// pass their own.</summary>
+internal interface IProcRunner
+{
+    ProcResult Run(string file, IReadOnlyList<string> args, int timeoutMs, bool hidden = true);
+}

@@ -1,0 +1,370 @@
+using System.Text.Json;
+
+namespace SysInfoWpf.Services.Partition;
+
+/// <summary>
+/// Runs the queued partition operations in order, in Windows: table and volume edits through the
+/// Storage cmdlets, moves through PartitionMover, wipes through WipeEngine, keep-data MBR↔GPT
+/// conversion through LayoutConvert with a journal. It stops at the first failure. Each
+/// operation i of n logs "▶ [i/n] …" when it starts, "✔ [i/n] …" when done and "✖ Lỗi [i/n]: …"
+/// when it fails (ApplyProgress follows these). <see cref="Status"/> is read by the progress
+/// dialog while it runs.
+/// </summary>
+public static class DiskPartitionExecutor
+{
+    /// <summary>Append the timing of the pre-apply checks to the apply log.</summary>
+    public static bool PerfLog = true;
+
+    /// <summary>What the run is doing now (copied out under a lock).</summary>
+    public sealed class Snapshot
+    {
+        public int Op, OpCount, OpsDone;
+        public string OpTitle = "", Phase = "";
+        public DateTime OpStart = DateTime.Now, PhaseStart = DateTime.Now;
+        public bool Determinate;
+        public double Fraction;
+        public long Read, Written, Verified, Total, Chunks, ChunkTotal;
+        /// <summary>Whole run, 0..1: finished operations plus the fraction of the current one.</summary>
+        public double Overall => OpCount <= 0 ? 0 : Math.Clamp((OpsDone + (Determinate ? Fraction : 0)) / OpCount, 0, 1);
+        public Snapshot Copy() => (Snapshot)MemberwiseClone();
+    }
+
+    private static readonly object _gate = new();
+    private static Snapshot _s = new();
+
+    public static Snapshot Status { get { lock (_gate) return _s.Copy(); } }
+
+    /// <summary>Starts a new phase of the current operation (no percentage until ReportMove).</summary>
+    public static void Phase(string text)
+    {
+        lock (_gate) { _s.Phase = text; _s.PhaseStart = DateTime.Now; _s.Determinate = false; _s.Fraction = 0; }
+    }
+
+    /// <summary>Byte counters of a running block move.</summary>
+    public static void ReportMove(MoveJournal j)
+    {
+        lock (_gate)
+        {
+            _s.Determinate = j.Length > 0;
+            _s.Read = j.BytesRead; _s.Written = j.BytesWritten; _s.Verified = j.BytesVerified;
+            _s.Total = j.Length; _s.Chunks = j.ChunksDone;
+            _s.ChunkTotal = j.ChunkSize > 0 ? (j.Length + j.ChunkSize - 1) / j.ChunkSize : 0;
+            _s.Fraction = j.Length > 0 ? Math.Clamp((double)j.BytesWritten / j.Length, 0, 1) : 0;
+        }
+    }
+
+    private static void Progress(double f)
+    {
+        lock (_gate) { _s.Determinate = true; _s.Fraction = Math.Clamp(f, 0, 1); }
+    }
+
+    /// <summary>Runs the queue; true when every operation succeeded.</summary>
+    public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
+    {
+        lock (_gate) _s = new Snapshot { OpCount = ops.Count };
+        // Partitions the queue creates: CreatedNumber(i) → the number Windows gave them.
+        var created = new Dictionary<int, int>();
+        for (int i = 0; i < ops.Count; i++)
+        {
+            var op = ops[i];
+            string tag = $"[{i + 1}/{ops.Count}]";
+            lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
+            log($"▶ {tag} {op.Description}");
+            try
+            {
+                ct.ThrowIfCancellationRequested();
+                var run = op.Clone();
+                if (run.PartitionNumber >= OperationPlanner.SimBase)
+                {
+                    if (!created.TryGetValue(run.PartitionNumber, out int real))
+                        throw new InvalidOperationException("Phân vùng do hàng đợi tạo chưa có.");
+                    run.PartitionNumber = real;
+                }
+                if (run.AuxPartition >= OperationPlanner.SimBase && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
+                int pn = RunOne(run, log, ct);
+                if (op.Kind == OpKind.Create && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                lock (_gate) _s.OpsDone = i + 1;
+                log($"✔ {tag} {op.Description}");
+            }
+            catch (Exception ex)
+            {
+                Diag.Log("Partition", "Warn", "Thao tác lỗi: " + op.Description + " · " + Diag.Reason(ex), ex);
+                log($"✖ Lỗi {tag}: {Diag.UserReason(ex)}");
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private static void Ps(string script, Action<string> log, int timeoutMs = -1)
+    {
+        var r = DiskPartitionManagerService.RunPs(script, timeoutMs);
+        if (r.Code != 0) throw new InvalidOperationException(r.Error.Length > 0 ? r.Error : "Windows báo lỗi (mã " + r.Code + ")");
+        if (r.Output.Length > 0) log("  " + r.Output);
+    }
+
+    private static void Tool(string exe, string args, Action<string> log)
+    {
+        int code = DiskPartitionManagerService.Run(exe, args, out string output);
+        if (output.Length > 0) log("  " + output);
+        if (code != 0) throw new InvalidOperationException(exe + " báo lỗi (mã " + code + ")");
+    }
+
+    private static string Part(PartitionOperation op) => $"-DiskNumber {op.DiskNumber} -PartitionNumber {op.PartitionNumber}";
+    private static string Q(string s) => "'" + (s ?? "").Replace("'", "''") + "'";
+
+    /// <summary>Runs one operation; returns the partition number it created (Create), else 0.</summary>
+    private static int RunOne(PartitionOperation op, Action<string> log, CancellationToken ct)
+    {
+        op.DiskNumber = DiskPartitionManagerService.ResolveDisk(op.DiskNumber, op.DiskUniqueId, log);
+        switch (op.Kind)
+        {
+            case OpKind.Create:
+            {
+                Phase("Tạo phân vùng");
+                var kind = op.MbrKind == 2 ? " -MbrType 7" : "";
+                Ps($"New-Partition -DiskNumber {op.DiskNumber} -Offset {op.CreateOffset} -Size {op.CreateSize}" +
+                   (op.NewLetter != 0 ? " -DriveLetter " + op.NewLetter : "") + kind + " | Out-Null", log);
+                int pn = DiskPartitionManagerService.PartitionAt(op.DiskNumber, op.CreateOffset);
+                if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng vừa tạo.");
+                if (!string.IsNullOrEmpty(op.FileSystem) && op.FileSystem != "RAW")
+                {
+                    Phase("Định dạng " + op.FileSystem);
+                    Ps($"Get-Partition -DiskNumber {op.DiskNumber} -PartitionNumber {pn} | Format-Volume -FileSystem {op.FileSystem} -NewFileSystemLabel {Q(op.Label)}" +
+                       (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + " -Confirm:$false -Force | Out-Null", log);
+                }
+                return pn;
+            }
+            case OpKind.Delete:
+                Phase("Xóa phân vùng");
+                Ps($"Remove-Partition {Part(op)} -Confirm:$false", log);
+                return 0;
+            case OpKind.Format:
+                Phase(op.FullFormat ? "Định dạng đầy đủ (ghi toàn bộ)" : "Định dạng nhanh");
+                Ps($"Get-Partition {Part(op)} | Format-Volume -FileSystem {op.FileSystem} -NewFileSystemLabel {Q(op.Label)}" +
+                   (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + (op.FullFormat ? " -Full" : "") + " -Confirm:$false -Force | Out-Null", log);
+                return 0;
+            case OpKind.Label:
+                Ps($"Get-Partition {Part(op)} | Get-Volume | Set-Volume -NewFileSystemLabel {Q(op.Label)}", log);
+                return 0;
+            case OpKind.ChangeLetter:
+                if (op.OldLetter != 0)
+                    Ps($"Remove-PartitionAccessPath {Part(op)} -AccessPath '{op.OldLetter}:\\'", log);
+                if (op.NewLetter != 0)
+                    DiskPartitionManagerService.AssignLetter(op.DiskNumber, op.PartitionNumber, op.NewLetter, log);
+                return 0;
+            case OpKind.SetHidden:
+            {
+                bool hide = op.Value != "0" && !op.Value.Equals("false", StringComparison.OrdinalIgnoreCase);
+                var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+                if (lay.Style == "MBR")
+                {
+                    var p = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+                    int t = DiskPartitionManagerService.HiddenMbrType(p.MbrType, hide);
+                    if (t < 0) throw new InvalidOperationException("Loại phân vùng này không ẩn được.");
+                    Ps($"Set-Partition {Part(op)} -MbrType {t}", log);
+                }
+                else Ps($"Set-Partition {Part(op)} -IsHidden ${(hide ? "true" : "false")}", log);
+                return 0;
+            }
+            case OpKind.SetActive:
+                Ps($"Set-Partition {Part(op)} -IsActive $true", log);
+                return 0;
+            case OpKind.ChangeType:
+                Ps(op.Value.StartsWith("{") ? $"Set-Partition {Part(op)} -GptType {Q(op.Value)}" : $"Set-Partition {Part(op)} -MbrType 0x{op.Value}", log);
+                return 0;
+            case OpKind.ChangeSerial:
+            {
+                var why = VolumeSerial.Apply(op.OldLetter, op.FileSystem, VolumeSerial.Parse(op.Value));
+                if (why.Length > 0) throw new InvalidOperationException(why);
+                return 0;
+            }
+            case OpKind.ConvertToNtfs:
+                Phase("Chuyển FAT → NTFS (convert.exe, giữ dữ liệu)");
+                Tool("convert.exe", $"{op.OldLetter}: /FS:NTFS /X", log);
+                return 0;
+            case OpKind.Resize:
+            case OpKind.Split:
+            case OpKind.ExtendPastRecovery:
+                if (op.NtfsLeftShrink)
+                {
+                    foreach (var step in OperationPlanner.ExpandLeftShrink(op)) RunOne(step, log, ct);
+                    return 0;
+                }
+                if (op.ShrinksLeft && op.MetadataOnly)
+                {
+                    var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+                    var m = op.Clone(); m.CreateOffset = op.SourceOffset + op.OldSize - op.NewSize;
+                    PartitionMover.MoveMetadataOnly(m, op.OldLetter != 0 ? @"\\.\" + op.OldLetter + ":" : "", size, sector, log);
+                    return 0;
+                }
+                Phase(op.NewSize < op.OldSize ? "Thu nhỏ (Windows dời dữ liệu nếu cần)" : "Mở rộng");
+                DiskPartitionManagerService.ResizeTo(op.DiskNumber, op.PartitionNumber, op.NewSize, op.OldLetter, log);
+                return 0;
+            case OpKind.Move:
+            {
+                var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+                string lockPath = op.OldLetter != 0 ? @"\\.\" + op.OldLetter + ":" : "";
+                if (op.MetadataOnly) PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log);
+                else PartitionMover.Move(op, lockPath, size, sector, log);
+                return 0;
+            }
+            case OpKind.Merge:
+            {
+                // The second partition's files go into a folder of the first, then its space joins the first.
+                var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+                var a = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+                var b = lay.Parts.First(x => x.PartitionNumber == op.AuxPartition);
+                if (a.Letter == 0 || b.Letter == 0) throw new InvalidOperationException("Cả hai phân vùng cần có ký tự ổ để gộp.");
+                if (b.Offset < a.Offset) throw new InvalidOperationException("Phân vùng giữ lại phải nằm trước phân vùng được gộp vào.");
+                string folder = $"{a.Letter}:\\{(op.Value.Length > 0 ? op.Value : "Merged_" + b.Letter)}";
+                Phase("Chép tệp " + b.Letter + ": → " + folder);
+                int rc = DiskPartitionManagerService.Run("robocopy.exe", $"\"{b.Letter}:\\\" \"{folder}\" /E /COPY:DAT /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP", out var outp);
+                if (rc >= 8) throw new InvalidOperationException("Chép tệp lỗi (robocopy mã " + rc + "): " + outp);
+                Phase("Xóa phân vùng đã chép, mở rộng phân vùng giữ lại");
+                Ps($"Remove-Partition -DiskNumber {op.DiskNumber} -PartitionNumber {op.AuxPartition} -Confirm:$false", log);
+                DiskPartitionManagerService.ResizeTo(op.DiskNumber, op.PartitionNumber, b.End - a.Offset, a.Letter, log);
+                return 0;
+            }
+            case OpKind.WipePartition:
+            {
+                var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+                var p = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+                if (p.Letter != 0) Ps($"Remove-PartitionAccessPath {Part(op)} -AccessPath '{p.Letter}:\\'", log);
+                Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
+                return 0;
+            }
+            case OpKind.DeleteAll:
+                Ps($"Clear-Disk -Number {op.DiskNumber} -RemoveData -RemoveOEM -Confirm:$false", log);
+                return 0;
+            case OpKind.WipeDisk:
+            {
+                var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+                Ps($"Clear-Disk -Number {op.DiskNumber} -RemoveData -RemoveOEM -Confirm:$false -ErrorAction SilentlyContinue", log);
+                Wipe(op, size, sector, 0, size / sector * sector, ct);
+                return 0;
+            }
+            case OpKind.InitDisk:
+            case OpKind.InitGpt:
+            case OpKind.InitMbr:
+            case OpKind.ConvertStyle:
+            {
+                var style = op.Kind == OpKind.InitGpt ? "GPT" : op.Kind == OpKind.InitMbr ? "MBR" : op.FileSystem is "MBR" ? "MBR" : "GPT";
+                var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+                if (lay.Style == "RAW") Ps($"Initialize-Disk -Number {op.DiskNumber} -PartitionStyle {style}", log);
+                else Ps($"Set-Disk -Number {op.DiskNumber} -PartitionStyle {style}", log);
+                return 0;
+            }
+            case OpKind.Mbr2Gpt:
+                Phase("Chuyển ổ Windows MBR → GPT (mbr2gpt)");
+                Tool("mbr2gpt.exe", $"/validate /disk:{op.DiskNumber} /allowFullOS", log);
+                Tool("mbr2gpt.exe", $"/convert /disk:{op.DiskNumber} /allowFullOS", log);
+                return 0;
+            case OpKind.RebuildBoot:
+            {
+                char sys = op.OldLetter != 0 ? op.OldLetter : DiskPartitionManagerService.SystemLetter();
+                Tool("bcdboot.exe", $"{sys}:\\Windows /f ALL", log);
+                return 0;
+            }
+            case OpKind.DynamicToBasic:
+            {
+                var script = Path.Combine(Path.GetTempPath(), "dyn2basic_" + op.Id + ".txt");
+                File.WriteAllText(script, $"select disk {op.DiskNumber}\r\nconvert basic noerr\r\n");
+                try { Tool("diskpart.exe", $"/s \"{script}\"", log); }
+                finally { try { File.Delete(script); } catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.Catch", ex); } }
+                return 0;
+            }
+            case OpKind.ConvertKeep:
+                ConvertJournal.Run(op, log);
+                return 0;
+            case OpKind.SetMbrKind:
+            {
+                var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+                var cur = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
+                using var dev = new PhysicalDiskDevice(op.DiskNumber, size, sector);
+                var nl = MbrChain.SetKind(dev.GetLayout(), cur.off, cur.len, op.MbrKind == 2, size, sector, out var why);
+                if (nl == null || why.Length > 0) throw new InvalidOperationException(why.Length > 0 ? why : "Không đổi được kiểu phân vùng.");
+                dev.SetLayout(nl);
+                return 0;
+            }
+            default:
+                // Copy, keep-data reformat, cluster-size change and NTFS→FAT32 have no engine in this program.
+                throw new NotSupportedException("Thao tác này chưa được hỗ trợ: " + op.Kind);
+        }
+    }
+
+    private static void Wipe(PartitionOperation op, long diskSize, int sector, long offset, long length, CancellationToken ct)
+    {
+        var method = Enum.TryParse<WipeMethod>(op.Value, out var m) ? m : WipeMethod.Zero;
+        Phase("Xóa sạch: " + WipeEngine.Name(method));
+        using var dev = new PhysicalDiskDevice(op.DiskNumber, diskSize, Math.Max(512, sector));
+        WipeEngine.Run(dev, offset, length, method, Progress, ct);
+    }
+
+    /// <summary>
+    /// Keep-data MBR↔GPT conversion of a data disk. The plan (entries at their current offsets) is
+    /// saved before the table is replaced, so an interrupted conversion can be finished from it:
+    /// the data never moves, only the table is written anew.
+    /// </summary>
+    public static class ConvertJournal
+    {
+        public sealed class Entry
+        {
+            public int Disk { get; set; }
+            public string DiskId { get; set; } = "";
+            public string To { get; set; } = "";
+            public string When { get; set; } = "";
+            public string Plan { get; set; } = "";
+        }
+
+        public static string FilePath => Path.Combine(AppPaths.Common, "PartitionMoves", "convert_journal.json");
+
+        /// <summary>The interrupted conversion, or null.</summary>
+        public static Entry? Pending()
+        {
+            try { return File.Exists(FilePath) ? JsonSerializer.Deserialize<Entry>(File.ReadAllText(FilePath)) : null; }
+            catch (Exception ex) { Diag.Silent("ConvertJournal.Pending", ex); return null; }
+        }
+
+        internal static void Run(PartitionOperation op, Action<string> log)
+        {
+            var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+            string to = lay.Style == "GPT" ? "MBR" : "GPT";
+            var check = to == "MBR" ? LayoutConvert.CheckToMbr(lay) : LayoutConvert.CheckToGpt(lay);
+            if (check.Length > 0) throw new InvalidOperationException(check);
+            var plan = LayoutConvert.Plan(lay, to);
+            var e = new Entry { Disk = lay.Number, DiskId = lay.UniqueId, To = to, When = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), Plan = LayoutConvert.Encode(plan) };
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(e));
+            log($"  Nhật ký chuyển đổi: {plan.Count} phân vùng giữ nguyên vị trí → {to}");
+            Write(e, log);
+        }
+
+        /// <summary>Writes the journal's table again and clears the journal; returns what was done.</summary>
+        public static string Resume(Action<string> log)
+        {
+            var e = Pending() ?? throw new InvalidOperationException("Không có lần chuyển đổi nào dở dang.");
+            e.Disk = DiskPartitionManagerService.ResolveDisk(e.Disk, e.DiskId, log);
+            Write(e, log);
+            return $"ổ {e.Disk} → {e.To}";
+        }
+
+        private static void Write(Entry e, Action<string> log)
+        {
+            var plan = LayoutConvert.Decode(e.Plan);
+            var (size, sector) = DiskPartitionManagerService.DiskInfo(e.Disk);
+            using (var dev = new PhysicalDiskDevice(e.Disk, size, sector))
+            {
+                Phase("Ghi bảng phân vùng " + e.To);
+                dev.CreateDisk(e.To);
+                var fresh = dev.GetLayout();
+                var table = e.To == "GPT"
+                    ? LayoutConvert.BuildGpt(fresh, plan)
+                    : LayoutConvert.BuildMbr(BitConverter.ToUInt32(fresh, 8), plan, sector, size);
+                dev.SetLayout(table);
+            }
+            File.Delete(FilePath);
+            log($"  ✓ Đã ghi bảng {e.To} với {plan.Count} phân vùng");
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace SysInfoWpf.Services.Profiles;
+
+/// <summary>One saved if-then rule: when ("success"/"failed"/"finished") and action ("run"/"skip"/"stop").</summary>
+public sealed class ProfileRule
+{
+    [JsonPropertyName("after")] public string After { get; set; } = "";
+    [JsonPropertyName("when")] public string When { get; set; } = "";
+    [JsonPropertyName("action")] public string Action { get; set; } = "";
+    [JsonPropertyName("target")] public string Target { get; set; } = "";
+}

@@ -1,0 +1,10 @@
+namespace SysInfoWpf.Services.SoftwareCenter.Install;
+
+/// <summary>Installer watchdog state.</summary>
+public enum WatchState
+{
+    Active,
+    Progressing,
+    Stalled,
+    GiveUp,
+}
