@@ -15,6 +15,8 @@ public sealed class BatteryProfileInfo
     /// <summary>True when MaxWatts is only a floor of the top range ("50 W+").</summary>
     public bool WattsOpenEnded { get; set; }
     public int DgpuPercent { get; set; }
+    /// <summary>True when the profile also loads the discrete GPU.</summary>
+    public bool UsesDgpu => DgpuPercent > 0;
 
     public string NameKey => "bt.profile." + Key;
     public string LoadKey => "bt.profile." + Key + ".load";

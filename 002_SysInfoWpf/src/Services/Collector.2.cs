@@ -53,6 +53,9 @@ namespace SysInfoWpf.Services
             tgt.AddRange(cleaned.OrderBy(CpuRank));
         }
 
+        // A row the scan added without a section of its own (the group's title is attached in MergeCpuRows).
+        private static bool IsNewSpecDuringScan(InfoRow r) => r.Page == "cpu" && string.IsNullOrEmpty(r.Section);
+
         // GHz theo kiểu hãng thường viết (3.80 GHz); không có giá trị thì trả chuỗi rỗng
         private static string GhzText(double? g) =>
             !g.HasValue ? "" : g.Value.ToString("0.00", CultureInfo.InvariantCulture) + " GHz";

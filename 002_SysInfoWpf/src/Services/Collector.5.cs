@@ -343,9 +343,14 @@ public sealed partial class Collector
 
     static string Sx(WmiObj? o, string n) => o?.S(n) ?? "";
 
+    // highlight/sn/linkUrl are the names some callers use for hi/src/url; warn also highlights;
+    // sum also shows the row on the summary page.
     private void Put(string page, string section, string icon, string field, string value, bool link = false,
-        bool hi = false, string url = "", string? src = null)
+        bool hi = false, string url = "", string? src = null, bool highlight = false, string? sn = null,
+        string? linkUrl = null, bool warn = false, bool sum = false)
     {
+        hi |= highlight || warn; src ??= sn; if (linkUrl is not null) url = linkUrl;
+        if (sum && page != "sum") Put("sum", section, icon, field, value, link, hi, url, src);
         value = (value ?? "").Trim();
         // Empty or blank values never create a row. Callers pass "" on purpose to leave a field
         // out.
@@ -355,9 +360,11 @@ public sealed partial class Collector
     }
 
     private void Put(string[] pages, string section, string icon, string field, string value, bool link = false,
-        bool hi = false, string url = "", string? src = null)
+        bool hi = false, string url = "", string? src = null, bool highlight = false, string? sn = null,
+        string? linkUrl = null, bool warn = false, bool sum = false)
     {
-        foreach (var p in pages) Put(p, section, icon, field, value, link, hi, url, src);
+        if (sum && Array.IndexOf(pages, "sum") < 0) pages = pages.Append("sum").ToArray();
+        foreach (var p in pages) Put(p, section, icon, field, value, link, hi, url, src, highlight, sn, linkUrl, warn);
     }
 
     private void Safe(string name, Action a)

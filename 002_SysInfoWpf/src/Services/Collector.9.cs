@@ -241,7 +241,7 @@ public sealed partial class Collector
         return N0(hit.Value.Watts) + " W";
     }
     private void PutLive(string page, string section, string icon, string field,
-                         Func<BatterySnapshot, string> fmt, bool hi = false)
+                         Func<BatterySnapshot, string> fmt, bool highlight = false)
     {
         // Returns null whenever no battery snapshot exists. The row is added only if the first
         // read is non-blank.
@@ -251,7 +251,7 @@ public sealed partial class Collector
         (_cur ?? _out).Add(new InfoRow
         {
             Page = page, Section = section, Icon = icon, Field = field,
-            Value = first, IsHighlight = hi, State = "", Live = Read,
+            Value = first, IsHighlight = highlight, State = "", Live = Read,
             LiveLight = true
         });
     }

@@ -174,7 +174,7 @@ public static class PanelSpecDb
         catch (Exception) { list = new List<PanelSpec>(); }
         _source = src;
         return list;
-    }))();
+    })());
     public static List<PanelSpec> Parse(byte[] gz)
     {
         var (cols, rows) = HwDbCache.ParseTsvGz(gz);

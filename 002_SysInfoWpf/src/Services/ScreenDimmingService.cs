@@ -71,11 +71,11 @@ namespace SysInfoWpf.Services
             return Dword(k, name);
         }
 
-        public static List<(string Target, string Detail, bool NowOff, bool Writable)> Status() =>
+        public static List<(string label, string labelEn, bool off, bool supported)> Status() =>
             ScreenDimmingLogic.Status(ReadCabc(), ReadAdapters(),
                 AutoBrightnessService.Read(), BatteryPowerService.ReadSaverDimsScreen());
 
-        public static bool AllOff() => Status().All(r => r.NowOff);
+        public static bool AllOff() => Status().All(r => r.off);
 
         public static (string? Error, bool RestartRecommended) TurnAllOff()
         {

@@ -62,6 +62,8 @@ public sealed class WindowsInstallEnvironment : IInstallEnvironment
         return true;
     }
 
+    public bool RebootPending() => RebootPendingNow();
+
     /// <summary>True when Windows waits for a restart (servicing, Windows Update or pending file renames).</summary>
     public static bool RebootPendingNow()
     {

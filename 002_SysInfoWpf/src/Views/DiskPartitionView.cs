@@ -65,10 +65,6 @@ namespace SysInfoWpf.Views
         /// </summary>
         bool[] _colShown = PartitionLayoutMath.VisibleColumns(double.PositiveInfinity, null, null);
 
-        internal StackPanel Top = null!;
-        internal ScrollViewer Scroll = null!;
-        internal StackPanel Root = null!;
-
         static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
         static string UiSize(long b) => MeasuredText.UiDecimals(PartFmt.Size(b));
         static bool IsAdmin()
@@ -76,21 +72,6 @@ namespace SysInfoWpf.Views
             // Any failure to read the token counts as not elevated.
             try { return new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator); }
             catch (Exception) { return false; }
-        }
-
-        void InitializeComponent()
-        {
-            var grid = new Grid();
-            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            Top = new StackPanel();
-            Root = new StackPanel();
-            Scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = Root };
-            Grid.SetRow(Top, 0);
-            Grid.SetRow(Scroll, 1);
-            grid.Children.Add(Top);
-            grid.Children.Add(Scroll);
-            Content = grid;
         }
 
         public DiskPartitionView()

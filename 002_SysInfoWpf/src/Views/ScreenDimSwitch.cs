@@ -114,11 +114,11 @@ public sealed class ScreenDimSwitch : Grid
             // The service call runs on the thread pool so the UI thread stays responsive. Only the
             // chosen direction's call runs.
             var res = await Task.Run(() => disable ? ScreenDimmingService.TurnAllOff() : ScreenDimmingService.TurnOn());
-            bool ok = res.err == null;
+            bool ok = res.Error == null;
             string msg = !ok
-                ? L("⚠ Chưa đổi hết được: " + res.err, "⚠ Could not change everything: " + res.err)
+                ? L("⚠ Chưa đổi hết được: " + res.Error, "⚠ Could not change everything: " + res.Error)
                 : (disable ? L("✓ Đã tắt tự đổi độ sáng màn hình.", "✓ Automatic screen brightness disabled.") : L("✓ Đã bật lại tự đổi độ sáng màn hình.", "✓ Automatic screen brightness re-enabled."));
-            if (ok && res.restart) msg += "\n" + L("Khởi động lại máy để có hiệu lực hết.", "Restart the PC for all changes to take effect.");
+            if (ok && res.RestartRecommended) msg += "\n" + L("Khởi động lại máy để có hiệu lực hết.", "Restart the PC for all changes to take effect.");
             if (ok && disable) msg += "\n" + L("Nếu vẫn còn sáng tối: đó là CABC trong tấm nền, chỉ tắt được trong BIOS hoặc phần mềm hãng (nếu có).", "If it still dims: that is CABC inside the panel, only switchable in BIOS or the vendor app (if any).");
             Show(msg, ok);
         }

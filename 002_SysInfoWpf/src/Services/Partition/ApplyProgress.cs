@@ -11,6 +11,8 @@ public sealed class ApplyProgress
 {
     private static readonly Regex Tag = new(@"\[(\d+)/(\d+)\]", RegexOptions.Compiled);
 
+    private static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
+
     public ApplyProgress(int total)
     {
         Total = total;
@@ -43,8 +45,8 @@ public sealed class ApplyProgress
         int failed = States.Count(s => s == OpRunState.Failed);
         int notRun = States.Count(s => s is OpRunState.NotRun or OpRunState.Pending or OpRunState.Running);
         if (success && failed == 0)
-            return PartitionText.L($"Đã xong {done}/{Total} thao tác.", $"Completed {done}/{Total} operations.");
-        return PartitionText.L($"Đã xong {done}/{Total} thao tác · lỗi {failed} · chưa chạy {notRun}.",
+            return L($"Đã xong {done}/{Total} thao tác.", $"Completed {done}/{Total} operations.");
+        return L($"Đã xong {done}/{Total} thao tác · lỗi {failed} · chưa chạy {notRun}.",
                                $"Completed {done}/{Total} operations · failed {failed} · not run {notRun}.");
     }
 }

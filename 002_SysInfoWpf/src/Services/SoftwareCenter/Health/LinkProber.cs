@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -215,18 +216,18 @@ public sealed class LinkProber
         if (gone2 != null) return d;
 
         var newer = LinkProbeLogic.ParseGithubDirListing(listing!)
-            .Where(v => LinkProbeLogic.CompareVersions(v.Version, t.Version) > 0)
-            .OrderByDescending(v => v.Version, Comparer<string>.Create(LinkProbeLogic.CompareVersions))
+            .Where(v => LinkProbeLogic.CompareVersions(v.Name, t.Version) > 0)
+            .OrderByDescending(v => v.Name, Comparer<string>.Create(LinkProbeLogic.CompareVersions))
             .FirstOrDefault();
         // newer is the default tuple when no listed version is above the approved one.
-        if (newer.Version == null)
+        if (newer.Name == null)
         {
             d.Kind = "needs_review";
             d.Note = "approved version missing from winget-pkgs, no newer version";
             return d;
         }
 
-        var nurl = LinkProbeLogic.WingetManifestUrl(t.ManifestId, newer.Version);
+        var nurl = LinkProbeLogic.WingetManifestUrl(t.ManifestId, newer.Name);
         var (yaml2, gone3, _) = await GetTextAsync(nurl, ct);
         // A newer manifest that cannot be fetched still yields new_artifact, without candidate url
         // or hash.
@@ -235,9 +236,9 @@ public sealed class LinkProber
             : new List<WingetInstaller>();
 
         d.Kind = "new_artifact";
-        d.CandidateVersion = newer.Version;
+        d.CandidateVersion = newer.Name;
         d.ManifestUrl = nurl;
-        d.ManifestRef = newer.Sha + "@" + newer.Date;
+        d.ManifestRef = newer.Sha + "@" + newer.Path;
         if (nInst.Count > 0)
         {
             d.CandidateUrl = LinkProbeLogic.PublicUrl(nInst[0].Url);

@@ -14,4 +14,6 @@ public interface IInstallEnvironment
     string? LogTail(string logPath);
     /// <summary>True while another Windows Installer transaction runs.</summary>
     bool MsiBusy();
+    /// <summary>True when Windows waits for a restart.</summary>
+    bool RebootPending();
 }

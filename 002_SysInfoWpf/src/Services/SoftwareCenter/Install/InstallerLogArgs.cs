@@ -37,6 +37,5 @@ public static class InstallerLogArgs
     /// Windows Installer marker counts as busy.
     /// </summary>
     public static bool UsesMsi(InstallerType type, SoftwareInstallEngine.ExeKind kind)
-        => type == InstallerType.Msi || kind is SoftwareInstallEngine.ExeKind.WixBurn
-            or SoftwareInstallEngine.ExeKind.Mso or SoftwareInstallEngine.ExeKind.NsisPoweredBy;
+        => type == InstallerType.Msi || kind is SoftwareInstallEngine.ExeKind.Burn;
 }

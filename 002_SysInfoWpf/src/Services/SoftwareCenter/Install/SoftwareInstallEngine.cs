@@ -628,7 +628,7 @@ public sealed class SoftwareInstallEngine : ISoftwareInstaller
             var nsisAt = cmd.Args.IndexOf("/S");
             if (cmd.Tool != InstallTool.Msiexec && outcome is { Cancelled: false, TimedOut: false, UacDeclined: false }
                 && InstallExitTable.ShouldRetryNsisAllUsers(kind, version.PerMachine, nsisAt >= 0,
-                       outcome.ExitCode, wasRetry: false))
+                       outcome.ExitCode, alreadyRetried: false))
             {
                 log.AppendLine("exit 666660 (NsisMultiUser: invalid parameters): retry once with /S /allusers");
                 try { Diag.Log("SoftwareInstall", "Info", "nsis 666660 => retry /S /allusers: " + package!.Slug, null); }

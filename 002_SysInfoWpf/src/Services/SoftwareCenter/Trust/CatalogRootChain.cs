@@ -50,7 +50,7 @@ public static class CatalogRootChain
         foreach (var env in chain ?? [])
         {
             var err = SignedBlob.Verify(env, ring, MaxRootBytes, out var canon, out var kid);
-            if (err != SignedBlob.Error.Ok) return Fail(r, $"root[{n}] {err}");
+            if (err != SignedBlob.Error.None) return Fail(r, $"root[{n}] {err}");
             using var doc = SignedBlob.ParsePayload(canon, kid, Typ, out var why);
             if (doc is null) return Fail(r, $"root[{n}] {why}");
             var node = Parse(doc.RootElement, out why);
