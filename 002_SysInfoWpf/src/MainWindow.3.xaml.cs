@@ -56,7 +56,7 @@ public partial class MainWindow : Window
         if (cat == null || cat.BrowserExtensions.Count == 0 || !Services.AiSearch.SemanticRank.WorthAsking(q))
             return outs;
         bool en = LanguageManager.IsEnglish;
-        Dictionary<string, string[]> groups = cat.BrowserExtensionGroups;   // nhóm tiện ích trong catalog
+        var groups = cat.BrowserExtensionGroups;   // nhóm tiện ích trong catalog
         // RefreshMainSpot is passed in so a late AI result re-runs the search. Until then, ai may
         // be null and ranking goes ahead without AI scores.
         Services.AiSearch.AiResult ai = Services.Ai.SemanticSearchService.Instance.Result("hub.browserext",
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                 IconKey = "puzzle",
                 Group = en ? "Browser extensions" : "Tiện ích trình duyệt",
                 Badge = en ? "Extension" : "Tiện ích",
-                Open = () => BrowserExtensionDialog.OpenFor(this, id)
+                Open = () => InstallHubWindow.OpenBrowserExtension(this, id)
             }, raw));
         }
         return outs;

@@ -164,7 +164,7 @@ public partial class MainWindow : Window
 
         Loaded += async (_, _) =>
         {
-            await Load();
+            await LoadAsync();
         };
 
 
@@ -197,18 +197,18 @@ public partial class MainWindow : Window
 
         var roots = new List<NavNode>
         {
-            N(Tr("nav.computer"), "sum", "pc", N(Tr("nav.sum"), "sum", "dash"), N(Tr("nav.dmi"), "dmi", "dmi")),
-            N(Tr("nav.pwr"), "pwr", "bat", N(Tr("nav.pwr"), "pwr", "bat"), N(Tr("nav.pwrtest"), "pwrtest", "volt")),
-            N(Tr("nav.mb"), "mb", "board",
-                N(Tr("nav.cpu"), "cpu", "cpu"),
-                N(Tr("nav.ai"), "ai", "cpu"), N(Tr("nav.gpu"), "gpu", "gpu"),
-                N(Tr("nav.ram"), "ram", "ram"), N(Tr("nav.sto"), "sto", "disk"),
-                N(Tr("nav.disp"), "disp", "disp")),
-            N(Tr("nav.sens"), "sens", "temp"),
-            N(Tr("nav.os"), "os", "os"),
-            N(Tr("nav.mm"), "mm", "audio"),
-            N(Tr("nav.net"), "net", "net"),
-            N(Tr("nav.per"), "per", "usb")
+            MakeNode(Tr("nav.computer"), "sum", "pc", MakeNode(Tr("nav.sum"), "sum", "dash"), MakeNode(Tr("nav.dmi"), "dmi", "dmi")),
+            MakeNode(Tr("nav.pwr"), "pwr", "bat", MakeNode(Tr("nav.pwr"), "pwr", "bat"), MakeNode(Tr("nav.pwrtest"), "pwrtest", "volt")),
+            MakeNode(Tr("nav.mb"), "mb", "board",
+                MakeNode(Tr("nav.cpu"), "cpu", "cpu"),
+                MakeNode(Tr("nav.ai"), "ai", "cpu"), MakeNode(Tr("nav.gpu"), "gpu", "gpu"),
+                MakeNode(Tr("nav.ram"), "ram", "ram"), MakeNode(Tr("nav.sto"), "sto", "disk"),
+                MakeNode(Tr("nav.disp"), "disp", "disp")),
+            MakeNode(Tr("nav.sens"), "sens", "temp"),
+            MakeNode(Tr("nav.os"), "os", "os"),
+            MakeNode(Tr("nav.mm"), "mm", "audio"),
+            MakeNode(Tr("nav.net"), "net", "net"),
+            MakeNode(Tr("nav.per"), "per", "usb")
         };
         _titles.Clear();
         _icons.Clear();

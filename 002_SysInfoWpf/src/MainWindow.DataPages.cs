@@ -90,7 +90,7 @@ public partial class MainWindow
             _loading = false;
             BtnRefresh.IsEnabled = true;
         }
-        _ = RunSelfHealAsync();
+        _ = RunSelfHealAsync(0);
         _ = AskAreaConsentAsync();
     }
 
@@ -210,7 +210,7 @@ public partial class MainWindow
         try
         {
             BatterySaverWindow.Open(this);
-            _ = RefreshBatteryAsync(replayAnimation: true);
+            _ = RefreshBatteryAsync(true);
         }
         catch (Exception ex) { Diag.Silent("MainWindow.OpenBatterySaverPopup", ex); }
     }
@@ -294,7 +294,7 @@ public partial class MainWindow
                 _liveRows = new List<InfoRow>();
                 SetSensorsFast(false);
                 PartitionPage.Start(false);
-                if (LanguageManager.IsEnglish) ToolsI18n.Apply(PartitionPage);
+                if (LanguageManager.IsEnglish) ToolsI18n.ApplyIn(PartitionPage);
                 return;
             }
             if (PartitionPage.Visibility == Visibility.Visible)
@@ -337,7 +337,7 @@ public partial class MainWindow
                 _liveRows = new List<InfoRow>();
                 SetSensorsFast(false);
                 SensorsPage.Start();
-                if (LanguageManager.IsEnglish) ToolsI18n.Apply(SensorsPage);
+                if (LanguageManager.IsEnglish) ToolsI18n.ApplyIn(SensorsPage);
                 return;
             }
             // The sensors page is stopped when leaving it so it does not keep polling.
@@ -420,7 +420,7 @@ public partial class MainWindow
             SetSensorsFast(_liveRows.Any(r => !r.LiveLight) && WindowState != WindowState.Minimized && IsVisible);
             Mark("Sensors.SetActive");
             _batTimer.Interval = (key == "pwr" && !searching) ? System.TimeSpan.FromSeconds(1) : System.TimeSpan.FromSeconds(3);
-            if (_liveRows.Any(r => r.LiveLight)) _ = RefreshBatteryAsync(replayAnimation: true);
+            if (_liveRows.Any(r => r.LiveLight)) _ = RefreshBatteryAsync(true);
             BindGrid(rows, entry);
             Mark("BindGrid");
             ShowStorageView(key == "sto" && !searching);
@@ -431,7 +431,7 @@ public partial class MainWindow
             UpdateQuickSpecs(key == "sum" && !searching);
             Mark("Glance+QuickSpecs");
             ShowPageHero(key, rows, !searching);
-            if (LanguageManager.IsEnglish) ToolsI18n.Apply(this);
+            if (LanguageManager.IsEnglish) ToolsI18n.ApplyIn(this);
             Mark("PageHero");
             // Waiting for Loaded priority makes the last measured step include layout and render.
             await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);

@@ -146,12 +146,12 @@ namespace SysInfoWpf
             // With no load source the integrated value is NaN, so HudPercent shows it as
             // unavailable and the bar shows 0. The discrete value below defaults to 0.0 instead,
             // which lets a silent card fall into the sleep test.
-            double iLoad = li != null ? li.LoadPercent : (gi != null && gi.GpuLoadPercentageSource != MetricSource.NotSupported ? gi.GpuLoadPercentage : double.NaN);
+            double iLoad = li != null ? li.LoadPercent : (gi != null && gi.GpuLoadPercentageSource != DataSource.Unknown ? gi.GpuLoadPercentage : double.NaN);
             if (!double.IsNaN(iLoad)) iLoad = Math.Max(0, Math.Min(100, iLoad));
             ChipGpuVal.Text = MeasuredText.HudPercent(iLoad);
             ChipGpuBar.Value = double.IsNaN(iLoad) ? 0 : iLoad;
             var iSub = "";
-            if (gi != null && gi.SharedMemoryUsedBytesSource != MetricSource.NotSupported && gi.SharedMemoryUsedBytes > 0)
+            if (gi != null && gi.SharedMemoryUsedBytesSource != DataSource.Unknown && gi.SharedMemoryUsedBytes > 0)
             {
                 iSub = GpuTabViewModel.FormatGb(gi.SharedMemoryUsedBytes) + " " + LanguageManager.Translate("RAM chia sẻ");
             }
@@ -165,7 +165,7 @@ namespace SysInfoWpf
             SetLiveLine(ChipGpuLive, BuildGpuLiveText(gi));
 
             string dName = gd != null && !string.IsNullOrWhiteSpace(gd.Name) ? gd.Name : (ld != null ? ld.Name : "");
-            double dLoad = ld != null ? ld.LoadPercent : (gd != null && gd.GpuLoadPercentageSource != MetricSource.NotSupported ? gd.GpuLoadPercentage : 0.0);
+            double dLoad = ld != null ? ld.LoadPercent : (gd != null && gd.GpuLoadPercentageSource != DataSource.Unknown ? gd.GpuLoadPercentage : 0.0);
             dLoad = Math.Max(0, Math.Min(100, dLoad));
 
             var ps = gd != null ? gd.PowerStateDescription : null;
@@ -183,7 +183,7 @@ namespace SysInfoWpf
             var dMem = "";
             if (gd != null && gd.DedicatedMemoryTotalBytes > 0)
             {
-                dMem = gd.DedicatedMemoryUsedBytesSource != MetricSource.NotSupported && gd.DedicatedMemoryUsedBytes > 0
+                dMem = gd.DedicatedMemoryUsedBytesSource != DataSource.Unknown && gd.DedicatedMemoryUsedBytes > 0
                     ? (GpuTabViewModel.FormatGb(gd.DedicatedMemoryUsedBytes) + " / " + GpuTabViewModel.FormatGb(gd.DedicatedMemoryTotalBytes) + " VRAM")
                     : (GpuTabViewModel.FormatGb(gd.DedicatedMemoryTotalBytes) + " VRAM");
             }

@@ -392,7 +392,7 @@ public partial class StressTestWindow : Window
         TxtState.Foreground = kind == "Na" ? Res("TextMutedBrush") : Res(kind + "Brush");
     }
 
-    DataGrid MakeGrid(IEnumerable<SensorRow> src, bool withKind)
+    DataGrid MakeGrid(IEnumerable<SensorRow> src, bool withKind = false)
     {
         DataGrid grid = new() { ItemsSource = src, BorderThickness = new Thickness(0) };
 

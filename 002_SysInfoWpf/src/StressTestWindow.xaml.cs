@@ -46,7 +46,7 @@ namespace SysInfoWpf
 
         private void AddStatsTab(TabControl target)
         {
-            var ti = new TabItem { Header = "Thống kê", Content = MakeGrid(_stats, selectable: true), Tag = "stats" };
+            var ti = new TabItem { Header = "Thống kê", Content = MakeGrid(_stats, withKind: true), Tag = "stats" };
             Controls.Ui.SetIcon(ti, "stats");
             target.Items.Add(ti);
         }

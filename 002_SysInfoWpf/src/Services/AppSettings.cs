@@ -220,6 +220,13 @@ public static partial class AppSettings
         set => SetRaw("TelemetryConsent", value is "0" or "1" ? value : "");
     }
 
+    /// <summary>Đồng ý gửi kèm khu vực (tỉnh / thành): "1" đồng ý, "0" từ chối, "" chưa hỏi.</summary>
+    public static string ShareArea
+    {
+        get { var v = GetText("ShareArea"); return v is "0" or "1" ? v : ""; }
+        set => SetRaw("ShareArea", value is "0" or "1" ? value : "");
+    }
+
     /// <summary>
     /// Reads an installer seed text ("1"/"0", true/false, yes/no, or "key=value" with such a value)
     /// into "1", "0" or "" when it says nothing clear.
@@ -237,6 +244,23 @@ public static partial class AppSettings
             _ => "",
         };
     }
+
+    /// <summary>
+    /// Địa chỉ gốc API máy chủ của app (cấu hình từ xa, số liệu, góp ý). Đổi được trong
+    /// settings.ini (khoá ServerUrl); chỉ nhận https.
+    /// </summary>
+    public static string ServerUrl
+    {
+        get
+        {
+            var v = GetText("ServerUrl", DefaultServerUrl);
+            return Uri.TryCreate(v, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps ? v.TrimEnd('/') + "/" : DefaultServerUrl;
+        }
+        set => SetRaw("ServerUrl", string.IsNullOrWhiteSpace(value) ? null : value.Trim());
+    }
+
+    /// <summary>The portal host the program links to, with the API path its other services use.</summary>
+    private const string DefaultServerUrl = "https://portal.example/evvovo/api/v1/";
 
     // ---------- software hub ----------
 

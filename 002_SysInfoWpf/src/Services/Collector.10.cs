@@ -250,6 +250,8 @@ public sealed partial class Collector
             Sx(_bb, "Manufacturer"));
         // The charger probe is run immediately only while on mains power.
         if (snap.OnAc) probe.RunNow();
+        // Holds the collected capacities for the live rows below (snapshot first, these as fallback).
+        var bat = new BatteryScope { full = full, probe = probe, desF = des, fullF = full, cycF = cyc, wear = wear, remain = remain };
 
         PutLive("pwr", "Thuộc tính nguồn", "bat", "Nguồn điện hiện tại", s => s.PowerSourceText, highlight: true);
         PutLive("pwr", "Thuộc tính nguồn", "bat", "Trạng thái nguồn", s => s.PowerStateText);
@@ -257,7 +259,7 @@ public sealed partial class Collector
         PutLive("pwr", "Thuộc tính nguồn", "bat", "Tốc độ sạc/xả pin", s => s.RateText);
         PutLive("pwr", "Thuộc tính nguồn", "bat", "Điện áp pin", s => s.VoltageText);
         PutLive("pwr", "Thuộc tính nguồn", "bat", "Dung lượng pin hiện tại", s => s.CapacityText);
-        PutLiveEstimate("pwr", "Thuộc tính nguồn", "bat", EstimateValue);
+        PutLiveEstimate("pwr", "Thuộc tính nguồn", "bat", bat.Full);
         Put("pwr", "Thuộc tính nguồn", "bat", "Tên thiết bị pin", name.Length == 0 ? "" : name + (mfg.Length > 0 ? "   (Hãng: " + mfg + ")" : ""), highlight: true);
         // DeviceName "BATTERY" (tên hệ thống) ⇒ fallback model máy; thêm hãng nếu DeviceName chưa có hãng.
         string bDev = name.Length >= 4 && !Regex.IsMatch(name, @"(?i)^(primary|battery|internal|default)$")
@@ -279,7 +281,7 @@ public sealed partial class Collector
             // Yields null when there is no latest snapshot or its plan name is empty.
             return snap != null && snap.PowerPlan.Length > 0 ? snap.PowerPlan : null;
         } });
-        PutLive("pwr", "Thuộc tính nguồn", "bat", "Công suất củ sạc", s => ChargerWattText(s));
+        PutLive("pwr", "Thuộc tính nguồn", "bat", "Công suất củ sạc", s => bat.AdapterText(s));
 
         (_cur ?? _out).Add(new InfoRow
         {
@@ -297,20 +299,19 @@ public sealed partial class Collector
             }
         });
 
-        _desF = des; _fullF = full; _cycF = cyc;
-        PutLive("pwr", "Độ chai pin", "bat", "Độ chai pin", s => WearText(s), highlight: true);
-        PutLive("pwr", "Độ chai pin", "bat", "Dung lượng còn lại", s => RemainText(s));
+        PutLive("pwr", "Độ chai pin", "bat", "Độ chai pin", s => bat.WearText(s), highlight: true);
+        PutLive("pwr", "Độ chai pin", "bat", "Dung lượng còn lại", s => bat.RemainText(s));
         // The design row appears when a value was collected, or when the snapshot has an absolute
         // (non-relative) figure.
-        if (des > 0 || (snap.DesignedMWh > 0 && !snap.CapacityRelative)) PutLive("pwr", "Độ chai pin", "bat", "Dung lượng thiết kế", s => DesignText(s));
-        if (full > 0 || (snap.FullChargedMWh > 0 && !snap.CapacityRelative)) PutLive("pwr", "Độ chai pin", "bat", "Dung lượng sạc đầy", s => FullText(s));
+        if (des > 0 || (snap.DesignedMWh > 0 && !snap.CapacityRelative)) PutLive("pwr", "Độ chai pin", "bat", "Dung lượng thiết kế", s => bat.DesignText(s));
+        if (full > 0 || (snap.FullChargedMWh > 0 && !snap.CapacityRelative)) PutLive("pwr", "Độ chai pin", "bat", "Dung lượng sạc đầy", s => bat.FullText(s));
         // The loss row needs both capacities, since it compares full against design.
-        if (des > 0 && full > 0) PutLive("pwr", "Độ chai pin", "bat", "Đã mất so với lúc mới", s => LostText(s));
-        PutLive("pwr", "Độ chai pin", "bat", "Số chu kỳ sạc/xả", s => CycleText(s));
-        if (CapacityBasis(snap) <= 0) SetLastState("NA");
+        if (des > 0 && full > 0) PutLive("pwr", "Độ chai pin", "bat", "Đã mất so với lúc mới", s => bat.LostText(s));
+        PutLive("pwr", "Độ chai pin", "bat", "Số chu kỳ sạc/xả", s => bat.CycleText(s));
+        if (bat.CapacityBasis(snap) <= 0) SetLastState("NA");
         Put("pwr", "Độ chai pin", "info", "Nguồn số liệu", source);
 
-        PutLive("sum", "Nguồn & Pin", "bat", "Tình trạng pin", s => HealthText(s));
+        PutLive("sum", "Nguồn & Pin", "bat", "Tình trạng pin", s => bat.HealthText(s));
     }
 
     // ════════════════════ Ổ CỨNG RIÊNG — luồng nền, không đè danh sách chính ════════════════════

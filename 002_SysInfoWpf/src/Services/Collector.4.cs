@@ -405,7 +405,7 @@ public sealed partial class Collector
     }
 
     private static bool RamIsOnboard(WmiObj m)
-        => RamSlotMath.IsOnboardDevice((int)m.L("SMBIOSMemoryType"), (int)m.L("FormFactor"), null, null);
+        => RamSlotMath.IsOnboardDevice((int)m.L("FormFactor"), (int)m.L("SMBIOSMemoryType"), null, null);
 
     /// <summary>
     /// There are 1048576 KB in a GB. For example, 16777216 KB gives "16.0 GB". Null or non-positive

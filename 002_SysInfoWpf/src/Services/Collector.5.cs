@@ -343,13 +343,13 @@ public sealed partial class Collector
 
     static string Sx(WmiObj? o, string n) => o?.S(n) ?? "";
 
-    // highlight/sn/linkUrl are the names some callers use for hi/src/url; warn also highlights;
-    // sum also shows the row on the summary page.
+    // highlight/sn/linkUrl/item are the names some callers use for hi/src/url/src; warn and alert
+    // also highlight; sum also shows the row on the summary page.
     private void Put(string page, string section, string icon, string field, string value, bool link = false,
         bool hi = false, string url = "", string? src = null, bool highlight = false, string? sn = null,
-        string? linkUrl = null, bool warn = false, bool sum = false)
+        string? linkUrl = null, bool warn = false, bool sum = false, string? item = null, bool alert = false)
     {
-        hi |= highlight || warn; src ??= sn; if (linkUrl is not null) url = linkUrl;
+        hi |= highlight || warn || alert; src ??= sn ?? item; if (linkUrl is not null) url = linkUrl;
         if (sum && page != "sum") Put("sum", section, icon, field, value, link, hi, url, src);
         value = (value ?? "").Trim();
         // Empty or blank values never create a row. Callers pass "" on purpose to leave a field

@@ -7,7 +7,7 @@ namespace SysInfoWpf.Services;
 /// <summary>
 /// D3D12 COPY-queue stress test.
 /// </summary>
-public static class GpuCopyStress
+public static partial class GpuCopyStress
 {
     /// <summary>
     /// Both fields are volatile so a reader on another thread sees the latest value without taking

@@ -8,7 +8,7 @@ namespace SysInfoWpf.Services;
 /// 3D render workload: draws to an offscreen Direct3D 11 target on the selected adapter, can down-sample
 /// frames for a visible display and keeps frame-rate statistics (current, min/avg/max, 1% low).
 /// </summary>
-public static class GpuRender3D
+public static partial class GpuRender3D
 {
 	/// <summary>
 	/// Volatile so the UI thread reads these flags and strings without taking _lock; each field is

@@ -11,7 +11,7 @@ public static partial class LanguageManager
     // Priority matters: specific patterns come before the generic ones that
     // would otherwise cut them apart.
 
-    private static (Regex, string)[] _rxRules => _rxRulesLazy.Value;
+    private static (Regex Rx, string En)[] _rxRules => _rxRulesLazy.Value;
 
     /// <summary>
     /// Both template arrays read the same lazy tuple, so the first access to either one builds

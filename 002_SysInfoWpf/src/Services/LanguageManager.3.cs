@@ -342,3 +342,94 @@ public static partial class LanguageManager
         public bool Plain;                // khoá thuần Anh (không có chữ Việt)
     }
 }
+
+/// <summary>
+/// Lookup tables the translator (LanguageManager.2/.3) works from, all built once from the
+/// [vi, en] string table: exact maps both ways, the message templates with {n} parameters, the
+/// phrase list, and the regex rules.
+/// </summary>
+public static partial class LanguageManager
+{
+    private static readonly Regex _phIndex = new(@"\{(\d+)\}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+    /// <summary>[vi, en] pairs of the table; a Vietnamese text listed twice keeps its first English.</summary>
+    private static readonly Lazy<KeyValuePair<string, string>[]> _pairs = new(() =>
+    {
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        var list = new List<KeyValuePair<string, string>>();
+        foreach (var v in _table.Value.Values)
+        {
+            if (v == null || v.Length < 2 || string.IsNullOrEmpty(v[0]) || v[1] == null) continue;
+            var vi = v[0].Replace("\r\n", "\n");
+            if (seen.Add(vi)) list.Add(new KeyValuePair<string, string>(vi, v[1].Replace("\r\n", "\n")));
+        }
+        return list.ToArray();
+    }, LazyThreadSafetyMode.ExecutionAndPublication);
+
+    private static readonly Lazy<Dictionary<string, string>> _viToEnLazy = new(() =>
+        _pairs.Value.Where(p => !_phIndex.IsMatch(p.Key)).ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal));
+
+    private static readonly Lazy<Dictionary<string, string>> _viToEnIcLazy = new(() =>
+    {
+        var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var kv in _viToEnLazy.Value) d.TryAdd(kv.Key, kv.Value);
+        return d;
+    });
+
+    private static readonly Lazy<Dictionary<string, string>> _enToViLazy = new(() =>
+    {
+        var d = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var kv in _pairs.Value)
+            if (!_phIndex.IsMatch(kv.Key) && kv.Value.Length > 0) d.TryAdd(kv.Value, kv.Key);
+        return d;
+    });
+
+    /// <summary>Exact Vietnamese → English.</summary>
+    private static Dictionary<string, string> _viToEn => _viToEnLazy.Value;
+    private static Dictionary<string, string> _viToEnIgnoreCase => _viToEnIcLazy.Value;
+    /// <summary>Exact English → Vietnamese (the reverse map).</summary>
+    private static Dictionary<string, string> _enToVi => _enToViLazy.Value;
+
+    /// <summary>Translations already worked out (hits and misses).</summary>
+    private static readonly ConcurrentDictionary<string, string> _dynamicCache = new(StringComparer.Ordinal);
+
+    private static readonly Lazy<(MsgTemplate[], MsgTemplate[])> _tplLazy = new(() =>
+    {
+        var r = BuildTemplates(_pairs.Value.Where(p => _phIndex.IsMatch(p.Key)));
+        return (r.All, r.Plain);
+    }, LazyThreadSafetyMode.ExecutionAndPublication);
+
+    private static readonly Lazy<(Regex Rx, string En)[]> _rxRulesLazy = new(() =>
+        RxRulesBase().Select(r => (r.Item1, r.Item2)).Concat(RxRulesExtra()).ToArray(),
+        LazyThreadSafetyMode.ExecutionAndPublication);
+
+    /// <summary>Phrases of three or more words, longest first, replaced inside longer text.</summary>
+    private static readonly Lazy<(string Vi, string En)[]> _phraseRulesLazy = new(() =>
+        _viToEn.Where(kv => kv.Value.Length > 0 && WordCount(kv.Key) >= 3 && !kv.Key.Contains('\n'))
+               .OrderByDescending(kv => kv.Key.Length)
+               .Select(kv => (kv.Key, kv.Value)).ToArray());
+
+    private static (string Vi, string En)[] _phraseRules => _phraseRulesLazy.Value;
+
+    /// <summary>Leading marks kept as they are while the rest of the text is translated.</summary>
+    private static readonly string[] _prefixes =
+    {
+        "• ", "- ", "– ", "— ", "→ ", "· ", "✔ ", "✓ ", "✗ ", "⚠ ", "🔒 ", "★ ", "▶ ", "► ", "» ", "* ",
+    };
+
+    /// <summary>Separators at which a text is split and each part translated on its own.</summary>
+    private static readonly string[] _separators =
+    {
+        "   -   ", "   ·   ", " · ", " — ", " – ", " | ", " / ", " - ", "; ",
+    };
+
+    /// <summary>Names spelled with Vietnamese letters that stay as they are in English text.</summary>
+    private static readonly string[] _properNames =
+    {
+        "Tiếng Việt", "Việt Nam",
+    };
+
+    /// <summary>Texts already written to the missing-translation log this run.</summary>
+    private static readonly HashSet<string> _missingSeen = new(StringComparer.Ordinal);
+    private static readonly object _missingFileLock = new();
+}

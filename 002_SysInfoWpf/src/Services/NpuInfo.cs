@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
-using QA98.Classes;
 using ML = Microsoft.ML.OnnxRuntime;
 
 namespace SysInfoWpf.Services

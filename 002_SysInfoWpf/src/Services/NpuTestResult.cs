@@ -46,7 +46,7 @@ public sealed class NpuTestResult
     {
         // Only the verdict and analysis of the summary are used. The first tuple element is
         // discarded.
-        var (_, verdict, analysis) = LevelZeroLogic.Summarize(Checks);
+        var (_, verdict, analysis) = NpuCatalog.Summarize(Checks);
 
         var s = new StringBuilder();
         // Invariant culture keeps the date separators fixed whatever the system culture is.

@@ -3,7 +3,7 @@ namespace SysInfoWpf.Services;
 /// <summary>The notice banner part of the remote config (MainWindow.ApplyNotice).</summary>
 public sealed class RemoteNotice
 {
-    public string? Id { get; set; }
+    public int Id { get; set; }
     public bool IsActive { get; set; }
     /// <summary>"info", "warning" or "critical"; critical also pops up once per Id.</summary>
     public string? Level { get; set; }

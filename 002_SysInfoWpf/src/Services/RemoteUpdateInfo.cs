@@ -8,7 +8,8 @@ public sealed class RemoteUpdateInfo
     public string? DownloadUrl { get; set; }
     /// <summary>SHA-256 of the package, 64 hex digits.</summary>
     public string? Sha256 { get; set; }
-    public string? CheckSha256 { get; set; }
+    /// <summary>When set, the package must come with a SHA-256 before it is downloaded.</summary>
+    public bool CheckSha256 { get; set; }
     /// <summary>Package kind; "browser_link" opens the link in the browser instead of installing.</summary>
     public string? PackageType { get; set; }
     public bool Mandatory { get; set; }

@@ -116,7 +116,7 @@ namespace SysInfoWpf.Services
         /// </summary>
         public bool PowerLimited => Unplugs > 0 || WeakCharger || (Known && HasBattery && !OnAc);
 
-        public (string, string) Status()
+        public (string Sev, string Text) Status()
         {
             if (!Known)
                 return ("Info", "Đang đọc trạng thái sạc...");

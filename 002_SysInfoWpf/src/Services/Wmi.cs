@@ -23,7 +23,7 @@ public static class Wmi
     public static ManagementObjectSearcher Searcher(string wql, int timeoutSec = 30)
         => new(new ManagementScope(@"root\cimv2"), new ObjectQuery(wql), Options(timeoutSec));
 
-    private static EnumerationOptions Options(int timeoutSec) => new()
+    private static System.Management.EnumerationOptions Options(int timeoutSec) => new()
     {
         Timeout = TimeSpan.FromSeconds(timeoutSec > 0 ? timeoutSec : 30),
         ReturnImmediately = true,

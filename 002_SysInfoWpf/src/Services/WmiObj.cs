@@ -142,11 +142,27 @@ public sealed class WmiObj
         try
         {
             if (v is DateTime dt) return dt;
-            if (v is string s && s.Trim().Length >= 14)
-                return ManagementDateTimeConverter.ToDateTime(s.Trim());
+            if (v is string s) return ParseCimDate(s);
         }
         catch (Exception) { /* not a CIM date */ }
         return null;
+    }
+
+    /// <summary>
+    /// CIM DATETIME "yyyyMMddHHmmss.ffffff+UUU" (UUU = minutes east of UTC; '*' marks unknown
+    /// fields) to local time, as ManagementDateTimeConverter gives it. Invalid text gives null.
+    /// </summary>
+    internal static DateTime? ParseCimDate(string? text)
+    {
+        var s = (text ?? "").Trim();
+        if (s.Length < 14) return null;
+        if (!DateTime.TryParseExact(s[..14], "yyyyMMddHHmmss", Inv, DateTimeStyles.None, out var dt)) return null;
+        int micro = 0, offset = 0;
+        if (s.Length >= 21 && s[14] == '.' && int.TryParse(s.Substring(15, 6), NumberStyles.None, Inv, out var us)) micro = us;
+        if (s.Length >= 25 && (s[21] == '+' || s[21] == '-') && int.TryParse(s.Substring(22, 3), NumberStyles.None, Inv, out var off))
+            offset = s[21] == '-' ? -off : off;
+        var dto = new DateTimeOffset(dt.AddTicks(micro * 10L), TimeSpan.FromMinutes(offset));
+        return dto.LocalDateTime;
     }
 
     /// <summary>String array; a single value gives one element, missing gives an empty array.</summary>

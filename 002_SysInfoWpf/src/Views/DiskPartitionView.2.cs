@@ -49,11 +49,11 @@ public partial class DiskPartitionView
         grid.Children.Add(right);
         // ActualWidth is 0 before the first layout pass, so 1000 stands in until SizeChanged
         // reports the real width.
-        ApplyCommandBarLayout(side, gap, right, ActualWidth > 0 ? ActualWidth : 1000);
+        ApplySplit(side, gap, right, ActualWidth > 0 ? ActualWidth : 1000);
 
         // Recomputes the side and gap columns with the live width on every resize, using the
         // column objects captured here.
-        grid.SizeChanged += (_, _) => ApplyCommandBarLayout(side, gap, right, ActualWidth);
+        grid.SizeChanged += (_, _) => ApplySplit(side, gap, right, ActualWidth);
         Root.Children.Add(grid);
     }
 

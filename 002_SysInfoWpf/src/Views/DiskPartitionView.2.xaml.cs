@@ -75,7 +75,7 @@ public partial class DiskPartitionView : UserControl
         FontSize = 14,
         FontWeight = FontWeights.Bold,
         Margin = new Thickness(0, 0, 0, 4)
-    }.WithRes(TextBlock.ForegroundProperty, "TextBrush");
+    }.Use(TextBlock.ForegroundProperty, "TextBrush");
 
     private static TextBlock Muted(string t) => new TextBlock()
     {
@@ -83,7 +83,7 @@ public partial class DiskPartitionView : UserControl
         FontSize = 12,
         TextWrapping = TextWrapping.Wrap,
         Margin = new Thickness(0, 2, 0, 4)
-    }.WithRes(TextBlock.ForegroundProperty, "TextMutedBrush");
+    }.Use(TextBlock.ForegroundProperty, "TextMutedBrush");
 
     private static Button Btn(string glyph, string text, bool accent = false)
     {
@@ -216,7 +216,7 @@ public partial class DiskPartitionView : UserControl
         FontWeight = FontWeights.SemiBold,
         FontSize = 10.5,
         Margin = new Thickness(6, 8, 0, 2)
-    }.WithRes(TextBlock.ForegroundProperty, "TextMutedBrush");
+    }.Use(TextBlock.ForegroundProperty, "TextMutedBrush");
 
     private static Expander Fold(string header, IEnumerable<UIElement> items, bool open = false)
     {
@@ -229,7 +229,7 @@ public partial class DiskPartitionView : UserControl
             Content = sp,
             Margin = new Thickness(2, 6, 0, 0),
             FontSize = 11.5
-        }.WithRes(Control.ForegroundProperty, "TextMutedBrush");
+        }.Use(Control.ForegroundProperty, "TextMutedBrush");
     }
 
     /// <summary>Thanh công cụ trên cùng kiểu MiniTool (chiều ngang, icon + chữ).</summary>
@@ -381,8 +381,8 @@ public partial class DiskPartitionView : UserControl
             Margin = new Thickness(0, 0, 0, 10),
             BorderThickness = new Thickness(1),
             Child = bar
-        }.WithRes(Border.BackgroundProperty, "SurfaceBrush")
-         .WithRes(Border.BorderBrushProperty, "LineBrush");
+        }.Use(Border.BackgroundProperty, "SurfaceBrush")
+         .Use(Border.BorderBrushProperty, "LineBrush");
     }
     private void RunSuite()
     {
@@ -400,7 +400,7 @@ public partial class DiskPartitionView : UserControl
                  "KHÔNG đụng ổ cứng thật. Thời gian ≈ 2 - 8 phút. Trong lúc chạy, File Explorer có thể hiện / ẩn vài ổ đĩa ảo.\n\nBắt đầu?")) return;
         // The dialog is modal, so the reload below only runs after the suite window has closed.
         new SysInfoWpf.Views.Partition.SuiteDialog(Owner).ShowDialog();
-        Start(keepProgress: true);
+        Start(force: true);
     }
     private void ToggleExperimental()
     {
@@ -422,6 +422,6 @@ public partial class DiskPartitionView : UserControl
         // The user is asked only when the queue is not empty. With an empty queue the reload
         // starts at once.
         if (_vm.PendingOperations.Count == 0 || Ask("Đọc lại sẽ hủy hàng đợi hiện tại. Tiếp tục?"))
-            Start(keepProgress: true);
+            Start(force: true);
     }
 }

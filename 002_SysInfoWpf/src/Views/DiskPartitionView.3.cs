@@ -28,13 +28,13 @@ namespace SysInfoWpf.Views
                 if (d == null) { Info("Không tìm thấy ổ Windows."); return; }
                 // Migration copies with the partition layout. A plain disk copy passes withLayout
                 // false.
-                DoCopyDisk(d, withLayout: true);     // copy phân vùng = chuyển Windows sang ổ khác
+                DoCopyDisk(d, os: true);     // copy phân vùng = chuyển Windows sang ổ khác
             }),
             ("Sao chép ổ",                   () =>
             {
                 var d = CurDisk();
                 if (d == null) { Info("Hãy chọn ổ nguồn (bấm dòng tiêu đề ổ)."); return; }
-                DoCopyDisk(d, withLayout: false);
+                DoCopyDisk(d, os: false);
             }),
             ("Khôi phục dữ liệu",                                       DoDataRecovery),
             (TestVhdService.Exists ? "Gỡ ổ ảo thử nghiệm" : "Tạo ổ ảo thử nghiệm (8 GB)",

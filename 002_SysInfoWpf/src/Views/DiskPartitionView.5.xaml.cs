@@ -305,7 +305,7 @@ namespace SysInfoWpf.Views
             // even without a partition of kind Os.
             if (os && !d.IsBoot && !d.Parts.Any(p => p.Kind == PartKind.Os))
             { Info("Ổ " + d.Number + " không chứa Windows."); return; }
-            var dlg = new CopyDiskDialog(Owner, d, _vm.Disks, os);
+            var dlg = new CopyDiskDialog(Owner, d, os, _vm.Disks);
             if (dlg.ShowDialog() == true && dlg.Result != null) { _vm.Add(dlg.Result); Build(); }
         }
         /// <summary>Đổi ổ ĐỘNG → CƠ BẢN (giữ dữ liệu). Windows chỉ cho khi ổ KHÔNG còn volume động — người

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
-using SysInfoWpf.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -11,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using SysInfoWpf.Models;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Hardware;
 using SysInfoWpf.Services.Partition;
 using System;
 using SysInfoWpf.ViewModels;

@@ -92,7 +92,7 @@ public partial class DiskPartitionView
         // Reloads only when the dialog reports that it changed something. Cancelling leaves the
         // view as it is.
         if (dlg.Changed)
-            Start(refresh: true);
+            Start(force: true);
     }
 
     private void RecoveryInfo()

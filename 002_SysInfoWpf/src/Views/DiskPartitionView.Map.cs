@@ -84,7 +84,7 @@ public partial class DiskPartitionView
 
             // Zero-size entries are dropped so they get no segment.
             var segs = d.Parts.Where(x => x.Size > 0).ToList();
-            var bar = new Controls.WeightedRow { MinItem = 110 };
+            var bar = new SysInfoWpf.Controls.WeightedRow { MinItem = 110 };
             for (var i = 0; i < segs.Count; i++)
             {
                 var part = segs[i];
@@ -94,7 +94,7 @@ public partial class DiskPartitionView
                 var lvl = Math.Max(1.0, part.Size / 1048576.0); // theo MiB
                 var w = Math.Max(1.35, Math.Pow(lvl, 0.135)); // nén mạnh: phân vùng vài MB vẫn rõ chữ, to/nhỏ vẫn thấy khác
                 var seg = MapSegment(part, i == segs.Count - 1);
-                Controls.WeightedRow.SetWeight(seg, w);
+                SysInfoWpf.Controls.WeightedRow.SetWeight(seg, w);
                 bar.Children.Add(seg);
             }
             Grid.SetColumn(bar, 1);

@@ -155,8 +155,11 @@ namespace SysInfoWpf.Views
             Root.Children.Add(grid);
         }
 
-        public async void Start(bool force = false)
+        public async void Start(bool force = false, bool keepPending = false)
         {
+            // keepPending re-reads the disks and puts the queue back on top of the fresh layout.
+            var keep = keepPending ? _vm.PendingOperations.ToList() : null;
+            if (keepPending) force = true;
             // Start is async void and has several callers, so this flag keeps two refreshes from
             // overlapping.
             if (_loading) return;
@@ -186,6 +189,7 @@ namespace SysInfoWpf.Views
                 // refresh.
                 if (!force && _prefetch != null) await _prefetch;
                 else await Task.Run(() => _vm.Refresh());
+                if (keep != null) { foreach (var op in keep) _vm.PendingOperations.Add(op); _vm.Simulate(); }
                 _loaded = true;
                 // Diagnostic blocks are cleared only after a successful refresh; a failed one
                 // keeps them.

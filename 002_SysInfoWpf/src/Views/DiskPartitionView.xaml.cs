@@ -19,10 +19,10 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 		{
 			// Only scan hits that carry a JournalError get a banner here. Each one names the file
 			// and tells the user not to delete it.
-			foreach (var hit in Services.Partition.PartitionMover.Scan().Where(x => x.JournalError != null))
+			foreach (var hit in Services.Partition.PartitionMover.Scan().Where(x => x.err != null))
 			{
-				var file = hit.File;
-				var why = hit.JournalError;
+				var file = hit.path;
+				var why = hit.err;
 
 				TextBlock txt;
 				var stack = new StackPanel();
@@ -198,7 +198,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 					{
 						// Disabled before the await so a second click cannot start another resume
 						// of the same journal while the first one runs. The button is never
-						// re-enabled here; Start(refreshDisks: true) runs after both success and
+						// re-enabled here; Start(force: true) runs after both success and
 						// failure.
 						fjdotr.IsEnabled = false;
 						var sb = new StringBuilder();
@@ -221,7 +221,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 						}
 						// Refreshing after either outcome rebuilds the banners from the journal's
 						// current state.
-						Start(refreshDisks: true);
+						Start(force: true);
 					};
 					stack.Children.Add(fjdotr);
 				}
@@ -264,7 +264,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 					// A failed cancel is reported with its reason, and Start still runs afterwards
 					// so the banner reflects whatever state remains.
 					try { Services.Partition.NativeBootService.Cancel(); } catch (Exception ex) { Info(L("Hủy lịch lỗi: ", "Could not cancel the schedule: ") + Services.Diag.UserReason(ex)); }
-					Start(refreshDisks: true); };
+					Start(force: true); };
 				brow.Children.Add(breb); brow.Children.Add(bcan);
 				st.Children.Add(brow);
 				Root.Children.Add(new Border { Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(29, 78, 216)),
@@ -314,7 +314,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 						Info(L("Chạy tiếp lỗi: ", "Resume failed: ") +
 							Services.Diag.UserReason(ex) + "\n" + sb);
 					}
-					Start(refreshDisks: true);
+					Start(force: true);
 				};
 				stack.Children.Add(go);
 				// Once the table has been updated, only resume is offered.
@@ -343,7 +343,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 							Info(L("Hoàn tác lỗi: ", "Rollback failed: ") +
 								Services.Diag.UserReason(ex) + "\n" + sb);
 						}
-						Start(refreshDisks: true);
+						Start(force: true);
 					};
 					stack.Children.Add(back);
 				}
@@ -393,7 +393,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 					catch (Exception ex) { Info(
 						L("Chưa ghi lại được: ", "Could not rewrite: ") +
 						Services.Diag.UserReason(ex) + "\n" + sb); }
-					Start(refreshDisks: true);
+					Start(force: true);
 				};
 				stack.Children.Add(fix);
 				Root.Children.Add(new Border

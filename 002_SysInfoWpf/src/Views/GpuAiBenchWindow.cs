@@ -564,7 +564,7 @@ namespace SysInfoWpf.Views
             if (c.Detail.Length > 0) inner.Children.Add(detail);
 
             // A remediation panel is shown only when one is built for this check.
-            var fix = Controls.RemediationPanel.Build(c);
+            var fix = SysInfoWpf.Controls.RemediationPanel.Build(c);
             if (fix != null) inner.Children.Add(fix);
 
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 2) };

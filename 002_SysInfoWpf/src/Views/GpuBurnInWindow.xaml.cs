@@ -23,6 +23,9 @@ using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace SysInfoWpf.Views
 {
+    // The burn-in works on its own classification of the video controllers.
+    using GpuInfo = SysInfoWpf.Services.GpuBurnInCore.GpuInfo;
+
     public sealed partial class GpuBurnInWindow : Window
     {
         private SolarPreviewRenderer? _cine;
@@ -1145,8 +1148,8 @@ namespace SysInfoWpf.Views
         private GpuBurnInWindow(List<GpuInfo> gpus)
         {
             InitializeComponent();
-            Controls.Ui.FitToWorkArea(this);
-            Controls.DialogSizing.ClampMaxSize(this);
+            SysInfoWpf.Controls.Ui.FitToWorkArea(this);
+            SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);
             // Yaw first, then pitch, so _rotX tilts the already-yawed scene.
             _rot.Children.Add(new RotateTransform3D(_rotY));
             _rot.Children.Add(new RotateTransform3D(_rotX));
@@ -2058,9 +2061,9 @@ OnTestStopped();
                 catch { }
             }
             var lp = GpuVendorTelemetry.ResolveLoad(vend, nvLoadLive, s.Load, s.WinLoad);
-            s.Load = lp.load;
-            s.LoadSrc = lp.src;
-            s.LoadIsNvml = vend == GpuVendor.Nvidia && (lp.src == GpuVendorTelemetry.Source.Nvml || lp.src == GpuVendorTelemetry.Source.Lhm);
+            s.Load = lp.Pct;
+            s.LoadSrc = lp.Src;
+            s.LoadIsNvml = vend == GpuVendor.Nvidia && (lp.Src == GpuVendorTelemetry.Source.Nvml || lp.Src == GpuVendorTelemetry.Source.Lhm);
 
             // Fallback when there is no GPU temperature. The tile reading is used if it is current
             // (not asleep, not last-known, between 0 and 150 °C); otherwise the CPU package, as

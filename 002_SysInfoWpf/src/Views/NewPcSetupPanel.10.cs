@@ -262,7 +262,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
         _consentSig = terms.Count > 0 ? Hub.NewPcSignature(terms) : "";
         // Mục đã chọn (kể cả tiện ích trình duyệt) mà lượt trước đã chạy thì đặt lại trạng thái để chạy lại.
         foreach (NewPcTask t in Tasks.Where(t => t.Selected && !t.IsGroup).Concat(
-            _bext.Select(x => x.Row).Where(t => t.Selected)).Distinct())
+            _bext.Select(x => x.Task).Where(t => t.Selected)).Distinct())
             if (NewPcRunLogic.RetryReset(t, _job.Contains(t),
                 _swBase.TryGetValue(t.Id, out var wb) ? wb.State : null) is NewPcState reset)
                 t.Set(reset);

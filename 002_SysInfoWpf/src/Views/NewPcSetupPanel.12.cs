@@ -10,7 +10,7 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Prefs;
-using SysInfoWpf.Services.ProfileService;
+using static SysInfoWpf.Services.ProfileService;
 using SysInfoWpf.Services.Profiles;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.SoftwareCenter.Inventory;

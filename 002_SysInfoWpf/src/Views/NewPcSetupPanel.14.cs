@@ -165,7 +165,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             var oc = TweakService.PartitionSafetyGuardSync(() =>
                 TweakService.ApplyTweak(tw, reg, store, out err, out logMsg, out warnings, admin));
             TweakService.SaveStore(store);
-            return new NewPcResult(NewPcSystemLogic.TweakOutcomeState(oc), logMsg ?? "", err ?? "", null, warnings);
+            return NewPcSystemLogic.TweakVerify(oc, err ?? logMsg, TweakLogic.IsApplied(tw, reg));
         });
     }
 

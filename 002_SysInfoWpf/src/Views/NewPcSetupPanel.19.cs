@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Controls;
 using SysInfoWpf.Controls.Wizard;
-using SysInfoWpf.Lang;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Office;
@@ -75,7 +74,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     /// architecture resolved. Next comes the conflict check, then both waits, then deployment, then
     /// shortcuts.
     /// </summary>
-    private async Task<NewPcResult> RunOfficeAsync(NewPcTask t, IProgress<string> log, CancellationToken ct)
+    private async Task<NewPcResult> RunOfficeCoreAsync(NewPcTask t, IProgress<string> log, CancellationToken ct)
     {
         var progressScope = new alq();
         progressScope.log = log;

@@ -10,7 +10,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Actions;
 using SysInfoWpf.Services.NewPc;
 using Office = SysInfoWpf.Services.Office;
 using Profiles = SysInfoWpf.Services.Profiles;

@@ -17,6 +17,7 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
 using SysInfoWpf.Services.NewPc;
+using SysInfoWpf.ViewModels;
 using Ai = SysInfoWpf.Services.Ai;
 using Office = SysInfoWpf.Services.Office;
 

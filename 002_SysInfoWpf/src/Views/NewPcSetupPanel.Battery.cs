@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Prefs;
-using SysInfoWpf.Services.TweakLogic;
+using static SysInfoWpf.Services.TweakLogic;
 
 namespace SysInfoWpf.Views;
 

@@ -10,7 +10,6 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Partition;
-using static SysInfoWpf.LanguageService;
 
 namespace SysInfoWpf.Views;
 

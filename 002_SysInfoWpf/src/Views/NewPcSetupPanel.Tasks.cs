@@ -8,7 +8,7 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Partition;
 using SysInfoWpf.Services.Power;
-using SysInfoWpf.Services.TweakLogic;
+using static SysInfoWpf.Services.TweakLogic;
 
 namespace SysInfoWpf.Views;
 

@@ -379,7 +379,7 @@ public sealed class NpuTestWindow : Window
 
         // The verdict is computed from all checks. Any level other than Ok or Warn is shown with
         // the error colours and icon.
-        var (level, title, text) = LevelZeroLogic.Summarize(r.Checks);
+        var (level, title, text) = NpuCatalog.Summarize(r.Checks);
         _verdict.SetResourceReference(Border.BackgroundProperty,
             level == HelpLevel.Ok ? "OkBgBrush" : level == HelpLevel.Warn ? "WarnBgBrush" : "ErrBgBrush");
         _verdictTitle.SetResourceReference(TextBlock.ForegroundProperty,
@@ -425,7 +425,7 @@ public sealed class NpuTestWindow : Window
         var textCol = new StackPanel { Children = { head } };
         // The detail line is added only when it has text, so empty details leave no blank gap.
         if (c.Detail.Length > 0) textCol.Children.Add(det);
-        var remediation = Controls.RemediationPanel.Build(c);   // chuẩn đoán + cách khắc phục nếu lỗi
+        var remediation = SysInfoWpf.Controls.RemediationPanel.Build(c);   // chuẩn đoán + cách khắc phục nếu lỗi
         // Build may return null, and then no remediation block is shown.
         if (remediation != null) textCol.Children.Add(remediation);
 

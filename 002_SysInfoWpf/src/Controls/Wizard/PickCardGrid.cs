@@ -188,11 +188,11 @@ namespace SysInfoWpf.Controls.Wizard {
             if (w < 150) return;
             double cw = Rows
                 ? w - 10
-                : WizardLogic.Columns(w, MinCell).CellWidth;
+                : WizardLogic.Columns(w, MinCell, PickCard.Gap).Cell;
             foreach (FrameworkElement c in Panel.Children) c.Width = cw;
         }
 
-        public void ShowEmpty(bool empty, string text, bool showClear) {
+        public void ShowEmpty(bool empty, string text, bool showClear = false) {
             EmptyBox.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;
             if (text != null) EmptyText.Text = text;
             ClearSearch.Visibility = empty && showClear ? Visibility.Visible : Visibility.Collapsed;

@@ -237,9 +237,9 @@ public sealed class WizardHost : UserControl
             : null;
         if (res == null)
         {
-            Cards.SetFilter(it => Flow.Matches(it, _chip, q), filtering: q.Length > 0,
-                empty: q.Length > 0 ? WizardText.NoResults(q) : WizardText.NoMatch,
-                reorder: Reorder == null || q.Length == 0 ? null
+            Cards.SetFilter(it => Flow.Matches(it, _chip, q), searching: q.Length > 0,
+                emptyText: q.Length > 0 ? WizardText.NoResults(q) : WizardText.NoMatch,
+                order: Reorder == null || q.Length == 0 ? null
                     : r => Reorder?.Invoke(q, r) ?? r);
             return;
         }

@@ -20,7 +20,7 @@ public static class CatalogSemanticSource
                 // labels.
                 cats.TryGetValue(p.Category ?? "", out var c);
                 return SemanticSources.CatalogItem(p.Slug, p.NameVi, p.NameEn, p.DescriptionVi, p.DescriptionEn, p.Publisher,
-                    c?.NameVi, c?.NameEn);
+                    c?.NameVi, c?.NameEn, null);
             })
             .ToList();
     }

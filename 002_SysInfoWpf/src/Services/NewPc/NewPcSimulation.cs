@@ -52,8 +52,8 @@ public static class NewPcSimulation
         var runNow = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         await NewPcRunLogic.RunPlanAsync(work, work, new INewPcExecutor[] { new FakeExecutor(fail) },
-            canRun: () => false, needsAdmin: () => false,
-            hiddenOptionals: new HashSet<string>(StringComparer.OrdinalIgnoreCase),
+            stop: () => false, closing: () => false,
+            cancelled: new HashSet<string>(StringComparer.OrdinalIgnoreCase),
             onPromote: (t, _, _) => { ran.Add(t); },
             onStep: t =>
             {

@@ -392,8 +392,7 @@ namespace SysInfoWpf.Services.NewPc
         {
             if (os == null || BitLockerLogic.IsFullyOff(os))
                 return null;
-            var hasUser = BitLockerProtectors.NewPcKeepReason(os.Drive, os.Protectors) is (var vi, var en);
-            if (!hasUser)
+            if (BitLockerProtectors.NewPcKeepReason(os.Drive, os.Protectors) is not (var vi, var en))
                 return null;
             return new NewPcResult(NewPcState.Present, vi, en);
         }

@@ -32,7 +32,7 @@ public sealed class DeletedFile
     internal List<(long, long)>? AttrListRuns;
     internal long AttrListSize;
     // Các mảnh $DATA: Item1 = VCN bắt đầu của mảnh.
-    internal List<(long vcn, List<(long, long)> runs)>? DataPieces;
+    internal List<(long lowVcn, List<(long lcn, long count)> runs)>? DataPieces;
     /// <summary>
     /// Stored as an exponent. For example, 4 means 16-cluster units.
     /// </summary>

@@ -83,7 +83,7 @@ public static class DiskPartitionExecutor
                 }
                 if (run.AuxPartition >= OperationPlanner.SimBase && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
                 int pn = RunOne(run, log, ct);
-                if (op.Kind == OpKind.Create && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                if (op.Kind is OpKind.Create or OpKind.CopyPartition && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
                 lock (_gate) _s.OpsDone = i + 1;
                 log($"✔ {tag} {op.Description}");
             }
@@ -288,10 +288,56 @@ public static class DiskPartitionExecutor
                 dev.SetLayout(nl);
                 return 0;
             }
+            case OpKind.CopyPartition:
+                return CopyPartition(op, log, ct);
             default:
-                // Copy, keep-data reformat, cluster-size change and NTFS→FAT32 have no engine in this program.
+                // Copy of a whole disk, keep-data reformat, cluster-size change and NTFS→FAT32 have no engine in this program.
                 throw new NotSupportedException("Thao tác này chưa được hỗ trợ: " + op.Kind);
         }
+    }
+
+    /// <summary>
+    /// Copies a partition sector for sector into free space (same or another disk): a new entry of
+    /// the same size, the source volume locked while it is read, each chunk read back and
+    /// compared, the boot sector's hidden-sectors field set for the new place, then the letter.
+    /// </summary>
+    private static int CopyPartition(PartitionOperation op, Action<string> log, CancellationToken ct)
+    {
+        var src = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
+        if (src.len <= 0) throw new InvalidOperationException("Không còn phân vùng nguồn.");
+        int destDisk = op.DestDisk >= 0 ? DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log) : op.DiskNumber;
+        var (free, why) = DiskPartitionManagerService.RegionFree(destDisk, op.CreateOffset, src.len);
+        if (!free) throw new InvalidOperationException("Vùng đích không trống: " + why);
+        Phase("Tạo mục phân vùng đích");
+        Ps($"New-Partition -DiskNumber {destDisk} -Offset {op.CreateOffset} -Size {src.len} | Out-Null", log);
+        int pn = DiskPartitionManagerService.PartitionAt(destDisk, op.CreateOffset);
+        if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng đích vừa tạo.");
+        var (ss, sSec) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+        var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
+        using (var qlock = src.letter != 0 ? QuickVolumeLock.Acquire(src.letter.ToString(), dismount: true) : null)
+        using (var sdev = new PhysicalDiskDevice(@"\.\PhysicalDrive" + op.DiskNumber, Math.Max(512, sSec), false))
+        using (var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec)))
+        {
+            Phase("Chép dữ liệu (đọc lại xác minh)");
+            const int chunk = 4 * 1024 * 1024;
+            var buf = new byte[chunk]; var back = new byte[chunk];
+            for (long o = 0; o < src.len; o += chunk)
+            {
+                ct.ThrowIfCancellationRequested();
+                int n = (int)Math.Min(chunk, src.len - o);
+                sdev.Read(src.off + o, buf, n);
+                ddev.Write(op.CreateOffset + o, buf, n);
+                ddev.Read(op.CreateOffset + o, back, n);
+                if (!buf.AsSpan(0, n).SequenceEqual(back.AsSpan(0, n)))
+                    throw new IOException($"Đọc lại không khớp tại byte {o} của bản sao - ổ đích có lỗi ghi.");
+                lock (_gate) { _s.Determinate = true; _s.Read += n; _s.Written += n; _s.Verified += n; _s.Total = src.len; _s.Fraction = (double)(o + n) / src.len; }
+            }
+            ddev.Flush();
+            try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, op.CreateOffset, src.len, Math.Max(512, dSec))); }
+            catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
+        }
+        if (op.NewLetter != 0) DiskPartitionManagerService.AssignLetter(destDisk, pn, op.NewLetter, log);
+        return pn;
     }
 
     private static void Wipe(PartitionOperation op, long diskSize, int sector, long offset, long length, CancellationToken ct)

@@ -306,11 +306,12 @@ public static class DiskPartitionManagerService
         return (s.size, s.sector);
     }
 
-    /// <summary>(offset, length) of a partition now; (0, 0) when it is not there.</summary>
-    public static (long off, long len) CurrentPartition(int disk, int partitionNumber)
+    /// <summary>(offset, length, drive letter) of a partition now; (0, 0, '\0') when it is not there.</summary>
+    public static (long off, long len, char letter) CurrentPartition(int disk, int partitionNumber)
     {
-        var p = DiskSnapshot(disk).parts.FirstOrDefault(x => x.number == partitionNumber);
-        return (p.off, p.len);
+        var p = ReadLayout().FirstOrDefault(x => x.Number == disk)?.Parts
+            .FirstOrDefault(x => x.PartitionNumber == partitionNumber && x.Kind != PartKind.Unallocated);
+        return p == null ? (0, 0, '\0') : (p.Offset, p.Size, p.Letter);
     }
 
     /// <summary>Number of the partition starting at <paramref name="offset"/> (0 = none).</summary>

@@ -135,7 +135,19 @@ public static class OperationPlanner
                 var kw = MbrKindWhy(d, part, op.MbrKind == 2);
                 if (kw.Length > 0) { why = kw; return false; }
                 part.IsLogical = op.MbrKind == 2; part.Simulated = true; return true;
-            case OpKind.ChangeSerial: case OpKind.WipePartition: case OpKind.CopyPartition: case OpKind.ExtendPastRecovery:
+            case OpKind.CopyPartition:
+            {
+                var dest = sim.FirstOrDefault(x => x.Number == (op.DestDisk >= 0 ? op.DestDisk : op.DiskNumber));
+                var gap = dest?.Parts.FirstOrDefault(g => g.Kind == PartKind.Unallocated && g.Offset <= op.CreateOffset && op.CreateOffset + part.Size <= g.End);
+                if (dest == null || gap == null) { why = "vùng đích không còn trống đủ"; return false; }
+                var copy = part.Clone();
+                copy.DiskNumber = dest.Number; copy.PartitionNumber = CreatedNumber(index); copy.Offset = op.CreateOffset;
+                copy.Letter = op.NewLetter; copy.IsBoot = copy.IsSystem = copy.IsActive = false; copy.Simulated = true;
+                if (copy.Kind == PartKind.Windows) copy.Kind = PartKind.Data;
+                Carve(dest, gap, op.CreateOffset, part.Size, copy);
+                return true;
+            }
+            case OpKind.ChangeSerial: case OpKind.WipePartition: case OpKind.ExtendPastRecovery:
                 part.Simulated = true; return true;
             case OpKind.Resize:
             case OpKind.Split:

@@ -1,3 +1,4 @@
+using System.IO;
 namespace SysInfoWpf.Services.Partition;
 
 /// <summary>Cổng đóng-mở cho tính năng TỰ GHI vào phân vùng (Khôi phục tệp + Sửa & Dọn). Mặc định

@@ -1,6 +1,6 @@
+using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
-using SysInfoWpf.Services.Disk;
 
 namespace SysInfoWpf.Services.Partition;
 
@@ -529,7 +529,7 @@ public static class PartitionMover
                 if (!j.MetadataOnly)
                     try { log("  ✓ " + BootGeometry.PatchHiddenAt(dev, j.NewOffset, len, sector)); }
                     catch (Exception ex) { log($"  ⚠ Không đồng bộ được HiddenSectors ({ex.Message}) - không ảnh hưởng dữ liệu; chkdsk có thể tự sửa."); }
-                var lay = dev.GetLayout();
+                lay = dev.GetLayout();
                 int kOld = LayoutPatcher.FindByOffset(lay, j.OldOffset, j.Length);
                 int kNew = LayoutPatcher.FindByOffset(lay, j.NewOffset, len);
                 // The old entry is gone but the new one exists: an earlier run changed the table

@@ -105,7 +105,7 @@ internal static class AppCatalog
                     // direct null.
                     try
                     {
-                        if (directInstaller.CanInstall(p, candidate) == CanInstallResult.Eligible)
+                        if (directInstaller.CanInstall(p, candidate) == SoftwareInstallError.None)
                             direct = candidate;
                     }
                     catch (Exception)

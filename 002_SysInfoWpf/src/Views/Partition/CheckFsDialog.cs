@@ -27,6 +27,20 @@ public sealed class CheckFsDialog : PDialog
     private readonly TextBox _out;
     private readonly bool _sys;
 
+    public CheckFsDialog(Window owner, char letter, bool isSystem)
+        : base(owner, L("Kiểm tra hệ thống tệp ổ ", "Check file system of drive ") + letter + ":", L("Chạy", "Run"), 640)
+    {
+        _l = char.ToUpperInvariant(letter); _sys = isSystem;
+        _only = new RadioButton { Content = L("Chỉ kiểm tra (không sửa, chạy được ngay)", "Check only (no repair, runs now)"), IsChecked = true, Margin = new Thickness(0, 4, 0, 2) };
+        _fix = new RadioButton { Content = L("Kiểm tra và sửa lỗi (/f)", "Check and fix errors (/f)"), Margin = new Thickness(0, 2, 0, 6) };
+        foreach (var r in new[] { _only, _fix }) { r.SetResourceReference(ForegroundProperty, "TextBrush"); Body.Children.Add(r); }
+        if (isSystem)
+            Text(L("Ổ đang chạy Windows: sửa lỗi sẽ được lên lịch vào lần khởi động lại tới.", "This is the running Windows drive: a repair is scheduled for the next restart."), 12, false, "WarnBrush");
+        _out = new TextBox { IsReadOnly = true, Height = 260, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 11.5, Margin = new Thickness(0, 6, 0, 0) };
+        Body.Children.Add(_out);
+    }
+
     protected override bool Validate()
     {
         var fix = _fix.IsChecked == true;   // người dùng có muốn SỬA (/f)?

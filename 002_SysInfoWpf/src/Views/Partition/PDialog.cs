@@ -42,8 +42,8 @@ public class PDialog : Window
         Width = Math.Max(width, 460) + 32;   // đủ rộng cho các hàng nhiều ô
         SizeToContent = SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize;
-        Controls.DialogSizing.ClampMaxSize(this);   // giới hạn MaxWidth/MaxHeight theo màn hình
-        Controls.DialogSizing.ClampMinSize(this);
+        SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);   // giới hạn MaxWidth/MaxHeight theo màn hình
+        SysInfoWpf.Controls.DialogSizing.ClampMinSize(this);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
         WindowStyle = WindowStyle.None;             // bỏ viền Windows
@@ -52,7 +52,7 @@ public class PDialog : Window
         // background.
         AllowsTransparency = true;                  // cần để bo góc + bóng tự vẽ
         Background = Brushes.Transparent;
-        Controls.Backdrop.AttachTo(this);
+        SysInfoWpf.Controls.Backdrop.AttachTo(this);
         if (Application.Current?.TryFindResource("UiFont") is FontFamily ui) FontFamily = ui;
 
         var dock = new DockPanel();
@@ -281,6 +281,12 @@ public class PDialog : Window
 
     /// <summary>Bấm OK → kiểm tra; nếu trả false giữ mở (hiển thị lỗi).</summary>
     protected virtual bool Validate() => true;
+
+    /// <summary>Message boxes owned by this dialog (PMsg).</summary>
+    protected bool Ask(string text, string? title = null, bool warning = false) => PMsg.Ask(this, text, title ?? Title, warning);
+    protected void Info(string text, string? title = null) => PMsg.Info(this, text, title ?? Title);
+    protected MessageBoxResult YesNoCancel(string text, string? title = null, MessageBoxImage img = MessageBoxImage.Question)
+        => PMsg.YesNoCancel(this, text, title ?? Title, img);
 
     // Chọn chuỗi theo ngôn ngữ (giống L)
     protected static string Lx(string vi, string en) => Services.LanguageManager.IsEnglish ? en : vi;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SysInfoWpf.Services.Partition;
-using SysInfoWpf.Services.Sysinfo;
 
 namespace SysInfoWpf.Views.Partition;
 

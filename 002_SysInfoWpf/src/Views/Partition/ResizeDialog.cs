@@ -34,6 +34,81 @@ public sealed class ResizeDialog : PDialog
     readonly DiskLayout _disk;                  // để lập kế hoạch
     readonly bool _movable;
     /// <summary>
+    /// Resize / move (or split) p: <paramref name="before"/> and <paramref name="after"/> are the
+    /// free bytes next to it, <paramref name="propose"/> gives the (min, max) size Windows allows
+    /// now (0 / long.MaxValue = no limit known). Split keeps the left part and makes a new
+    /// partition of the rest.
+    /// </summary>
+    public ResizeDialog(Window owner, PartInfo p, long before, long after, bool split, List<char> letters,
+        Func<Task<(long min, long max)>> propose, DiskLayout disk, bool movable = true)
+        : base(owner, split ? L("Chia ", "Split ") + p.Title : L("Di chuyển / đổi kích thước ", "Move / resize ") + p.Title, L("Thêm vào hàng đợi", "Add to queue"), 640)
+    {
+        _p = p; _split = split; _disk = disk; _movable = movable && !split;
+        _before = _movable ? before : 0;
+        long used = Math.Max(0, p.UsedBytes);
+        // Space the right edge may take from the next data partition (a plan then shrinks and moves it).
+        long borrow = 0;
+        if (!split)
+        {
+            var next = disk.Parts.SkipWhile(x => x.Offset <= p.Offset).FirstOrDefault(x => x.Kind != PartKind.Unallocated);
+            if (next != null && next.Kind == PartKind.Data && next.FreeBytes > 64L << 20) borrow = PartFmt.AlignDown(next.FreeBytes - (64L << 20));
+        }
+        _min = Math.Max(64L << 20, used + (split ? 64L << 20 : 0));
+        _max = split ? Math.Max(_min, p.Size - (16L << 20)) : _before + p.Size + after + borrow;
+        _unit = UnitPicker();
+        _bar = new ResizeBar
+        {
+            Margin = new Thickness(0, 4, 0, 10), HorizontalAlignment = HorizontalAlignment.Stretch,
+            Range = split ? p.Size : _before + p.Size + after, Before = _before, Size = split ? PartFmt.AlignDown(p.Size / 2) : p.Size,
+            Min = _min, Max = _max, Used = split ? used : 0, Borrow = borrow,
+        };
+        Text(split ? L($"Giữ lại phần đầu cho {p.Title}, phần còn lại thành phân vùng mới. Đã dùng {PartFmt.Size(used)}.", $"Keep the first part for {p.Title}; the rest becomes a new partition. Used {PartFmt.Size(used)}.")
+                   : L($"Kéo mép để đổi kích thước{(_movable ? ", kéo thân để dời" : "")}. Đã dùng {PartFmt.Size(used)}.", $"Drag an edge to resize{(_movable ? ", drag the body to move" : "")}. Used {PartFmt.Size(used)}."), 12.5);
+        Body.Children.Add(_bar);
+        var rows = new StackPanel();
+        if (split)
+        {
+            _bBefore = null!;
+            _bSize = NumRow(rows, L("Giữ lại cho ", "Keep for ") + p.Title, true);
+            _bAfter = NumRow(rows, L("Phân vùng mới", "New partition"), true);
+        }
+        else
+        {
+            _bBefore = NumRow(rows, L("Vùng trống phía trước", "Free space before"), _movable);
+            _bSize = NumRow(rows, L("Kích thước", "Size"), true);
+            _bAfter = NumRow(rows, L("Vùng trống phía sau", "Free space after"), true);
+        }
+        Body.Children.Add(rows);
+        if (split)
+        {
+            _letter = Combo(L("Ký tự ổ mới", "New drive letter"), letters.Select(c => (object)(c + ":")), letters.Count > 0 ? letters[0] + ":" : null);
+            _label = Input(L("Tên ổ mới", "New volume label"), "");
+            _splitFs = Combo(L("Hệ thống tệp", "File system"), new object[] { "NTFS", "FAT32", "exFAT" }, "NTFS");
+            _splitCluster = Combo(L("Cỡ cluster", "Cluster size"), new object[] { L("Mặc định", "Default"), "4 KB", "8 KB", "16 KB", "32 KB", "64 KB" }, L("Mặc định", "Default"));
+        }
+        _shadows = new CheckBox { Content = L("Cho phép xóa điểm khôi phục (VSS) nếu Windows không thu nhỏ được", "Allow deleting restore points (VSS) if Windows cannot shrink"), Margin = new Thickness(0, 6, 0, 0),
+            Visibility = p.Letter != 0 ? Visibility.Visible : Visibility.Collapsed };
+        _shadows.SetResourceReference(ForegroundProperty, "TextBrush");
+        Body.Children.Add(_shadows);
+        _info = Text("", 12, false, "TextMutedBrush");
+        _anaText = Text("", 12, false, "TextBrush");
+        _unit.SelectionChanged += (_, _) => Sync(true);
+        _bar.ValueChanged += _ => Sync(true);
+        Loaded += async (_, _) =>
+        {
+            Sync(true);
+            try
+            {
+                var (min, max) = await propose();
+                if (min > 0) { _winMin = min; _min = Math.Max(_min, min); _bar.Min = _min; }
+                if (max > 0 && max < _max) { _max = max; _bar.Max = max; }
+                _info.Text = L($"Cho phép: {PartFmt.Size(_min)} - {PartFmt.Size(_max)}", $"Allowed: {PartFmt.Size(_min)} - {PartFmt.Size(_max)}");
+            }
+            catch (Exception ex) { Services.Diag.Silent("ResizeDialog.Propose", ex); }
+        };
+    }
+
+    /// <summary>
     /// Index 1 is MB (2^20), 2 is TB (2^40), and anything else is GB (2^30). Fmt uses 0, 3 or 2
     /// decimals to match, so 5368709120 bytes shows as "5.00" in GB.
     /// </summary>

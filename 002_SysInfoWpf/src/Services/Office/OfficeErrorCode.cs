@@ -1,0 +1,35 @@
+namespace SysInfoWpf.Services.Office;
+
+/// <summary>Why an Office deploy/uninstall step failed (OfficeErrorCatalog gives the user-facing text). None is the default.</summary>
+public enum OfficeErrorCode
+{
+    None = 0,
+    Unknown,
+    NoInternet,
+    MicrosoftUnreachable,
+    DownloadInterrupted,
+    BadFile,
+    BadSignature,
+    LowDiskSpace,
+    NotAdmin,
+    UacDenied,
+    OfficeAppsRunning,
+    ConflictingOffice,
+    InvalidProductId,
+    IncompatibleChannel,
+    InvalidConfig,
+    WrongArchitecture,
+    UnsupportedWindows,
+    BlockedBySecuritySoftware,
+    InterruptedPreviously,
+    OdtFailed,
+    RebootRequired,
+    InstallFailedAfterDownload,
+    AppsMissingAfterInstall,
+    NoLicense,
+    AccountNotEntitled,
+    OdtLinkNotFound,
+    VolumeNotConfirmed,
+    ProductLocked,
+    Cancelled,
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using SysInfoWpf.Services;
+
+namespace SysInfoWpf.Views;
+
+/// <summary>
+/// The "pwrtest" page of the main window: runs a battery drain (or charge) test with
+/// BatteryTestEngine down to a chosen stop level, shows its live status and each completed 1 %
+/// step, and opens the Windows battery report (powercfg /batteryreport).
+/// </summary>
+public sealed class BatteryTestView : UserControl
+{
+    private static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
+
+    private readonly BatteryTestEngine _engine = new();
+    private readonly ComboBox _stopAt = new() { Width = 90, Margin = new Thickness(8, 0, 12, 0) };
+    private readonly CheckBox _cpuLoad = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+    private readonly Button _start = new() { Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 6, 0) };
+    private readonly Button _stop = new() { Padding = new Thickness(14, 5, 14, 5), IsEnabled = false };
+    private readonly TextBlock _status = new() { Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap, FontSize = 14 };
+    private readonly TextBlock _detail = new() { Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
+    private readonly ListBox _steps = new() { Margin = new Thickness(0, 10, 0, 0), MinHeight = 160, BorderThickness = new Thickness(1) };
+    private bool _shut;
+
+    public BatteryTestView()
+    {
+        foreach (var p in new[] { 20, 10, 5 }) _stopAt.Items.Add(p + "%");
+        _stopAt.SelectedIndex = 0;
+        _cpuLoad.Content = L("Thêm tải CPU", "Add CPU load");
+        _start.Content = L("Bắt đầu đo", "Start test");
+        _stop.Content = L("Dừng", "Stop");
+        _status.Text = L("Rút sạc rồi bấm Bắt đầu đo để đo thời lượng pin theo từng 1%.",
+                         "Unplug the charger, then press Start test to time the battery 1 % at a time.");
+        _detail.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
+        _steps.SetResourceReference(Control.BorderBrushProperty, "LineBrush");
+        _steps.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
+
+        var bar = new StackPanel { Orientation = Orientation.Horizontal };
+        bar.Children.Add(new TextBlock { Text = L("Dừng ở mức", "Stop at"), VerticalAlignment = VerticalAlignment.Center });
+        bar.Children.Add(_stopAt);
+        bar.Children.Add(_cpuLoad);
+        bar.Children.Add(_start);
+        bar.Children.Add(_stop);
+        var root = new DockPanel { Margin = new Thickness(4) };
+        var top = new StackPanel();
+        top.Children.Add(bar);
+        top.Children.Add(_status);
+        top.Children.Add(_detail);
+        DockPanel.SetDock(top, Dock.Top);
+        root.Children.Add(top);
+        root.Children.Add(_steps);
+        Content = root;
+
+        _start.Click += async (_, _) => await StartAsync();
+        _stop.Click += async (_, _) => await StopAsync();
+        _engine.Tick += t => Post(() => ShowTick(t));
+        _engine.StepCompleted += s => Post(() => _steps.Items.Insert(0, s.StepText + "   " + s.DurationText + (s.IsWarning ? "   ⚠" : "")));
+        _engine.Notice += n => Post(() => _detail.Text = n ?? "");
+        _engine.Stopped += (reason, msg) => Post(() =>
+        {
+            SetRunning(false);
+            _status.Text = L("Đã dừng", "Stopped") + (string.IsNullOrEmpty(msg) ? "" : ": " + msg);
+        });
+    }
+
+    private void Post(Action a)
+    {
+        if (_shut) return;
+        try { Dispatcher.BeginInvoke(a); } catch (Exception ex) { Diag.Silent("BatteryTestView.Post", ex); }
+    }
+
+    private void SetRunning(bool on)
+    {
+        _start.IsEnabled = !on;
+        _stop.IsEnabled = on;
+        _stopAt.IsEnabled = !on;
+        _cpuLoad.IsEnabled = !on;
+    }
+
+    private void ShowTick(BatteryTickInfo t)
+    {
+        _status.Text = $"{t.Percent}%   ·   {BatteryTestEngine.FormatClock(t.Elapsed)}   ·   {_engine.StatusText}";
+        _detail.Text = _engine.EstimatedFinishLabel + _engine.EstimatedFinishString + "   ·   " + _engine.DrainRateString;
+    }
+
+    private async Task StartAsync()
+    {
+        try
+        {
+            int stop = _stopAt.SelectedIndex switch { 1 => 10, 2 => 5, _ => 20 };
+            SetRunning(true);
+            _steps.Items.Clear();
+            var err = await _engine.StartAsync(new BatteryTestOptions { StopAtPercent = stop, CpuLoadEnabled = _cpuLoad.IsChecked == true });
+            if (err != null)
+            {
+                SetRunning(false);
+                _status.Text = err;
+            }
+        }
+        catch (Exception ex)
+        {
+            SetRunning(false);
+            _status.Text = Diag.UserReason(ex);
+            Diag.Log("BatteryTest", "Warn", "Không bắt đầu được: " + Diag.Reason(ex), ex);
+        }
+    }
+
+    private async Task StopAsync()
+    {
+        try { await _engine.StopAsync(); }
+        catch (Exception ex) { Diag.Silent("BatteryTestView.Stop", ex); }
+        SetRunning(false);
+    }
+
+    /// <summary>Creates the Windows battery report (powercfg /batteryreport) and opens it.</summary>
+    public async Task OpenWindowsReportAsync()
+    {
+        try
+        {
+            var dir = Path.Combine(AppPaths.Local, "reports");
+            Directory.CreateDirectory(dir);
+            var file = Path.Combine(dir, "battery-report.html");
+            var code = await Task.Run(() =>
+            {
+                using var p = Process.Start(new ProcessStartInfo("powercfg.exe", "/batteryreport /output \"" + file + "\"")
+                { UseShellExecute = false, CreateNoWindow = true });
+                if (p == null) return -1;
+                p.WaitForExit(30_000);
+                return p.HasExited ? p.ExitCode : -1;
+            });
+            if (code == 0 && File.Exists(file)) ShellLaunch.Open(file);
+            else AppDialog.Show(Window.GetWindow(this), L("Không tạo được báo cáo pin của Windows.", "Could not create the Windows battery report."),
+                "EVVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        catch (Exception ex)
+        {
+            Diag.Log("BatteryTest", "Warn", "Báo cáo pin Windows lỗi: " + Diag.Reason(ex), ex);
+            AppDialog.Show(Window.GetWindow(this), Diag.UserReason(ex), "EVVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
+    /// <summary>Stops a running test when the main window closes.</summary>
+    public void Shutdown()
+    {
+        _shut = true;
+        try { _engine.Dispose(); } catch (Exception ex) { Diag.Silent("BatteryTestView.Shutdown", ex); }
+    }
+}

@@ -1,0 +1,221 @@
+using System.Text;
+using SysInfoWpf.Services;
+using SysInfoWpf.Services.Partition;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// Disk area: partition planning and layout reading, GPT recovery from raw sectors, the apply
+// progress, wipe, benchmark rules, duplicate finder.
+public class DiskTests
+{
+    private const long MiB = 1048576;
+
+    /// <summary>An in-memory block device.</summary>
+    private sealed class MemDevice(long size) : IBlockDevice
+    {
+        public readonly byte[] Data = new byte[size];
+        public long Length => Data.Length;
+        public bool WriteThrough => true;
+        public void Read(long o, byte[] b, int n) { if (o < 0 || o + n > Data.Length) throw new IOException("out"); Array.Copy(Data, o, b, 0, n); }
+        public void Write(long o, byte[] b, int n) { if (o < 0 || o + n > Data.Length) throw new IOException("out"); Array.Copy(b, 0, Data, o, n); }
+        public void Flush() { }
+        public void Dispose() { }
+    }
+
+    private static DiskLayout Disk(string style, params PartInfo[] parts)
+    {
+        var d = new DiskLayout { Number = 1, Size = 100 * 1024 * MiB, Style = style, SectorSize = 512, UniqueId = "id1" };
+        d.Parts.AddRange(parts);
+        DiskPartitionManagerService.AddGaps(d);
+        return d;
+    }
+
+    private static PartInfo Part(int n, long offMiB, long sizeMiB, char letter = 'D') => new()
+    {
+        DiskNumber = 1, PartitionNumber = n, Offset = offMiB * MiB, Size = sizeMiB * MiB, Letter = letter,
+        Kind = PartKind.Data, FileSystem = "NTFS", VolumeSize = sizeMiB * MiB, FreeBytes = sizeMiB * MiB / 2,
+    };
+
+    [Fact]
+    public void ReadLayout_ParsesWindowsJsonIntoPartsKindsAndFreeGaps()
+    {
+        const string json = """
+        {"d":[{"Number":0,"Size":10737418240,"FriendlyName":"Disk A","PartitionStyle":2,"BusType":17,"LogicalSectorSize":512,"UniqueId":"U0","Guid":"{g}","IsBoot":true,"IsSystem":true,"IsReadOnly":false,"IsOffline":false}],
+         "p":[{"DiskNumber":0,"PartitionNumber":1,"Offset":1048576,"Size":104857600,"DriveLetter":0,"MbrType":null,"GptType":"{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}","IsSystem":true,"IsBoot":false},
+              {"DiskNumber":0,"PartitionNumber":2,"Offset":105906176,"Size":16777216,"DriveLetter":0,"GptType":"{e3c9e316-0b5c-4db8-817d-f92df00215ae}"},
+              {"DiskNumber":0,"PartitionNumber":3,"Offset":122683392,"Size":5368709120,"DriveLetter":67,"GptType":"{ebd0a0a2-b9e5-4433-87c0-68b6b72699c7}","IsBoot":true,"Path":"\\\\?\\Volume{1}\\"}],
+         "v":[{"Path":"\\\\?\\Volume{1}\\","FileSystem":"NTFS","FileSystemLabel":"Win","Size":5368709120,"SizeRemaining":1073741824}]}
+        """;
+        var d = Assert.Single(DiskPartitionManagerService.ParseLayout(json, 'C'));
+        Assert.Equal(("GPT", "NVMe"), (d.Style, d.BusType));
+        Assert.Equal(new[] { PartKind.Esp, PartKind.Msr, PartKind.Windows, PartKind.Unallocated }, d.Parts.Select(p => p.Kind));
+        var win = d.Parts[2];
+        Assert.Equal(('C', "NTFS", 4L * 1024 * MiB), (win.Letter, win.FileSystem, win.UsedBytes));
+        // The free tail runs from the end of C: to the start of the GPT backup area, 1 MiB aligned.
+        Assert.Equal(win.End, d.Parts[3].Offset);
+        Assert.Equal(0, d.Parts[3].Size % MiB);
+    }
+
+    [Fact]
+    public void Planner_SimulatesCreateInFreeSpaceAndRejectsOverlap()
+    {
+        var disk = Disk("GPT", Part(1, 1, 1024));
+        var create = new PartitionOperation { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = 2048 * MiB, CreateSize = 4096 * MiB, NewLetter = 'E', Description = "E" };
+        var sim = OperationPlanner.Simulate(new[] { disk }, new[] { create })[0];
+        var made = sim.Parts.Single(p => p.PartitionNumber == OperationPlanner.CreatedNumber(0));
+        Assert.Equal((2048 * MiB, 'E', 0), (made.Offset, made.Letter, OperationPlanner.OpIndexOf(made)));
+        Assert.Equal(2, sim.Parts.Count(p => p.Kind == PartKind.Unallocated));   // free space before and after the new one
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, new[] { create }));
+        var overlap = new PartitionOperation { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = 512 * MiB, CreateSize = 1024 * MiB, Description = "X" };
+        Assert.Single(OperationPlanner.Validate(new[] { disk }, new[] { overlap }));
+        Assert.Single(disk.Parts, p => p.Kind == PartKind.Data);   // inputs are not changed
+    }
+
+    [Fact]
+    public void Planner_RepairOrderPutsDeleteBeforeCreateAndRenumbersCreatedPartitions()
+    {
+        var disk = Disk("GPT", Part(1, 1, 1024), Part(2, 1025, 1024, 'F'));
+        var create = new PartitionOperation { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = 1025 * MiB, CreateSize = 512 * MiB, Description = "new" };
+        var label = new PartitionOperation { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = OperationPlanner.CreatedNumber(0), Label = "N", Description = "label new" };
+        var delete = new PartitionOperation { Kind = OpKind.Delete, DiskNumber = 1, PartitionNumber = 2, Description = "del F" };
+        var ops = new List<PartitionOperation> { create, label, delete };
+        Assert.NotEmpty(OperationPlanner.Validate(new[] { disk }, ops));
+        var notes = new List<string>();
+        var fixedOps = OperationPlanner.RepairOrder(new[] { disk }, ops, notes);
+        Assert.Equal(new[] { OpKind.Delete, OpKind.Create, OpKind.Label }, fixedOps.Select(o => o.Kind));
+        Assert.Equal(OperationPlanner.CreatedNumber(1), fixedOps[2].PartitionNumber);
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, fixedOps));
+        Assert.Single(notes);
+    }
+
+    [Fact]
+    public void Planner_MbrRulesAndExtendPlan()
+    {
+        var mbr = Disk("MBR", Part(1, 1, 100), Part(2, 101, 100), Part(3, 201, 100), Part(4, 301, 100));
+        Assert.NotEqual("", OperationPlanner.MbrPlace(mbr, 500 * MiB, 100 * MiB, null, out _, out _, out _));
+        // Growing into free space on the right is one resize; with no room it borrows from the neighbour.
+        var gpt = Disk("GPT", Part(1, 1, 1024), Part(2, 2048, 4096, 'F'));
+        var p1 = gpt.Parts.First(p => p.PartitionNumber == 1);
+        var small = OperationPlanner.PlanExtend(gpt, p1, 512 * MiB);
+        Assert.True(small.Feasible);
+        Assert.Equal(OpKind.Resize, Assert.Single(small.Ops).Kind);
+        var big = OperationPlanner.PlanExtend(gpt, p1, 2048 * MiB);
+        Assert.True(big.Feasible, big.Reason);
+        Assert.Equal(new[] { OpKind.Resize, OpKind.Move, OpKind.Resize }, big.Ops.Select(o => o.Kind));
+        Assert.Empty(OperationPlanner.Validate(new[] { gpt }, big.Ops));
+        Assert.False(OperationPlanner.PlanExtend(gpt, p1, 4096 * MiB).Feasible);   // F has only 2 GiB free
+    }
+
+    [Fact]
+    public void GptRecovery_ReadsBackupWhenPrimaryHeaderIsDamaged()
+    {
+        var dev = new MemDevice(2 * MiB);
+        long last = dev.Length / 512 - 1;
+        var type = new Guid("ebd0a0a2-b9e5-4433-87c0-68b6b72699c7");
+        var entries = new byte[128 * 128];
+        type.ToByteArray().CopyTo(entries, 0);
+        Guid.NewGuid().ToByteArray().CopyTo(entries, 16);
+        BitConverter.GetBytes(2048L).CopyTo(entries, 32);
+        BitConverter.GetBytes(3071L).CopyTo(entries, 40);
+        Encoding.Unicode.GetBytes("Data").CopyTo(entries, 56);
+        void Header(long lba, long entLba)
+        {
+            var h = new byte[512];
+            Encoding.ASCII.GetBytes("EFI PART").CopyTo(h, 0);
+            BitConverter.GetBytes(92).CopyTo(h, 12);
+            BitConverter.GetBytes(entLba).CopyTo(h, 72);
+            BitConverter.GetBytes(128).CopyTo(h, 80);
+            BitConverter.GetBytes(128).CopyTo(h, 84);
+            BitConverter.GetBytes(GptRecovery.Crc32(entries, entries.Length)).CopyTo(h, 88);
+            BitConverter.GetBytes(GptRecovery.Crc32(h, 92)).CopyTo(h, 16);
+            dev.Write(lba * 512, h, 512);
+            dev.Write(entLba * 512, entries, entries.Length);
+        }
+        Header(1, 2);
+        Header(last, last - 32);
+        dev.Data[512 + 20] ^= 0xFF;   // damage the primary header
+        var info = GptRecovery.Read(dev, 512);
+        Assert.Equal((false, true), (info.PrimaryValid, info.BackupValid));
+        var e = Assert.Single(info.Best);
+        Assert.Equal((2048L * 512, 1024L * 512, "Data", "Basic data"), (e.Offset(512), e.Size(512), e.Name, e.TypeText));
+        Assert.Single(GptRecovery.Missing(info, 512, Array.Empty<(long, long)>()));
+        Assert.Empty(GptRecovery.Missing(info, 512, new[] { (2048L * 512 + 4096, 1L) }));   // under 1 MiB apart counts as present
+    }
+
+    [Fact]
+    public void ApplyProgress_FollowsExecutorLinesAndMarksTheRestNotRunAfterAFailure()
+    {
+        var ap = new ApplyProgress(3);
+        ap.Feed("▶ [1/3] a");
+        Assert.Equal(OpRunState.Running, ap.States[0]);
+        ap.Feed("✔ [1/3] a");
+        ap.Feed("▶ [2/3] b");
+        ap.Feed("✖ Lỗi [2/3]: disk gone");
+        Assert.Equal(new[] { OpRunState.Done, OpRunState.Failed, OpRunState.NotRun }, ap.States);
+        ap.Feed("✔ [9/3] out of range");   // ignored
+        Assert.Contains("1/3", ap.Summary(false));
+    }
+
+    [Fact]
+    public void Wipe_WritesEveryPassAndRefusesARangePastTheDevice()
+    {
+        var dev = new MemDevice(3 * MiB);
+        Array.Fill(dev.Data, (byte)0x5A);
+        var seen = new List<double>();
+        WipeEngine.Run(dev, MiB, MiB, WipeMethod.ZeroOne, seen.Add, CancellationToken.None);
+        Assert.All(dev.Data.Skip((int)MiB).Take((int)MiB), b => Assert.Equal(0xFF, b));
+        Assert.Equal(0x5A, dev.Data[0]);
+        Assert.Equal(0x5A, dev.Data[2 * MiB]);
+        Assert.Equal(1.0, seen[^1]);
+        Assert.Throws<InvalidOperationException>(() => WipeEngine.Run(dev, 2 * MiB, 2 * MiB, WipeMethod.Zero, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public void FileSystemProbe_RecognisesBootSectorSignatures()
+    {
+        var b = new byte[4096];
+        Encoding.ASCII.GetBytes("NTFS    ").CopyTo(b, 3);
+        Assert.Equal("NTFS", PartitionLabels.Probe(b));
+        Encoding.ASCII.GetBytes("-FVE-FS-").CopyTo(b, 3);
+        Assert.Equal("BitLocker", PartitionLabels.Probe(b));
+        Assert.Equal("", PartitionLabels.Probe(new byte[4096]));
+    }
+
+    [Fact]
+    public void DiskIdentity_RefusesAnotherDiskButAcceptsTheSameOne()
+    {
+        DiskIdentity.Require("SER-1", "SER-1", 2);
+        DiskIdentity.Require("", "anything", 2);   // queued before ids were known
+        Assert.Throws<InvalidOperationException>(() => DiskIdentity.Require("SER-1", "", 2));
+        Assert.False(DiskIdentity.Same("A", null));
+    }
+
+    [Fact]
+    public async Task Benchmark_RejectsAVolumeWithoutLetterAndBadOptions()
+    {
+        var noLetter = await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("/tmp", new DiskBenchOptions { FileSizeMiB = 4 }));
+        Assert.NotEmpty(noLetter.Message);
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { BlockSize = 1000 }));
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { QueueDepth = 65 }));
+    }
+
+    [Fact]
+    public async Task DuplicateFinder_GroupsFilesWithTheSameContent()
+    {
+        var dir = Directory.CreateTempSubdirectory("dup").FullName;
+        try
+        {
+            var data = new byte[64 * 1024];
+            new Random(1).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(dir, "a.bin"), data);
+            File.WriteAllBytes(Path.Combine(dir, "b.bin"), data);
+            data[^1] ^= 1;
+            File.WriteAllBytes(Path.Combine(dir, "c.bin"), data);   // same size, other content
+            var groups = await DuplicateFinderService.ScanDuplicatesAsync(dir, 1024, CancellationToken.None, null);
+            var g = Assert.Single(groups);
+            Assert.Equal(new[] { "a.bin", "b.bin" }, g.Files.Select(f => f.FileName).OrderBy(x => x));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}

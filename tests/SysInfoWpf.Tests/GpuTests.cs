@@ -1,0 +1,114 @@
+using SysInfoWpf.Services;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// GPU page, spec database, engine counters, stress verdict and VRAM test verdict.
+public class GpuTests
+{
+    [Fact]
+    public void Collector_FillsCardFromSpecDatabaseByPciId()
+    {
+        var g = new GpuInfo { VendorId = 0x10DE, DeviceId = 0x2204, Name = "NVIDIA GeForce RTX 3090" };
+        GpuCollector.ApplySpecs(g);
+        Assert.Equal(1, g.SpecMatchTier);
+        Assert.Equal("Ampere", g.Architecture);
+        Assert.Equal(DataSource.DatabaseRef, g.ArchitectureSource);
+        Assert.Equal(10496, g.CudaCoresCount);
+        Assert.Equal(24, GpuSpecsDb.FindByPciId(0x10DE, 0x2204)!.VramGb);
+    }
+
+    [Fact]
+    public void SpecLookup_FallsBackToNameThenPatternThenReference()
+    {
+        var byName = GpuSpecsDb.FindSpecs(0x10DE, 0, "NVIDIA GeForce RTX 4060 Laptop GPU");
+        Assert.Equal(2, byName.MatchTier);
+        Assert.Equal("AD107", byName.Codename);
+        // An unlisted wording of an RTX A laptop name resolves through the name patterns.
+        Assert.Equal("NVIDIA RTX A2000 Laptop GPU", GpuSpecsDb.FindSpecs(0x10DE, 0, "NVIDIA RTX A2000 Laptop GPU with Max-Q").CommercialName);
+
+        var unknown = GpuSpecsDb.FindSpecs(0x10DE, 0xFFFE, "Made Up GPU 9999");
+        Assert.Equal(3, unknown.MatchTier);
+        Assert.Equal("Made Up GPU 9999", unknown.CommercialName);
+        var g = new GpuInfo { VendorId = 0x10DE, DeviceId = 0xFFFE, Name = "Made Up GPU 9999" };
+        GpuCollector.ApplySpecs(g);
+        Assert.Equal(GpuSpecsDb.TierLabelReference, g.SpecTierLabel);
+        Assert.True(string.IsNullOrEmpty(g.Architecture));
+    }
+
+    [Fact]
+    public void SpecJson_ValidatesRootAndSkipsBadRecords()
+    {
+        Assert.False(GpuSpecsDb.Validate("42", out _, out _, out _));
+        Assert.False(GpuSpecsDb.Validate("{\"version\":\"1\"}", out _, out _, out _));
+        Assert.True(GpuSpecsDb.Validate(
+            "{\"version\":\"7\",\"gpus\":[{\"vendor\":\"nvidia\",\"name\":\"X\",\"device_ids\":[\"0x2204\"]},{\"name\":\"no vendor\"}]}",
+            out int count, out string? version, out _));
+        Assert.Equal(1, count);
+        Assert.Equal("7", version);
+    }
+
+    [Fact]
+    public void Collector_DiffKeepsKnownCardsAndReportsAddedAndRemoved()
+    {
+        var a = new GpuInfo { AdapterLuid = 1, Name = "A" };
+        var b = new GpuInfo { AdapterLuid = 2, Name = "B" };
+        var c = new GpuInfo { AdapterLuid = 3, Name = "C" };
+        var change = GpuCollector.Diff(new[] { a, b }, new[] { new GpuInfo { AdapterLuid = 1, Name = "A" }, c }, out var current);
+        Assert.NotNull(change);
+        Assert.Same(a, current[0]);
+        Assert.Same(c, Assert.Single(change!.Added));
+        Assert.Same(b, Assert.Single(change.Removed));
+        Assert.Null(GpuCollector.Diff(new[] { a }, new[] { new GpuInfo { AdapterLuid = 1 } }, out _));
+    }
+
+    [Fact]
+    public void EngineMath_SumsProcessesPerEngineAndFiltersLuid()
+    {
+        var s = new[]
+        {
+            ("pid_4_luid_0x0_0x1A_phys_0_eng_0_engtype_3D", 30.0),
+            ("pid_9_luid_0x0_0x1A_phys_0_eng_0_engtype_3D", 50.0),
+            ("pid_9_luid_0x0_0x2B_phys_0_eng_1_engtype_Copy", 90.0),
+        };
+        Assert.Equal(80, GpuEngineMath.BusiestEngine(s, 0x1A));
+        Assert.Equal(0, GpuEngineMath.TaskManagerUtil(s, 0x77, strictLuid: true));
+        Assert.Equal(90, GpuEngineMath.BusiestEngine(s, 0x77));
+    }
+
+    [Fact]
+    public void StressVerdict_HotWarmGoodAndUnknown()
+    {
+        StressVerdict Run(double? temp, bool throttle)
+        {
+            var s = new StressSession();
+            s.Start();
+            for (int t = 0; t < 100; t++) s.Sample(t, temp, null, 20, 3000, 100, throttle && t < 5);
+            return s.Finish(TimeSpan.FromMinutes(2), false, false, "").Verdict;
+        }
+        Assert.Equal(StressVerdict.Hot, Run(96, false));
+        Assert.Equal(StressVerdict.Warm, Run(70, true));
+        Assert.Equal(StressVerdict.Good, Run(70, false));
+        Assert.Equal(StressVerdict.Unknown, Run(null, false));
+    }
+
+    [Fact]
+    public void VramVerdict_FailsOnErrorsAndPassesOnlyWhenCovered()
+    {
+        long free = 8L << 30;
+        var full = new GpuVramAutoMax.RunStats { FreeBytesAtStart = free, AllocatedBytes = (long)(free * 0.96), RoundsDone = 1 };
+        Assert.Equal(GpuVramAutoMax.Verdict.Pass, GpuVramAutoMax.Judge(full));
+        full.BitErrors = 1;
+        Assert.Equal(GpuVramAutoMax.Verdict.Fail, GpuVramAutoMax.Judge(full));
+        var partial = new GpuVramAutoMax.RunStats { FreeBytesAtStart = free, AllocatedBytes = free / 2, RoundsDone = 3 };
+        Assert.Equal(GpuVramAutoMax.Verdict.Review, GpuVramAutoMax.Judge(partial));
+    }
+
+    [Fact]
+    public void BoardMaker_ComesFromSubsystemVendor()
+    {
+        Assert.Equal("ASUS", GpuBoardInfo.BoardPartnerText(0x87C11043, 0x10DE));
+        Assert.StartsWith("NVIDIA", GpuBoardInfo.BoardPartnerText(0x147110DE, 0x10DE));
+        Assert.Equal("", GpuBoardInfo.BoardPartnerText(0, 0x10DE));
+    }
+}

@@ -1,0 +1,67 @@
+using SysInfoWpf.Services;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// The start: App's headless report mode, the tools search behind the spotlight, the sponsor card,
+// the support copy of network results, and the UI stall watch.
+public class StartTests
+{
+    [Fact]
+    public void HeadlessReport_IsRequestedOnlyByItsFlag_AndReadsTheOutputFile()
+    {
+        Assert.True(HeadlessReport.IsRequested(new[] { "--HEADLESS-REPORT" }));
+        Assert.True(HeadlessReport.IsRequested(new[] { "--headless-report=C:\\r.json" }));
+        Assert.False(HeadlessReport.IsRequested(new[] { "--tray-only", "--headless" }));
+        Assert.False(HeadlessReport.IsRequested(null));
+
+        Assert.Equal("C:\\r.json", HeadlessReport.OutputPath(new[] { "--headless-report=\"C:\\r.json\"" }));
+        Assert.Equal("out.json", HeadlessReport.OutputPath(new[] { "--headless-report", "out.json" }));
+        // A following flag is not a file name: the default path is used.
+        Assert.Null(HeadlessReport.OutputPath(new[] { "--headless-report", "--post-update" }));
+    }
+
+    [Fact]
+    public void ToolsSearch_FindsToolWithOrWithoutVietnameseMarks()
+    {
+        var hits = ToolsSearchCore.Search("sua may in", ToolsSearchCore.ToolsSearchGroup.All);
+        Assert.NotEmpty(hits);
+        Assert.Equal("Sửa máy in", hits[0].Entry.Title);
+        Assert.Equal("Printer", hits[0].Entry.PageTag);
+        Assert.Equal(hits[0].Entry.Title, ToolsSearchCore.Search("Sửa máy in", ToolsSearchCore.ToolsSearchGroup.All)[0].Entry.Title);
+        Assert.Empty(ToolsSearchCore.Search("   ", ToolsSearchCore.ToolsSearchGroup.All));
+    }
+
+    [Fact]
+    public void SponsorHtml_ReadsHeightMessages_AndLeavesGoogleAdsToTheNativeCard()
+    {
+        Assert.Equal(180.0, SponsorHtml.ParseHeight("height:180"));
+        Assert.Equal(SponsorHtml.MaxHeight, SponsorHtml.ParseHeight("height:5000"));
+        Assert.Equal(SponsorHtml.MinHeight, SponsorHtml.ParseHeight("height:3"));
+        Assert.Null(SponsorHtml.ParseHeight("height:abc"));
+        Assert.Null(SponsorHtml.ParseHeight("click:1"));
+
+        Assert.True(SponsorHtml.LooksLikeGoogleAds("<ins class=\"adsbygoogle\"></ins>"));
+        Assert.False(SponsorHtml.LooksLikeGoogleAds("<a href=\"https://shop.example\">Shop</a>"));
+        Assert.Contains("valrolioSetTheme", SponsorHtml.BuildDocument("<b>x</b>", dark: true));
+    }
+
+    [Fact]
+    public void ScrubIp_MasksAddressesButKeepsVersionsTimesAndMacs()
+    {
+        Assert.Equal("gateway x.x.x.x ok", HeadlessReport.ScrubIp("gateway 192.168.1.1 ok"));
+        Assert.Equal("dns x:x:x:x", HeadlessReport.ScrubIp("dns 2001:4860:4860::8888"));
+        Assert.Equal("Windows 10.0.19045.1 at 12:30:45", HeadlessReport.ScrubIp("Windows 10.0.19045.1 at 12:30:45"));
+        Assert.Equal("mac 00:1A:2B:3C:4D:5E", HeadlessReport.ScrubIp("mac 00:1A:2B:3C:4D:5E"));
+        Assert.Equal("999.1.1.1", HeadlessReport.ScrubIp("999.1.1.1"));
+    }
+
+    [Fact]
+    public void UiStallWatch_AllowsLongerPausesWhileStarting()
+    {
+        Assert.False(UiStallWatch.IsStall(5000, startupDone: false));
+        Assert.True(UiStallWatch.IsStall(5000, startupDone: true));
+        Assert.False(UiStallWatch.IsStall(UiStallWatch.StallMs, startupDone: true));
+        Assert.True(UiStallWatch.IsStall(UiStallWatch.StartupStallMs + 1, startupDone: false));
+    }
+}
