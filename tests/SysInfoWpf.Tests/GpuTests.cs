@@ -111,4 +111,39 @@ public class GpuTests
         Assert.StartsWith("NVIDIA", GpuBoardInfo.BoardPartnerText(0x147110DE, 0x10DE));
         Assert.Equal("", GpuBoardInfo.BoardPartnerText(0, 0x10DE));
     }
+
+    [Fact]
+    public void BurnInVerdict_FailsOnTdrOrHeatAndNeverPassesWithoutTemperature()
+    {
+        GpuBurnInCore.VerdictKind Run(double temp, bool tdr) => GpuBurnInCore.Evaluate(new GpuBurnInCore.VerdictInput
+        {
+            Samples = new[] { new GpuBurnInCore.BurnSample(10, temp, 1500, null), new GpuBurnInCore.BurnSample(60, temp, 1500, null) },
+            Tdr = tdr, AvgLoadPercent = 99, RanSeconds = 60,
+        }).Kind;
+        Assert.Equal(GpuBurnInCore.VerdictKind.Fail, Run(70, tdr: true));
+        Assert.Equal(GpuBurnInCore.VerdictKind.Fail, Run(95, tdr: false));
+        Assert.NotEqual(GpuBurnInCore.VerdictKind.Pass, Run(double.NaN, tdr: false));
+    }
+
+    [Fact]
+    public void GpuAiTier_FollowsVendorAndSeries()
+    {
+        GpuAiSupportTier Tier(uint vendor, string name, bool discrete)
+        {
+            AiHardware.ClassifyGpuAiStatic(vendor, 0, name, discrete, 0, out _, out var tier, out _, out _);
+            return tier;
+        }
+        Assert.Equal(GpuAiSupportTier.DedicatedTensor, Tier(0x10DE, "NVIDIA GeForce RTX 4060", true));
+        Assert.Equal(GpuAiSupportTier.ShaderAccelerated, Tier(0x10DE, "NVIDIA GeForce GTX 1650", true));
+        Assert.Equal(GpuAiSupportTier.BasicShader, Tier(0x8086, "Intel(R) UHD Graphics 620", false));
+    }
+
+    [Fact]
+    public void NpuSummary_CriticalFailureMakesNpuUnusable()
+    {
+        var ok = new List<NpuCheck> { new("A", NpuCheckState.Pass, "", true), new("B", NpuCheckState.Info, "", false) };
+        Assert.Equal(HelpLevel.Ok, NpuCatalog.Summarize(ok).level);
+        ok.Add(new NpuCheck("C", NpuCheckState.Fail, "", true));
+        Assert.Equal(HelpLevel.Bad, NpuCatalog.Summarize(ok).level);
+    }
 }

@@ -862,7 +862,7 @@ namespace SysInfoWpf.Services
                         Description = d.Description, Graphics = d.Graphics, Compute = d.Compute, Ml = d.Ml
                     });
                 var hit = NpuCatalog.MatchNpuAdapter(dxRaw, npu.Luid, parsed.Vendor, parsed.Device,
-                    npu.Name, allowMlFallback: true);
+                    npu.Name, allowSingleFallback: true);
                 if (hit != null)
                     match = dx.FirstOrDefault(a => a.Luid == hit.Luid);
             }

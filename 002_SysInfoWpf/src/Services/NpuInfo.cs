@@ -30,7 +30,7 @@ namespace SysInfoWpf.Services
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         /// <summary>VEN/DEV/REV từ PnP-ID của thiết bị PCI.</summary>
-        public static (int ven, int dev, int rev) ParsePci(string pnpId)
+        public static (int Vendor, int Device, int Rev) ParsePci(string pnpId)
         {
             // A null ID is read as "". A field that is missing gives 0, and only the first match
             // of each field is used. "PCI\VEN_8086&DEV_7D1D&REV_04" gives (0x8086, 0x7D1D, 4).

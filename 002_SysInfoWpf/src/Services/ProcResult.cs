@@ -12,6 +12,10 @@ public sealed class ProcResult
     public string Out { get; set; } = "";
     public string Err { get; set; } = "";
 
+    /// <summary>Processes of the run still alive after it returned, handed to the caller (who
+    /// disposes them); null when none.</summary>
+    public InstallerProcessTree? Leftover { get; set; }
+
     /// <summary>Started, finished in time and exited with 0.</summary>
     public bool Ok => Started && !TimedOut && ExitCode == 0;
 

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Partition;
 using SysInfoWpf.ViewModels;
+using SysInfoWpf.Views.Partition;
 
 namespace SysInfoWpf.Views;
 

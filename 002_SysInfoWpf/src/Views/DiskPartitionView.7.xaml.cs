@@ -104,7 +104,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl
             m.Items.Add(mi);
         }
         // Unallocated space offers only surface test, RAW repair and properties.
-        if (!p.IsUnallocated)
+        if (p.Kind != Svc.PartKind.Unallocated)
         {
             add("DELETE VOLUME", () => DoDestroy(true));
             add("DELETE VOLUME, KEEP FORMAT", () => DoDestroy(false));

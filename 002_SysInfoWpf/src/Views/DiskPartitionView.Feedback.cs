@@ -51,7 +51,7 @@ public partial class DiskPartitionView
     private void DoCopy()
     {
         var p = _vm.Selected;
-        if (!Guard(p))
+        if (!Guard(p, false))
             return;
         // Only data partitions with a real partition number and an assigned drive letter can be a
         // copy source. A Letter of 0 means no letter.
@@ -87,7 +87,7 @@ public partial class DiskPartitionView
         // Prefers the entry in _vm.Disks with the same number. Falls back to the selected disk
         // when none matches.
         var live = _vm.Disks.FirstOrDefault(x => x.Number == d.Number) ?? d;
-        var dlg = new LostPartitionDialog(Owner, live);
+        var dlg = new LostPartitionDialog(Owner, live, live.SectorSize);
         dlg.ShowDialog();
         // Reloads only when the dialog reports that it changed something. Cancelling leaves the
         // view as it is.
@@ -159,7 +159,7 @@ public partial class DiskPartitionView
             if (Ask("Đã cứu xong dữ liệu (hoặc không cần) và muốn ĐỊNH DẠNG LẠI " + tag + " để dùng tiếp?"))
             {
                 _vm.Selected = p0;
-                DoDestroy(quick: true);
+                DoDestroy(format: true);
             }
         }
     }

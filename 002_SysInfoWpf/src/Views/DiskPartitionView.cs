@@ -227,7 +227,7 @@ namespace SysInfoWpf.Views
             var lines = new System.Text.StringBuilder();
 
             // Each boot-time line is logged and also collected into the message shown to the user.
-            try { var oo = await Task.Run(() => NativeBootService.TakeOutcome((l, c, ex) => { Diag.Log("Partition", l, $"Khởi động lại · {c}" + (ex is null ? "" : " : " + Diag.Reason(ex)), ex); lines.AppendLine($"[{l.ToUpperInvariant()}] {c}{(ex is null ? "" : " : " + Diag.Reason(ex))}"); })); o = oo; }       // KHÔNG nuốt lỗi thầm lặng: ghi lại đúng như đã chạy
+            try { var oo = await Task.Run(() => NativeBootService.TakeOutcome(c => { Diag.Log("Partition", "Info", $"Khởi động lại · {c}"); lines.AppendLine(c); })); o = oo; }       // KHÔNG nuốt lỗi thầm lặng: ghi lại đúng như đã chạy
             catch (Exception ex) { Diag.Log("Partition", "Warn", "Đọc kết quả chạy lúc khởi động lỗi: " + Diag.Reason(ex), ex); return; }
             if (o is not { } outcome)
             {

@@ -299,23 +299,8 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 					Margin = new System.Windows.Thickness(0, 6, 0, 0)
 				};
 				var pp = mp;
-				go.Click += async (_, _) =>
-				{
-					go.IsEnabled = false;
-					var sb = new StringBuilder();
-					try
-					{
-						await System.Threading.Tasks.Task.Run(() =>
-							Services.Partition.PartitionMover.Resume(pp, l => sb.AppendLine(l)));
-						Info("Đã hoàn tất:\n" + sb);
-					}
-					catch (Exception ex)
-					{
-						Info(L("Chạy tiếp lỗi: ", "Resume failed: ") +
-							Services.Diag.UserReason(ex) + "\n" + sb);
-					}
-					Start(force: true);
-				};
+				// The move runs through Resume_Click, which first resolves the disk and volume of the journal.
+				go.Click += (_, _) => Resume_Click(go, j, pp);
 				stack.Children.Add(go);
 				// Once the table has been updated, only resume is offered.
 				if (!j.TableUpdated)
@@ -328,23 +313,7 @@ public partial class DiskPartitionView : System.Windows.Controls.UserControl, Sy
 						HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
 						Margin = new System.Windows.Thickness(0, 6, 0, 0)
 					};
-					back.Click += async (_, _) =>
-					{
-						back.IsEnabled = false;
-						var sb = new StringBuilder();
-						try
-						{
-							await System.Threading.Tasks.Task.Run(() =>
-								Services.Partition.PartitionMover.Rollback(pp, l => sb.AppendLine(l)));
-							Info("Đã hoàn tác, dữ liệu nằm nguyên vị trí cũ:\n" + sb);
-						}
-						catch (Exception ex)
-						{
-							Info(L("Hoàn tác lỗi: ", "Rollback failed: ") +
-								Services.Diag.UserReason(ex) + "\n" + sb);
-						}
-						Start(force: true);
-					};
+					back.Click += (_, _) => Rollback_Click(back, go, j, pp);
 					stack.Children.Add(back);
 				}
 				Root.Children.Add(new Border

@@ -239,7 +239,7 @@ public sealed class DestroyDialog : PDialog
             if (_hasData)
             {
                 string expect = p.Letter != 0 ? p.Letter.ToString() : "XOA";
-                _confirm = Input(L("Ổ đang có dữ liệu. Gõ đúng \"" + expect + "\" để xác nhận:", "The drive has data. Type \"" + expect + "\" exactly to confirm:"));
+                _confirm = Input(L("Ổ đang có dữ liệu. Gõ đúng \"" + expect + "\" để xác nhận:", "The drive has data. Type \"" + expect + "\" exactly to confirm:"), "");
             }
         }
         protected override bool Validate()
