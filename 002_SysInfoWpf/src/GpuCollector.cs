@@ -7,7 +7,9 @@ namespace SysInfoWpf;
 /// <summary>
 /// Source of the GPU page: lists the graphics adapters (DXGI hardware adapters, plus PCI display
 /// devices that have no working driver), fills each with the driver's facts and the spec
-/// database row, then keeps load and memory use current from the Windows GPU counters.
+/// database row, then keeps load and memory use (Windows GPU counters) and the temperature the
+/// driver reports current. A discrete card that stays idle is left alone (telemetry suspended)
+/// so polling does not keep it awake.
 /// </summary>
 public sealed class GpuCollector : IDisposable
 {
@@ -19,6 +21,7 @@ public sealed class GpuCollector : IDisposable
     private PdhGpuEngineCounter? _engine;
     private PdhGpuMemoryCounter? _memory;
     private Timer? _timer;
+    private readonly Dictionary<long, GpuTelemetryGate> _gates = new();
     private volatile bool _disposed;
     private int _ticking;
 
@@ -288,10 +291,48 @@ public sealed class GpuCollector : IDisposable
             var gpus = Gpus;
             _engine?.Apply(gpus);
             _memory?.Apply(gpus);
+            long now = Environment.TickCount64;
+            foreach (var g in gpus) PollTemperature(g, now);
         }
         catch (Exception ex) { Diag.Silent("GpuCollector.Tick", ex); }
         finally { Volatile.Write(ref _ticking, 0); }
     }
+
+    /// <summary>
+    /// Idle gate and temperature of one card: a discrete card idle (under 1 % load) for
+    /// <see cref="IdleSuspendMs"/> is marked "Idle / Telemetry Suspended" and not queried until it
+    /// has been busy for <see cref="ResumeMs"/>; otherwise the driver's temperature is read.
+    /// </summary>
+    private void PollTemperature(GpuInfo g, long nowMs)
+    {
+        if (g.AdapterLuid == 0 || g.IsDriverMissing) return;
+        bool suspended = false;
+        if (g.IsDedicatedGpu)
+        {
+            if (!_gates.TryGetValue(g.AdapterLuid, out var gate))
+                _gates[g.AdapterLuid] = gate = new GpuTelemetryGate(IdleSuspendMs, ResumeMs);
+            gate.Update(g.GpuLoadPercentage < 1.0, nowMs);
+            suspended = gate.Suspended;
+            string state = suspended ? SuspendedState : ActiveState;
+            if (!string.Equals(g.PowerStateDescription, state, StringComparison.Ordinal))
+            {
+                g.PowerStateDescription = state;
+                g.PowerStateDescriptionSource = DataSource.DriverReport;
+            }
+        }
+        if (!suspended && GpuKmtTemperature.TryRead(g.AdapterLuid, out double c))
+        {
+            g.GpuTemperatureC = Math.Round(c, 1);
+            g.GpuTemperatureCSource = DataSource.DriverReport;
+        }
+        if (!g.TemperatureProbeDone) g.TemperatureProbeDone = true;
+    }
+
+    private const int IdleSuspendMs = 10_000;
+    private const int ResumeMs = 2_000;
+    /// <summary>The state text the GPU page and the glance panel read as "card asleep".</summary>
+    private const string SuspendedState = "Idle / Telemetry Suspended";
+    private const string ActiveState = "Active";
 
     public void Dispose()
     {

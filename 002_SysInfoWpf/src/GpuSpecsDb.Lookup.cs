@@ -129,14 +129,21 @@ public static partial class GpuSpecsDb
     {
         try
         {
+            var s = State;
+            string norm = NormalizeName(name);
             if (deviceId != 0)
             {
                 var byId = FindByPciId(vendorId, deviceId);
+                // A family row (one id shared by several SKUs) gives way to the SKU named by the
+                // driver, when that name is in the database.
+                if (byId != null && byId.IsFamily && norm.Length > 0)
+                {
+                    var sku = FindByName(s, vendorId, norm);
+                    if (sku != null && !sku.IsFamily) return sku.WithTier(2, string.Empty);
+                }
                 if (byId != null) return byId;
             }
 
-            var s = State;
-            string norm = NormalizeName(name);
             if (norm.Length > 0)
             {
                 var byName = FindByName(s, vendorId, norm) ?? MatchByPattern(s, vendorId, norm);

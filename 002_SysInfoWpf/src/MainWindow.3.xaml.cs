@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         Services.AiSearch.AiResult ai = Services.Ai.SemanticSearchService.Instance.Result("hub.browserext",
             q, RefreshMainSpot);
         List<(Services.BrowserExt.BrowserExtension Ext, double Score)> scored =
-            Services.AiSearch.FeatureRank.RankExternal(q, cat.BrowserExtensions, x => x.Name, x => x.Description,
+            Services.AiSearch.FeatureRank.RankExternal(q, cat.BrowserExtensions, x => x.Name, x => Services.BrowserExt.BrowserExtLogic.Description(x, en),
                 x => Services.BrowserExt.BrowserExtLogic.ToolbarHits.Translate(x, groups),
                 ai?.Scores, "hub.browserext", 6);
         foreach ((Services.BrowserExt.BrowserExtension ext, double raw) in scored)

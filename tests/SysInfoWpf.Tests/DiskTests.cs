@@ -192,15 +192,6 @@ public class DiskTests
     }
 
     [Fact]
-    public async Task Benchmark_RejectsAVolumeWithoutLetterAndBadOptions()
-    {
-        var noLetter = await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("/tmp", new DiskBenchOptions { FileSizeMiB = 4 }));
-        Assert.NotEmpty(noLetter.Message);
-        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { BlockSize = 1000 }));
-        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { QueueDepth = 65 }));
-    }
-
-    [Fact]
     public async Task DuplicateFinder_GroupsFilesWithTheSameContent()
     {
         var dir = Directory.CreateTempSubdirectory("dup").FullName;

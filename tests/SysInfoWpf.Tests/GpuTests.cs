@@ -26,6 +26,9 @@ public class GpuTests
         Assert.Equal("AD107", byName.Codename);
         // An unlisted wording of an RTX A laptop name resolves through the name patterns.
         Assert.Equal("NVIDIA RTX A2000 Laptop GPU", GpuSpecsDb.FindSpecs(0x10DE, 0, "NVIDIA RTX A2000 Laptop GPU with Max-Q").CommercialName);
+        // A device id shared by a whole chip family yields to the SKU the driver names.
+        Assert.True(GpuSpecsDb.FindByPciId(0x1002, 0x744C)!.IsFamily);
+        Assert.Equal("AMD Radeon RX 7900 XTX", GpuSpecsDb.FindSpecs(0x1002, 0x744C, "AMD Radeon RX 7900 XTX").CommercialName);
 
         var unknown = GpuSpecsDb.FindSpecs(0x10DE, 0xFFFE, "Made Up GPU 9999");
         Assert.Equal(3, unknown.MatchTier);
@@ -141,9 +144,9 @@ public class GpuTests
     [Fact]
     public void NpuSummary_CriticalFailureMakesNpuUnusable()
     {
-        var ok = new List<NpuCheck> { new("A", NpuCheckState.Pass, "", true), new("B", NpuCheckState.Info, "", false) };
-        Assert.Equal(HelpLevel.Ok, NpuCatalog.Summarize(ok).level);
-        ok.Add(new NpuCheck("C", NpuCheckState.Fail, "", true));
-        Assert.Equal(HelpLevel.Bad, NpuCatalog.Summarize(ok).level);
+        var checks = new List<NpuCheck> { new("A", NpuCheckState.Pass, "", true), new("B", NpuCheckState.Info, "", false) };
+        Assert.Equal(HelpLevel.Ok, NpuCatalog.Summarize(checks).level);
+        checks.Add(new NpuCheck("C", NpuCheckState.Fail, "", true));
+        Assert.Equal(HelpLevel.Bad, NpuCatalog.Summarize(checks).level);
     }
 }

@@ -131,7 +131,7 @@ public static class AccessibleNames
                     return false; // a content that appears later; never the narrator's type name used as 'Name'
                 var parts = new List<string>();
                 CollectTexts(b.Content as DependencyObject, parts, 0);
-                if (AccessibleNameLogic.Pick(null, parts) is { } own)
+                if (AccessibleNameLogic.Pick(null, parts, null) is { } own)
                 {
                     SetAuto(b, Tr(own));
                     return true;
@@ -160,7 +160,7 @@ public static class AccessibleNames
                         if (!ReferenceEquals(sib, b) && sib is not ButtonBase)
                             // never another button's caption on a caption-less one
                             CollectTexts(sib, nearby, 0, skipButtons: true);
-                if (AccessibleNameLogic.Pick(null, nearby) is { } near)
+                if (AccessibleNameLogic.Pick(null, nearby, null) is { } near)
                 {
                     SetAuto(b, Tr(near));
                     return true;

@@ -18,7 +18,11 @@ namespace SysInfoWpf.Services
             {
                 foreach (var a in GpuStress.ListAdapters())
                 {
-                    bool discrete = a.DedicatedVideoMemory >= 512L * 1024 * 1024;
+                    // Same discrete / integrated rule as the burn-in (APU and UHD names stay
+                    // integrated even with a large reserved frame buffer).
+                    string pnp = string.Format(System.Globalization.CultureInfo.InvariantCulture, @"PCI\VEN_{0:X4}&DEV_{1:X4}", a.VendorId, a.DeviceId);
+                    bool discrete = GpuBurnInCore.ClassifyGpu(a.Name ?? "", GpuBurnInCore.ParsePciVendor(pnp), a.DedicatedVideoMemory,
+                        "", pnp, a.DedicatedVideoMemory >= (1L << 30)).IsDiscrete;
                     ClassifyGpuAiStatic(a.VendorId, a.DeviceId, a.Name, discrete, (ulong)Math.Max(0, a.DedicatedVideoMemory),
                         out bool aiCores, out GpuAiSupportTier tier, out string engine, out string summary);
                     list.Add(new GpuAiAdapterInfo

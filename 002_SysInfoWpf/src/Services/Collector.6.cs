@@ -50,7 +50,7 @@ public sealed partial class Collector
     /// Array order is the order the sections appear in the output. The Background flag only changes
     /// scheduling.
     /// </summary>
-    private (string Name, Action Run, bool Background)[] Sections() => new[]
+    private (string Name, Action Run, bool Background)[] Sections() => new (string Name, Action Run, bool Background)[]
     {
         ("Tổng quan", Summary, false), ("CPU", Cpu, false), ("RAM", Ram, false), ("Bo mạch/BIOS/GPU", Board, false),
         ("Hệ điều hành", OsInfo, true), ("Màn hình", Display, false), ("Loa & Micro", Multimedia, false), ("Ổ cứng", Storage, false),

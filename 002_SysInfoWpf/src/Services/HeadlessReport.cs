@@ -1,13 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using SysInfoWpf.Models;
 
 namespace SysInfoWpf.Services;
 
@@ -18,7 +13,7 @@ namespace SysInfoWpf.Services;
 /// data folder. Exit code 0 when written, 1 on failure. Also masks IP addresses in texts shared
 /// with support.
 /// </summary>
-public static class HeadlessReport
+public static partial class HeadlessReport
 {
     public const string Flag = "--headless-report";
 
@@ -44,48 +39,6 @@ public static class HeadlessReport
         }
         return null;
     }
-
-    public static int Run(string[]? args)
-    {
-        try
-        {
-            var path = OutputPath(args)
-                ?? Path.Combine(AppPaths.Local, "reports", "report_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".json");
-            path = Path.GetFullPath(path);
-            var rows = Collector.Collect().Select(ToReportRow).ToList();
-            var dir = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(path, JsonSerializer.Serialize(rows, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
-            Diag.Log("Headless", "Info", "Đã xuất báo cáo " + rows.Count + " dòng: " + path);
-            try { Console.WriteLine(path); } catch { }
-            return 0;
-        }
-        catch (Exception ex)
-        {
-            Diag.Log("Headless", "Error", "Xuất báo cáo lỗi: " + Diag.Reason(ex), ex);
-            try { Console.Error.WriteLine(ex.Message); } catch { }
-            return 1;
-        }
-    }
-
-    public static ReportRow ToReportRow(InfoRow r) => new()
-    {
-        Page = r.Page,
-        Section = r.Section,
-        Icon = r.Icon,
-        Field = r.Field,
-        Value = r.Value,
-        Link = r.IsLink,
-        Hi = r.IsHighlight,
-        Url = r.Url,
-        State = r.EffectiveState,
-        Src = r.Source,
-        StT = r.StateText,
-        Unit = r.UnitText,
-        Mono = r.UseMono,
-        Temp = r.TempLevel,
-        Use = r.UsedPercentage,
-    };
 
     private static readonly Regex Ipv4 = new(@"\b(?:\d{1,3}\.){3}\d{1,3}\b", RegexOptions.Compiled);
     private static readonly Regex Ipv6Candidate = new(@"(?<![0-9A-Za-z:])[0-9A-Fa-f]{0,4}(?::[0-9A-Fa-f]{0,4}){2,7}(?:%[0-9A-Za-z]+)?(?![0-9A-Za-z:])", RegexOptions.Compiled);

@@ -10,14 +10,9 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
-using SysInfoWpf.Services.SoftwareCenter.Discovery;
-using SysInfoWpf.Services.SoftwareCenter.Hero;
 using SysInfoWpf.Services.SoftwareCenter.History;
-using SysInfoWpf.Services.Safety;
 using SysInfoWpf.Services.NewPc;
 using static SysInfoWpf.Views.SoftwareCenterWindow;
-using SysInfoWpf.Services.SoftwareCenter.Repair;
-using SysInfoWpf.Services.AppUpdate;
 
 
 namespace SysInfoWpf.Views;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using SysInfoWpf.Models.SoftwareCenter;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;

@@ -19,6 +19,7 @@ using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.Uninstall;
 using AiSearch = SysInfoWpf.Services.AiSearch;
 using BrowserExt = SysInfoWpf.Services.BrowserExt;
+using UninstallEntry = SysInfoWpf.Services.UninstallEntry;
 
 namespace SysInfoWpf.Views;
 

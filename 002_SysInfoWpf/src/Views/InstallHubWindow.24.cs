@@ -17,7 +17,7 @@ using System.Windows.Media.Effects;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
-using SysInfoWpf.Services.AppCenterService;
+using static SysInfoWpf.Services.AppCenterService;
 using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;

@@ -26,6 +26,7 @@ using static SysInfoWpf.Services.Phien5.HubSearchAi;
 using Button = System.Windows.Controls.Button;
 using MessageBox = SysInfoWpf.Services.RestartDialog.DarkMessageBox;
 using UserControl = System.Windows.Controls.UserControl;
+using UninstallEntry = SysInfoWpf.Services.UninstallEntry;
 
 namespace SysInfoWpf.Views;
 

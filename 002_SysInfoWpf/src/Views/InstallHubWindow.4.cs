@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter.Install;
-using SysInfoWpf.Services.SoftwareCenter.Resume;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
@@ -24,7 +23,6 @@ using Microsoft.Win32;
 using Wpf.Ui.Controls;
 
 using SysInfoWpf.Services.SoftwareCenter;
-using SysInfoWpf.Services.SoftwareCenter.App;
 using SysInfoWpf.Services.SoftwareCenter.Trust;
 using SysInfoWpf.Services.SoftwareCenter.Inventory;
 

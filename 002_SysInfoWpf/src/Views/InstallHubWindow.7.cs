@@ -3,7 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using SysInfoWpf.Assets;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Phien5;

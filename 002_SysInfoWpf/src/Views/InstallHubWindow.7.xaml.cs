@@ -18,10 +18,10 @@ using System.Windows.Threading;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.Phien5;
-using SysInfoWpf.Services.Phien5.Round3;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;
+using UninstallEntry = SysInfoWpf.Services.UninstallEntry;
 
 namespace SysInfoWpf.Views;
 

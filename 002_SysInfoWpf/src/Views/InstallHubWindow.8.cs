@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.DriverUpdate;
 using WS = System.Windows.Automation.AutomationProperties;
 
 namespace SysInfoWpf.Views;

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Automation;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Controls.Wizard;
@@ -7,7 +9,6 @@ using SysInfoWpf.Services.Ai;
 using SysInfoWpf.Services.AiSearch;
 using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.NewPc;
-using SysInfoWpf.Services.Software;
 using SysInfoWpf.Services.SoftwareCenter;
 using Wpf.Ui.Controls;
 using Button = System.Windows.Controls.Button;

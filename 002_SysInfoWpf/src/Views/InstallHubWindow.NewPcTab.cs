@@ -3,8 +3,9 @@ using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Views;
 
-public partial class InstallHubWindow
+partial class InstallHubWindow
 {
+#if false // repeat: NewPcAppInfo's properties are the positional members in InstallHubWindow.24.cs (kept there)
     /// <summary>Một dòng app compact: tick, tên, trạng thái (@ver / chưa cài / cập nhật có / hold).</summary>
     internal sealed partial record NewPcAppInfo
     {
@@ -35,6 +36,7 @@ public partial class InstallHubWindow
         public string DescVi { get => jza; init => jza = value; }
         public string DescEn { get => jzb; init => jzb = value; }
     }
+#endif
 
     /// <summary>Thông tin chi tiết của một app.</summary>
     internal sealed record NewPcAppDetail(string Publisher, string Category, string Description,

@@ -13,7 +13,7 @@ namespace SysInfoWpf.Views;
 /// <summary>
 /// Tab Gỡ cài đặt — wizard chọn nhiều phần mềm (danh sách card có tick + ô tìm + chip bộ lọc).
 /// </summary>
-public partial class InstallHubWindow
+partial class InstallHubWindow
 {
     private sealed class UnFlow(InstallHubWindow w) : IWizardFlow
     {

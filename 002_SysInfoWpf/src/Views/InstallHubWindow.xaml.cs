@@ -8,7 +8,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using SysInfoWpf.Hubs.Phien5;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;

@@ -581,7 +581,7 @@ namespace SysInfoWpf.Services.BrowserExt
 
         // Manifest permission → Vietnamese/English description.
         // Pattern families (*://…) are described by the host they reach — not shown raw.
-        public static (string text, bool risky) Permission(string perm, bool english)
+        public static (string Label, bool Risky) Permission(string perm, bool english)
         {
             perm = (perm ?? "").Trim();
             if (IsAllSitesPattern(perm))

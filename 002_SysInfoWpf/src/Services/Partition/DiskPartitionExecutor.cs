@@ -123,11 +123,17 @@ public static class DiskPartitionExecutor
             case OpKind.Create:
             {
                 Phase("Tạo phân vùng");
-                var kind = op.MbrKind == 2 ? " -MbrType 7" : "";
                 Ps($"New-Partition -DiskNumber {op.DiskNumber} -Offset {op.CreateOffset} -Size {op.CreateSize}" +
-                   (op.NewLetter != 0 ? " -DriveLetter " + op.NewLetter : "") + kind + " | Out-Null", log);
+                   (op.NewLetter != 0 ? " -DriveLetter " + op.NewLetter : "") + " | Out-Null", log);
                 int pn = DiskPartitionManagerService.PartitionAt(op.DiskNumber, op.CreateOffset);
                 if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng vừa tạo.");
+                // A logical partition asked for on MBR: the entry moves into the extended chain.
+                if (op.MbrKind == 2)
+                {
+                    var k = op.Clone(); k.Kind = OpKind.SetMbrKind; k.PartitionNumber = pn;
+                    RunOne(k, log, ct);
+                    pn = DiskPartitionManagerService.PartitionAt(op.DiskNumber, op.CreateOffset);
+                }
                 if (!string.IsNullOrEmpty(op.FileSystem) && op.FileSystem != "RAW")
                 {
                     Phase("Định dạng " + op.FileSystem);

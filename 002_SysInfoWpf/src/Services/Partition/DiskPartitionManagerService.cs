@@ -164,7 +164,7 @@ public static class DiskPartitionManagerService
         if (g == "e3c9e316-0b5c-4db8-817d-f92df00215ae") return PartKind.Msr;
         if (g == "de94bba4-06d1-4d40-a16a-bfd50179d6ac" || p.MbrType == 0x27) return PartKind.Recovery;
         if (p.IsBoot || (p.Letter != 0 && systemLetter != 0 && char.ToUpperInvariant(p.Letter) == char.ToUpperInvariant(systemLetter))) return PartKind.Windows;
-        if (p.IsSystem) return PartKind.Esp;   // MBR "System Reserved" / active boot partition
+        if (p.IsSystem) return PartKind.OtherSystem;   // MBR "System Reserved" (active boot partition)
         bool data = g.Length == 0 ? p.MbrType != 0 : g == "ebd0a0a2-b9e5-4433-87c0-68b6b72699c7";
         return data ? PartKind.Data : PartKind.OtherSystem;
     }
@@ -284,9 +284,12 @@ public static class DiskPartitionManagerService
         if (string.IsNullOrEmpty(expectedId) || !expectedId.StartsWith("EVVOVO:", StringComparison.Ordinal)) return rawId;
         var lay = ReadLayout().FirstOrDefault(x => x.Number == disk);
         if (lay == null) return "";
-        var style = lay.Style == "GPT" ? "GPT:" + lay.Signature : lay.Style == "MBR" ? "MBR:" + lay.Signature : "";
-        return DiskFingerprint.Prefix + "model=" + lay.Model + "|bus=" + lay.BusType + "|sector=" + lay.SectorSize
-               + "|sectors=" + (lay.Size / Math.Max(1, lay.SectorSize)) + "|layout=" + style + "|raw=" + rawId;
+        var fp = new DiskFingerprint
+        {
+            Model = lay.Model, Bus = lay.BusType, SectorSize = lay.SectorSize, Sectors = lay.Size / Math.Max(1, lay.SectorSize),
+            LayoutId = lay.Style == "GPT" ? "GPT:" + lay.Signature.Trim('{', '}') : lay.Style == "MBR" ? "MBR:" + lay.Signature : "",
+        };
+        return fp.ToString();
     }
 
     /// <summary>(Windows id, size, logical sector, partitions (offset, length, number)) of one disk.</summary>

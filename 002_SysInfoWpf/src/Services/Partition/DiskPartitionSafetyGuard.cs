@@ -23,6 +23,9 @@ public static class DiskPartitionSafetyGuard
 
     private static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
 
+    /// <summary>The "Hot" level of the disk page (DiskViewModel.TempHotFrom), kept here so the guard does not need the page's view model.</summary>
+    private const double HotFromC = 70.0;
+
     /// <summary>Letters whose BitLocker protection this program suspended and must resume.</summary>
     private static string SuspendedPath => Path.Combine(AppPaths.Common, "bitlocker_suspended.txt");
 
@@ -51,7 +54,7 @@ public static class DiskPartitionSafetyGuard
         else if (drive.HealthStatus == DiskHealthStatus.Caution)
             list.Add(new GateResult { Level = GateLevel.Warn, Gate = "health", Title = L($"Ổ {d.Number}: sức khỏe Cần chú ý", $"Disk {d.Number}: health Caution"),
                 Detail = L("Nên sao lưu dữ liệu trước khi thay đổi phân vùng.", "Back up the data before changing partitions.") });
-        if (drive.TemperatureC is double t && t >= DiskViewModel.TempHotFrom)
+        if (drive.TemperatureC is double t && t >= HotFromC)
             list.Add(new GateResult { Level = GateLevel.Warn, Gate = "thermal", Title = L($"Ổ {d.Number} đang nóng ({t:0} °C)", $"Disk {d.Number} is hot ({t:0} °C)"),
                 Detail = L("Để ổ nguội bớt trước khi dời nhiều dữ liệu.", "Let the drive cool down before moving a lot of data.") });
         return list;

@@ -55,6 +55,8 @@ public sealed class DiskLayout
     public bool IsBoot, IsSystem, IsReadOnly, IsOffline;
     public string Unsupported = "";
     public List<PartInfo> Parts = new();
+    /// <summary>Short name for titles: "Ổ 1 · Model".</summary>
+    public string Label => PartitionText.T("Ổ") + " " + Number + (Model.Length > 0 ? " · " + Model : "");
     // Vùng Extended (MBR), nếu có.
     public long ExtOffset, ExtSize;
     public bool HasExtended => ExtSize > 0;

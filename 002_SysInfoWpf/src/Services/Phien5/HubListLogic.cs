@@ -83,4 +83,42 @@ internal static class HubListLogic
 
     public static int NextChunkEnd(int shown, int total, int chunk) =>
         Math.Min(total, shown + Math.Max(1, chunk));
+    /// <summary>Why an available update is held back instead of offered.</summary>
+    public enum UpdateHold { None, PerUserCopy, MachineCopy, OtherProduct }
+
+    /// <summary>Holds an update when the copy found is another product than the card's, or when it
+    /// was installed for one user while the approved installer is machine-wide (or the reverse):
+    /// updating would add a second copy instead of updating this one.</summary>
+    public static UpdateHold HoldUpdate(bool perUser, InstallerType? scopeType, string? scopeKey,
+        string? matchedName, string?[] names)
+    {
+        if (!string.IsNullOrWhiteSpace(matchedName) && !names.Any(n => SameProductFamily(n, matchedName)))
+            return UpdateHold.OtherProduct;
+        if (scopeType is InstallerType.MsStore) return UpdateHold.None;
+        if (perUser && string.Equals(scopeKey, "machine", StringComparison.OrdinalIgnoreCase)) return UpdateHold.PerUserCopy;
+        if (!perUser && string.Equals(scopeKey, "user", StringComparison.OrdinalIgnoreCase)) return UpdateHold.MachineCopy;
+        return UpdateHold.None;
+    }
+
+    /// <summary>Short tag shown on the card for a held update (vi, en).</summary>
+    public static (string Vi, string En) UpdateHoldText(UpdateHold h) => h switch
+    {
+        UpdateHold.PerUserCopy => ("Giữ bản cài riêng cho người dùng", "Per-user copy kept"),
+        UpdateHold.MachineCopy => ("Giữ bản cài cho cả máy", "Machine-wide copy kept"),
+        UpdateHold.OtherProduct => ("Bản trên máy là sản phẩm khác", "Installed copy is another product"),
+        _ => ("", ""),
+    };
+
+    /// <summary>Why an installed app was left at its version (vi, en); plain "already installed" when not held.</summary>
+    public static (string Vi, string En) HoldReason(UpdateHold? h) => h switch
+    {
+        UpdateHold.PerUserCopy => ("đã có — bản cài riêng cho người dùng, không cập nhật để tránh cài thêm bản cho cả máy",
+                                   "present — a per-user copy; not updated to avoid adding a machine-wide copy"),
+        UpdateHold.MachineCopy => ("đã có — bản cài cho cả máy, không cập nhật để tránh cài thêm bản riêng cho người dùng",
+                                   "present — a machine-wide copy; not updated to avoid adding a per-user copy"),
+        UpdateHold.OtherProduct => ("đã có một sản phẩm cùng tên nhưng khác dòng — giữ nguyên",
+                                    "a product with a similar name but another line is installed — left as is"),
+        _ => ("đã có trên máy", "already on this PC"),
+    };
 }
+

@@ -129,7 +129,7 @@ internal static class DeepSystem
         var exe = UninstallLogic.ExeFromIcon(e.DisplayIcon);
         // Install folders are kept only if FolderAllowed passes them for deletion.
         var dirs = DeepSnapshotLogic.InstallDirs(e.Location, e.DisplayIcon, e.Uninstall, sharedUninstaller,
-            d => DeepGuard.FolderAllowed(d, env, for_delete: true));
+            d => DeepGuard.FolderAllowed(d, env, installDir: true));
         // Without a supplied view, the firewall is never read on this path.
         sys ??= ReadSystem(firewall: false);
         var (svcs, tasks) = DeepSnapshotLogic.Related(dirs, sys, env.WindowsDir);

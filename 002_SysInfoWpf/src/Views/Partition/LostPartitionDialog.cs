@@ -40,7 +40,46 @@ public sealed class LostPartitionDialog : PDialog
 
     public bool Changed;
 
+    /// <summary>Red of the "lost" accents.</summary>
+    private static Brush LostBrush() => new SolidColorBrush(Color.FromRgb(220, 38, 38));
+
+    /// <summary>Muted text brush of the current theme.</summary>
+    private static Brush FGM() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
+
+    /// <summary>Legend of the disk map: existing partitions and found regions.</summary>
+    private static UIElement Lg()
+    {
+        StackPanel Key(Brush b, string t) => new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 0), Children =
+        {
+            new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(3), Background = b, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = t, FontSize = 11, Foreground = FGM(), VerticalAlignment = VerticalAlignment.Center },
+        } };
+        return new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children =
+        {
+            Key(new SolidColorBrush(Color.FromRgb(219, 234, 254)), L("Phân vùng hiện có", "Existing partition")),
+            Key(new SolidColorBrush(Color.FromArgb(112, 34, 197, 94)), L("Vùng tìm thấy", "Found region")),
+        } };
+    }
+
+    /// <summary>A numbered section heading.</summary>
+    private static void AddHead(StackPanel sp, string text)
+    {
+        var t = new TextBlock { Text = text, FontSize = 13, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 6) };
+        t.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
+        sp.Children.Add(t);
+    }
+
+    /// <summary>Gives a button the dialog's rounded look.</summary>
+    private static Button Polish(Button b)
+    {
+        b.Padding = b.Padding == default ? new Thickness(14, 4, 14, 4) : b.Padding;
+        b.SetResourceReference(Control.BackgroundProperty, "Surface2Brush");
+        b.SetResourceReference(Control.ForegroundProperty, "TextBrush");
+        return b;
+    }
+
     public LostPartitionDialog(Window? owner, DiskLayout disk, int sector)
+        : base(owner!, L("Phân vùng bị mất", "Lost partitions"), L("Đóng", "Close"), 900)
     {
         Owner = owner;
         _disk = disk;
@@ -59,7 +98,7 @@ public sealed class LostPartitionDialog : PDialog
         // ---------------- CONTENT ----------------
         var disktxt = new TextBlock
         {
-            Text = L("Ổ: ", "Disk: ") + disk.Label + "   GUID đĩa: " + disk.UniqueId.ToString("B").ToUpperInvariant() +
+            Text = L("Ổ: ", "Disk: ") + disk.Label + "   GUID đĩa: " + disk.Signature.ToUpperInvariant() +
                    "   " + disk.Style,
             FontSize = 12,
             Foreground = FGM(),
@@ -85,15 +124,15 @@ public sealed class LostPartitionDialog : PDialog
         opts.ColumnDefinitions.Add(new ColumnDefinition());
         _tiles =
         [
-            Tile(L("Quét boot sector", "Scan boot sectors"), "\uE721",
+            Tile("\uE721", L("Quét boot sector", "Scan boot sectors"),
                 L("Tìm dấu vết phân vùng NTFS / FAT32 / exFAT còn nguyên", "Looks for surviving NTFS / FAT32 / exFAT remains"),
-                () => SelectMode(0)),
-            Tile(L("Tìm kỹ toàn ổ", "Deep search whole disk"), "\uF427",
+                "", () => SelectMode(0)),
+            Tile("\uF427", L("Tìm kỹ toàn ổ", "Deep search whole disk"),
                 L("Đọc toàn bộ ổ từng sector, không bỏ sót", "Reads the whole disk sector by sector, nothing is skipped"),
-                () => SelectMode(1)),
-            Tile(L("Bảng GPT dự phòng", "Backup GPT table"), "\uEA18",
+                "", () => SelectMode(1)),
+            Tile("\uEA18", L("Bảng GPT dự phòng", "Backup GPT table"),
                 L("Mỗi ổ GPT có 2 bản bảng phân vùng: ở đầu và ở cuối đĩa; khi bản ở đầu bị xóa, bản ở cuối thường vẫn đúng", "Every GPT disk keeps two copies of the partition table: at the start and at the end; when the first copy is deleted, the one at the end is usually still correct"),
-                () => SelectMode(2))
+                "", () => SelectMode(2))
         ];
         for (var i = 0; i < _tiles.Length; i++)
         {
@@ -193,7 +232,7 @@ public sealed class LostPartitionDialog : PDialog
         // Selecting a card highlights its region on the map.
         _list.SelectionChanged += (_, _) => { _map.Selected = Selected(); _map.InvalidateVisual(); };
         sp.Children.Add(_list);
-        Body = sp;
+        Body.Children.Add(sp);
 
         _mode = 0;
         SetTileSelected(_tiles[0], true);
