@@ -518,7 +518,7 @@ internal static class UninstallEngine
 
     /// <summary>A plain leftover as the deep cleaner's item, so every removal goes through one
     /// guarded, backed-up path.</summary>
-    private static DeepItem ToDeep(Leftover l)
+    public static DeepItem ToDeep(Leftover l)
     {
         if (l.Deep is DeepItem d) { d.Checked = l.Checked; return d; }
         var root = RealDeepReg.RootOf(l.Hive, l.View);

@@ -111,5 +111,37 @@ namespace SysInfoWpf.Views
             _unForce = force;
             RefreshUnHow(how, apps, forceWarn, stops);
         }
+
+        /// <summary>Removes one app's chosen leftovers through the deep cleaner (backed up for Undo).
+        /// Returns what went by kind, the leftovers that failed, the backup folders, and whether a
+        /// restart is needed for locked files.</summary>
+        private static (DeepTally Tally, List<Leftover> Failed, List<string> Backups, bool Reboot) UnClean(List<Leftover> items, string appName)
+        {
+            var of = new Dictionary<DeepItem, Leftover>();
+            foreach (var l in items ?? new List<Leftover>())
+                if (l.Checked) of[UninstallEngine.ToDeep(l)] = l;
+            var res = DeepCleaner.Clean(of.Keys.ToList(), appName);
+            var failed = res.Failed.Where(of.ContainsKey).Select(d => of[d]).ToList();
+            var backups = res.BackupDir.Length > 0 ? new List<string> { res.BackupDir } : new List<string>();
+            return (res.Done, failed, backups, res.Reboot);
+        }
+
+        /// <summary>Brings back what one backup folder holds; returns (restored, failed).</summary>
+        private static (int Done, int Failed) UnRestore(string dir)
+        {
+            var (ok, fail, _) = DeepCleaner.Restore(dir);
+            return (ok, fail);
+        }
+
+        /// <summary>Leftovers of the listed app named <paramref name="name"/> (its entry and snapshot),
+        /// at <paramref name="level"/> or the page's level.</summary>
+        private List<Leftover> ScanLeftovers(string dir, string name, List<RelatedTarget> related, LeftoverLevel? level = null)
+        {
+            var app = _unApps.FirstOrDefault(x => !x.Store && x.Entry is UninstallEntry
+                                                  && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (app?.Entry is not UninstallEntry e) return new List<Leftover>();
+            // Processes are stopped, not removed: only the other related kinds are leftovers.
+            return UnScanAll(app, e, dir, level ?? _unLevel, (related ?? new List<RelatedTarget>()).Where(r => r.Kind != default));
+        }
     }
 }

@@ -210,7 +210,7 @@ internal sealed class SettingsFilePreviewDialog : Window
     private void PaintRows()
     {
         foreach (var (item, row) in _rows)
-            row.Visibility = _showAll || item.State != PreviewItemState.Unchanged
+            row.Visibility = _showAll || item.State != PreviewItemState.Same
                 ? Visibility.Visible : Visibility.Collapsed;
     }
 

@@ -54,7 +54,7 @@ public static class AutoUpdateSession
         // and Ask report their skip even for one or two apps, ahead of the 3-app threshold.
         if (installCount <= 0) return RestoreOutcome.NotNeeded;
         if (mode == RestorePointMode.Never) return RestoreOutcome.SkippedByMode;
-        if (mode == RestorePointMode.Ask) return RestoreOutcome.SkippedAskMode;
+        if (mode == RestorePointMode.AskEachTime) return RestoreOutcome.SkippedAskMode;
         // For any other mode, 1–2 installs need no point. With 3 or more, the protection check
         // follows, and null means a new point must be created.
         if (installCount < RestoreMinApps) return RestoreOutcome.NotNeeded;

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using SysInfoWpf.Services.AutoUpdate;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.Profiles;
-using SysInfoWpf.Services.Tray;
 
 namespace SysInfoWpf.Services.SettingsFile;
 

@@ -59,7 +59,7 @@ namespace SysInfoWpf.Services.SettingsFile
             // Ordinal key order keeps the built groups identical for identical input.
             foreach (var kv in System.Linq.Enumerable.OrderBy(doc.Items, k => k.Key, System.StringComparer.Ordinal))
             {
-                if (kv.Value.V == null || SettingsGroups.Rule(kv.Key) is not { Class: SettingClass.Wired or SettingClass.Composite }) continue;
+                if (kv.Value.V == null || SettingsGroups.Rule(kv.Key) is not { Class: SettingClass.A or SettingClass.B }) continue;
                 // Every key that passes the class check must have a catalog entry, because def is
                 // used without a null check.
                 var def = PrefCatalog.Find(kv.Key);

@@ -203,7 +203,7 @@ public sealed class SettingsFileService : IDisposable
                 var rule = SettingsGroups.Rule(kv.Key);
                 // Keys with no rule, machine-only or owned keys, and keys whose rule belongs to
                 // another group are counted as unsupported and never listed.
-                if (rule == null || rule.Class is SettingClass.Machine or SettingClass.Owned || rule.Group != g.Id) { pv.Unsupported++; continue; }
+                if (rule == null || rule.Class is SettingClass.C or SettingClass.D || rule.Group != g.Id) { pv.Unsupported++; continue; }
                 if (keyFilter != null && !keyFilter(kv.Key)) continue;
                 if (!PrefCatalog.Find(kv.Key).Accepts(kv.Value)) { pv.Invalid++; continue; }
                 keys.Add(kv.Key);
@@ -213,7 +213,7 @@ public sealed class SettingsFileService : IDisposable
             {
                 if (kv.Value.V == null) continue;
                 var rule = SettingsGroups.Rule(kv.Key);
-                if (rule == null || rule.Class is SettingClass.Machine or SettingClass.Owned || rule.Group != g.Id) continue;
+                if (rule == null || rule.Class is SettingClass.C or SettingClass.D || rule.Group != g.Id) continue;
                 if (keyFilter != null && !keyFilter(kv.Key)) continue;
                 if (!filePrefs.ContainsKey(kv.Key)) keys.Add(kv.Key);
             }

@@ -1,0 +1,25 @@
+using System.Windows.Controls;
+using SysInfoWpf.Services;
+
+namespace SysInfoWpf.Views;
+
+/// <summary>Tools window, page "Device": the device tests (keyboard, screen, sound, camera), the
+/// technician's full check and the RAM lab.</summary>
+public sealed partial class ToolsWindow
+{
+    partial void BuildDevicePage(StackPanel p)
+    {
+        p.Children.Add(Note(L("Kiểm tra nhanh bàn phím, màn hình, loa, micro, camera của máy.",
+                              "Quick checks of the keyboard, screen, speakers, microphone and camera.")));
+        var row = Section(p, L("Test thiết bị", "Device tests"));
+        Opener(row, "BtnKeyboardTest", L("⌨ Test bàn phím", "⌨ Keyboard test"), () => new KeyboardTestWindow { Owner = this }.Show());
+        Opener(row, "BtnScreenTest", L("🖥 Test màn hình", "🖥 Screen test"), () => new DisplayTestWindow(0) { Owner = this }.ShowDialog());
+        Opener(row, "BtnSoundTest", L("🔊 Loa & micro", "🔊 Speakers & microphone"), () => ShellLaunch.Open("ms-settings:sound"));
+        Opener(row, "BtnCameraTest", L("📷 Camera", "📷 Camera"), () => ShellLaunch.Open("microsoft.windows.camera:"));
+
+        var more = Section(p, L("Kiểm tra chuyên sâu", "In-depth checks"),
+            L("Danh sách kiểm tra đầy đủ cho kỹ thuật viên, và phòng thử RAM.", "The technician's full checklist, and the RAM lab."));
+        AddFullCheckButton(more);
+        Opener(more, "BtnRamLab", L("🧪 Phòng thử RAM", "🧪 RAM lab"), () => RamLabWindow.ShowFor(this));
+    }
+}
