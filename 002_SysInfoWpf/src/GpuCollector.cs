@@ -109,7 +109,7 @@ public sealed class GpuCollector : IDisposable
 
     private sealed class WmiRow
     {
-        public string Name = "", Pnp = "", Driver = "";
+        public string Name = "", Pnp = "", Driver = "", Provider = "";
         public DateTime? DriverDate;
     }
 
@@ -142,6 +142,7 @@ public sealed class GpuCollector : IDisposable
             {
                 g.DriverVersion = row.Driver; g.DriverVersionSource = DataSource.DriverReport;
                 if (row.DriverDate.HasValue) { g.DriverDate = row.DriverDate; g.DriverDateSource = DataSource.DriverReport; }
+                if (row.Provider.Length > 0) { g.DriverProvider = row.Provider; g.DriverProviderSource = DataSource.DriverReport; }
             }
             var cls = GpuBurnInCore.ClassifyGpu(g.Name, GpuBurnInCore.ParsePciVendor(pnp), a.DedicatedVideoMemory,
                 g.DriverVersion ?? string.Empty, pnp, a.DedicatedVideoMemory >= (1L << 30));
@@ -184,7 +185,7 @@ public sealed class GpuCollector : IDisposable
         if (!OperatingSystem.IsWindows()) return rows;
         try
         {
-            using var searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID, DriverVersion, DriverDate FROM Win32_VideoController");
+            using var searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID, DriverVersion, DriverDate, AdapterCompatibility FROM Win32_VideoController");
             using var col = searcher.Get();
             foreach (ManagementObject mo in col)
             {
@@ -195,6 +196,7 @@ public sealed class GpuCollector : IDisposable
                         Name = mo["Name"] as string ?? "",
                         Pnp = mo["PNPDeviceID"] as string ?? "",
                         Driver = mo["DriverVersion"] as string ?? "",
+                        Provider = mo["AdapterCompatibility"] as string ?? "",
                     };
                     if (mo["DriverDate"] is string dd && dd.Length >= 8)
                     {

@@ -262,6 +262,9 @@ public static partial class AppSettings
     /// <summary>The portal host the program links to, with the API path its other services use.</summary>
     private const string DefaultServerUrl = "https://portal.example/evvovo/api/v1/";
 
+    /// <summary>Trang công cụ mở lại khi mở cửa sổ Công cụ không chỉ định trang; "" = trang đầu.</summary>
+    public static string ToolsLastPage { get => GetText("ToolsLastPage"); set => SetRaw("ToolsLastPage", value ?? ""); }
+
     // ---------- software hub ----------
 
     /// <summary>Giới hạn bộ nhớ đệm bộ cài (GB, 1..100, mặc định 10).</summary>

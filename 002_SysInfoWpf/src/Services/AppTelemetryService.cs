@@ -320,7 +320,10 @@ public static partial class AppTelemetryService
     private static async Task FetchConfigAsync()
     {
         var r = await PostAsync("config.php", new JsonObject { ["os_build"] = OsBuildNumber() }).ConfigureAwait(false);
-        if (r == null || (P(r, "ok") != null && !Bool(r, "ok"))) return;
+        if (r == null) return;
+        // The server's version policy ("vpolicy") rides on this response.
+        try { OnConfigResponse(r.ToJsonString()); } catch (Exception ex) { Diag.Silent("Telemetry.ConfigResponse", ex); }
+        if (P(r, "ok") != null && !Bool(r, "ok")) return;
         _lastConfigUtc = DateTime.UtcNow;
         var cfg = ParseConfig(r);
         Current = cfg;
@@ -336,6 +339,9 @@ public static partial class AppTelemetryService
 
         try { ConfigReceived?.Invoke(cfg); } catch (Exception ex) { Diag.Silent("Telemetry.ConfigReceived", ex); }
     }
+
+    /// <summary>Hands the raw config response on (AppTelemetryService.Policy.cs: the version policy store).</summary>
+    static partial void OnConfigResponse(string json);
 
     internal static RemoteConfig ParseConfig(JsonObject r)
     {

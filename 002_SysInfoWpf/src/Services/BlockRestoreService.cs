@@ -100,7 +100,7 @@ namespace SysInfoWpf.Services
 
             // Only a backup known to be missing skips the undo. Every other state goes through
             // TakeControlAsync.
-            if (wuState == WuOpenPlanner.BackupState.Missing)
+            if (wuState == WuOpenPlanner.BackupState.None)
             {
                 Ok(L("Windows Update: EVVOVO không có thay đổi nào cần hoàn tác", "Windows Update: EVVOVO has no changes to undo"));
             }

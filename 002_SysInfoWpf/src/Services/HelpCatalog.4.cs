@@ -2,7 +2,9 @@ namespace SysInfoWpf.Services
 {
     public static partial class HelpCatalog
     {
+#if false // repeat of HelpCatalog.SrcOs in HelpCatalog.cs
         public const string SrcOs = "OS";
+#endif
 
         /// <summary>
         /// Registers one entry whose source tag is always SrcOs, then its hint under the same key.

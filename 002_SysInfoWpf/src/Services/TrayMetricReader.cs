@@ -324,6 +324,7 @@ namespace SysInfoWpf.Services
                             Tip = Label(m) + ": " + p.ToString(Inv) + " %" + (b.Charging ? " (" + LanguageManager.T("tray.st.charging") + ")" : ""),
                             Level = p < 15 ? 2 : (p < 30 ? 1 : 0),
                             Raw = p,
+                            Frac = p / 100f,
                         };
                         // While charging, a low level is not shown as a warning.
                         if (b.Charging && tv.Level > 0) tv.Level = 0;
@@ -626,6 +627,7 @@ namespace SysInfoWpf.Services
                 Tip = Label(m) + ": " + n.ToString(Inv) + " %",
                 Level = v >= crit ? 2 : (v >= warn ? 1 : 0),
                 Raw = v,
+                Frac = (float)(v / 100.0),
             };
         }
 

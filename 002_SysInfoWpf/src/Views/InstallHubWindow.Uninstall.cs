@@ -238,6 +238,58 @@ internal sealed partial class InstallHubWindow
         return b;
     }
 
+    // Nút "Ép gỡ thư mục…": phần mềm không còn trong danh sách (trình gỡ đã mất) — chọn thư mục của nó,
+    // quét sâu tìm tàn dư rồi đưa vào khung Tàn dư để người dùng chọn xoá.
+    private Button BuildUnForceBtn()
+    {
+        var b = SoftBtn(L("Ép gỡ thư mục…", "Force remove a folder…"),
+            L("Chọn thư mục của phần mềm không còn trong danh sách (trình gỡ đã mất) để tìm và dọn tàn dư của nó.",
+              "Pick the folder of a program that is no longer listed (its uninstaller is gone) to find and clean its leftovers."),
+            () => UnForceFolderAsync());
+        ActionGlyph.Set(b, "\uE74D");
+        return b;
+    }
+
+    private async Task UnForceFolderAsync()
+    {
+        if (_unBusy || _unWiz?.IsRunning == true) return;
+        var dlg = new Microsoft.Win32.OpenFolderDialog { Title = L("Chọn thư mục của phần mềm cần ép gỡ", "Pick the folder of the program to force-remove") };
+        if (dlg.ShowDialog(this) != true) return;
+        var folder = dlg.FolderName;
+        var env = DeepSystem.Env();
+        var target = DeepScanner.ForcedTarget(folder, isFile: false, null, null, env);
+        if (target.Dirs.Count == 0)
+        {
+            AppDialog.Show(this, L("Thư mục này thuộc hệ thống hoặc dùng chung nên không được ép gỡ: ", "This folder is a system or shared folder, so it can't be force-removed: ") + folder,
+                L("Ép gỡ", "Force remove"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        // A short or generic folder name only gets the safe level, as in a forced uninstall.
+        var lev = LeftoverRules.ForceNameOk(UninstallEngine.CleanName(target.Name)) ? _unLevel : LeftoverLevel.Safe;
+        _unBusy = true;
+        PaintUnRun();
+        try
+        {
+            var items = await Task.Run(() => DeepSystem.Merge(new List<Leftover>(), DeepSystem.Scan(target, lev)));
+            var app = new InstalledApp { Name = target.Name, InstallDir = target.Dirs[0] };
+            _unLeft.RemoveAll(u => string.Equals(u.App.Name, app.Name, StringComparison.OrdinalIgnoreCase));
+            if (items.Count > 0) _unLeft.Add(new UnLeft { App = app, Dir = target.Dirs[0], Items = items, Force = true });
+            _unStatus.Text = items.Count > 0
+                ? L($"{target.Name}: {items.Count} mục tàn dư — chọn mục muốn xoá bên dưới.", $"{target.Name}: {items.Count} leftovers found — pick what to delete below.")
+                : L($"{target.Name}: không tìm thấy tàn dư.", $"{target.Name}: no leftovers found.");
+        }
+        catch (Exception ex)
+        {
+            Diag.Log("Uninstall", "Warn", "force folder " + folder, ex);
+            _unStatus.Text = L("Quét tàn dư không chạy được — chi tiết đã ghi vào nhật ký chẩn đoán.", "The leftover scan failed — details were written to the diagnostic log.");
+        }
+        finally
+        {
+            _unBusy = false;
+            PaintUnRun();
+        }
+    }
+
     // Hiện/ẩn trang Gỡ phần mềm + đặt chỗ.
     private void ShowUninstallPage(bool on)
     {

@@ -46,7 +46,7 @@ internal sealed class SettingsFilePreviewDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ShowInTaskbar = false;
         ProfileUi.Style(this);
-        Controls.DialogSizing.ClampMaxSize(this);
+        SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);
 
         var panel = new StackPanel { Margin = new Thickness(20, 16, 20, 8) };
         panel.Children.Add(ProfileUi.Text(Title, 20, bold: true));

@@ -423,8 +423,7 @@ public partial class SettingsWindow
         if (TxtQa98LicBody != null)
         {
             TxtQa98LicBody.Text = shop.StatusText;
-            // A device-limit status is shown in the OK colour too.
-            TxtQa98LicBody.SetResourceReference(TextBlock.ForegroundProperty, st.IsActive || st.Kind == ShopStatusKind.DeviceLimit ? "OkBrush" : "WarnBrush");
+            TxtQa98LicBody.SetResourceReference(TextBlock.ForegroundProperty, st.IsActive ? "OkBrush" : "WarnBrush");
         }
         if (TxtQa98LicAccount != null)
         {
@@ -518,7 +517,7 @@ public partial class SettingsWindow
         {
             var shop = ShopLicenseService.Instance;
             var st = shop.Status;
-            if (st.Kind != ShopStatusKind.ActiveGift) return; // paid/source: no countdown
+            if (st.Kind != ShopStatusKind.Activated) return; // perpetual/paid: no countdown
             long left = shop.SecondsLeftNow; // NOW, not a timer counting down
             if (left < 0 || left >= 86_400) return; // no clock / not a gift
             // At zero the status is recomputed locally and the card repainted, so it shows expired
@@ -526,7 +525,7 @@ public partial class SettingsWindow
             if (left == 0) { shop.RecomputeNow(); ApplyPerpetualLicenseCard(); return; }
             // ExpiresAt is in Unix seconds and is shown in local time.
             var expiry = DateTimeOffset.FromUnixTimeSeconds(st.ExpiresAt).ToLocalTime().DateTime;
-            TxtQa98LicBody.Text = $"Đã kích hoạt — {ShopStatus.LeftText(left)} (hết hạn {expiry:HH:mm:ss dd/MM/yyyy})";
+            TxtQa98LicBody.Text = $"Đã kích hoạt — {ShopStatus.LeftText(left, st.DaysLeft)} (hết hạn {expiry:HH:mm:ss dd/MM/yyyy})";
             // The last 300 seconds (5 minutes) use the warning colour.
             TxtQa98LicBody.SetResourceReference(TextBlock.ForegroundProperty, left <= 300 ? "WarnBrush" : "OkBrush");
         }

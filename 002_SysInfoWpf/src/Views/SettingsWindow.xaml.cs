@@ -497,7 +497,7 @@ namespace SysInfoWpf.Views
             string path = Path.Combine(dir, SettingsFileFormat.SuggestedFileName(DateTime.Now));
             var err = SettingsFileApp.Service.Save(path);
             // Save returns null on success, otherwise a Vietnamese and English message pair.
-            if (err != null) PfStatus(err.Value.vi, err.Value.en);
+            if (err != null) PfStatus(err.Value.Vi, err.Value.En);
             else PfStatus("Đã lưu hồ sơ cài đặt: " + path, "Settings profile saved: " + path);
         }
 
@@ -644,7 +644,7 @@ namespace SysInfoWpf.Views
             // An error pair means auto-save was not turned on. PaintProfile then sets the switch
             // from AutoSaveOn.
             var err = svc.EnableAutoSave(dlg.FileName);
-            if (err != null) PfStatus("Chưa bật tự lưu: " + err.Value.vi, "Auto-save not turned on: " + err.Value.en);
+            if (err != null) PfStatus("Chưa bật tự lưu: " + err.Value.Vi, "Auto-save not turned on: " + err.Value.En);
             else PfStatus("Đã bật tự lưu vào " + dlg.FileName, "Auto-save turned on: " + dlg.FileName);
             PaintProfile();
         }

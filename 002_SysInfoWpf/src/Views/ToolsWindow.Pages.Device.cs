@@ -12,7 +12,7 @@ public sealed partial class ToolsWindow
         p.Children.Add(Note(L("Kiểm tra nhanh bàn phím, màn hình, loa, micro, camera của máy.",
                               "Quick checks of the keyboard, screen, speakers, microphone and camera.")));
         var row = Section(p, L("Test thiết bị", "Device tests"));
-        Opener(row, "BtnKeyboardTest", L("⌨ Test bàn phím", "⌨ Keyboard test"), () => new KeyboardTestWindow { Owner = this }.Show());
+        AddKeyboardButton(row);
         Opener(row, "BtnScreenTest", L("🖥 Test màn hình", "🖥 Screen test"), () => new DisplayTestWindow(0) { Owner = this }.ShowDialog());
         Opener(row, "BtnSoundTest", L("🔊 Loa & micro", "🔊 Speakers & microphone"), () => ShellLaunch.Open("ms-settings:sound"));
         Opener(row, "BtnCameraTest", L("📷 Camera", "📷 Camera"), () => ShellLaunch.Open("microsoft.windows.camera:"));
@@ -20,6 +20,6 @@ public sealed partial class ToolsWindow
         var more = Section(p, L("Kiểm tra chuyên sâu", "In-depth checks"),
             L("Danh sách kiểm tra đầy đủ cho kỹ thuật viên, và phòng thử RAM.", "The technician's full checklist, and the RAM lab."));
         AddFullCheckButton(more);
-        Opener(more, "BtnRamLab", L("🧪 Phòng thử RAM", "🧪 RAM lab"), () => RamLabWindow.ShowFor(this));
+        AddRamLabButton(more);
     }
 }

@@ -300,7 +300,7 @@ public sealed partial class ToolsWindow : Window
             case "Bloatware": BuildBloatwarePage(p); break;
             case "Firewall": BuildFirewallPage(p); break;
             case "Saver": BuildSaverPage(p); break;
-            case "Lunar": BuildLunarPage(p); break;
+            case "Lunar": BuildLunarPage(p); AddLunarCalendar(p); break;
             case "Tray":
             case "Tweaks":
                 FrameworkElement? panel = null;
@@ -339,6 +339,18 @@ public sealed partial class ToolsWindow : Window
     partial void BuildPrinterPage(StackPanel p);
     partial void BuildDefenderPage(StackPanel p);
     partial void AddFullCheckButton(WrapPanel row);
+    partial void AddDiskSuiteTab(TabControl tabs);
+    partial void AddNetDiagButtons(WrapPanel row, TextBox log);
+    partial void AddRestorePointButton(WrapPanel row, TextBox log);
+    partial void AddAppRestore(StackPanel p, TextBox log);
+    partial void AddNetMonitorButton(WrapPanel row);
+    partial void AddLunarCalendar(StackPanel p);
+    partial void AddKeyboardButton(WrapPanel row);
+    partial void AddBatterySaverButton(WrapPanel row);
+    partial void AddSaverModes(StackPanel p, TextBox log);
+    partial void AddSymptomButton(WrapPanel row);
+    partial void AddBloatUninstallButton(WrapPanel row);
+    partial void AddRamLabButton(WrapPanel row);
 
     /// <summary>A page made of a header over a panel that fills the rest.</summary>
     private static FrameworkElement Hosted(StackPanel header, FrameworkElement panel)
@@ -387,8 +399,9 @@ public sealed partial class ToolsWindow : Window
         return row;
     }
 
-    /// <summary>The page's result box: every action writes what it did there.</summary>
-    private static TextBox Log(StackPanel page, string? name = null)
+    /// <summary>The page's result box: every action writes what it did there. Added to
+    /// <paramref name="page"/> when one is given (else the caller places it).</summary>
+    private static TextBox Log(StackPanel? page, string? name = null)
     {
         var tb = new TextBox
         {
@@ -399,7 +412,7 @@ public sealed partial class ToolsWindow : Window
         if (!string.IsNullOrEmpty(name)) tb.Name = name;
         tb.SetResourceReference(BackgroundProperty, "HubCardBrush");
         tb.SetResourceReference(ForegroundProperty, "TextBrush");
-        page.Children.Add(tb);
+        page?.Children.Add(tb);
         return tb;
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 namespace SysInfoWpf.Services.AutoUpdate;
 
 using System.Text.Json;

@@ -222,6 +222,67 @@ public sealed partial class PrefsSyncService : IDisposable
     }
 
     /// <summary>
+    /// One sync pass: whoami (once per session), then the first-login offer when this PC's prefs
+    /// belong to no or another account, else a pull; then push the dirty rows. Automatic passes
+    /// respect a backoff or rate-limit hold and a deferred first-login choice; user passes do not.
+    /// </summary>
+    private async Task RunCoreAsync(Trigger why, CancellationToken ct)
+    {
+        _userRun = why is Trigger.Manual or Trigger.SignIn;
+        try
+        {
+            if (!Enabled) { SetState(SyncState.Off); return; }
+            if (SafeSignedOut()) return;
+            if (!_userRun && DateTime.UtcNow < _holdUntilUtc) return;
+            if (!SafeOnline()) { Backoff(SyncState.Waiting); return; }
+            SetState(SyncState.Syncing);
+
+            if (!_whoamiOk)
+            {
+                var who = PrefsSyncWire.ParseWhoami(await PostAsync("whoami", PrefsSyncWire.WhoamiPayload(), ct).ConfigureAwait(false));
+                if (!who.Enabled) { SetState(SyncState.Disabled); return; }
+                if (who.Account.Length == 0) { SetState(SyncState.NotLinked); return; }
+                _account = who.Account;
+                _namespaces = who.Namespaces.Count > 0 ? new HashSet<string>(who.Namespaces, StringComparer.Ordinal) : null;
+                _whoamiOk = true;
+            }
+
+            var snap = _prefs.Snapshot();
+            if (snap.Account != _account)
+            {
+                // A deferred choice waits for the user: only a pass they start offers it again.
+                if (_deferFirstLogin && !_userRun) { SetState(SyncState.Paused); return; }
+                if (!await FirstLoginAsync(why == Trigger.SignIn, ct).ConfigureAwait(false)) { SetState(SyncState.Paused); return; }
+            }
+            else if (why != Trigger.Push)
+            {
+                var pull = PrefsSyncWire.ParsePull(await PostAsync("pull", PrefsSyncWire.PullPayload(snap.ServerRev), ct).ConfigureAwait(false));
+                var changed = _prefs.Mutate(doc => PrefsMerge.ApplyPull(doc, pull));
+                LanguageArrived(changed, why == Trigger.SignIn);
+            }
+
+            await PushAllAsync(ct).ConfigureAwait(false);
+            _fails = 0;
+            _holdUntilUtc = DateTime.MinValue;
+            LastSyncLocal = DateTime.Now;
+            SetState(SyncState.Ok);
+        }
+        catch (PrefsWireException ex) { OnWireError(ex); }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            Diag.Silent("PrefsSync.net", ex);
+            Backoff(SyncState.Waiting);
+        }
+        catch (Exception ex)
+        {
+            Diag.Silent("PrefsSync.run", ex);
+            Backoff(SyncState.Error);
+        }
+        finally { _userRun = false; }
+    }
+
+    /// <summary>
     /// The namespace is the text before the first dot, and a key without a dot checks "". A null
     /// set allows every namespace.
     /// </summary>

@@ -34,7 +34,7 @@ public static class NewPcProfileFile
                 if (kv.Value?.V is null || kv.Key.StartsWith("profiles.", StringComparison.Ordinal)) continue;
                 SettingsKeyRule? r = SettingsGroups.Rule(kv.Key);
                 // Only Prefs-class keys of group "newpc" are kept. Keys with no rule are left out.
-                if (r is not null && r.Class == SettingsClass.Prefs && r.Group == "newpc")
+                if (r is not null && r.Class == SettingClass.A && r.Group == "newpc")
                     keep.Items[kv.Key] = kv.Value.Clone();
             }
         // Seal only an unsealed profile, so an existing Integrity value is kept.

@@ -92,7 +92,7 @@ public static class SettingsFileApp
                     if (!ElevationService.IsElevated || !AutoUpdateService.LoadStore().Settings.ConsentUtc.HasValue) return false;
                     // Registration uses the settings just stored with Enabled set.
                     AutoUpdateStore next = AutoUpdateService.Update(x => x.Settings.Enabled = true);
-                    (bool ok, _) = AutoUpdateService.Register(next.Settings);
+                    (bool ok, _, _) = AutoUpdateService.Register(next.Settings);
                     return ok;
                 }
             default:

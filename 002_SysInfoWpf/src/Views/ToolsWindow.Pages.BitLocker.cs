@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using SysInfoWpf.Services;
+
+namespace SysInfoWpf.Views;
+
+/// <summary>Tools window, page "BitLocker": the drives and their state, turn BitLocker off (decrypt)
+/// on every drive, resume a paused conversion, suspend / resume protection, turn it on, and keep
+/// Windows from encrypting drives by itself (BitLockerService).</summary>
+public sealed partial class ToolsWindow
+{
+    partial void BuildBitLockerPage(StackPanel p)
+    {
+        var log = Log(null);
+        var drives = new ListBox { Name = "LstBitLockerDrives", MinHeight = 80, Margin = new Thickness(0, 0, 0, 10) };
+        drives.SetResourceReference(BackgroundProperty, "HubCardBrush");
+        drives.SetResourceReference(ForegroundProperty, "TextBrush");
+
+        async Task<string?> Refresh()
+        {
+            var vols = await BitLockerService.ScanStatusAsync();
+            drives.Items.Clear();
+            foreach (var v in vols)
+                drives.Items.Add(new ListBoxItem
+                {
+                    Tag = v.Drive,
+                    Content = $"{v.Drive}  {v.Label}  ·  {v.SizeGb:0.#} GB  ·  {BitLockerLogic.StateOf(v)}" + (v.Percent >= 0 ? $"  ·  {v.Percent:0}%" : ""),
+                });
+            return L("Đã đọc ", "Read ") + vols.Count + L(" ổ.", " drives.");
+        }
+        string? Selected() => (drives.SelectedItem as ListBoxItem)?.Tag as string;
+
+        var row = Section(p, L("BitLocker — tắt hết / bật lại mọi ổ", "BitLocker — off / on for every drive"), null, "TxtRepairBitLockerStatus");
+        Act(row, log, "BtnBitLockerScan", L("Quét ổ", "Scan drives"), Refresh, main: true);
+        Act(row, log, "BtnBitLockerOffAll", L("Tắt BitLocker mọi ổ (giải mã)", "Turn BitLocker off on every drive (decrypt)"), async () =>
+        {
+            var vols = (await BitLockerService.ScanStatusAsync()).Where(v => !BitLockerLogic.IsFullyOff(v)).ToList();
+            if (vols.Count == 0) return L("Không ổ nào đang bật BitLocker.", "No drive has BitLocker on.");
+            if (!Ask(L("Tắt BitLocker", "Turn BitLocker off"), L("Giải mã ", "Decrypt ") + string.Join(", ", vols.Select(v => v.Drive)) + L("? Giải mã chạy nền, có thể mất nhiều giờ.", "? Decryption runs in the background and may take hours."))) return null;
+            var sb = new StringBuilder();
+            foreach (var v in vols) sb.Append(v.Drive).Append(": ").Append(OkText(await BitLockerService.DecryptAsync(v.Drive))).Append('\n');
+            await Refresh();
+            return sb.ToString();
+        });
+        Act(row, log, "BtnBitLockerResume", L("Tiếp tục giải mã/mã hóa đang dừng", "Resume a paused conversion"), async () =>
+        {
+            var d = Selected();
+            return d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : d + ": " + OkText(await BitLockerService.ResumeConversionAsync(d));
+        });
+        Act(row, log, "BtnBitLockerSuspend", L("Tạm dừng bảo vệ", "Suspend protection"), async () =>
+        {
+            var d = Selected();
+            return d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : await RunToolAsync("manage-bde.exe", "-protectors -disable " + d);
+        });
+        Act(row, log, "BtnBitLockerProtectOn", L("Bật lại bảo vệ", "Resume protection"), async () =>
+        {
+            var d = Selected();
+            return d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : await RunToolAsync("manage-bde.exe", "-protectors -enable " + d);
+        });
+        Act(row, log, "BtnBitLockerOn", L("Bật BitLocker (mã hóa ổ)", "Turn BitLocker on (encrypt)"), async () =>
+        {
+            var d = Selected();
+            if (d == null) return L("Chọn một ổ trong danh sách.", "Pick a drive in the list.");
+            if (!Ask(L("Bật BitLocker", "Turn BitLocker on"), L("Mã hóa ổ ", "Encrypt drive ") + d + L(". Hãy lưu mã khôi phục 48 số ở nơi an toàn.", ". Keep the 48-digit recovery key somewhere safe."), true)) return null;
+            return await RunToolAsync("manage-bde.exe", "-on " + d + " -RecoveryPassword");
+        });
+        p.Children.Add(drives);
+
+        var blocks = Section(p, L("Chặn Windows tự mã hóa ổ", "Keep Windows from encrypting drives"));
+        foreach (var b in BitLockerService.AllBlocks)
+        {
+            var block = b;
+            var cb = new CheckBox { Content = BitLockerService.BlockLabel(block), Margin = new Thickness(0, 0, 16, 8) };
+            cb.SetResourceReference(ForegroundProperty, "TextBrush");
+            try { cb.IsEnabled = BitLockerService.IsApplicable(block); cb.IsChecked = BitLockerService.IsBlocked(block); }
+            catch (Exception ex) { Diag.Silent("ToolsWindow.BitLockerBlock", ex); }
+            cb.Click += (_, _) =>
+            {
+                try
+                {
+                    var r = BitLockerService.SetBlock(block, cb.IsChecked == true);
+                    Write(log, BitLockerService.BlockLabel(block) + ": " + OkText(r));
+                    cb.IsChecked = BitLockerService.IsBlocked(block);
+                }
+                catch (Exception ex) { Diag.Log("ToolsWindow", "Warn", "bitlocker block: " + Diag.Reason(ex), ex); Write(log, Diag.UserReason(ex)); }
+            };
+            blocks.Children.Add(cb);
+        }
+        p.Children.Add(log);
+    }
+}

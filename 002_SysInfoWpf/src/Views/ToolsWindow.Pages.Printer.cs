@@ -1,0 +1,99 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using SysInfoWpf.Services;
+
+namespace SysInfoWpf.Views;
+
+/// <summary>Tools window, page "Printer": the printers and the spooler, the usual fixes (restart the
+/// spooler, clear stuck jobs, shared-printer errors, ghost ports), printer error codes
+/// (PrinterErrorCatalog), finding printers on the network (PrinterNetScanner) and rediscovering
+/// them (PrinterFixService).</summary>
+public sealed partial class ToolsWindow
+{
+    partial void BuildPrinterPage(StackPanel p)
+    {
+        var log = Log(null, "PnlPrinterResult");
+        var list = new ListBox { MinHeight = 60, Margin = new Thickness(0, 0, 0, 10) };
+        list.SetResourceReference(BackgroundProperty, "HubCardBrush");
+        list.SetResourceReference(ForegroundProperty, "TextBrush");
+        string? Selected() => (list.SelectedItem as ListBoxItem)?.Tag as string;
+
+        var row = Section(p, L("Sửa máy in", "Printer repair"), L("Chọn một máy in trong danh sách cho các thao tác theo máy.", "Pick a printer in the list for the per-printer actions."));
+        Act(row, log, "BtnPrinterList", L("Đọc máy in", "Read printers"), async () =>
+        {
+            var qs = await PrinterFixService.GetQueuesAsync();
+            list.Items.Clear();
+            foreach (var q in qs)
+                list.Items.Add(new ListBoxItem
+                {
+                    Tag = q.Name,
+                    Content = q.Name + (q.IsDefault ? L("  · mặc định", "  · default") : "") + (q.WorkOffline ? "  · offline" : "") + (q.IsPaused ? L("  · tạm dừng", "  · paused") : "") + (q.IsNetwork ? L("  · mạng", "  · network") : ""),
+                });
+            var sp = await Task.Run(PrinterFixService.GetSpoolerInfo);
+            return qs.Count + L(" máy in  ·  Print Spooler: ", " printers  ·  Print Spooler: ") + (sp.Running ? L("đang chạy", "running") : L("đang dừng", "stopped")) + " (" + sp.StartType + ")";
+        }, main: true);
+        Act(row, log, "BtnPrinterRestartSpooler", L("Khởi động lại Print Spooler", "Restart the Print Spooler"), async () => OkText(await PrinterFixService.RestartSpoolerAsync()));
+        Act(row, log, "BtnPrinterClearSpool", L("Xóa lệnh in bị kẹt", "Clear stuck print jobs"), async () => OkText(await PrinterFixService.ClearSpoolFolderAsync()));
+        Act(row, log, "BtnPrinterTestPage", L("In trang test", "Print a test page"), async () =>
+            Selected() is string n ? OkText(await PrinterFixService.PrintTestPageAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
+        Act(row, log, "BtnPrinterPurge", L("Xóa hàng đợi máy in này", "Clear this printer's queue"), async () =>
+            Selected() is string n ? OkText(await PrinterFixService.PurgeQueueAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
+        Act(row, log, "BtnPrinterOnline", L("Đưa máy in về Online", "Set the printer online"), async () =>
+            Selected() is string n ? OkText(await PrinterFixService.ResumeQueueAsync(n)) + "\n" + OkText(PrinterFixService.TrySetWorkOnline(n)) : L("Chọn một máy in.", "Pick a printer."));
+        Act(row, log, "BtnPrinterDefault", L("Đặt làm mặc định", "Set as default"), async () =>
+            Selected() is string n ? OkText(await PrinterFixService.SetDefaultPrinterAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
+        Act(row, log, "BtnPrinterRemove", L("Gỡ máy in (bản trùng Copy 1…)", "Remove the printer (Copy 1 duplicates…)"), async () =>
+        {
+            if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
+            if (!Ask(L("Gỡ máy in", "Remove printer"), L("Gỡ máy in ", "Remove printer ") + n + "?")) return null;
+            return OkText(await PrinterFixService.RemovePrinterAsync(n));
+        });
+        p.Children.Add(list);
+
+        var lan = Section(p, L("Máy in chia sẻ LAN", "Shared LAN printers"), L("Lỗi 0x0000011b, 0x709, 0x7c khi in qua mạng.", "Errors 0x0000011b, 0x709, 0x7c when printing over the network."));
+        Act(lan, log, "BtnPrinterCsr", L("Xóa bộ nhớ đệm máy chủ in", "Clear the print server cache"), async () =>
+        {
+            var r = await PrinterFixService.ClearCsrCacheAsync();
+            return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
+        });
+        Act(lan, log, "BtnPrinterGhostPorts", L("Gỡ cổng máy in ma", "Remove ghost printer ports"), async () =>
+        {
+            var r = await PrinterFixService.RemoveGhostTcpPortsAsync();
+            return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
+        });
+        Act(lan, log, "BtnPrinterGuest", L("Cho phép truy cập chia sẻ khách", "Allow guest share access"), () => Task.FromResult<string?>(OkText(PrinterFixService.SetGuestShareAccess(true))));
+        Act(lan, log, "BtnPrinterCred", L("Xem tài khoản đã lưu", "Show saved credentials"), async () => await PrinterFixService.ListSavedCredentialsAsync());
+
+        var code = Section(p, L("Sửa theo mã lỗi", "Fix by error code"));
+        var box = new TextBox { Name = "TxtPrinterErrorCode", MinWidth = 160, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4) };
+        code.Children.Add(box);
+        Act(code, log, "BtnPrinterErrorFind", L("Tra mã lỗi", "Look up"), () =>
+        {
+            var e = PrinterErrorCatalog.Find(box.Text.Trim());
+            return Task.FromResult<string?>(e == null ? L("Không có mã lỗi này trong danh mục.", "This code is not in the catalogue.")
+                : e.Code + ": " + e.Short + "\n   " + e.Cause + "\n   " + L("Sửa ở: ", "Fix on: ") + e.Where + "\n   " + string.Join(", ", e.Steps ?? Array.Empty<PrinterErrorCatalog.FixStep>()) + "\n   " + e.After);
+        });
+
+        var scan = Section(p, L("Tự tìm & cài máy in trong mạng", "Find & install network printers"), null, "PnlNetPrinterScan");
+        Act(scan, log, "BtnPrinterNetScan", L("Quét máy in trong mạng", "Scan the network for printers"), async () =>
+        {
+            var found = await PrinterNetScanner.ScanAsync(null, null, CancellationToken.None);
+            if (found.Count == 0) return L("Không thấy máy in nào trong mạng.", "No printer found on the network.");
+            var sb = new StringBuilder(found.Count + L(" máy in:", " printers:"));
+            foreach (var f in found) sb.Append("\n   ").Append(f.Ip).Append("  ").Append(f.Manufacturer).Append(' ').Append(f.Model);
+            return sb.ToString();
+        });
+        Act(scan, log, "BtnPrinterRediscover", L("Dò lại máy in", "Rediscover printers"), async () =>
+        {
+            var r = await PrinterFixService.RediscoverPrintersAsync();
+            return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
+        });
+        Opener(scan, "BtnPrinterSettings", L("Máy in của Windows", "Windows printers"), () => ShellLaunch.Open("ms-settings:printers"));
+        p.Children.Add(log);
+    }
+}
