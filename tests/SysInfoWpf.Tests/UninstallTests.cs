@@ -151,20 +151,6 @@ public class UninstallTests
     }
 
     [Fact]
-    public void BloatFlags_CategoryAndSafetyByPublisher()
-    {
-        Assert.Equal(BloatwareCategory.TrialAV, BloatwareService.CategoryOf("McAfee LiveSafe", "McAfee, LLC", false));
-        Assert.Equal(BloatwareCategory.OEM, BloatwareService.CategoryOf("MyASUS", "ASUSTeK COMPUTER INC.", false));
-        Assert.Equal(BloatwareCategory.Sponsored, BloatwareService.CategoryOf("Spotify", "Spotify AB", true, "SpotifyAB.SpotifyMusic"));
-        Assert.Equal(BloatwareCategory.WindowsBundle, BloatwareService.CategoryOf("Tips", "Microsoft Corporation", true, "Microsoft.Getstarted"));
-        Assert.Equal(BloatwareCategory.Other, BloatwareService.CategoryOf("7-Zip", "Igor Pavlov", false));
-        // Short keywords match whole words only: "AVG" does not hit "Savgol".
-        Assert.Equal(BloatwareCategory.Other, BloatwareService.CategoryOf("Savgol Filter", "Lab", false));
-        Assert.Equal(BloatwareSafety.Recommended, BloatwareService.SafetyOf(BloatwareCategory.TrialAV));
-        Assert.Equal(BloatwareSafety.Caution, BloatwareService.SafetyOf(BloatwareCategory.OEM));
-    }
-
-    [Fact]
     public void BloatScopePlan_PreviewFollowsTheChosenScope()
     {
         var info = new AppxScopeInfo

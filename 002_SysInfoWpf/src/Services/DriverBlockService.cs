@@ -134,7 +134,7 @@ public static class DriverBlockService
     /// <summary>Runs gpupdate /target:computer /force; true when it exits with 0.</summary>
     public static async Task<bool> RefreshGpUpdateAsync()
     {
-        var r = await Task.Run(() => new SymptomRepairService.RealProcRunner().Run("gpupdate.exe", new[] { "/target:computer", "/force" }, 120_000));
+        var r = await Task.Run(() => new RealProcRunner().Run("gpupdate.exe", new[] { "/target:computer", "/force" }, 120_000));
         return r.Started && r.ExitCode == 0;
     }
 

@@ -10,7 +10,7 @@ namespace SysInfoWpf.Services;
 /// The machine side of <see cref="TweakLogic"/>: the real registry / service / Windows-feature access
 /// (<see cref="RealReg"/>) and the backup store (tweaks_backup.json) that Undo restores from.
 /// </summary>
-public static class TweakService
+public static partial class TweakService
 {
     public static string StorePath => Path.Combine(AppPaths.Local, "tweaks_backup.json");
 

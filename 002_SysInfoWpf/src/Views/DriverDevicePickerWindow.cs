@@ -49,7 +49,7 @@ public sealed class DriverDevicePickerWindow : Window
     /// text that the semantic ranking works on.
     /// </summary>
     private readonly AiListAssist<Row> _ai = new("driver.devices", r => r.Device.HardwareId + "|" + r.Device.Name,
-        r => AiSearch.SemanticRank.Text(r.Device.Name, r.Device.Manufacturer, r.Device.DeviceClassDisplay));
+        r => Services.AiSearch.SemanticRank.Text(r.Device.Name, r.Device.Manufacturer, r.Device.DeviceClassDisplay));
 
     public DriverDevicePickerWindow(Window owner, List<PnpDeviceItem> devices,
         Func<PnpDeviceItem, Task> blockAsync, Func<PnpDeviceItem, Task> unblockAsync, bool startInDeviceManagerMode = true)

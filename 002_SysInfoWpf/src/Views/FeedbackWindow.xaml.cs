@@ -52,7 +52,7 @@ public partial class FeedbackWindow : Window
     public FeedbackWindow(bool openMine)
     {
         InitializeComponent();
-        Controls.FluentShell.Apply(this, "\uED15", null,
+        SysInfoWpf.Controls.FluentShell.Apply(this, "\uED15", null,
             L("Gửi đề xuất · theo dõi phản hồi · bình chọn cùng cộng đồng", "Send ideas · track replies · vote with the community"),
             true, true, "AccentBrush");
         _openMine = openMine;

@@ -30,18 +30,24 @@ internal sealed partial class InstallHubWindow : Window
         if (q.Length == 0) return res;
         // Cùng đường tìm với Cài phần mềm.
         var queries = Services.AiSearch.MultiIntent.Queries(q);
-        Services.AiSearch.AiScoreSnapshot? ai = null;
+        Services.AiSearch.AiResult? ai = null;
         // A failing semantic search is logged and ignored. Blend is then told that no AI scores
         // exist and ranks without them.
         try { ai = Services.Ai.SemanticSearchService.Instance.ResultAll("hub.catalog", queries, onReady); }
         catch (Exception ex) { Diag.Silent("NewPc.search.ai", ex); }
         // Direct items are never searchable here.
         var haystack = _apps.Where(a => !a.Direct).ToList();
-        var matched = new HashSet<AppItem>(haystack.Where(a => VSearch(a.SearchKey, queries)));
+        // Same text match and rank as the hub's own search, over every query.
+        bool VSearch(AppItem a, IReadOnlyList<string> qs) => qs.Any(x => TextMatch(a, x));
+        int CatOrder(AppItem a) => queries.Count == 0 ? 0 : queries.Min(x => Services.Phien5.HubSearchRank.Rank(x, new[] { a.Name, a.Catalog?.Name, a.Catalog?.NameVi },
+            a.Id + " " + a.Publisher, string.Join(" ", a.CategoryVi, a.CategoryEn, a.Site), a.Package?.DescriptionVi + " · " + a.Package?.DescriptionEn));
+        float ScoreOf(AppItem a) => ai is not null && ai.Scores.TryGetValue(AiKey(a), out var s) ? s : float.NaN;
+        bool LeadOf(AppItem a) => ai is not null && ai.Scores.ContainsKey(AiKey(a));
+        var matched = new HashSet<AppItem>(haystack.Where(a => VSearch(a, queries)));
         foreach (var a in SysInfoWpf.Services.AiSearch.SemanticRank.Blend<AppItem>(haystack,
                      matched.Contains, CatOrder, ScoreOf, LeadOf, ai is not null))
             res.Add(new SysInfoWpf.Services.NewPc.NewPcFound(NewPcKey(a), a.CategoryVi ?? "", a.CategoryEn ?? "",
-                searchHit: !matched.Contains(a)));
+                AiOnly: !matched.Contains(a)));
         return res;
     }
 
@@ -78,7 +84,7 @@ internal sealed partial class InstallHubWindow : Window
         if (a?.Icon is not null) return a.Icon;                       // giống CachedIcon(): ảnh hub đã tải sẵn
         var img = SysInfoWpf.Services.AppIconFetcher.Bundled(id ?? "");
         if (img is null && a?.Catalog is not null)
-            img = await SysInfoWpf.Services.AppIconFetcher.FromCatalogCacheAsync(a.Catalog.IconUrl);
+            img = await SysInfoWpf.Services.AppIconFetcher.FromCatalogCacheAsync(a.Catalog.IconUrl, a.Catalog.Revision);
         return img;
     }
 
@@ -186,7 +192,7 @@ internal sealed partial class InstallHubWindow : Window
                     a.State = ItemState.Skipped; UpdateOverall();
                     left.TrySetResult();
                 }
-                else { AbortStop = true; a.Process?.Kill(true); }
+                else if (ReferenceEquals(_running, a)) StopCurrent();
             });
             if (_running is null) RunQueue();
             log?.Report(a.Name);
@@ -213,7 +219,7 @@ internal sealed partial class InstallHubWindow : Window
         // Gói cần khởi động lại (VerifyReboot) không được tính là "đã có sẵn".
         if (a.State == ItemState.Done && a.ResultOk && !a.VerifyReboot && Phien5.HubWorkLogic.AlreadyPresentExit(a.ExitCode))
             return BiResult(SysInfoWpf.Services.NewPc.NewPcState.Present, msg);
-        if (a.State == ItemState.Done && a.ResultOk) return BiResult(a.VerifyReboot ? SysInfoWpf.Services.NewPc.NewPcState.NeedsReboot : SysInfoWpf.Services.NewPc.NewPcState.Installed, msg);
+        if (a.State == ItemState.Done && a.ResultOk) return BiResult(a.VerifyReboot ? SysInfoWpf.Services.NewPc.NewPcState.NeedsReboot : SysInfoWpf.Services.NewPc.NewPcState.Success, msg);
         // A cancel exit code becomes NeedsAction, not Failed, so the user can retry.
         if (a.State == ItemState.Failed && Phien5.HubListLogic.IsCancelExit(a.ExitCode))
             return new(SysInfoWpf.Services.NewPc.NewPcState.NeedsAction, "Đã hủy hộp thoại quyền quản trị (UAC) hoặc trình cài.", "The administrator prompt (UAC) or the installer was cancelled.");
@@ -228,8 +234,8 @@ internal sealed partial class InstallHubWindow : Window
         var en = SysInfoWpf.Services.LanguageManager.IsEnglish;
         // The message arrives in the current UI language. Only the other language is produced by
         // translation.
-        var vi = en ? SysInfoWpf.Services.LanguageManager.Translate(msg, fromEnglish: false) : msg;
-        var eng = en ? msg : SysInfoWpf.Services.LanguageManager.Translate(msg, fromEnglish: true);
+        var vi = en ? SysInfoWpf.Services.LanguageManager.Translate(msg, toEnglish: false) : msg;
+        var eng = en ? msg : SysInfoWpf.Services.LanguageManager.Translate(msg, toEnglish: true);
         return new(s, vi, eng);
     }
 
@@ -455,7 +461,7 @@ internal sealed partial class InstallHubWindow : Window
                 _catalogModel?.Categories.FirstOrDefault(c => c.Slug == a.CategoryKey),
                 a.Catalog?.Interactive == true),
             PinOf(a),
-            ownedPin: !PinIsExternal(a));
+            pinOwnedByEvvovo: !PinIsExternal(a));
     }
 
     private static string PolicyName(Services.AutoUpdate.AppPolicy p) => p switch

@@ -359,12 +359,18 @@ internal sealed partial class InstallHubWindow : Window
         bool app = _navKey.Length == 0;   // trang tổng (chưa chọn mục nào)
         var extRes = app ? ExtAiResult(q) : null;
         var pool = software.Concat(app ? ExtCandidates(q, extRes) : new List<AppItem>()).ToList();
+        // Extensions are matched, ranked and scored on their own index; other items on the app
+        // fields and the "hub.catalog" index.
+        var scope = new SearchScope { owner = this, q = q, ai = ai, extRes = extRes };
+        AiSearch.AiResult? ResOf(AppItem a) => a.Ext != null ? extRes : ai;
+        string KeyOf(AppItem a) => a.Ext != null ? a.Ext.Id : AiKey(a);
+        bool IsAiOnlyResult(AppItem a) => !scope.Matches(a) && ResOf(a) is { } k && k.Scores.ContainsKey(KeyOf(a));
         // Các kết quả CHỈ do AI đưa vào: đánh dấu để được xếp hạng.
         _aiOnly = new HashSet<AppItem>(pool.Where(IsAiOnlyResult));
         var blended = AiSearch.SemanticRank.Blend(pool,
-            a => HubSearchLogic.Matches(q, a.Name, a.Id, Folder(a), Pub(a), _featBlob, ExtSearchBlob(a)),
-            a => AiResult(a.SearchText()) is { } k ? AiSearch.SemanticRank.AiOrder(k.Hits, a.Id) : int.MaxValue,
-            a => AiResult(a.SearchText()) is { } k2 && k2.Scores.TryGetValue(a.Id, out var s) ? s : float.NaN,
+            scope.Matches,
+            scope.Rank,
+            a => ResOf(a) is { } k2 && k2.Scores.TryGetValue(KeyOf(a), out var s) ? s : float.NaN,
             a => _aiOnly.Contains(a), ai != null || extRes != null);
         if (app)
         {

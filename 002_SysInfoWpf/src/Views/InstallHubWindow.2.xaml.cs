@@ -316,7 +316,7 @@ internal sealed partial class InstallHubWindow : Window
         {
             // Sources are tried in order: catalog URL, the installed program, the bundled set,
             // then the web if the app has a site. Any exception yields null.
-            if (a.Catalog?.IconUrl.Length > 0) img = await AppIconFetcher.FromCatalogAsync(a.Catalog.IconUrl);
+            if (a.Catalog?.IconUrl.Length > 0) img = await AppIconFetcher.FromCatalogAsync(a.Catalog.IconUrl, a.Catalog.Revision);
             if (img == null && a.IsInstalled)
             {
                 var name = a.InstalledName.Length > 0 ? a.InstalledName : a.Name;

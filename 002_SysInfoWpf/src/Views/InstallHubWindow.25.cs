@@ -25,6 +25,17 @@ internal sealed partial class InstallHubWindow : Window
 {
     private sealed partial class wo
     {
+        // The captured state of BuildUnReview (InstallHubWindow.22.cs) that these handlers share.
+        public InstallHubWindow kts;
+        public WrapPanel levels;
+        public UserPrefs? prefs;
+        public CheckBox restore;
+        public List<InstalledApp> need;
+        public List<InstalledApp> apps;
+        public ReviewPage page;
+        public StackPanel body;
+        public StackPanel stops;
+
         internal void RenderLevels()
         {
             levels.Children.Clear();
@@ -470,7 +481,7 @@ internal sealed partial class InstallHubWindow : Window
         }
     }
 
-    private sealed class InstallJob
+    private sealed class InstallProgressJob
     {
         public AppItem app;
         public InstallHubWindow owner;
@@ -497,7 +508,7 @@ internal sealed partial class InstallHubWindow : Window
         public string wid;
         public string locale;
         public CancellationTokenSource cts;
-        public InstallJob job;
+        public InstallProgressJob job;
 
         internal (ProcResult, WingetVerify, AppCenterService.VersionFallback) Run()
         {
@@ -595,7 +606,7 @@ internal sealed partial class InstallHubWindow : Window
         public ExtTarget target;
         public ExtBulkBar bar;
 
-        internal void OnClick(object sender, RoutedEventArgs _)
+        internal void OnClick(object sender, RoutedEventArgs e)
         {
             // Started without awaiting, so the click handler returns at once.
             _ = bar.owner.ExtBulkAsync(inst, target);

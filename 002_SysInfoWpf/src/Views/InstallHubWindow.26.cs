@@ -20,7 +20,7 @@ internal sealed partial class InstallHubWindow : Window
     /// <summary>
     /// Per-app install state; Idle is the zero value, so any defaulted field starts there.
     /// </summary>
-    private enum ItemState { Idle, Queued, Running, Done, Failed }
+    private enum ItemState { Idle, Queued, Running, Done, Failed, Skipped, Selected, Updating, Installing, Uninstalling }
     /// <summary>
     /// Steps of the install flow, in order; Pick is the default.
     /// </summary>

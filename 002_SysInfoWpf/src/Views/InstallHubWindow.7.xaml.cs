@@ -29,6 +29,14 @@ internal sealed partial class InstallHubWindow : Window
 {
     private sealed partial class ExtBulkScope
     {
+        // The state of one bulk run that these helpers share.
+        public List<SysInfoWpf.Services.BrowserExt.ExtBulkItem> unreviewed;
+        public List<SysInfoWpf.Services.BrowserExt.ExtBulkItem> items;
+        public List<SysInfoWpf.Services.BrowserExt.ExtBulkOp> ops;
+        public bool is64;
+        public Dictionary<string, SysInfoWpf.Services.BrowserExt.ExtBulkItem> byKey;
+        public SysInfoWpf.Services.BrowserExt.ExtBulkResult res;
+
         internal bool KeepOp(SysInfoWpf.Services.BrowserExt.ExtBulkOp o)
         {
             // Non-delete ops always pass. A DeleteKey op is dropped when its key is still in

@@ -32,13 +32,13 @@ internal sealed partial class InstallHubWindow
             return;
         }
         // These installs need a catalog that has not expired.
-        var catKeys = ExtCatalog.Select(c => c.Key).ToHashSet(StringComparer.Ordinal);
+        var catKeys = ExtCatalog.Select(c => c.ChromeId).Where(id => id.Length > 0).ToHashSet(StringComparer.Ordinal);
         // Only installs whose item has no web entry, or whose web entry is not in the current
         // catalog, depend on expiry. A missing catalog, or ExpiresAt at or before now, counts as
         // expired.
         if (ops.Any(x => x.Install
-                         && (items.FirstOrDefault(i => i.Key == x.ItemKey)?.Web is not { } w
-                             || !catKeys.Contains(w.Key)))
+                         && (!webOf.TryGetValue(x.ItemKey, out var w)
+                             || !catKeys.Contains(w.Id)))
             && (_catalogModel is null || _catalogModel.ExpiresAt <= ApiSigner.UnixNow()))
         {
             ExtSay(L("Danh mục đã hết hạn — mở lại Cài phần mềm khi có mạng.",
@@ -80,7 +80,8 @@ internal sealed partial class InstallHubWindow
         var is64 = _extSnap!.Is64;
         var n    = ExtBulkLogic.ItemCount(ops);
         _extBusy = true; _extBusyText = L($"Đang xử lý {n} tiện ích…", $"Processing {n} extension(s)…"); PaintExtList();
-        var res = await Task.Run(() => new ExtBulkExecutor().Run(ops, is64, webOf));
+        var res = await Task.Run(() => ExtBulkLogic.Execute(new Win32ExtRegistry(), items, ops, is64,
+            (o, ex) => Diag.Log("InstallHub", "Warn", "browserext bulk " + o.Kind + " " + o.ExtId, ex)));
         _extBusy = false;
         var byKey = items.ToDictionary(i => i.Key, StringComparer.Ordinal);
         var lines = new List<string> { ExtBulkLogic.Summary(res.Installed.Count, res.Removed.Count, res.Failed.Count, en) + "." };
@@ -131,14 +132,14 @@ internal sealed partial class InstallHubWindow
                 _extPicked.Remove(k);
                 // The matching keys are copied with ToList before removal, so the dictionary isn't
                 // changed while it is being enumerated.
-                foreach (var h in _extWebPicked.Where(kv => kv.Value.Key == k).Select(kv => kv.Key).ToList()) _extWebPicked.Remove(h);
+                foreach (var h in _extWebPicked.Where(kv => ExtWebSearchLogic.ToExtension(kv.Value)?.Id == k).Select(kv => kv.Key).ToList()) _extWebPicked.Remove(h);
                 if (k.StartsWith("inst-", StringComparison.Ordinal)) _extInstPicked.Remove(k[5..]);
             }
         }
         ExtSay(string.Join("\n", lines), res.Failed.Count > 0);
         // Only removals the executor reported as done leave the enable box, matched by their exact
         // browser and id.
-        var removedTargets = ops.Where(o => !o.Install && res.Removed.ContainsKey(o.ItemKey))
+        var removedTargets = ops.Where(o => !o.Install && res.Removed.Contains(o.ItemKey))
             .Select(o => (o.Browser, o.ExtId))
             .ToList();
         if (removedTargets.Count > 0) ExtEnableDrop(removedTargets);
@@ -208,12 +209,17 @@ internal sealed partial class InstallHubWindow
     }
 
     // No catalog => empty lists, never null.
-    IReadOnlyList<BrowserExtension> ExtCatalog => _catalogModel?.BrowserExtensions ?? Array.Empty<BrowserExtension>();
-    IReadOnlyList<BrowserExtensionGroup> ExtGroups => _catalogModel?.BrowserExtensionGroups ?? Array.Empty<BrowserExtensionGroup>();
+    IReadOnlyList<BrowserExtension> ExtCatalog => (IReadOnlyList<BrowserExtension>?)_catalogModel?.BrowserExtensions ?? Array.Empty<BrowserExtension>();
+    IReadOnlyList<BrowserExtensionGroup> ExtGroups => (IReadOnlyList<BrowserExtensionGroup>?)_catalogModel?.BrowserExtensionGroups ?? Array.Empty<BrowserExtensionGroup>();
 
     internal IReadOnlyList<BrowserExtension> NewPcBrowserExtensions => ExtCatalog;
     internal BrowserExtSearchConfig NewPcBrowserExtSearch => _catalogModel?.BrowserExtensionSearch
                                                              ?? BrowserExtSearchConfig.Off;
+    /// <summary>The catalog's extension web-search settings (Off without a catalog).</summary>
+    internal BrowserExtSearchConfig ExtWebConfig => NewPcBrowserExtSearch;
+
+    /// <summary>The browsers a web-store install goes to: those of the "Install into" choice.</summary>
+    private List<BrowserKind> ExtWebTargets() => BrowserExtTarget.BrowsersOf(_extTarget).ToList();
 
     internal IReadOnlyList<ExtSearchEntry> BrowserExtSearchEntries()
         => BrowserExtLogic.SearchEntries(ExtCatalog, ExtGroups, LanguageManager.IsEnglish);

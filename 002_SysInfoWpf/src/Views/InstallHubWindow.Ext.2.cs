@@ -1,6 +1,8 @@
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Controls.Wizard;
@@ -72,7 +74,7 @@ internal sealed partial class InstallHubWindow : Window
         // Web hits appear only when the cached store results were fetched for this exact
         // normalized query. Until AllWebSearchAsync finishes for it, the list stays empty.
         if (key is null || key != _allWebQuery) return list;
-        if (ExtWebConfig.Mode == ExtWebMode.Off) return list;
+        if (ExtWebConfig.Mode == ExtSearchMode.Off) return list;
         // Web items carry no status or license. They show only if the status filter accepts "not
         // installed, no update" and the license filter accepts Unknown.
         if (!Services.Phien5.HubWorkLogic.MatchStatus(_status, false, false)

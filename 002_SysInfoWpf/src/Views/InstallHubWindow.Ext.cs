@@ -394,7 +394,7 @@ internal sealed partial class InstallHubWindow
         // A Grid with no RowDefinitions still has one row, and a row span must be at least 1.
         Grid.SetRowSpan(layer, Math.Max(1, page.RowDefinitions.Count));
         // The layer is raised above the page's other children so it covers them.
-        Panel.SetZIndex(layer, 10);
+        System.Windows.Controls.Panel.SetZIndex(layer, 10);
         page.Children.Add(layer);
         // độ rộng theo tỉ lệ trang (kẹp 300–480), chừa ít nhất 48 ở mép trái
         page.SizeChanged += (_, e) => _extDetailPanel.Width =

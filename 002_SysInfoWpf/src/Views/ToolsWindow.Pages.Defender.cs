@@ -32,7 +32,7 @@ public sealed partial class ToolsWindow
         var row = Section(p, L("Windows Defender — ép bật lại", "Windows Defender — force it back on"),
             L("Kiểm tra chính sách, dịch vụ, IFEO, loại trừ... đang tắt Defender, rồi sửa từng bước (có sao lưu để hoàn tác).",
               "Checks the policies, services, IFEO, exclusions... that keep Defender off, then fixes them step by step (backed up for undo)."));
-        Act(row, log, "BtnDefenderCheck", L("Kiểm tra Defender", "Check Defender"), async () =>
+        var check = Act(row, log, "BtnDefenderCheck", L("Kiểm tra Defender", "Check Defender"), async () =>
         {
             snap = await DefenderService.ReadAsync();
             Show(snap);
@@ -58,5 +58,8 @@ public sealed partial class ToolsWindow
         Opener(row, "BtnDefenderSecurity", L("Mở Bảo mật Windows", "Open Windows Security"), () => ShellLaunch.Open("windowsdefender:"));
         p.Children.Add(checks);
         p.Children.Add(log);
+        // A fix that waited for a restart (App opens this page then): check again right away.
+        if (DefenderService.FollowupPending)
+            p.Loaded += (_, _) => { if (snap == null) check.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
     }
 }

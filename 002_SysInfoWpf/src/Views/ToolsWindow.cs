@@ -258,12 +258,16 @@ public sealed partial class ToolsWindow : Window
         string id = ShopFeatureCatalog.ToolsPageFeatureId(page);
         if (!_shopHooked)
         {
+            // A licence change (activated, revoked) re-checks the page shown; the handler goes
+            // with the window.
             _shopHooked = true;
-            svc.Changed += () => Dispatcher.BeginInvoke(() =>
+            Action changed = () => Dispatcher.BeginInvoke(() =>
             {
                 try { if (_page != null && IsLoaded) Navigate(_page, null); }
                 catch (Exception ex) { Diag.Silent("ToolsWindow.ShopChanged", ex); }
             });
+            svc.Changed += changed;
+            Closed += (_, _) => svc.Changed -= changed;
         }
         bool ok;
         string why;
@@ -348,6 +352,7 @@ public sealed partial class ToolsWindow : Window
     partial void AddKeyboardButton(WrapPanel row);
     partial void AddBatterySaverButton(WrapPanel row);
     partial void AddSaverModes(StackPanel p, TextBox log);
+    partial void AddDriverPickerButtons(WrapPanel row);
     partial void AddSymptomButton(WrapPanel row);
     partial void AddBloatUninstallButton(WrapPanel row);
     partial void AddRamLabButton(WrapPanel row);

@@ -23,7 +23,13 @@ public sealed class ExtBulkItem
 }
 
 // ONE operation for one item in one browser.
-public readonly record struct ExtBulkOp(string Key, BrowserKind Browser, string ExtId, ExtBulkOpKind Kind);
+public readonly record struct ExtBulkOp(string Key, BrowserKind Browser, string ExtId, ExtBulkOpKind Kind)
+{
+    /// <summary>The item's key (the window reads it under this name).</summary>
+    public string ItemKey => Key;
+    /// <summary>True for an install (a key write).</summary>
+    public bool Install => Kind == ExtBulkOpKind.WriteKey;
+}
 
 public sealed class ExtBulkResult
 {

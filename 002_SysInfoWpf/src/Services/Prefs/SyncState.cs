@@ -17,4 +17,11 @@ public enum SyncState
     Syncing,
     Ok,
     Paused,
+
+    // Names the profile library (ProfileService.SyncStatus) uses for the failed states: a network
+    // failure is Waiting, a server or storage failure is Error.
+    NetworkError = Waiting,
+    Offline = Waiting,
+    RemoteCorrupt = Error,
+    WriteFailed = Error,
 }

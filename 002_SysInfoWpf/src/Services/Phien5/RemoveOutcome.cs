@@ -1,0 +1,12 @@
+namespace SysInfoWpf.Services.Phien5;
+
+/// <summary>How removing an app from the hub ended, leftovers included (<see cref="HubWorkLogic.AfterLeftovers"/>).</summary>
+internal enum RemoveOutcome
+{
+    Removed,
+    LeftoverStepSkipped,
+    RemovedClean,
+    KeptLeftovers,
+    CleanedLeftovers,
+    LeftoversStuck,
+}

@@ -1,0 +1,137 @@
+using SysInfoWpf.Services;
+using Xunit;
+using static SysInfoWpf.Services.TweakLogic;
+
+namespace SysInfoWpf.Tests;
+
+// Repair area: tweaks (apply → undo), Defender fix plan, driver block lists, startup restore,
+// full check history, help catalog, licence pick, block-restore summary.
+public class RepairTests
+{
+    /// <summary>An in-memory registry for the tweak engine.</summary>
+    private sealed class FakeReg : IReg
+    {
+        public readonly Dictionary<RegRef, (Kind Kind, string Value)> Values = new();
+        public Snapshot? Read(RegRef r) => Values.TryGetValue(r, out var v) ? new Snapshot(true, v.Kind, v.Value) : new Snapshot(false, Kind.String, null);
+        public void Write(RegRef r, Kind k, string v) => Values[r] = (k, v);
+        public void Delete(RegRef r) => Values.Remove(r);
+    }
+
+    [Fact]
+    public void Tweak_ApplyThenUndo_PutsTheOriginalValueBack()
+    {
+        var t = Catalog.Single(x => x.Id == "show_ext");
+        var op = t.Ops.Single();
+        var reg = new FakeReg();
+        reg.Values[op.Ref] = (op.Kind, "1");   // extensions hidden before
+        var store = new Store();
+
+        var applied = TweakPresets.Run(new[] { t }, false, reg, store, false, _ => { });
+        Assert.Equal(Outcome.Applied, applied.Single().outcome);
+        Assert.Equal("0", reg.Values[op.Ref].Value);
+        Assert.True(store.ContainsKey("show_ext"));
+
+        var undone = TweakPresets.Run(new[] { t }, true, reg, store, false, _ => { });
+        Assert.NotEqual(Outcome.Failed, undone.Single().outcome);
+        Assert.Equal("1", reg.Values[op.Ref].Value);
+    }
+
+    [Fact]
+    public void TweakPresets_EveryPresetIdIsInTheCatalog()
+    {
+        var ids = Catalog.Select(t => t.Id).ToHashSet();
+        foreach (var (preset, list) in TweakPresets.Ids)
+            Assert.All(list, id => Assert.True(ids.Contains(id), preset + ": " + id));
+    }
+
+    [Fact]
+    public void Defender_PolicyThatDisablesIt_IsRemovedUnlessTheOrganisationOwnsIt()
+    {
+        var snap = new DefenderSnapshot();
+        snap.PolicyValues![@"Windows Defender\DisableAntiSpyware"] = 1;
+        DefenderLogic.ApplyPsOutput(snap, "AM=True\nRTP=False\nEXP=N/A\nAVP=266240|Other AV|C:\\x.exe");
+
+        Assert.False(snap.Mp!.RealTimeProtectionEnabled);
+        Assert.Empty(snap.ExclusionPaths);
+        Assert.Single(snap.AvProducts);
+        var plan = DefenderLogic.BuildPlan(snap);
+        var ops = DefenderLogic.BuildRegOps(snap, plan.Steps);
+        Assert.Contains(ops, o => o.Delete && o.Value == "DisableAntiSpyware" && o.Key == DefenderLogic.PolicyRoot + @"\Windows Defender");
+
+        snap.DomainJoined = true;
+        Assert.DoesNotContain(DefenderLogic.BuildRegOps(snap, new[] { DefenderLogic.StepKind.RemovePolicies }), o => o.Why.StartsWith("policy:"));
+    }
+
+    [Fact]
+    public void DriverBlock_UnblockAllKeepsIdsEvvovoDidNotAdd()
+    {
+        var (pass, owned, mark) = DriverBlockVerify.PlanAdd(new[] { "PCI\\FOREIGN" }, Array.Empty<string>(), new[] { "PCI\\GPU", "pci\\foreign" });
+        Assert.Equal(new[] { "PCI\\FOREIGN", "PCI\\GPU" }, pass);
+        Assert.Equal(new[] { "PCI\\GPU" }, mark);
+        Assert.Equal(new[] { "PCI\\FOREIGN" }, DriverBlockVerify.SurvivorsAfterUnblock(pass, owned.Contains));
+    }
+
+    [Fact]
+    public void StartupRestore_DecidesByWhatIsThereNow()
+    {
+        Assert.Equal(StartupRestoreLogic.RestoreDecision.Absent, StartupRestoreLogic.DecideRestore(null, "\"C:\\a.exe\""));
+        Assert.Equal(StartupRestoreLogic.RestoreDecision.Same, StartupRestoreLogic.DecideRestore("\"C:\\a.exe\"", "\"C:\\a.exe\""));
+        Assert.Equal(StartupRestoreLogic.RestoreDecision.Conflict, StartupRestoreLogic.DecideRestore("\"C:\\other.exe\"", "\"C:\\a.exe\""));
+        Assert.True(StartupRestoreLogic.IsDisabledData(new byte[] { 3, 0 }));
+        Assert.False(StartupRestoreLogic.IsDisabledData(new byte[] { 2, 0 }));
+    }
+
+    [Fact]
+    public void FullCheck_SessionIsSavedListedAndDeleted()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "fullcheck-" + Guid.NewGuid().ToString("N"));
+        var saved = FullCheckStore.Root;
+        FullCheckStore.Root = root;
+        try
+        {
+            var s = FullCheckService.CreateSession();
+            Assert.NotEmpty(s.Steps);
+            s.Steps[0].Verdict = CheckVerdict.Failed;
+            s.Steps[1].Verdict = CheckVerdict.Passed;
+            Assert.NotEqual("", FullCheckService.RecommendationFor(s.Steps[0].Id));
+            FullCheckStore.Save(s);
+            File.WriteAllText(Path.Combine(root, "broken.json"), "{not json");
+
+            var back = Assert.Single(FullCheckStore.Recent(10));
+            Assert.Equal(s.Id, back.Id);
+            Assert.Equal((2, 1, 1), (back.Finished, back.Passed, back.Failed));
+
+            FullCheckStore.Delete(s.Id);
+            Assert.Empty(FullCheckStore.Recent(10));
+            Assert.Throws<ArgumentException>(() => FullCheckStore.Delete("..\\x"));
+        }
+        finally
+        {
+            FullCheckStore.Root = saved;
+            try { Directory.Delete(root, true); } catch (IOException) { }
+        }
+    }
+
+    [Fact]
+    public void HelpCatalog_ToolsEntriesAreRegistered()
+    {
+        Assert.NotNull(HelpCatalog.Get("tools.web"));
+        Assert.Empty(HelpCatalog.DuplicateKeys);
+        Assert.Null(HelpCatalog.Judge("no.such.key", "1"));
+    }
+
+    [Fact]
+    public void RepairParsers_PicksTheLicensedProduct()
+    {
+        Assert.Equal(2, RepairParsers.PickLicenseIndex(new List<uint> { 0, 5, 1 }));
+        Assert.Equal(1, RepairParsers.PickLicenseIndex(new List<uint> { 0, 5 }));
+        Assert.Equal(-1, RepairParsers.PickLicenseIndex(new List<uint>()));
+    }
+
+    [Fact]
+    public void BlockRestore_SummaryCountsFailures()
+    {
+        Assert.Contains("2", BlockRestoreService.BuildSummary(2, true));
+        Assert.DoesNotContain("could not", BlockRestoreService.BuildSummary(0, true));
+    }
+}
