@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using SysInfoWpf.Services.Licensing;
+using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.History;
 using SysInfoWpf.Services.SoftwareCenter.Install;
@@ -150,5 +151,48 @@ public class InstallHubTests
         Assert.True(InstallHistoryLogic.FixedLater(failed, jobs.Append(J("vlc", JobState.Installed, 2)).ToList()));
         Assert.Equal("", InstallHistoryLogic.KnownVersion("< 1.2"));
         Assert.Equal("0x8A150014", InstallHistoryLogic.CodeText("-1978335212"));
+    }
+    // Side menu: the saved chip reopens only while it still has something to show; otherwise the
+    // popular apps, otherwise "All". Sub-pages keep the folded apps branch open.
+    [Fact]
+    public void HubNav_StartPageAndAppsBranch()
+    {
+        Assert.Equal("cat:browsers", HubNavLogic.StartKey(false, "cat:browsers", chipLive: true, hasPopular: true));
+        Assert.Equal("*popular", HubNavLogic.StartKey(false, "cat:gone", chipLive: false, hasPopular: true));
+        Assert.Equal("", HubNavLogic.StartKey(true, null, chipLive: false, hasPopular: false));
+        Assert.True(HubNavLogic.AppsOpen(false, "cat:browsers"));
+        Assert.True(HubNavLogic.AppsOpen(false, "*popular"));
+        Assert.False(HubNavLogic.AppsOpen(false, "*history"));
+    }
+
+    // Closing the hub: idle closes at once; while busy the user's choice decides, and anything but
+    // the two buttons keeps the window open. Attention after background work goes apps first.
+    [Fact]
+    public void HubClose_ChoiceAndAttentionPage()
+    {
+        Assert.Equal(CloseAction.CloseNow, HubWorkLogic.Close(false, false, CloseChoice.Cancel));
+        Assert.Equal(CloseAction.Hide, HubWorkLogic.Close(true, false, CloseChoice.RunInBackground));
+        Assert.Equal(CloseAction.StopAndClose, HubWorkLogic.Close(false, true, CloseChoice.StopAllAndClose));
+        Assert.Equal(CloseAction.StayOpen, HubWorkLogic.Close(true, true, CloseChoice.Cancel));
+        Assert.Equal("apps", HubWorkLogic.AttentionPage(true, true, true, true));
+        Assert.Equal("*newpc", HubWorkLogic.AttentionPage(false, false, true, true));
+        Assert.Null(HubWorkLogic.AttentionPage(false, false, false, false));
+    }
+
+    // Finished items: a cancel exit code is "stopped", not a failure; done but not verified stays
+    // Unverified; a removal whose leftovers could not all be deleted is not fully OK.
+    [Fact]
+    public void HubWork_FinalStatesAndRemovalOutcome()
+    {
+        Assert.Equal(JobState.Cancelled, HubWorkLogic.FinalJobState(false, true, false, 1602));
+        Assert.Equal(JobState.Failed, HubWorkLogic.FinalJobState(false, true, false, 1603));
+        Assert.Equal(JobState.Unverified, HubWorkLogic.FinalJobState(true, false, false, 0));
+        Assert.Equal(FlowStatus.Installed, HubWorkLogic.FinalFlowStatus(true, false, true, 0));
+        Assert.Equal(RemoveOutcome.RemovedClean, HubWorkLogic.AfterLeftovers(0, false, 0));
+        Assert.Equal(RemoveOutcome.KeptLeftovers, HubWorkLogic.AfterLeftovers(4, false, 0));
+        Assert.False(HubWorkLogic.RemoveOk(HubWorkLogic.AfterLeftovers(4, true, 1)));
+        Assert.True(HubWorkLogic.RemoveOk(HubWorkLogic.AfterLeftovers(4, true, 0)));
+        Assert.False(HubWorkLogic.TryNextVersion(true, false, true, SoftwareInstallError.UacDeclined, 1223));
+        Assert.True(HubWorkLogic.TryNextVersion(true, false, true, SoftwareInstallError.InstallerFailed, 1603));
     }
 }

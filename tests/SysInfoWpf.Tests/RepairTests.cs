@@ -27,12 +27,12 @@ public class RepairTests
         var store = new Store();
 
         var applied = TweakPresets.Run(new[] { t }, false, reg, store, false, _ => { });
-        Assert.Equal(Outcome.Applied, applied.Single().outcome);
+        Assert.Equal(Outcome.Success, applied.Single().outcome);
         Assert.Equal("0", reg.Values[op.Ref].Value);
         Assert.True(store.ContainsKey("show_ext"));
 
         var undone = TweakPresets.Run(new[] { t }, true, reg, store, false, _ => { });
-        Assert.NotEqual(Outcome.Failed, undone.Single().outcome);
+        Assert.Equal(Outcome.Success, undone.Single().outcome);
         Assert.Equal("1", reg.Values[op.Ref].Value);
     }
 
@@ -49,17 +49,29 @@ public class RepairTests
     {
         var snap = new DefenderSnapshot();
         snap.PolicyValues![@"Windows Defender\DisableAntiSpyware"] = 1;
-        DefenderLogic.ApplyPsOutput(snap, "AM=True\nRTP=False\nEXP=N/A\nAVP=266240|Other AV|C:\\x.exe");
+        DefenderLogic.ApplyPsOutput(snap, "AM=True\nRTP=False\nEXP=N/A");
 
         Assert.False(snap.Mp!.RealTimeProtectionEnabled);
         Assert.Empty(snap.ExclusionPaths);
-        Assert.Single(snap.AvProducts);
         var plan = DefenderLogic.BuildPlan(snap);
+        Assert.Contains(DefenderLogic.StepKind.RemovePolicies, plan.Steps);
         var ops = DefenderLogic.BuildRegOps(snap, plan.Steps);
         Assert.Contains(ops, o => o.Delete && o.Value == "DisableAntiSpyware" && o.Key == DefenderLogic.PolicyRoot + @"\Windows Defender");
 
         snap.DomainJoined = true;
         Assert.DoesNotContain(DefenderLogic.BuildRegOps(snap, new[] { DefenderLogic.StepKind.RemovePolicies }), o => o.Why.StartsWith("policy:"));
+    }
+
+    [Fact]
+    public void Defender_AnotherActiveAntivirus_BlocksTheFix()
+    {
+        var snap = new DefenderSnapshot();
+        // productState 0x41000: bits 12-15 = 1, active.
+        DefenderLogic.ApplyPsOutput(snap, "AM=False\nAVP=266240|Other AV|C:\\other\\av.exe\nAVP=bad|Ignored");
+        Assert.Single(snap.AvProducts);
+        var plan = DefenderLogic.BuildPlan(snap);
+        Assert.True(plan.Blocked);
+        Assert.Empty(plan.Steps);
     }
 
     [Fact]

@@ -152,7 +152,7 @@ public class SettingsTests
     [Fact]
     public void Tray_design_round_trips_through_a_design_file_and_drops_missing_images()
     {
-        var file = Path.Combine(CoreTestEnvironment.Root, "design.qa98tray");
+        var file = Path.Combine(Path.GetTempPath(), "sysinfo-design-" + Environment.ProcessId + ".qa98tray");
         AppSettings.SetTrayIcon(3, new TrayIconSlot { Enabled = true, Kind = TrayIconKind.Gauge, Metric1 = TrayMetric.RamUsage, CustomImage = "gone.png" });
         Assert.True(TrayDesignStore.Export(file, out var err), err);
 

@@ -97,9 +97,11 @@ public static class HoangLich
     private const string Xius = "角亢氐房心尾箕斗牛女虚危室壁奎娄胃昴毕觜参井鬼柳星张翼轸";
 
     /// <summary>建除 index (建=0 … 闭=11) of a date.</summary>
-    public static int ZhiXingIndex(DateTime solar) => ZhiXings.IndexOf(Day(solar).ZhiXing, StringComparison.Ordinal);
+    public static int ZhiXingIndex(DateTime solar) => IndexIn(ZhiXings, Day(solar).ZhiXing);
     /// <summary>二十八宿 index (角=0 … 轸=27) of a date.</summary>
-    public static int XiuIndex(DateTime solar) => Xius.IndexOf(Day(solar).Xiu, StringComparison.Ordinal);
+    public static int XiuIndex(DateTime solar) => IndexIn(Xius, Day(solar).Xiu);
+    // IndexOf("") is 0, so an empty value from the library must count as not found (-1).
+    private static int IndexIn(string names, string? v) => string.IsNullOrEmpty(v) ? -1 : names.IndexOf(v, StringComparison.Ordinal);
 
     /// <summary>True when the day's 值神 is 黄道 (auspicious).</summary>
     public static bool IsHoangDao(DateTime solar) => Day(solar).DayTianShenLuck == "吉";

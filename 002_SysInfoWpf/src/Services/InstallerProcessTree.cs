@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Runtime.InteropServices;
 
@@ -37,6 +38,26 @@ public sealed class InstallerProcessTree : IDisposable
             ? (int)info.ActiveProcesses : 0;
     }
 
+    /// <summary>Ids of the job's processes still running (as text, for the log); empty when unknown.</summary>
+    public IReadOnlyList<string> Alive()
+    {
+        if (_job == IntPtr.Zero) return Array.Empty<string>();
+        const int max = 256;
+        int size = 8 + IntPtr.Size * max;
+        var buf = Marshal.AllocHGlobal(size);
+        try
+        {
+            // JOBOBJECT_BASIC_PROCESS_ID_LIST: two DWORD counts, then ULONG_PTR process ids.
+            if (!QueryInformationJobObject(_job, 3 /* JobObjectBasicProcessIdList */, buf, (uint)size, IntPtr.Zero))
+                return Array.Empty<string>();
+            int n = Math.Min(Marshal.ReadInt32(buf, 4), max);
+            var list = new List<string>(n);
+            for (int i = 0; i < n; i++) list.Add(Marshal.ReadIntPtr(buf, 8 + i * IntPtr.Size).ToInt64().ToString());
+            return list;
+        }
+        finally { Marshal.FreeHGlobal(buf); }
+    }
+
     public void Dispose()
     {
         var h = _job; _job = IntPtr.Zero;
@@ -57,6 +78,8 @@ public sealed class InstallerProcessTree : IDisposable
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool QueryInformationJobObject(IntPtr job, int infoClass,
         ref JOBOBJECT_BASIC_ACCOUNTING_INFORMATION info, uint length, IntPtr returnLength);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool QueryInformationJobObject(IntPtr job, int infoClass, IntPtr info, uint length, IntPtr returnLength);
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr handle);
 }

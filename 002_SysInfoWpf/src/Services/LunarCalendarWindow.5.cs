@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Helpers;
-using SysInfoWpf.Language;
 using SysInfoWpf.Models;
 
 namespace SysInfoWpf.Services;

@@ -3,7 +3,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using QA98.Lang;
 
 namespace SysInfoWpf.Services;
 

@@ -12,6 +12,7 @@ namespace SysInfoWpf.Services
     /// <summary>Hoàng lịch: ngày dương ↔ âm, can chi, giờ hoàng đạo, phong thủy và giờ xuất hành Lý Thuần Phong.</summary>
     public sealed partial class LunarToolsWindow : Window
     {
+#if false // repeat of the constructor in LunarToolsWindow.cs and of TwoPane in LunarToolsWindow.Pages.cs (see repeats.tsv)
         public LunarToolsWindow()
         {
             Owner = Program.CurrentMainWindow;
@@ -239,6 +240,7 @@ namespace SysInfoWpf.Services
             g.Unloaded += (s, e) => NarrowChanged -= layout;
             return g;
         }
+#endif
 
         /// <summary>Combobox âm thanh: mặc định + chuông tích hợp + tệp tải lên + không có + "Tải lên…", kèm nút nghe thử.</summary>
         public FrameworkElement BuildSoundCombo(string selected, HealthSound.Tone def, Action<string> set, string defLabel = null)

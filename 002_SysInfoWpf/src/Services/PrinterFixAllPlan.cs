@@ -459,6 +459,23 @@ public static class PrinterFixAllPlan
         return !RemovableDriverExemptPrefixes.Any(p => name.StartsWith(p, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>A driver installed or updated within this many months is never removed by the fix.</summary>
+    public const int StaleDriverMonths = 6;
+
+    /// <summary>
+    /// True when an unused driver may be removed now: removable (not built-in), ticked in the
+    /// review step, and not fresh: a version that carries a date newer than
+    /// <paramref name="staleMonths"/> months keeps the driver.
+    /// </summary>
+    public static bool ShouldRemoveDriver(string name, string? version, ISet<string> approved, int staleMonths)
+    {
+        if (!IsRemovableDriver(name) || approved == null || !approved.Contains((name ?? "").Trim())) return false;
+        if (DateTime.TryParse(version, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeLocal, out var date))
+            return date <= DateTime.Now.AddMonths(-staleMonths);
+        return true;
+    }
+
     public static List<string> RemovableDrivers(IEnumerable<string> names) =>
         (names ?? Enumerable.Empty<string>()).Where(IsRemovableDriver).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 

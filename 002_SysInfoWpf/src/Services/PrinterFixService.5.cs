@@ -293,7 +293,7 @@ namespace SysInfoWpf.Services
             // 3) Gỡ driver thừa — CHỈ theo danh sách tick ở bước duyệt, và kiểm lại độ mới TẠI LÚC NÀY.
             var unusedAll = await GetUnusedPrinterDriversAsync();
             var unused = unusedAll.Where(d => PrinterFixAllPlan.ShouldRemoveDriver(
-                d.Name, d.DriverVersion, approved, PrinterFixAllPlan.StaleDriverMonths)).ToList();
+                d.Name, d.Version, approved, PrinterFixAllPlan.StaleDriverMonths)).ToList();
             int removed = 0;
             var failedNames = new List<string>();
             foreach (var d in unused)
@@ -313,7 +313,7 @@ namespace SysInfoWpf.Services
                 foreach (var name in failedNames) sb.AppendLine(L("  ✗ Không gỡ được: " + name, "  ✗ Could not remove: " + name));
                 // Quét lại ngay sau khi gỡ để báo phần còn thừa.
                 var remain = (await GetUnusedPrinterDriversAsync()).Count(d =>
-                    PrinterFixAllPlan.ShouldRemoveDriver(d.Name, d.DriverVersion, approved, PrinterFixAllPlan.StaleDriverMonths));
+                    PrinterFixAllPlan.ShouldRemoveDriver(d.Name, d.Version, approved, PrinterFixAllPlan.StaleDriverMonths));
                 if (remain > 0) sb.AppendLine(L($"  • Quét lại: còn {remain} driver không dùng", $"  • Rescan: {remain} unused drivers remain"));
             }
 

@@ -355,7 +355,7 @@ internal sealed partial class InstallHubWindow : Window
         {
             try
             {
-                if (await ImagesService.LoadForNew(iconUrl!) is ImageSource img) im.Source = img;
+                if (await AppIconFetcher.FromCatalogAsync(iconUrl!, 1) is ImageSource img) im.Source = img;
             }
             catch (Exception) { }
         }

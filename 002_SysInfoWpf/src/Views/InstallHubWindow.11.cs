@@ -321,7 +321,7 @@ internal sealed partial class InstallHubWindow : Window
             var url = BrowserExtLogic.ExtensionsPageUrl(b, extId);
             var exe = _extSnap.Exe.TryGetValue(b, out var e) ? e : "";
             // With no page URL, the browser is not launched and the result is reported as Failed.
-            var how = url.Length > 0 ? ExtBrowserOpen.Open(b, exe, url, broom: true) : ExtBrowserOpen.Result.Failed;
+            var how = url.Length > 0 ? ExtBrowserOpen.Open(b, exe, url, newWindow: true) : ExtBrowserOpen.Result.Failed;
             ExtSay(how switch
             {
                 ExtBrowserOpen.Result.BrowserOpenedUrlCopied => L(

@@ -259,7 +259,7 @@ internal sealed partial class InstallHubWindow : Window
         _ = LoadExtHeroIcon();
         async System.Threading.Tasks.Task LoadExtHeroIcon()
         {
-            var src = await ExtIconSourceAsync(s.IconUrl, s.IconLocalPath);
+            var src = s.IconSource is { } load ? await load() : null;
             // Runs on the UI thread after the await. It keeps the tinted default when nothing
             // loaded, and it never overwrites a source that something else already set on the
             // image.
@@ -282,7 +282,7 @@ internal sealed partial class InstallHubWindow : Window
             AutomationProperties.SetName(cb, L("Chọn " + s.Name, "Select " + s.Name));
             // Click fires only on user action, unlike Checked, so setting IsChecked in code does
             // not trigger a refresh.
-            cb.Click += (_, __) => Refresh();
+            cb.Click += (_, __) => s.OnPick?.Invoke(cb.IsChecked == true);
             check = new Border
             {
                 Child = cb, CornerRadius = new CornerRadius(6), Padding = new Thickness(5, 4, 1, 4),

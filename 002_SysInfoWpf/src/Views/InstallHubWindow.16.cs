@@ -238,9 +238,9 @@ internal sealed partial class InstallHubWindow : Window
             // Download failures are appended only in the install phase. During downloading they
             // are already passed into the phase text.
             string fail2 = dlFail > 0 ? L($" · {dlFail} tải lỗi (xem thẻ đỏ)", $" · {dlFail} download failed (see red card)") : "";
-            if (plan.Phase == DownloadFirstPlan.PlanStep.Download)
+            if (plan.Phase == FlowPhase.Downloading)
             {
-                var (viet, eng) = DownloadFirstPlan.DownloadPhaseText(plan.DownloadDone, plan.DownloadTotal, dlFail, plan.Items.Count, waitingToSynthesize: true);
+                var (viet, eng) = DownloadFirstPlan.DownloadPhaseText(plan.DownloadDone, plan.DownloadTotal, dlFail, plan.Items.Count, cardHint: true);
                 // Download progress counts finished files, for example 3 of 8 → 37.5.
                 return (L("Đang tải", "Downloading"), L(viet, eng),
                         plan.DownloadDone * 100.0 / Math.Max(1, plan.DownloadTotal));

@@ -150,7 +150,7 @@ internal sealed partial class InstallHubWindow : Window
         };
         detail.SetResourceReference(TextBlock.ForegroundProperty, "HubSubTextBrush");
         ((TextBlock)rs.Children[0]).Text = a.Name;
-        FillTermsFor(a, rs, updNotes, () => RenderStates(), allowNote: false);
+        FillTermsFor(a, rs, updNotes, () => RenderStates(), storeNotice: false);
         rs.Children.Insert(1, detail);
         var remove = new Button { Content = "×", FontSize = 16, Width = 30, Height = 30, Padding = new Thickness(0, -2, 0, 0), VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(8, 0, 0, 0) };
         remove.SetResourceReference(FrameworkElement.StyleProperty, "HubBtnSoft");

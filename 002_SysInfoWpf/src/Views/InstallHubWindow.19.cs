@@ -468,7 +468,7 @@ internal sealed partial class InstallHubWindow
         // Shortcuts are made only for a fresh, successful install. Updates, reinstalls and
         // failures keep the Desktop as it was.
         if (before == null || a.State != ItemState.Done || !a.ResultOk
-            || a.Action != InstallAction.Install || a.Reinstall) return;
+            || a.Action != WingetAction.Install || a.Reinstall) return;
         var name = a.Name;
         var alt = a.Catalog?.Name ?? "";
         try

@@ -307,7 +307,7 @@ internal sealed partial class InstallHubWindow : Window
         b.BorderThickness = new Thickness(1);
     }
 
-    internal static ImageSource DefaultAppIcon => Controls.Icons.Get("apps");
+    internal static ImageSource DefaultAppIcon => SysInfoWpf.Controls.Icons.Get("apps");
 
     private static async Task<ImageSource> FetchIcon(AppItem a)
     {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -133,12 +134,12 @@ internal sealed partial class InstallHubWindow
         if (Dispatcher.HasShutdownStarted) return;
         Dispatcher.Invoke(() => {
             _unLoadingNow = false;
-            if (res.Item2 != null) { _unApps.Clear(); if (_unWiz != null) _unWiz.Cards.ShowEmpty(false); UiDialog.Error(this, L("Gỡ cài đặt", "Uninstall"),
-                    L("Không đọc được danh sách: ", "Couldn't read the list: ") + res.Item2!.Message); PaintUnInfo(); return; }
+            if (res.Item2 != null) { _unApps.Clear(); if (_unWiz != null) _unWiz.Cards.ShowEmpty(false, ""); AppDialog.Show(this,
+                    L("Không đọc được danh sách: ", "Couldn't read the list: ") + res.Item2!.Message, L("Gỡ cài đặt", "Uninstall"), MessageBoxButton.OK, MessageBoxImage.Error); PaintUnInfo(); return; }
             var (apps, prefetch) = res.Item1;
             // Items are rebuilt only after the new app list and prefetch index are in place,
             // because sorting and row subtitles read both.
-            _unApps.ReplaceAll(apps); _unPrefetch = prefetch; SetUnItems(); PaintUnInfo();
+            _unApps.Clear(); _unApps.AddRange(apps); _unPrefetch = prefetch; SetUnItems(); PaintUnInfo();
         });
     }
     /// <summary>Dựng lại danh sách 1 lần/lần tải (mục chọn không đổi qua lọc — §a.2). Icon tải nền.</summary>

@@ -19,6 +19,7 @@ using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;
 using SysInfoWpf.Services.Wizard;
+using UninstallEntry = SysInfoWpf.Services.UninstallEntry;
 
 namespace SysInfoWpf.Views
 {

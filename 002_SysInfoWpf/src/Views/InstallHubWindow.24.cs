@@ -528,7 +528,7 @@ namespace SysInfoWpf.Views
             public bool Unreviewed;
             public bool Zip;
             public readonly List<(string Label, Action A)> Remove = new();
-            public (string Mặc, string KhácMặc, Action Click, bool OpenIsDefault)? Install;
+            public (string Label, string Verb, Action Run, bool Primary)? Install;
             public Action Detail;
             public string HeroUrl = "";
             public Func<Task<ImageSource>> IconSource;

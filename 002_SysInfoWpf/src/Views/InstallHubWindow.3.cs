@@ -498,7 +498,7 @@ internal sealed partial class InstallHubWindow : Window
             };
             _btnRetryLoad.SetResourceReference(StyleProperty, "PrimaryButton");
             // The _loading check stops a second load from starting while one is still running.
-            _btnRetryLoad.Click += async (_, _) => { if (!_loading) await StartSafeAsync(reload: true); };
+            _btnRetryLoad.Click += async (_, _) => { if (!_loading) await StartSafeAsync(force: true); };
             emptyBtns.Children.Add(_btnRetryLoad);
             _btnClearSearch = _grid.ClearSearch;
             _grid.ClearSearchRequested += () => { _query.Text = ""; _query.Focus(); };
@@ -608,7 +608,7 @@ internal sealed partial class InstallHubWindow : Window
             InitCatalogSync(top);
 
             var root = new Grid();
-            root.SetResourceReference(Panel.BackgroundProperty, "HubCanvasBrush");
+            root.SetResourceReference(System.Windows.Controls.Panel.BackgroundProperty, "HubCanvasBrush");
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // step bar
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // nội dung
@@ -664,7 +664,7 @@ internal sealed partial class InstallHubWindow : Window
             };
             // The order of the timing marks is ctor, loaded, rendered. Loading starts only after
             // the window is loaded, so the visual tree exists before any result is painted.
-            Loaded += async (_, _) => { _startTiming.Mark("loaded"); WatchHwFacts(); await StartSafeAsync(reload: false); };
+            Loaded += async (_, _) => { _startTiming.Mark("loaded"); WatchHwFacts(); await StartSafeAsync(force: false); };
             ContentRendered += (_, _) => _startTiming.Mark("rendered");  // nội dung đã thể hiện trên màn hình
             // The ctor mark comes last, so it covers the whole layout build above.
             _startTiming.Mark("ctor");

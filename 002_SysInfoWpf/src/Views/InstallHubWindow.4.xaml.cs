@@ -297,10 +297,10 @@ internal sealed partial class InstallHubWindow : Window
         {
             var procs = RunningProcessNames();
             var input = new PreCheckInput(
-                pick.Select(a => new PreCheckItem(a.Name, KindOf(a), AutomationScopeService.RequiresAdmin(a.Package), false)).ToList(),
+                pick.Select(new PreCheckScope { procs = procs }.ToPreCheckItem).ToList(),
                 FreeBytesAt(SoftwareCenterService.WorkRoot),
                 ElevationService.IsElevated,
-                PendingRebootReader.Read(), procs);
+                WindowsInstallEnvironment.RebootPendingNow(), procs);
             issues = InstallPreCheck.Run(input);
             // Máy đang chờ khởi động lại và đợt có gói MSI: ghi nhận lại.
             _rebootPendingMsi = input.PendingReboot

@@ -42,8 +42,8 @@ internal sealed partial class InstallHubWindow : Window {
                 // A winget row with an empty version still counts as installed and is shown as
                 // "?".
                 var installedVer = inst != null ? (inst.Version.Length > 0 ? inst.Version : "?")
-                    : HubRound4Logic.InstalledVersion(decision, reason, regVer.Registry);
-                var installedName = inst?.Name ?? regVer.Name ?? a.Name;
+                    : HubRound4Logic.InstalledVersion(decision, reason, regVer.DisplayVersion);
+                var installedName = inst?.Name ?? regVer.DisplayName ?? a.Name;
                 // The update table wins over the installed row. An empty string means there is no
                 // update.
                 var available = upd?.Available ?? inst?.Available ?? "";

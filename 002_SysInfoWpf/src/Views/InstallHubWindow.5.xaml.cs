@@ -218,7 +218,7 @@ internal sealed partial class InstallHubWindow
         else if (a.State == ItemState.Queued)
             end.Children.Add(FlatButton(L("Bỏ", "Remove"), L("Bỏ mục này khỏi hàng đợi", "Remove this item from the queue"),
                 L("Bỏ " + a.Name + " khỏi hàng đợi", "Remove " + a.Name + " from the queue"), accent: true,
-                () => RemoveFromQueue(a)));
+                () => Dequeue(a)));
         else if (a.State == ItemState.Done && a.ResultOk)
         {
             if (a.HwSkip)

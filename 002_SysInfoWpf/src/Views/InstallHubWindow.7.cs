@@ -309,8 +309,8 @@ internal sealed partial class InstallHubWindow : Window
             : a.HasUpdate ? L("Chọn để cập nhật", "Select to update")
             : a.IsInstalled ? L("Chọn để cài lại", "Select to reinstall")
             : L("Chọn để cài", "Select to install"), canPick, () => ToggleSelect(a));
-        Add(L("Xem chi tiết", "View details"), true, () => ShowDetails(a));
-        if (a.IsInstalled) Add(L("Gỡ sạch…", "Uninstall…"), canPick, () => UninstallOne(a));
+        Add(L("Xem chi tiết", "View details"), true, () => { ShowDetail(a); SetDockOpen(true); });
+        if (a.IsInstalled) Add(L("Gỡ sạch…", "Uninstall…"), canPick, () => { foreach (var x in AllItems()) x.Selected = false; a.Selected = true; RenderStates(); ConfirmRemove(); });
         AddPolicyMenu(menu, a);
         menu.Items.Add(new Separator());
         Add(L("Mở trang chính thức", "Open official website"), a.Site.Length > 0, () => OpenSite(a));

@@ -682,7 +682,7 @@ internal sealed partial class InstallHubWindow : Window
         {
             parent.owner._batch.Remove(item);
             parent.owner._batchSig = null;
-            parent.owner.PaintProgress(immediate: true);
+            parent.owner.PaintProgress();
         }
     }
 
@@ -779,7 +779,7 @@ internal sealed partial class InstallHubWindow : Window
         {
             awake.Stop();
             // The awake guard is cleared when the window closes.
-            InstallAwakeGuard.Set(present: false);
+            InstallAwakeGuard.Set(on: false);
         }
     }
 
@@ -810,14 +810,14 @@ internal sealed partial class InstallHubWindow : Window
             {
                 // With no registry entry, the app counts as gone once no installed exe can be
                 // found.
-                return AppIconFetcher.FindInstalled(name, a.Catalog?.Name, Pub(a)).exe == null;
+                return AppIconFetcher.FindInstalled(name, a.Catalog?.Name, Pub(a)).DisplayName == null;
             }
             return !UninstallEngine.StillThere(entry);
         }
 
         internal (ProcResult, bool) WingetUninstall()
         {
-            return AppCenterService.Act(WingetAction.Uninstall, a.Id, allScopes: true, advancedArgs: false);
+            return AppCenterService.Act(WingetAction.Uninstall, a.Id, false, false);
         }
 
         internal bool WaitUninstallers()

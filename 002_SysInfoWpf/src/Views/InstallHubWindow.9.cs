@@ -53,7 +53,7 @@ internal sealed partial class InstallHubWindow
             _extGroup = item.Tag as string ?? "";
             PaintExtList();
             // Choosing the store group also starts a web browse load, which is not awaited.
-            if (_extGroup == ExtGroupStore) _ = ExtBrowseLoadAsync();
+            if (_extGroup == ExtGroupStore) _ = ExtBrowseLoadAsync(false);
         };
 
         // Ô tìm nhận ngôn ngữ tự nhiên qua trợ lý cục bộ.
@@ -192,7 +192,7 @@ internal sealed partial class InstallHubWindow
         _extInstall = new Button { Padding = new Thickness(18, 6, 18, 6), MinWidth = 120,
             VerticalAlignment = VerticalAlignment.Center };
         _extInstall.SetResourceReference(StyleProperty, "HubBtnMain");
-        Controls.ActionGlyph.Set(_extInstall, "\uE896");
+        SysInfoWpf.Controls.ActionGlyph.Set(_extInstall, "\uE896");
         _extInstall.Click += (_, _) => _ = ExtInstallAsync();
         DockPanel.SetDock(_extInstall, Dock.Right);
         var bulk = BuildExtBulkBar();
@@ -304,6 +304,17 @@ internal sealed partial class InstallHubWindow
             _extGroupBox.SelectedItem = select ?? _extGroupBox.Items[0];
         }
         finally { _extGroupSync = false; }
+
+        // One entry of the group box: icon and text, the group key in Tag.
+        void Item(string key, string text, string icon)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            row.Children.Add(new Image { Source = SysInfoWpf.Controls.Icons.Get(icon), Width = 16, Height = 16, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
+            row.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
+            var item = new ComboBoxItem { Content = row, Tag = key };
+            System.Windows.Automation.AutomationProperties.SetName(item, text);
+            _extGroupBox.Items.Add(item);
+        }
     }
 
     /// <summary>Thứ tự khóa tiện ích cho truy vấn. Truy vấn rỗng: giữ thứ tự catalog.

@@ -52,7 +52,7 @@ internal sealed partial class InstallHubWindow
         Grid.SetColumn(_dock, overlay ? 0 : 1);
         Grid.SetColumnSpan(_dock, overlay ? 2 : 1);
         Grid.SetRowSpan(_dock, overlay ? 1 : 2);
-        Panel.SetZIndex(_dock, overlay ? 10 : 0);
+        System.Windows.Controls.Panel.SetZIndex(_dock, overlay ? 10 : 0);
         _dock.HorizontalAlignment = overlay ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Stretch;
         _dock.Width = overlay ? overlayWidth : double.NaN;
         _dock.BorderThickness = overlay ? new Thickness(1, 1, 1, 0) : new Thickness(1, 0, 0, 0);

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Uninstall;
+using SysInfoWpf.Services.Wizard;
 
 namespace SysInfoWpf.Views
 {
@@ -110,6 +111,67 @@ namespace SysInfoWpf.Views
             // warning.
             _unForce = force;
             RefreshUnHow(how, apps, forceWarn, stops);
+        }
+
+        /// <summary>
+        /// Antivirus removal: its own uninstaller, shown (self-protection refuses a silent run), then a
+        /// restart. The session is saved (<see cref="AvCleanService"/>) so that after the restart the
+        /// page rescans the antivirus's folders and services (<see cref="UnAvResumeCheck"/>).
+        /// </summary>
+        private async Task<(WizardItemKind, string, string)> UnAvRunAsync(InstalledApp a, UninstallEntry e)
+        {
+            var inter = UninstallEngine.InteractiveCommand(e);
+            if (inter == null)
+                return (WizardItemKind.Failed, "Không tìm thấy trình gỡ của phần mềm diệt virus này", "This antivirus's uninstaller was not found");
+            var dir = await Task.Run(() => UninstallEngine.GuessInstallDir(e, a.SharedUninstaller));
+            var related = await Task.Run(() => UninstallEngine.FindRelated(dir));
+            var res = await UninstallFlow.RunAsync(null, inter, false,
+                (exe, args) => Task.Run(() => UninstallEngine.Run(exe, args, CancellationToken.None, 1800, CancellationToken.None, null,
+                    e.Hive == Microsoft.Win32.RegistryHive.CurrentUser)),
+                () => Task.Run(() => UninstallEngine.StillThere(e)), null, CancellationToken.None);
+            if (res.Kind is not (UnFlowKind.Removed or UnFlowKind.Orphan)) return (WizardItemKind.Failed, res.Vi, res.En);
+            try
+            {
+                AvCleanService.Save(new AvCleanState
+                {
+                    Name = e.Name, Publisher = e.Publisher, KeyName = e.KeyName, KeyRoot = RealDeepReg.RootOf(e.Hive, e.View),
+                    Dirs = dir.Length > 0 ? new List<string> { dir } : new List<string>(),
+                    Services = related.Where(r => r.Kind == RelatedKind.Service).Select(r => r.Name).ToList(),
+                    Stage = AvStage.RebootPending, BootUtc = AvCleanService.BootUtc,
+                });
+            }
+            catch (Exception ex) { Diag.Log("Uninstall", "Warn", "av session " + e.Name, ex); }
+            _unReboot = true;
+            return (WizardItemKind.Done, "Đã gỡ · khởi động lại máy, rồi mở lại trang này để dọn tàn dư của phần mềm diệt virus",
+                "Removed · restart the PC, then reopen this page to clean the antivirus's leftovers");
+        }
+
+        /// <summary>After the restart an antivirus removal needed: the saved session's folders and
+        /// services are rescanned and their leftovers listed for review.</summary>
+        private async void UnAvResumeCheck()
+        {
+            try
+            {
+                var s = AvCleanService.Load();
+                if (s == null || s.Stage != AvStage.Rescan || _unLeft.Any(u => string.Equals(u.App.Name, s.Name, StringComparison.OrdinalIgnoreCase))) return;
+                var t = new DeepTarget { Name = s.Name, Publisher = s.Publisher, KeyName = s.KeyName, KeyRoot = s.KeyRoot, Dirs = s.Dirs.ToList() };
+                var lev = _unLevel;
+                var items = await Task.Run(() =>
+                {
+                    var sys = DeepSystem.ReadSystem(firewall: false);
+                    t.Services = sys.Services.Where(x => s.Services.Contains(x.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+                    return DeepSystem.Merge(new List<Leftover>(), DeepSystem.Scan(t, lev));
+                });
+                s.Stage = AvStage.Done;
+                AvCleanService.Save(s);
+                if (items.Count > 0)
+                    _unLeft.Add(new UnLeft { App = new InstalledApp { Name = s.Name, Publisher = s.Publisher, Av = true }, Dir = s.Dirs.FirstOrDefault() ?? "", Items = items, Force = true });
+                _unStatus.Text = items.Count > 0
+                    ? L($"{s.Name}: máy đã khởi động lại — {items.Count} mục tàn dư, chọn mục muốn xoá bên dưới.", $"{s.Name}: the PC has restarted — {items.Count} leftovers, pick what to delete below.")
+                    : L($"{s.Name}: máy đã khởi động lại — không còn tàn dư.", $"{s.Name}: the PC has restarted — no leftovers remain.");
+                PaintUnRun();
+            }
+            catch (Exception ex) { Diag.Silent("Uninstall.avResume", ex); }
         }
 
         /// <summary>Removes one app's chosen leftovers through the deep cleaner (backed up for Undo).

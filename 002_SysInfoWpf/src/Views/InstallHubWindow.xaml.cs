@@ -20,7 +20,7 @@ namespace SysInfoWpf.Views
         /// <summary>
         /// The new-PC view may not exist yet; the profile hand-off is skipped when it is null.
         /// </summary>
-        private void OneClickNewPc() { if (!CanNewPc(force: true)) return; GoNav("*newpc"); _newPc?.TakePendingProfile(); }
+        private void OneClickNewPc() { if (!CanNewPc(tell: true)) return; GoNav("*newpc"); _newPc?.TakePendingProfile(); }
 
         /// <summary>
         /// Queues every selected, selectable, installed item for removal after one confirmation.
@@ -296,7 +296,7 @@ namespace SysInfoWpf.Views
             string? host = DownloadSourceText.Host(r?.UsedUrl);
             if (!string.IsNullOrEmpty(host)) a.DownloadHost = host;
 
-            if (SoftwareInstallQueue.Classify(r) == QueueState.Done)
+            if (SoftwareInstallQueue.Classify(r, ItemStopped) == QueueState.Done)
             {
                 a.State = ItemState.Done;
                 a.ResultOk = true;

@@ -188,7 +188,7 @@ namespace SysInfoWpf.Views;
             Padding = new Thickness(0, 0, 4, 0),
         };
 
-        private static void PassWheel(Controls.Wizard.PickCardGrid g)
+        private static void PassWheel(SysInfoWpf.Controls.Wizard.PickCardGrid g)
         {
             // The inner scrollbar is disabled so only the outer page scrolls.
             g.Scroll.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
@@ -230,7 +230,7 @@ namespace SysInfoWpf.Views;
                 _runPage.Retry.Visibility = Visibility.Collapsed;
             _runPage.Done.IsEnabled = step != Services.Office.OfficeWizardStep.Running;
             _runPage.Done.ToolTip = step == Services.Office.OfficeWizardStep.Running
-                ? Controls.Wizard.WizardText.DoneBusyTip : null;
+                ? SysInfoWpf.Controls.Wizard.WizardText.DoneBusyTip : null;
             _runPage.Title.Text = step == Services.Office.OfficeWizardStep.Running
                 ? (_request?.DownloadOnly == true ? L("Đang tải Office", "Downloading Office") : L("Đang cài Office", "Installing Office"))
                 : L("Kết quả", "Result");

@@ -17,8 +17,6 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services.Office;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Prefs;
-using SysInfoWpf.Services.Process;
-using SysInfoWpf.Services.Platform;
 using OStrings = SysInfoWpf.Services.Office.OfficeResources;
 using Wizard = SysInfoWpf.Controls.Wizard;
 namespace SysInfoWpf.Views;

@@ -59,9 +59,9 @@ namespace SysInfoWpf.Services.Office
     /// combined value cannot pick a channel.
     /// </summary>
     [Flags]
-    public enum OfficeAudience { Business = 1, Personal = 2 }
+    public enum OfficeAudience { Business = 1, Personal = 2, VolumeOrganization = 4 }
 
-    public enum OfficeInstallMethod { Odt, FromAccount, Locked }
+    public enum OfficeInstallMethod { Odt, FromAccount, Locked, ConfigurationXml = Odt, AccountPortal = FromAccount }
 
     /// <summary>
     /// Auto is the default and is resolved by ResolveArch.
@@ -135,7 +135,7 @@ namespace SysInfoWpf.Services.Office
     /// <summary>Coarse stage for the single GUI status line.</summary>
     public enum OfficeStage
     {
-        Validate, Checking, Staging, Installing, Verifying, Uninstalling, RepairingAccount, Done,
+        CheckSystem, CheckOffice, VerifyConfig, DownloadOdt, DownloadOffice, Install, Verify, Done, Failed, Cancelled,
     }
 
     public sealed class OfficeProgress

@@ -4,7 +4,7 @@ namespace SysInfoWpf.Services.Phien5;
 
 /// <summary>Navigation choices of the install hub's side menu: which page opens first and whether
 /// the folding "apps" branch (its sub-pages "*popular" and "cat:…") shows open.</summary>
-internal static class HubNavLogic
+public static class HubNavLogic
 {
     /// <summary>A sub-page that hangs off the apps branch.</summary>
     public static bool IsAppsSubPage(string? key) =>

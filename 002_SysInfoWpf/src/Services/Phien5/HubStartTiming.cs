@@ -22,6 +22,15 @@ public sealed class HubStartTiming
         lock (_marks) _marks.Add((name, _sw.ElapsedMilliseconds, false));
     }
 
+    /// <summary>Milliseconds at the first mark of that name; -1 when it was never marked.</summary>
+    public long FirstAt(string name)
+    {
+        lock (_marks)
+            foreach (var m in _marks)
+                if (!m.Step && m.Name == name) return m.Ms;
+        return -1;
+    }
+
     /// <summary>Times the code inside a using block.</summary>
     public IDisposable Step(string name) => new StepScope(this, name, _sw.ElapsedMilliseconds);
 

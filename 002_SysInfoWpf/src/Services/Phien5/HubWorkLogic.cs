@@ -4,7 +4,7 @@ using SysInfoWpf.Services.SoftwareCenter.Install;
 namespace SysInfoWpf.Services.Phien5;
 
 /// <summary>Rules the install hub's work loop applies to finished items.</summary>
-internal static class HubWorkLogic
+public static class HubWorkLogic
 {
     /// <summary>Exit codes meaning "the machine already has this": MSI 1638 (another version
     /// installed), winget no applicable upgrade, another version installed, newer version installed.</summary>

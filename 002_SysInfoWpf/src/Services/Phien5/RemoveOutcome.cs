@@ -1,7 +1,7 @@
 namespace SysInfoWpf.Services.Phien5;
 
 /// <summary>How removing an app from the hub ended, leftovers included (<see cref="HubWorkLogic.AfterLeftovers"/>).</summary>
-internal enum RemoveOutcome
+public enum RemoveOutcome
 {
     Removed,
     LeftoverStepSkipped,

@@ -10,9 +10,9 @@ namespace SysInfoWpf.Services.Phien5;
 /// </summary>
 internal readonly record struct WingetProgress(
     WingetPhase Phase,
-    double? Percent,
-    long BytesDone,
-    long BytesTotal);
+    double? Percent = null,
+    long BytesDone = 0,
+    long BytesTotal = 0);
 
 internal sealed class WingetProgressParser
 {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using SysInfoWpf.Services.Licensing;
 using SysInfoWpf.Services.SoftwareCenter;
@@ -116,7 +117,7 @@ public sealed class PrinterDriverCatalogStore
             // drivers after revoking revisions had been accepted.
             if (cacheError == PrinterCatalogError.Expired &&
                 PrinterDriverCatalog.Verify(cachedText, ring, nowUnix, floor, out var staleCache,
-                    out _, skipExpiry: true) == PrinterCatalogError.None)
+                    out _, allowExpired: true) == PrinterCatalogError.None)
                 floor = Math.Max(floor, staleCache!.Revision);
             // A verified cache lifts the floor to its own revision, so a fetched catalog older
             // than the cache fails with a rollback error.
