@@ -112,4 +112,127 @@ public class NewPcTests
         Assert.Equal(new[] { "y" }, one.Selected);
         Assert.False(WizardLogic.Toggle(new WizardState { Mode = PickMode.Action }, "x"));
     }
+
+    // ---- New PC plan: run order, checkpoint, order rules, simulation, defaults ----
+    private static NewPcTask T(string id, NewPcStage st, int order = 0, bool sel = true, NewPcState state = NewPcState.Pending)
+    {
+        var t = new NewPcTask { Id = id, Vi = id, En = id, Stage = st, Order = order, Selected = sel };
+        t.Set(state);
+        return t;
+    }
+
+    private sealed class Runner(Func<NewPcTask, NewPcResult> run) : INewPcExecutor
+    {
+        public readonly List<string> Ran = new();
+        public bool Handles(NewPcTask t) => !t.Id.StartsWith("x:");
+        public Task<NewPcResult> RunAsync(NewPcTask t, IProgress<string>? log, CancellationToken ct) { Ran.Add(t.Id); return Task.FromResult(run(t)); }
+    }
+
+    [Fact]
+    public async Task OneClickRun_RunsThePickedLinesInOrderAndSavesWhatIsLeft()
+    {
+        var tasks = new List<NewPcTask>
+        {
+            T("app:7zip.7zip", NewPcStage.App), T("vc", NewPcStage.Runtime), T("tweak:a", NewPcStage.Tweak),
+            T("bitlocker:os", NewPcStage.BitLocker), T("app:Present", NewPcStage.App, state: NewPcState.Present),
+            T("app:off", NewPcStage.App, sel: false),
+        };
+        var plan = NewPcPlan.RunOrder(tasks).ToList();
+        Assert.Equal(new[] { "bitlocker:os", "vc", "app:7zip.7zip", "tweak:a" }, plan.Select(t => t.Id));
+        var runner = new Runner(t => t.Id == "vc" ? new NewPcResult(NewPcState.Failed, "x", "x") : NewPcResult.Ok());
+        var promoted = new List<(string, int, int)>();
+        var cancelled = new HashSet<string>();
+        bool stop = false;
+        await NewPcRunLogic.RunPlanAsync(plan, tasks, new[] { runner }, () => stop, () => false, cancelled,
+            (t, n, total) => { promoted.Add((t.Id, n, total)); stop = t.Id == "app:7zip.7zip"; }, _ => { });
+        Assert.Equal(new[] { ("bitlocker:os", 1, 4), ("vc", 2, 4), ("app:7zip.7zip", 3, 4) }, promoted);
+        Assert.Equal(NewPcState.Failed, tasks[1].State);
+        // Stop: the running line finishes, the rest is skipped as cancelled and stays to do.
+        Assert.Equal(NewPcState.Success, tasks[0].State);
+        Assert.Equal(NewPcState.Skipped, tasks[2].State);
+        Assert.Contains("tweak:a", cancelled);
+        Assert.True(NewPcRunLogic.HasPending(tasks, cancelled));
+        var cp = NewPcCheckpoint.FromJson(NewPcCheckpoint.From(tasks.Where(t => t.Selected), cancelled).ToJson())!;
+        Assert.Equal(NewPcState.Pending, cp.Find("tweak:a")!.State);
+        Assert.Equal(new[] { "vc", "tweak:a" }, NewPcRunLogic.RetryCandidates(tasks, cancelled).Select(t => t.Id).Where(i => i != "app:off"));
+    }
+
+    [Fact]
+    public void Order_DependenciesAndAntivirusLast()
+    {
+        var av = T("app:Avast.Free", NewPcStage.App);   // AntivirusLogic classifies "Avast" as antivirus
+        var chrome = T("app:Google.Chrome", NewPcStage.App);
+        var ext = T("bext:ublock", NewPcStage.App);
+        var rt = T("rt", NewPcStage.Runtime);
+        var auto = NewPcOrder.Auto(new[] { av, ext, chrome, rt });
+        Assert.Equal(new[] { rt, chrome, ext, av }, auto);
+        Assert.Empty(NewPcOrder.Check(auto));
+        var bad = new List<NewPcTask> { ext, chrome, av, rt };
+        Assert.NotEmpty(NewPcOrder.Check(bad));
+        Assert.Empty(NewPcOrder.Check(NewPcOrder.Fix(bad)));
+        // A custom order keeps the slots of the named lines only.
+        var a = T("a", NewPcStage.Tweak); var b = T("b", NewPcStage.Tweak); var c = T("c", NewPcStage.Tweak);
+        Assert.Equal(new[] { c, b, a }, NewPcOrder.ApplyCustom(new[] { a, b, c }, new[] { "c", "a" }));
+    }
+
+    [Fact]
+    public async Task Rules_FireOnResultAndRefuseLoops()
+    {
+        var plan = new[] { T("a", NewPcStage.Tweak, 1), T("b", NewPcStage.Tweak, 2), T("c", NewPcStage.Tweak, 3), T("d", NewPcStage.Tweak, 4) };
+        var rules = new List<NewPcRule>
+        {
+            new() { After = "a", When = NewPcRuleWhen.Failed, Action = NewPcRuleAction.Skip, Target = "b" },
+            new() { After = "a", When = NewPcRuleWhen.Failed, Action = NewPcRuleAction.RunNext, Target = "d" },
+            new() { After = "c", When = NewPcRuleWhen.Finished, Action = NewPcRuleAction.Stop },
+        };
+        var steps = await NewPcSimulation.RunAsync(plan, rules, new HashSet<string> { "a" });
+        Assert.Equal(new[] { "a:Failed", "d:Success", "b:Skipped", "c:Success" }, steps.Select(s => s.Task.Id + ":" + s.Task.State));
+        Assert.True(steps[1].RunNow);
+        Assert.Equal(NewPcState.Pending, plan[0].State);                    // the caller's plan is untouched
+        // Succeeding instead: the failure rules do not fire.
+        var ok = await NewPcSimulation.RunAsync(plan, rules);
+        Assert.Equal(new[] { "a", "b", "c", "d" }, ok.Select(s => s.Task.Id));
+        Assert.Equal(NewPcState.Skipped, ok[3].Task.State);                  // stopped by the rule after c
+        // Editing rules: a loop, a target that runs first, or a twin is refused.
+        var p = plan.ToList();
+        var back = new NewPcRule { After = "d", When = NewPcRuleWhen.Success, Action = NewPcRuleAction.RunNext, Target = "a" };
+        Assert.NotNull(NewPcOrder.RuleProblem(back, p, rules));
+        var cd = new NewPcRule { After = "c", When = NewPcRuleWhen.Success, Action = NewPcRuleAction.RunNext, Target = "d" };
+        Assert.NotNull(NewPcOrder.RuleProblem(cd, p, new[] { new NewPcRule { After = "d", When = NewPcRuleWhen.Success, Action = NewPcRuleAction.Skip, Target = "c" } }));
+        Assert.Null(NewPcOrder.RuleProblem(cd, p, rules));
+        Assert.NotNull(NewPcOrder.RuleProblem(rules[0], p, rules));
+    }
+
+    [Fact]
+    public void Defaults_NeverOverrideAClickAndGroupsReadTheirChildren()
+    {
+        var def = new NewPcTask { Id = "app:x", DefaultSelected = true };
+        var present = new NewPcTask { Id = "app:y", DefaultSelected = true }; present.Set(NewPcState.Present);
+        var touched = new NewPcTask { Id = "app:z", DefaultSelected = true, Touched = true };
+        NewPcPlan.ApplyDefaults(new[] { def, present, touched });
+        Assert.Equal((true, false, false), (def.Selected, present.Selected, touched.Selected));
+        def.Selected = false;
+        NewPcPlan.ApplyDefaults(new[] { def });                                // seeded once only
+        Assert.False(def.Selected);
+        Assert.Null(NewPcPlan.GroupCheck(new[] { T("a", NewPcStage.App), T("b", NewPcStage.App, sel: false) }));
+        Assert.False(NewPcPlan.GroupCheck(Array.Empty<NewPcTask>()));
+        Assert.Equal(NewPcState.Failed, NewPcPlan.GroupState(new[] { T("a", 0, state: NewPcState.Failed), T("b", 0, state: NewPcState.NeedsReboot) }));
+        Assert.Equal(NewPcState.Success, NewPcPlan.GroupState(new[] { T("a", 0, state: NewPcState.Present), T("b", 0, state: NewPcState.Success) }));
+        Assert.Null(NewPcPlan.GroupState(new[] { T("a", 0, state: NewPcState.Unsupported) }));
+    }
+
+    [Fact]
+    public void Checkpoint_DropsSecretsAndIgnoresABrokenFile()
+    {
+        var t = T("office:deploy", NewPcStage.Office, state: NewPcState.Success);
+        t.Options["productKey"] = "AAAAA"; t.Options["apps"] = "Word";
+        var cp = NewPcCheckpoint.From(new[] { t });
+        Assert.DoesNotContain("AAAAA", cp.ToJson());
+        Assert.Null(NewPcCheckpoint.FromJson("{ broken"));
+        // Changing the choice reopens a settled line.
+        t.Options["apps"] = "Word.Excel";
+        Assert.True(cp.Invalidate(t));
+        Assert.Equal(NewPcState.Pending, cp.Find(t.Id)!.State);
+        Assert.False(NewPcRunLogic.KeepDoneFromCheckpoint(t, new NewPcCheckpoint.Item { Id = t.Id, State = NewPcState.Success }, false));
+    }
 }

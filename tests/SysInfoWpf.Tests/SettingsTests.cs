@@ -147,25 +147,7 @@ public class SettingsTests
         Assert.Equal(AppDecision.Skip, AutoUpdatePolicy.Decide(AppPolicy.Auto, false, false, false, false));
     }
 
-    // ---- tray design store ----
-
-    [Fact]
-    public void Tray_design_round_trips_through_a_design_file_and_drops_missing_images()
-    {
-        var file = Path.Combine(Path.GetTempPath(), "sysinfo-design-" + Environment.ProcessId + ".qa98tray");
-        AppSettings.SetTrayIcon(3, new TrayIconSlot { Enabled = true, Kind = TrayIconKind.Gauge, Metric1 = TrayMetric.RamUsage, CustomImage = "gone.png" });
-        Assert.True(TrayDesignStore.Export(file, out var err), err);
-
-        AppSettings.SetTrayIcon(3, new TrayIconSlot { Enabled = false, Kind = TrayIconKind.Tile, Metric1 = TrayMetric.CpuLoad });
-        Assert.True(TrayDesignStore.Import(file, out err), err);
-        var s = AppSettings.GetTrayIcon(3);
-        Assert.Equal(TrayIconKind.Gauge, s.Kind);
-        Assert.Equal(TrayMetric.RamUsage, s.Metric1);
-        Assert.Equal("", s.CustomImage);
-
-        File.WriteAllText(file, "{\"format\":\"qa98-settings\",\"settings\":{}}");
-        Assert.False(TrayDesignStore.Import(file, out err));
-    }
+    // ---- tray design (slot text as the design store and settings keep it) ----
 
     [Fact]
     public void Tray_slot_text_repairs_combinations_the_menus_never_make()

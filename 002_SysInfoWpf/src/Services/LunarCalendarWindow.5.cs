@@ -66,7 +66,7 @@ internal sealed partial class LunarCalendarWindow : Window
         var nextHol = NextHoliday(d);
         // Today's reminders are listed by the loop at the end, so the search starts the day after
         // d and the two lists never show the same item.
-        var nextMine = LunarReminderLogic.Next(LunarReminderStore.Cached(), d.AddDays(1), 400);
+        (LunarReminder r, DateTime date)? nextMine = LunarReminderLogic.Next(LunarReminderStore.Cached(), d.AddDays(1), 400);
         // A personal reminder wins only when it is strictly earlier. On the same date the holiday
         // is shown, and when neither exists no "Coming up" row is added.
         if (nextMine.HasValue && (!nextHol.HasValue || nextMine.Value.date < nextHol.Value.date))

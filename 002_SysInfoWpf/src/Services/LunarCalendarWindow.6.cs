@@ -316,7 +316,7 @@ internal sealed partial class LunarCalendarWindow : Window
     }
 
     /// <summary>Next major holiday after a date, memoised for the last date asked.</summary>
-    private (VietHoliday h, DateTime d)? NextHoliday(DateTime d)
+    private (VietHoliday h, DateTime date)? NextHoliday(DateTime d)
     {
         // Only the last date asked is remembered. Asking for a different date recomputes it and
         // replaces the memo.

@@ -64,7 +64,7 @@ public static class LunarExtras
         }
 
         // Next personal reminder
-        var rem = LunarReminderLogic.Next(mine, from.AddDays(1), 400);
+        (LunarReminder r, DateTime d)? rem = LunarReminderLogic.Next(mine, from.AddDays(1), 400);
         // The search starts tomorrow, like the holiday scan, so a reminder due today is not shown.
         // A null result adds no card.
         if (rem is not null)

@@ -57,16 +57,16 @@ namespace SysInfoWpf.Services
                     var p = nic.GetIPProperties();
                     adapters.Add(new NetworkDiagLogic.NicView(
                         nic.Name,
-                        self: nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel && !virt,
-                        moved: nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel
+                        Physical: nic.NetworkInterfaceType != NetworkInterfaceType.Tunnel && !virt,
+                        RouteVirtual: nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel
                                || nic.NetworkInterfaceType == NetworkInterfaceType.Ppp
                                || virt,
-                        addrs: p.UnicastAddresses.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork)
+                        Unicast: p.UnicastAddresses.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork)
                                                  .Select(u => u.Address.ToString()).ToList(),
-                        gws: p.GatewayAddresses.Select(x => x?.Address)
+                        GatewaysV4: p.GatewayAddresses.Select(x => x?.Address)
                               .Where(a => a != null && a.AddressFamily == AddressFamily.InterNetwork && !a.Equals(IPAddress.Any))
                               .Select(a => a!.ToString()).ToList(),
-                        gwV6: p.GatewayAddresses.Any(x => x?.Address != null
+                        HasGatewayV6: p.GatewayAddresses.Any(x => x?.Address != null
                                                      && x.Address.AddressFamily == AddressFamily.InterNetworkV6
                                                      && !x.Address.Equals(IPAddress.IPv6Any))));
                 }

@@ -126,7 +126,7 @@ namespace SysInfoWpf.Services
         }
 
         public Task<string> EnsureOdtAsync(string workDir,
-            IProgress<OfficeProgress>? progress, CancellationToken ct)
+            IProgress<OfficeProgress>? progress = null, CancellationToken ct = default)
             => Task.Run(() => new Run(_detector, new OfficeInstallRequest { WorkDir = workDir }, progress, ct)
                                   .EnsureOdtAsync(), CancellationToken.None);
 
@@ -413,6 +413,135 @@ namespace SysInfoWpf.Services
                     if (_marker != null) TryDeleteFile(_marker);
                     _res.TechLog = _log.ToString();
                 }
+            }
+
+            /// <summary>
+            /// The deployment itself: validate the request against the catalog, read the Office
+            /// already here, run the preflight rules, get the ODT, then setup.exe /download and
+            /// (unless download only) /configure, and verify the result. Each failure stops with
+            /// its code.
+            /// </summary>
+            async Task<OfficeRunResult> ExecuteCoreAsync()
+            {
+                bool os64 = Environment.Is64BitOperatingSystem;
+                Report(OfficeStage.CheckSystem, "Đang kiểm tra yêu cầu cài…", "Checking the request…");
+                var invalid = OfficeConfigXml.Validate(_req, os64, out var reason);
+                if (invalid != OfficeErrorCode.None) return Stop(invalid, reason, reason);
+                if (!OfficeDeployLogic.TryNormalizeWorkDir(_req.WorkDir, out var work))
+                    return Stop(OfficeErrorCode.InvalidConfig,
+                        "Thư mục làm việc không hợp lệ (cần thư mục trên ổ của máy, không phải gốc ổ).",
+                        "Invalid working folder (must be a folder on a local drive, not a drive root).",
+                        "WorkDir=" + _req.WorkDir);
+                _cache = Path.Combine(work!, OfficeDeployLogic.CacheDirName);
+
+                Report(OfficeStage.CheckOffice, "Đang đọc Office trên máy…", "Reading Office on this PC…");
+                var existing = await Task.Run(() => _det.Detect());
+                var arch = OfficeConfigXml.ResolveArch(_req.Arch, os64, existing);
+                if (!_req.DownloadOnly && OfficeDeployLogic.ArchConflict(existing, arch))
+                    return Stop(OfficeErrorCode.WrongArchitecture,
+                        "Máy đã có Office khác kiến trúc (32/64-bit). Hãy chọn cùng kiến trúc hoặc gỡ bản cũ trước.",
+                        "Office of the other architecture (32/64-bit) is installed. Pick the same one or remove it first.",
+                        $"existing={existing.Platform} resolved={arch}");
+
+                string sysDrive = Path.GetPathRoot(Environment.SystemDirectory) ?? "";
+                string workDrive = Path.GetPathRoot(work!) ?? "";
+                long? Free(string root) { try { return root.Length > 0 ? new DriveInfo(root).AvailableFreeSpace : null; } catch { return null; } }
+                bool netUp = NetworkInterface.GetIsNetworkAvailable();
+                var facts = new OfficePreflightFacts
+                {
+                    IsAdmin = ElevationService.IsElevated,
+                    OsVersion = Environment.OSVersion.Version,
+                    FreeBytesWorkDrive = Free(workDrive),
+                    FreeBytesSystemDrive = Free(sysDrive),
+                    SameDrive = string.Equals(workDrive, sysDrive, StringComparison.OrdinalIgnoreCase),
+                    LanguageCount = _req.Languages.Count,
+                    Existing = existing,
+                    DownloadOnly = _req.DownloadOnly,
+                    NetworkUp = netUp,
+                    MicrosoftReachable = netUp && await ProbeAsync(OfficeDeployLogic.OfficeCdnProbeUrl),
+                    UsesCache = true,
+                };
+                var pre = OfficeDeployLogic.Preflight(facts, out var pvi, out var pen);
+                if (pre != OfficeErrorCode.None) return Stop(pre, pvi, pen);
+
+                Report(OfficeStage.VerifyConfig, "Đang tạo cấu hình cài…", "Building the configuration…");
+                string xml;
+                try { xml = OfficeConfigXml.Build(_req, arch, _cache); }
+                catch (ArgumentException ax) { return Stop(OfficeErrorCode.InvalidConfig, ax.Message, ax.Message); }
+
+                string setup;
+                try { setup = await EnsureOdtAsync(); }
+                catch (OfficeException ox) { return Stop(ox.Code, ox.MessageVi, ox.MessageEn, ox.Tech); }
+                var odtDir = Path.GetDirectoryName(setup)!;
+                var cfg = Path.Combine(odtDir, "configuration.xml");
+                File.WriteAllText(cfg, xml, new UTF8Encoding(false));
+                Directory.CreateDirectory(_cache);
+                _marker = Path.Combine(work!, OfficeDeployLogic.MarkerFileName);
+                File.WriteAllText(_marker, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+
+                // ---- download
+                Report(OfficeStage.DownloadOffice, "Đang tải bộ cài Office từ Microsoft…", "Downloading Office from Microsoft…",
+                       "setup.exe /download configuration.xml");
+                long last = DirSize(_cache); var lastAt = TimeSpan.Zero;
+                var dlCode = await RunProcessAsync(setup, new[] { "/download", cfg }, odtDir, DownloadTimeout, t =>
+                {
+                    var now = DirSize(_cache);
+                    var bps = OfficeDeployLogic.Speed(last, now, (t - lastAt).TotalSeconds);
+                    last = now; lastAt = t;
+                    Report(OfficeStage.DownloadOffice, "Đang tải bộ cài Office…", "Downloading Office…", null, now, null, bps);
+                });
+                _ct.ThrowIfCancellationRequested();
+                if (dlCode is null)
+                {
+                    if (_timedOut) { _res.TimeoutVi = "Tải quá lâu nên đã dừng."; _res.TimeoutEn = "The download took too long and was stopped."; }
+                    return Stop(OfficeErrorCode.DownloadInterrupted, "Tải bộ cài bị gián đoạn.", "The download was interrupted.", "setup.exe /download: no exit code");
+                }
+                _res.ExitCode = dlCode;
+                var dlErr = OfficeDeployLogic.MapExitCode(dlCode.Value, false, out _);
+                if (dlErr != OfficeErrorCode.None)
+                    return Stop(dlErr, "Tải bộ cài Office không thành công.", "Downloading Office failed.", "setup.exe /download exit " + dlCode);
+                _res.Downloaded = true;
+
+                if (_req.DownloadOnly)
+                {
+                    // The offline folder holds setup.exe and the configuration next to the Office data.
+                    File.Copy(setup, Path.Combine(_cache, "setup.exe"), true);
+                    // The copy beside the data leaves SourcePath out, so the folder installs from wherever it is moved.
+                    File.WriteAllText(Path.Combine(_cache, "configuration.xml"), OfficeConfigXml.Build(_req, arch, _cache, true), new UTF8Encoding(false));
+                    _res.OfflineFolder = _cache;
+                    Report(OfficeStage.Done, "Đã tải xong bộ cài offline.", "The offline installer is ready.");
+                    return _res;
+                }
+
+                // ---- install
+                Report(OfficeStage.Install, "Đang cài Office…", "Installing Office…", "setup.exe /configure configuration.xml");
+                var code = await RunProcessAsync(setup, new[] { "/configure", cfg }, odtDir, ConfigureTimeout, null, killOnCancel: false, killOnTimeout: false);
+                if (code is null)
+                {
+                    if (_timedOut) { _res.TimeoutVi = "Cài quá lâu; bộ cài có thể vẫn đang chạy."; _res.TimeoutEn = "Installing took too long; setup may still be running."; }
+                    return Stop(OfficeErrorCode.InstallFailedAfterDownload, "Cài Office không hoàn tất.", "Installing Office did not finish.", "setup.exe /configure: no exit code");
+                }
+                _res.ExitCode = code;
+                var err = OfficeDeployLogic.MapExitCode(code.Value, true, out var reboot);
+                _res.RebootRequired = reboot;
+                if (err != OfficeErrorCode.None)
+                    return Stop(err, "Cài Office không thành công.", "Installing Office failed.", "setup.exe /configure exit " + code);
+                _res.Installed = true;
+
+                // ---- verify
+                Report(OfficeStage.Verify, "Đang kiểm tra Office sau khi cài…", "Checking Office after install…");
+                var after = await Task.Run(() => _det.Detect());
+                var roots = new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) }
+                    .Where(r => r.Length > 0).Select(r => Path.Combine(r, "Microsoft Office", "root", "Office16")).ToList();
+                _res.MissingApps = OfficeDeployLogic.MissingApps(_req.Apps, exe => roots.Any(r => File.Exists(Path.Combine(r, exe))));
+                _res.AppsVerified = OfficeDeployLogic.AppsVerified(after, _req.Product.ProductId, _res.MissingApps);
+                _res.License = await Task.Run(() => _det.ReadLicenseState());
+                if (!_res.AppsVerified)
+                    return Stop(OfficeErrorCode.AppsMissingAfterInstall, "Đã cài nhưng thiếu ứng dụng đã chọn.", "Installed, but some selected apps are missing.",
+                        "missing: " + string.Join(",", _res.MissingApps));
+                if (!_req.KeepCache) TryDeleteDir(_cache);
+                Report(OfficeStage.Done, "Đã cài xong Office.", "Office is installed.");
+                return _res;
             }
 
             // ---------------------------------------------------------- ODT source

@@ -502,6 +502,7 @@ public static class VietLunarCalendar
 
     // Lunar festivals and solar holidays; Major marks the public holidays.
 
+#if false // repeat of VietHoliday in VietHolidayService.cs (the fuller one: Label names the calendar too); Holidays() returns that one
     /// <summary>A holiday falling on a day; <see cref="Major"/> marks a public holiday.</summary>
     public sealed class VietHoliday
     {
@@ -511,6 +512,7 @@ public static class VietLunarCalendar
         public int Day, Month;       // lunar day/month if Lunar, else solar day/month
         public string Label(bool en) => en ? En : Vi;
     }
+#endif
 
     static readonly (int D, int M, string Vi, string En, bool Major)[] LunarHolidays =
     {

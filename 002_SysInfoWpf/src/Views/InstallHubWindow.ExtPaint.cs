@@ -118,4 +118,16 @@ internal sealed partial class InstallHubWindow : Window
         body.Children.Add(_extDetailNote);
         _extDetailLayer.Visibility = Visibility.Visible;
     }
+    /// <summary>HTTP client for extension icons and hero images of web results: short timeout,
+    /// compressed responses.</summary>
+    private static System.Net.Http.HttpClient MakeExtWebHttp() => new(new System.Net.Http.HttpClientHandler
+    {
+        AutomaticDecompression = System.Net.DecompressionMethods.All,
+    }) { Timeout = TimeSpan.FromSeconds(15) };
+
+    /// <summary>HTTP client for the Chrome Web Store category pages browsed on the extension page.</summary>
+    private static System.Net.Http.HttpClient MakeExtStoreHttp() => new(new System.Net.Http.HttpClientHandler
+    {
+        AutomaticDecompression = System.Net.DecompressionMethods.All,
+    }) { Timeout = TimeSpan.FromSeconds(20) };
 }

@@ -15,8 +15,9 @@ namespace SysInfoWpf.Views;
 internal sealed partial class InstallHubWindow : Window
 {
     /// <summary>The hub's own resource keys, taken from the app theme (ThemeManager) and the tools
-    /// look (BtnSoft / BtnMain) so the hub follows the current light/dark palette.</summary>
-    private ResourceDictionary LookResources()
+    /// look (BtnSoft / BtnMain) so the hub follows the current light/dark palette. The New-PC
+    /// wizard windows merge it too.</summary>
+    internal static ResourceDictionary LookResources()
     {
         var d = new ResourceDictionary();
         object? Find(string key) => Application.Current?.TryFindResource(key);

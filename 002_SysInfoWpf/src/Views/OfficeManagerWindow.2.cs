@@ -314,7 +314,7 @@ namespace SysInfoWpf.Views;
             };
         }
 
-        private static TextBlock Text(string s, Brush fg, double size, Thickness margin, FontWeight? weight = null) =>
+        private static TextBlock Text(string s, Brush fg, double size, Thickness margin = default, FontWeight? weight = null) =>
             new()
             {
                 Text = s,

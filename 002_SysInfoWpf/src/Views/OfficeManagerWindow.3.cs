@@ -9,7 +9,6 @@ using System.Windows.Media;
 
 using SysInfoWpf.Controls;
 using SysInfoWpf.Controls.Wizard;
-using SysInfoWpf.Services.Compat;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Office;
 using SysInfoWpf.Services.Prefs;

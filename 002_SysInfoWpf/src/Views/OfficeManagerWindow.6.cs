@@ -264,7 +264,7 @@ internal sealed partial class OfficeManagerWindow : Window
             // ChangeChannel runs the client synchronously, so it is moved off the UI thread to
             // keep the page responsive.
             var r = await Task.Run(() => OfficeToolsLogic.ChangeChannel(channel, OfficeToolsLogic.RunC2RClient));
-            _toolsStatus.Foreground = r.Step == OfficeToolsLogic.ChannelStep.Ok ? _ok
+            _toolsStatus.Foreground = r.Step == OfficeToolsLogic.ChannelStep.Done ? _ok
                 : r.Step == OfficeToolsLogic.ChannelStep.UpdateNotStarted ? _warn : _err;
             _toolsStatus.Text = OfficeToolsLogic.ChannelText(r, channel);
         }

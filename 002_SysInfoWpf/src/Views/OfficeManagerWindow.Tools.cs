@@ -24,7 +24,7 @@ internal sealed partial class OfficeManagerWindow
         var o = _installed;
         // has is false while reading (o null), on an error, or when no Office is found. Every row
         // then shows a placeholder.
-        bool has = o != null && o.Error.Length == 0 && o.Kind != OfficeKind.None;
+        bool has = o != null && o.Error.Length == 0 && o.Kind != OfficeInstallKind.None;
 
         _stVersion.Text = o == null ? L("Đang đọc…", "Reading…")
             : has ? (o.Version.Length > 0 ? o.Version : L("không rõ", "unknown")) : L("Chưa có Office", "No Office");

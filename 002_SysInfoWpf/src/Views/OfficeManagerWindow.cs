@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.AddIns;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services.Office;
@@ -141,7 +140,7 @@ internal sealed partial class OfficeManagerWindow : Window
     private readonly TextBlock _toolChipNote;
     private readonly ContentControl _toolDetail;
     private readonly Dictionary<string, PickCardItem> _toolItems;
-    private readonly List<(string, string, string, string, string)> _toolGroups;
+    private readonly List<(string Id, string Vi, string En, string ViNote, string EnNote)> _toolGroups;
     private string? _toolChip;
     private string? _toolOpen;
     private ScrollViewer? _toolsScroll;

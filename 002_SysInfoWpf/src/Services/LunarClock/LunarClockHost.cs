@@ -50,7 +50,7 @@ internal static class LunarClockHost
             _hook = new LunarClockHook(r => LunarCalendarWindow.ToggleAtClock(r),
                 LunarCalendarWindow.CloseOpen, LunarCalendarWindow.ActivateOpen);
             // Without the hook the clock click stays Windows' own, but reminders still run.
-            if (!_hook.Start()) Diag.Log("LunarClock: taskbar hook not started");
+            if (!_hook.Start()) Diag.Silent("LunarClock.Hook", new InvalidOperationException("taskbar hook not started"));
             LunarReminderRunner.Start();
             LunarCalendarWindow.PrewarmSoon();
             return true;

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace SysInfoWpf.Services.LunarClock;
 
 /// <summary>Pure rules of the taskbar-clock hook.</summary>
-internal static class LunarClockLogic
+public static class LunarClockLogic
 {
     // The Windows 11 taskbar's clock button is named after what it shows, in the user's language:
     // a time and a date ("Clock 10:05 PM 12/13/2026", "Đồng hồ 22:05 13/12/2026"). Other taskbar

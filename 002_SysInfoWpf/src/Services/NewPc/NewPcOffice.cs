@@ -45,7 +45,7 @@ public static class NewPcOffice
     /// <summary>The products offered by the Office task, in catalog order: kit-installed, non-volume
     /// products that have a product id.</summary>
     public static IReadOnlyList<OfficeProduct> Products =>
-        OfficeCatalog.All.Where(p => p.Method == OfficeMethod.Kit && !p.IsVolume && p.ProductId.Length > 0).ToList();
+        OfficeCatalog.All.Where(p => p.Method == OfficeInstallMethod.Odt && !p.IsVolume && p.ProductId.Length > 0).ToList();
 
     /// <summary>
     /// Null is not Office; the prefix match ignores case.
@@ -104,7 +104,7 @@ public static class NewPcOffice
         // not passed on.
         var p = ProductOf(o);
         return p is null ? null : OfficeWizardLogic.BuildRequest(p, Apps(o, p), Language(o), Arch(o),
-            workDir, keepCache, false, Channel(o, p), AddOns(o, p), enableUpdates: false);
+            workDir, keepCache, false, Channel(o, p), AddOns(o, p), downloadOnly: false);
     }
 
     /// <summary>Two-language one-line summary (Vietnamese, English), or null when no product is set.</summary>

@@ -25,7 +25,7 @@ public static class OfficeWizardLogic
     public static bool CanStart(OfficeProduct? p, int selectedApps, bool volumeConfirmed, bool agreed)
         => CanContinue(p, selectedApps) && VolumeOk(p, volumeConfirmed) && agreed;
 
-    public enum QuickInstall { Disabled, Review, AskTerms, Install }
+    public enum QuickInstall { Disabled, Review, AskTerms, Install, None = Disabled }
 
     /// <summary>
     /// Cài nhanh: bản tổ chức phải xem lại; chưa đồng ý điều khoản thì hỏi trước.

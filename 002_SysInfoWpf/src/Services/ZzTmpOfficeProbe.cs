@@ -1,0 +1,1 @@
+namespace SysInfoWpf.Services.Office { internal static class OfficeResources {} }

@@ -1,0 +1,173 @@
+using SysInfoWpf.Services;
+using SysInfoWpf.Services.LunarClock;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// Lunar area: solar↔lunar conversion, holidays, lunar reminder scheduling, snooze rules, quick
+// reminder text, health reminders, age checks, the almanac fallback and the taskbar-clock rules.
+public class LunarTests
+{
+    [Fact]
+    public void Conversion_KnownTetAndLeapMonth()
+    {
+        Assert.Equal(new LunarDate(1, 1, 2024, false), VietLunarCalendar.ToLunar(new DateTime(2024, 2, 10)));
+        // 2023 has a leap 2nd month: its 1st day is 22 March 2023, and the round trip holds.
+        Assert.Equal(2, VietLunarCalendar.LeapMonthOf(2023));
+        Assert.Equal(new DateTime(2023, 3, 22), VietLunarCalendar.ToSolar(1, 2, 2023, true));
+        Assert.Equal(new LunarDate(1, 2, 2023, true), VietLunarCalendar.ToLunar(new DateTime(2023, 3, 22)));
+        // A leap month the year doesn't have gives no date.
+        Assert.Null(VietLunarCalendar.ToSolar(1, 5, 2024, true));
+    }
+
+    [Fact]
+    public void Holidays_LunarAndSolar()
+    {
+        Assert.Contains(VietLunarCalendar.Holidays(new DateTime(2024, 2, 10)), h => h.Lunar && h.Day == 1 && h.Month == 1 && h.Major);
+        Assert.Contains(VietLunarCalendar.Holidays(new DateTime(2025, 9, 2)), h => !h.Lunar && h.Day == 2 && h.Month == 9);
+        var next = VietLunarCalendar.NextMajorHoliday(new DateTime(2024, 2, 1));
+        Assert.NotNull(next);
+        Assert.True(next!.Value.Solar > new DateTime(2024, 2, 1));
+    }
+
+    [Fact]
+    public void Reminder_YearlyLunarNextOccurrence()
+    {
+        // Rằm tháng 7 (15/7 lunar) fell on 6 Sep 2025.
+        var r = new LunarReminder { Kind = ReminderKind.DeathAnniversary, Lunar = true, Day = 15, Month = 7, Repeat = ReminderRepeat.Yearly };
+        Assert.Equal(new DateTime(2025, 9, 6), LunarReminderLogic.NextOccurrence(r, new DateTime(2025, 1, 1)));
+        // Once in the past: nothing; once without a year: nothing.
+        var once = new LunarReminder { Lunar = false, Day = 1, Month = 3, Year = 2020, Repeat = ReminderRepeat.Once };
+        Assert.Null(LunarReminderLogic.NextOccurrence(once, new DateTime(2025, 1, 1)));
+        once.Year = 0;
+        Assert.Null(LunarReminderLogic.NextOccurrence(once, new DateTime(2025, 1, 1)));
+        // Solar day 31 is clamped to the month's end.
+        var monthly = new LunarReminder { Lunar = false, Day = 31, Repeat = ReminderRepeat.Monthly };
+        Assert.Equal(new DateTime(2025, 4, 30), LunarReminderLogic.NextOccurrence(monthly, new DateTime(2025, 4, 1)));
+    }
+
+    [Fact]
+    public void Reminder_DueFiresOnceAtTheHour()
+    {
+        var data = new LunarReminderData { RemindHolidays = false, RemindNewFullMoon = false };
+        data.Items.Add(new LunarReminder { Title = "Giỗ", Lunar = false, Day = 10, Month = 3, Repeat = ReminderRepeat.Yearly, DaysBefore = [0], Hour = 7 });
+        var fired = new HashSet<string>();
+        Assert.Empty(LunarReminderLogic.Due(data, new DateTime(2025, 3, 10, 6, 59, 0), fired, false));
+        var due = LunarReminderLogic.Due(data, new DateTime(2025, 3, 10, 7, 0, 0), fired, false);
+        Assert.Single(due);
+        fired.Add(due[0].Key);
+        Assert.Empty(LunarReminderLogic.Due(data, new DateTime(2025, 3, 10, 7, 30, 0), fired, false));
+    }
+
+    [Fact]
+    public void Snooze_BoundsAndTakeDue()
+    {
+        var now = new DateTime(2025, 5, 1, 10, 0, 0);
+        Assert.Equal(now.AddHours(3), ReminderSnoozeLogic.At(now, 3, SnoozeUnit.Hours));
+        Assert.Null(ReminderSnoozeLogic.At(now, 0, SnoozeUnit.Minutes));
+        Assert.Null(ReminderSnoozeLogic.At(now, 61, SnoozeUnit.Days));
+        Assert.Null(ReminderSnoozeLogic.At(now, 60 * 24 + 1, SnoozeUnit.Hours));
+        var all = new List<ReminderSnooze> { new() { Title = "b", At = now }, new() { Title = "a", At = now.AddMinutes(-5) }, new() { Title = "later", At = now.AddMinutes(1) } };
+        var due = ReminderSnoozeLogic.TakeDue(all, now);
+        Assert.Equal(["a", "b"], due.Select(x => x.Title));
+        Assert.Equal("later", Assert.Single(all).Title);
+    }
+
+    [Fact]
+    public void QuickReminder_ParsesDailyTimeAndInterval()
+    {
+        var now = new DateTime(2025, 5, 1, 10, 0, 0);
+        var r = QuickReminderParser.Parse("nhắc tôi uống thuốc lúc 8h30 mỗi ngày", now);
+        Assert.NotNull(r);
+        Assert.Equal([510], r!.Times);
+        Assert.Contains("uống thuốc", r.Title);
+        var c = r.ToReminder();
+        Assert.True(c.UseTimes);
+        Assert.Equal("08:30", c.Times);
+        Assert.Null(c.OnceAt);
+
+        var every = QuickReminderParser.Parse("remind me to stretch every 2 hours", now)!.ToReminder();
+        Assert.False(every.UseTimes);
+        Assert.Equal(120, every.IntervalMinutes);
+        Assert.Null(QuickReminderParser.Parse("   ", now));
+    }
+
+    [Fact]
+    public void Health_WaterSlotFiresOnceWithinGrace()
+    {
+        var s = new HealthSettings();
+        var water = s.Get(HealthKind.Water);
+        water.Enabled = true; water.Times = 2; water.FromHour = 9; water.FromMinute = 0; water.ToHour = 15; water.ToMinute = 0;
+        var last = new Dictionary<HealthKind, DateTime>();
+        var mon = new DateTime(2025, 5, 5, 9, 10, 0); // a Monday
+        Assert.Equal([HealthKind.Water], HealthLogic.Due(s, last, mon, 0, false));
+        Assert.Empty(HealthLogic.Due(s, last, mon.AddMinutes(5), 0, false));
+        // Away or busy users are not reminded; a slot older than the grace is skipped.
+        Assert.Empty(HealthLogic.Due(s, new(), new DateTime(2025, 5, 5, 15, 5, 0), HealthLogic.AwaySeconds, false));
+        Assert.Empty(HealthLogic.Due(s, new(), new DateTime(2025, 5, 5, 16, 31, 0), 0, false));
+        Assert.False(new HealthSettings().AnyEnabled);
+    }
+
+    [Fact]
+    public void Health_CustomOnceSwitchesOffAndDaysMask()
+    {
+        var once = new CustomReminder { Title = "Gọi mẹ", OnceAt = new DateTime(2025, 5, 5, 8, 0, 0) };
+        var s = new HealthSettings { Custom = [once] };
+        var last = new Dictionary<string, DateTime>();
+        Assert.Empty(HealthLogic.DueCustom(s, last, new DateTime(2025, 5, 5, 7, 59, 0), 0, false));
+        Assert.Single(HealthLogic.DueCustom(s, last, new DateTime(2025, 5, 5, 8, 1, 0), 0, false));
+        Assert.False(once.Enabled);
+        // Bit 0 is Monday, bit 6 Sunday; 31 is Monday–Friday.
+        Assert.True(HealthLogic.DayOn(31, DayOfWeek.Friday));
+        Assert.False(HealthLogic.DayOn(31, DayOfWeek.Sunday));
+        Assert.Equal([510, 720], HealthLogic.ParseTimes("12:00, 8h30, 25:00, 8:30"));
+    }
+
+    [Fact]
+    public void Age_KimLauAndCouple()
+    {
+        // Born 1990, lunar year 2025: age 36, 36 % 9 == 0 → no Kim Lâu, fine for a wedding.
+        var a = VietPhongThuy.AgeReport(1990, 2025);
+        Assert.Equal(36, a.Age);
+        Assert.True(a.GoodForWedding);
+        // Age 28 (28 % 9 == 1) is Kim Lâu: no wedding, no building.
+        var k = VietPhongThuy.AgeReport(1998, 2025);
+        Assert.NotNull(k.KimLau);
+        Assert.False(k.GoodForWedding);
+        Assert.False(k.GoodForBuilding);
+        Assert.All(VietPhongThuy.BorrowYears(2025), y => Assert.True(VietPhongThuy.AgeReport(y, 2025).GoodForBuilding));
+    }
+
+    [Fact]
+    public void Almanac_EmptyLibraryValueFallsBackToChiRule()
+    {
+        // The almanac library gives no 建除 name here, so TrucIndex must use its own chi rule.
+        var d = new DateTime(2025, 3, 3);
+        var l = VietLunarCalendar.ToLunar(d);
+        Assert.Equal(-1, HoangLich.ZhiXingIndex(d));
+        int start = (l.Month + 1) % 12;
+        Assert.Equal(((VietLunarCalendar.DayChiIndex(d) - start) % 12 + 12) % 12, VietPhongThuy.TrucIndex(d, l));
+    }
+
+    [Fact]
+    public void Clock_ButtonNameNeedsTimeAndDate()
+    {
+        Assert.True(LunarClockLogic.IsClockButtonName("Clock 10:05 PM 12/13/2026"));
+        Assert.True(LunarClockLogic.IsClockButtonName("Đồng hồ 22:05 13/12/2026"));
+        Assert.False(LunarClockLogic.IsClockButtonName("Notification Center, 3 new notifications"));
+        Assert.False(LunarClockLogic.IsClockButtonName("Chrome - 10:05"));
+        Assert.False(LunarClockLogic.IsClockButtonName(""));
+    }
+
+    [Fact]
+    public void Sound_WavHeaderAndIds()
+    {
+        Assert.Null(HealthSound.ReadWav([1, 2, 3]));
+        Assert.Null(HealthSound.ReadWav(System.Text.Encoding.ASCII.GetBytes("ID3 not a wave file at all")));
+        Assert.Equal(HealthSound.Tone.Water, HealthSound.ToneFor(HealthKind.Water));
+        var s = new HealthSettings();
+        s.Get(HealthKind.Eyes).Sound = "rain";
+        Assert.Equal("rain", HealthSound.IdFor(HealthKind.Eyes, s));
+        Assert.Null(HealthSound.IdFor(HealthKind.Custom, s));
+    }
+}

@@ -1,0 +1,127 @@
+using SysInfoWpf.Services;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// Network area: live connections (scan detector feeding the visible rows), rates, threat marks,
+// the monitor's saved blocks / notes / history.
+public class NetworkTests
+{
+    private static readonly DateTime T0 = new(2026, 1, 1, 12, 0, 0);
+
+    private static IEnumerable<(string, int, int, bool)> Probes(string ip, int ports, bool syn = false)
+        => Enumerable.Range(0, ports).Select(i => (ip, 40000 + i, 20 + i, syn));
+
+    // ---- job: live connections, with port-scan marks ----
+
+    [Fact]
+    public void Live_ScanningHostIsFlagged_AndItsHalfOpenRowsStayVisible()
+    {
+        var scan = new NetScanDetector();
+        var rows = new List<NetConnection>
+        {
+            new() { RemoteIp = "203.0.113.9", LocalPort = 22, Inbound = true, State = "SynReceived" },
+            new() { RemoteIp = "198.51.100.4", LocalPort = 443, State = "Established" },
+            new() { RemoteIp = "198.51.100.5", LocalPort = 445, Inbound = true, State = "SynReceived" },
+        };
+        var visible = NetTableParser.Visible(rows, Probes("203.0.113.9", NetScanDetector.PortThreshold), scan, T0);
+        Assert.Equal(new[] { "203.0.113.9", "198.51.100.4" }, visible.Select(c => c.RemoteIp));
+
+        var alert = scan.Find("::ffff:203.0.113.9");
+        Assert.NotNull(alert);
+        Assert.Equal(NetScanDetector.PortThreshold, alert!.Ports);
+        var threat = NetThreatLogic.Assess(new ThreatInput { Ip = "203.0.113.9", Scan = alert }, true);
+        Assert.Equal(ThreatLevel.Danger, threat.Level);
+    }
+
+    [Fact]
+    public void Scan_ThresholdWindowHoldAndLanRules()
+    {
+        var scan = new NetScanDetector();
+        scan.Observe(Probes("203.0.113.1", NetScanDetector.PortThreshold - 1), T0);
+        Assert.False(scan.IsFlagged("203.0.113.1"));
+        // the same ports again later add nothing; one new port outside the window does not flag
+        scan.Observe(Probes("203.0.113.1", 1).Select(p => (p.Item1, p.Item2, 999, p.Item4)), T0 + NetScanDetector.Window + TimeSpan.FromSeconds(1));
+        Assert.False(scan.IsFlagged("203.0.113.1"));
+
+        scan.Observe(Probes("192.168.1.50", 50), T0);          // LAN peers are never flagged
+        scan.Observe(Probes("127.0.0.1", 50), T0);
+        Assert.False(scan.IsFlagged("192.168.1.50") || scan.IsFlagged("127.0.0.1"));
+
+        var syn = Enumerable.Range(0, NetScanDetector.SynThreshold).Select(i => ("198.51.100.7", 50000 + i, 3389, true));
+        scan.Observe(syn, T0);
+        Assert.True(scan.IsFlagged("198.51.100.7"));            // a SYN flood on one port
+        scan.Observe(null, T0 + NetScanDetector.Hold + TimeSpan.FromSeconds(1));
+        Assert.False(scan.IsFlagged("198.51.100.7"));           // forgotten after the hold
+    }
+
+    // ---- job: per-app speed ----
+
+    [Fact]
+    public void Rates_AreDeltaOverTime_FirstPollAndBackwardCountersGiveNone()
+    {
+        var r = new NetRateTracker();
+        r.Update(new[] { new NetRateTracker.Sample("c1", "app", 1000, 500) }, T0);
+        Assert.Equal((0d, 0d), r.Rate("app"));
+        r.Update(new[] { new NetRateTracker.Sample("c1", "app", 5000, 1500), new NetRateTracker.Sample("c2", "app", 10, 10) }, T0.AddSeconds(2));
+        Assert.Equal((2000d, 500d), r.Rate("app"));
+        Assert.Equal(5000, r.Used("app"));
+        r.Update(new[] { new NetRateTracker.Sample("c1", "app", 100, 1500) }, T0.AddSeconds(4));
+        Assert.Equal((0d, 0d), r.Rate("app"));
+        Assert.Equal(5000, r.Used("app"));
+    }
+
+    // ---- job: threat marks ----
+
+    [Fact]
+    public void Threat_InboundRules_RemoteDesktopPortIsDanger_LanIsIgnored()
+    {
+        var rdp = NetThreatLogic.Assess(new ThreatInput { Ip = "203.0.113.5", Inbound = true, LocalPort = 3389 }, true);
+        Assert.Equal(ThreatLevel.Danger, rdp.Level);
+        var web = NetThreatLogic.Assess(new ThreatInput { Ip = "203.0.113.5", Inbound = true, LocalPort = 8080 }, true);
+        Assert.Equal(ThreatLevel.Warn, web.Level);
+        var lan = NetThreatLogic.Assess(new ThreatInput { Ip = "192.168.1.8", Inbound = true, LocalPort = 3389, Port = 443 }, true);
+        Assert.True(lan.Level < ThreatLevel.Warn);
+        var bad = NetThreatLogic.Assess(new ThreatInput { Ip = "203.0.113.5", BadIp = true, Port = 443 }, false);
+        Assert.Equal(ThreatLevel.Danger, bad.Level);
+    }
+
+    // ---- job: block list, notes and history kept across runs ----
+
+    [Fact]
+    public void Store_BlocksNotesAndHistory_SurviveReload_OldHistoryIsPruned()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "netstore-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var s = NetMonitorStore.Load(dir);
+            Assert.False(s.BlockListExists);
+            s.AddBlocked("203.0.113.0/24", "spam range");
+            s.Blocked["203.0.113.0/24"].Until = T0.ToString("o");
+            s.SaveBlocked();
+            s.IpNotes["1.2.3.4"] = "router"; s.SaveNotes();
+            s.Trusted.Add("app.exe"); s.SaveTrusted();
+            var now = DateTime.Now;
+            s.SaveHistory(new[]
+            {
+                new NetRecord { Program = "app", Ip = "198.51.100.1", Port = 443, First = now.AddHours(-1), Last = now },
+                new NetRecord { Program = "old", Ip = "198.51.100.2", Port = 80, First = now.AddDays(-60), Last = now.AddDays(-40) },
+            });
+
+            var back = NetMonitorStore.Load(dir);
+            Assert.True(back.BlockListExists);
+            Assert.Equal("spam range", back.Blocked["203.0.113.0/24"].Note);
+            Assert.Equal(T0.ToString("o"), back.Blocked["203.0.113.0/24"].Until);
+            Assert.Equal("router", back.IpNotes["1.2.3.4"]);
+            Assert.True(back.Trusted.Contains("APP.EXE"));
+            Assert.Equal("app", back.History.Single().Program);
+
+            back.RemoveBlocked("203.0.113.0/24");
+            Assert.Empty(NetMonitorStore.Load(dir).Blocked);
+
+            File.WriteAllText(Path.Combine(dir, "blocked.json"), "{ not json");
+            Assert.Empty(NetMonitorStore.Load(dir).Blocked);   // a damaged file reads as empty
+        }
+        finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+    }
+}
