@@ -768,7 +768,7 @@ namespace SysInfoWpf
                         }
 
                         var collected = Collector.CollectStorage();
-                        var fresh = MergeStorageRows(snapshot, collected.Rows);
+                        var fresh = MergeStorageRows(snapshot, collected.StorageRows);
                         return new StorageRescan
                         {
                             Sig = sig,

@@ -477,7 +477,7 @@ namespace SysInfoWpf
             {
                 // Unread feedback replies take priority over the update when the bell is clicked.
                 if (AppTelemetryService.FeedbackHasUnread)
-                { new FeedbackWindow(openListDirectly: true) { Owner = this }.ShowDialog(); RefreshUpdateBadge(); }
+                { new FeedbackWindow(openMine: true) { Owner = this }.ShowDialog(); RefreshUpdateBadge(); }
                 else OpenSettingsWindow(null);
             }
             catch (Exception ex) { Diag.Silent("MainWindow.BtnNotify", ex); }

@@ -259,4 +259,15 @@ public partial class MainWindow
         }
         catch (Exception ex) { Diag.Silent("MainWindow.WireOrientation", ex); }
     }
+
+    /// <summary>Subtitle of the sensors page: the page description, plus a note when some shown
+    /// sensors can only be read as administrator.</summary>
+    private void UpdateSensorsPageSummary(IReadOnlyList<SensorRowVm> rows)
+    {
+        if (_page != "sens") return;
+        var desc = _descs.TryGetValue("sens", out var d) ? d : "";
+        int admin = rows.Count(r => r.NeedsAdmin);
+        TxtSubtitle.Text = admin == 0 ? desc
+            : desc + (desc.Length > 0 ? " · " : "") + SensorsView.NeedsAdminText + $" ({admin})";
+    }
 }

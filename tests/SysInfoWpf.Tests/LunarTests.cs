@@ -80,7 +80,7 @@ public class LunarTests
         var r = QuickReminderParser.Parse("nhắc tôi uống thuốc lúc 8h30 mỗi ngày", now);
         Assert.NotNull(r);
         Assert.Equal([510], r!.Times);
-        Assert.Contains("uống thuốc", r.Title);
+        Assert.Equal("Uống thuốc", r.Title);
         var c = r.ToReminder();
         Assert.True(c.UseTimes);
         Assert.Equal("08:30", c.Times);

@@ -1,4 +1,5 @@
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.SoftwareCenter.Health;
 using Xunit;
 
 namespace SysInfoWpf.Tests;
@@ -113,7 +114,7 @@ public class NetworkTests
             Assert.Equal("spam range", back.Blocked["203.0.113.0/24"].Note);
             Assert.Equal(T0.ToString("o"), back.Blocked["203.0.113.0/24"].Until);
             Assert.Equal("router", back.IpNotes["1.2.3.4"]);
-            Assert.True(back.Trusted.Contains("APP.EXE"));
+            Assert.Contains("APP.EXE", back.Trusted);
             Assert.Equal("app", back.History.Single().Program);
 
             back.RemoveBlocked("203.0.113.0/24");
@@ -123,5 +124,21 @@ public class NetworkTests
             Assert.Empty(NetMonitorStore.Load(dir).Blocked);   // a damaged file reads as empty
         }
         finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
+    }
+    // ---- job: link health list refresh (ETag / Retry-After / back-off) ----
+
+    [Fact]
+    public void LinkHealth_FetchWaits_BackOffAndHonourRetryAfter()
+    {
+        var meta = AvailabilityFetchPolicy.FormatMeta("\"abc\"", 1000, AvailabilityFetchPolicy.WaitSec(0, 0, 30), 0);
+        var (tag, at, wait, fails) = AvailabilityFetchPolicy.ParseMeta(meta);
+        Assert.Equal(("\"abc\"", 1000L, 930, 0), (tag, at, wait, fails));
+        Assert.False(AvailabilityFetchPolicy.Due(1929, at, wait));
+        Assert.True(AvailabilityFetchPolicy.Due(1930, at, wait));
+        Assert.True(AvailabilityFetchPolicy.Due(500, at, wait));           // clock went back
+        Assert.Equal(120, AvailabilityFetchPolicy.WaitSec(2, 0, 0));
+        Assert.Equal(AvailabilityFetchPolicy.MaxFailWaitSec, AvailabilityFetchPolicy.WaitSec(30, 0, 0));
+        Assert.Equal(2000, AvailabilityFetchPolicy.WaitSec(1, 2000, 0));
+        Assert.Equal(("x", 0L, 0, 0), AvailabilityFetchPolicy.ParseMeta("x\n-5\nabc"));
     }
 }

@@ -109,8 +109,8 @@ namespace SysInfoWpf.Controls
             if (e == null) return null;
             bool en = En;
 
-            var code = string.IsNullOrEmpty(e.SourceCode) ? "OS" : e.SourceCode;
-            var source = e.Source.Get(en);
+            var code = string.IsNullOrEmpty(e.Src) ? "OS" : e.Src;
+            var source = e.SrcText.Get(en);
             var rs = (rowSource ?? "").Trim();
             // The row source is appended in parentheses only when the catalog text lacks it,
             // ignoring case. Source "A" with row "B" gives "A\n(B)"; an empty source gives "(B)".

@@ -26,8 +26,8 @@ namespace SysInfoWpf.Models
             string v = Value ?? "";
             if (LanguageManager.IsEnglish)
             {
-                l = LanguageManager.Translate(l, forGuess: true);
-                v = LanguageManager.Translate(v, forGuess: true);
+                l = LanguageManager.Translate(l);
+                v = LanguageManager.Translate(v);
             }
             return l + ": " + v;
         }
@@ -113,13 +113,13 @@ namespace SysInfoWpf.Models
         {
             _rawLabel = label;
             bool en = LanguageManager.IsEnglish;
-            Label = en ? LanguageManager.Translate(label, forGuess: true) : label;
+            Label = en ? LanguageManager.Translate(label) : label;
             IsEmpty = string.IsNullOrWhiteSpace(value);
             // A blank value shows Dash, and Dash is never translated.
             string v = IsEmpty ? Dash : value.Trim();
-            Value = !IsEmpty && en ? LanguageManager.Translate(v, forGuess: true) : v;
+            Value = !IsEmpty && en ? LanguageManager.Translate(v) : v;
             // A blank tooltip becomes null, which is what IsPlainTip and HasTip test.
-            ToolTip = string.IsNullOrWhiteSpace(toolTip) ? null : (en ? LanguageManager.Translate(toolTip, forGuess: true) : toolTip);
+            ToolTip = string.IsNullOrWhiteSpace(toolTip) ? null : (en ? LanguageManager.Translate(toolTip) : toolTip);
             CheckUrl = Uri.TryCreate(checkUrl ?? "", UriKind.Absolute, out Uri parsed)
                        && parsed.Scheme == Uri.UriSchemeHttps ? parsed.AbsoluteUri : null;
             // Any non-null basis, even "", marks the row as a guess.
@@ -178,7 +178,7 @@ namespace SysInfoWpf.Models
         {
             // The name passes through Translate a second time here, because Name is already
             // translated in the constructor when English is on.
-            string nm = LanguageManager.IsEnglish ? LanguageManager.Translate(Name ?? "", forGuess: true) : (Name ?? "");
+            string nm = LanguageManager.IsEnglish ? LanguageManager.Translate(Name ?? "") : (Name ?? "");
             return Id + " " + nm + ": " + ValueText;
         }
 
@@ -204,10 +204,10 @@ namespace SysInfoWpf.Models
             // Keyed on the raw Id and name, before translation, so help works in both languages.
             HelpKey = HelpCatalog.SmartKey(Id, rawName);
             bool en = LanguageManager.IsEnglish;
-            Name = en ? LanguageManager.Translate(rawName, forGuess: true) : rawName;
+            Name = en ? LanguageManager.Translate(rawName) : rawName;
             // A row without a raw value shows "—".
             RawText = a.RawHex.Length > 0 ? a.RawHex : "—";
-            ValueText = en ? LanguageManager.Translate(a.Display ?? "", forGuess: true) : (a.Display ?? "");
+            ValueText = en ? LanguageManager.Translate(a.Display ?? "") : (a.Display ?? "");
             CurrentText = a.Current.HasValue ? a.Current.Value.ToString(CultureInfo.InvariantCulture) : "";
             WorstText = a.Worst.HasValue ? a.Worst.Value.ToString(CultureInfo.InvariantCulture) : "";
             ThresholdText = a.Threshold.HasValue ? a.Threshold.Value.ToString(CultureInfo.InvariantCulture) : "";

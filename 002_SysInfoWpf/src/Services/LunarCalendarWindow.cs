@@ -407,7 +407,7 @@ internal sealed partial class LunarCalendarWindow : Window
             Line("★ " + h.Label(en), 14.5, c.Holiday, FontWeights.SemiBold, 3);
         foreach (var r in LunarReminderLogic.On(LunarReminderStore.Cached(), day))
             sp.Children.Add(MineBox(KindIcon(r.Kind), L("Hôm nay: " + r.Title, "Today: " + r.Title),
-                LunarReminderLogic.KindName(r.Kind, en) + (LunarReminderLogic.Ordinal(r, day, en) is { Length: > 0 } ord ? " · " + ord : ""), c.Mine, c.Text));
+                LunarReminderLogic.KindName(r.Kind, en) + (LunarReminderLogic.Ordinal(r, day, en) is { Length: > 0 } ord ? " · " + ord : ""), c.Mine, c.Text, 13.5));
         if (LunarReminderLogic.Next(LunarReminderStore.Cached(), day.AddDays(1), 14) is (var nr, var ndt))
         {
             // When the difference is exactly 1 day, the label reads as tomorrow instead of a

@@ -137,7 +137,7 @@ namespace SysInfoWpf.Views
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
 
-            Controls.DialogSizing.ClampMaxSize(this);
+            SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);
 
             FontFamily = Application.Current?.TryFindResource("UiFont") as FontFamily ?? new FontFamily("Segoe UI, Tahoma, Arial");
             FontSize = 13;
@@ -257,7 +257,7 @@ namespace SysInfoWpf.Views
             {
                 Width = 24,
                 Height = 24,
-                Source = Controls.Icons.Get("bat"),
+                Source = SysInfoWpf.Controls.Icons.Get("bat"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -1049,7 +1049,7 @@ namespace SysInfoWpf.Views
                 dlg.SetResourceReference(Control.ForegroundProperty, "TextBrush");
 
                 dlg.SourceInitialized += (s, e) => SysInfoWpf.Services.Win11Chrome.Apply(dlg);
-                Controls.DialogSizing.ClampMaxSize(dlg);
+                SysInfoWpf.Controls.DialogSizing.ClampMaxSize(dlg);
                 dlg.PreviewKeyDown += (s, e) =>
                 {
                     // Both Enter and Escape dismiss the report.

@@ -2030,7 +2030,7 @@ OnTestStopped();
                     catch { }
                 }
             }
-            s.Temp = GpuVendorTelemetry.ResolveTemp(vend, own?.TemperatureC, nvTempLive, info.TemperatureC).temp;
+            s.Temp = GpuVendorTelemetry.ResolveTemp(vend, own?.TemperatureC, nvTempLive, info.TemperatureC).Temp;
             // An NVML power reading counts only between 0 and 1000 W. When accepted, it overrides
             // the sample and clears any rejection flag.
             if (own?.CurrentPowerWatts is double nvP && nvP >= 0 && nvP < 1000)

@@ -92,6 +92,13 @@ internal sealed partial class OfficeManagerWindow : Window
 
         var root = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
         var items = new List<PickCardItem>();
+        // One tool card; Tag = (group, act) where act is an Action to run or a panel to open.
+        void AddGroupCard(string group, string id, ImageSource icon, string vi, string en, string subVi, string subEn, object act)
+        {
+            var it = new PickCardItem { Id = id, Title = L(vi, en), Sub = L(subVi, subEn), Icon = icon, Tag = (group, act) };
+            _toolItems[id] = it;
+            items.Add(it);
+        }
         _btnLicense = Btn(L("Xem giấy phép", "Check License"), _card, _line, (_, _) => ShowLicense());
         root.Children.Add(BuildStatusCard());
         // Group order here sets the chip order. Each group is added before its cards.
@@ -158,7 +165,7 @@ internal sealed partial class OfficeManagerWindow : Window
         AddGroupCard("outlook", "ol-profiles", AppIcon(OfficeApp.Outlook), "Chọn hồ sơ Outlook", "Choose Outlook Profile", "Mở Outlook với hồ sơ khác", "Open with another profile",
             ProfileManager.ChooseOne);
         AddGroupCard("outlook", "ol-navpane", G("\uE8A0", "#0EA5E9", "#0369A1"), "Dựng lại ngăn thư mục", "Rebuild Folder Pane", "Ngăn thư mục trống hoặc lỗi", "Folder pane empty or broken",
-            OfficeToolsLogic.RebuildNavPane);
+            () => RunOutlookTool("/resetnavpane"));
         AddGroupCard("outlook", "ol-views", G("\uE8FD", "#0EA5E9", "#0369A1"), "Đặt lại dạng xem", "Reset Folder Views", "Danh sách thư hiện lạ", "Mail list looks wrong", ResetFolderViews);
         AddGroupCard("outlook", "ol-scanpst", G("\uE90F", "#0284C7", "#075985"), "Sửa tệp .pst", "Repair .pst File", "SCANPST của Microsoft", "Microsoft's SCANPST", ScanPst);
         AddGroupCard("outlook", "ol-ost", G("\uE72C", "#0284C7", "#075985"), "Dựng lại tệp .ost", "Rebuild .ost File", "Thư không đồng bộ, lỗi tệp", "Mail not syncing, file errors", RebuildOst);
@@ -252,7 +259,7 @@ internal sealed partial class OfficeManagerWindow : Window
         if (_toolGroups.Any(g => g.Id == saved)) _toolChip = saved;
 
         PaintToolChips();
-        PaintTools(first: true);
+        PaintTools(syncChannel: true);
         _toolsScroll = Scroll(root);
         // Both children share one cell, so _unPage overlays the tools scroll view.
         return new Grid { Children = { _toolsScroll, _unPage } };

@@ -196,4 +196,29 @@ internal sealed partial class OfficeManagerWindow
         OfficeApp.Teams => BadgeImage("T", "#7B83EB", "#5059C9", "Segoe UI"),
         _ => BadgeImage("\uE753", "#28A8EA", "#0364B8", "Segoe MDL2 Assets"),
     };
+
+    // ---- Tools page pieces ----
+
+    /// <summary>Detail panel of a group card: icon, title and its rows.</summary>
+    private Border Expand(string glyph, string c1, string c2, string vi, string en, params UIElement?[] rows)
+        => SectionI(glyph, c1, c2, L(vi, en), null, null, rows);
+
+    /// <summary>Explanatory text at the top of a group panel.</summary>
+    private TextBlock GroupNote(string vi, string en)
+        => new() { Text = L(vi, en), Foreground = _sub, FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+
+    /// <summary>The controls of a group panel on one wrapping row.</summary>
+    private static WrapPanel FirstWin(params FrameworkElement?[] controls)
+    {
+        var row = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+        foreach (var c in controls)
+            if (c != null) { c.Margin = new Thickness(0, 0, 8, 6); c.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(c); }
+        return row;
+    }
+
+    private async void ShowLicense() => await CheckLicenseAsync();
+
+    private void ScanPst() => RunOutlookTool("scanpst");
+
+    private void ResetFolderViews() => RunOutlookTool("/cleanviews");
 }

@@ -43,12 +43,12 @@ namespace SysInfoWpf.Views
         public RamDeepTestWindow()
         {
             InitializeComponent();
-            Controls.DialogSizing.ClampMaxSize(this);
+            SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);
             DataContext = _vm;
             // These persist the selected Tag under the given keys, so the custom dialog reopens
             // with the last choice.
-            Controls.PrefBind.ComboTag(CmbCustomTime, "ramdeep.time");
-            Controls.PrefBind.ComboTag(CmbCustomDepth, "ramdeep.depth");
+            SysInfoWpf.Controls.PrefBind.ComboTag(CmbCustomTime, "ramdeep.time");
+            SysInfoWpf.Controls.PrefBind.ComboTag(CmbCustomDepth, "ramdeep.depth");
 
             Loaded += (_, _) =>
             {

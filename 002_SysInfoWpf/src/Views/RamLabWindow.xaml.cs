@@ -61,8 +61,8 @@ public sealed class RamLabWindow : Window
     {
         Title = "RAM chuyên sâu — kiểm tra bit trong Windows";
         Width = 820; Height = 620; MinWidth = 640; MinHeight = 460;
-        Controls.DialogSizing.ClampMaxSize(this);
-        Controls.DialogSizing.ClampMinSize(this);
+        SysInfoWpf.Controls.DialogSizing.ClampMaxSize(this);
+        SysInfoWpf.Controls.DialogSizing.ClampMinSize(this);
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         if (Application.Current?.TryFindResource("UiFont") is FontFamily fontFamily)
             FontFamily = fontFamily;

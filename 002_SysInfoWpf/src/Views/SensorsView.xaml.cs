@@ -30,6 +30,8 @@ namespace SysInfoWpf.Views
         private IDisposable? _fastLease;
 
         public int SensorCount => _rows.Count;
+        /// <summary>The rows the grid shows now (after the kind filter), in view order.</summary>
+        public IReadOnlyList<SensorRowVm> CurrentRows => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<SensorRowVm>(_view));
         public event Action<int>? CountChanged;
 
         private static bool En => LanguageManager.IsEnglish;

@@ -1,1 +1,0 @@
-namespace SysInfoWpf.Services.Office { internal static class OfficeResources {} }
