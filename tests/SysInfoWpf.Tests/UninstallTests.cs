@@ -1,3 +1,4 @@
+using SysInfoWpf.Services.Uninstall;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Bloat;
 using SysInfoWpf.Services.BrowserExt;
@@ -5,7 +6,8 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// Uninstall area: browser extensions (profile scan, install keys, bulk plan, search) and bloat
+// Uninstall area: uninstall flow, leftover rules, deep clean/undo, antivirus check, browser
+// extensions (profile scan, install keys, bulk plan, search) and bloat
 // flags / scope. The uninstall and leftover classes are internal to the program.
 public class UninstallTests
 {
@@ -170,5 +172,155 @@ public class UninstallTests
         Assert.False(BloatScopePlan.MatchSource(true, info, BloatSource.CurrentUserOnly));
         Assert.True(BloatScopePlan.MatchSource(true, info, BloatSource.OtherAccounts));
         Assert.False(BloatScopePlan.MatchSource(false, null, BloatSource.Provisioned));
+    }
+
+
+    [Fact]
+    public async Task UninstallFlow_FallsBackFromSilentToVisibleAndReportsRemoved()
+    {
+        var ran = new List<string>();
+        bool present = true, clicksAsked = false;
+        var res = await UninstallFlow.RunAsync(
+            ("unins000.exe", "/VERYSILENT"), ("unins000.exe", ""), skipSilentMsi: false,
+            (exe, args) => { ran.Add(args); if (args.Length == 0) present = false; return Task.FromResult(new RunResult(RunStop.Completed, 0)); },
+            () => Task.FromResult(present), () => clicksAsked = true, CancellationToken.None, graceTries: 1, graceMs: 1);
+
+        Assert.Equal(UnFlowKind.Removed, res.Kind);
+        Assert.Equal(new[] { "/VERYSILENT", "" }, ran);
+        Assert.True(clicksAsked);
+    }
+
+    [Fact]
+    public async Task UninstallFlow_StopsOnUacRefusalAndMsiBusy()
+    {
+        Task<bool> still() => Task.FromResult(true);
+        var uac = await UninstallFlow.RunAsync(("u.exe", "/S"), ("u.exe", ""), false,
+            (_, _) => Task.FromResult(new RunResult(RunStop.UacDeclined, 1223)), still, null, CancellationToken.None, 0, 1);
+        var busy = await UninstallFlow.RunAsync(("msiexec.exe", "/x {G} /qn"), null, false,
+            (_, _) => Task.FromResult(new RunResult(RunStop.Completed, 1618)), still, null, CancellationToken.None, 0, 1);
+        var none = await UninstallFlow.RunAsync(null, null, false, (_, _) => throw new InvalidOperationException(), still, null, CancellationToken.None);
+
+        Assert.Equal((UnFlowKind.Failed, UninstallFlow.StopText(new RunResult(RunStop.UacDeclined, 0)).en), (uac.Kind, uac.En));
+        Assert.Equal(UnFlowKind.Failed, busy.Kind);
+        Assert.Contains("Another install", busy.En);
+        Assert.Equal(UnFlowKind.Failed, none.Kind);
+        Assert.Equal(RunOutcome.Orphan, UninstallLogic.AfterRun(msi: true, 1605, stillThere: true));
+        Assert.Equal(RunOutcome.TryNext, UninstallLogic.AfterRun(msi: false, 1605, stillThere: true));
+    }
+
+    [Fact]
+    public void LeftoverNameRules_ExactPublisherAndGenericWords()
+    {
+        var n = DeepMatch.Names("Foxit PDF Reader 12.1 (x64)", "Foxit Software Inc.", new string[0], "");
+
+        Assert.Equal("Foxit PDF Reader", n.Product);
+        Assert.Equal(NameHit.Exact, DeepMatch.Classify("Foxit PDF Reader", n));
+        Assert.Equal(NameHit.Publisher, DeepMatch.Classify("Foxit Software", n));
+        Assert.Equal(NameHit.None, DeepMatch.Classify("Common Files", n));
+        Assert.Equal(NameHit.None, DeepMatch.Classify("ab", n));
+    }
+
+    [Fact]
+    public void SilentCommand_PicksTheUninstallersOwnSwitches()
+    {
+        // Bare file names: Path.GetFileName splits on '\' only on Windows.
+        string Kind(string exe) => exe.EndsWith("nsis.exe") ? "nsis" : "";
+        var sys = @"C:\Windows\System32";
+
+        Assert.Equal((Path.Combine(sys, "msiexec.exe"), "/x {11111111-2222-3333-4444-555555555555} /qn /norestart"),
+            UninstallLogic.SilentFor("{11111111-2222-3333-4444-555555555555}", "MsiExec.exe /X{11111111-2222-3333-4444-555555555555}",
+                "", "", "MsiExec.exe", "", _ => true, Kind, sys));
+        Assert.Equal(("unins000.exe", "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART"),
+            UninstallLogic.SilentFor("", "", "", "", "unins000.exe", "/SILENT", _ => true, Kind, sys));
+        Assert.Equal(("nsis.exe", "_?=D /S"), UninstallLogic.SilentFor("", "", "", "", "nsis.exe", "_?=D", _ => true, Kind, sys));
+        Assert.Null(UninstallLogic.SilentFor("", "", "", "", "other.exe", "", _ => true, Kind, sys));
+        Assert.Null(UninstallLogic.SilentFor("", "", "", "", "gone.exe", "", _ => false, Kind, sys));
+    }
+
+    [Fact]
+    public void UninstallList_FiltersAndSortsLikeTheChipsSay()
+    {
+        var now = new DateTime(2026, 6, 30);
+        var apps = new List<InstalledApp>
+        {
+            new() { Name = "Big", SizeBytes = UninstallLogic.LargeBytes, InstallDate = now.AddDays(-40) },
+            new() { Name = "new", SizeBytes = 10, InstallDate = now.AddDays(-7) },
+            new() { Name = "Undated", SizeBytes = 0 },
+            new() { Name = "Driver", SystemComp = true, SizeBytes = UninstallLogic.LargeBytes * 2 },
+        };
+
+        Assert.Equal(new[] { "Big" }, UninstallLogic.Apply(apps, UninstallFilter.Large, "", false, UninstallSort.Name, now, true).Select(a => a.Name));
+        Assert.Equal(new[] { "new" }, UninstallLogic.Apply(apps, UninstallFilter.Recent7, "", false, UninstallSort.Name, now, true).Select(a => a.Name));
+        Assert.Equal(new[] { "Big", "new", "Undated" },
+            UninstallLogic.Apply(apps, UninstallFilter.All, "", false, UninstallSort.DateAsc, now, true).Select(a => a.Name));
+        Assert.Equal(UninstallSort.Date, UninstallSort.InstallDateDesc);
+    }
+
+    [Fact]
+    public void UndoStore_KeepsNewestPerFolderAndDropsExpired()
+    {
+        var now = new DateTime(2026, 6, 30, 0, 0, 0, DateTimeKind.Utc);
+        var all = new[]
+        {
+            new UndoEntry { Dir = @"C:\B\1", App = "old copy", WhenUtc = now.AddDays(-2) },
+            new UndoEntry { Dir = @"c:\b\1", App = "new copy", WhenUtc = now.AddDays(-1) },
+            new UndoEntry { Dir = @"C:\B\2", App = "expired", WhenUtc = now.AddDays(-31) },
+            new UndoEntry { Dir = @"C:\B\3", App = "gone", WhenUtc = now },
+        };
+
+        var kept = UninstallUndoStore.Prune(all, now, d => !d.EndsWith("3"), out var dropped);
+
+        Assert.Equal(new[] { "new copy" }, kept.Select(k => k.App));
+        Assert.Equal(new[] { "expired" }, dropped.Select(k => k.App));
+    }
+
+    [Fact]
+    public void DeepGuard_RegistryKeysThatMayBeDeleted()
+    {
+        Assert.True(DeepGuard.RegKeyAllowed("HKLM32", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Foo_is1"));
+        Assert.False(DeepGuard.RegKeyAllowed("HKLM64", @"SOFTWARE\Microsoft\Office"));
+        Assert.False(DeepGuard.RegKeyAllowed("HKLM64", @"SOFTWARE\WOW6432Node\Foo\Bar"));
+        Assert.False(DeepGuard.RegKeyAllowed("hklm64", @"SOFTWARE\Foo\Bar"));
+        Assert.False(DeepGuard.RegKeyAllowed("HKLM64", @"SYSTEM\CurrentControlSet\Services\FooSvc"));
+        Assert.True(DeepGuard.RegKeyAllowed("HKLM64", @"SYSTEM\CurrentControlSet\Services\FooSvc", new[] { "FooSvc" }));
+        Assert.False(DeepGuard.RegKeyAllowed("HKLM64", @"SYSTEM\CurrentControlSet\Services\WinDefend", new[] { "WinDefend" }));
+        Assert.True(DeepGuard.RegValueAllowed("HKCU", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "FooTray"));
+        Assert.False(DeepGuard.TaskAllowed(@"\Microsoft\Windows\Defrag\ScheduledDefrag"));
+    }
+
+    [Fact]
+    public void DeepClean_TallyAndAvToolManifest()
+    {
+        var t = DeepTally.Of(new[] { DeepKind.Folder, DeepKind.Folder, DeepKind.RegValue, DeepKind.Driver });
+        Assert.Equal(4, t.Total);
+        Assert.Equal("2 folders · 1 registry entry · 1 service / driver", t.Text().en);
+
+        var sha = new string('a', 64);
+        var tools = AvCatalog.Parse("""
+            {"catalog":{"deep_uninstall_tools":[
+              {"slug":"mcafee","name_en":"McAfee","tool_url":"https://x.example/mcpr.exe","sha256":"SHA","mode":"gui"},
+              {"slug":"bad","name_en":"Bad","tool_url":"http://x.example/t.exe","sha256":"SHA","mode":"gui"},
+              {"slug":"odd","name_en":"Odd","tool_url":"https://x.example/t.exe","sha256":"SHA","mode":"fast"}]}}
+            """.Replace("SHA", sha));
+        var one = Assert.Single(tools);
+        Assert.Equal(("mcafee", AvToolMode.Gui, "McAfee"), (one.Slug, one.Mode, one.NameVi));
+        // An installed app counts as antivirus by a tool's match term or a Security Center product.
+        Assert.True(AvCleanLogic.IsAv("McAfee LiveSafe", "McAfee, LLC", new string[0], tools));
+        Assert.True(AvCleanLogic.IsAv("ESET Security", "", new[] { "ESET Security" }, new List<AvTool>()));
+        Assert.False(AvCleanLogic.IsAv("Notepad++", "Don Ho", new[] { "ESET Security" }, tools));
+    }
+
+    [Fact]
+    public void BloatFlags_CategoryAndSafetyByPublisher()
+    {
+        Assert.Equal(BloatwareCategory.TrialAV, BloatwareService.CategoryOf("McAfee LiveSafe", "McAfee, LLC", false));
+        Assert.Equal(BloatwareCategory.OEM, BloatwareService.CategoryOf("MyASUS", "ASUSTeK COMPUTER INC.", false));
+        Assert.Equal(BloatwareCategory.Sponsored, BloatwareService.CategoryOf("Spotify", "Spotify AB", true, "SpotifyAB.SpotifyMusic"));
+        Assert.Equal(BloatwareCategory.WindowsBundle, BloatwareService.CategoryOf("Tips", "Microsoft Corporation", true, "Microsoft.Getstarted"));
+        Assert.Equal(BloatwareCategory.Other, BloatwareService.CategoryOf("7-Zip", "Igor Pavlov", false));
+        // Short keywords match whole words only: "AVG" does not hit "Savgol".
+        Assert.Equal(BloatwareCategory.Other, BloatwareService.CategoryOf("Savgol Filter", "Lab", false));
+        Assert.Equal(BloatwareSafety.Recommended, BloatwareService.SafetyOf(BloatwareCategory.TrialAV));
+        Assert.Equal(BloatwareSafety.Caution, BloatwareService.SafetyOf(BloatwareCategory.OEM));
     }
 }

@@ -69,8 +69,8 @@ namespace SysInfoWpf.Views
         private int _filter;
 
         // ---- browser extensions ----
-        private readonly List<(BrowserExtension e, NewPcTask Task)> _bext = new();
-        private readonly List<(BrowserExtension e, NewPcTask Task)> _bextShown = new();
+        private readonly List<(BrowserExtension Ext, NewPcTask Task)> _bext = new();
+        private readonly List<(BrowserExtension Ext, NewPcTask Task)> _bextShown = new();
         private readonly HashSet<string> _bextExplicit = new(StringComparer.OrdinalIgnoreCase);
         private BrowserExtSnapshot? _bextSnap;
         private ExtTarget? _bextTarget;

@@ -1,3 +1,4 @@
+using SysInfoWpf.Services.LunarClock;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using SysInfoWpf.Services;

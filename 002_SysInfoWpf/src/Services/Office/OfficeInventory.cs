@@ -12,6 +12,10 @@ namespace SysInfoWpf.Services.Office
         public string Id = "";
         public string DisplayName = "";
         public string Version = "";
+
+        /// <summary>One line for the Inspect list: name, version and platform.</summary>
+        public override string ToString()
+            => string.Join("  ·  ", new[] { DisplayName, Version, Platform }.Where(x => x.Length > 0));
         public OfficeProductSource Source = OfficeProductSource.Unknown;
         public string Platform = "";
         public IReadOnlyList<string> Languages = Array.Empty<string>();
