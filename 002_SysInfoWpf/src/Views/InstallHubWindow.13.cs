@@ -12,7 +12,6 @@ using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.SoftwareCenter.History;
 using SysInfoWpf.Services.NewPc;
-using static SysInfoWpf.Views.SoftwareCenterWindow;
 
 
 namespace SysInfoWpf.Views;

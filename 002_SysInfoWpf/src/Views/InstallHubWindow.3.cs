@@ -21,8 +21,6 @@ using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;
-using static SysInfoWpf.Services.Phien5.HubCopy;
-using static SysInfoWpf.Services.Phien5.HubSearchAi;
 using Button = System.Windows.Controls.Button;
 using MessageBox = SysInfoWpf.Services.RestartDialog.DarkMessageBox;
 using UserControl = System.Windows.Controls.UserControl;

@@ -1,6 +1,0 @@
-namespace SysInfoWpf.Services.Phien5;
-
-/// <summary>The install hub's shared wording (imported with <c>using static</c> by the hub window).</summary>
-internal static class HubCopy
-{
-}
