@@ -108,7 +108,7 @@ internal static class AutoUpdateRunner
         var gate = AutoUpdateSession.Check(new GateInput
         {
             ManualSessionRunning = ManualRunning(),
-            PendingReboot = PendingRebootReader.Read(),
+            PendingReboot = WindowsInstallEnvironment.RebootPendingNow(),
             OnBattery = onBattery,
             BatteryPercent = batteryPercent,
             Metered = AutoUpdateService.IsMetered(),
@@ -124,7 +124,7 @@ internal static class AutoUpdateRunner
         }
 
         // 2) Danh mục đã KÝ. Không nạp được => KHÔNG làm gì.
-        var loaded = await SoftwareCenterService.LoadCatalogAsync(allowStale: false).ConfigureAwait(false);
+        var loaded = await SoftwareCenterService.LoadCatalogAsync().ConfigureAwait(false);
         // A missing result or missing trust counts as failure the same as a false Ok.
         if (loaded?.Trust?.Ok != true)
         {
@@ -155,8 +155,8 @@ internal static class AutoUpdateRunner
         var catIndex = catalog.Categories.GroupBy(c => c.Slug).ToDictionary(g => g.Key, g => g.First());
         // When winget is unavailable, empty case-insensitive indexes make every later lookup
         // simply miss.
-        var installed = hasWinget ? AppCatalog.IndexInstalled(AppCenterService.Installed().Rows) : new Dictionary<string, WingetRow>(StringComparer.OrdinalIgnoreCase);
-        var winPins = hasWinget ? AutoUpdatePolicy.IndexPins(AutoUpdateService.PinList().Rows) : new Dictionary<string, WingetPin>(StringComparer.OrdinalIgnoreCase);
+        var installed = hasWinget ? AppCatalog.IndexInstalled(AppCenterService.Installed().rows) : new Dictionary<string, WingetRow>(StringComparer.OrdinalIgnoreCase);
+        var winPins = hasWinget ? AutoUpdatePolicy.IndexPins(AutoUpdateService.PinList().pins) : new Dictionary<string, WingetPin>(StringComparer.OrdinalIgnoreCase);
         var detector = new SoftwareDetectService();
         var now = ApiSigner.UnixNow();
         var scanOnly = gate.Mode == GateMode.ScanOnly;
@@ -420,7 +420,7 @@ internal static class AutoUpdateRunner
                     if (!good && route?.Kind == WingetRouteKind.DirectPinned && !string.IsNullOrEmpty(a.Id) && !ct.IsCancellationRequested)
                     {
                         // Gói ghim theo winget: dò không thấy bản mới thì hỏi lại winget.
-                        good = WingetLogic.VerifyInstalled(a.Id, a.ApprovedVersion, AppCenterService.InstalledOne(a.Id).Rows) == WingetVerify.Verified;
+                        good = WingetLogic.VerifyInstalled(a.Id, a.ApprovedVersion, AppCenterService.InstalledOne(a.Id).rows) == WingetVerify.Verified;
                     }
                     outcome = !good ? ItemOutcome.Unverified : r.RebootRequired ? ItemOutcome.UpdatedNeedsReboot : ItemOutcome.Updated;
                 }
@@ -469,7 +469,7 @@ internal static class AutoUpdateRunner
             var (mvi, men) = AutoUpdateSession.ItemText(outcome);
             if (fallback != null)
             {
-                (mvi, men) = (mvi + " · " + fallback.Note.vi, men + " · " + fallback.Note.en);
+                (mvi, men) = (mvi + " · " + fallback.Note.Vi, men + " · " + fallback.Note.En);
                 // c.Target is updated here so the summary item added after UpdateOne shows the
                 // version winget actually installed.
                 lock (job) { if (fallback.Installed.Length > 0) job.TargetVersion = c.Target = fallback.Installed; }
@@ -512,7 +512,7 @@ internal static class AutoUpdateRunner
             foreach (var p in ctx.PendingAdd) s.AddPending(p);
             s.LastRun = sum;
         });
-        if (!w.ok) Diag.Log(cap, "Warn", "khong luu duoc tong ket phien vao auto_update.json");
+        if (!w.saved) Diag.Log(cap, "Warn", "khong luu duoc tong ket phien vao auto_update.json");
         Diag.Log(cap, "Info", $"ket thuc phien: gate={sum.Gate} cap nhat={sum.Count(ItemOutcome.Updated) + sum.Count(ItemOutcome.UpdatedNeedsReboot)} loi={sum.Count(ItemOutcome.Failed)} chua xac minh={sum.Count(ItemOutcome.Unverified)} chua chay={sum.Count(ItemOutcome.NotRun)} diem khoi phuc={sum.Restore} code={code}");
 
         var english = LanguageManager.IsEnglish;

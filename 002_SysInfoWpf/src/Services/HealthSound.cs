@@ -83,7 +83,7 @@ public static class HealthSound
         catch (Exception ex) { Diag.Silent("HealthSound.PlayId", ex); }
     }
 
-    static void PlayBytes(byte[] wav)
+    internal static void PlayBytes(byte[] wav)
     {
         try
         {

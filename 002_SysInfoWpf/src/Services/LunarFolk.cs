@@ -243,6 +243,10 @@ namespace SysInfoWpf.Services
              "End of a cycle: clear out, let go, prepare for the next."}
         };
 
+        /// <summary>Meaning of personal year n (1–9); any other number gives "".</summary>
+        public static string PersonalYearText(int n, bool en)
+            => n is >= 1 and <= 9 ? YearText[n - 1, en ? 1 : 0] : "";
+
         // ----------------------------------------------------------- prayers
 
         /// <summary>Prayers to read at a religious altar for each occasion.</summary>
@@ -387,7 +391,7 @@ namespace SysInfoWpf.Services
         // ------------------------------------------------ xem que (fortune)
 
         /// <summary>Life domains the topic readings of each outcome refer to, in order.</summary>
-        public static readonly (string, string)[] Topics =
+        public static readonly (string Vi, string En)[] Topics =
         {
             ("Công việc", "Work"),
             ("Tài lộc", "Money"),

@@ -52,7 +52,7 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
         {
             _list.Children.Add(Tb(L("Chưa có ngày nào. Bấm \"+ Thêm ngày\" để thêm ngày giỗ, sinh nhật, kỷ niệm…",
                                     "No dates yet. Click \"+ Add date\" to add an anniversary, birthday…"),
-                                  13, color: "TextMutedBrush"));
+                                  13, brush: "TextMutedBrush"));
             return;
         }
         // Items with no next occurrence sort to the end as MaxValue. NextOccurrence is computed
@@ -74,7 +74,7 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
             string ordinal = next.HasValue ? LunarReminderLogic.Ordinal(r, next.Value, En) : "";
             info.Children.Add(Tb(LunarReminderLogic.DateText(r, En)
                                  + (next.HasValue ? $" · {next.Value:dd/MM/yyyy}" : "")
-                                 + (ordinal.Length > 0 ? " · " + ordinal : ""), 12.5, color: "TextMutedBrush"));
+                                 + (ordinal.Length > 0 ? " · " + ordinal : ""), 12.5, brush: "TextMutedBrush"));
             row.Children.Add(info);
             // The chip shows 0 days as today, 1–7 days as a warning, and anything longer in the
             // accent colour.
@@ -314,11 +314,11 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
         {
             outA.Children.Clear();
             if (d1.SelectedDate is not System.DateTime day)
-            { outA.Children.Add(Tb(L("Chọn ngày dương lịch.", "Pick a solar date."), 13, color: "TextMutedBrush")); return; }
+            { outA.Children.Add(Tb(L("Chọn ngày dương lịch.", "Pick a solar date."), 13, brush: "TextMutedBrush")); return; }
             var l = VietLunarCalendar.ToLunar(day);
             outA.Children.Add(Tb(VietLunarCalendar.LongLunar(l, En), 18, bold: true));
-            outA.Children.Add(Tb(VietLunarCalendar.TietOf(day), 12.5, color: "TextMutedBrush"));
-            outA.Children.Add(Tb(GioHoangDao(day), 12.5, color: "TextMutedBrush"));
+            outA.Children.Add(Tb(L("Tiết ", "Solar term: ") + VietLunarCalendar.SolarTerm(day, En), 12.5, brush: "TextMutedBrush"));
+            outA.Children.Add(Tb(L("Giờ hoàng đạo: ", "Good hours: ") + VietLunarCalendar.GoodHoursText(day, En), 12.5, brush: "TextMutedBrush"));
         }
         d1.SelectedDateChanged += (_, _) => RefreshA();
         RefreshA();
@@ -346,12 +346,12 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
             // The year must fall within 1800–2199, the range the page says it converts.
             if (!(ld.SelectedItem is int lday && lm.SelectedItem is int lmon
                   && int.TryParse(ly.Text.Trim(), out int lyear) && lyear >= 1800 && lyear <= 2199))
-            { outB.Children.Add(Tb(L("Nhập năm âm trong khoảng 1800–2199.", "Year must be 1800–2199."), 13, color: "TextMutedBrush")); return; }
-            var s = VietLunarCalendar.ToSolar(lday, lmon, lyear, leap.IsChecked == true);
+            { outB.Children.Add(Tb(L("Nhập năm âm trong khoảng 1800–2199.", "Year must be 1800–2199."), 13, brush: "TextMutedBrush")); return; }
+            var s = VietLunarCalendar.ToSolar(lday, lmon, lyear, leap.IsChecked == true) ?? System.DateTime.MinValue;
             // A result in 1601 or earlier is treated as "no such date", for example a leap month
             // that the year does not have.
-            if (s.Year <= 1601) { outB.Children.Add(Tb(L("Ngày không hợp lệ (vd tháng nhuận không tồn tại).", "Invalid date (e.g. no such leap month)."), 13, color: "TextMutedBrush")); return; }
-            outB.Children.Add(Tb(Weekday(s), 12.5, color: "TextMutedBrush"));
+            if (s.Year <= 1601) { outB.Children.Add(Tb(L("Ngày không hợp lệ (vd tháng nhuận không tồn tại).", "Invalid date (e.g. no such leap month)."), 13, brush: "TextMutedBrush")); return; }
+            outB.Children.Add(Tb(Weekday(s), 12.5, brush: "TextMutedBrush"));
             outB.Children.Add(Tb($"{s.Day:00}/{s.Month:00}/{s.Year}", 26, bold: true));
         }
         ld.SelectionChanged += (_, _) => RefreshB();
@@ -376,7 +376,7 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
         moon.Children.Add(Tb(daysToTet == 0 ? L("🧧 Hôm nay là Tết Nguyên Đán!", "🧧 Today is Lunar New Year!")
                                             : L($"🧧 Còn {daysToTet} ngày đến Tết Nguyên Đán ({Weekday(tet)}, {tet:dd/MM/yyyy})",
                                                 $"🧧 {daysToTet} days until Lunar New Year ({Weekday(tet)}, {tet:dd/MM/yyyy})"),
-                             16, bold: true, color: "ErrBrush", margin: new Thickness(0, 0, 0, 8)));
+                             16, bold: true, brush: "ErrBrush", m: new Thickness(0, 0, 0, 8)));
         var rows = new List<(string label, string value, string tag)>();
         // Each lookup starts from the previous holiday's date, so the rows are successive
         // holidays. The loop stops early if none is returned.
@@ -414,12 +414,12 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
         {
             outA.Children.Clear();
             if (a1.SelectedDate is not System.DateTime d1 || a2.SelectedDate is not System.DateTime d2)
-            { outA.Children.Add(Tb(L("Chọn hai ngày.", "Pick two dates."), 13, color: "TextMutedBrush")); return; }
+            { outA.Children.Add(Tb(L("Chọn hai ngày.", "Pick two dates."), 13, brush: "TextMutedBrush")); return; }
             // Times are dropped, so only whole calendar days count. Abs makes the order of the two
             // dates irrelevant; for example today to today + 100 gives 100.
             int days = (d2.Date - d1.Date).Days;
-            outA.Children.Add(Tb(L($"{System.Math.Abs(days)} ngày", $"{System.Math.Abs(days)} days"), 28, bold: true, color: "AccentBrush"));
-            outA.Children.Add(Tb($"{Weekday(d1)} {d1:dd/MM/yyyy}  →  {Weekday(d2)} {d2:dd/MM/yyyy}", 13, color: "TextMutedBrush"));
+            outA.Children.Add(Tb(L($"{System.Math.Abs(days)} ngày", $"{System.Math.Abs(days)} days"), 28, bold: true, brush: "AccentBrush"));
+            outA.Children.Add(Tb($"{Weekday(d1)} {d1:dd/MM/yyyy}  →  {Weekday(d2)} {d2:dd/MM/yyyy}", 13, brush: "TextMutedBrush"));
         }
         a1.SelectedDateChanged += (_, _) => RefreshA();
         a2.SelectedDateChanged += (_, _) => RefreshA();
@@ -438,13 +438,13 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
         void RefreshB()
         {
             outB.Children.Clear();
-            if (b1.SelectedDate is not System.DateTime d1) { outB.Children.Add(Tb(L("Chọn ngày gốc.", "Pick a start date."), 13, color: "TextMutedBrush")); return; }
-            if (!int.TryParse(b2.Text.Trim(), out int n)) { outB.Children.Add(Tb(L("Nhập số ngày.", "Enter a number of days."), 13, color: "TextMutedBrush")); return; }
+            if (b1.SelectedDate is not System.DateTime d1) { outB.Children.Add(Tb(L("Chọn ngày gốc.", "Pick a start date."), 13, brush: "TextMutedBrush")); return; }
+            if (!int.TryParse(b2.Text.Trim(), out int n)) { outB.Children.Add(Tb(L("Nhập số ngày.", "Enter a number of days."), 13, brush: "TextMutedBrush")); return; }
             // Only index 1 subtracts; anything else, including no selection, adds.
             int sign = dir.SelectedIndex == 1 ? -1 : 1;
             var res = d1.Date.AddDays(sign * n);
             outB.Children.Add(Tb(L($"{Weekday(res)}, {res:dd/MM/yyyy}", $"{Weekday(res)}, {res:dd/MM/yyyy}"), 18, bold: true));
-            outB.Children.Add(Tb(VietLunarCalendar.LongLunar(VietLunarCalendar.ToLunar(res), En), 12.5, color: "TextMutedBrush"));
+            outB.Children.Add(Tb(VietLunarCalendar.LongLunar(VietLunarCalendar.ToLunar(res), En), 12.5, brush: "TextMutedBrush"));
         }
         b1.SelectedDateChanged += (_, _) => RefreshB();
         b2.TextChanged += (_, _) => RefreshB();

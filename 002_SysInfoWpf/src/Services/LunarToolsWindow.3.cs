@@ -10,6 +10,11 @@ namespace SysInfoWpf.Services;
 
 public sealed partial class LunarToolsWindow : Window
 {
+    private UIElement BuildAge() => Page(L("Xem tuổi làm nhà, cưới hỏi", "Age check"), L("Kiểm tra Kim lâu, Hoang ốc, Tam tai theo tuổi mụ, gợi ý tuổi mượn và năm hợp.", "Check Kim Lau, Hoang Oc and Tam Tai by lunar age, with borrow-age and good-year hints."), AgeSection());
+
+    private UIElement BuildCouple() => Page(L("Xem hợp tuổi vợ chồng", "Couple compatibility"), L("Nhập ngày sinh của nam và nữ: tự đổi ra tuổi âm, mệnh, cung mệnh và chấm điểm hợp nhau.", "Enter the man's and woman's dates of birth: lunar year, element and life palace are worked out and scored."), CoupleSection());
+
+#if false // repeat of AgeSection and CoupleSection in LunarToolsWindow.8.cs (see repeats.tsv)
     private UIElement BuildAge()
     {
         // This is the lunar year of today, which can differ from the calendar year around the
@@ -167,6 +172,7 @@ public sealed partial class LunarToolsWindow : Window
         return Page(L("Xem hợp tuổi vợ chồng", "Couple compatibility"), L("Nhập ngày sinh của nam và nữ: tự đổi ra tuổi âm, mệnh, cung mệnh và chấm điểm hợp nhau.", "Enter the man's and woman's dates of birth: lunar year, element and life palace are worked out and scored."),
             picks);
     }
+#endif
 
     private UIElement BuildLook()
     {
@@ -204,7 +210,7 @@ public sealed partial class LunarToolsWindow : Window
         foreach (Border b in cards.Children)
         {
             // The card for the theme active when the page opens is highlighted here.
-            if (b.Tag is string id && id == ThemeManager.Current) { b.BorderThickness = new Thickness(2); b.SetResourceReference(Border.BorderBrushProperty, "AccentBrush"); }
+            if (b.Tag is string id && id == ThemeManager.CurrentId) { b.BorderThickness = new Thickness(2); b.SetResourceReference(Border.BorderBrushProperty, "AccentBrush"); }
         }
         return Page(L("Giao diện, màu sắc", "Look & colors"), L("Chọn chủ đề có sẵn hoặc tự phối màu nhấn, nền, thẻ, chữ.", "Pick a theme or mix your own accent, background, card and text colors."),
             new StackPanel { Children = { Card(cards, L("Chủ đề màu", "Color theme")), Card(ThemeCustomEditor.Build(), L("Tuỳ chỉnh màu nâng cao", "Advanced colors")), Tb(L("Màu chọn ở đây áp cho cả EVVOVO (đồng bộ với Cài đặt › Giao diện). Cửa sổ đang mở ở tiến trình khác đổi màu khi mở lại.", "Colors apply to all of EVVOVO (same as Settings › Appearance). Windows open in another process update when reopened."), 12, false, "TextMutedBrush") } });
@@ -220,6 +226,8 @@ public sealed partial class LunarToolsWindow : Window
         var birth = Input(110, "");
         var count = Tb("", 13, true, "TextMutedBrush", new Thickness(0, 0, 0, 8));
         var list = new StackPanel();
+        var view = new GoodDaysList { owner = this, list = list, year = year, count = count, birth = birth, month = month, act = act };
+#if false // repeat of GoodDaysList.Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
         void Render()
         {
             list.Children.Clear();
@@ -276,11 +284,12 @@ public sealed partial class LunarToolsWindow : Window
             }
             if (top.Length > 40) list.Children.Add(new Border { Height = 12 });
         }
-        act.SelectionChanged += (_, _) => Render();
-        ((ComboBox)month).SelectionChanged += (_, _) => Render();
-        year.TextChanged += (_, _) => Render();
-        birth.TextChanged += (_, _) => Render();
-        Render();
+#endif
+        act.SelectionChanged += view.OnSelection;
+        month.SelectionChanged += view.OnSelection;
+        year.TextChanged += view.OnText;
+        birth.TextChanged += view.OnText;
+        view.Refresh();
         var input = Fields(Field(L("Việc cần làm", "Activity"), act), Field(L("Tháng", "Month"), month, 80), Field(L("Năm", "Year"), year, 90), Field(L("Năm sinh âm (không bắt buộc)", "Lunar birth year (optional)"), birth, 190));
         return Page(L("Tìm ngày tốt", "Find good days"), L("Lọc ngày hoàng đạo có Trực hợp việc hoặc hoàng lịch ghi nên làm, bỏ ngày hoàng lịch ghi kiêng, ngày kỵ (Tam nương, Nguyệt kỵ, Dương công kỵ, Sát chủ, Thụ tử) và ngày xung tuổi.", "Auspicious days with a suitable officer or an almanac recommendation, skipping days the almanac warns against, unlucky days and days clashing with your age."),
             new StackPanel { Children = { Card(input, null), count, list } });
@@ -289,7 +298,7 @@ public sealed partial class LunarToolsWindow : Window
     private UIElement BuildUnits()
     {
         bool en = En;
-        var group = Choices(200, LunarFolk.Groups.Select(g => g.Name(en)).ToArray());
+        var group = Choices(200, LunarFolk.Groups.Select(g => en ? g.En : g.Vi).ToArray());
         var from = new ComboBox { Width = 230 };
         var to = new ComboBox { Width = 230 };
         var val = Input(160, "1");
@@ -297,6 +306,8 @@ public sealed partial class LunarToolsWindow : Window
         var swap = Btn(L("⇄ Đảo chiều", "⇄ Swap"), () => { int f = from.SelectedIndex; from.SelectedIndex = to.SelectedIndex >= 0 ? to.SelectedIndex : 0; to.SelectedIndex = f >= 0 ? f : 0; }, false);
         var outBig = Tb("", 22, true, "AccentBrush", new Thickness(0, 6, 0, 2));
         var table = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+        var conv = new UnitsConverter { en = en, group = group, from = from, to = to, val = val, outBig = outBig, table = table };
+#if false // repeat of UnitsConverter.FillUnits/Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
         bool filling = false;
         void FillUnits()
         {
@@ -358,13 +369,18 @@ public sealed partial class LunarToolsWindow : Window
         from.SelectionChanged += (_, _) => Render();
         to.SelectionChanged += (_, _) => Render();
         val.TextChanged += (_, _) => Render();
+#endif
+        group.SelectionChanged += conv.OnGroupChanged;
+        from.SelectionChanged += conv.OnUnitChanged;
+        to.SelectionChanged += conv.OnUnitChanged;
+        val.TextChanged += conv.OnText;
         var input = new StackPanel();
         input.Children.Add(Fields(Field(L("Loại", "Type"), group), Field(L("Giá trị", "Value"), val, 160), Field(L("Từ", "From"), from), Field(L("Sang", "To"), to)));
         var swapRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(156, 0, 0, 6) };
         swapRow.Children.Add(swap);
         input.Children.Add(swapRow);
         input.Children.Add(outBig);
-        FillUnits();
+        conv.FillUnits();
         return Page(L("Đổi đơn vị", "Unit converter"), L("Độ dài, khối lượng (cả lạng, yến, tạ, chỉ / cây vàng), diện tích (sào, mẫu, công theo từng miền), thể tích, tốc độ, nhiệt độ.", "Length, weight (incl. Vietnamese lang, yen, ta, gold chi / tael), area (Vietnamese sao, mau, cong by region), volume, speed, temperature."),
             new StackPanel { Children = { TwoPane(Card(input, L("Đổi đơn vị", "Convert units")), Card(table, L("Ra tất cả đơn vị cùng loại", "In every unit of this type")), 1, 1) } });
     }
@@ -373,6 +389,8 @@ public sealed partial class LunarToolsWindow : Window
     {
         var birth = new DatePicker { SelectedDate = new DateTime(1990, 1, 1), Width = 170 };
         var outA = new StackPanel();
+        var view = new NumerologyView { outA = outA, birth = birth, en = En };
+#if false // repeat of NumerologyView.Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
         void Calc()
         {
             outA.Children.Clear();
@@ -390,8 +408,9 @@ public sealed partial class LunarToolsWindow : Window
             for (int yy = y; yy < y + 3; yy++) rows.Add((L($"Năm cá nhân {yy}", $"Personal year {yy}"), Pyth(d.Day, d.Month, yy).ToString(System.Globalization.CultureInfo.InvariantCulture), null));
             outA.Children.Add(InfoGrid(rows));
         }
-        birth.SelectedDateChanged += (_, _) => Calc();
-        Calc();
+#endif
+        birth.SelectedDateChanged += view.OnDate;
+        view.Refresh();
         var left = new StackPanel();
         left.Children.Add(Fields(Field(L("Ngày sinh (dương lịch)", "Date of birth"), birth)));
         left.Children.Add(outA);
@@ -443,6 +462,8 @@ public sealed partial class LunarToolsWindow : Window
         var box = new System.Windows.Controls.TextBox { MaxWidth = 460, HorizontalAlignment = HorizontalAlignment.Stretch, ToolTip = L("Gõ có dấu hoặc không dấu, VD: ran, ca, tien", "Type a keyword, e.g. snake, fish, money") };
         _dreamBox = box;
         var list = new StackPanel();
+        var view = new DreamsView { list = list, box = box, en = en };
+#if false // repeat of DreamsView.Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
         void Show()
         {
             list.Children.Clear();
@@ -466,8 +487,9 @@ public sealed partial class LunarToolsWindow : Window
             foreach (var d in found)
                 list.Children.Add(new Grid { Children = { InfoRow(en ? d.en : d.vi, d.good ? L("Điềm tốt", "Good sign") : L("Nên cẩn thận", "Be careful"), d.good ? "OkBrush" : "InfoBrush") } });
         }
-        box.TextChanged += (_, _) => Show();
-        Show();
+#endif
+        box.TextChanged += view.OnText;
+        view.Refresh();
         var input = new StackPanel();
         input.Children.Add(Fields(Field(L("Bạn mơ thấy", "You dreamt of"), box)));
         input.Children.Add(list);

@@ -24,7 +24,7 @@ public sealed partial class LunarToolsWindow
             _customList.Children.Add(Tb(
                 L("Chưa có. Gõ / nói ở ô trên, hoặc bấm \"+ Tự đặt nhắc\" để nhắc bất cứ việc gì: uống thuốc, đóng tiền, gọi điện, đón con…",
                   "Nothing yet. Type or speak above, or click \"+ New reminder\" for anything: medicine, bills, calls, school pickup…"),
-                13, fg: "TextMutedBrush"));
+                13, brush: "TextMutedBrush"));
             return;
         }
 
@@ -43,7 +43,7 @@ public sealed partial class LunarToolsWindow
 
             var body = new StackPanel { Margin = new Thickness(12, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
             body.Children.Add(Tb(c.Title, 14, bold: true));
-            body.Children.Add(Tb(Schedule(c) + (string.IsNullOrWhiteSpace(c.Note) ? "" : " · " + c.Note), 12.5, fg: "TextMutedBrush"));
+            body.Children.Add(Tb(Schedule(c) + (string.IsNullOrWhiteSpace(c.Note) ? "" : " · " + c.Note), 12.5, brush: "TextMutedBrush"));
             Grid.SetColumn(body, 1);
             grid.Children.Add(body);
 
@@ -131,7 +131,7 @@ public sealed partial class LunarToolsWindow
         f.Children.Clear();
         f.Visibility = Visibility.Visible;
         f.Children.Add(new Border { Height = 1, Margin = new Thickness(0, 0, 0, 10) }.Also(b => b.SetResourceReference(Border.BackgroundProperty, "LineBrush")));
-        f.Children.Add(Tb(isNew ? L("Nhắc mới", "New reminder") : L("Sửa nhắc", "Edit reminder"), 15, bold: true, fg: "HeaderTextBrush", margin: new Thickness(0, 0, 0, 8)));
+        f.Children.Add(Tb(isNew ? L("Nhắc mới", "New reminder") : L("Sửa nhắc", "Edit reminder"), 15, bold: true, brush: "HeaderTextBrush", m: new Thickness(0, 0, 0, 8)));
 
         var title = new TextBox { Text = c.Title, MinWidth = 240 };
         var note = new TextBox { Text = c.Note, MinWidth = 240 };
@@ -208,7 +208,7 @@ public sealed partial class LunarToolsWindow
         f.Children.Add(fDays);
         RefreshModeVisibility();
 
-        var status = Tb("", 12.5, fg: "WarnBrush", margin: new Thickness(0, 6, 0, 0));
+        var status = Tb("", 12.5, brush: "WarnBrush", m: new Thickness(0, 6, 0, 0));
         var row = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         // The form closes only after a successful save. On failure it stays open with the reason
         // shown in status.
@@ -261,7 +261,7 @@ public sealed partial class LunarToolsWindow
         {
             // Only set-times mode requires at least one parsed time, and only once mode requires a
             // date. Every-N-minutes mode always passes.
-            var parsed = HealthReminder.ParseTimes(times.Text);
+            var parsed = HealthLogic.ParseTimes(times.Text);
             if (mode.SelectedIndex == 0 && parsed.Count == 0)
             {
                 if (!quiet) status.Text = L("Nhập ít nhất một giờ, ví dụ 9:00, 14:30, 20h.", "Enter at least one time, e.g. 9:00, 14:30, 20:00.");
@@ -305,7 +305,7 @@ public sealed partial class LunarToolsWindow
     private UIElement BuildWater()
     {
         // Hour : minute.
-        System.Windows.UIElement Time(ComboBox hourBox, ComboBox minBox) => new StackPanel
+        FrameworkElement Time(ComboBox hourBox, ComboBox minBox) => new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Children = { hourBox, new TextBlock { Text = " : ", VerticalAlignment = VerticalAlignment.Center }, minBox },
@@ -327,20 +327,23 @@ public sealed partial class LunarToolsWindow
             Field(L("Từ", "From"), Time(fh, fm), 150),
             Field(L("Đến", "To"), Time(th, tm), 150),
             Field(L("Uống mấy lần", "Glasses per day"), times, 120)));
-        var slots = Tb("", 13.5, bold: true, fg: "AccentBrush", margin: new Thickness(0, 0, 0, 4));
+        var slots = Tb("", 13.5, bold: true, brush: "AccentBrush", m: new Thickness(0, 0, 0, 4));
         details.Children.Add(slots);
+        // WaterState (LunarToolsWindow.6.cs) stores a change and shows the day's slots.
+        var water = new WaterState { it = it, fh = fh, fm = fm, th = th, tm = tm, times = times, slots = slots, owner = this };
+        water.changedHandler = water.OnChanged;
         foreach (var box in new[] { fh, fm, th, tm, times })
-            box.SelectionChanged += (_, _) => RefreshSlots(true);
-        // The first call only previews, so building the card never rewrites or persists the stored
-        // settings.
-        RefreshSlots(false);
+            box.SelectionChanged += water.changedHandler;
+        // The first call only previews, so building the card never persists the stored settings.
+        water.Apply(false);
 
         details.Children.Add(Tb(L("Tự chia đều số lần uống trong khung giờ (gồm cả giờ đầu và giờ cuối). Bấm \"Đã uống\" trên thẻ để đếm số cốc trong ngày.",
             "Glasses are spread evenly across the range (first and last time included). Click \"Done\" on the card to count glasses."),
-            12, fg: "TextMutedBrush"));
-        details.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(it.Sound, v => it.Sound = v, HealthSound.ToneFor(HealthKind.Water)), 0));
+            12, brush: "TextMutedBrush"));
+        details.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(it.Sound, water.SetSound, HealthSound.ToneFor(HealthKind.Water)), 0));
         return Card(card);
 
+#if false // repeat of WaterState.Apply in LunarToolsWindow.6.cs (see repeats.tsv)
         // Live preview of the day's slots; a user change is also stored.
         void RefreshSlots(bool save)
         {
@@ -361,6 +364,7 @@ public sealed partial class LunarToolsWindow
             var so = HealthLogic.WaterSlots(from, to, count);
             slots.Text = L("↳ Uống ", "↳ Drink at ") + string.Join(", ", so.Select(t => $"{t:hh\\:mm}"));
         }
+#endif
     }
 
     private static ComboBox MinuteBox(int sel)
@@ -386,7 +390,7 @@ public sealed partial class LunarToolsWindow
 
         var body = new StackPanel { Margin = new Thickness(12, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
         body.Children.Add(Tb(HealthLogic.Name(k, En), 15, bold: true));
-        body.Children.Add(Tb(HealthLogic.Description(k, En), 12.5, fg: "TextMutedBrush"));
+        body.Children.Add(Tb(HealthLogic.Description(k, En), 12.5, brush: "TextMutedBrush"));
         Grid.SetColumn(body, 1);
         grid.Children.Add(body);
 

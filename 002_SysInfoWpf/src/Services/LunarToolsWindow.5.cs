@@ -17,6 +17,8 @@ public sealed partial class LunarToolsWindow : Window
     UIElement BuildHealthItem(HealthKind k)
     {
         var it = H.Get(k);
+        // ItemState (LunarToolsWindow.6.cs) stores the item's changes and persists them.
+        var st = new ItemState { it = it, owner = this };
         var panel = new StackPanel();
         var body = new StackPanel();
         panel.Children.Add(ItemHeader(k, it, body));
@@ -33,8 +35,9 @@ public sealed partial class LunarToolsWindow : Window
             row.Children.Add(new TextBlock { Text = " : ", VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(mm);
             body.Children.Add(Field(L("Giờ đi ngủ", "Bedtime"), row, 150));
-            hh.SelectionChanged += (_, _) => { it.Hour = (int)hh.SelectedItem; H.Save(); StateChanged(); };
-            mm.SelectionChanged += (_, _) => { it.Minute = (int)mm.SelectedItem; H.Save(); StateChanged(); };
+            var daily = new DailyTimeState { h = hh, m = mm, item = st };
+            hh.SelectionChanged += daily.OnHourChanged;
+            mm.SelectionChanged += daily.OnMinuteChanged;
         }
         else
         {
@@ -49,15 +52,15 @@ public sealed partial class LunarToolsWindow : Window
             // Snaps the stored interval to the nearest option. OrderBy is stable, so a tie keeps
             // the earlier option. For example, 25 with the water options gives 20, and 100 with
             // the eye options gives 60.
-            every.SelectedItem = opts.OrderBy(v => Math.Abs(v - it.EveryMinutes)).First();
+            every.SelectedItem = opts.OrderBy(st.IntervalDistance).First();
             // The handler is attached after the initial selection, so the snapped value is saved
             // only when the user changes it. The same order applies to the hour boxes.
-            every.SelectionChanged += (_, _) => { it.EveryMinutes = (int)every.SelectedItem; H.Save(); StateChanged(); };
+            every.SelectionChanged += new EveryState { every = every, item = st }.OnChanged;
             body.Children.Add(Field(L("Nhắc mỗi (phút)", "Every (minutes)"), every, 150));
         }
         var sndDef = HealthSound.ToneFor(k);
         body.Children.Add(Field(L("Âm thanh", "Sound"),
-            SoundPicker(it.Sound, v => it.Sound = v, sndDef),
+            SoundPicker(it.Sound, st.SetSound, sndDef),
             0));
 
         return Card(panel);
@@ -66,16 +69,18 @@ public sealed partial class LunarToolsWindow : Window
     UIElement BuildHealthGeneral()
     {
         var panel = new StackPanel();
+        // GeneralState (LunarToolsWindow.6.cs) stores each setting and persists it.
+        var gs = new GeneralState { h = H, owner = this };
 
         panel.Children.Add(SwitchRow(L("Âm thanh", "Sounds"),
             L("Tiếng rót nước khi nhắc uống nước, chuông riêng cho từng loại nhắc.",
               "Pouring water for water, a distinct chime for each reminder type."),
-            H.Sound, v => H.Sound = v));
+            H.Sound, gs.SetSound));
 
         var speakSwitch = new ToggleButton { IsChecked = H.Speak };
         var voiceRow = new StackPanel { Margin = new Thickness(0, -4, 0, 12) };
 
-        var note = Tb("", 12, color: "WarnBrush");
+        var note = Tb("", 12, brush: "WarnBrush");
         var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
         var install = Btn(L("Cài giọng tiếng Việt (miễn phí)", "Install voice (free)"), () => InstallVoice(note), true);
         row.Children.Add(install);
@@ -84,6 +89,7 @@ public sealed partial class LunarToolsWindow : Window
             L("Đến giờ uống nước rồi, uống một cốc nước nhé.", "Time to drink some water."), En, 0), false));
         voiceRow.Children.Add(note);
         voiceRow.Children.Add(row);
+        gs.voiceNote = note; gs.install = install; gs.voiceRow = voiceRow; gs.speak = speakSwitch;
 
         _voiceNote = () =>
         {
@@ -102,7 +108,7 @@ public sealed partial class LunarToolsWindow : Window
 
         panel.Children.Add(SwitchRow(L("Đọc to lời nhắc", "Read aloud"),
             L("Giọng Windows, miễn phí, không cần mạng.", "Windows voice, free, offline."),
-            H.Speak, v => H.Speak = v));
+            H.Speak, gs.SetSpeak));
         panel.Children.Add(voiceRow);
 
         var start = Numbers(0, 23, H.StartHour, 66);
@@ -110,21 +116,22 @@ public sealed partial class LunarToolsWindow : Window
         panel.Children.Add(Fields(
             Field(L("Nhắc từ (giờ)", "From (hour)"), start, 100),
             Field(L("đến (giờ)", "to (hour)"), end, 100)));
-        start.SelectionChanged += (_, _) => { H.StartHour = (int)start.SelectedItem; H.Save(); StateChanged(); };
-        end.SelectionChanged += (_, _) => { H.EndHour = (int)end.SelectedItem; H.Save(); StateChanged(); };
+        gs.start = start; gs.end = end;
+        start.SelectionChanged += gs.OnStartChanged;
+        end.SelectionChanged += gs.OnEndChanged;
 
         panel.Children.Add(SwitchRow(L("Tự đóng thẻ nhắc", "Auto-close reminder cards"),
             L($"Thẻ nhắc tự đóng sau {60} giây nếu không bấm. Tắt: thẻ chờ đến khi bấm.", $"Cards close after {60} seconds if untouched. Off: cards stay until clicked."),
-            H.AutoClose, v => { H.AutoClose = v; HealthService.HidePopup(); }));
+            H.AutoClose, gs.SetAutoClose));
 
         panel.Children.Add(SwitchRow(L("Chỉ ngày làm việc", "Weekdays only"),
             L("Thứ Hai đến Thứ Sáu.", "Monday to Friday."),
-            H.WeekdaysOnly, v => H.WeekdaysOnly = v));
+            H.WeekdaysOnly, gs.SetWeekdaysOnly));
 
         panel.Children.Add(Tb(L(
             "Tự hoãn khi bạn rời máy (không chạm chuột / phím 5 phút), khi khoá máy, xem phim / chơi game toàn màn hình hoặc trình chiếu.",
             "Paused while you're away (no input for 5 minutes), locked, in full-screen video / games or presenting."),
-            12, color: "TextMutedBrush", margin: new Thickness(0, 8, 0, 0)));
+            12, brush: "TextMutedBrush", m: new Thickness(0, 8, 0, 0)));
 
         return Card(panel, L("Cài đặt chung", "General"));
     }
@@ -216,7 +223,7 @@ public sealed partial class LunarToolsWindow : Window
         panel.Children.Add(lunarRow);
         panel.Children.Add(Tb(L("Bật lên là chạy ngầm cùng Windows, không cần quyền Admin. Còn nhắc nhở nào đang bật thì phần chạy ngầm lịch âm tự bật lại để nhắc.",
                                   "Starts quietly with Windows, no admin rights needed. While any reminder is on, the lunar background part turns itself back on to deliver it."),
-            12, color: "TextMutedBrush", margin: new Thickness(0, 8, 0, 0)));
+            12, brush: "TextMutedBrush", m: new Thickness(0, 8, 0, 0)));
 
         return Card(panel, L("Khởi động cùng Windows", "Start with Windows"));
     }
@@ -412,7 +419,7 @@ public sealed partial class LunarToolsWindow : Window
             var rows = SoundLibrary.Sorted();
             if (rows.Count == 0)
             {
-                list.Children.Add(Tb(L("Chưa có tệp nào.", "No files yet."), 13, color: "TextMutedBrush"));
+                list.Children.Add(Tb(L("Chưa có tệp nào.", "No files yet."), 13, brush: "TextMutedBrush"));
                 return;
             }
             foreach (var r in rows)
@@ -428,8 +435,8 @@ public sealed partial class LunarToolsWindow : Window
                 var size = r.Bytes >= 1024*1024 ? $"{r.Bytes/(1024.0*1024):F2} MB" : $"{r.Bytes/1024.0:F1} KB";
 
                 var info = new StackPanel();
-                info.Children.Add(Tb(r.Name, 14, color: "TextBrush"));
-                info.Children.Add(Tb($"{size} · {dur}s", 12, color: "TextMutedBrush"));
+                info.Children.Add(Tb(r.Name, 14, brush: "TextBrush"));
+                info.Children.Add(Tb($"{size} · {dur}s", 12, brush: "TextMutedBrush"));
                 Grid.SetColumn(info, 0);
                 row.Children.Add(info);
 

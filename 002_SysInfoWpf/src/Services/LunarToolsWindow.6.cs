@@ -14,6 +14,9 @@ public sealed partial class LunarToolsWindow : Window
 {
     private sealed partial class cjg
     {
+        public ListBox list;
+        public TextBox box;
+        public LunarToolsWindow xaw;
         public void Refresh()
         {
             list.Items.Clear();

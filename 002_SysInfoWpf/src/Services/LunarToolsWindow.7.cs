@@ -12,6 +12,151 @@ namespace SysInfoWpf.Services
     /// <summary>Hoàng lịch: ngày dương ↔ âm, can chi, giờ hoàng đạo, phong thủy và giờ xuất hành Lý Thuần Phong.</summary>
     public sealed partial class LunarToolsWindow : Window
     {
+        /// <summary>
+        /// Day page (Xem ngày): rebuilds the whole result for one day, so nothing from the
+        /// previous day survives: both calendars, hoàng đạo/hắc đạo, holidays, bad days,
+        /// reminders falling on it, day information, feng shui, the almanac and the Lý Thuần
+        /// Phong departure hours.
+        /// </summary>
+        void BuildDayResult(DateTime day)
+        {
+            // The whole result is rebuilt on every date change, so nothing from the previous
+            // day survives.
+            _resultDay!.Children.Clear();
+            // .Date drops any time part so the almanac lookups get midnight.
+            var date = day.Date;
+            var lunar = VietLunarCalendar.ToLunar(date);
+            bool en = En;
+            var (godName, auspicious) = VietLunarCalendar.DayGod(date, lunar, en);
+
+            var datePair = new Grid();
+            datePair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            datePair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            var solarCell = DateIconCell(
+                L("DƯƠNG LỊCH", "SOLAR"), date.Day.ToString(),
+                L($"{Weekday(date)}, tháng {date.Month} năm {date.Year}", $"{Weekday(date)}, {date:MMMM yyyy}"),
+                L($"Tuần {System.Globalization.ISOWeek.GetWeekOfYear(date)} · ngày thứ {date.DayOfYear} trong năm",
+                  $"Week {System.Globalization.ISOWeek.GetWeekOfYear(date)} · day {date.DayOfYear} of the year"),
+                "OkBrush");
+            var lunarCell = DateIconCell(
+                L("ÂM LỊCH", "LUNAR"), lunar.Day.ToString(),
+                VietLunarCalendar.LongLunar(lunar, en),
+                L("Ngày " + VietLunarCalendar.DayName(date, false) + " · tháng " + VietLunarCalendar.MonthName(lunar.Month, lunar.Year, false),
+                  "Day " + VietLunarCalendar.DayName(date, true) + " · month " + VietLunarCalendar.MonthName(lunar.Month, lunar.Year, true)),
+                "ErrBrush");
+            Grid.SetColumn(lunarCell, 1);
+            datePair.Children.Add(solarCell);
+            datePair.Children.Add(lunarCell);
+
+            // Ngày hoàng đạo/hắc đạo, dịp lễ và ngày xấu nằm ngay dưới.
+            var tags = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+            tags.Children.Add(auspicious
+                ? Chip(L("Ngày hoàng đạo · " + godName, "Auspicious · " + godName), "OkBrush", "OkBgBrush")
+                : Chip(L("Ngày hắc đạo · " + godName, "Inauspicious · " + godName), "ErrBrush", "ErrBgBrush"));
+            foreach (var hol in VietLunarCalendar.Holidays(date, lunar))
+                tags.Children.Add(Chip("★ " + hol.Label(en), "ErrBrush", "ErrBgBrush"));
+            foreach (var note in VietPhongThuy.BadDayNotes(date, lunar, en))
+                tags.Children.Add(Chip("⚠ " + note, "ErrBrush", "ErrBgBrush"));
+            var block = new StackPanel();
+            block.Children.Add(datePair);
+            block.Children.Add(tags);
+
+            // Nhắc rơi vào ngày đang xem.
+            foreach (var rem in LunarReminderLogic.On(LunarReminderStore.Cached(), date))
+            {
+                string ordText = LunarReminderLogic.Ordinal(rem, date, en);
+                // An empty ordinal or a blank note adds no " · " separator. For example, a
+                // kind plus a note gives "Kind · Note".
+                string suffix = LunarReminderLogic.KindName(rem.Kind, en)
+                    + (ordText.Length > 0 ? " · " + ordText : "")
+                    + (string.IsNullOrWhiteSpace(rem.Note) ? "" : " · " + rem.Note);
+                block.Children.Add(ReminderBanner(rem, suffix));
+            }
+            _resultDay!.Children.Add(Card(block));
+
+            var vt = VietPhongThuy.TrucOf(date, lunar, en);
+            var (starName, starGood) = VietPhongThuy.StarOf(date, en);
+            var alm = HoangLich.For(date, en);
+            var (joyDir, wealthDir) = VietPhongThuy.Directions(date, en);
+            var (goodAges, badAge) = VietPhongThuy.Ages(date, en);
+            string term = VietLunarCalendar.SolarTerm(date, en);
+            var infoGrid = InfoGrid(new[]
+            {
+                (L("Mệnh ngày", "Day element"), VietLunarCalendar.DayElement(date, en), (string)null),
+                (L("Tiết khí", "Solar term"),
+                    VietLunarCalendar.IsSolarTermStart(date) ? L(term + " (ngày giao tiết)", term + " (starts today)") : term,
+                    (string)null),
+                (L("Giờ hoàng đạo", "Good hours"), VietLunarCalendar.GoodHoursText(date, en), "OkBrush"),
+                (L("Tuổi hợp", "Matching ages"), string.Join(", ", goodAges), "OkBrush"),
+                (L("Tuổi xung", "Clashing age"), badAge, "ErrBrush"),
+            });
+            var feng = InfoGrid(new[]
+            {
+                (L("Trực", "Officer"), $"{vt.Name} ({RatingWord(vt.Rating)})", vt.Rating > 0 ? "OkBrush" : vt.Rating < 0 ? "ErrBrush" : null),
+                (L("Sao (28 tú)", "Star (28 mansions)"), $"{starName} ({RatingWord(starGood ? 1 : -1)})", starGood ? "OkBrush" : "ErrBrush"),
+                (L("Nên làm", "Good for"), alm.Good.Count > 0 ? string.Join(", ", alm.Good) : vt.Good, "OkBrush"),
+                (L("Kiêng", "Avoid"), alm.Avoid.Count > 0 ? string.Join(", ", alm.Avoid) : vt.Avoid, "ErrBrush"),
+                (L("Xuất hành", "Travel"),
+                    L("Hỷ thần hướng " + joyDir + " · Tài thần hướng " + wealthDir, "Joy god: " + joyDir + " · Wealth god: " + wealthDir),
+                    (string)null),
+            });
+            _resultDay!.Children.Add(TwoPane(Card(infoGrid, L("Thông tin ngày", "Day information")), Card(feng, L("Phong thủy", "Feng shui")), 1, 1));
+
+            var extra = new StackPanel();
+            extra.Children.Add(Tb(L("Cát thần (sao tốt)", "Good spirits"), 13, true, "OkBrush", new Thickness(0, 0, 0, 4)));
+            extra.Children.Add(nameChips(alm.GoodGods, "OkBrush", "OkBgBrush"));
+            extra.Children.Add(Tb(L("Hung sát (sao xấu)", "Bad spirits"), 13, true, "ErrBrush", new Thickness(0, 8, 0, 4)));
+            extra.Children.Add(nameChips(alm.BadGods, "ErrBrush", "ErrBgBrush"));
+            var taboos = new List<(string, string, string)>();
+            if (alm.PengZu.Length > 0) taboos.Add((L("Bành Tổ bách kỵ", "Peng Zu taboos"), alm.PengZu, null));
+            if (alm.ShaDirection != null)
+                taboos.Add((L("Hướng sát", "Sha direction"),
+                    L("Sát hướng " + alm.ShaDirection + " — tránh xuất hành, động thổ về hướng này",
+                      "Sha in the " + alm.ShaDirection + " — avoid travel or groundwork that way"),
+                    "WarnBrush"));
+            // The taboo grid is added only when there is a Peng Zu text or a sha direction, so
+            // no empty table is shown.
+            if (taboos.Count > 0)
+            {
+                var taboosGrid = InfoGrid(taboos);
+                taboosGrid.Margin = new Thickness(0, 8, 0, 0);
+                extra.Children.Add(taboosGrid);
+            }
+            var attribution = Tb(L("Dữ liệu hoàng lịch: thư viện lunar-csharp © 2022 6tail, giấy phép MIT ↗",
+                    "Almanac data: lunar-csharp library © 2022 6tail, MIT licence ↗"), 11.5, false, "TextMutedBrush",
+                new Thickness(0, 10, 0, 0));
+            attribution.Cursor = Cursors.Hand;
+            attribution.MouseLeftButtonUp += (s, e) => OpenUri("https://github.com/6tail/lunar-csharp");
+            extra.Children.Add(attribution);
+            _resultDay!.Children.Add(Card(extra, L("Hoàng lịch", "Almanac")));
+
+            // Lý Thuần Phong — ô xanh là giờ tốt.
+            var lyGrp = new WrapPanel();
+            // en2 is the hour's end, named so as not to shadow the language flag en.
+            foreach (var (h, st, en2, desc, good) in VietPhongThuy.LyThuanPhong(lunar, en))
+            {
+                var box = new Border
+                {
+                    CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 6, 10, 7),
+                    Margin = new Thickness(0, 0, 8, 8), Width = 150
+                };
+                box.SetResourceReference(Border.BackgroundProperty, good ? "OkBgBrush" : "SectionBgBrush");
+                var sp = new StackPanel();
+                sp.Children.Add(Tb($"{h} ({st}-{en2}h)", 13, true, good ? "OkBrush" : "TextBrush", null));
+                sp.Children.Add(Tb(desc, 12, false, good ? "OkBrush" : "TextMutedBrush", null));
+                box.Child = sp;
+                lyGrp.Children.Add(box);
+            }
+            _resultDay!.Children.Add(Card(lyGrp, L("Giờ xuất hành (Lý Thuần Phong) — ô xanh là giờ tốt", "Departure hours (Ly Thuan Phong) — green is good")));
+        }
+
+        WrapPanel nameChips(IEnumerable<string> names, string fg, string bg)
+        {
+            var w = new WrapPanel();
+            foreach (var n in names) w.Children.Add(Chip(n, fg, bg));
+            return w;
+        }
+
 #if false // repeat of the constructor in LunarToolsWindow.cs and of TwoPane in LunarToolsWindow.Pages.cs (see repeats.tsv)
         public LunarToolsWindow()
         {
@@ -32,146 +177,6 @@ namespace SysInfoWpf.Services
 
             var dp = new DatePicker { Width = 212, SelectedDate = DateTime.Today };
             var result = new StackPanel();
-
-            void render()
-            {
-                // The whole result is rebuilt on every date change, so nothing from the previous
-                // day survives.
-                result.Children.Clear();
-                // A cleared picker falls back to today, and .Date drops any time part so the
-                // almanac lookups get midnight.
-                var date = (dp.SelectedDate ?? DateTime.Today).Date;
-                var lunar = VietLunarCalendar.ToLunar(date);
-                bool en = En;
-                var (godName, auspicious) = VietLunarCalendar.DayGod(date, lunar, en);
-
-                var datePair = new Grid();
-                datePair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                datePair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                var solarCell = DateIconCell(
-                    L("DƯƠNG LỊCH", "SOLAR"), date.Day.ToString(),
-                    L($"{Weekday(date)}, tháng {date.Month} năm {date.Year}", $"{Weekday(date)}, {date:MMMM yyyy}"),
-                    L($"Tuần {System.Globalization.ISOWeek.GetWeekOfYear(date)} · ngày thứ {date.DayOfYear} trong năm",
-                      $"Week {System.Globalization.ISOWeek.GetWeekOfYear(date)} · day {date.DayOfYear} of the year"),
-                    "OkBrush");
-                var lunarCell = DateIconCell(
-                    L("ÂM LỊCH", "LUNAR"), lunar.Day.ToString(),
-                    VietLunarCalendar.LongLunar(lunar, en),
-                    L("Ngày " + VietLunarCalendar.DayName(date, false) + " · tháng " + VietLunarCalendar.MonthName(lunar.Month, lunar.Year, false),
-                      "Day " + VietLunarCalendar.DayName(date, true) + " · month " + VietLunarCalendar.MonthName(lunar.Month, lunar.Year, true)),
-                    "ErrBrush");
-                Grid.SetColumn(lunarCell, 1);
-                datePair.Children.Add(solarCell);
-                datePair.Children.Add(lunarCell);
-
-                // Ngày hoàng đạo/hắc đạo, dịp lễ và ngày xấu nằm ngay dưới.
-                var tags = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-                tags.Children.Add(auspicious
-                    ? Chip(L("Ngày hoàng đạo · " + godName, "Auspicious · " + godName), "OkBrush", "OkBgBrush")
-                    : Chip(L("Ngày hắc đạo · " + godName, "Inauspicious · " + godName), "ErrBrush", "ErrBgBrush"));
-                foreach (var hol in VietLunarCalendar.Holidays(date, lunar))
-                    tags.Children.Add(Chip("★ " + hol.Label(en), "ErrBrush", "ErrBgBrush"));
-                foreach (var note in VietPhongThuy.BadDayNotes(date, lunar, en))
-                    tags.Children.Add(Chip("⚠ " + note, "ErrBrush", "ErrBgBrush"));
-                var block = new StackPanel();
-                block.Children.Add(datePair);
-                block.Children.Add(tags);
-
-                // Nhắc rơi vào ngày đang xem.
-                foreach (var rem in LunarReminderLogic.On(LunarReminderStore.Cached(), date))
-                {
-                    string ordText = LunarReminderLogic.Ordinal(rem, date, en);
-                    // An empty ordinal or a blank note adds no " · " separator. For example, a
-                    // kind plus a note gives "Kind · Note".
-                    string suffix = LunarReminderLogic.KindName(rem.Kind, en)
-                        + (ordText.Length > 0 ? " · " + ordText : "")
-                        + (string.IsNullOrWhiteSpace(rem.Note) ? "" : " · " + rem.Note);
-                    block.Children.Add(ReminderBanner(rem, suffix));
-                }
-                result.Children.Add(Card(block));
-
-                var vt = VietPhongThuy.TrucOf(date, lunar, en);
-                var (starName, starGood) = VietPhongThuy.StarOf(date, en);
-                var alm = HoangLich.For(date, en);
-                var (joyDir, wealthDir) = VietPhongThuy.Directions(date, en);
-                var (goodAges, badAge) = VietPhongThuy.Ages(date, en);
-                string term = VietLunarCalendar.SolarTerm(date, en);
-                var infoGrid = InfoGrid(new[]
-                {
-                    (L("Mệnh ngày", "Day element"), VietLunarCalendar.DayElement(date, en), (string)null),
-                    (L("Tiết khí", "Solar term"),
-                        VietLunarCalendar.IsSolarTermStart(date) ? L(term + " (ngày giao tiết)", term + " (starts today)") : term,
-                        (string)null),
-                    (L("Giờ hoàng đạo", "Good hours"), VietLunarCalendar.GoodHoursText(date, en), "OkBrush"),
-                    (L("Tuổi hợp", "Matching ages"), string.Join(", ", goodAges), "OkBrush"),
-                    (L("Tuổi xung", "Clashing age"), badAge, "ErrBrush"),
-                });
-                var feng = InfoGrid(new[]
-                {
-                    (L("Trực", "Officer"), $"{vt.Name} ({Fortune(vt.Rating)})", vt.Rating > 0 ? "OkBrush" : vt.Rating < 0 ? "ErrBrush" : null),
-                    (L("Sao (28 tú)", "Star (28 mansions)"), $"{starName} ({Fortune(starGood ? 1 : -1)})", starGood ? "OkBrush" : "ErrBrush"),
-                    (L("Nên làm", "Good for"), alm.Good.Count > 0 ? string.Join(", ", alm.Good) : vt.Good, "OkBrush"),
-                    (L("Kiêng", "Avoid"), alm.Avoid.Count > 0 ? string.Join(", ", alm.Avoid) : vt.Avoid, "ErrBrush"),
-                    (L("Xuất hành", "Travel"),
-                        L("Hỷ thần hướng " + joyDir + " · Tài thần hướng " + wealthDir, "Joy god: " + joyDir + " · Wealth god: " + wealthDir),
-                        (string)null),
-                });
-                result.Children.Add(TwoPane(Card(infoGrid, L("Thông tin ngày", "Day information")), Card(feng, L("Phong thủy", "Feng shui")), 1, 1));
-
-                var extra = new StackPanel();
-                extra.Children.Add(Tb(L("Cát thần (sao tốt)", "Good spirits"), 13, true, "OkBrush", new Thickness(0, 0, 0, 4)));
-                extra.Children.Add(nameChips(alm.GoodGods, "OkBrush", "OkBgBrush"));
-                extra.Children.Add(Tb(L("Hung sát (sao xấu)", "Bad spirits"), 13, true, "ErrBrush", new Thickness(0, 8, 0, 4)));
-                extra.Children.Add(nameChips(alm.BadGods, "ErrBrush", "ErrBgBrush"));
-                var taboos = new List<(string, string, string)>();
-                if (alm.PengZu.Length > 0) taboos.Add((L("Bành Tổ bách kỵ", "Peng Zu taboos"), alm.PengZu, null));
-                if (alm.ShaDirection != null)
-                    taboos.Add((L("Hướng sát", "Sha direction"),
-                        L("Sát hướng " + alm.ShaDirection + " — tránh xuất hành, động thổ về hướng này",
-                          "Sha in the " + alm.ShaDirection + " — avoid travel or groundwork that way"),
-                        "WarnBrush"));
-                // The taboo grid is added only when there is a Peng Zu text or a sha direction, so
-                // no empty table is shown.
-                if (taboos.Count > 0)
-                {
-                    var taboosGrid = InfoGrid(taboos);
-                    taboosGrid.Margin = new Thickness(0, 8, 0, 0);
-                    extra.Children.Add(taboosGrid);
-                }
-                var attribution = Tb(L("Dữ liệu hoàng lịch: thư viện lunar-csharp © 2022 6tail, giấy phép MIT ↗",
-                        "Almanac data: lunar-csharp library © 2022 6tail, MIT licence ↗"), 11.5, false, "TextMutedBrush",
-                    new Thickness(0, 10, 0, 0));
-                attribution.Cursor = Cursors.Hand;
-                attribution.MouseLeftButtonUp += (s, e) => OpenUri("https://github.com/6tail/lunar-csharp");
-                extra.Children.Add(attribution);
-                result.Children.Add(Card(extra, L("Hoàng lịch", "Almanac")));
-
-                // Lý Thuần Phong — ô xanh là giờ tốt.
-                var lyGrp = new WrapPanel();
-                // en2 is the hour's end, named so as not to shadow the language flag en.
-                foreach (var (h, st, en2, desc, good) in VietPhongThuy.LyThuanPhong(lunar, en))
-                {
-                    var box = new Border
-                    {
-                        CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 6, 10, 7),
-                        Margin = new Thickness(0, 0, 8, 8), Width = 150
-                    };
-                    box.SetResourceReference(Border.BackgroundProperty, good ? "OkBgBrush" : "SectionBgBrush");
-                    var sp = new StackPanel();
-                    sp.Children.Add(Tb($"{h} ({st}-{en2}h)", 13, true, good ? "OkBrush" : "TextBrush", null));
-                    sp.Children.Add(Tb(desc, 12, false, good ? "OkBrush" : "TextMutedBrush", null));
-                    box.Child = sp;
-                    lyGrp.Children.Add(box);
-                }
-                result.Children.Add(Card(lyGrp, L("Giờ xuất hành (Lý Thuần Phong) — ô xanh là giờ tốt", "Departure hours (Ly Thuan Phong) — green is good")));
-            }
-
-            WrapPanel nameChips(IEnumerable<string> names, string fg, string bg)
-            {
-                var w = new WrapPanel();
-                foreach (var n in names) w.Children.Add(Chip(n, fg, bg));
-                return w;
-            }
 
             var lvHead = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
             lvHead.Children.Add(Tb(L("Lịch ngày", "Day:"), 13.5, false, "TextMutedBrush",
@@ -308,6 +313,7 @@ namespace SysInfoWpf.Services
             return row;
         }
 
+#if false // repeat of BuildSounds in LunarToolsWindow.5.cs (see repeats.tsv)
         /// <summary>Khung âm thanh: chọn âm cho nhắc ngày, tải lên, danh sách tệp với nút xoá và nghe thử.</summary>
         public FrameworkElement BuildSoundPanel(HealthSettings h)
         {
@@ -368,6 +374,7 @@ namespace SysInfoWpf.Services
             rebuild();
             return Card(panel, Loc.T("sound.panel.title"));
         }
+#endif
 
         /// <summary>Gắn các ô cài đặt nhắc mặc định (trăng non/trăng tròn, ngày lễ, giờ nhắc) để lưu ngay khi đổi.</summary>
         (Action<bool> setMoon, Action<bool> setHol) BindReminderDefaults(ComboBox moonDays, ComboBox holDays, ComboBox hour)
@@ -395,6 +402,7 @@ namespace SysInfoWpf.Services
             return (v => { moonOn = v; save(); }, v => { holOn = v; save(); });
         }
 
+#if false // repeat of RefreshList in LunarToolsWindow.2.cs (see repeats.tsv)
         /// <summary>Danh sách nhắc, sắp theo lần tới gần nhất; bấm vào một nhắc để sửa.</summary>
         void RenderReminderList(StackPanel host, List<LunarReminder> list, DateTime today)
         {
@@ -424,5 +432,6 @@ namespace SysInfoWpf.Services
                 host.Children.Add(row);
             }
         }
+#endif
     }
 }

@@ -443,8 +443,8 @@ public sealed partial class LunarToolsWindow : Window
             ShowNote();
             // The info panels are refilled on every valid change, so they always match the dates
             // that produced the score.
-            FillPerson(maleInfo, c.Male, dm);
-            FillPerson(femaleInfo, c.Female, df);
+            FillPersonInfo(maleInfo, c.Male, dm);
+            FillPersonInfo(femaleInfo, c.Female, df);
 
             result.Children.Add(Tb(L($"Nam {c.Male.YearName}  ✕  Nữ {c.Female.YearName}",
                 $"Man {c.Male.YearName}  ✕  Woman {c.Female.YearName}"), 18, true, "HeaderTextBrush", null));

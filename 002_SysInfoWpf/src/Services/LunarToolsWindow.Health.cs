@@ -59,6 +59,11 @@ public sealed partial class LunarToolsWindow
     private UIElement BuildUpcoming()
     {
         var list = new StackPanel();
+        // UpcomingState (LunarToolsWindow.6.cs) draws the list; stored so quick add and other
+        // edits can redraw it without rebuilding the page.
+        var state = new UpcomingState { list = list, owner = this };
+        _upcomingRefresh = state.Refresh;
+#if false // repeat of UpcomingState.Refresh in LunarToolsWindow.6.cs (see repeats.tsv)
         // Stored so quick add and other edits can redraw this list without rebuilding the page.
         _upcomingRefresh = () =>
         {
@@ -106,12 +111,13 @@ public sealed partial class LunarToolsWindow
                 list.Children.Add(wrap);
             }
         };
+#endif
         // Stops the previous timer so rebuilding the tab does not leave two timers redrawing.
         _upcomingTimer?.Stop();
         _upcomingTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
-        _upcomingTimer.Tick += (_, _) => _upcomingRefresh?.Invoke();
+        _upcomingTimer.Tick += state.OnTick;
         _upcomingTimer.Start();
-        Closed += (_, _) => { _upcomingTimer?.Stop(); _upcomingTimer = null; };
+        Closed += state.OnClosed;
         // Draws immediately rather than waiting for the first 30 s tick.
         _upcomingRefresh();
         return Card(list, L("Sắp nhắc", "Coming up"));
@@ -138,13 +144,22 @@ public sealed partial class LunarToolsWindow
                 System.Windows.Input.InputLanguageManager.SetRestoreInputLanguage(box, true);
             }
         }
-        var mic = Btn("🎤 " + L("Nói", "Speak"), () => VoiceTyping(), false);
+        var preview = Tb("", 13.5, true, "AccentBrush", new Thickness(0, 8, 0, 0));
+        // QuickAddState (LunarToolsWindow.6.cs) parses, previews and adds the reminder.
+        var state = new QuickAddState { owner = this, box = box, preview = preview };
+        var mic = Btn("🎤 " + L("Nói", "Speak"), state.StartVoiceInput, false);
         mic.Margin = new Thickness(8, 0, 0, 0);
         mic.ToolTip = L("Bật gõ bằng giọng nói của Windows (Win + H) rồi nói, VD \"nhắc 8 giờ tối uống thuốc\"",
             "Starts Windows voice typing (Win + H); then say e.g. \"remind me at 8pm to take my medicine\"");
         Grid.SetColumn(mic, 1);
         grid.Children.Add(mic);
-        var preview = Tb("", 13.5, true, "AccentBrush", new Thickness(0, 8, 0, 0));
+        var btn = Btn(L("Thêm", "Add"), state.Add, true);
+        btn.Margin = new Thickness(8, 0, 0, 0);
+        Grid.SetColumn(btn, 2);
+        grid.Children.Add(btn);
+        box.TextChanged += state.OnTextChanged;
+        box.KeyDown += state.OnKeyDown;
+#if false // repeat of QuickAddState (UpdatePreview/Add) in LunarToolsWindow.6.cs (see repeats.tsv)
         (HealthReminder r, string when)? parsed = null;
         var btn = Btn(L("Thêm", "Add"), () =>
         {
@@ -178,6 +193,7 @@ public sealed partial class LunarToolsWindow
         };
         // Enter goes through the same Click path as the button.
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { btn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); e.Handled = true; } };
+#endif
         vbox.Children.Add(grid);
         vbox.Children.Add(preview);
         vbox.Children.Add(Tb(L("VD: \"nhắc 8h tối uống thuốc\" · \"mai 9h đi khám răng\" · \"30 phút nữa gọi lại cho khách\" · \"thứ 6 3 giờ chiều họp\" · \"mỗi ngày 7h sáng uống thuốc huyết áp\" · \"cứ 45 phút đứng dậy\" · \"25/12 mua quà\"",

@@ -226,6 +226,29 @@ public sealed partial class LunarToolsWindow
         _ => "📌 ",
     };
 
+    /// <summary>Where BuildDayResult draws the day shown on the Day page.</summary>
+    private StackPanel? _resultDay;
+
+    /// <summary>Moves the Day page n days from the shown day (from today when the picker is empty).</summary>
+    private void Shift(int days) => SelectDay((_dayPicker?.SelectedDate ?? DateTime.Today).AddDays(days));
+
+    /// <summary>Shows one day on the Day page; the picker's change event rebuilds the result.</summary>
+    private void SelectDay(DateTime day)
+    {
+        if (_dayPicker != null) _dayPicker.SelectedDate = day.Date;
+    }
+
+    /// <summary>One calendar's cell on the Day page: a small caption, the big day number and two lines under it.</summary>
+    private static FrameworkElement DateIconCell(string caption, string day, string line1, string line2, string brush)
+    {
+        var sp = new StackPanel { Margin = new Thickness(0, 0, 12, 0) };
+        sp.Children.Add(Tb(caption, 12, true, brush));
+        sp.Children.Add(Tb(day, 44, true, brush));
+        sp.Children.Add(Tb(line1, 13.5, true, "TextBrush"));
+        sp.Children.Add(Tb(line2, 12, false, "TextMutedBrush"));
+        return sp;
+    }
+
     private UIElement BuildDay()
     {
         var stack = new StackPanel();

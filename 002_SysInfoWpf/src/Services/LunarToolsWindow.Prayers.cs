@@ -39,6 +39,10 @@ public sealed partial class LunarToolsWindow
         text.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         var info = new StackPanel();
 
+        // PrayersView (LunarToolsWindow.9.cs) re-renders the prayer on every change and stores
+        // the pick back so a rebuilt tab and the search jump reopen the same prayer.
+        var view = new PrayersView { en = En, owner = this, pick = pick, text = text, name = name, addr = addr, fam = fam, info = info };
+#if false // repeat of PrayersView.Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
         // Re-renders from scratch on every keystroke. The When-to-pray line appears only when the
         // prayer has an On value, so a Note without On is never shown.
         void Fill()
@@ -54,8 +58,12 @@ public sealed partial class LunarToolsWindow
         name.TextChanged += (_, _) => Fill();
         addr.TextChanged += (_, _) => Fill();
         fam.TextChanged += (_, _) => Fill();
-        // Fills once up front so the prayer text is not empty before the first edit.
-        Fill();
+#endif
+        pick.SelectionChanged += view.OnSelection;
+        name.TextChanged += view.OnText;
+        addr.TextChanged += view.OnText;
+        fam.TextChanged += view.OnText;
+        view.Refresh();
 
         var left = new StackPanel();
         left.Children.Add(Fields(

@@ -90,7 +90,7 @@ public sealed partial class LunarToolsWindow : Window
     const string UploadTag = "upload";
     Action? _libraryRefresh;
     StackPanel _list = new();
-    List<(int, CheckBox)> _before = new();
+    List<(int value, CheckBox box)> _before = new();
     readonly List<Action> _soundRefresh = new();
 
     [DllImport("user32.dll", EntryPoint = "keybd_event")]

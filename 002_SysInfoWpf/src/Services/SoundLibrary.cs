@@ -10,6 +10,12 @@ public static class SoundLibrary
 {
     public sealed record Entry(string Name, long Bytes, int Ms, DateTime Added);
 
+    /// <summary>
+    /// File types the upload picker offers. DecodeAsync reads PCM WAV only (no audio decoder is
+    /// bundled), so a file of another type is refused with the "couldn't read" message.
+    /// </summary>
+    public static readonly string[] Extensions = [".mp3", ".wav", ".m4a", ".wma"];
+
     static string Dir => Path.Combine(AppPaths.Local, "sounds");
 
     static string PathOf(string name) => Path.Combine(Dir, Path.GetFileNameWithoutExtension(name) + ".wav");

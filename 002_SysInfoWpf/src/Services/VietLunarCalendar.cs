@@ -655,7 +655,10 @@ public static class VietLunarCalendar
         return tail;
     }
 
-    public static string LongLunar(LunarDate l, bool en) => en
+    /// <summary>Lunar day numbers 1–30, shared by the day pickers.</summary>
+    public static readonly int[] DayNamesCached = Enumerable.Range(1, 30).ToArray();
+
+    public static string LongLunar(LunarDate l, bool en = false) => en
         ? $"Day {l.Day}, month {l.Month}{(l.Leap ? " (leap)" : "")}, Year of the {YearAnimal(l.Year, true)} ({YearName(l.Year, true)})"
         : $"Ngày {l.Day} tháng {MonthWord(l.Month, false)}{(l.Leap ? " (nhuận)" : "")} năm {YearName(l.Year, false)}";
 

@@ -274,6 +274,42 @@ public static class VietPhongThuy
         ["嫁娶"], ["开市"], ["动土"], ["入宅", "移徙"], ["出行"], ["立券", "交易"], ["安葬"],
     ];
 
+    /// <summary>
+    /// Good days of one solar month for an activity: hoàng đạo days whose trực suits the activity
+    /// or whose almanac lists it as advised, leaving out days the almanac warns against for it,
+    /// the avoid-days (Tam nương, Nguyệt kỵ, Dương công kỵ, Sát chủ, Thụ tử) and, with a lunar
+    /// birth year, days whose chi clashes with that year's chi. Score: 2 when the almanac advises
+    /// the activity, plus 1 when the trực suits it. In date order.
+    /// </summary>
+    public static List<GoodDayResult> FindGoodDays(int year, int month, GoodDayActivity activity, int? bornLunarYear, bool en = false)
+    {
+        var list = new List<GoodDayResult>();
+        var trucs = ActivityTrucs[(int)activity];
+        var codes = ActivityCodes[(int)activity];
+        for (int d = 1; d <= DateTime.DaysInMonth(year, month); d++)
+        {
+            var day = new DateTime(year, month, d);
+            var l = VietLunarCalendar.ToLunar(day);
+            if (!VietLunarCalendar.DayGod(day, l).good) continue;
+            if (BadDayNotes(day, l).Count > 0) continue;
+            if (bornLunarYear is int by && (VietLunarCalendar.DayChiIndex(day) - VietLunarCalendar.YearChiIndex(by) + 12) % 12 == 6) continue;
+            var (yi, ji) = HoangLich.Raw(day);
+            if (codes.Any(ji.Contains)) continue;
+            bool almanac = codes.Any(yi.Contains);
+            int ti = TrucIndex(day, l);
+            bool trucOk = Array.IndexOf(trucs, ti) >= 0;
+            if (!almanac && !trucOk) continue;
+            var truc = TrucOf(day, l, en);
+            var star = StarOf(day, en);
+            string reason = almanac
+                ? (en ? "The almanac advises " + ActivityName(activity, true).ToLowerInvariant() : "Hoàng lịch ghi nên " + ActivityName(activity).ToLowerInvariant())
+                : (en ? "Truc " + truc.Name + " suits it" : "Trực " + truc.Name + " hợp việc");
+            list.Add(new GoodDayResult(day, VietLunarCalendar.LongLunar(l, en), truc.Name, star.Name, star.Good,
+                VietLunarCalendar.GoodHoursText(day, en), reason, (almanac ? 2 : 0) + (trucOk ? 1 : 0)));
+        }
+        return list;
+    }
+
     // Five elements.
     private static readonly (string Vi, string En)[] Elements =
     [

@@ -33,27 +33,26 @@ internal sealed partial class InstallHubWindow : Window
         var name = a.InstalledName.Length > 0 ? a.InstalledName : a.Name;
         UninstallEntry? fromRegistry = null;
         string dir = "";
+        var scope = new UninstallScope { name = name, a = a, ct = ct };
         try
         {
             // Quét registry → chạy ngoài luồng giao diện.
-            fromRegistry = await Task.Run(() => UninstallLogic.Resolve(name, HubDb.Current.Lookup(Pub(a))));
+            fromRegistry = scope.entry = await Task.Run(scope.FindEntry);
             // The install folder is only known when a registry entry was found; otherwise it stays
             // empty.
-            if (fromRegistry != null) dir = await Task.Run(() => UninstallLogic.BuildDir(fromRegistry, Folder(a)));
+            if (fromRegistry != null) dir = await Task.Run(scope.GuessInstallDir);
             // Cancellation is checked only after both scans, before any uninstaller is started.
             if (ct.IsCancellationRequested) return (RemoveStoppedText(), fromRegistry, dir);
 
             // Cửa hàng có lệnh gỡ cho đúng phiên bản NÀY → dùng nó (tự đồng ý điều khoản).
             if (!a.Direct && a.Id.Length > 0 && _hasWinget)
             {
-                var (r, gone) = await Task.Run(() => ProcRunner.Gone(
-                    () => WingetRunner.Run("uninstall --id " + a.Id + " -e --accept-source-agreements"),
-                    ProcRunner.CurrentFreeGB(), () => InstalledIndex.ScanForGhost().Contains(a.Id)));
-                await Task.Run(() => InstalledIndex.ScanForGhost().Contains(a.Id));
+                var (r, gone) = await Task.Run(scope.WingetUninstall);
+                await Task.Run(scope.WaitUninstallers);
                 AppIconFetcher.ResetInstalled();           // cài đặt vừa đổi
                 // Winget not confirming removal is not final. The registry entry and folder are
                 // checked again after clearing the cached install list.
-                var gone2 = gone || await Task.Run(() => FolderClean.IsGone(name, dir, AppIconFetcher.FindUninstall(name)));
+                var gone2 = gone || await Task.Run(scope.IsGone);
                 if (gone2) return ("", fromRegistry, dir);
                 if (ct.IsCancellationRequested) return (RemoveStoppedText(), fromRegistry, dir);
                 // A failed winget uninstall only logs and falls through to the registry
@@ -71,17 +70,16 @@ internal sealed partial class InstallHubWindow : Window
                 // A null command, or one missing its exe or arguments, is skipped.
                 if (cmd is not ({ } exe, { } args)) continue;
                 if (ct.IsCancellationRequested) return (RemoveStoppedText(), fromRegistry, dir);
-                var m = await Task.Run(() => UninstallFlow.Run(exe, args, UninstallFlow.ScriptProbe(fromRegistry),
-                    () => ct.IsCancellationRequested || _forceClose));   // Hủy/đóng host = ngừng — không canh tiếp
+                var m = await Task.Run(new UninstallRunScope { exe = exe, args = args, scope = scope }.Run);
                 // Any stop other than Ok returns at once, so the interactive command is never
                 // tried after a stopped or failed silent run.
-                if (m.Stop != UninstallFlow.StopReason.Ok)
+                if (m.Stop != RunStop.Completed)
                 {
                     var (vi, en) = UninstallFlow.StopText(m);
                     return (L(vi, en), fromRegistry, dir);
                 }
                 AppIconFetcher.ResetInstalled();           // vừa gỡ xong — lần đọc sau phải thấy sự đã đổi
-                if (await Task.Run(() => FolderClean.IsGone(name, dir, AppIconFetcher.FindUninstall(name)))) return ("", fromRegistry, dir);
+                if (await Task.Run(scope.IsGone)) return ("", fromRegistry, dir);
             }
             return (ManualMessage(name, L("trình gỡ đã đóng nhưng phần mềm vẫn còn (có thể đã bấm Hủy)", "the uninstaller closed but the app is still there (it may have been cancelled)")), fromRegistry, dir);
         }
@@ -391,7 +389,7 @@ internal sealed partial class InstallHubWindow : Window
         var n = BrowserExt.ExtWebSearchLogic.NormalizeQuery(q);
         // An empty query or web search set to Off cancels any running search, clears the wanted
         // query and stops the pending tick.
-        if (n is null || ExtWebConfig.Mode == BrowserExt.BrowserExtWebSearchMode.Off) { _allWebCts?.Cancel(); _allWebWant = null; _allWebTimer?.Stop(); return; }
+        if (n is null || ExtWebConfig.Mode == BrowserExt.ExtSearchMode.Off) { _allWebCts?.Cancel(); _allWebWant = null; _allWebTimer?.Stop(); return; }
         // Only a changed normalized query restarts the timer. Repeated renders for the same query
         // therefore never push the web search further back.
         if (n == _allWebWant) return;

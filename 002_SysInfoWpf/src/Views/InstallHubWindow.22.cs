@@ -332,7 +332,8 @@ internal sealed partial class InstallHubWindow
         if (a.Store) return await UnStoreRemoveAsync(a, itemId); // Windows tự lo việc gỡ; không soạn thêm AppX Removal
         if (a.Entry is not UninstallEntry e) return (WizardItemKind.Failed, "Không có thông tin gỡ cài đặt", "No uninstall info");
         // "Ép gỡ" cũng phải xác minh phần mềm còn trên máy.
-        var entryGone = await Task.Run(() => a.Entry is not null && !LinkResolver.EntryExists(a.Entry));
+        var job = new UninstallRun { owner = this, entry = e, note = note, ct = ct };
+        var entryGone = await Task.Run(() => !job.IsStillThere());
         if (entryGone) return (WizardItemKind.Skipped, "Phần mềm này không còn trên máy (đã gỡ từ trước)", "This app is no longer on this PC (already removed)");
 
         // Taken before anything is stopped or run, so Undo reflects the installed state.
@@ -359,13 +360,14 @@ internal sealed partial class InstallHubWindow
             // stays the overall cancel.
             using var skip = new CancellationTokenSource();
             using var both = CancellationTokenSource.CreateLinkedTokenSource(ct, skip.Token);
-            var run = UnRunCmd;
+            // A test's UnRunCmd replaces the engine; otherwise UninstallEngine.Run starts the uninstaller.
+            var runner = new UninstallRunner { run = UnRunCmd, both = both, skip = skip, job = job };
             BeginUnSkipWatch(a.Name, skip);
             SysInfoWpf.Services.Uninstall.FlowResult res;
             try
             {
                 res = await SysInfoWpf.Services.Uninstall.UninstallFlow.RunAsync(
-                    cmd, inter, needsUi, (f, a2) => Task.Run(() => run(f, a2, both.Token)), AppClosedAsync, SnapshotMsiLogAndPublish, ct, 3, 1000);
+                    cmd, inter, needsUi, runner.RunAsync, job.StillThereAsync, job.OnNeedsClicks, ct, 3, 1000);
             }
             finally { EndUnSkipWatch(); }
             // A user skip that is not an overall cancel is treated as Skipped whatever the flow
@@ -374,7 +376,7 @@ internal sealed partial class InstallHubWindow
             if (res.Kind == UnFlowKind.Skipped)
             {
                 // Gỡ dở: trình gỡ bị bỏ qua khi thư mục cài vẫn còn.
-                var stillInstalled = await Task.Run(() => InstalledCheck.StillInstalled(a));
+                var stillInstalled = await Task.Run(job.IsStillThereAfter);
                 var hasDir = !string.IsNullOrEmpty(dir);
                 var hasDirDisk = hasDir && Directory.Exists(dir); // đĩa còn tồn tại (tách riêng cho log chẩn đoán — trước đây rút gọn)
                 Diag.Log("Uninstall", "Info", $"skip {a.Name} still={stillInstalled} dir={hasDirDisk}", null);

@@ -423,7 +423,7 @@ internal sealed partial class InstallHubWindow : Window
             DockPanel.SetDock(searchBox, Dock.Right);
             head.Children.Add(searchBox);
             var aiSearch = new AiSearchBox(_query, _queryHint, searchInner, new(12),
-                new(-13, -1, -9, -1), searchBox, 60);
+                new(-13, -1, -9, -1), searchBox, 60, null);
             aiSearch.Button.Margin = new(6, 0, 0, 0);
             Grid.SetColumn(aiSearch.Button, 2);
             searchInner.Children.Add(aiSearch.Button);

@@ -225,8 +225,9 @@ internal sealed partial class InstallHubWindow : Window
                 else
                 {
                     // Maps the kind to DeepKind by name; a name with no match falls back to the
-                    // Folder label.
-                    var kindKey = DeepCleanWindow.KindLabel(Enum.TryParse<DeepKind>(kind.ToString(), out var dk) ? dk : DeepKind.Folder, items.Count);
+                    // Folder label. The heading is the tally line of the group ("3 folders").
+                    var (kindVi, kindEn) = DeepTally.Of(Enumerable.Repeat(Enum.TryParse<DeepKind>(kind.ToString(), out var dk) ? dk : DeepKind.Folder, items.Count)).Text();
+                    var kindKey = L(kindVi, kindEn);
                     _unLeftList.Children.Add(Muted(new TextBlock
                     {
                         Text = kindKey,

@@ -50,7 +50,7 @@ public sealed partial class NetMonitorPanel : UserControl
                     try { f = FirewallBlockerService.ListBlockedIps(); } catch { }
                     try { a = new HashSet<string>(
                               FirewallBlockerService.ReadOwnRules()
-                                  .Where(r => r.Enabled && r.Action == FirewallBlockerLogic.Action.Block
+                                  .Where(r => r.Enabled && r.Action == FirewallBlockerLogic.ActBlock
                                               && !string.IsNullOrWhiteSpace(r.ApplicationName))
                                   .Select(r => FirewallBlockerLogic.NormalizePath(r.ApplicationName!)),
                               StringComparer.OrdinalIgnoreCase); } catch { }
@@ -146,8 +146,8 @@ public sealed partial class NetMonitorPanel : UserControl
         _progRate = _rows.Where(v => v.R.Open)
             .GroupBy(v => v.Program ?? "", StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => (
-                g.Sum(v => _rates.Rate(v.R.Key).Up),
-                g.Sum(v => _rates.Rate(v.R.Key).Down)), StringComparer.OrdinalIgnoreCase);
+                g.Sum(v => _rates.Rate(v.R.Key).In),
+                g.Sum(v => _rates.Rate(v.R.Key).Out)), StringComparer.OrdinalIgnoreCase);
 
         // Refresh rows that changed, are open, or whose rate changed (also all of them on a firewall scan).
         var changedKeys = _rates.Changed;
@@ -229,10 +229,10 @@ public sealed partial class NetMonitorPanel : UserControl
     // ================================================================ Status
     private void UpdateStatus(bool learning)
     {
-        // onlyWindows holds keys blocked in the firewall but not saved. onlyStored holds keys
+        // InFirewallOnly holds keys blocked in the firewall but not saved. InSavedOnly holds keys
         // saved but not blocked.
         var diff = NetBlockSync.Diff(_store.Blocked.Keys, _fwKeys);
-        int notStored = diff.onlyWindows.Count, notBlocked = diff.onlyStored.Count;
+        int notStored = diff.InFirewallOnly.Count, notBlocked = diff.InSavedOnly.Count;
         int diffN = notStored + notBlocked;
 
         int ranges = _fwKeys.Count(IsRangeKey);

@@ -308,19 +308,19 @@ public sealed partial class NetMonitorPanel : UserControl
         var m = new ContextMenu();
         int n = _list.SelectedItems.Count;
         void Sep() => m.Items.Add(new Separator());
-        void P(string text, string? icon, Action onClick, bool bold = false) => m.Items.Add(Item(text, icon, onClick, bold));
-        MenuItem M(string text, string? icon) => Item(text, icon, null, false);
+        void P(string text, string? icon, Action onClick, bool bold = false) => m.Items.Add(MenuEntry(text, icon, onClick, bold));
+        MenuItem M(string text, string? icon) => MenuEntry(text, icon, null, false);
         static void Add(MenuItem parent, MenuItem child) => parent.Items.Add(child);
 
         P(L("Xem chi tiết", "View details"), "\uE946", () => ShowDetails(vm), bold: true);
-        P(L("Mở trang web (tự chọn http/https)", "Open website (auto http/https)"), "\uE774", () => OpenSite(vm.Domain ?? vm.Ip));
+        P(L("Mở trang web (tự chọn http/https)", "Open website (auto http/https)"), "\uE774", () => OpenIp(vm, "auto"));
         var openWith = M(L("Mở bằng", "Open with"), null);
         // UseShellExecute is needed for Process.Start to hand a URL to the default browser on
         // .NET.
-        Add(openWith, Item("https://", null, () => Process.Start(new ProcessStartInfo("https://" + (vm.Domain ?? vm.Ip)) { UseShellExecute = true }), false));
-        Add(openWith, Item("http://", null, () => Process.Start(new ProcessStartInfo("http://" + (vm.Domain ?? vm.Ip)) { UseShellExecute = true }), false));
-        Add(openWith, Item(L("ipinfo.io (xem tổ chức sở hữu IP)", "ipinfo.io (see who owns the IP)"), null, () => OpenUrl("https://ipinfo.io/" + vm.Ip), false));
-        Add(openWith, Item(L("Whois (thông tin đăng ký IP)", "Whois (IP registration)"), null, () => OpenUrl("https://bgp.he.net/ip/" + vm.Ip), false));
+        Add(openWith, MenuEntry("https://", null, () => Process.Start(new ProcessStartInfo("https://" + (vm.Domain ?? vm.Ip)) { UseShellExecute = true }), false));
+        Add(openWith, MenuEntry("http://", null, () => Process.Start(new ProcessStartInfo("http://" + (vm.Domain ?? vm.Ip)) { UseShellExecute = true }), false));
+        Add(openWith, MenuEntry(L("ipinfo.io (xem tổ chức sở hữu IP)", "ipinfo.io (see who owns the IP)"), null, () => OpenUrl("https://ipinfo.io/" + vm.Ip), false));
+        Add(openWith, MenuEntry(L("Whois (thông tin đăng ký IP)", "Whois (IP registration)"), null, () => OpenUrl("https://bgp.he.net/ip/" + vm.Ip), false));
         m.Items.Add(openWith);
         Sep();
 
@@ -350,26 +350,26 @@ public sealed partial class NetMonitorPanel : UserControl
                                                (TimeSpan.FromHours(1), L("1 giờ", "1 hour")),
                                                (TimeSpan.FromHours(8), L("8 giờ", "8 hours")),
                                                (TimeSpan.FromDays(1), L("24 giờ", "24 hours")) })
-                Add(temp, Item(label, null, () => ConfirmAndBlock(new List<NetBlockTarget> { NetMonitorLogic.ParseTarget(vm.Ip)! },
+                Add(temp, MenuEntry(label, null, () => ConfirmAndBlock(new List<NetBlockTarget> { NetMonitorLogic.ParseTarget(vm.Ip)! },
                     new List<string>(), temp: d), false));
             m.Items.Add(temp);
         }
 
         Sep();
         // Closing is offered only while the connection is still open.
-        if (vm.R.Open) P(L("Ngắt kết nối ngay", "Close connection now"), "\uE711", () => CloseConnection(vm));
-        P(L("Kết thúc tiến trình " + vm.Program + "…", "End process " + vm.Program + "…"), "\uE74D", () => KillProgram(vm));
+        if (vm.R.Open) P(L("Ngắt kết nối ngay", "Close connection now"), "\uE711", () => OnCloseConn(vm));
+        P(L("Kết thúc tiến trình " + vm.Program + "…", "End process " + vm.Program + "…"), "\uE74D", () => OnKill(vm));
         {
             var pg = M(L("Chương trình", "Program"), "\uE7C3");
-            Add(pg, Item(L("Mở thư mục chứa tệp", "Open file location"), "\uE838", () => OpenProgramFolder(vm), false));
-            Add(pg, Item(L("Kiểm tra trên VirusTotal (gửi mã băm, không gửi tệp)", "Check on VirusTotal (sends the hash, not the file)"), "\uE721", () => CheckOnVirusTotal(vm), false));
-            Add(pg, Item(L("Tìm tên chương trình trên Google", "Search the program on Google"), "\uE774",
+            Add(pg, MenuEntry(L("Mở thư mục chứa tệp", "Open file location"), "\uE838", () => OnOpenFolder(vm), false));
+            Add(pg, MenuEntry(L("Kiểm tra trên VirusTotal (gửi mã băm, không gửi tệp)", "Check on VirusTotal (sends the hash, not the file)"), "\uE721", () => OnVirusTotal(vm), false));
+            Add(pg, MenuEntry(L("Tìm tên chương trình trên Google", "Search the program on Google"), "\uE774",
                 () => OpenUrl("https://www.google.com/search?q=" + Uri.EscapeDataString(vm.Program + " windows process")), false));
             m.Items.Add(pg);
         }
         Sep();
-        P(L("Ghi chú cho IP này…", "Note for this IP…"), "\uE70F", () => NoteChange(vm.Ip));
-        if (def != null) P(L("Ghi chú cho dải " + def + "…", "Note for range " + def + "…"), "\uE70F", () => NoteChange(def));
+        P(L("Ghi chú cho IP này…", "Note for this IP…"), "\uE70F", () => EditNote(vm));
+        if (def != null) P(L("Ghi chú cho dải " + def + "…", "Note for range " + def + "…"), "\uE70F", () => EditRangeNote(vm));
         Sep();
         P(L("Chỉ xem chương trình " + vm.Program, "Show only " + vm.Program), "\uE71C", () => _filter.Text = vm.Program);
         if (!string.IsNullOrEmpty(vm.Domain))
@@ -380,10 +380,10 @@ public sealed partial class NetMonitorPanel : UserControl
         Sep();
         {
             var copy = M(L("Copy", "Copy"), "\uE8C8");
-            Add(copy, Item("IP", null, () => CopyText(vm.Ip), false));
-            if (!string.IsNullOrEmpty(vm.Domain)) Add(copy, Item(L("Tên miền", "Domain"), null, () => CopyText(vm.Domain!), false));
-            if (!string.IsNullOrEmpty(vm.R.ExePath)) Add(copy, Item(L("Đường dẫn chương trình", "Program path"), null, () => CopyText(vm.R.ExePath!), false));
-            Add(copy, Item(L("Mô tả (tổ chức / vị trí)", "Description (owner / location)"), null, () => CopyText(((vm.R.Org ?? "") + " " + (vm.R.Location ?? "")).Trim()), false));
+            Add(copy, MenuEntry("IP", null, () => CopyText(vm.Ip), false));
+            if (!string.IsNullOrEmpty(vm.Domain)) Add(copy, MenuEntry(L("Tên miền", "Domain"), null, () => CopyText(vm.Domain!), false));
+            if (!string.IsNullOrEmpty(vm.R.ExePath)) Add(copy, MenuEntry(L("Đường dẫn chương trình", "Program path"), null, () => CopyText(vm.R.ExePath!), false));
+            Add(copy, MenuEntry(L("Mô tả (tổ chức / vị trí)", "Description (owner / location)"), null, () => CopyText(NetMonitorLogic.ParseDesc(vm.R.Desc) is var d ? (d.Org + " " + d.Location).Trim() : ""), false));
             m.Items.Add(copy);
         }
 
@@ -396,7 +396,7 @@ public sealed partial class NetMonitorPanel : UserControl
             Sep();
             P(trusted ? L("Bỏ tin cậy " + vm.Program + " (hiện lại cảnh báo)", "Untrust " + vm.Program + " (show warnings again)")
                       : L("Tin cậy " + vm.Program + " (bỏ nhãn lạ, không cảnh báo nữa)", "Trust " + vm.Program + " (remove new tag, no more warnings)"),
-                trusted ? "" : "", () => { if (!trusted) Trust(vm.Program); else Untrust(vm.Program); });
+                trusted ? "" : "", () => ToggleTrust(vm.Program));
         }
 
         return m;

@@ -76,14 +76,14 @@ public sealed partial class NetMonitorPanel : UserControl
         // Only block rules from our own rule set whose application path matches are removed. Allow
         // rules are left in place.
         if (!_dryRun) FirewallBlockerService.RemoveRules(
-            FirewallBlockerService.ReadOwnRules().Where(r => r.Action == RuleAction.Block && match(r.ApplicationName)));
+            FirewallBlockerService.ReadOwnRules().Where(r => r.Action == ActBlock && match(r.ApplicationName)));
     }
     private static void FwBlockApp(string path)
     {
         if (_dryRun) return;
         // An app is blocked in both directions, so it takes two rules.
-        FirewallBlockerService.AddApplications([path], RuleDir.Outbound, RuleAction.Block);
-        FirewallBlockerService.AddApplications([path], RuleDir.Inbound, RuleAction.Block);
+        FirewallBlockerService.AddApplications([path], DirOut, ActBlock);
+        FirewallBlockerService.AddApplications([path], DirIn, ActBlock);
     }
 
     static TextBlock Txt(string s, double size, string brushKey, FontWeight? weight = null)

@@ -208,13 +208,13 @@ public sealed partial class NetMonitorPanel : UserControl
             bar.Children.Add(btn);
         }
 
-        Btn("\uE774", L("Mở web", "Open site"), "LinkBrush", () => Open($"http://{vm.Ip}"));
-        Btn("\uE946", "ipinfo.io", "LinkBrush", () => Open($"https://ipinfo.io/{vm.Ip}"));
-        Btn("\uEA18", "VirusTotal", "AccentBrush", () => Open($"https://www.virustotal.com/gui/ip-address/{vm.Ip}"));
-        Btn("\uE8C8", L("Copy IP", "Copy IP"), "TextMutedBrush", () => TextCopy.ToClipboard(vm.Ip));
-        Btn("\uE838", L("Mở thư mục", "Open folder"), "WarnBrush", () => OpenFolder(vm.R.ExePath));
+        Btn("\uE774", L("Mở web", "Open site"), "LinkBrush", () => OpenUrl($"http://{vm.Ip}"));
+        Btn("\uE946", "ipinfo.io", "LinkBrush", () => OpenUrl($"https://ipinfo.io/{vm.Ip}"));
+        Btn("\uEA18", "VirusTotal", "AccentBrush", () => OpenUrl($"https://www.virustotal.com/gui/ip-address/{vm.Ip}"));
+        Btn("\uE8C8", L("Copy IP", "Copy IP"), "TextMutedBrush", () => CopyText(vm.Ip));
+        Btn("\uE838", L("Mở thư mục", "Open folder"), "WarnBrush", () => OnOpenFolder(vm));
         Btn("\uE70F", L("Sửa ghi chú", "Edit note"), "OkBrush", () => EditNote(vm));
-        if (vm.IpBlocked) Btn("\uE73E", L("Bỏ chặn IP", "Unblock IP"), "OkBrush", () => UnblockIp(vm));
+        if (vm.IpBlocked) Btn("\uE73E", L("Bỏ chặn IP", "Unblock IP"), "OkBrush", () => QuickToggleBlock(vm));
         else Btn("\uE733", L("Chặn IP", "Block IP"), "ErrBrush", () => BlockIp(vm));
         var def = NetNotes.DefaultRange(vm.Ip);
         // The range button appears only when DefaultRange returns a range for this IP.
@@ -223,11 +223,11 @@ public sealed partial class NetMonitorPanel : UserControl
         // the panel is built again.
         var appBlocked = AppBlocked(vm);
         Btn(appBlocked ? "\uE73E" : "\uE733", appBlocked ? L("Bỏ chặn chương trình", "Unblock program")
-            : L("Chặn chương trình", "Block program"), appBlocked ? "OkBrush" : "ErrBrush", () => ToggleAppBlock(vm));
+            : L("Chặn chương trình", "Block program"), appBlocked ? "OkBrush" : "ErrBrush", () => ToggleApp(vm));
         // Close connection is offered only for a connection that is still open. End process is
         // always offered.
-        if (vm.R.Open) Btn("\uE8BB", L("Ngắt kết nối", "Close connection"), "ErrBrush", () => KillConn(vm));
-        Btn("\uE7E8", L("Kết thúc tiến trình", "End process"), "ErrBrush", () => KillProc(vm));
+        if (vm.R.Open) Btn("\uE8BB", L("Ngắt kết nối", "Close connection"), "ErrBrush", () => OnCloseConn(vm));
+        Btn("\uE7E8", L("Kết thúc tiến trình", "End process"), "ErrBrush", () => OnKill(vm));
         root.Children.Add(Card("\uE721", "AccentBrush", L("Thao tác", "Actions"), fs, bar));
         return root;
     }

@@ -43,7 +43,7 @@ public sealed partial class NetMonitorPanel : UserControl
 
     /// <summary>Một nhóm thông tin. Bản đầy đủ: thẻ 2 cột (nhãn mờ, giá trị rõ). Bản rút gọn: 1 dòng "biểu tượng màu + nhãn đậm hơn" + các dòng giá trị.</summary>
     static void Group(Panel root, bool full, string glyph, string brush, string title, double fs,
-        IEnumerable<(string label, string value)> rows)
+        params IEnumerable<(string label, string value)> rows)
     {
         // Rows with blank values are dropped. If none remain, nothing is added, not even the group
         // title.

@@ -19,15 +19,13 @@ namespace SysInfoWpf.Views;
 
 internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 {
-    private sealed partial class aol
-    {
         /// <summary>
         /// Registers a toggle definition and queues its tweak task. Order takes the counter's value
         /// before it increments, so tasks keep registration order.
         /// </summary>
-        internal void nwy(NewPcSetupPanel.ToggleDef d)
+        private void AddToggle(ref int order, ToggleDef d)
         {
-            nwx._toggleDefs.Add(d);
+            _toggleDefs.Add(d);
             NewPcTask task = new NewPcTask
             {
                 Id = d.Id,
@@ -46,28 +44,27 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             // Saved options are loaded first so the OnOnly check sees the stored value. The check
             // saves only when "want" is missing or differs, so a repeat load does not rewrite
             // options.
-            nwx.LoadOptions(task);
+            LoadOptions(task);
             if (d.OnOnly)
             {
                 if (!task.Options.TryGetValue("want", out var value) || value != "on")
                 {
                     task.Options["want"] = "on";
-                    nwx.SaveOptions(task);
+                    SaveOptions(task);
                 }
             }
             // Every toggle starts Pending until its current state has been checked.
             task.Set(NewPcState.Pending, "\u0110ang ki\u1EC3m tra…", "Checking…");
-            nwx.Tasks.Add(task);
+            Tasks.Add(task);
         }
 
         /// <summary>
         /// True when the task's Id matches any registered toggle definition.
         /// </summary>
-        internal bool nwz(NewPcTask t)
+        private bool IsToggleTask(NewPcTask t)
         {
-            return nwx._toggleDefs.Any((d) => d.Id == t.Id);
+            return _toggleDefs.Any((d) => d.Id == t.Id);
         }
-    }
 
     /// <summary>
     /// The order matters. The config is validated, then installed Office is detected and the
@@ -76,8 +73,6 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     /// </summary>
     private async Task<NewPcResult> RunOfficeCoreAsync(NewPcTask t, IProgress<string> log, CancellationToken ct)
     {
-        var progressScope = new alq();
-        progressScope.log = log;
         string text = Prefs?.Get<string>("office.cache_dir", null);
         // A missing or empty cache_dir pref falls back to a folder under the temp path.
         string cacheRoot = (string.IsNullOrEmpty(text) ? Path.Combine(Path.GetTempPath(), "QA98", "OfficeSetup") : text);
@@ -130,7 +125,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // A cancel requested during the waits stops the task before deployment starts.
         ct.ThrowIfCancellationRequested();
         log?.Report(L("Office: b\u1EAFt \u0111\u1EA7u c\u00E0i " + request.Product.NameVi, "Office: installing " + request.Product.NameEn));
-        OfficeRunResult runResult = await new OfficeDeployService(new OfficeDetectService()).RunAsync(request, new Progress<OfficeProgress>(progressScope.nqu), ct);
+        OfficeRunResult runResult = await new OfficeDeployService(new OfficeDetectService()).RunAsync(request, new Progress<OfficeProgress>(p => log?.Report(L(p.DetailVi, p.DetailEn))), ct);
         // Telemetry is recorded before the busy check, so refusals are tracked too.
         AppTelemetryService.TrackOfficeInstall(request, runResult);
         if (OfficeDeployLogic.IsBusyRefusal(runResult))

@@ -229,8 +229,9 @@ internal sealed partial class OfficeManagerWindow : Window
         AddGroupCard("docs", "format", G("\uE8D2", "#2563EB", "#1E40AF"), "Bộ định dạng Word, Excel, PowerPoint", "Word, Excel, PowerPoint format preset", "A4 · font · giãn dòng · lề", "A4 · font · line spacing · margins", BuildWordFormatGroup());
 
         _toolGroups.Add(("remove", "Gỡ cài đặt", "Uninstall", "Gỡ Office bằng phương thức chính thức: chọn bản, xem kế hoạch và đồng ý, rồi theo dõi tiến độ.", "Remove Office with official methods: pick the editions, review the plan and accept, then follow the progress."));
-        // The cast requires the window to be owned by MainWindow, and it throws otherwise.
-        AddGroupCard("remove", "remove", G("\uE74D", "#EF4444", "#B91C1C"), "Gỡ Office", "Uninstall Office", "Gỡ thường hoặc gỡ sạch", "Standard or full removal", () => ((MainWindow)Owner).Navigate(WindowRoot.Section("Uninstall")));
+        // Both callers create this window without an owner (the install hub and the new-PC panel
+        // host its content), so the uninstall page is opened the way MainWindow.Navigate opens it.
+        AddGroupCard("remove", "remove", G("\uE74D", "#EF4444", "#B91C1C"), "Gỡ Office", "Uninstall Office", "Gỡ thường hoặc gỡ sạch", "Standard or full removal", () => InstallHubWindow.OpenUninstall(Owner ?? Window.GetWindow(_toolGrid.Panel)));
 
         Styled(_toolChipNote, _sub).Margin = new Thickness(2, 0, 2, 8); _toolChipNote.FontSize = 12.5;
         root.Children.Add(_toolChips);

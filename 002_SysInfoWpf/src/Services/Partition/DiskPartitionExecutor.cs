@@ -296,8 +296,14 @@ public static class DiskPartitionExecutor
             }
             case OpKind.CopyPartition:
                 return CopyPartition(op, log, ct);
+            case OpKind.ReformatKeepData:
+            case OpKind.ChangeClusterKeep:
+            case OpKind.ConvertFat:
+            case OpKind.NtfsToFat32:
+                ReformatKeepData(op, op.Kind is OpKind.ConvertFat or OpKind.NtfsToFat32, log, ct);
+                return 0;
             default:
-                // Copy of a whole disk, keep-data reformat, cluster-size change and NTFS→FAT32 have no engine in this program.
+                // Copy of a whole disk has no engine in this program.
                 throw new NotSupportedException("Thao tác này chưa được hỗ trợ: " + op.Kind);
         }
     }
@@ -321,7 +327,7 @@ public static class DiskPartitionExecutor
         var (ss, sSec) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
         var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
         using (var qlock = src.letter != 0 ? QuickVolumeLock.Acquire(src.letter.ToString(), dismount: true) : null)
-        using (var sdev = new PhysicalDiskDevice(@"\.\PhysicalDrive" + op.DiskNumber, Math.Max(512, sSec), false))
+        using (var sdev = new PhysicalDiskDevice(@"\\.\PhysicalDrive" + op.DiskNumber, Math.Max(512, sSec), false))
         using (var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec)))
         {
             Phase("Chép dữ liệu (đọc lại xác minh)");
@@ -344,6 +350,77 @@ public static class DiskPartitionExecutor
         }
         if (op.NewLetter != 0) DiskPartitionManagerService.AssignLetter(destDisk, pn, op.NewLetter, log);
         return pn;
+    }
+
+    /// <summary>
+    /// Keep-data reformat (new cluster size, or NTFS → FAT32): every file is copied into
+    /// EVVOVO_TamGiu_&lt;id&gt; on the temporary drive (op.AuxLetter) and checked by SHA-256, the
+    /// volume is quick formatted, the files are copied back and checked again, then the temporary
+    /// copy is removed. FAT32 is refused up front when a file is larger than 4 GB.
+    /// </summary>
+    private static void ReformatKeepData(PartitionOperation op, bool toFat32, Action<string> log, CancellationToken ct)
+    {
+        char vol = char.ToUpperInvariant(op.OldLetter), tmp = char.ToUpperInvariant(op.AuxLetter);
+        if (vol == 0 || tmp == 0 || vol == tmp) throw new InvalidOperationException("Cần ký tự ổ của phân vùng và một ổ tạm khác nó.");
+        string root = vol + @":\", hold = tmp + @":\EVVOVO_TamGiu_" + op.Id;
+        var big = toFat32 ? KeepDataFiles(root).FirstOrDefault(f => new FileInfo(f).Length > uint.MaxValue) : null;
+        if (big != null) throw new InvalidOperationException("FAT32 không chứa được tệp lớn hơn 4 GB: " + big);
+        string fs = toFat32 ? "FAT32" : new DriveInfo(root).DriveFormat;
+        Phase("Chép toàn bộ ra ổ tạm " + tmp + ":");
+        Robocopy(root, hold, log);
+        log($"  ✓ Đã chép và xác minh SHA-256 {VerifyCopy(root, hold, ct)} tệp trên {tmp}:");
+        Phase("Định dạng nhanh " + fs + (op.ClusterSize > 0 ? " · cluster " + op.ClusterSize / 1024 + " KB" : ""));
+        var (off, len, _) = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
+        if (fs == "FAT32" && len > 32L << 30)
+        {
+            // Windows formats FAT32 only up to 32 GB; larger volumes get the program's own FAT32 layout.
+            var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+            using (QuickVolumeLock.Acquire(vol.ToString(), dismount: true))
+            using (var dev = new PhysicalDiskDevice(op.DiskNumber, size, sector))
+                log("  ✓ " + Fat32Format.Format(dev, off, len, Math.Max(512, sector), op.Label, Fat32Format.NewSerial(), op.ClusterSize, Progress).Summary);
+        }
+        else
+            Ps($"Format-Volume -DriveLetter {vol} -FileSystem {fs} -NewFileSystemLabel {Q(toFat32 ? Fat32Format.Label(op.Label) : op.Label)}" +
+               (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + " -Confirm:$false -Force | Out-Null", log);
+        Phase("Chép trả về " + vol + ":");
+        Robocopy(hold, root, log);
+        log($"  ✓ Đã chép trả và xác minh SHA-256 {VerifyCopy(hold, root, ct)} tệp");
+        Phase("Xóa bản tạm trên " + tmp + ":");
+        foreach (var f in Directory.EnumerateFiles(hold, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
+            File.SetAttributes(f, FileAttributes.Normal);
+        Directory.Delete(hold, true);
+    }
+
+    /// <summary>Files of a volume, without its System Volume Information and Recycle Bin, and without reparse points.</summary>
+    private static IEnumerable<string> KeepDataFiles(string dir)
+    {
+        var skip = new[] { "System Volume Information", "$RECYCLE.BIN" };
+        return Directory.EnumerateFiles(dir, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint })
+            .Where(f => !skip.Any(s => Path.GetRelativePath(dir, f).StartsWith(s + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)));
+    }
+
+    /// <summary>Copies a folder tree with robocopy (paths here hold no spaces, so they go unquoted: a quoted "X:\" would escape its quote).</summary>
+    private static void Robocopy(string from, string to, Action<string> log)
+    {
+        int rc = DiskPartitionManagerService.Run("robocopy.exe", $"{from} {to} /E /COPY:DAT /DCOPY:T /XJ /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP /NFL /NDL", out var outp);
+        if (rc >= 8) throw new InvalidOperationException("Chép tệp lỗi (robocopy mã " + rc + "): " + outp);
+    }
+
+    /// <summary>Compares every file under <paramref name="from"/> with its copy under <paramref name="to"/> by SHA-256; returns the count.</summary>
+    private static int VerifyCopy(string from, string to, CancellationToken ct)
+    {
+        int n = 0;
+        foreach (var f in KeepDataFiles(from))
+        {
+            ct.ThrowIfCancellationRequested();
+            var copy = Path.Combine(to, Path.GetRelativePath(from, f));
+            if (!File.Exists(copy)) throw new IOException("Thiếu tệp sau khi chép: " + copy);
+            using (var a = File.OpenRead(f)) using (var b = File.OpenRead(copy))
+                if (!System.Security.Cryptography.SHA256.HashData(a).AsSpan().SequenceEqual(System.Security.Cryptography.SHA256.HashData(b)))
+                    throw new IOException("Bản chép khác bản gốc (SHA-256): " + copy);
+            n++;
+        }
+        return n;
     }
 
     private static void Wipe(PartitionOperation op, long diskSize, int sector, long offset, long length, CancellationToken ct)
