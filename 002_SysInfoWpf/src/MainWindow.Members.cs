@@ -260,17 +260,6 @@ public partial class MainWindow
         catch (Exception ex) { Diag.Silent("MainWindow.WireOrientation", ex); }
     }
 
-    /// <summary>
-    /// Opens the section <paramref name="section"/> (WindowRoot.Section) for a window this one owns:
-    /// "Uninstall" is the uninstall page of the install hub (InstallHubWindow.OpenUninstall, which
-    /// reuses an open hub); any other key is a page of this window, shown as a search hit is.
-    /// </summary>
-    internal void Navigate(string section)
-    {
-        if (string.Equals(section, "Uninstall", StringComparison.OrdinalIgnoreCase)) { InstallHubWindow.OpenUninstall(this); return; }
-        OpenPageFromSearch(section);
-    }
-
     /// <summary>Subtitle of the sensors page: the page description, plus a note when some shown
     /// sensors can only be read as administrator.</summary>
     private void UpdateSensorsPageSummary(IReadOnlyList<SensorRowVm> rows)

@@ -192,6 +192,27 @@ public class DiskTests
     }
 
     [Fact]
+    public void KeepDataReformat_IsRunByTheExecutorAndRefusesTheVolumeAsItsOwnTempDrive()
+    {
+        var lines = new List<string>();
+        var op = new PartitionOperation { Kind = OpKind.ConvertFat, DiskNumber = 1, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'd', Description = "D: NTFS → FAT32" };
+        Assert.False(DiskPartitionExecutor.Run(new List<PartitionOperation> { op }, lines.Add));
+        Assert.Equal(new[] { "▶ [1/1] D: NTFS → FAT32", "✖ Lỗi [1/1]: Cần ký tự ổ của phân vùng và một ổ tạm khác nó." }, lines);
+    }
+
+    [Fact]
+    public void PagefileMove_LeavesNoPagingFileOnTheVolumeAndKnowsWhenItHasLeft()
+    {
+        // The automatic "?:" entry is on the system drive; other volumes' entries stay.
+        Assert.Equal(new[] { "E:\\pagefile.sys 0 0" }, PagefileReboot.Without(new[] { "?:\\pagefile.sys" }, 'C', 'E', 'C'));
+        Assert.Equal(new[] { "D:\\pagefile.sys 512 1024" }, PagefileReboot.Without(new[] { "c:\\pagefile.sys 0 0", "D:\\pagefile.sys 512 1024" }, 'C', 'E', 'C'));
+        Assert.Equal(new[] { "?:\\pagefile.sys" }, PagefileReboot.Without(new[] { "?:\\pagefile.sys" }, 'D', 'E', 'C'));
+        // ExistingPageFiles holds NT paths of the files this boot opened.
+        Assert.True(PagefileReboot.UsesVolume(new[] { "\\??\\C:\\pagefile.sys" }, 'c'));
+        Assert.False(PagefileReboot.UsesVolume(new[] { "\\??\\E:\\pagefile.sys" }, 'C'));
+    }
+
+    [Fact]
     public async Task DuplicateFinder_GroupsFilesWithTheSameContent()
     {
         var dir = Directory.CreateTempSubdirectory("dup").FullName;

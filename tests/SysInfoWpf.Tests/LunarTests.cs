@@ -5,7 +5,8 @@ using Xunit;
 namespace SysInfoWpf.Tests;
 
 // Lunar area: solar↔lunar conversion, holidays, lunar reminder scheduling, snooze rules, quick
-// reminder text, health reminders, age checks, the almanac fallback and the taskbar-clock rules.
+// reminder text, health reminders, age checks, good days, the almanac fallback, the taskbar-clock
+// rules and trimming an uploaded sound.
 public class LunarTests
 {
     [Fact]
@@ -169,5 +170,74 @@ public class LunarTests
         s.Get(HealthKind.Eyes).Sound = "rain";
         Assert.Equal("rain", HealthSound.IdFor(HealthKind.Eyes, s));
         Assert.Null(HealthSound.IdFor(HealthKind.Custom, s));
+    }
+
+    [Fact]
+    public void GoodDays_OnlyAuspiciousCleanDaysAndNoClashWithBirthYear()
+    {
+        // The good-days page lists FindGoodDays for the chosen month and activity.
+        var all = VietPhongThuy.FindGoodDays(2025, 3, VietPhongThuy.GoodDayActivity.Wedding, null);
+        Assert.NotEmpty(all);
+        Assert.All(all, g =>
+        {
+            var l = VietLunarCalendar.ToLunar(g.Date);
+            Assert.Equal(3, g.Date.Month);
+            Assert.True(VietLunarCalendar.DayGod(g.Date, l).good);
+            Assert.Empty(VietPhongThuy.BadDayNotes(g.Date, l));
+            Assert.True(g.Score >= 1);
+        });
+        // With a lunar birth year, days whose chi is opposite the year's chi are left out.
+        var born = VietPhongThuy.FindGoodDays(2025, 3, VietPhongThuy.GoodDayActivity.Wedding, 1990);
+        Assert.All(born, g => Assert.NotEqual(6, (VietLunarCalendar.DayChiIndex(g.Date) - VietLunarCalendar.YearChiIndex(1990) + 12) % 12));
+    }
+
+    [Fact]
+    public void Sound_CutWavWholeFramesCappedAndClamped()
+    {
+        // 40 s of 16-bit stereo at 1000 Hz: 4 bytes a frame.
+        static byte[] Wav(int seconds)
+        {
+            int bytes = seconds * 1000 * 4;
+            using var ms = new MemoryStream();
+            using var w = new BinaryWriter(ms);
+            w.Write("RIFF"u8); w.Write(36 + bytes); w.Write("WAVE"u8);
+            w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(1000); w.Write(4000); w.Write((short)4); w.Write((short)16);
+            w.Write("data"u8); w.Write(bytes); w.Write(new byte[bytes]);
+            w.Flush();
+            return ms.ToArray();
+        }
+        var wav = Wav(40);
+        var part = HealthSound.ReadWav(HealthSound.CutWav(wav, 1.5, 2.0)!)!;
+        Assert.Equal((2, 16, 1000, 8000), (part.Channels, part.Bits, part.SampleRate, part.DataLength));
+        // At most MaxTrimSeconds are kept, and a part running past the end stops at the end.
+        Assert.Equal(HealthSound.MaxTrimSeconds, HealthSound.ReadWav(HealthSound.CutWav(wav, 0, 100)!)!.Seconds);
+        Assert.Equal(1.0, HealthSound.ReadWav(HealthSound.CutWav(wav, 39, 5)!)!.Seconds);
+        Assert.Null(HealthSound.CutWav(wav, 40, 5));
+        Assert.Null(HealthSound.CutWav([1, 2, 3], 0, 1));
+    }
+
+    [Fact]
+    public void Units_GoldAndTemperatureWithVietnameseNumbers()
+    {
+        var weight = LunarFolk.Groups[1];
+        int chi = Array.FindIndex(weight.Units, u => u.Factor == 0.00375), cay = Array.FindIndex(weight.Units, u => u.Factor == 0.0375);
+        Assert.Equal(10, LunarFolk.Convert(weight, cay, chi, 1), 9);
+        var temp = LunarFolk.Groups.Single(g => g.Temperature);
+        Assert.Equal(100, LunarFolk.Convert(temp, 1, 0, 212), 9);
+        Assert.True(LunarFolk.TryParse("1,5", out var v) && v == 1.5);
+        Assert.Equal("1.234,5", LunarFolk.Format(1234.5, false));
+    }
+
+    [Fact]
+    public void Folk_NumerologyDreamsAndPrayers()
+    {
+        var born = new DateTime(1990, 11, 29);
+        Assert.Equal(5, LunarFolk.LifePath(born));
+        Assert.Equal(4, LunarFolk.PersonalYear(born, 2025));
+        Assert.NotEmpty(LunarFolk.PersonalYearText(4, true));
+        Assert.Empty(LunarFolk.PersonalYearText(11, true));
+        Assert.Contains(LunarFolk.FindDreams("ran"), d => d.En == "Snake");
+        // A blank field keeps its placeholder; a filled one replaces it.
+        Assert.Equal("Con là An, ở {địa chỉ}", LunarFolk.FillPrayer("Con là {tên}, ở {địa chỉ}", " An ", "", "", "", "", false));
     }
 }

@@ -125,6 +125,63 @@ public class NetworkTests
         }
         finally { try { Directory.Delete(dir, true); } catch (IOException) { } }
     }
+    // ---- job: block IPs / ranges (what ConfirmAndBlock vets and OnUnblockSelected matches) ----
+
+    [Fact]
+    public void Block_ManualInput_Targets_GatewayAndRangesOverItRefused()
+    {
+        var t = NetMonitorLogic.ParseTargets("1.2.3.4, 192.0.2.* ;10.0.0.1-10.0.0.50\nexample.com 1.2.3 1.2.3.4", out var bad, out var names);
+        Assert.Equal(new[] { "1.2.3.4", "192.0.2.0/24", "10.0.0.1-10.0.0.50" }, t.Select(x => x.Key));
+        Assert.Equal(new[] { "1.2.3" }, bad);
+        Assert.Equal(new[] { "example.com" }, names);             // names are for Unblock website only
+
+        var gw = new HashSet<string> { "192.0.2.1" };
+        var none = new HashSet<string>();
+        Assert.NotNull(NetMonitorLogic.ProtectedReason("192.0.2.1", gw, none, none, true));
+        Assert.Null(NetMonitorLogic.ProtectedReason("1.2.3.4", gw, none, none, true));
+        Assert.NotNull(NetMonitorLogic.RangeUnsafeReason(t[1], gw, true));          // the range holds the gateway
+        Assert.NotNull(NetMonitorLogic.RangeUnsafeReason(NetMonitorLogic.ParseTarget("1.0.0.0/7")!, none, true));
+        Assert.True(NetMonitorLogic.Covers("10.0.0.1-10.0.0.50", "10.0.0.50"));
+        Assert.False(NetMonitorLogic.Covers("10.0.0.1-10.0.0.50", "10.0.0.51"));
+    }
+
+    // ---- job: resync the saved block list with the firewall ----
+
+    [Fact]
+    public void Sync_Diff_SavedOnlyFirst_FirewallOnlySecond_IgnoringCase()
+    {
+        var (savedOnly, firewallOnly) = NetBlockSync.Diff(new[] { "10.0.0.0/8", "1.2.3.4", "A::1" }, new[] { "a::1", "5.6.7.8" });
+        Assert.Equal(new[] { "1.2.3.4", "10.0.0.0/8" }, savedOnly);    // OnSync blocks these
+        Assert.Equal(new[] { "5.6.7.8" }, firewallOnly);               // and unblocks these
+    }
+
+    // ---- job: notes on IPs and ranges ----
+
+    [Fact]
+    public void Notes_OwnIpNoteWins_ThenNarrowestRange()
+    {
+        var ipNotes = new Dictionary<string, string> { ["10.16.16.1"] = "nas", ["10.16.16.2"] = "  " };
+        var ranges = new Dictionary<string, string> { ["10.0.0.0/8"] = "office", ["10.16.16.*"] = "lab" };
+        Assert.Equal("nas", NetNotes.Find("10.16.16.1", ipNotes, ranges)!.Text);
+        var hit = NetNotes.Find("10.16.16.2", ipNotes, ranges)!;       // a blank own note falls through
+        Assert.Equal(("lab", "10.16.16.*"), (hit.Text, hit.Range));
+        Assert.Null(NetNotes.Find("192.0.2.1", ipNotes, ranges));
+        Assert.Equal("10.16.*", NetNotes.DefaultRange("10.16.16.1"));
+        Assert.Null(NetNotes.DefaultRange("fe80::1"));                 // range notes are IPv4 only
+    }
+
+    // ---- job: flag known-bad IPs ----
+
+    [Fact]
+    public void BadIp_ListTakesCidrAndBareIps_SkipsWideAndV6_RetriesSoonerWithoutList()
+    {
+        var l = NetBadIpList.Parse("# feed\n203.0.113.0/24 ; spam\n198.51.100.7\n2001:db8::/32\n", "1.0.0.0/4");
+        Assert.True(l.Contains("203.0.113.200") && l.Contains("198.51.100.7"));
+        Assert.False(l.Contains("198.51.100.8") || l.Contains("1.2.3.4"));
+        Assert.Equal(T0.AddHours(1), NetBadIpFeed.NextCheck(T0, false));
+        Assert.Equal(T0.AddHours(24), NetBadIpFeed.NextCheck(T0, true));
+    }
+
     // ---- job: link health list refresh (ETag / Retry-After / back-off) ----
 
     [Fact]

@@ -235,4 +235,22 @@ public class NewPcTests
         Assert.Equal(NewPcState.Pending, cp.Find(t.Id)!.State);
         Assert.False(NewPcRunLogic.KeepDoneFromCheckpoint(t, new NewPcCheckpoint.Item { Id = t.Id, State = NewPcState.Success }, false));
     }
+    [Fact]
+    public void PowerRules_HibernateOffTakesFastStartupOffAndReadBackChecks()
+    {
+        // Hibernate planned off: Fast Startup cannot stay on, whether it was planned on or is on now.
+        Assert.True(NewPcPowerRules.FastStartupOnLocked(true, false));
+        Assert.Equal((true, true, false), NewPcPowerRules.ResolveFastStartup(true, false, true, true, null));
+        Assert.Equal((true, true, false), NewPcPowerRules.ResolveFastStartup(true, false, false, false, true));
+        Assert.False(NewPcPowerRules.ResolveFastStartup(true, false, false, false, false).Changed);
+        Assert.False(NewPcPowerRules.ResolveFastStartup(true, true, true, true, null).Changed);
+        // The battery cards follow the planned Hibernate choice, else what the PC has now.
+        Assert.True(NewPcPowerRules.BatteryHibernateOff(true, false, true));
+        Assert.False(NewPcPowerRules.BatteryHibernateOff(false, false, null));
+        // Read-back after the run: a switch that did not move fails; Hibernate kept on for Fast Startup is explained.
+        Assert.Null(NewPcPowerRules.FinalCheck("win:hibernate", NewPcState.Success, false, false, false));
+        Assert.Equal(NewPcState.Failed, NewPcPowerRules.FinalCheck("win:faststartup", NewPcState.Success, false, true, false)!.Value.State);
+        Assert.Equal(NewPcState.NeedsAction, NewPcPowerRules.FinalCheck("win:hibernate", NewPcState.Present, false, true, true)!.Value.State);
+        Assert.Null(NewPcPowerRules.FinalCheck("win:hibernate", NewPcState.Failed, false, true, false));
+    }
 }

@@ -20,14 +20,34 @@ public class SettingsTests
         return d;
     }
 
-    // ---- settings file ----
+    // ---- settings file export / import ----
 
     [Fact]
-    public void Settings_file_carries_class_a_and_b_keys_only()
+    public void Settings_file_round_trip_keeps_file_keys_and_leaves_out_this_pc_only_keys()
     {
-        Assert.True(SettingsGroups.InFile("ui.theme"));               // A
-        Assert.True(SettingsGroups.InFile("tech.shared_cache_dir"));  // B (this PC)
-        Assert.False(SettingsGroups.InFile("account.email"));         // C
+        var doc = Doc(("ui.theme", JsonValue.Create("dark")!), ("tech.shared_cache_dir", JsonValue.Create(@"D:\cache")!),
+                      ("consent.telemetry", JsonValue.Create("1")!));
+        var m = SettingsFileFormat.Build(doc, "PC1", "1.0", "mine", DateTime.UtcNow);
+        var open = SettingsFileFormat.Parse(SettingsFileFormat.Serialize(m));
+
+        Assert.Equal(SettingsOpenStatus.Ok, open.Status);
+        Assert.Equal("dark", open.Model!.PrefsOf("general")!["ui.theme"]!.GetValue<string>());
+        Assert.NotNull(open.Model.PrefsOf("machine")?["tech.shared_cache_dir"]);
+        Assert.DoesNotContain("consent.telemetry", SettingsFileFormat.Serialize(m));
+    }
+
+    [Fact]
+    public void Settings_file_rejects_tampered_foreign_and_newer_files()
+    {
+        var json = SettingsFileFormat.Serialize(SettingsFileFormat.Build(Doc(("ui.theme", JsonValue.Create("dark")!)), "PC", "1.0", "", DateTime.UtcNow));
+        var tampered = SettingsFileFormat.Parse(json.Replace("\"dark\"", "\"light\""));
+        Assert.Equal(SettingsOpenStatus.Rejected, tampered.Status);
+        Assert.Null(tampered.Model);
+
+        var tray = SettingsFileFormat.Parse("{\"format\":\"qa98-tray-design\"}");
+        Assert.Equal(SettingsFileKind.TrayDesign, tray.Kind);
+        var newer = SettingsFileFormat.Parse("{\"format\":\"qa98-settings\",\"format_version\":99,\"groups\":{}}");
+        Assert.Equal(SettingsOpenStatus.NeedsNewerApp, newer.Status);
     }
 
     // ---- version policy ----

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// The start: App's headless report mode, the tools search behind the spotlight, the sponsor card,
-// the support copy of network results, and the UI stall watch.
+// The start: App's headless report mode, the tools search behind the spotlight, the web PC
+// test link, the sponsor card, the support copy of network results, and the UI stall watch.
 public class StartTests
 {
     [Fact]
@@ -30,6 +30,18 @@ public class StartTests
         Assert.Equal("Printer", hits[0].Entry.PageTag);
         Assert.Equal(hits[0].Entry.Title, ToolsSearchCore.Search("Sửa máy in", ToolsSearchCore.ToolsSearchGroup.All)[0].Entry.Title);
         Assert.Empty(ToolsSearchCore.Search("   ", ToolsSearchCore.ToolsSearchGroup.All));
+    }
+
+    [Fact]
+    public void WebTestLink_NamesTheDeviceAndOs_AndFillsBlanks()
+    {
+        var url = TestLaptopLink.Build(TestLaptopLink.Device("LENOVO", "20XW0026US", "ThinkPad X1 Carbon Gen 9"),
+            TestLaptopLink.ShortOs("Microsoft Windows 11 Pro"), "1.2.3");
+        Assert.StartsWith(TestLaptopLink.BaseUrl + "?utm_source=sysinfo_app", url);
+        Assert.EndsWith("&device=Lenovo%20ThinkPad%20X1%20Carbon%20Gen%209&os=Windows%2011%20Pro&app_ver=1.2.3", url);
+        Assert.Equal("HP EliteBook 840 G5", TestLaptopLink.Device("Hewlett-Packard", "HP EliteBook 840 G5"));
+        Assert.EndsWith("&device=Unknown&os=Windows&app_ver=unknown",
+            TestLaptopLink.Build(TestLaptopLink.Device("To be filled by O.E.M.", "System Product Name"), "", ""));
     }
 
     [Fact]

@@ -152,6 +152,33 @@ public class UninstallTests
         Assert.Contains("• Clock: no risky permissions.", msg);
     }
 
+    // The extension page's Chrome Web Store block: a query is trimmed and refused when too short;
+    // hits under the rating / users floor are hidden and counted unless the catalog lists them,
+    // bad ids are dropped; the sort box orders by users.
+    [Fact]
+    public void ExtWebSearch_HidesHitsUnderTheSafetyFloorAndSorts()
+    {
+        const string IdC = "aaaaaaaabbbbbbbbccccccccdddddddd";
+        var cfg = new BrowserExtSearchConfig { Mode = ExtSearchMode.Server, MinRatingX10 = 40, MinUsers = 1000 };
+        ExtWebItem[] Hits() =>
+        [
+            new() { Id = IdA, Name = "Small", Rating = 4.5, Users = 2_000 },
+            new() { Id = IdB, Name = "Shady", Rating = 2.0, Users = 50 },
+            new() { Id = IdC, Name = "Big", Rating = 4.0, Users = 90_000 },
+            new() { Id = "not an id", Name = "Broken", Rating = 5, Users = 1_000_000 },
+        ];
+
+        var shown = ExtWebSearchLogic.Filter(Hits(), cfg, Array.Empty<string>(), out int hidden);
+        Assert.Equal(new[] { "Small", "Big" }, shown.Select(x => x.Name));
+        Assert.Equal(1, hidden);
+        Assert.Equal(new[] { "Big", "Small" }, ExtRowLogic.Sort(shown, ExtSort.Users).Select(x => x.Name));
+
+        var curated = ExtWebSearchLogic.Filter(Hits(), cfg, new[] { IdB }, out hidden);
+        Assert.Equal((3, 0, true), (curated.Count, hidden, curated.Single(x => x.Id == IdB).Curated));
+        Assert.Equal("ab cd", ExtWebSearchLogic.NormalizeQuery("  ab \t cd  "));
+        Assert.Null(ExtWebSearchLogic.NormalizeQuery(" a "));
+    }
+
     [Fact]
     public void BloatScopePlan_PreviewFollowsTheChosenScope()
     {

@@ -134,6 +134,36 @@ public static class HealthSound
         return null;
     }
 
+    /// <summary>Longest part of an uploaded sound that is kept (SoundTrimWindow), in seconds.</summary>
+    public const double MaxTrimSeconds = 30;
+
+    /// <summary>
+    /// The part of a PCM WAV from start for length seconds (length capped at MaxTrimSeconds, the part
+    /// cut at the end of the sound, both on whole sample frames), as a new PCM WAV; null when the
+    /// bytes are not a PCM WAV or the part is empty.
+    /// </summary>
+    public static byte[]? CutWav(byte[] wav, double start, double length)
+    {
+        var info = HealthSound.ReadWav(wav);
+        if (info == null) return null;
+        int frame = info.Channels * (info.Bits / 8);
+        if (frame <= 0) return null;
+        long frames = info.DataLength / frame;
+        long from = Math.Clamp((long)(Math.Max(0, start) * info.SampleRate), 0, frames);
+        long count = Math.Clamp((long)(Math.Min(MaxTrimSeconds, Math.Max(0, length)) * info.SampleRate), 0, frames - from);
+        if (count <= 0) return null;
+        int bytes = (int)(count * frame);
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8); w.Write(36 + bytes); w.Write("WAVE"u8);
+        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)info.Channels); w.Write(info.SampleRate);
+        w.Write(info.SampleRate * frame); w.Write((short)frame); w.Write((short)info.Bits);
+        w.Write("data"u8); w.Write(bytes);
+        w.Write(wav, info.DataOffset + (int)(from * frame), bytes);
+        w.Flush();
+        return ms.ToArray();
+    }
+
     static byte[] ToneWav(Tone t) => _tones.GetOrAdd(t, Synth);
 
     // Notes (Hz, start s, length s) of each tone, as decaying sines.

@@ -574,4 +574,50 @@ internal sealed partial class LunarCalendarWindow : Window
         };
         return b;
     }
+
+    private void PrevMonth() => ShiftMonth(-1);
+
+    private void NextMonth() => ShiftMonth(1);
+
+    // The wheel over the month grid pages months: up is the previous month, down the next.
+    private void OnGridWheel(object sender, MouseWheelEventArgs e)
+    {
+        ShiftMonth(e.Delta > 0 ? -1 : 1);
+        e.Handled = true;
+    }
+
+    // Leaving the grid drops the hover preview, so the detail shows the selected day again.
+    private void OnGridLeave(object sender, MouseEventArgs e) => ShowDetailFor(null);
+
+    // A tool link under the month grid: hides the calendar, then opens the tools window on its tab.
+    private void AddTool(WrapPanel panel, string text, LunarToolsWindow.Tab tab)
+    {
+        var b = MakeButton(text, text, () => { HideNow(); LunarToolsWindow.Open(tab); }, 0);
+        b.Margin = new Thickness(0, 0, 4, 4);
+        panel.Children.Add(b);
+    }
+
+    // The weather line's tooltip says "click to change province": the click opens the weather menu.
+    private void OnWeatherClick(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        ShowWeatherMenu(_weather);
+    }
+
+    // Holding the clock card drags the whole calendar window.
+    private void OnClockMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ButtonState != MouseButtonState.Pressed) return;
+        try { DragMove(); }
+        catch (Exception ex) { Diag.Silent("LunarCalendarWindow.Drag", ex); }
+        e.Handled = true;
+    }
+
+    // Right-clicking the clock card opens the weather menu (anchored at the weather line, or at
+    // the date when the weather line is hidden).
+    private void OnClockRightUp(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+        ShowWeatherMenu();
+    }
 }

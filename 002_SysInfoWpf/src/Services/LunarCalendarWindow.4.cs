@@ -205,6 +205,25 @@ internal sealed partial class LunarCalendarWindow : Window
 
     /// <summary>Grows the detail host to fit content that wrapped taller than the height reserved for
     /// it; never shrinks it.</summary>
+    // A prev/next arrow on the day card: moves the selection by step days (from the day shown).
+    private Border NavArrow(string text, int step)
+    {
+        var b = new Border
+        {
+            Background = GlassChip, CornerRadius = new CornerRadius(9), Padding = new Thickness(8, 2, 8, 3),
+            Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center,
+            Child = new TextBlock { Text = text, FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White },
+        };
+        b.MouseLeftButtonUp += (_, e) =>
+        {
+            e.Handled = true;
+            var from = _hover ?? _selected;
+            _hover = null;
+            Select(from.AddDays(step));
+        };
+        return b;
+    }
+
     private void FitDetail()
     {
         var w = _detail.ActualWidth;

@@ -269,7 +269,7 @@ internal sealed partial class LunarCalendarWindow : Window
         var box = new StackPanel();
         // DayOfWeek counts from Sunday = 0, so WeekDays must list Sunday first.
         var wd = WeekDays[(int)d.Date.DayOfWeek];
-        string desc = LunarWeatherLogic.Describe(d.Code, en).lo;
+        string desc = LunarWeatherLogic.Describe(d.Code, en).Text;
 
         // Tiêu đề: ngày + mô tả (đậm) + thu gọn lại.
         var head = new DockPanel { LastChildFill = true };
@@ -283,7 +283,7 @@ internal sealed partial class LunarCalendarWindow : Window
         // English dates use en-US so month names do not follow the machine's culture. Vietnamese
         // uses a numeric dd/MM.
         string head2 = d.Date == DateTime.Today ? L($"Hôm nay, {d.Date:dd/MM}", "Today, " + d.Date.ToString("MMM d", System.Globalization.CultureInfo.GetCultureInfo("en-US")))
-                                                : L($"{wd.vi}, {d.Date:dd/MM}", wd.en + ", " + d.Date.ToString("MMM d", System.Globalization.CultureInfo.GetCultureInfo("en-US")));
+                                                : L($"{wd.Vi}, {d.Date:dd/MM}", wd.En + ", " + d.Date.ToString("MMM d", System.Globalization.CultureInfo.GetCultureInfo("en-US")));
         var h1 = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Foreground = _p.Text };
         h1.Inlines.Add(new System.Windows.Documents.Run(head2) { FontWeight = FontWeights.Bold });
         // Only Max is tested for NaN, so Min is expected to be present whenever Max is.
@@ -313,7 +313,7 @@ internal sealed partial class LunarCalendarWindow : Window
             var grid = new UniformGrid { Columns = d.Hours.Count, Margin = new Thickness(0, 5, 0, 0) };
             foreach (var h in d.Hours)
             {
-                var cell = new StackPanel { ToolTip = LunarWeatherLogic.Describe(h.Code, en).lo + (h.Rain >= 0 ? L($" · mưa {h.Rain} %", $" · rain {h.Rain} %") : "") };
+                var cell = new StackPanel { ToolTip = LunarWeatherLogic.Describe(h.Code, en).Text + (h.Rain >= 0 ? L($" · mưa {h.Rain} %", $" · rain {h.Rain} %") : "") };
                 cell.Children.Add(new TextBlock { Text = h.Hour.ToString("00", System.Globalization.CultureInfo.InvariantCulture) + "h", FontSize = 10.5, Foreground = _p.Muted, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
                 var icon = WxIcon(h.Code, 18);
                 icon.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;

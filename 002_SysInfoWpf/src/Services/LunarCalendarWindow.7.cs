@@ -148,6 +148,7 @@ internal sealed partial class LunarCalendarWindow : Window
     };
 
     private static readonly Brush WxSun = Frozen(new SolidColorBrush(Color.FromRgb(245, 158, 11)));      // amber ORANGE — never yellow
+    private static readonly Brush WxSunRay = Frozen(new SolidColorBrush(Color.FromRgb(217, 119, 6))); // darker amber rim of the sun disc
     private static readonly Brush WxCloud = Frozen(new SolidColorBrush(Color.FromRgb(226, 232, 240)));   // light cloud
     private static readonly Brush WxCloudEdge = Frozen(new SolidColorBrush(Color.FromRgb(148, 163, 184)));
     private static readonly Brush WxRain = Frozen(new SolidColorBrush(Color.FromRgb(0x3B, 0x82, 0xF6)));

@@ -153,7 +153,7 @@ public static class LunarExtras
     };
 
     /// Both tips for a solar term, indexed by <paramref name="termIndex"/> (wrapped to 0..23).
-    public static (string vi, string en) Seasonal24(int termIndex, bool en)
+    public static (string food, string daily) Seasonal24(int termIndex, bool en)
     {
         // Double modulo keeps negative indices in range: -1 gives 23, 24 gives 0 and 25 gives 1.
         var t = Seasonal[((termIndex % 24) + 24) % 24];

@@ -14,7 +14,7 @@ public static class LunarMarks
     /// Marks are stored as indices into this array, so reordering it changes the color of every
     /// saved mark. Appending is safe because Get rejects indices it doesn't know.
     /// </summary>
-    public static readonly (string Vi, string En, uint Rgb)[] Colors =
+    public static readonly (string Name, string NameEn, uint Color)[] Colors =
     [
         ("Đỏ",         "Red",    0xEF4444),
         ("Vàng",       "Yellow", 0xEAB308),

@@ -49,19 +49,6 @@ internal static class LunarReminderRunner
         catch (Exception ex) { Diag.Silent("LunarReminders.Health", ex); }
     }
 
-    /// Shows one custom reminder's card now, as Tick does when it comes due (the editor's Test).
-    internal static void FireCustom(CustomReminder c, HealthSettings? settings = null)
-    {
-        try
-        {
-            var hs = settings ?? _data.Health ?? new();
-            ReminderCard.ShowHealth(HealthKind.Custom,
-                HealthLogic.CustomCard(c, LanguageManager.IsEnglish),
-                null, hs.Sound, c.Sound);
-        }
-        catch (Exception ex) { Diag.Silent("LunarReminders.Custom", ex); }
-    }
-
     public static void Start()
     {
         // Repeated calls return here, so the power handler is attached only once.

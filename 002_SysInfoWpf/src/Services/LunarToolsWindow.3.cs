@@ -189,6 +189,9 @@ public sealed partial class LunarToolsWindow : Window
             row.Children.Add(dot);
             row.Children.Add(Tb(th.NameFor(En), 13.5, true, "TextBrush"));
             card.Child = row;
+            // ThemeTile (LunarToolsWindow.9.cs) applies the theme, then the cards are repainted.
+            card.MouseLeftButtonUp += new ThemeTile { id = th.Id, refresh = Paint }.OnClick;
+#if false // repeat of ThemeTile.OnClick in LunarToolsWindow.9.cs (see repeats.tsv)
             card.MouseLeftButtonUp += (_, _) =>
             {
                 ThemeManager.ApplyTheme(th.Id);
@@ -204,14 +207,21 @@ public sealed partial class LunarToolsWindow : Window
                     if (on) { b.SetResourceReference(Border.BorderBrushProperty, "AccentBrush"); }
                 }
             };
+#endif
             cards.Children.Add(card);
         }
-        // Paint the borders now that all are built.
-        foreach (Border b in cards.Children)
+        // Paint the borders now that all are built; again after each theme change.
+        void Paint()
         {
-            // The card for the theme active when the page opens is highlighted here.
-            if (b.Tag is string id && id == ThemeManager.CurrentId) { b.BorderThickness = new Thickness(2); b.SetResourceReference(Border.BorderBrushProperty, "AccentBrush"); }
+            foreach (Border b in cards.Children)
+            {
+                // The card of the active theme is highlighted; the others get a zero thickness.
+                bool on = b.Tag is string id && id == ThemeManager.CurrentId;
+                b.BorderThickness = on ? new Thickness(2) : new Thickness(0);
+                if (on) b.SetResourceReference(Border.BorderBrushProperty, "AccentBrush");
+            }
         }
+        Paint();
         return Page(L("Giao diện, màu sắc", "Look & colors"), L("Chọn chủ đề có sẵn hoặc tự phối màu nhấn, nền, thẻ, chữ.", "Pick a theme or mix your own accent, background, card and text colors."),
             new StackPanel { Children = { Card(cards, L("Chủ đề màu", "Color theme")), Card(ThemeCustomEditor.Build(), L("Tuỳ chỉnh màu nâng cao", "Advanced colors")), Tb(L("Màu chọn ở đây áp cho cả EVVOVO (đồng bộ với Cài đặt › Giao diện). Cửa sổ đang mở ở tiến trình khác đổi màu khi mở lại.", "Colors apply to all of EVVOVO (same as Settings › Appearance). Windows open in another process update when reopened."), 12, false, "TextMutedBrush") } });
     }

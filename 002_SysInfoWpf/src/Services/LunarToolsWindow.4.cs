@@ -137,12 +137,15 @@ public sealed partial class LunarToolsWindow
         var note = new TextBox { Text = c.Note, MinWidth = 240 };
         f.Children.Add(Fields(Field(L("Nhắc việc gì", "What to remember"), title, 240), Field(L("Ghi chú (không bắt buộc)", "Note (optional)"), note, 240)));
 
-        // Sound and icon are edited in locals, so Cancel leaves the reminder untouched. They are
-        // copied onto it only in SaveCustom.
+        // Sound and icon are edited in the form state, so Cancel leaves the reminder untouched; Save
+        // copies them onto it.
         var soundSel = c.Sound;
-        f.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(soundSel, v => soundSel = v, HealthSound.Tone.Bell), 0));
+        // CustomFormState (LunarToolsWindow.6.cs) holds the form, validates and saves it.
+        var st = new CustomFormState { c = c, isNew = isNew, owner = this, title = title, note = note, soundSel = soundSel };
+        f.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(soundSel, st.SetSound, HealthSound.Tone.Bell), 0));
 
         var icon = string.IsNullOrWhiteSpace(c.Icon) ? "⏰" : c.Icon;
+        st.icon = icon;
         var icons = new WrapPanel();
         var iconBorders = new List<(string Icon, Border Border)>();
         foreach (var ic in CustomIcons)
@@ -155,11 +158,12 @@ public sealed partial class LunarToolsWindow
             };
             ib.SetResourceReference(Border.BackgroundProperty, "SectionBgBrush");
             var captured = ic;
-            ib.MouseLeftButtonUp += (_, _) => { icon = captured; RefreshIconBorders(); };
+            ib.MouseLeftButtonUp += new IconPickState { key = captured, form = st }.OnClick;
             iconBorders.Add((captured, ib));
             icons.Children.Add(ib);
         }
-        RefreshIconBorders();
+        st.iconBorders = iconBorders.Select(x => (x.Icon, x.Border)).ToList();
+        st.HighlightIcon();
         f.Children.Add(Field(L("Biểu tượng", "Icon"), icons, 240));
 
         var mode = Choices(230, L("Vào các giờ cố định", "At set times"), L("Lặp mỗi N phút", "Every N minutes"), L("Một lần", "Once"));
@@ -171,7 +175,7 @@ public sealed partial class LunarToolsWindow
         foreach (var m in new[] { 10, 15, 20, 30, 45, 60, 90, 120, 180, 240 }) interval.Items.Add(m);
         // Snaps the stored interval to the nearest preset. On a tie the smaller one wins because
         // OrderBy is stable: 25 gives 20, and 0 gives 10.
-        interval.SelectedItem = new[] { 10, 15, 20, 30, 45, 60, 90, 120, 180, 240 }.OrderBy(m => Math.Abs(m - c.IntervalMinutes)).First();
+        interval.SelectedItem = new[] { 10, 15, 20, 30, 45, 60, 90, 120, 180, 240 }.OrderBy(st.IntervalDistance).First();
         // The default is one hour from now. Taking .Date after adding the hour rolls to the next
         // day near midnight, so 23:30 becomes tomorrow at 00:30.
         var onceDate = new DatePicker { SelectedDate = (c.OnceAt ?? DateTime.Now.AddHours(1)).Date, Width = 150 };
@@ -203,15 +207,28 @@ public sealed partial class LunarToolsWindow
         }
         var fDays = Field(L("Ngày trong tuần", "Days"), days, 260);
 
-        mode.SelectionChanged += (_, _) => RefreshModeVisibility();
+        st.mode = mode; st.times = times; st.interval = interval; st.onceDate = onceDate; st.onceH = onceH; st.onceM = onceM;
+        st.fTimes = fTimes; st.fInterval = fInterval; st.fOnce = fOnce; st.fDays = fDays; st.dayBoxes = dayBoxes;
+        mode.SelectionChanged += st.OnModeChanged;
         f.Children.Add(Fields(Field(L("Kiểu nhắc", "Schedule"), mode, 240), fTimes, fInterval, fOnce));
         f.Children.Add(fDays);
-        RefreshModeVisibility();
+        st.UpdateMode();
 
         var status = Tb("", 12.5, brush: "WarnBrush", m: new Thickness(0, 6, 0, 0));
+        st.status = status;
         var row = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         // The form closes only after a successful save. On failure it stays open with the reason
         // shown in status.
+        row.Children.Add(Btn(L("Lưu", "Save"), st.Save, primary: true));
+        row.Children.Add(Btn(L("Thử thông báo", "Test"), st.Preview));
+        if (!isNew)
+        {
+            var del = Btn(L("Xoá", "Delete"), st.Delete);
+            if (TryFindResource("DangerButton") is Style ds) del.Style = ds;
+            row.Children.Add(del);
+        }
+        row.Children.Add(Btn(L("Huỷ", "Cancel"), st.Cancel));
+#if false // repeat of CustomFormState (Save/Preview/Delete/Cancel) in LunarToolsWindow.6.cs (see repeats.tsv)
         row.Children.Add(Btn(L("Lưu", "Save"), () => { if (!SaveCustom(c)) return; _customEditing = null; RefreshCustom(); _customForm!.Visibility = Visibility.Collapsed; }, primary: true));
         row.Children.Add(Btn(L("Thử thông báo", "Test"), () =>
         {
@@ -236,11 +253,13 @@ public sealed partial class LunarToolsWindow
             row.Children.Add(del);
         }
         row.Children.Add(Btn(L("Huỷ", "Cancel"), () => { _customEditing = null; RefreshCustom(); _customForm!.Visibility = Visibility.Collapsed; }));
+#endif
         f.Children.Add(row);
         f.Children.Add(status);
 
         title.Focus();
 
+#if false // repeat of CustomFormState (HighlightIcon/UpdateMode/ReadInto/Save) in LunarToolsWindow.6.cs (see repeats.tsv)
         void RefreshIconBorders()
         {
             foreach (var (glyph, border) in iconBorders)
@@ -299,6 +318,7 @@ public sealed partial class LunarToolsWindow
             PersistHealth();
             return true;
         }
+#endif
     }
 
     // ── Health ──────────────────────────────────────────────────────────────────

@@ -96,6 +96,13 @@ public sealed partial class LunarToolsWindow
                 var list = new ListBox { MaxHeight = 380, BorderThickness = new Thickness(0),
                     Background = System.Windows.Media.Brushes.Transparent };
                 ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
+                // cjg (LunarToolsWindow.6.cs) fills the list with text + detail rows and handles
+                // the keys, the double-click and each opening.
+                var view = new cjg { list = list, box = box, xaw = this };
+                box.TextChanged += view.OnTextChanged;
+                box.PreviewKeyDown += view.OnKeyDown;
+                list.MouseDoubleClick += view.OnDoubleClick;
+#if false // repeat of cjg (Refresh/OnKeyDown/OpenSelected) in LunarToolsWindow.6.cs (see repeats.tsv)
                 void Show()
                 {
                     list.Items.Clear();
@@ -130,6 +137,7 @@ public sealed partial class LunarToolsWindow
                 {
                     if (list.SelectedItem is SearchHit h) { _search!.IsOpen = false; h.Go(); }
                 };
+#endif
                 var panel = new StackPanel();
                 panel.Children.Add(Tb(L("Tìm nhanh — trang, văn khấn, sổ mơ, ngày lễ, đổi đơn vị",
                     "Quick search — pages, prayers, dreams, holidays, units"), 12, false, "TextMutedBrush",
@@ -162,7 +170,7 @@ public sealed partial class LunarToolsWindow
                 };
                 // Each opening starts from an empty query, showing the default 12 hits with focus
                 // in the box.
-                _search.Opened += (_, _) => { box.Text = ""; box.Focus(); Show(); };
+                _search.Opened += view.OnOpened;
             }
             _search.IsOpen = true;
         }

@@ -54,6 +54,7 @@ public sealed class SystemTrayService : IDisposable
         menu.Items.Add(L("Cài đặt khay", "Tray settings"), null, (_, _) => OpenTraySettings());
         menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(L("Thoát", "Exit"), null, (_, _) => ExitApp());
+        try { menu.Renderer = new Win11MenuRenderer(!TrayIconRenderer.IsTaskbarLight()); } catch (Exception ex) { Diag.Silent("Tray.MenuTheme", ex); }
         _appIcon.ContextMenuStrip = menu;
         _appIcon.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left && AppSettings.TraySingleClick) OpenApp(); };
         _appIcon.MouseDoubleClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left) OpenApp(); };

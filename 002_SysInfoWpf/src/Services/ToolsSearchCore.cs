@@ -190,6 +190,19 @@ namespace SysInfoWpf.Services
         }
 
         /// <summary>
+        /// The best match score (the tiers Search ranks by) of <paramref name="text"/> and each of
+        /// <paramref name="keywords"/> for an already-normalized query; 0 when nothing matches.
+        /// </summary>
+        public static int Rank(string text, string normalizedQuery, IEnumerable<string>? keywords)
+        {
+            int best = ScoreField(normalizedQuery, Normalize(text)).Item1;
+            if (keywords != null)
+                foreach (var kw in keywords)
+                    best = Math.Max(best, ScoreField(normalizedQuery, Normalize(kw)).Item1);
+            return best;
+        }
+
+        /// <summary>
         /// normalizedQuery must already be normalized, since only text is normalized here. An empty
         /// query matches everything; otherwise null or empty text never matches.
         /// </summary>

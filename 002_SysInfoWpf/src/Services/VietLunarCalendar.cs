@@ -423,7 +423,7 @@ public static class VietLunarCalendar
     }
 
     /// <summary>Can-Chi name and Chi of the two-hour period containing <paramref name="now"/>; from 23:00 the period counts toward the next day.</summary>
-    public static (string name, string en, int chiIdx) HourName(DateTime now, bool en = false)
+    public static (string canChi, string name, int chiIdx) HourName(DateTime now, bool en = false)
     {
         // Hour 23 and hour 0 map to Tý (0), hours 1–2 to Sửu (1), and so on.
         int chi = ((now.Hour + 1) / 2) % 12;

@@ -1,17 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using SysInfo.Services;
 using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Views;
 
 /// <summary>
 /// The "pwrtest" page of the main window: runs a battery drain (or charge) test with
-/// BatteryTestEngine down to a chosen stop level, shows its live status and each completed 1 %
-/// step, and opens the Windows battery report (powercfg /batteryreport).
+/// BatteryTestEngine down to a chosen stop level, shows its live status, each completed 1 % step
+/// and the running averages (time per 1 %, power), lets a load profile be chosen, lists earlier
+/// tests (a test cut short by a crash is moved from its recovery file into that list as
+/// interrupted), and opens the Windows battery report (powercfg /batteryreport).
 /// </summary>
 public sealed class BatteryTestView : UserControl
 {
@@ -19,18 +24,28 @@ public sealed class BatteryTestView : UserControl
 
     private readonly BatteryTestEngine _engine = new();
     private readonly ComboBox _stopAt = new() { Width = 90, Margin = new Thickness(8, 0, 12, 0) };
+    private readonly ComboBox _profile = new() { MinWidth = 220, Margin = new Thickness(8, 0, 12, 0) };
     private readonly CheckBox _cpuLoad = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
     private readonly Button _start = new() { Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 6, 0) };
     private readonly Button _stop = new() { Padding = new Thickness(14, 5, 14, 5), IsEnabled = false };
     private readonly TextBlock _status = new() { Margin = new Thickness(0, 10, 0, 0), TextWrapping = TextWrapping.Wrap, FontSize = 14 };
     private readonly TextBlock _detail = new() { Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
     private readonly ListBox _steps = new() { Margin = new Thickness(0, 10, 0, 0), MinHeight = 160, BorderThickness = new Thickness(1) };
+    private readonly TextBlock _kpi = new() { Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap };
+    private readonly List<BatteryStepInfo> _done = new();
+    private readonly ListBox _history = new() { Margin = new Thickness(0, 4, 0, 0), MaxHeight = 180, BorderThickness = new Thickness(1) };
     private bool _shut;
 
     public BatteryTestView()
     {
         foreach (var p in new[] { 20, 10, 5 }) _stopAt.Items.Add(p + "%");
         _stopAt.SelectedIndex = 0;
+        // First entry: no profile (manual load); then the profiles in enum order.
+        _profile.Items.Add(new ComboBoxItem { Content = L("Tự chọn (không profile)", "Manual (no profile)") });
+        foreach (var info in BatteryProfiles.List)
+            _profile.Items.Add(new ComboBoxItem { Content = BatteryProfiles.DisplayName(info.Profile), Tag = info.Profile,
+                                                  ToolTip = BatteryProfiles.DetailsText(info.Profile) });
+        _profile.SelectedIndex = 0;
         _cpuLoad.Content = L("Thêm tải CPU", "Add CPU load");
         _start.Content = L("Bắt đầu đo", "Start test");
         _stop.Content = L("Dừng", "Stop");
@@ -39,10 +54,14 @@ public sealed class BatteryTestView : UserControl
         _detail.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
         _steps.SetResourceReference(Control.BorderBrushProperty, "LineBrush");
         _steps.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
+        _history.SetResourceReference(Control.BorderBrushProperty, "LineBrush");
+        _history.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
 
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
         bar.Children.Add(new TextBlock { Text = L("Dừng ở mức", "Stop at"), VerticalAlignment = VerticalAlignment.Center });
         bar.Children.Add(_stopAt);
+        bar.Children.Add(new TextBlock { Text = LanguageManager.T("bt.profile.title"), VerticalAlignment = VerticalAlignment.Center });
+        bar.Children.Add(_profile);
         bar.Children.Add(_cpuLoad);
         bar.Children.Add(_start);
         bar.Children.Add(_stop);
@@ -51,21 +70,73 @@ public sealed class BatteryTestView : UserControl
         top.Children.Add(bar);
         top.Children.Add(_status);
         top.Children.Add(_detail);
+        top.Children.Add(_kpi);
         DockPanel.SetDock(top, Dock.Top);
         root.Children.Add(top);
+        var past = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
+        past.Children.Add(new TextBlock { Text = L("Các lần đo trước", "Earlier tests"), FontWeight = FontWeights.SemiBold });
+        past.Children.Add(_history);
+        DockPanel.SetDock(past, Dock.Bottom);
+        root.Children.Add(past);
         root.Children.Add(_steps);
         Content = root;
 
         _start.Click += async (_, _) => await StartAsync();
         _stop.Click += async (_, _) => await StopAsync();
         _engine.Tick += t => Post(() => ShowTick(t));
-        _engine.StepCompleted += s => Post(() => _steps.Items.Insert(0, s.StepText + "   " + s.DurationText + (s.IsWarning ? "   ⚠" : "")));
+        _engine.StepCompleted += s => Post(() =>
+        {
+            _steps.Items.Insert(0, s.StepText + "   " + s.DurationText + (s.IsWarning ? "   ⚠" : ""));
+            _done.Add(s);
+            ShowKpi();
+        });
         _engine.Notice += n => Post(() => _detail.Text = n ?? "");
         _engine.Stopped += (reason, msg) => Post(() =>
         {
             SetRunning(false);
             _status.Text = L("Đã dừng", "Stopped") + (string.IsNullOrEmpty(msg) ? "" : ": " + msg);
+            LoadHistory();
         });
+        _engine.OnAutoStopped += (banner, _) => Post(() => _status.Text = banner);
+
+        ImportInterrupted();
+        LoadHistory();
+    }
+
+    /// <summary>
+    /// A test that the app or Windows cut short left its recovery file behind: its session goes
+    /// into the history as interrupted, then the file is removed.
+    /// </summary>
+    private static void ImportInterrupted()
+    {
+        try
+        {
+            var rec = BatteryReportService.LoadRecovery();
+            if (rec == null) return;
+            if (rec.Session is { } s)
+            {
+                s.Status = BatterySessionStatus.Interrupted;
+                s.EndTime ??= s.LastUpdate != default ? s.LastUpdate : s.StartTime.AddSeconds(s.ElapsedSec);
+                s.StopReason ??= "Ứng dụng bị đóng / máy tắt đột ngột trong lúc test";
+                if (!BatteryReportService.SaveSession(s, out var err)) { Diag.Log("BatteryTest", "Warn", "Lưu phiên bị ngắt lỗi: " + err, null); return; }
+            }
+            BatteryReportService.DeleteRecovery();
+        }
+        catch (Exception ex) { Diag.Silent("BatteryTestView.ImportInterrupted", ex); }
+    }
+
+    private void LoadHistory()
+    {
+        try
+        {
+            _history.Items.Clear();
+            foreach (var s in BatteryReportService.LoadHistory())
+                _history.Items.Add($"{s.StartTime:dd/MM HH:mm}   ·   {s.ProfileNameText}   ·   {s.StartPercent}% → {s.EndPercent}%   ·   "
+                    + BatteryTestEngine.FormatDuration(TimeSpan.FromSeconds(s.ElapsedSec))
+                    + (s.AvgRateW is double w ? $"   ·   {w:0.0} W" : "")
+                    + (s.Status == BatterySessionStatus.Interrupted ? "   ·   " + L("bị ngắt", "interrupted") : ""));
+        }
+        catch (Exception ex) { Diag.Silent("BatteryTestView.LoadHistory", ex); }
     }
 
     private void Post(Action a)
@@ -80,12 +151,21 @@ public sealed class BatteryTestView : UserControl
         _stop.IsEnabled = on;
         _stopAt.IsEnabled = !on;
         _cpuLoad.IsEnabled = !on;
+        _profile.IsEnabled = !on;
     }
 
     private void ShowTick(BatteryTickInfo t)
     {
         _status.Text = $"{t.Percent}%   ·   {BatteryTestEngine.FormatClock(t.Elapsed)}   ·   {_engine.StatusText}";
         _detail.Text = _engine.EstimatedFinishLabel + _engine.EstimatedFinishString + "   ·   " + _engine.DrainRateString;
+    }
+
+    // Average time per 1 % and average power over the steps measured so far in this run.
+    private void ShowKpi()
+    {
+        var k = BatteryKpi.Compute(_done.Select(x => (x.IsCharge, x.IsPartial, x.DeltaPercent, x.Duration.TotalSeconds, x.RateKnown, x.RateMW)),
+                                   _engine.IsCharging);
+        _kpi.Text = $"{k.SpeedLabel}: {k.SpeedValue}   ·   {k.PowerLabel}: {k.PowerValue}   ·   {k.PowerSub}";
     }
 
     private async Task StartAsync()
@@ -95,7 +175,10 @@ public sealed class BatteryTestView : UserControl
             int stop = _stopAt.SelectedIndex switch { 1 => 10, 2 => 5, _ => 20 };
             SetRunning(true);
             _steps.Items.Clear();
-            var err = await _engine.StartAsync(new BatteryTestOptions { StopAtPercent = stop, CpuLoadEnabled = _cpuLoad.IsChecked == true });
+            _done.Clear();
+            _kpi.Text = "";
+            var err = await _engine.StartAsync(new BatteryTestOptions { StopAtPercent = stop, CpuLoadEnabled = _cpuLoad.IsChecked == true,
+                                                                 Profile = (_profile.SelectedItem as ComboBoxItem)?.Tag as BatteryTestProfile? });
             if (err != null)
             {
                 SetRunning(false);

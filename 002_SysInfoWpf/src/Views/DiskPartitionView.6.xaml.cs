@@ -271,6 +271,28 @@ public partial class DiskPartitionView
             if (ask.ShowDialog() != true || ask.Choice.Length == 0) go = false;
             else if (ask.Choice == "online")
             {
+                // A shrink held back by the paging file can run in Windows once the paging file has
+                // left the volume: that is saved with the queue, and after the restart the page
+                // resumes it (TakePagefileResume) and puts the pagefile setting back.
+                var pf = ops.FirstOrDefault(o => o.Kind == OpKind.Resize && o.OldLetter != 0 && o.NewSize < o.OldSize
+                    && plan!.Why.TryGetValue(o.Id, out var w) && w.Contains("pagefile", StringComparison.OrdinalIgnoreCase));
+                if (pf != null && !_pagefileResume
+                    && Ask(L("Tệp hoán trang (pagefile) đang giữ phần bị cắt của ổ " + pf.OldLetter + ":. Tạm chuyển pagefile sang ổ khác, khởi động lại rồi chạy tiếp hàng đợi trong Windows?\n(Không: chạy ngay, có thể không thu nhỏ được tới mức đã chọn.)",
+                             "The paging file holds the part of drive " + pf.OldLetter + ": being cut. Move the paging file to another drive for now, restart, then continue the queue in Windows?\n(No: run now; it may not shrink as far as chosen.)")))
+                {
+                    try { PagefileReboot.Begin(pf.OldLetter, ops, l => PartitionLog.Line(l)); }
+                    catch (Exception ex) { Info(L("Không chuyển được pagefile: ", "Could not move the paging file: ") + Diag.UserReason(ex)); PagefileReboot.Restore(null); go = false; }
+                    if (go)
+                    {
+                        DiskPartitionSafetyGuard.ResumePendingBitLocker(l => PartitionLog.Line(l));
+                        PartitionLog.End("Đã tạm chuyển pagefile khỏi ổ " + pf.OldLetter + ": - chờ khởi động lại");
+                        Build();
+                        if (Ask(L("Khởi động lại máy ngay? (Lưu công việc đang mở trước.)", "Restart the PC now? (Save open work first.)")))
+                            try { NativeBootService.Reboot(); }
+                            catch (Exception ex) { Info(L("Không tự khởi động lại được: ", "Could not restart automatically: ") + Diag.UserReason(ex)); }
+                        return;
+                    }
+                }
                 // Chạy như thường trong Windows, không khởi động lại.
                 bootMode = false;
                 plan = null;

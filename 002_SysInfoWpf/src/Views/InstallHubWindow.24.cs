@@ -402,6 +402,8 @@ namespace SysInfoWpf.Views
 
             public bool HwMismatch => HwVendorLogic.Mismatch(Catalog?.HwVendor, HardwareFactsService.Current);
             public bool Special => Ext != null || SuggestAll || Feature != null || Web != null;
+            /// <summary>A special card keeps the accent frame while its item runs.</summary>
+            public bool Tentative => State == ItemState.Running;
 
             public void SetResult(Func<string> make)
             {

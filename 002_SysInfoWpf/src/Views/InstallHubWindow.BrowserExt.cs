@@ -146,7 +146,7 @@ internal sealed partial class InstallHubWindow
         // The rescan runs first so that ExtKnown checks the new state. Only installs it doesn't
         // already know are merged into the existing enable panel.
         await ExtRescanAsync();
-        var fresh = res.Installed.Where(kv => !ExtKnown(kv.Value))
+        var fresh = res.Installed.Where(kv => !ExtKnown(kv.Key, kv.Value))
                     .Select(kv => new ExtEnablePanel.Item(kv.Key, kv.Value, byKey.TryGetValue(kv.Key, out var i) ? i.Name : kv.Key))
                     .ToList();
         if (fresh.Count > 0) ExtEnableSet(ExtEnablePanel.Accumulate(_extEnableHost.Content as ExtEnablePanel, fresh, _extSnap!));

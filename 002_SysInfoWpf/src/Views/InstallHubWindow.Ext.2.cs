@@ -66,6 +66,10 @@ internal sealed partial class InstallHubWindow : Window
         if (ExtWebSearchLogic.NormalizeQuery(_query.Text) == q && _navKey.Length == 0) Render();
     }
 
+    /// <summary>The "Search everything" card: moves to the top page, whose search (same query) also
+    /// covers extensions and the Chrome Web Store.</summary>
+    private void RunAllWebSearch() => GoNav("");
+
     /// <summary>Dãy ứng viên trên toàn bộ Chrome Web Store (ngoài bộ đã duyệt) — bộ lọc chung ở ExtWebSearchLogic.</summary>
     private List<AppItem> WebCandidates(string q, IEnumerable<AppItem> shown)
     {

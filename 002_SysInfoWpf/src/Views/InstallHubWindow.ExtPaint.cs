@@ -130,4 +130,43 @@ internal sealed partial class InstallHubWindow : Window
     {
         AutomaticDecompression = System.Net.DecompressionMethods.All,
     }) { Timeout = TimeSpan.FromSeconds(20) };
+
+    /// <summary>Heading of a Chrome Web Store block (browse or search); with more than one result it
+    /// carries the sort box (featured / most users / top rated), which repaints the list.</summary>
+    private FrameworkElement ExtStoreHeader(string title, bool sortable)
+    {
+        var row = new DockPanel { Margin = new Thickness(2, 10, 0, 4) };
+        if (sortable)
+        {
+            var box = new ComboBox { MinWidth = 140, VerticalAlignment = VerticalAlignment.Center };
+            System.Windows.Automation.AutomationProperties.SetName(box, L("Sắp xếp", "Sort"));
+            foreach (var (sort, vi, en) in new[] { (ExtSort.Featured, "Nổi bật", "Featured"), (ExtSort.Users, "Nhiều người dùng", "Most users"), (ExtSort.Rating, "Đánh giá cao", "Top rated") })
+                box.Items.Add(new ComboBoxItem { Content = L(vi, en), Tag = sort, IsSelected = sort == _extSort });
+            // The list (and this header) is rebuilt after the event, not inside it.
+            box.SelectionChanged += (_, _) =>
+            {
+                if (box.SelectedItem is ComboBoxItem { Tag: ExtSort s } && s != _extSort)
+                {
+                    _extSort = s;
+                    Dispatcher.BeginInvoke(new Action(PaintExtList));
+                }
+            };
+            DockPanel.SetDock(box, Dock.Right);
+            row.Children.Add(box);
+        }
+        row.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+        return row;
+    }
+
+    /// <summary>One state chip per browser on this PC for which <paramref name="chipOf"/> gives one.</summary>
+    private void ExtAddChips(ExtRowSpec spec, Func<BrowserKind, ExtChipKind?> chipOf)
+    {
+        foreach (var b in _extSnap?.Present ?? Enumerable.Empty<BrowserKind>())
+            if (chipOf(b) is { } k) spec.Chips.Add((b, k));
+    }
+
+    /// <summary>True when the (fresh) snapshot reads the extension as switched on in every browser it
+    /// was just written to, so it needs no "enable" prompt.</summary>
+    private bool ExtKnown(string extId, List<BrowserKind> browsers)
+        => _extSnap is { } snap && browsers.All(b => snap.EnableOf(b, extId) == ExtEnableState.Enabled);
 }

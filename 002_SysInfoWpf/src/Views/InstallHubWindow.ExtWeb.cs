@@ -71,7 +71,7 @@ internal sealed partial class InstallHubWindow : Window
         if (item is not null)
         {
             ExtAddChips(spec,
-                b => ExtRowLogic.Chip(item.StateOf(b), outOfProfile: false));
+                b => ExtRowLogic.Chip(item.StateOf(b), waitingEnable: false));
             // Code inside this branch assumes _extSnap is set whenever item is non-null. Only
             // distinct browsers are kept, so the button label names each browser once.
             var todo = ExtBulkLogic.Plan([item], install: true, _extTarget,
@@ -295,17 +295,9 @@ internal sealed partial class InstallHubWindow : Window
         }
         // Fire-and-forget load. The callback fills the cache and the image once the bytes are
         // decoded.
-        _ = LoadViaStrongBox(url!, async () =>
-        {
-            var bytes = await ExtWebBytesAsync(url!);
-            return bytes is { Length: > 0 } ? DecodeExtWebIcon(bytes) : null;
-        }, s =>
-        {
-            // Null results are cached too, so a failed or empty download is not retried for this
-            // URL.
-            _extWebIcons[url!] = s;
-            return im.Source = s;
-        });
+        // ExtWebIconAsync caches the result (null too, so a failed or empty download is not
+        // retried for this URL).
+        _ = new ExtWebIconScope { url = url!, im = im }.LoadAsync();
         return b;
     }
 
@@ -334,7 +326,7 @@ internal sealed partial class InstallHubWindow : Window
         // by the URL, so different sizes never share one download.
         var key = decodeWidth + "|" + url;
         var pending = _extWebImgInflight.GetOrAdd(key,
-            _ => FetchExtWebImageAsync(url!, maxBytes, decodeWidth, cache, cap));
+            new ExtWebImageScope { url = url!, maxBytes = maxBytes, decodeWidth = decodeWidth, cache = cache, cap = cap }.Fetch);
         try
         {
             return await pending;
@@ -345,5 +337,117 @@ internal sealed partial class InstallHubWindow : Window
             // failure starts a new fetch.
             _extWebImgInflight.TryRemove(key, out _);
         }
+    }
+
+    /// <summary>The Chrome Web Store block under the extension list: results of the web search for
+    /// the typed query (filled by <see cref="PaintExtWeb"/>).</summary>
+    private StackPanel BuildExtWebBox()
+    {
+        _extWebBox = new StackPanel { Margin = new Thickness(0, 2, 0, 6), Visibility = Visibility.Collapsed };
+        System.Windows.Automation.AutomationProperties.SetName(_extWebBox, L("Kết quả trên Chrome Web Store", "Results on the Chrome Web Store"));
+        return _extWebBox;
+    }
+
+    /// <summary>Each keystroke restarts a 600 ms wait before the web search; a query that can't be
+    /// searched, or web search set to Off, cancels it and drops the old results.</summary>
+    private void ExtWebQueryChanged()
+    {
+        var q = ExtWebSearchLogic.NormalizeQuery(_extSearch?.Text);
+        if (q is null || ExtWebConfig.Mode == ExtSearchMode.Off)
+        {
+            _extWebCts?.Cancel();
+            _extWebTimer?.Stop();
+            _extWebQuery = null; _extWebItems = new(); _extWebLoading = false; _extWebErr = ExtWebError.None;
+            return;
+        }
+        if (q == _extWebQuery) return;
+        if (_extWebTimer == null)
+        {
+            _extWebTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(600) };
+            _extWebTimer.Tick += (_, _) => { _extWebTimer.Stop(); _ = ExtWebSearchAsync(); };
+        }
+        _extWebTimer.Stop();
+        _extWebTimer.Start();
+    }
+
+    /// <summary>Searches the store for the current query: from the memory cache when fresh, else
+    /// through <see cref="ExtWebFetch"/>, at most one request a second (shared with browsing). Only
+    /// the newest search writes its results.</summary>
+    private async Task ExtWebSearchAsync()
+    {
+        var q = ExtWebSearchLogic.NormalizeQuery(_extSearch?.Text);
+        if (q is null) return;
+        bool en = LanguageManager.IsEnglish;
+        _extWebCts?.Cancel();
+        var cts = _extWebCts = new CancellationTokenSource();
+        _extWebQuery = q;
+        _extWebErr = ExtWebError.None;
+        string key = "\u0001q:" + q;
+        if (ExtWebCacheMem.TryGet(key, en, out var cached)) { _extWebItems = cached; _extWebLoading = false; PaintExtWeb(); return; }
+        _extWebItems = new();
+        _extWebLoading = true;
+        PaintExtWeb();
+        List<ExtWebItem> items = new();
+        var err = ExtWebError.None;
+        try
+        {
+            var wait = _extWebLastCall + TimeSpan.FromSeconds(1) - DateTime.UtcNow;
+            if (wait > TimeSpan.Zero) await Task.Delay(wait, cts.Token);
+            _extWebLastCall = DateTime.UtcNow;
+            (items, err) = await ExtWebFetch.SearchAsync(ExtWebConfig, q, en, cts.Token);
+        }
+        catch (OperationCanceledException) { return; }
+        catch (Exception ex) { Diag.Silent("InstallHub.extWeb", ex); err = ExtWebError.Network; }
+        if (cts != _extWebCts) return;
+        _extWebLoading = false;
+        _extWebErr = err;
+        _extWebItems = items;
+        if (err == ExtWebError.None && items.Count > 0) ExtWebCacheMem.Put(key, en, items);
+        PaintExtWeb();
+    }
+
+    /// <summary>Paints the store results for the typed query (not in the Installed group): a header
+    /// with the sort box, one note (searching, error, all below the safety floor, nothing found),
+    /// the rows and the hidden-count line.</summary>
+    private void PaintExtWeb()
+    {
+        if (_extWebBox == null) return;
+        _extWebBox.Children.Clear();
+        _extShownWeb.Clear();
+        var q = ExtWebSearchLogic.NormalizeQuery(_extSearch?.Text);
+        if (q is null || _extGroup == ExtGroupInstalled || ExtWebConfig.Mode == ExtSearchMode.Off)
+        {
+            _extWebBox.Visibility = Visibility.Collapsed;
+            return;
+        }
+        _extWebBox.Visibility = Visibility.Visible;
+        bool en = LanguageManager.IsEnglish;
+        bool fresh = q == _extWebQuery && !_extWebLoading;
+        int hidden = 0;
+        List<string> known = ExtCatalog.Where(e => e.ChromeId.Length > 0).Select(e => e.ChromeId).ToList();
+        List<ExtWebItem> shown = fresh && _extWebErr == ExtWebError.None
+            ? ExtRowLogic.Sort(ExtWebSearchLogic.Filter(_extWebItems, ExtWebConfig, known, out hidden), _extSort)
+            : new();
+        _extWebBox.Children.Add(ExtStoreHeader(L("Trên Chrome Web Store", "On the Chrome Web Store"), shown.Count > 1));
+        string msg = !fresh ? L("Đang tìm trên Chrome Web Store…", "Searching the Chrome Web Store…")
+            : _extWebErr != ExtWebError.None ? ExtWebSearchLogic.ErrorText(_extWebErr, en)
+            : shown.Count == 0 && hidden > 0 ? ExtWebSearchLogic.ThresholdText(hidden, ExtWebConfig, en)
+            : shown.Count == 0 ? L("Không tìm thấy tiện ích nào trên Chrome Web Store.", "No extensions found on the Chrome Web Store.")
+            : "";
+        if (msg.Length > 0)
+        {
+            var note = new TextBlock { Text = msg, TextWrapping = TextWrapping.Wrap, FontSize = 13, Margin = new Thickness(4, 2, 4, 8) };
+            note.SetResourceReference(TextBlock.ForegroundProperty, fresh && _extWebErr != ExtWebError.None ? "WarnBrush" : "TextMutedBrush");
+            _extWebBox.Children.Add(note);
+        }
+        if (shown.Count == 0) return;
+        var rows = ExtRowsGroup(_extWebBox);
+        foreach (var r in shown) rows.Children.Add(ExtWebRow(r, _extShownWeb));
+        if (hidden > 0)
+            _extWebBox.Children.Add(Muted(new TextBlock
+            {
+                Text = ExtWebSearchLogic.ThresholdText(hidden, ExtWebConfig, en),
+                FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4, 2, 4, 6),
+            }));
     }
 }

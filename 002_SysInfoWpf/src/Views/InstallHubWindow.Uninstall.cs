@@ -8,6 +8,7 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.Uninstall;
+using SysInfoWpf.Services.Wizard;
 
 namespace SysInfoWpf.Views;
 
@@ -435,5 +436,25 @@ internal sealed partial class InstallHubWindow
         }
         else UnDefaultIcon(cell, a);
         return cell;
+    }
+
+    /// <summary>The review footer's hint follows the force option, until the box is ticked (Paint
+    /// then clears it).</summary>
+    private void UpdateUnHint(ReviewPage page)
+    {
+        if (page.Agree.IsChecked == true) return;
+        page.Hint.Text = _unForce
+            ? L("Tick ô xác nhận ở trên để bắt đầu ép gỡ.", "Tick the confirmation box above to start the force uninstall.")
+            : L("Tick ô xác nhận ở trên để bắt đầu gỡ.", "Tick the confirmation box above to start.");
+    }
+
+    /// <summary>A Store (AppX) app is removed by Windows through its package full name (KeyName);
+    /// StoreAppService hands back the (vi, en) error, both empty on success.</summary>
+    private static async Task<(WizardItemKind, string, string)> UnStoreRemoveAsync(InstalledApp a, string itemId)
+    {
+        var (vi, en) = await StoreAppService.RemoveAsync(a.KeyName);
+        return vi.Length > 0 || en.Length > 0
+            ? (WizardItemKind.Failed, vi, en)
+            : (WizardItemKind.Done, "Đã gỡ", "Removed");
     }
 }

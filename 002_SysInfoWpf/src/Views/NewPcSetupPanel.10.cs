@@ -82,7 +82,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
             {
                 InstallHubWindow.NewPcAppInfo info = Hub.NewPcApp(id);
                 string name = info == null ? id : L(info.NameVi, info.NameEn);
-                FrameworkElement? card = Hub.NewPcTermsCard(id);
+                FrameworkElement? card = Hub.NewPcTermsCard(id, () => { });
                 if (card != null) stack.Children.Add(card);
                 var cb = new CheckBox { Content = L("Tôi đồng ý điều khoản của " + name, "I accept the terms of " + name), FontWeight = FontWeights.SemiBold, Margin = new Thickness(4, 4, 0, 10) };
                 stack.Children.Add(cb);
@@ -272,7 +272,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
         try
         {
             // Offline cancel still reports every picked card, so none is left shown as pending.
-            if (!AskNetwork()) { Say("Đã hủy lượt chạy: máy đang không có mạng.", "Run cancelled: this PC is offline."); foreach (SysInfoWpf.Controls.Wizard.PickCardItem p in picked) ReportCard(p.Id); return; }
+            if (!AskNetwork()) { Say("Đã hủy lượt chạy: máy đang không có mạng.", "Run cancelled: this PC is offline."); foreach (SysInfoWpf.Controls.Wizard.PickCardItem p in picked) ReportCard(p.Id, true); return; }
             // The antivirus decision is made before RunAsync, so deferred rows are known when the
             // run starts.
             AskAntivirus();
@@ -281,9 +281,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
             // stopping a later run.
             using (var reg = ct.Register(() => Dispatcher.BeginInvoke(new Action(StopRequested))))
             {
-                await RunAsync();
+                await RunAsync(false);
             }
-            foreach (SysInfoWpf.Controls.Wizard.PickCardItem p in picked) ReportCard(p.Id);
+            foreach (SysInfoWpf.Controls.Wizard.PickCardItem p in picked) ReportCard(p.Id, true);
         }
         finally { _wizProgress = null; }
     }

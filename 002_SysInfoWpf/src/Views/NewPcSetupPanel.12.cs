@@ -115,7 +115,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // Refresh inventory state so other panels see what just changed.
         InventoryService.Invalidate();
         // Legacy VC++ rows can appear once a parent install finished (F6).
-        DetectVcAsync(announce: true);
+        DetectVcAsync(afterSession: true);
     }
 
     // ---- catalog -----------------------------------------------------

@@ -72,7 +72,7 @@ namespace SysInfoWpf.Views
             QueueRefresh();
         }
 
-        NewPcTask AppTask(string id, string groupVi, string groupEn, NewPcStage stage, int order, bool basic, string fallbackName, bool def = false)
+        NewPcTask AppTask(string id, string groupVi, string groupEn, NewPcStage stage, int order, bool basic, string fallbackName = null, bool defOn = false)
         {
             var a = Hub.NewPcApp(id);
             // Basic entries are kept even when missing from the catalog, as an Unsupported
@@ -89,9 +89,9 @@ namespace SysInfoWpf.Views
             var t = SwTask("app:" + id,
                 a?.NameVi ?? fallbackName,
                 a?.NameEn ?? fallbackName,
-                fua(new[] { groupVi, pub, vi, note.Item1 }),
-                fua(new[] { groupEn, pub, en, note.Item2 }),
-                "app:" + id, stage, order, basic || def, "", false);
+                JoinParts(groupVi, pub, vi, note.Item1),
+                JoinParts(groupEn, pub, en, note.Item2),
+                "app:" + id, stage, order, basic || defOn, "", false);
             // The mismatch flag follows whether a vendor-only note was produced.
             t.HwMismatch = note.Item1.Length > 0;
             t.Installed = a?.Installed ?? "";
@@ -119,7 +119,7 @@ namespace SysInfoWpf.Views
             {
                 // Tasks that CanRestate rejects for their current state, stored base and job
                 // membership keep everything unchanged.
-                if (!NewPcPlan.CanRestate(t, _swBase.TryGetValue(t.Id, out var b) ? b.st : (NewPcState?)null, _job.Contains(t)))
+                if (!NewPcPlan.CanRestate(t, _swBase.TryGetValue(t.Id, out var b) ? b.State : (NewPcState?)null, _job.Contains(t)))
                     continue;
                 // Removes the "app:" prefix to get the catalog id.
                 var id = t.Id.Substring(4);
@@ -186,7 +186,7 @@ namespace SysInfoWpf.Views
         }
 
         // Trạng thái gốc (Base) từ catalog.
-        static (NewPcState, string, string) BaseState(InstallHubWindow.NewPcAppInfo i)
+        static (NewPcState State, string Detail, string DetailEn) BaseState(InstallHubWindow.NewPcAppInfo i)
         {
             // The catalog's block reason is used only when both languages are present; otherwise a
             // generic reason is shown.
@@ -236,13 +236,13 @@ namespace SysInfoWpf.Views
         /// selection therefore changes the signature.
         /// </summary>
         List<string> TermsIds() => _sw.Where(t => t.Selected && t.Options.ContainsKey("wingetId")
-                && _swBase.TryGetValue(t.Id, out var b) && b.st is NewPcState.Pending or NewPcState.UpdateAvailable)
+                && _swBase.TryGetValue(t.Id, out var b) && b.State is NewPcState.Pending or NewPcState.UpdateAvailable)
             .Select(t => t.Options["wingetId"]).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
 
         // Như TermsIds nhưng bỏ các mục đã xong.
         List<string> ReviewTermsIds() => _sw.Where(t => t.Selected && t.Options.ContainsKey("wingetId")
                 && !NewPcRunLogic.IsDone(t.State)
-                && _swBase.TryGetValue(t.Id, out var b) && b.st is NewPcState.Pending or NewPcState.UpdateAvailable)
+                && _swBase.TryGetValue(t.Id, out var b) && b.State is NewPcState.Pending or NewPcState.UpdateAvailable)
             .Select(t => t.Options["wingetId"]).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
 
         /// <summary>Điều khoản đã được đồng ý cho đúng tập phần mềm đang chọn.</summary>
@@ -450,7 +450,7 @@ namespace SysInfoWpf.Views
             // −1.
             if (_chip != ChipSw || q.Length == 0 || _foundQ != q) return -1;
             var id = NewPcCatalogSearch.PackageOf(it.Tag as NewPcTask);
-            return id != null && _foundBy.TryGetValue(id, out var m) ? m.rank : -1;
+            return id != null && _foundBy.TryGetValue(id, out var m) ? m.Order : -1;
         }
 
         // Thẻ dựng từ kết quả tra catalog.

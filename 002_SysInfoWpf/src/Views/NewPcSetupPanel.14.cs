@@ -59,7 +59,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
     async System.Threading.Tasks.Task<NewPcResult> RunBatteryModeAsync(NewPcTask t, IProgress<string>? log, System.Threading.CancellationToken ct)
     {
-        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks, wingetInPath: true);
+        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks);
         if (gate.HasValue) return gate.Value;
         // Switching a mode off restores the Windows defaults instead of applying anything.
         if (!t.WantOn) return await RunBatteryRestoreAsync(log);
@@ -95,7 +95,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
     async System.Threading.Tasks.Task<NewPcResult> RunBatteryAsync(NewPcTask t, IProgress<string>? log, System.Threading.CancellationToken ct)
     {
-        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks, wingetInPath: true);
+        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks);
         if (gate.HasValue) return gate.Value;
         if (!t.WantOn) return await RunBatteryRestoreAsync(log);
 
@@ -109,7 +109,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         bool en = SysInfoWpf.Services.LanguageManager.IsEnglish;
         bool hibOff = BatteryHibOff();
         var rep = await System.Threading.Tasks.Task.Run(
-            () => BatteryPowerService.RunOneClickOptimization(25, 24, BextWebMax, en, hibOff, null));
+            () => BatteryPowerService.RunOneClickOptimization(25, 24, 20, en, hibOff, null));
         foreach (BatteryPowerService.OneClickStepReport s in rep.Steps)
             log?.Report(s.Title + ": " + (s.Success ? L("Thành công", "Succeeded") : s.ErrorMessage));
         BatteryPowerState st2 = await System.Threading.Tasks.Task.Run(BatteryPowerService.GetState);
@@ -122,7 +122,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
     async System.Threading.Tasks.Task<NewPcResult> RunTweakAsync(NewPcTask t, IProgress<string>? log, System.Threading.CancellationToken ct)
     {
-        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks, wingetInPath: true);
+        NewPcResult? gate = NewPcSystemLogic.PostInstallGate(Tasks);
         if (gate.HasValue) return gate.Value;
         var members = NewPcSystemLogic.TweaksOf(t);
         TweakService.RealReg reg = new TweakService.RealReg();

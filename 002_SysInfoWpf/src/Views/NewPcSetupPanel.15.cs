@@ -136,7 +136,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
         var m = NewPcSystemLogic.BatteryModeOf(t);
         var brief = NewPcSystemLogic.BatteryModeBrief(m);
         var spec = NewPcSystemLogic.BatteryModeSpec(m, BatteryHibOff());
-        return (brief.vi + "\n" + spec.vi, brief.en + "\n" + spec.en);
+        return (brief.Vi + "\n" + spec.Vi, brief.En + "\n" + spec.En);
     }
 
     // Mỗi mục: tên + 2 dòng phụ (tóm tắt, thông số); dòng phụ ẩn khi mục bị khóa.
@@ -192,11 +192,11 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
             var mode = NewPcSystemLogic.BatteryModeOf(mt);
             var brief = NewPcSystemLogic.BatteryModeBrief(mode);
             var spec = NewPcSystemLogic.BatteryModeSpec(mode, BatteryHibOff());
-            cb.Items.Add(new BatOpt(L(mt.Vi, mt.En), L(brief.vi, brief.en), L(spec.vi, spec.en), mt,
+            cb.Items.Add(new BatOpt(L(mt.Vi, mt.En), L(brief.Vi, brief.En), L(spec.Vi, spec.En), mt,
                 mt.Plannable || mt.Selected || mt.State == NewPcState.Present));
         }
         cb.Items.Add(new BatOpt(L("Khôi phục thiết lập nguồn mặc định của Windows", "Restore the Windows default power settings"),
-            L(NewPcSystemLogic.BatteryRestoreBrief.vi, NewPcSystemLogic.BatteryRestoreBrief.en), null, null, it.Enabled));
+            L(NewPcSystemLogic.BatteryRestoreBrief.Vi, NewPcSystemLogic.BatteryRestoreBrief.En), null, null, it.Enabled));
         var cur = BatteryCurrent();
         var present = _batModes.FirstOrDefault(m => m.State == NewPcState.Present);
         // If no mode is selected, the one already present is shown. If a task exists and wants

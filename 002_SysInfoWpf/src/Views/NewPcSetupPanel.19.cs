@@ -19,52 +19,52 @@ namespace SysInfoWpf.Views;
 
 internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 {
-        /// <summary>
-        /// Registers a toggle definition and queues its tweak task. Order takes the counter's value
-        /// before it increments, so tasks keep registration order.
-        /// </summary>
-        private void AddToggle(ref int order, ToggleDef d)
+    /// <summary>
+    /// Registers a toggle definition and queues its tweak task. Order takes the counter's value
+    /// before it increments, so tasks keep registration order.
+    /// </summary>
+    private void AddToggle(ref int order, ToggleDef d)
+    {
+        _toggleDefs.Add(d);
+        NewPcTask task = new NewPcTask
         {
-            _toggleDefs.Add(d);
-            NewPcTask task = new NewPcTask
+            Id = d.Id,
+            Tab = d.Tab,
+            Stage = NewPcStage.Tweak,
+            Order = order++,
+            Vi = d.Vi,
+            En = d.En,
+            SubVi = d.SubVi,
+            SubEn = d.SubEn,
+            IconKey = d.Tab == NewPcTab.Windows ? "power" : ChipTweak,
+            SystemTask = true,
+            Toggle = true,
+            NeedsRestart = d.NeedsRestart
+        };
+        // Saved options are loaded first so the OnOnly check sees the stored value. The check
+        // saves only when "want" is missing or differs, so a repeat load does not rewrite
+        // options.
+        LoadOptions(task);
+        if (d.OnOnly)
+        {
+            if (!task.Options.TryGetValue("want", out var value) || value != "on")
             {
-                Id = d.Id,
-                Tab = d.Tab,
-                Stage = NewPcStage.Tweak,
-                Order = order++,
-                Vi = d.Vi,
-                En = d.En,
-                SubVi = d.SubVi,
-                SubEn = d.SubEn,
-                IconKey = d.Tab == NewPcTab.Windows ? "power" : ChipTweak,
-                SystemTask = true,
-                Toggle = true,
-                NeedsRestart = d.NeedsRestart
-            };
-            // Saved options are loaded first so the OnOnly check sees the stored value. The check
-            // saves only when "want" is missing or differs, so a repeat load does not rewrite
-            // options.
-            LoadOptions(task);
-            if (d.OnOnly)
-            {
-                if (!task.Options.TryGetValue("want", out var value) || value != "on")
-                {
-                    task.Options["want"] = "on";
-                    SaveOptions(task);
-                }
+                task.Options["want"] = "on";
+                SaveOptions(task);
             }
-            // Every toggle starts Pending until its current state has been checked.
-            task.Set(NewPcState.Pending, "\u0110ang ki\u1EC3m tra…", "Checking…");
-            Tasks.Add(task);
         }
+        // Every toggle starts Pending until its current state has been checked.
+        task.Set(NewPcState.Pending, "\u0110ang ki\u1EC3m tra…", "Checking…");
+        Tasks.Add(task);
+    }
 
-        /// <summary>
-        /// True when the task's Id matches any registered toggle definition.
-        /// </summary>
-        private bool IsToggleTask(NewPcTask t)
-        {
-            return _toggleDefs.Any((d) => d.Id == t.Id);
-        }
+    /// <summary>
+    /// True when the task's Id matches any registered toggle definition.
+    /// </summary>
+    private bool IsToggleTask(NewPcTask t)
+    {
+        return _toggleDefs.Any((d) => d.Id == t.Id);
+    }
 
     /// <summary>
     /// The order matters. The config is validated, then installed Office is detected and the

@@ -19,8 +19,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         string raw = Host?.Search.Text?.Trim() ?? "";
         string q = ToolsSearchCore.Normalize(raw);
         // Semantic scores are only requested when there is search text; otherwise cos stays null.
-        IReadOnlyDictionary<string, int>? cos = raw.Length == 0 ? null
-            : SemanticSearchService.Instance.Result(AiFeature.HubBrowserExt, raw, ReflowCards)?.Scores;
+        IReadOnlyDictionary<string, float>? cos = raw.Length == 0 ? null
+            : SemanticSearchService.Instance.Result("hub.browserext", raw, ReflowCards)?.Scores;
         var pass = Filters[_filter].Pass;
         var list = _bext.Where(x => pass(x.Task)).ToList();
         // With search text, names containing "(" sort first, then by the better of the name rank
@@ -28,8 +28,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // score. A score of 0 adds 6000, 10 adds 5800, and items missing from the map add nothing.
         // Ties keep the filtered order through the original index.
         if (q.Length > 0)
-            list = list.Select((x, i) => (x, i)).OrderBy(p => p.x.Task.Name.IndexOf('(') >= 0 ? 0 : 1).ThenByDescending(p =>
-                Math.Max(ToolsSearchCore.Rank(p.x.Task.Name, q, null), ToolsSearchCore.Rank(p.x.Ext.Description, q, null) * 0.5)
+            list = list.Select((x, i) => (x, i)).OrderBy(p => p.x.Ext.DisplayName.IndexOf('(') >= 0 ? 0 : 1).ThenByDescending(p =>
+                Math.Max(ToolsSearchCore.Rank(p.x.Ext.DisplayName, q, null), ToolsSearchCore.Rank(BrowserExtLogic.Description(p.x.Ext, LanguageManager.IsEnglish) ?? "", q, null) * 0.5)
                 + (cos?.ContainsKey(p.x.Ext.Id) == true ? 6000 - cos[p.x.Ext.Id] * 20.0 : 0))
                 .ThenBy(p => p.i).Select(p => p.x).ToList();
 
@@ -69,20 +69,24 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             string statusText = StatusText(t);
             // Success is shown as already present only when the snapshot finds the extension in at
             // least one browser.
-            if (t.State == NewPcState.Present || (t.State == NewPcState.Success && _bextSnap != null && BrowserExtSnapshot.Browsers.Any(b => e.IsPresent(_bextSnap, b))))
+            if (t.State == NewPcState.Present || (t.State == NewPcState.Success && _bextSnap != null && BrowserExtSnapshot.Browsers.Any(b => _bextSnap.InProfile(b, e.IdFor(b)))))
                 statusText = L("Đã có trên máy", "Already on this PC");
             if (sub?.Length > 0) col.Children.Add(Note(sub));
             // A missing "cws_unrev" option or a value of "0" shows no warning.
             if (web && t.Options.TryGetValue("cws_unrev", out string? unrev) && unrev != "0")
-                col.Children.Add(new TextBlock
+            {
+                var warn = new TextBlock
                 {
                     Text = L("Chưa qua EVVOVO duyệt", "Not reviewed by EVVOVO"),
                     FontSize = 12, Margin = new Thickness(0, 1, 0, 2),
-                }.Ref(TextBlock.ForegroundProperty, "WarnBrush"));
+                };
+                warn.SetResourceReference(TextBlock.ForegroundProperty, "WarnBrush");
+                col.Children.Add(warn);
+            }
             if (statusText.Length > 0) col.Children.Add(Note(statusText));
             var tile = web
                 ? ExtWebFetch.Icon(t.Options.TryGetValue("cws_icon", out string? iu) ? iu : null)
-                : InstallHubWindow.ExtIcon(e.IconUrl);
+                : InstallHubWindow.ExtIcon(e.IconUrl, 40);
             cb.Content = InstallHubWindow.WithIcon(tile, col);
             System.Windows.Automation.AutomationProperties.SetName(cb, e.DisplayName);
             cb.Checked += (_, _) => SetTaskSelected(t, true);

@@ -179,7 +179,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     bool IWizardFlow.Matches(PickCardItem it, string chipKey, string search)
     {
         if (ChipOf(it) != _chip) return false;
-        var match = Filters[_filter].Pred;
+        var match = Filters[_filter].Pass;
         // A selected card stays visible under filter 1 even when none of its tasks match that
         // filter's predicate, so picked items are not hidden by it. The chip check above uses the
         // panel's own chip, not the chipKey argument.

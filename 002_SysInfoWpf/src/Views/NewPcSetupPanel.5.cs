@@ -15,6 +15,7 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.Prefs;
+using SysInfoWpf.Services.Wizard;
 
 namespace SysInfoWpf.Views;
 

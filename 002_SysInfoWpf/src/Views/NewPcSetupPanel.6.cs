@@ -201,7 +201,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
     private static string StatusName(NewPcTask t) => !t.SystemTask ? StateName(t.State)
         : t.State == NewPcState.Pending ? ""
-        : t.State == NewPcState.Present && t.Id == "wu:block" ? L(NewPcWording.WuPresentName(t.WantOn).Vi, NewPcWording.WuPresentName(t.WantOn).En)
+        : t.State == NewPcState.Present && t.Id == "wu:block" ? L(NewPcWording.WuPresentName(t.WantOn).vi, NewPcWording.WuPresentName(t.WantOn).en)
         : t.State == NewPcState.Present && t.IconKey == ChipTweak ? L("Đã áp dụng sẵn", "Already applied")
         : t.State == NewPcState.Present ? L("Đã đạt sẵn", "Already done")
         : StateName(t.State);

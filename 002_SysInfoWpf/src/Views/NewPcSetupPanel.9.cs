@@ -433,12 +433,9 @@ namespace SysInfoWpf.Views
             menu.Items.Add(new MenuItem { Header = explain, StaysOpenOnClick = true, IsHitTestVisible = false });
             menu.Items.Add(new Separator());
             Mi(menu, L("Lưu thành bộ mới…", "Save as a new setup…"), SaveAsProfile);
-            Mi(menu, L("Tạo từ máy này…", "Create from this PC…"), () =>
-                WizardHelp.ExplainCommand(this, L(AppNames.Hub + " — tạo bộ thiết lập từ máy này", AppNames.Hub + " — create a setup from this PC"),
-                    L(NewPcBestPracticeWindow.AiBoard("vi"), NewPcBestPracticeWindow.AiBoard("en")), () =>
-                    NewPcBestPracticeWindow.Show(this, Prefs.Language)));
+            Mi(menu, L("Tạo từ máy này…", "Create from this PC…"), () => _ = CreateFromMachineSafeAsync());
             Mi(menu, L("Mở tệp thiết lập…", "Open setup file…"), OpenProfileDialog);
-            Mi(menu, L("Xem các bộ đã lưu…", "View saved setups…"), Profile.Show);
+            Mi(menu, L("Xem các bộ đã lưu…", "View saved setups…"), () => ProfileLibraryWindow.Show(Hub, OpenProfileFile));
             menu.Items.Add(new Separator());
             Mi(menu, L("Nhập hồ sơ…", "Import profile…"), ImportProfileFile);
             Mi(menu, L("Xuất hồ sơ…", "Export profile…"), ExportProfileFile);

@@ -101,7 +101,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         if (_bextSnap == null || e.UsesZip) return;
         // Only not-yet-installed states are restated. Results written by a run (success, failure)
         // are left as they are.
-        if (k.State is not (NewPcState.Available or NewPcState.NeedsVerify)) return;
+        if (k.State is not (NewPcState.Pending or NewPcState.UpdateAvailable)) return;
         if (NewPcBrowserExt.IsWeb(e))
         {
             // Web-sourced items are rechecked asynchronously instead of being read from the

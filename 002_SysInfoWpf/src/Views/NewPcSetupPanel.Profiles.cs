@@ -247,7 +247,7 @@ internal sealed partial class NewPcSetupPanel
         else
         {
             var h = ProfilePlanLogic.LoadedText(p.Name, apps, settings, true);
-            Say(h.vi, h.en);
+            Say(h.Vi, h.En);
         }
         while (Alive && !Busy && Host.State.Step == WizardStep.Review) await Task.Delay(500);
         if (!Busy)

@@ -23,7 +23,7 @@ internal sealed partial class NewPcSetupPanel
         var pkg = NewPcCatalogSearch.PackageOf(it.Tag as NewPcTask);
         // Results found for an earlier query are ignored. The search box may have changed since
         // the lookup ran.
-        if (pkg is null || _foundQ != q || !_foundBy!.TryGetValue(pkg, out var hit) || !hit.Found.AiOnly) return;
+        if (pkg is null || _foundQ != q || !_foundBy!.TryGetValue(pkg, out var hit) || !hit.Info.AiOnly) return;
         if (CardText(it, q)) return; // the name or description already proves why it is here
         it.Badge = L("✦ Gợi ý AI", "✦ AI suggestion");
         it.BadgeTone = "";
@@ -150,14 +150,25 @@ internal sealed partial class NewPcSetupPanel
             // hard-blocked as well.
             wu.Options["allowStore"] = store.IsChecked == true ? "1" : "0";
             SetImpact(wu, wu.WantOn ? WuOnImpact : NewPcSystemLogic.WuImpact(store.IsChecked == true));
-            RestampToggle(wu);
+            SaveOptions(wu);
+            ToggleRecalc(wu);
             WuNowText();
-            Recompute(wu);
-            ToggleDirty(wu);
+            SelectionChanged?.Invoke(wu);
+            QueueRefresh();
         };
         WuNowText();
 
         body.Children.Add(ToolsButton("Update", RereadWindows));
+
+        // The current state line, and why the option is locked while the Update guard is on.
+        void WuNowText()
+        {
+            now.Text = ToggleNowLine(wu);
+            guard.Text = _wuGuard ? L("Windows Update Guard đang bật: tắt Guard trước khi đổi tùy chọn này.",
+                "Windows Update Guard is on: turn the guard off before changing this option.") : "";
+            guard.Visibility = guard.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            store.IsEnabled = !Busy && !_wuGuard;
+        }
     }
 
     private void BitLockerOptions(StackPanel body, NewPcTask t)
@@ -227,7 +238,7 @@ internal sealed partial class NewPcSetupPanel
         var os = NewPcSystemLogic.OsVolume(vols, SystemDrive);
         // True only when some non-Windows volume has auto-unlock. A failed scan (null) gives
         // false.
-        var auto = vols?.Any(v => v.VolumeType != BlVolumeType.OperatingSystem && v.AutoUnlock) == true;
+        var auto = vols?.Any(v => v.VolumeType != 0 && v.AutoUnlock) == true;
         // The Powered slot carries the managed flag, not a power reading, and callers pass it on
         // as BlPartsAsync's managed argument.
         return (NewPcSystemLogic.BitLockerPrecheck(true, vols is not null, managed, os), os, managed, auto);
@@ -248,9 +259,9 @@ internal sealed partial class NewPcSetupPanel
             var st = BitLockerLogic.StateOf(os);
             // With Group Policy management the app never writes BitLocker state, so the switch
             // must not claim a drive section it cannot actually change.
-            if (st != BitLockerLogic.DriveState.Unknown && (!managed || st == BitLockerLogic.DriveState.FullyDecrypted))
+            if (st != BitLockerLogic.DriveState.Unknown && (!managed || st == BitLockerLogic.DriveState.Off))
                 ps.Add(new NewPcSystemLogic.TogglePart("Mã hóa ổ Windows", "Windows drive encryption",
-                    st != BitLockerLogic.DriveState.FullyDecrypted,
+                    st != BitLockerLogic.DriveState.Off,
                     st == BitLockerLogic.DriveState.Encrypted || st == BitLockerLogic.DriveState.Encrypting ||
                     st == BitLockerLogic.DriveState.EncryptPaused || st == BitLockerLogic.DriveState.Locked));
         }
@@ -347,7 +358,7 @@ internal sealed partial class NewPcSetupPanel
             await Task.Delay(i == 0 ? 1500 : 3000);
             af = NewPcSystemLogic.OsVolume(await ScanBitLockerQuietAsync(), SystemDrive);
             var s = BitLockerLogic.StateOf(af);
-            if (s is BitLockerLogic.DriveState.FullyDecrypted or BitLockerLogic.DriveState.Decrypting) break;
+            if (s is BitLockerLogic.DriveState.Off or BitLockerLogic.DriveState.Decrypting) break;
         }
         return NewPcSystemLogic.BitLockerAfterStart(af, ok2.Item1, ok2.Item2);
     }

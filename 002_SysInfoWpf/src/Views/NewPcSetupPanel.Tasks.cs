@@ -21,7 +21,7 @@ internal sealed partial class NewPcSetupPanel
         // Battery main card.
         var battery = SysTask("battery:recommended", BatteryCardId, NewPcTab.Windows, NewPcStage.Battery, 0,
             "Chế độ 1: Tối ưu toàn diện (khuyên dùng)", "Mode 1: Full optimization (recommended)",
-            "", "", chip: false, leftover: true, restart: false);
+            "", "", restart: false);
         var bst = DiskPartitionSafetyGuard.Power();
         _hasBattery = bst.Item1;
         SetImpact(battery, BatteryImpact(null));
@@ -37,7 +37,7 @@ internal sealed partial class NewPcSetupPanel
         {
             var (vi, en) = NewPcSystemLogic.BatteryModeName(mode);
             var tk = SysTask(NewPcSystemLogic.BatteryModeId(mode), BatteryCardId, NewPcTab.Windows, NewPcStage.Battery, order++, vi, en,
-                "", "", chip: false, leftover: true, restart: false);
+                "", "", restart: false);
             SetImpact(tk, NewPcSystemLogic.BatteryModeImpact(mode, null, false));
             if (bst.Item1) tk.Set(NewPcState.Pending, "Đang kiểm tra…", "Checking…"); else
                 SetResult(tk, NewPcSystemLogic.BatteryModePrecheck(mode, false, false));
@@ -89,16 +89,16 @@ internal sealed partial class NewPcSetupPanel
             // This assumes every group has at least one member.
             var first = members[0];
             // Multi-feature groups say exactly what the card includes.
-            var sumV = members.Count > 1 ? "Gồm: " + string.Join(", ", members.Select(m => NewPcSystemLogic.FeatureName(m).vi)) : NewPcSystemLogic.ShortNote(first.NoteVi);
-            var sumE = members.Count > 1 ? "Includes: " + string.Join(", ", members.Select(m => NewPcSystemLogic.FeatureName(m).en)) : NewPcSystemLogic.ShortNote(first.NoteEn);
+            var sumV = members.Count > 1 ? "Gồm: " + string.Join(", ", members.Select(m => NewPcSystemLogic.FeatureName(m).Vi)) : NewPcSystemLogic.ShortNote(first.NoteVi);
+            var sumE = members.Count > 1 ? "Includes: " + string.Join(", ", members.Select(m => NewPcSystemLogic.FeatureName(m).En)) : NewPcSystemLogic.ShortNote(first.NoteEn);
             // The "tweak:" prefix is stripped for the tab, so "tweak:x" becomes "x". The executor
             // below matches on the same prefix.
             var tk = SysTask(id, ChipTweak, TweakTab(id["tweak:".Length..]), NewPcStage.Tweak, order2++,
-                vi, en, sumV, sumE, chip: true, leftover: !inv, restart: restart);
+                vi, en, sumV, sumE, restart: restart);
             // The impact comes from the first member that needs admin, else from the first member.
             var imp = NewPcSystemLogic.TweakImpact(members.FirstOrDefault(m => m.NeedsAdmin) ?? first);
-            SetImpact(tk, (JoinLines(string.Join("\n", members.Select(m => m.NoteVi)), imp.vi),
-                           JoinLines(string.Join("\n", members.Select(m => m.NoteEn)), imp.en)));
+            SetImpact(tk, (JoinLines(string.Join("\n", members.Select(m => m.NoteVi)), imp.Vi),
+                           JoinLines(string.Join("\n", members.Select(m => m.NoteEn)), imp.En)));
             LoadOptions(tk);
             SetResult(tk, ReadTweakCard(tk, members, reg, admin));
             ToggleRecalc(tk);
@@ -149,7 +149,7 @@ internal sealed partial class NewPcSetupPanel
         _now[t.Id] = ok.Any(i => (pres[i].State == NewPcState.Present) != inv);
         if (members.Count > 1)
             _parts[t.Id] = ok.Select(i => new NewPcSystemLogic.TogglePart(
-                NewPcSystemLogic.FeatureName(members[i]).vi, NewPcSystemLogic.FeatureName(members[i]).en,
+                NewPcSystemLogic.FeatureName(members[i]).Vi, NewPcSystemLogic.FeatureName(members[i]).En,
                 (pres[i].State == NewPcState.Present) != inv, true)).ToList();
         // Present only when every usable member is Present. A mix gives Pending.
         return ok.All(i => pres[i].State == NewPcState.Present)

@@ -23,8 +23,8 @@ namespace SysInfoWpf.Views
         // ===== thứ tự / luật =====
         // Mặc định: thứ tự + luật của EVVOVO. Thứ tự riêng chỉ có hiệu lực khi bật (theo Profile.Advanced).
         private bool _customOrder;
-        private System.Collections.Generic.List<string> _order;
-        private System.Collections.Generic.List<NewPcRule> _rules;
+        private System.Collections.Generic.List<string> _order = new();
+        private System.Collections.Generic.List<NewPcRule> _rules = new();
         /// <summary>Tên bộ thiết lập máy mới mặc định.</summary>
         internal const string DefaultProfileName = "last-setup";
 

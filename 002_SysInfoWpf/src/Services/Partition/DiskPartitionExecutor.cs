@@ -302,8 +302,10 @@ public static class DiskPartitionExecutor
             case OpKind.NtfsToFat32:
                 ReformatKeepData(op, op.Kind is OpKind.ConvertFat or OpKind.NtfsToFat32, log, ct);
                 return 0;
+            case OpKind.CopyDisk:
+                CopyDisk(op, log, ct);
+                return 0;
             default:
-                // Copy of a whole disk has no engine in this program.
                 throw new NotSupportedException("Thao tác này chưa được hỗ trợ: " + op.Kind);
         }
     }
@@ -350,6 +352,41 @@ public static class DiskPartitionExecutor
         }
         if (op.NewLetter != 0) DiskPartitionManagerService.AssignLetter(destDisk, pn, op.NewLetter, log);
         return pn;
+    }
+
+    /// <summary>
+    /// Copies a disk onto another (Value "all"), or only the partitions Windows needs ("os": all but
+    /// data partitions): the target is cleared and given the source's table style, then each
+    /// partition is copied sector for sector to the same offset (as CopyPartition) and given the
+    /// source's type. A partition that ends past the target's size is refused before anything is written.
+    /// </summary>
+    private static void CopyDisk(PartitionOperation op, Action<string> log, CancellationToken ct)
+    {
+        bool osOnly = op.Value.Split('|')[0] == "os";
+        var src = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
+        int dest = DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log);
+        if (dest == src.Number) throw new InvalidOperationException("Ổ đích trùng ổ nguồn.");
+        var parts = src.Parts.Where(p => p.Kind != PartKind.Unallocated && p.PartitionNumber > 0 && (!osOnly || p.Kind != PartKind.Data))
+            .OrderBy(p => p.Offset).ToList();
+        var (destSize, _) = DiskPartitionManagerService.DiskInfo(dest);
+        var past = parts.FirstOrDefault(p => p.End > destSize - (src.Style == "GPT" ? 1L << 20 : 0));
+        if (past != null) throw new InvalidOperationException(past.Title + " nằm ngoài dung lượng ổ đích (" + PartFmt.Size(destSize) + ").");
+        Phase("Xóa ổ đích " + dest + ", tạo bảng " + src.Style);
+        Ps($"Clear-Disk -Number {dest} -RemoveData -RemoveOEM -Confirm:$false -ErrorAction SilentlyContinue", log);
+        Ps($"Initialize-Disk -Number {dest} -PartitionStyle {src.Style}", log);
+        // Windows may add its own reserved partition to a new GPT disk; the copies go to the source's offsets instead.
+        Ps($"Get-Partition -DiskNumber {dest} -ErrorAction SilentlyContinue | Remove-Partition -Confirm:$false -ErrorAction SilentlyContinue", log);
+        foreach (var p in parts)
+        {
+            ct.ThrowIfCancellationRequested();
+            var one = op.Clone();
+            one.Kind = OpKind.CopyPartition; one.PartitionNumber = p.PartitionNumber; one.CreateOffset = p.Offset;
+            one.DestDisk = dest; one.DestDiskId = ""; one.NewLetter = '\0';
+            log("  → " + p.Title + " · " + PartFmt.Size(p.Size));
+            int pn = CopyPartition(one, log, ct);
+            if (src.Style == "GPT" && p.GptType.StartsWith("{")) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -GptType {Q(p.GptType)}", log);
+            else if (src.Style == "MBR" && p.MbrType > 0) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -MbrType {p.MbrType}" + (p.IsActive ? "; Set-Partition -DiskNumber " + dest + " -PartitionNumber " + pn + " -IsActive $true" : ""), log);
+        }
     }
 
     /// <summary>
