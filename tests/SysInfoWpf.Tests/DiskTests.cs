@@ -230,4 +230,13 @@ public class DiskTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task Benchmark_RefusesBadOptionsAndAVolumeWithoutALetterBeforeTouchingTheDisk()
+    {
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { BlockSize = 1000 }));
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { QueueDepth = 65 }));
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { FileSizeMiB = 1, BlockSize = 3 * 4096 }));
+        await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync(@"\\server\share"));
+    }
 }

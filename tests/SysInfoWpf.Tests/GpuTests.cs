@@ -149,4 +149,18 @@ public class GpuTests
         checks.Add(new NpuCheck("C", NpuCheckState.Fail, "", true));
         Assert.Equal(HelpLevel.Bad, NpuCatalog.Summarize(checks).level);
     }
+
+    [Fact]
+    public void NvmlPower_DecodesFieldSamplesAndKeepsOnlyPlausibleWatts()
+    {
+        Assert.Equal(225.5, GpuNvmlFormat.FieldMilliwattsToWatts(0, 1, 225_500));
+        Assert.Equal(0.5, GpuNvmlFormat.FieldMilliwattsToWatts(0, 0, (ulong)BitConverter.DoubleToInt64Bits(500.0)));
+        Assert.Null(GpuNvmlFormat.FieldMilliwattsToWatts(0, 5, 0xFFFFFFFF));   // -1 as a signed int
+        Assert.Null(GpuNvmlFormat.FieldMilliwattsToWatts(3, 1, 225_500));      // NVML error
+        // The instant field first; power usage when the field is implausible (over 3 × TGP); laptop cap 250 W.
+        Assert.Equal(200, GpuNvmlFormat.PickInstant(900, 200, 150, "RTX 4070"));
+        Assert.Null(GpuNvmlFormat.PickInstant(300, 260, 0, "RTX 4090 Laptop GPU"));
+        Assert.Null(GpuNvmlFormat.PickAverage(0, 150, "RTX 4070"));
+        Assert.Equal("225 / — W", GpuNvmlFormat.Limit(225, null));
+    }
 }

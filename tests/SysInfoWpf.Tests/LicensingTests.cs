@@ -112,4 +112,13 @@ public class LicensingTests
         Assert.True(ShopVersionRule.Match("1.0-1.5", "1.5.0"));
         Assert.Equal("", ShopVersionRule.Clean("latest"));
     }
+
+    [Fact]
+    public void Logout_MarksSignedOut_SoSettingsSyncStops_AndGatesStayShut()
+    {
+        Svc.Logout();
+        Assert.True(Svc.IsSignedOut);
+        Assert.False(Svc.Status.IsActive);
+        Assert.False(Svc.IsAllowed("stress.gpu", out _));
+    }
 }

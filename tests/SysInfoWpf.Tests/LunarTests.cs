@@ -1,3 +1,4 @@
+using System.IO;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.LunarClock;
 using Xunit;
@@ -239,5 +240,58 @@ public class LunarTests
         Assert.Contains(LunarFolk.FindDreams("ran"), d => d.En == "Snake");
         // A blank field keeps its placeholder; a filled one replaces it.
         Assert.Equal("Con là An, ở {địa chỉ}", LunarFolk.FillPrayer("Con là {tên}, ở {địa chỉ}", " An ", "", "", "", "", false));
+    }
+
+    [Fact]
+    public void Reminders_SavedByToolsWindow_AreReadBackByTheClockProcess()
+    {
+        var data = new LunarReminderData { RemindHolidays = false, RemindNewFullMoon = false };
+        data.Items.Add(new LunarReminder { Title = "Giỗ ông", Kind = ReminderKind.DeathAnniversary, Lunar = true, Day = 15, Month = 7, Repeat = ReminderRepeat.Yearly, DaysBefore = [0], Hour = 7 });
+        data.Health.Get(HealthKind.Water).Enabled = true;
+        LunarReminderStore.Save(data);
+        Assert.Contains("\"DeathAnniversary\"", File.ReadAllText(LunarReminderStore.FilePath));
+
+        var back = LunarReminderStore.Load();
+        var r = Assert.Single(back.Items);
+        Assert.Equal((ReminderKind.DeathAnniversary, 15, 7, ReminderRepeat.Yearly), (r.Kind, r.Day, r.Month, r.Repeat));
+        Assert.True(back.Health.AnyEnabled);
+        Assert.Equal(6, back.Health.Items.Count);
+        // 15/7 lunar 2025 is 6 Sep 2025: the runner's check fires it at 7:00.
+        Assert.Single(LunarReminderLogic.Due(back, new DateTime(2025, 9, 6, 7, 0, 0), new HashSet<string>(), false));
+    }
+
+    [Fact]
+    public void Marks_SetGetAndClear_UnknownColourReadsAsNone()
+    {
+        var d = new DateTime(2031, 2, 3);
+        LunarMarks.Set(d.AddHours(15), 2);
+        Assert.Equal(2, LunarMarks.Get(d));
+        LunarMarks.Set(d, LunarMarks.Colors.Length);
+        Assert.Equal(-1, LunarMarks.Get(d));
+        LunarMarks.Set(d, 0);
+        LunarMarks.Set(d, -1);
+        Assert.Equal(-1, LunarMarks.Get(d));
+    }
+
+    [Fact]
+    public void Weather_ForecastParsesDaysAndThreeHourly_GpsSpotNamesItsProvince()
+    {
+        const string json = """
+            {"current":{"temperature_2m":31.5,"relative_humidity_2m":70.4,"weather_code":61},
+             "daily":{"time":["2025-06-01","bad"],"weather_code":[3,0],"temperature_2m_max":[33,0],"precipitation_probability_max":[40.6,0],"sunrise":["2025-06-01T05:16"]},
+             "hourly":{"time":["2025-06-01T03:00","2025-06-01T04:00","2025-06-02T03:00"],"temperature_2m":[27,28,29],"weather_code":[1,2,3]}}
+            """;
+        var w = LunarWeatherLogic.ParseForecast(json)!;
+        Assert.Equal((31.5, 70, 61), (w.Temp, w.Humidity, w.Code));
+        var day = Assert.Single(w.Days);
+        Assert.Equal((3, 33.0, 41, "05:16"), (day.Code, day.Max, day.Rain, day.Sunrise));
+        Assert.Equal(3, Assert.Single(day.Hours).Hour);
+        Assert.Null(LunarWeatherLogic.ParseForecast("{}"));
+        Assert.Null(LunarWeatherLogic.ParseForecast("not json"));
+
+        var hanoi = LunarWeatherLogic.FromGps(21.0285, 105.8542);
+        Assert.Equal("gps:21.03,105.85", hanoi.Id);
+        Assert.StartsWith(LunarWeatherLogic.Nearest(21.03, 105.85)!.En, hanoi.En);
+        Assert.Equal("Your location", LunarWeatherLogic.FromGps(48.85, 2.35).En);
     }
 }

@@ -198,4 +198,17 @@ public class NetworkTests
         Assert.Equal(2000, AvailabilityFetchPolicy.WaitSec(1, 2000, 0));
         Assert.Equal(("x", 0L, 0, 0), AvailabilityFetchPolicy.ParseMeta("x\n-5\nabc"));
     }
+
+    // ---- job: check a program (signature, where it runs from) ----
+
+    [Fact]
+    public void Program_UnsignedFromDownloadsIsDanger_SignedIsWarn_VendorFolderIsClean()
+    {
+        var x = new ThreatInput { Ip = "198.51.100.20", Port = 443, ExePath = @"C:\Users\an\Downloads\tool.exe", Unsigned = true, SigKnown = true };
+        Assert.Equal(ThreatLevel.Danger, NetThreatLogic.Assess(x, true).Level);
+        x.Unsigned = false;
+        Assert.Equal(ThreatLevel.Warn, NetThreatLogic.Assess(x, true).Level);
+        x.ExePath = @"C:\Program Files\Vendor\tool.exe";
+        Assert.Empty(NetThreatLogic.Assess(x, true).Reasons);
+    }
 }

@@ -1,3 +1,4 @@
+using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
 using SysInfoWpf.Services.Wizard;
 using Xunit;
@@ -252,5 +253,20 @@ public class NewPcTests
         Assert.Equal(NewPcState.Failed, NewPcPowerRules.FinalCheck("win:faststartup", NewPcState.Success, false, true, false)!.Value.State);
         Assert.Equal(NewPcState.NeedsAction, NewPcPowerRules.FinalCheck("win:hibernate", NewPcState.Present, false, true, true)!.Value.State);
         Assert.Null(NewPcPowerRules.FinalCheck("win:hibernate", NewPcState.Failed, false, true, false));
+    }
+    [Fact]
+    public void ProfileArgument_TakesThePathAndTheUnattendedFlag()
+    {
+        Assert.True(ProfileLaunch.TryHandle(new[] { "--profile", "run.json", "--unattended" }, out var p, out var u));
+        Assert.True(u);
+        Assert.Equal(System.IO.Path.GetFullPath("run.json"), p);
+        // The inline form, quotes trimmed; the last one wins.
+        Assert.True(ProfileLaunch.TryHandle(new[] { "--profile=a.json", "--profile=\"b.json\"" }, out p, out _));
+        Assert.EndsWith("b.json", p);
+        // A flag is never taken as the path; no path means nothing to run.
+        Assert.False(ProfileLaunch.TryHandle(new[] { "--profile", "--unattended" }, out p, out u));
+        Assert.True(u);
+        Assert.Null(p);
+        Assert.False(ProfileLaunch.TryHandle(null!, out _, out _));
     }
 }

@@ -222,4 +222,18 @@ public class PrintersTests
         Assert.False(PrinterFixAllPlan.ShouldRemoveDriver("Microsoft PS Class Driver", "3", approved, PrinterFixAllPlan.StaleDriverMonths));
         Assert.False(PrinterFixAllPlan.ShouldRemoveDriver("Fresh Vendor", DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd"), approved, 6));
     }
+
+    // ---- job: Tools › Printer › fix by error code ----
+
+    [Fact]
+    public void ErrorCode_LookupIgnoresCaseZerosAndHresultWrapping_TextIsNoCode()
+    {
+        var e = PrinterErrorCatalog.Find(" 0x0000011B ")!;
+        Assert.Same(e, PrinterErrorCatalog.Find("11b"));
+        Assert.NotEmpty(e.Steps);
+        Assert.Equal(PrinterErrorCatalog.Side.Both, PrinterErrorCatalog.SideOf(e));
+        Assert.Equal("0x0000052e", PrinterErrorCatalog.Find("0x8007052E")!.Code);
+        Assert.Null(PrinterErrorCatalog.Find("printer offline"));
+        Assert.Null(PrinterErrorCatalog.Find("0x0000"));
+    }
 }

@@ -146,4 +146,24 @@ public class RepairTests
         Assert.Contains("2", BlockRestoreService.BuildSummary(2, true));
         Assert.DoesNotContain("could not", BlockRestoreService.BuildSummary(0, true));
     }
+
+    [Fact]
+    public void SelfHeal_SensorSanityKeepsRawRegisterValuesOut_AndFlagsAdminOnlyZeros()
+    {
+        Assert.False(SensorSanity.Plausible(SensorKind.Temperature, 0));
+        Assert.True(SensorSanity.Plausible(SensorKind.Temperature, 0, "Core #1 Distance to TjMax"));
+        Assert.False(SensorSanity.Plausible(SensorKind.Power, 4.29e9));
+        Assert.False(SensorSanity.Plausible(SensorKind.Fan, double.NaN));
+        Assert.False(SensorSanity.PlausibleGpuPower(300, 0, "NVIDIA GeForce RTX 4070 Laptop GPU"));
+        Assert.False(SensorSanity.PlausibleGpuPower(200, 60, "NVIDIA GeForce RTX 3060"));
+        Assert.True(SensorSanity.PlausibleGpuPower(300, 0, "NVIDIA GeForce RTX 4090"));
+
+        Assert.True(SensorSanity.NeedsAdminForRaplZero(SensorKind.Power, "Cpu", "CPU Package", 0, isElevated: false));
+        Assert.False(SensorSanity.NeedsAdminForRaplZero(SensorKind.Power, "Cpu", "CPU DRAM", 0, isElevated: false));
+        Assert.False(SensorSanity.NeedsAdminForRaplZero(SensorKind.Power, "Cpu", "CPU Package", 0, isElevated: true));
+
+        Assert.Equal(new[] { "CPU #1", "Fan #2", "cpu #2", "Pump" },
+            SensorSanity.FanDisplayNames(new[] { "Fan Speed Sensor: CPU", "", "cpu", "Pump" }));
+        Assert.Equal((500d, 1d, 5000d), (SensorSanity.AvgWeightMs(1000, 0), SensorSanity.AvgWeightMs(900, 1000), SensorSanity.AvgWeightMs(70000, 1000)));
+    }
 }

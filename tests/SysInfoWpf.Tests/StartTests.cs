@@ -1,10 +1,12 @@
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.AiSearch;
+using SysInfoWpf.Views;
 using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// The start: App's headless report mode, the tools search behind the spotlight, the web PC
-// test link, the sponsor card, the support copy of network results, and the UI stall watch.
+// The start: App's headless report mode, the main window's spotlight (features and tools), the
+// web PC test link, the sponsor card, the support copy of network results, and the UI stall watch.
 public class StartTests
 {
     [Fact]
@@ -30,6 +32,19 @@ public class StartTests
         Assert.Equal("Printer", hits[0].Entry.PageTag);
         Assert.Equal(hits[0].Entry.Title, ToolsSearchCore.Search("Sửa máy in", ToolsSearchCore.ToolsSearchGroup.All)[0].Entry.Title);
         Assert.Empty(ToolsSearchCore.Search("   ", ToolsSearchCore.ToolsSearchGroup.All));
+    }
+
+    [Fact]
+    public void Spotlight_FindsFeaturesWhereTheyLive()
+    {
+        var un = FeatureOpener.Hits("uninstall", null, null, 5);
+        Assert.Equal(FeatureKind.Install, un[0].Entry.Kind);
+        Assert.Equal("*uninstall", un[0].Entry.Target);       // the install hub's nav key
+        Assert.Equal("*office:0", FeatureOpener.Hits("cài office", null, null, 5)[0].Entry.Target);
+        var tray = FeatureOpener.Hits("tray", null, null, 5)[0].Entry;
+        Assert.Equal(FeatureKind.Tool, tray.Kind);
+        Assert.Equal(tray.Target, ToolsWindowRoute.PageOf(tray.Target));   // a real tools page
+        Assert.Empty(FeatureOpener.Hits("   ", null, null, 5));
     }
 
     [Fact]

@@ -350,4 +350,111 @@ public class UninstallTests
         Assert.Equal(BloatwareSafety.Recommended, BloatwareService.SafetyOf(BloatwareCategory.TrialAV));
         Assert.Equal(BloatwareSafety.Caution, BloatwareService.SafetyOf(BloatwareCategory.OEM));
     }
+
+    [Fact]
+    public void UninstallList_StoreRowsJoinWithoutDuplicatesAndOnlyPreinstalledStayBloat()
+    {
+        var merged = UninstallLogic.Merge(
+            new[] { new InstalledApp { Name = "Spotify" } },
+            new[] { new InstalledApp { Name = "spotify", Store = true }, new InstalledApp { Name = "Clipchamp", Store = true } });
+        var os = new DateTime(2026, 1, 1);
+
+        Assert.Equal(new[] { (false, "Spotify"), (true, "Clipchamp") }, merged.Select(a => (a.Store, a.Name)));
+        Assert.True(UninstallLogic.StoreIsBloat(true, false, false, os.AddDays(2), os));
+        Assert.False(UninstallLogic.StoreIsBloat(true, false, false, os.AddDays(30), os));
+        Assert.False(UninstallLogic.StoreIsBloat(true, true, false, null, os));
+        // Store packages that Windows needs are never offered for removal.
+        Assert.False(StoreAppRules.CanRemove("Microsoft.WindowsStore", false, false, false, false));
+        Assert.False(StoreAppRules.CanRemove("Microsoft.VCLibs.140.00", false, false, false, false));
+        Assert.True(StoreAppRules.CanRemove("SpotifyAB.SpotifyMusic", false, false, false, false));
+        Assert.Equal("A_pub", StoreAppRules.FamilyOf("A_1.0_x64__pub"));
+    }
+
+    [Fact]
+    public void Undo_BackupStaysPendingUntilRestoredAndAForeignFolderIsRefused()
+    {
+        var root = Directory.CreateTempSubdirectory("unundo").FullName;
+        try
+        {
+            var store = Path.Combine(root, "undo.json");
+            var dir = Directory.CreateDirectory(Path.Combine(root, "20260101-000000_App_deep")).FullName;
+            File.WriteAllText(Path.Combine(dir, DeepCleaner.Manifest), "[]");
+
+            UninstallUndoStore.Add(dir, "App", store);
+            var pending = UninstallUndoStore.List(store).Where(u => DeepCleaner.IsDeepBackup(u.Dir)).ToList();
+            Assert.Equal(("App", dir), (Assert.Single(pending).App, pending[0].Dir));
+            // A backup outside the program's admin-only store is not restored and stays listed.
+            Assert.Equal((0, 1, 0), DeepCleaner.Restore(dir));
+            Assert.Single(UninstallUndoStore.List(store));
+            UninstallUndoStore.Remove(dir, store);
+            Assert.Empty(UninstallUndoStore.List(store));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void AvClean_SessionMovesToRescanOnlyAfterARestart()
+    {
+        var now = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+        var boot = now.AddHours(-5);
+        var s = AvCleanState.FromJson(new AvCleanState { Name = "Norton", Stage = AvStage.RebootPending, BootUtc = boot, SavedUtc = now.AddHours(-1) }.ToJson())!;
+
+        Assert.Equal(AvStage.RebootPending, AvCleanService.NextStage(s, now, boot.AddSeconds(20)));
+        Assert.Equal(AvStage.Rescan, AvCleanService.NextStage(s, now, now.AddMinutes(-3)));
+        Assert.Null(AvCleanService.NextStage(s, now.AddDays(15), now.AddMinutes(-3)));
+        s.Stage = AvStage.Done;
+        Assert.Null(AvCleanService.NextStage(s, now, boot));
+        Assert.Null(AvCleanState.FromJson("not json"));
+    }
+
+    [Fact]
+    public void ZipExtension_ChecksumAndEntriesOutsideTheFolderAreRefused()
+    {
+        static byte[] Zip(string entry)
+        {
+            using var ms = new MemoryStream();
+            using (var a = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
+                using (var w = new StreamWriter(a.CreateEntry(entry).Open())) w.Write("{\"version\":\"1.0\"}");
+            return ms.ToArray();
+        }
+        var root = Directory.CreateTempSubdirectory("unzip").FullName;
+        try
+        {
+            var good = Zip("manifest.json");
+            var sha = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(good));
+            Assert.True(ExtZipGuide.Verify(good, good.Length, sha.ToLowerInvariant()));
+            Assert.False(ExtZipGuide.Verify(good, good.Length + 1, sha));
+            Assert.False(ExtZipGuide.Verify(Zip("other.json"), 0, sha));
+
+            var folder = Path.Combine(root, "ext");
+            ExtZipGuide.Unpack(new MemoryStream(good), folder);
+            Assert.True(File.Exists(Path.Combine(folder, "manifest.json")));
+            Assert.Throws<InvalidDataException>(() => ExtZipGuide.Unpack(new MemoryStream(Zip("../evil.js")), folder));
+            Assert.True(File.Exists(Path.Combine(folder, "manifest.json")));
+            Assert.False(File.Exists(Path.Combine(root, "evil.js")));
+            Assert.True(ExtZipLogic.Remove(folder));
+            Assert.False(Directory.Exists(folder));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
+    public void Leftovers_WhatRanFromTheFolderBecomesGuardedDeepItemsInItsOwnRegistryView()
+    {
+        const string run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+        var related = RelatedTargets.Pick(@"C:\Foo", true, @"C:\Windows", @"C:\Tools\qa.exe",
+            new[] { (7, "foo", @"C:\Foo\foo.exe") }, new[] { ("FooSvc", "\"C:\\Foo\\svc.exe\" -k") },
+            new[] { (@"\Foo Update", @"C:\Windows\System32\cmd.exe /c x") },
+            new[] { (@"HKLM32\" + run + "|FooTray", @"C:\Foo\tray.exe /min"), (@"HKCU\" + run + "|Other", @"C:\Bar\bar.exe") });
+        var items = UninstallEngine.Scan(new UninstallEntry { Name = "Foo" }, "", LeftoverLevel.Moderate, related.Where(r => r.Kind != RelatedKind.Process))
+            .Select(UninstallEngine.ToDeep).ToList();
+
+        Assert.Equal(new[] { RelatedKind.Process, RelatedKind.Service, RelatedKind.Startup }, related.Select(r => r.Kind));
+        var svc = items.Single(i => i.Kind == DeepKind.Service);
+        var tray = items.Single(i => i.Kind == DeepKind.Startup);
+        Assert.Equal(("FooSvc", @"C:\Foo\svc.exe"), (svc.Name, svc.Target));
+        // A 32-bit Run value is removed from the 32-bit view it was found in.
+        Assert.Equal(("HKLM32", run, "FooTray"), (tray.Root, tray.Path, tray.Value));
+        Assert.True(DeepGuard.RegValueAllowed(tray.Root, tray.Path, tray.Value));
+    }
 }

@@ -40,6 +40,13 @@ public sealed class NvmlTelemetryService : IDisposable
     [DllImport(Dll)] private static extern int nvmlDeviceGetUtilizationRates(IntPtr device, out Utilization util);
     [DllImport(Dll)] private static extern int nvmlDeviceGetMemoryInfo(IntPtr device, out Memory mem);
     [DllImport(Dll)] private static extern int nvmlDeviceGetFanSpeed(IntPtr device, out uint percent);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetFieldValues(IntPtr device, int count, [In, Out] FieldValue[] values);
+
+    private const uint NVML_FI_DEV_POWER_AVERAGE = 185, NVML_FI_DEV_POWER_INSTANT = 186;
+
+    /// <summary>nvmlFieldValue_t: a value-type-tagged sample (the union is read as its 8 raw bytes).</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct FieldValue { public uint FieldId, ScopeId; public long Timestamp, LatencyUsec; public int ValueType, NvmlReturn; public ulong Raw; }
 
     private static readonly ConcurrentDictionary<string, (NvmlTelemetryData Data, long Tick)> _recent = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, double> _powerLimits = new(StringComparer.OrdinalIgnoreCase);
@@ -95,7 +102,15 @@ public sealed class NvmlTelemetryService : IDisposable
         if ((rc = nvmlDeviceGetTemperature(dev, NVML_TEMPERATURE_GPU, out uint t)) == NVML_SUCCESS) d.TemperatureC = t; else d.ErrorCodes["temp"] = rc;
         if ((rc = nvmlDeviceGetClockInfo(dev, NVML_CLOCK_GRAPHICS, out uint g)) == NVML_SUCCESS) d.GraphicsClockMhz = g; else d.ErrorCodes["gclk"] = rc;
         if ((rc = nvmlDeviceGetClockInfo(dev, NVML_CLOCK_MEM, out uint m)) == NVML_SUCCESS) d.MemoryClockMhz = m; else d.ErrorCodes["mclk"] = rc;
-        if ((rc = nvmlDeviceGetPowerUsage(dev, out uint p)) == NVML_SUCCESS) { d.CurrentPowerWatts = p / 1000.0; d.PowerAverageWatts = d.CurrentPowerWatts; } else d.ErrorCodes["power"] = rc;
+        if ((rc = nvmlDeviceGetPowerUsage(dev, out uint p)) == NVML_SUCCESS) d.CurrentPowerWatts = p / 1000.0; else d.ErrorCodes["power"] = rc;
+        // Instant and driver-averaged power come as field samples (older drivers refuse the call: both stay null).
+        var f = new[] { new FieldValue { FieldId = NVML_FI_DEV_POWER_INSTANT }, new FieldValue { FieldId = NVML_FI_DEV_POWER_AVERAGE } };
+        if ((rc = nvmlDeviceGetFieldValues(dev, f.Length, f)) == NVML_SUCCESS)
+        {
+            d.PowerInstantWatts = GpuNvmlFormat.FieldMilliwattsToWatts(f[0].NvmlReturn, f[0].ValueType, f[0].Raw);
+            d.PowerAverageWatts = GpuNvmlFormat.FieldMilliwattsToWatts(f[1].NvmlReturn, f[1].ValueType, f[1].Raw);
+        }
+        else d.ErrorCodes["fields"] = rc;
         if ((rc = nvmlDeviceGetEnforcedPowerLimit(dev, out uint lim)) == NVML_SUCCESS) d.PowerLimitWatts = lim / 1000.0; else d.ErrorCodes["limit"] = rc;
         if ((rc = nvmlDeviceGetPowerManagementLimitConstraints(dev, out _, out uint max)) == NVML_SUCCESS) d.PowerMaxLimitWatts = max / 1000.0; else d.ErrorCodes["limitmax"] = rc;
         if ((rc = nvmlDeviceGetCurrentClocksThrottleReasons(dev, out ulong thr)) == NVML_SUCCESS) d.ThrottleReasons = thr; else d.ErrorCodes["throttle"] = rc;

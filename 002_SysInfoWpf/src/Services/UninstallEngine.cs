@@ -391,7 +391,7 @@ internal static class UninstallEngine
     // ---------------------------------------------------------------- related processes
 
     /// <summary>Processes, services, scheduled tasks and startup entries whose executable lies in
-    /// <paramref name="dir"/>. Startup names are "HKLM\key|value" / "HKCU\key|value".</summary>
+    /// <paramref name="dir"/>. Startup names are "root\key|value", root being HKLM64, HKLM32 or HKCU.</summary>
     public static List<RelatedTarget> FindRelated(string dir)
     {
         try
@@ -410,7 +410,7 @@ internal static class UninstallEngine
                         using var k = b.OpenSubKey(key, false);
                         foreach (var v in k?.GetValueNames() ?? Array.Empty<string>())
                             if (k!.GetValue(v) is string cmd)
-                                startup.Add(((root == "HKCU" ? @"HKCU\" : @"HKLM\") + key + "|" + v, cmd));
+                                startup.Add((root + @"\" + key + "|" + v, cmd));
                     }
                     catch (Exception ex) { Diag.Silent("UninstallEngine.Run " + root, ex); }
                 }
@@ -502,11 +502,12 @@ internal static class UninstallEngine
                         list.Add(new Leftover { Kind = LeftoverKind.Task, Name = r.Name, Path = r.Path, Category = LeftoverCategory.Program });
                         break;
                     case RelatedKind.Startup:
-                        bool cu = r.Name.StartsWith(@"HKCU\", StringComparison.OrdinalIgnoreCase);
+                        int cut = r.Name.IndexOf('\\');
+                        var (sh, sv) = RealDeepReg.Map(cut > 0 ? r.Name[..cut] : "");
                         list.Add(new Leftover
                         {
-                            Kind = LeftoverKind.Startup, Name = r.Name.Length > 5 ? r.Name[5..] : r.Name, Path = r.Path,
-                            Hive = cu ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, Category = LeftoverCategory.Program,
+                            Kind = LeftoverKind.Startup, Name = r.Name[(cut + 1)..], Path = r.Path,
+                            Hive = sh, View = sv, Category = LeftoverCategory.Program,
                         });
                         break;
                 }
@@ -529,7 +530,7 @@ internal static class UninstallEngine
             LeftoverKind.Task => new DeepItem { Kind = DeepKind.Task, Name = l.Name, Target = l.Path, Checked = l.Checked, Why = DeepWhy.PointsInto },
             LeftoverKind.Startup => new DeepItem
             {
-                Kind = DeepKind.Startup, Root = l.Hive == RegistryHive.CurrentUser ? "HKCU" : "HKLM64",
+                Kind = DeepKind.Startup, Root = RealDeepReg.RootOf(l.Hive, l.View),
                 Path = l.Name.Split('|')[0], Value = l.Name.Contains('|') ? l.Name[(l.Name.IndexOf('|') + 1)..] : "",
                 Target = l.Path, Checked = l.Checked, Why = DeepWhy.PointsInto,
             },

@@ -212,22 +212,25 @@ namespace SysInfoWpf.Views
             new ChipItem(ChipTweak, "Tinh chỉnh", "Tweaks"),
         };
 
-        /// <summary>Basic apps, ticked by default: (winget id, fallback name, group Vi, group En).</summary>
+        /// <summary>Basic apps, ticked by default: (winget id, fallback name, group Vi, group En); the
+        /// groups are the catalog's (AppCatalog.Apps).</summary>
         private static readonly (string, string, string, string)[] BasicApps =
         {
-            ("Google.Chrome", "Google Chrome", "Cơ bản", "Basics"),
-            ("7zip.7zip", "7-Zip", "Cơ bản", "Basics"),
-            ("VideoLAN.VLC", "VLC media player", "Cơ bản", "Basics"),
-            ("VNG.ZaloPC", "Zalo", "Cơ bản", "Basics"),
-            ("DucFabulous.UltraViewer", "UltraViewer", "Cơ bản", "Basics"),
+            ("Google.Chrome", "Google Chrome", "Trình duyệt", "Browsers"),
+            ("7zip.7zip", "7-Zip", "Nén / giải nén", "Archivers"),
+            ("VNGCorp.Zalo", "Zalo", "Liên lạc", "Communication"),
+            ("DucFabulous.UltraViewer", "UltraViewer", "Điều khiển từ xa", "Remote access"),
+            ("Foxit.FoxitReader", "Foxit PDF Reader", "Văn phòng / PDF", "Office / PDF"),
+            ("VideoLAN.VLC", "VLC media player", "Đa phương tiện", "Media"),
         };
 
         /// <summary>Optional groups, not ticked: (group Vi, group En, winget ids).</summary>
         private static readonly (string, string, string[])[] OptionalGroups =
         {
-            ("Trình duyệt khác", "Other browsers", new[] { "Mozilla.Firefox", "CocCoc.CocCoc" }),
+            ("Trình duyệt", "Browsers", new[] { "Mozilla.Firefox", "CocCoc.CocCoc" }),
             ("Liên lạc", "Communication", new[] { "Zoom.Zoom", "Telegram.TelegramDesktop" }),
-            ("Văn phòng", "Office tools", new[] { "Foxit.FoxitReader", "Notepad++.Notepad++" }),
+            ("Điều khiển từ xa", "Remote access", new[] { "TeamViewer.TeamViewer", "AnyDesk.AnyDesk" }),
+            ("Văn phòng / PDF", "Office / PDF", new[] { "Notepad++.Notepad++" }),
         };
 
         /// <summary>Groups of the Windows tab, in display order.</summary>
@@ -243,7 +246,7 @@ namespace SysInfoWpf.Views
         {
             [BatteryCardId] = "power", ["win:hibernate"] = "power", ["win:faststartup"] = "power",
             ["win:sleeps3"] = "power", ["win:autobright"] = "power",
-            [NewPcOrder.VnTimeId] = "time",
+            [NewPcOrder.VnTimeId] = "time", ["tweak:region_date_vn"] = "time", ["tweak:region_time_24h"] = "time",
             ["bitlocker:os"] = "security", ["wu:block"] = "security", ["win:telemetry"] = "security",
         };
 
