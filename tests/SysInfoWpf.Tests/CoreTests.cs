@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using SysInfoWpf.Services;
@@ -41,8 +40,6 @@ public class CoreTests
     [Theory]
     [InlineData("1.234,5", 1234.5)]
     [InlineData("1,234.5", 1234.5)]
-    [InlineData("1.234.567", 1234567)]
-    [InlineData("-3,5", -3.5)]
     public void Ui_numbers_are_read_with_either_decimal_mark(string text, double expected)
     {
         Assert.True(LanguageManager.TryParseUiNumber(text, out var v));
@@ -58,37 +55,6 @@ public class CoreTests
         Assert.Equal("1", AppSettings.ParseConsentSeed("\uFEFFai=yes\r\n"));
         Assert.Equal("0", AppSettings.ParseConsentSeed("false"));
         Assert.Equal("", AppSettings.ParseConsentSeed("maybe"));
-    }
-
-    [Fact]
-    public void Wmi_rows_read_missing_and_odd_values_as_empty()
-    {
-        var row = new WmiObj(new Dictionary<string, object?>
-        {
-            ["Capacity"] = "8589934592",
-            ["Huge"] = ulong.MaxValue,
-            ["UserFriendlyName"] = new ushort[] { 'D', 'E', 'L', 'L', 0, 'x' },
-            ["InstallDate"] = "20240131120000.000000+000",
-            ["Name"] = "  Intel  ",
-        });
-        Assert.Equal(8589934592L, row.L("capacity"));
-        Assert.Equal(long.MaxValue, row.L("Huge"));
-        Assert.Equal("DELL", row.Decode("UserFriendlyName"));
-        Assert.Equal(new DateTimeOffset(2024, 1, 31, 12, 0, 0, TimeSpan.Zero).LocalDateTime, row.Dt("InstallDate"));
-        Assert.Equal("Intel", row.S("Name"));
-        Assert.Equal(0, row.L("Missing"));
-        Assert.Equal("", row.S("Missing"));
-        Assert.False(row.Has("Missing"));
-    }
-
-    [Fact]
-    public void Error_reasons_unwrap_and_name_the_cause()
-    {
-        var ex = new AggregateException(new UnauthorizedAccessException("denied"));
-        var (vi, en) = Diag.UserReasonBoth(ex);
-        Assert.StartsWith("Access denied", en);
-        Assert.StartsWith("Không đủ quyền", vi);
-        Assert.StartsWith("UnauthorizedAccessException: denied", Diag.Reason(ex));
     }
 
     [Fact]

@@ -201,6 +201,21 @@ public class DiskTests
     }
 
     [Fact]
+    public void Fat32Format_WritesAVolumeTheProbeRecognisesInsideItsPartition()
+    {
+        // The executor formats FAT32 above 32 GB with this (Windows refuses); same layout at any size.
+        var dev = new MemDevice(72 * MiB);
+        Array.Fill(dev.Data, (byte)0x5A);
+        var plan = Fat32Format.Format(dev, MiB, 64 * MiB, 512, "Dữ liệu", 0x1234ABCD);
+        Assert.InRange(plan.Clusters, Fat32Format.MinClusters, Fat32Format.MaxClusters);
+        Assert.Equal("FAT32", PartitionLabels.Probe(dev.Data.Skip((int)MiB).Take(4096).ToArray()));
+        Assert.Equal((0x55, 0xAA), (dev.Data[MiB + 510], dev.Data[MiB + 511]));
+        Assert.Equal(0x5A, dev.Data[MiB - 1]);
+        Assert.Equal(0x5A, dev.Data[65 * MiB]);
+        Assert.Equal("DU LIEU", Fat32Format.Label("Dữ liệu"));
+    }
+
+    [Fact]
     public void PagefileMove_LeavesNoPagingFileOnTheVolumeAndKnowsWhenItHasLeft()
     {
         // The automatic "?:" entry is on the system drive; other volumes' entries stay.

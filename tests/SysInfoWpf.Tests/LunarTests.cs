@@ -294,4 +294,30 @@ public class LunarTests
         Assert.StartsWith(LunarWeatherLogic.Nearest(21.03, 105.85)!.En, hanoi.En);
         Assert.Equal("Your location", LunarWeatherLogic.FromGps(48.85, 2.35).En);
     }
+
+    [Fact]
+    public void Weather_OffSwitchIsSavedWithACachedReadingThatLacksValues()
+    {
+        // A reading leaves NaN in the values it did not get (pressure, air); the save must still land.
+        LunarWeatherService.State.Cache = LunarWeatherLogic.ParseForecast("""{"current":{"temperature_2m":30}}""");
+        LunarWeatherService.SetEnabled(false);
+        var text = File.ReadAllText(Path.Combine(AppPaths.Local, "lunar_weather.json"));
+        Assert.Contains("\"Enabled\":false", text);
+        Assert.Contains("\"Temp\":30", text);
+    }
+
+    [Fact]
+    public void Countdowns_NewYearTetHolidayAndOwnReminder()
+    {
+        var mine = new LunarReminderData();
+        mine.Items.Add(new LunarReminder { Title = "Sinh nhật", Lunar = false, Day = 1, Month = 3, Repeat = ReminderRepeat.Yearly });
+        var cards = LunarExtras.Cards(new DateTime(2025, 1, 10, 18, 0, 0), mine, true);
+        Assert.Equal(4, cards.Count);
+        Assert.Equal((new DateTime(2026, 1, 1), 356), (cards[0].Date, cards[0].Days));
+        Assert.Equal((new DateTime(2025, 1, 29), 19), (cards[1].Date, cards[1].Days));
+        Assert.InRange(cards[2].Date, new DateTime(2025, 1, 11), new DateTime(2025, 3, 1));
+        Assert.Equal(("Sinh nhật", new DateTime(2025, 3, 1), true), (cards[3].Title, cards[3].Date, cards[3].Mine));
+        // On Tết itself the card counts to the next Tết, never 0 days.
+        Assert.Equal(new DateTime(2026, 2, 17), LunarExtras.Cards(new DateTime(2025, 1, 29), null, false)[1].Date);
+    }
 }

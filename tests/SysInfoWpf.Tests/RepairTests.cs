@@ -5,7 +5,8 @@ using static SysInfoWpf.Services.TweakLogic;
 namespace SysInfoWpf.Tests;
 
 // Repair area: tweaks (apply → undo), Defender fix plan, driver block lists, startup restore,
-// full check history, help catalog, licence pick, block-restore summary.
+// full check history, help catalog, licence pick, block-restore summary, self-heal sensor sanity,
+// DNS presets (set, read back, show the active one).
 public class RepairTests
 {
     /// <summary>An in-memory registry for the tweak engine.</summary>
@@ -165,5 +166,36 @@ public class RepairTests
         Assert.Equal(new[] { "CPU #1", "Fan #2", "cpu #2", "Pump" },
             SensorSanity.FanDisplayNames(new[] { "Fan Speed Sensor: CPU", "", "cpu", "Pump" }));
         Assert.Equal((500d, 1d, 5000d), (SensorSanity.AvgWeightMs(1000, 0), SensorSanity.AvgWeightMs(900, 1000), SensorSanity.AvgWeightMs(70000, 1000)));
+    }
+
+    [Fact]
+    public void DnsPreset_EachOfferedPresetReadsBackAsSetAndActive()
+    {
+        foreach (var p in DnsPresetLogic.Presets)
+        {
+            var (v6p, v6s) = DnsPresetLogic.Ipv6For(p.Primary);
+            Assert.NotNull(v6p);
+            var v4 = DnsPresetLogic.CheckServers(p.Primary + "," + p.Secondary, p.Primary, p.Secondary);
+            var v6 = DnsPresetLogic.CheckServers(v6p + " " + v6s, v6p, v6s);
+            Assert.Equal(DnsPresetLogic.DnsOutcome.Success, DnsPresetLogic.Combine(new[] { DnsPresetLogic.NicOutcome(v4.Primary, v4.Secondary, v6.Primary, v6.Secondary) }, true));
+            Assert.Equal(p.Primary, DnsPresetLogic.ActivePreset(p.Primary + "," + p.Secondary, ""));
+        }
+        // Back to DHCP: no static server may remain.
+        Assert.Equal((false, false), DnsPresetLogic.CheckServers("1.1.1.1", null, null));
+        Assert.Equal("dhcp", DnsPresetLogic.ActivePreset("  ", ""));
+    }
+
+    [Fact]
+    public void DnsPreset_SecondAddressMapsToItsPairAndOtherServersAreCustom()
+    {
+        Assert.Equal("8.8.8.8", DnsPresetLogic.ActivePreset("8.8.4.4, 8.8.8.8", ""));
+        Assert.Equal("", DnsPresetLogic.ActivePreset("9.9.9.9", ""));
+    }
+
+    [Fact]
+    public void DnsPreset_WrongIpv4PrimaryFailsTheAdapterAndAnyOtherMissIsPartial()
+    {
+        Assert.Equal(DnsPresetLogic.DnsOutcome.Failed, DnsPresetLogic.NicOutcome(false, true, true, true));
+        Assert.Equal(DnsPresetLogic.DnsOutcome.Partial, DnsPresetLogic.NicOutcome(true, true, false, true));
     }
 }

@@ -177,4 +177,22 @@ public class SettingsTests
         Assert.Equal("", TrayIconSlot.Parse("1|Custom|CpuLoad|None|None|..\\x.png")!.CustomImage);
         Assert.Null(TrayIconSlot.Parse("1|Bar"));
     }
+
+    // ---- tray icon face (what a live icon draws) ----
+
+    [Fact]
+    public void Tray_two_line_icon_shows_both_readings_and_redraws_only_on_a_visible_change()
+    {
+        var slot = TrayIconSlot.Parse("1|Text2|NetDown|NetUp")!;
+        var down = new TrayMetricValue { Metric = TrayMetric.NetDown, Short = "12", Frac = 0.50f, Level = 0 };
+        var up = new TrayMetricValue { Metric = TrayMetric.NetUp, Short = "0.7", Level = 2 };
+        var f = TrayIconRenderer.Face(slot, down, up, null, false);
+        Assert.Equal(("12", "0.7"), (f.Text1, f.Text2));
+        Assert.NotEqual(f.C1, f.C2);                       // each line coloured by its own level
+
+        down.Frac = 0.505f;                                // same 1/50 step: same key, no redraw
+        Assert.Equal(f.Key, TrayIconRenderer.Face(slot, down, up, null, false).Key);
+        down.Short = "13";
+        Assert.NotEqual(f.Key, TrayIconRenderer.Face(slot, down, up, null, false).Key);
+    }
 }

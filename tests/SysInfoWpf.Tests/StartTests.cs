@@ -6,7 +6,8 @@ using Xunit;
 namespace SysInfoWpf.Tests;
 
 // The start: App's headless report mode, the main window's spotlight (features and tools), the
-// web PC test link, the sponsor card, the support copy of network results, and the UI stall watch.
+// web PC test link, the remote config behind the sponsor / notice / update cards, the usage
+// events, the sponsor card, the support copy of network results, and the UI stall watch.
 public class StartTests
 {
     [Fact]
@@ -57,6 +58,47 @@ public class StartTests
         Assert.Equal("HP EliteBook 840 G5", TestLaptopLink.Device("Hewlett-Packard", "HP EliteBook 840 G5"));
         Assert.EndsWith("&device=Unknown&os=Windows&app_ver=unknown",
             TestLaptopLink.Build(TestLaptopLink.Device("To be filled by O.E.M.", "System Product Name"), "", ""));
+    }
+
+    [Fact]
+    public void RemoteConfig_FeedsTheSponsorNoticeAndUpdateCards()
+    {
+        var cfg = AppTelemetryService.ParseConfig(System.Text.Json.Nodes.JsonNode.Parse("""
+            {"ad":{"campaign_id":"7","is_active":1,"title":"Shop","target_url":"https://shop.example/","min_view_sec":2.5},
+             "notice":{"id":3,"is_active":"true","text":"Hi","auto_dismiss_seconds":"30"},
+             "update":{"has_update":true,"latest_version":"2.0.0","check_sha256":"0"}}
+            """)!.AsObject());
+        Assert.Equal(7, cfg.Ad!.CampaignId);
+        Assert.True(cfg.Ad.IsActive);
+        Assert.False(cfg.Ad.Offline);
+        Assert.Equal(2.5, cfg.Ad.MinViewSec);
+        Assert.True(cfg.Notice!.IsActive);
+        Assert.Equal(30, cfg.Notice.AutoDismissSeconds);
+        Assert.True(cfg.Update!.HasUpdate);
+        Assert.False(cfg.Update.CheckSha256);
+        Assert.Null(cfg.Update.DownloadUrl);
+        Assert.Null(AppTelemetryService.ParseConfig(new System.Text.Json.Nodes.JsonObject()).Ad);
+    }
+
+    [Fact]
+    public void UsageEvents_FollowTheSyncWireRules()
+    {
+        // MainWindow tracks "page." + key; names outside the wire's set are never sent.
+        Assert.Equal("feat:page.sum", SyncWire.FeatureEvent("Page.Sum"));
+        Assert.True(SyncWire.IsAllowedEvent("stress_test"));
+        Assert.False(SyncWire.IsAllowedEvent("event.stress_test"));
+        Assert.Equal("dl:chrome:r2", SyncWire.DownloadEvent("Chrome", "dl.mirrorhost.example"));
+        Assert.Equal("inst:chrome:fail", SyncWire.InstallEvent("chrome", false));
+
+        var body = AppTelemetryService.UsageBody(new[]
+        {
+            new KeyValuePair<string, int>("feat:page.sum", 0), new KeyValuePair<string, int>("ad_click", 7),
+        });
+        Assert.Equal("feat:page.sum", (string?)body["event"]);
+        Assert.Equal(7, (int?)body["events"]![0]!["campaign_id"]);
+        // The server can only lower the batch size.
+        Assert.True(SyncWire.TryReadBatchAck("{\"events_accepted\":1,\"max_events_per_post\":50}", out var acc, out var max));
+        Assert.Equal((1, SyncWire.MaxEventsPerPost), (acc, max));
     }
 
     [Fact]

@@ -13,9 +13,10 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// System information: the collector's parsers (EDID, netsh, SMBIOS, CPUID / CPU names, colour
-// gamut), the RAM tests (in Windows, boot-time preflight and report import), battery saver and
-// battery test, screen dimming and S3 sleep; then the rules and error paths they rest on.
+// System information: the collector's parsers (EDID, netsh, SMBIOS, CPUID / CPU names and spec
+// lookup terms, colour gamut), the sensors page's fan tile, the RAM tests (in Windows, boot-time
+// preflight and report import), battery saver and battery test (history, averages), screen dimming
+// and S3 sleep; then the rules and error paths they rest on.
 public class SysInfoTests
 {
     // ---------- one test a job ----------
@@ -249,6 +250,51 @@ public class SysInfoTests
         Assert.Equal(new AudioEndpointFormat.Format(2, 48000, 24), AudioEndpointFormat.ParseWaveFormat(wf));
     }
 
+    static SensorReading Fan(string name, double rpm, string hwType = "Motherboard", string hw = "EC") =>
+        new() { Kind = SensorKind.Fan, Name = name, Value = rpm, HardwareType = hwType, Hardware = hw };
+
+    [Fact]
+    public void SensorsPage_FanTileShowsTheCpuFanFirst_ThenTheGpuFan_AndOffersDcmOnlyWithoutAnotherFan()
+    {
+        var snap = new[] { Fan("GPU Fan", 2900, "GpuNvidia", "NVIDIA GeForce RTX 4060 Laptop GPU"), Fan("Fan #1", 2100), Fan("Fan #2", 3400) };
+        var st = LaptopFanService.Resolve(snap, null, null);
+        Assert.Equal(("3400 RPM", false), (st.Display, st.IsGpu));
+        Assert.Equal("Fan #2 3400 RPM | Fan #1 2100 RPM | GPU Fan 2900 RPM (GPU)", st.All);
+
+        var gpuOnly = LaptopFanService.Resolve(snap.Take(1).ToArray(), null, new NvGpuFan { Percent = 40 });
+        Assert.Equal(("2900 RPM (GPU)", true), (gpuOnly.Display, gpuOnly.IsGpu));
+        var none = LaptopFanService.Resolve(null, null, null);
+        Assert.Equal((false, LaptopFanService.EcAutoText, ""), (none.Available, none.Display, none.All));
+
+        Assert.True(DellCommandMonitorService.HasFanFromOtherSource(snap));
+        Assert.False(DellCommandMonitorService.HasFanFromOtherSource(new[] { snap[0], Fan("CPU Fan", 2000, "Motherboard", "Dell Command | Monitor"), Fan("Fan", double.NaN) }));
+    }
+
+    [Fact]
+    public void BatteryTest_ASessionSavedAgainKeepsItsRicherStepsAndFields()
+    {
+        BatterySessionStep Step(bool rate) => new() { FromPercent = 90, ToPercent = 89, DurationSec = 60, RateKnown = rate, RateMW = rate ? 8000 : 0 };
+        var onDisk = new BatterySession { Id = "a", DeviceName = "Laptop X", DesignCapacityMWh = 50000, Steps = { Step(true), Step(true), Step(false) } };
+        var again = new BatterySession { Id = "a", Status = BatterySessionStatus.TargetReached, Steps = { Step(false) } };
+
+        var s = BatteryReportService.MergeSession(onDisk, again);
+        Assert.Equal((3, "Laptop X", 50000L, BatterySessionStatus.TargetReached), (s.Steps.Count, s.DeviceName, s.DesignCapacityMWh, s.Status));
+        Assert.Equal(8.0, s.AvgRateW);
+        var richer = new BatterySession { Id = "a", Steps = { Step(true), Step(true), Step(true), Step(true) } };
+        Assert.Equal(4, BatteryReportService.MergeSession(onDisk, richer).Steps.Count);
+    }
+
+    [Fact]
+    public void CpuPage_SpecLookupTermsAreTheBareModelNumbers()
+    {
+        Assert.Equal("i7-12700H", Collector.IntelSearchTerm("12th Gen Intel(R) Core(TM) i7-12700H"));
+        Assert.Equal("14700K", Collector.IntelSearchTerm("Intel(R) Core(TM) i7-14700K"));
+        Assert.Equal("155H", Collector.IntelSearchTerm("Intel(R) Core(TM) Ultra 7 155H"));
+        Assert.Equal("N100", Collector.IntelSearchTerm("Intel(R) N100"));
+        Assert.Equal("Ryzen 7 5800X", Collector.AmdSearchTerm("AMD Ryzen 7 5800X 8-Core Processor"));
+        Assert.Equal("Ryzen AI 9 HX 370", Collector.AmdSearchTerm("AMD Ryzen AI 9 HX 370 w/ Radeon 890M"));
+    }
+
     // ---------- rules and error paths ----------
 
     [Fact]
@@ -308,40 +354,6 @@ public class SysInfoTests
         Assert.Equal(17179869184L, SpdModule.CapacityBytesFromLhmGb(16));
     }
 
-    static SensorReading Fan(string name, double rpm, string hwType = "Motherboard", string hw = "EC") =>
-        new() { Kind = SensorKind.Fan, Name = name, Value = rpm, HardwareType = hwType, Hardware = hw };
-
-    [Fact]
-    public void SensorsPage_FanTileShowsTheCpuFanFirst_ThenTheGpuFan_AndOffersDcmOnlyWithoutAnotherFan()
-    {
-        var snap = new[] { Fan("GPU Fan", 2900, "GpuNvidia", "NVIDIA GeForce RTX 4060 Laptop GPU"), Fan("Fan #1", 2100), Fan("Fan #2", 3400) };
-        var st = LaptopFanService.Resolve(snap, null, null);
-        Assert.Equal(("3400 RPM", false), (st.Display, st.IsGpu));
-        Assert.Equal("Fan #2 3400 RPM | Fan #1 2100 RPM | GPU Fan 2900 RPM (GPU)", st.All);
-
-        var gpuOnly = LaptopFanService.Resolve(snap.Take(1).ToArray(), null, new NvGpuFan { Percent = 40 });
-        Assert.Equal(("2900 RPM (GPU)", true), (gpuOnly.Display, gpuOnly.IsGpu));
-        var none = LaptopFanService.Resolve(null, null, null);
-        Assert.Equal((false, LaptopFanService.EcAutoText, ""), (none.Available, none.Display, none.All));
-
-        Assert.True(DellCommandMonitorService.HasFanFromOtherSource(snap));
-        Assert.False(DellCommandMonitorService.HasFanFromOtherSource(new[] { snap[0], Fan("CPU Fan", 2000, "Motherboard", "Dell Command | Monitor"), Fan("Fan", double.NaN) }));
-    }
-
-    [Fact]
-    public void BatteryTest_ASessionSavedAgainKeepsItsRicherStepsAndFields()
-    {
-        BatterySessionStep Step(bool rate) => new() { FromPercent = 90, ToPercent = 89, DurationSec = 60, RateKnown = rate, RateMW = rate ? 8000 : 0 };
-        var onDisk = new BatterySession { Id = "a", DeviceName = "Laptop X", DesignCapacityMWh = 50000, Steps = { Step(true), Step(true), Step(false) } };
-        var again = new BatterySession { Id = "a", Status = BatterySessionStatus.TargetReached, Steps = { Step(false) } };
-
-        var s = BatteryReportService.MergeSession(onDisk, again);
-        Assert.Equal((3, "Laptop X", 50000L, BatterySessionStatus.TargetReached), (s.Steps.Count, s.DeviceName, s.DesignCapacityMWh, s.Status));
-        Assert.Equal(8.0, s.AvgRateW);
-        var richer = new BatterySession { Id = "a", Steps = { Step(true), Step(true), Step(true), Step(true) } };
-        Assert.Equal(4, BatteryReportService.MergeSession(onDisk, richer).Steps.Count);
-    }
-
     [Fact]
     public void BatteryTest_KpiTimesOnlyWholeStepsOfTheRunningDirection_ButAveragesPowerOfAll()
     {
@@ -358,17 +370,6 @@ public class SysInfoTests
         Assert.EndsWith("Dự tính 100% → 0%: ~1 giờ 40 phút", k.PowerSub);
         var none = BatteryKpi.Compute(steps.Take(2), charging: true);
         Assert.Equal(("Đang tính...", "Pin/BIOS chưa báo công suất"), (none.SpeedValue, none.PowerSub));
-    }
-
-    [Fact]
-    public void CpuPage_SpecLookupTermsAreTheBareModelNumbers()
-    {
-        Assert.Equal("i7-12700H", Collector.IntelSearchTerm("12th Gen Intel(R) Core(TM) i7-12700H"));
-        Assert.Equal("14700K", Collector.IntelSearchTerm("Intel(R) Core(TM) i7-14700K"));
-        Assert.Equal("155H", Collector.IntelSearchTerm("Intel(R) Core(TM) Ultra 7 155H"));
-        Assert.Equal("N100", Collector.IntelSearchTerm("Intel(R) N100"));
-        Assert.Equal("Ryzen 7 5800X", Collector.AmdSearchTerm("AMD Ryzen 7 5800X 8-Core Processor"));
-        Assert.Equal("Ryzen AI 9 HX 370", Collector.AmdSearchTerm("AMD Ryzen AI 9 HX 370 w/ Radeon 890M"));
     }
 
     static SensorReading P(string n, double w) => new() { Kind = SensorKind.Power, HardwareType = "Cpu", Name = n, Value = w };

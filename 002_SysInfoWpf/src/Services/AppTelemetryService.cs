@@ -327,6 +327,9 @@ public static partial class AppTelemetryService
         _lastConfigUtc = DateTime.UtcNow;
         var cfg = ParseConfig(r);
         Current = cfg;
+        // The update offer goes to UpdateService first (pending update, silent download, its
+        // UpdateAvailable / UpdateWithdrawn events), so the windows see it when the config arrives.
+        UpdateService.OnRemoteUpdate(cfg.Update);
 
         var brand = Str(r, "brand_name");
         if (!string.Equals(brand, _brand, StringComparison.Ordinal))
@@ -458,6 +461,19 @@ public static partial class AppTelemetryService
     }
 
     // ---------- usage events ----------
+    // Usage events follow the sync wire protocol (SyncWire): only the names it allows, a campaign id
+    // where one applies, sent in batches of at most the server's max_events_per_post. Reports that
+    // carry data (self-heal, missing hardware, Office installs) go as "reports" beside them.
+
+    private static readonly ConcurrentQueue<KeyValuePair<string, int>> _usage = new();
+    private static int _maxPerPost = SyncWire.MaxEventsPerPost;
+
+    private static void Track(string? name, int campaignId = 0)
+    {
+        if (!Consented || !SyncWire.IsAllowedEvent(name)) return;
+        _usage.Enqueue(new KeyValuePair<string, int>(name!, campaignId));
+        while (_usage.Count > MaxQueuedEvents && _usage.TryDequeue(out _)) { }
+    }
 
     private static void Enqueue(string name, JsonObject? props = null)
     {
@@ -472,21 +488,61 @@ public static partial class AppTelemetryService
         while (_events.Count > MaxQueuedEvents && _events.TryDequeue(out _)) { }
     }
 
+    /// <summary>The body of one usage post: os build, build channel and the events (SyncWire.WriteEvents).</summary>
+    internal static JsonObject UsageBody(IReadOnlyList<KeyValuePair<string, int>> batch)
+    {
+        using var ms = new MemoryStream();
+        using (var w = new Utf8JsonWriter(ms))
+        {
+            w.WriteStartObject();
+            w.WriteString("os_build", OsBuildNumber());
+            var info = (Assembly.GetEntryAssembly() ?? typeof(AppTelemetryService).Assembly)
+                .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+#if DEBUG
+            w.WriteString("channel", SyncWire.ChannelFor(info, true));
+#else
+            w.WriteString("channel", SyncWire.ChannelFor(info));
+#endif
+            SyncWire.WriteEvents(w, batch, batch: true);
+            w.WriteEndObject();
+        }
+        return JsonNode.Parse(ms.ToArray())!.AsObject();
+    }
+
     /// <summary>Gửi các sự kiện đang chờ; gửi lỗi thì giữ lại cho lần sau.</summary>
     private static async Task FlushAsync()
     {
+        if (!Consented)
+        {
+            // Consent withdrawn: the queued events are dropped.
+            while (_usage.TryDequeue(out _)) { }
+            while (_events.TryDequeue(out _)) { }
+            return;
+        }
+        while (!_usage.IsEmpty)
+        {
+            var batch = new List<KeyValuePair<string, int>>();
+            while (batch.Count < _maxPerPost && _usage.TryDequeue(out var e)) batch.Add(e);
+            if (batch.Count == 0) break;
+            var r = await PostAsync("telemetry.php", UsageBody(batch)).ConfigureAwait(false);
+            int accepted = 0;
+            if (r != null && SyncWire.TryReadBatchAck(r.ToJsonString(), out accepted, out var max)) _maxPerPost = max;
+            else if (r != null && Bool(r, "ok")) accepted = batch.Count;
+            // What the server did not take is kept for the next pass.
+            foreach (var e in batch.Skip(Math.Max(0, accepted))) _usage.Enqueue(e);
+            if (accepted < batch.Count) break;
+        }
         if (_events.IsEmpty) return;
-        var batch = new List<JsonObject>();
-        while (batch.Count < 200 && _events.TryDequeue(out var e)) batch.Add(e);
-        if (batch.Count == 0) return;
-        if (!Consented) return;   // consent withdrawn: the queued events are dropped
+        var reports = new List<JsonObject>();
+        while (reports.Count < 200 && _events.TryDequeue(out var e)) reports.Add(e);
+        if (reports.Count == 0) return;
         var arr = new JsonArray();
-        foreach (var e in batch) arr.Add(e);
-        var r = await PostAsync("telemetry.php", new JsonObject { ["os_build"] = OsBuildNumber(), ["events"] = arr }).ConfigureAwait(false);
-        if (r == null || !Bool(r, "ok"))
+        foreach (var e in reports) arr.Add(e);
+        var rr = await PostAsync("telemetry.php", new JsonObject { ["os_build"] = OsBuildNumber(), ["reports"] = arr }).ConfigureAwait(false);
+        if (rr == null || !Bool(rr, "ok"))
         {
             // Kept for the next pass; the queue cap drops the oldest when it overflows.
-            foreach (var e in batch)
+            foreach (var e in reports)
             {
                 arr.Remove(e);
                 _events.Enqueue(e);
@@ -495,16 +551,20 @@ public static partial class AppTelemetryService
         }
     }
 
-    public static void TrackEvent(string name) => Enqueue("event." + name);
-    public static void TrackFeature(string feature) => Enqueue("feature", new JsonObject { ["key"] = feature });
-    public static void TrackWebTestClick() => Enqueue("web_test_click");
-    public static void TrackHouseClick() => Enqueue("house_click");
-    public static void TrackAdView(int campaignId) => Enqueue("ad_view", new JsonObject { ["campaign_id"] = campaignId });
-    public static void TrackAdClick(int campaignId) => Enqueue("ad_click", new JsonObject { ["campaign_id"] = campaignId });
-    public static void TrackDownload(string slug, string? host) => Enqueue("software_download", new JsonObject { ["slug"] = slug, ["host"] = host ?? "" });
-    public static void TrackInstall(string slug, bool ok) => Enqueue("software_install", new JsonObject { ["slug"] = slug, ["ok"] = ok });
-    public static void TrackPrinterDriver(string driverId, bool downloaded, bool fromMirror, bool ok) =>
-        Enqueue("printer_driver", new JsonObject { ["id"] = driverId, ["downloaded"] = downloaded, ["mirror"] = fromMirror, ["ok"] = ok });
+    public static void TrackEvent(string name) => Track(name);
+    public static void TrackFeature(string feature) => Track(SyncWire.FeatureEvent(feature));
+    public static void TrackWebTestClick() => Track("webtest_click");
+    public static void TrackHouseClick() => Track("house_click");
+    public static void TrackAdView(int campaignId) => Track("ad_view", campaignId);
+    public static void TrackAdClick(int campaignId) => Track("ad_click", campaignId);
+    public static void TrackDownload(string slug, string? host) => Track(SyncWire.DownloadEvent(slug, host));
+    public static void TrackInstall(string slug, bool ok) => Track(SyncWire.InstallEvent(slug, ok));
+    /// <summary>One driver install attempt: the download receipt (when a package was fetched) and the install result.</summary>
+    public static void TrackPrinterDriver(string driverId, bool downloaded, bool fromMirror, bool ok)
+    {
+        if (downloaded) Track(SyncWire.DriverDownloadEvent(driverId, true, fromMirror));
+        Track(SyncWire.DriverInstallEvent(driverId, ok));
+    }
 
     /// <summary>Kết quả một lần tự sửa lỗi.</summary>
     public static void ReportHeal(string area, string? problem, string? action, bool fixedOk) =>

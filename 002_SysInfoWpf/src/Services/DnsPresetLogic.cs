@@ -11,6 +11,17 @@ namespace SysInfoWpf.Services;
 public static class DnsPresetLogic
 {
     /// <summary>
+    /// The presets offered: name, IPv4 primary (the key ActivePreset returns and Ipv6For takes) and
+    /// IPv4 secondary. DHCP (key "dhcp") is the reset, not a preset.
+    /// </summary>
+    public static readonly (string Name, string Primary, string Secondary)[] Presets =
+    {
+        ("Cloudflare", "1.1.1.1", "1.0.0.1"),
+        ("Google", "8.8.8.8", "8.8.4.4"),
+        ("AdGuard", "94.140.14.14", "94.140.15.15"),
+    };
+
+    /// <summary>
     /// Ket qua gom ban dham danh Win.
     /// </summary>
     public enum DnsOutcome

@@ -1,12 +1,12 @@
 namespace SysInfoWpf.Services;
 
+/// <summary>
+/// Stand-in for the D3D12 device set-up of the VRAM engine (adapter pick, device, queue,
+/// compute pipeline, fence), which is not in the source: opening refuses with a clear message,
+/// so Run reports the error and the window shows no result instead of a fake one.
+/// </summary>
 public static partial class GpuVramDevice
 {
-    /// <summary>
-    /// Stand-in for the D3D12 device set-up of the VRAM engine (adapter pick, device, queue,
-    /// compute pipeline, fence), which is not in the source: opening refuses with a clear message,
-    /// so Run reports the error and the window shows no result instead of a fake one.
-    /// </summary>
     private sealed partial class Engine
     {
         public void Open(long preferLuid)

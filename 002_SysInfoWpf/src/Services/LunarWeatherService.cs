@@ -10,7 +10,7 @@ namespace SysInfoWpf.Services;
 
 public static partial class LunarWeatherService
 {
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = false, NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
 
     private static readonly HttpClient Http = MakeHttp();
 
@@ -66,7 +66,7 @@ public static partial class LunarWeatherService
                 try
                 {
                     if (File.Exists(FilePath))
-                        _file = JsonSerializer.Deserialize<LunarWeatherFile>(File.ReadAllText(FilePath));
+                        _file = JsonSerializer.Deserialize<LunarWeatherFile>(File.ReadAllText(FilePath), Json);
                 }
                 catch (Exception e) { Diag.Silent("LunarWeather.Load", e); }
                 return _file ??= new LunarWeatherFile();

@@ -7,7 +7,8 @@ public sealed class RemoteAdConfig
     /// <summary>Bumped by the server when the HTML of the same campaign changes.</summary>
     public string? Revision { get; set; }
     public bool IsActive { get; set; }
-    /// <summary>Set when the config could not be fetched; the house card is shown instead.</summary>
+    /// <summary>When set, MainWindow.ApplySponsor shows the house card instead. ParseConfig never sets it (the
+    /// server sends no such field); with no config at all the main window shows the house card too.</summary>
     public bool Offline { get; set; }
     public string? Title { get; set; }
     public string? Subtitle { get; set; }

@@ -50,18 +50,6 @@ public sealed partial class SolarPreviewRenderer : IDisposable
     }
 
     /// <summary>
-    /// Stand-in for the render thread: the Direct3D 11 Solar sky renderer is not part of this
-    /// source, so the thread renders nothing. It reports an Error and ends; GpuBurnInWindow, seeing
-    /// Error, disposes the preview and shows its WPF scene instead.
-    /// </summary>
-    private void Run()
-    {
-        Error = LanguageManager.IsEnglish
-            ? "The GPU sky preview is not available in this build."
-            : "Bản dựng này không có bản xem trước bầu trời bằng GPU.";
-    }
-
-    /// <summary>
     /// Each side is clamped to at least 16 px, so zero or negative sizes still render.
     /// </summary>
     public void SetSize(int w, int h) { _reqW = Math.Max(16, w); _reqH = Math.Max(16, h); }

@@ -433,6 +433,13 @@ namespace SysInfoWpf.Services
                             Level = -1,
                         };
                     }
+
+                    case TrayMetric.LunarDate:
+                    {
+                        // Same lines as the tray settings preview: the date in the icon, both lines in the hint.
+                        var (top, bottom) = VietLunarCalendar.TrayLines(VietLunarCalendar.ToLunar(DateTime.Today), AppSettings.TrayLunarFormat, LanguageManager.IsEnglish);
+                        return new TrayMetricValue { Short = top, Tip = top + "  ·  " + bottom, Level = -1 };
+                    }
                 }
             }
             catch (Exception ex) { Diag.Silent("TrayMetricReader.Read", ex); return TrayMetricValue.Missing(m); }

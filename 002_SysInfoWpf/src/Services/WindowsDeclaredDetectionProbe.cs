@@ -1,163 +1,229 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Trust;
 
 namespace SysInfoWpf.Services;
 
-/// <summary>Answers the catalog's declared detection signals from this PC: the uninstall lists
-/// (machine 64/32-bit and current user), MSI upgrade codes, Inno Setup keys, Squirrel folders,
-/// product files and packaged apps. A source that cannot be read answers Unreadable.</summary>
-public sealed class WindowsDeclaredDetectionProbe : IDeclaredDetectionProbe
+internal sealed class WindowsDeclaredDetectionProbe : IDeclaredDetectionProbe
 {
     private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-
-    private static IEnumerable<(RegistryKey Root, bool PerUser)> UninstallRoots()
+    /// <summary>
+    /// The order decides precedence: the first matching entry wins, so machine-wide 64-bit beats
+    /// 32-bit, and both beat per-user. Per-user is read only through the 64-bit view.
+    /// </summary>
+    private static readonly (RegistryHive Hive, RegistryView View)[] Views =
     {
-        yield return (RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), false);
-        yield return (RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32), false);
-        yield return (RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default), true);
-    }
+        (RegistryHive.LocalMachine, RegistryView.Registry64),
+        (RegistryHive.LocalMachine, RegistryView.Registry32),
+        (RegistryHive.CurrentUser, RegistryView.Registry64),
+    };
 
     public ProbeAnswer Arp(string displayName, string publisher, string keyName)
     {
-        try
+        var anyKey = false;
+        foreach (var (hive, view) in Views)
         {
-            ProbeAnswer? best = null;
-            foreach (var (root, perUser) in UninstallRoots())
-                using (root)
-                using (var list = root.OpenSubKey(UninstallPath))
+            try
+            {
+                using var baseKey = RegistryKey.OpenBaseKey(hive, view);
+                using var uninst = baseKey.OpenSubKey(UninstallPath);
+                if (uninst == null) continue;
+                anyKey = true;
+
+                // A given keyName opens only that one subkey; an empty keyName scans every
+                // uninstall entry.
+                var subKeys = keyName.Length > 0 ? new[] { keyName } : uninst.GetSubKeyNames();
+                foreach (var sub in subKeys)
                 {
-                    if (list == null) continue;
-                    var names = string.IsNullOrEmpty(keyName) ? list.GetSubKeyNames() : new[] { keyName };
-                    foreach (var n in names)
-                    {
-                        using var k = list.OpenSubKey(n);
-                        if (k == null) continue;
-                        var dn = k.GetValue("DisplayName") as string ?? "";
-                        var pub = k.GetValue("Publisher") as string ?? "";
-                        if (string.IsNullOrEmpty(keyName))
-                        {
-                            if (displayName.Length == 0 || !dn.StartsWith(displayName, StringComparison.OrdinalIgnoreCase)) continue;
-                            if (publisher.Length > 0 && !pub.Contains(publisher, StringComparison.OrdinalIgnoreCase)) continue;
-                        }
-                        var ver = k.GetValue("DisplayVersion") as string ?? "";
-                        if (best == null || SoftwareCenterPlanner.CompareVersion(ver, best.Version) > 0)
-                            best = new ProbeAnswer { Found = true, Version = ver, Name = dn, PerUser = perUser };
-                    }
+                    using var k = uninst.OpenSubKey(sub);
+                    if (k == null) continue;
+
+                    var name = k.GetValue("DisplayName") as string ?? "";
+                    var pub = k.GetValue("Publisher") as string ?? "";
+                    // Entries without a DisplayName are skipped even when the key was named
+                    // exactly.
+                    if (name.Length == 0) continue;
+                    if (!DeclaredDetection.ArpNameMatches(name, displayName)) continue;
+                    // The publisher matches as a case-insensitive substring, and an empty
+                    // publisher accepts any.
+                    if (publisher.Length > 0
+                        && pub.IndexOf(publisher, StringComparison.OrdinalIgnoreCase) < 0) continue;
+
+                    var ver = k.GetValue("DisplayVersion") as string ?? "";
+                    // A match with no DisplayVersion still counts as found, with an empty version.
+                    var answer = ProbeAnswer.At(ver.Trim());
+                    answer.PerUser = hive == RegistryHive.CurrentUser;
+                    answer.Name = name;
+                    return answer;
                 }
-            return best ?? ProbeAnswer.NotFound;
+            }
+            catch (Exception ex)
+            {
+                // A failing view is logged and the next view is tried. anyKey keeps whatever
+                // earlier views set.
+                Diag.Silent("DeclaredDetection.Arp", ex);
+            }
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
-        {
-            Diag.Silent("DeclaredProbe.Arp", ex);
-            return ProbeAnswer.Unreadable;
-        }
+        // Hive unreadable on every branch is not the same as "not installed" — unknown stays unknown.
+        return anyKey ? ProbeAnswer.NotFound : ProbeAnswer.Unreadable;
     }
+
+    /// <summary>
+    /// Inno entries live under "&lt;AppId&gt;_is1", e.g. appId "Foo" reads subkey "Foo_is1".
+    /// </summary>
+    public ProbeAnswer InnoUninstall(string appId)
+        => Arp("", "", appId + "_is1");
+
+    [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+    private static extern uint MsiEnumRelatedProducts(
+        string upgradeCode, uint reserved, uint index, StringBuilder productCode);
+
+    [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+    private static extern uint MsiGetProductInfo(string product, string property, StringBuilder value, ref uint len);
 
     public ProbeAnswer MsiUpgradeCode(string upgradeCode)
     {
-        var packed = Packed(upgradeCode);
-        if (packed == null) return ProbeAnswer.NotFound;
         try
         {
-            using var lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            using var uc = lm.OpenSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes\" + packed);
-            if (uc == null) return ProbeAnswer.NotFound;
-            string version = "";
-            foreach (var product in uc.GetValueNames())
+            string version = null;
+            // Enumeration stops at 64 related products.
+            for (uint i = 0; i < 64; i++)
             {
-                using var props = lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\" + product + @"\InstallProperties");
-                var v = props?.GetValue("DisplayVersion") as string ?? "";
-                if (SoftwareCenterPlanner.CompareVersion(v, version) > 0) version = v;
+                // 39 characters hold a braced GUID product code (38) plus the terminator.
+                var code = new StringBuilder(39);
+                const uint ERROR_NO_MORE_ITEMS = 259;
+                var rc = MsiEnumRelatedProducts(upgradeCode, 0, i, code);
+                if (rc == ERROR_NO_MORE_ITEMS) break;
+                // An error partway through keeps the best version seen so far. Unreadable is
+                // returned only if nothing was read yet.
+                if (rc != 0) return version != null ? ProbeAnswer.At(version) : ProbeAnswer.Unreadable;
+
+                uint len = 64;
+                var vb = new StringBuilder((int)len);
+                // A version longer than 64 characters, or any lookup error, gives "" for that
+                // product.
+                var v = MsiGetProductInfo(code.ToString(), "VersionString", vb, ref len) == 0 ? vb.ToString() : "";
+                // With several products sharing the upgrade code, the highest version wins.
+                if (version == null || SoftwareCenterPlanner.CompareVersion(v, version) > 0)
+                    version = v;
             }
-            return ProbeAnswer.At(version);
+            return version != null ? ProbeAnswer.At(version) : ProbeAnswer.NotFound;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception ex)
         {
-            Diag.Silent("DeclaredProbe.Msi", ex);
+            Diag.Silent("DeclaredDetection.Msi", ex);
             return ProbeAnswer.Unreadable;
         }
     }
 
-    public ProbeAnswer InnoUninstall(string appId) =>
-        string.IsNullOrWhiteSpace(appId) ? ProbeAnswer.NotFound : Arp("", "", appId.Trim() + "_is1");
-
     public ProbeAnswer Squirrel(string folder)
     {
-        if (string.IsNullOrWhiteSpace(folder) || folder.IndexOfAny(new[] { '\\', '/', ':' }) >= 0) return ProbeAnswer.NotFound;
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
-            if (!Directory.Exists(Path.Combine(dir, "current"))) return ProbeAnswer.NotFound;
-            // Squirrel keeps each version in app-X.Y.Z; the highest is the installed one.
-            var ver = Directory.EnumerateDirectories(dir, "app-*").Select(d => Path.GetFileName(d)[4..])
-                .Aggregate("", (a, b) => SoftwareCenterPlanner.CompareVersion(b, a) > 0 ? b : a);
-            return new ProbeAnswer { Found = true, Version = ver, PerUser = true };
+            var lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var root = Path.Combine(lad, folder);
+            if (!Directory.Exists(root)) return ProbeAnswer.NotFound;
+            // A folder without Update.exe is treated as not installed.
+            if (!System.IO.File.Exists(Path.Combine(root, "Update.exe"))) return ProbeAnswer.NotFound;
+
+            // Highest version THIS root installed decides — never another vendor's.
+            var vers = Directory.GetDirectories(root, "app-*")
+                .Select(d => Path.GetFileName(d).Substring(4))
+                .OrderByDescending(x => x, Comparer<string>.Create(SoftwareCenterPlanner.CompareVersion))
+                .ToList();
+            return ProbeAnswer.At(vers.FirstOrDefault() ?? "");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex)
         {
-            Diag.Silent("DeclaredProbe.Squirrel", ex);
+            Diag.Silent("DeclaredDetection.Squirrel", ex);
             return ProbeAnswer.Unreadable;
         }
     }
 
     public ProbeAnswer File(string root, string relativePath)
     {
-        var baseDir = (root ?? "").ToLowerInvariant() switch
-        {
-            "programfiles" => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "programfilesx86" => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-            "localappdata" => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "programdata" => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            _ => "",
-        };
-        if (baseDir.Length == 0 || string.IsNullOrWhiteSpace(relativePath)) return ProbeAnswer.NotFound;
         try
         {
-            var full = Path.GetFullPath(Path.Combine(baseDir, relativePath));
-            if (!full.StartsWith(baseDir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return ProbeAnswer.NotFound;
+            var base_ = root switch
+            {
+                "programfiles" => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                "programfilesx86" => Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+                "localappdata" => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "programdata" => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                _ => null,
+            };
+            // An unrecognised root name is unreadable, not "not installed".
+            if (base_ == null) return ProbeAnswer.Unreadable;
+            var full = Path.GetFullPath(Path.Combine(base_, relativePath));
+            // The trailing separator stops sibling prefixes from passing, e.g. base "C:\Program
+            // Files" must not accept "C:\Program Files (x86)\x".
+            if (!full.StartsWith(base_.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                // path escape — an asserted path with .. must not read outside the root
+                return ProbeAnswer.Unreadable;
             if (!System.IO.File.Exists(full)) return ProbeAnswer.NotFound;
-            var fv = FileVersionInfo.GetVersionInfo(full);
-            return new ProbeAnswer { Found = true, Version = (fv.ProductVersion ?? fv.FileVersion ?? "").Trim(),
-                PerUser = root!.Equals("localappdata", StringComparison.OrdinalIgnoreCase) };
+            var vi = System.Diagnostics.FileVersionInfo.GetVersionInfo(full);
+            // ProductVersion is preferred, then FileVersion, then "".
+            return ProbeAnswer.At(vi.ProductVersion ?? vi.FileVersion ?? "");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex)
         {
-            Diag.Silent("DeclaredProbe.File", ex);
+            Diag.Silent("DeclaredDetection.File", ex);
             return ProbeAnswer.Unreadable;
         }
     }
 
     public ProbeAnswer Appx(string packageName)
     {
+        Windows.Management.Deployment.PackageManager pm;
         try
         {
-            var pkgs = new Windows.Management.Deployment.PackageManager().FindPackagesForUser("")
-                .Select(p => (p.Id.Name, $"{p.Id.Version.Major}.{p.Id.Version.Minor}.{p.Id.Version.Build}.{p.Id.Version.Revision}"))
-                .ToList();
-            return DeclaredDetection.PickAppx(pkgs, packageName);
+            pm = new Windows.Management.Deployment.PackageManager();
         }
         catch (Exception ex)
         {
-            Diag.Silent("DeclaredProbe.Appx", ex);
+            Diag.Silent("DeclaredDetection.Appx", ex);
             return ProbeAnswer.Unreadable;
         }
+        var packages = new List<(string, string)>();
+        // When elevated, all-user packages are tried first. If that enumeration fails, it falls
+        // back to the current user (empty user id).
+        if (ElevationService.IsElevated
+            && Sta(() => pm.FindPackages(), packageName, out packages))
+            return DeclaredDetection.PickAppx(packages, packageName);
+
+        return Sta(() => pm.FindPackagesForUser(string.Empty), packageName, out packages)
+            ? DeclaredDetection.PickAppx(packages, packageName)
+            : ProbeAnswer.Unreadable;
     }
 
-    /// <summary>MSI's packed form of a GUID: each of the first three groups reversed, then each byte's
-    /// two hex digits swapped. Null for text that is not a GUID.</summary>
-    private static string? Packed(string? guid)
+    private bool Sta(Func<IEnumerable<Windows.ApplicationModel.Package>> find, string packageName,
+        out List<(string id, string version)> list)
     {
-        if (!Guid.TryParse(guid, out var g)) return null;
-        var h = g.ToString("N").ToUpperInvariant();
-        static string Rev(string s) => new string(s.Reverse().ToArray());
-        var sb = new System.Text.StringBuilder(Rev(h[..8]) + Rev(h[8..12]) + Rev(h[12..16]));
-        for (int i = 16; i < 32; i += 2) sb.Append(h[i + 1]).Append(h[i]);
-        return sb.ToString();
+        // A bad individual package is skipped. Only a failing enumeration returns false.
+        list = new List<(string, string)>();
+        try
+        {
+            var result = find();
+            foreach (var p in result)
+            {
+                try
+                {
+                    var id = p.Id;
+                    if (!string.Equals(id.Name, packageName, StringComparison.OrdinalIgnoreCase)) continue;
+                    var v = id.Version;
+                    list.Add((id.Name, $"{v.Major}.{v.Minor}.{v.Build}.{v.Revision}"));
+                }
+                catch (Exception ex) { Diag.Silent("DeclaredDetection.Appx.pkg", ex); }
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Diag.Silent("DeclaredDetection.Appx", ex);
+            return false;
+        }
     }
 }

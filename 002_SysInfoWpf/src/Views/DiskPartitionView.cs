@@ -242,14 +242,22 @@ namespace SysInfoWpf.Views
 
             // There are three outcomes: a failure is reported, full success is reported, and
             // leftover steps are run in the progress dialog. Each path then re-reads the disks.
+            // Once no step is left to run, BitLocker and Windows RE are put back (RestoreBootAsync).
+            async Task RestoreBoot()
+            {
+                try { await RestoreBootAsync(outcome); }
+                catch (Exception ex) { Diag.Log("Partition", "Warn", "Bật lại BitLocker / Windows RE sau khởi động lỗi: " + Diag.Reason(ex), ex); }
+            }
             if (!outcome.AllOk)
             {
+                await RestoreBoot();
                 await TakePagefileResume();
                 Info("Thao tác lúc khởi động lại CHƯA hoàn tất:\n" + outcome.Text + "\n" + lines?.ToString() + "\nNếu có banner \"Chạy tiếp\" phía trên, bấm để hoàn tất (phân vùng đang được ẩn an toàn, dữ liệu phần chưa chép vẫn nguyên ở vị trí cũ).");
                 Start(force: true);
             }
             else if (outcome.Remaining.Count == 0)
             {
+                await RestoreBoot();
                 await TakePagefileResume();
                 Info("✅ Đã thực hiện xong lúc khởi động lại:\n" + outcome.Text + "\n" + lines?.ToString());
                 Start(force: true);
@@ -261,6 +269,7 @@ namespace SysInfoWpf.Views
                 PartitionLog.Line("Kết quả lúc khởi động:\n" + outcome.Text);
                 var dlg = new Partition.ProgressDialog(Owner, outcome.Remaining, null);
                 dlg.ShowDialog();
+                await RestoreBoot();
                 await TakePagefileResume();
                 Start(force: true);
             }

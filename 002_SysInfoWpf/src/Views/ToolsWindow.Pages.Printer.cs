@@ -6,13 +6,15 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Printers;
 
 namespace SysInfoWpf.Views;
 
 /// <summary>Tools window, page "Printer": the printers and the spooler, the usual fixes (restart the
 /// spooler, clear stuck jobs, shared-printer errors, ghost ports), printer error codes
-/// (PrinterErrorCatalog), finding printers on the network (PrinterNetScanner) and rediscovering
-/// them (PrinterFixService).</summary>
+/// (PrinterErrorCatalog), finding printers on the network (PrinterNetScanner), installing a found
+/// one and rediscovering them (PrinterFixService), and installing missing drivers from the driver
+/// catalogue (PrinterDriverCatalogService).</summary>
 public sealed partial class ToolsWindow
 {
     partial void BuildPrinterPage(StackPanel p)
@@ -80,20 +82,60 @@ public sealed partial class ToolsWindow
         });
 
         var scan = Section(p, L("Tự tìm & cài máy in trong mạng", "Find & install network printers"), null, "PnlNetPrinterScan");
+        var netList = new ListBox { MinHeight = 60, Margin = new Thickness(0, 0, 0, 10) };
+        netList.SetResourceReference(BackgroundProperty, "HubCardBrush");
+        netList.SetResourceReference(ForegroundProperty, "TextBrush");
         Act(scan, log, "BtnPrinterNetScan", L("Quét máy in trong mạng", "Scan the network for printers"), async () =>
         {
             var found = await PrinterNetScanner.ScanAsync(null, null, CancellationToken.None);
+            netList.Items.Clear();
+            foreach (var f in found)
+                netList.Items.Add(new ListBoxItem { Tag = f, Content = f.Ip + "  " + (f.Manufacturer + " " + f.Model).Trim() + "  · " + PrinterNetScanLogic.PortsLabel(f.Raw9100, f.Ipp631, f.Lpd515, f.Wsd, f.Mdns) });
             if (found.Count == 0) return L("Không thấy máy in nào trong mạng.", "No printer found on the network.");
-            var sb = new StringBuilder(found.Count + L(" máy in:", " printers:"));
-            foreach (var f in found) sb.Append("\n   ").Append(f.Ip).Append("  ").Append(f.Manufacturer).Append(' ').Append(f.Model);
-            return sb.ToString();
+            return found.Count + L(" máy in — chọn một máy rồi bấm Cài.", " printers — pick one, then Install.");
         });
+        Act(scan, log, "BtnPrinterNetInstall", L("Cài máy in đã chọn", "Install the selected printer"), async () =>
+        {
+            if ((netList.SelectedItem as ListBoxItem)?.Tag is not PrinterNetScanner.FoundPrinter f)
+                return L("Quét mạng rồi chọn một máy in.", "Scan the network, then pick a printer.");
+            // Queue name made unique against the live queues; driver plan against the installed drivers.
+            var queues = await PrinterFixService.GetExistingQueuesForNetScanAsync();
+            var drivers = await PrinterFixService.GetInstalledPrinterDriverNamesAsync();
+            var r = await PrinterFixService.InstallNetworkPrinterAsync(new PrinterFixService.NetInstallRequest
+            {
+                Ip = f.Ip, Manufacturer = f.Manufacturer, Model = f.Model,
+                Raw9100 = f.Raw9100, Ipp631 = f.Ipp631, Lpd515 = f.Lpd515, Wsd = f.Wsd, IppPath = f.IppPath,
+                QueueName = PrinterNetScanLogic.QueueName(f.Manufacturer, f.Model, f.Ip, queues.Select(q => q.Name)),
+                Plan = PrinterNetScanLogic.PlanDriver(f.Manufacturer, f.Model, f.Raw9100, f.Ipp631, f.Lpd515, drivers),
+                Progress = new Progress<string>(s => Write(log, s)),
+            });
+            return (r.Ok ? "✔ " : "✖ ") + r.QueueName + ": " + r.Message;
+        }, main: true);
         Act(scan, log, "BtnPrinterRediscover", L("Dò lại máy in", "Rediscover printers"), async () =>
         {
             var r = await PrinterFixService.RediscoverPrintersAsync();
             return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
         });
         Opener(scan, "BtnPrinterSettings", L("Máy in của Windows", "Windows printers"), () => ShellLaunch.Open("ms-settings:printers"));
+        p.Children.Add(netList);
+
+        var drv = Section(p, L("Driver máy in", "Printer drivers"), L("Cài driver cho máy in đang thiếu: driver trong danh mục trước, rồi Windows Update.", "Installs the driver a printer lacks: the catalogue driver first, then Windows Update."));
+        Act(drv, log, "BtnPrinterDriverInstall", L("Tìm & cài driver còn thiếu", "Find & install missing drivers"), async () =>
+        {
+            // Loading the catalogue also sets the fix rules that the install's retry reads.
+            var cat = await PrinterDriverCatalogService.LoadAsync();
+            var found = await PrinterDriverCatalogService.DetectAsync();
+            var (plan, noMatch) = PrinterDriverAutoPlan.Decide(found, cat.Catalog!, PrinterDriverCatalogService.MachineOs, PrinterDriverCatalogService.MachineArch);
+            var sb = new StringBuilder(cat.Catalog == null ? L("Chưa tải được danh mục driver (", "Driver catalogue not loaded (") + cat.Error + ").\n" : "");
+            if (plan.Count + noMatch.Count == 0) return sb + L("Không có máy in nào thiếu driver.", "No printer is missing a driver.");
+            var progress = new Progress<string>(s => Write(log, s));
+            foreach (var it in plan.Concat(noMatch))
+            {
+                var r = await PrinterFixService.InstallDeviceAsync(it.D, it.P, progress, CancellationToken.None);
+                sb.Append(r.Ok ? "✔ " : "✖ ").Append(it.P.Name).Append(": ").Append(r.Message).Append('\n');
+            }
+            return sb.ToString();
+        });
         p.Children.Add(log);
     }
 }

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Views;
@@ -17,9 +21,10 @@ public sealed partial class ToolsWindow
         var log = Log(null);
 
         var dns = Section(p, L("Đổi DNS 1 chạm", "One-click DNS"), L("Đặt DNS cho các card mạng đang dùng, rồi xóa bộ nhớ đệm DNS.", "Sets the DNS of the adapters in use, then flushes the DNS cache."), "TxtRepairDnsStatus");
-        Act(dns, log, "BtnDnsCloudflare", "Cloudflare", () => SetDnsAsync("Cloudflare", "1.1.1.1", "1.0.0.1"));
-        Act(dns, log, "BtnDnsGoogle", "Google", () => SetDnsAsync("Google", "8.8.8.8", "8.8.4.4"));
-        Act(dns, log, "BtnDnsAuto", L("Tự động (DHCP)", "Automatic (DHCP)"), () => SetDnsAsync(null, null, null));
+        foreach (var d in DnsPresetLogic.Presets)
+            Act(dns, log, "BtnDns" + d.Name, d.Name, () => ApplyDnsAsync(d.Name, d.Primary, d.Secondary));
+        Act(dns, log, "BtnDnsAuto", DnsAuto, () => ApplyDnsAsync(DnsAuto, null, null));
+        try { Write(log, CurrentDns()); } catch (Exception ex) { Diag.Silent("ToolsWindow.CurrentDns", ex); }
 
         var net = Section(p, L("Mạng & Wi-Fi", "Network & Wi-Fi"));
         AddNetDiagButtons(net, log);
@@ -65,15 +70,51 @@ public sealed partial class ToolsWindow
         p.Children.Add(log);
     }
 
-    /// <summary>Sets (or, with null, resets to DHCP) the DNS servers of the physical adapters that
-    /// are up, then flushes the DNS cache.</summary>
-    private static Task<string> SetDnsAsync(string? name, string? primary, string? secondary)
+    private static string DnsAuto => L("Tự động (DHCP)", "Automatic (DHCP)");
+
+    /// <summary>The adapters that are up, not loopback and not virtual.</summary>
+    private static List<NetworkInterface> DnsNics() => NetworkInterface.GetAllNetworkInterfaces()
+        .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+                    && !DnsPresetLogic.IsVirtualAdapter(n.Name, n.Description)).ToList();
+
+    /// <summary>An adapter's static DNS servers ("Tcpip" IPv4, "Tcpip6" IPv6); "" when it takes them from DHCP.</summary>
+    private static string NameServer(string stack, string id) =>
+        Registry.GetValue($@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\{stack}\Parameters\Interfaces\{id}", "NameServer", "") as string ?? "";
+
+    /// <summary>Sets a preset (primary null: back to DHCP) with its IPv6 pair on the adapters in
+    /// use, flushes the DNS cache, then reads each adapter's servers back for the outcome.</summary>
+    private static async Task<string?> ApplyDnsAsync(string name, string? primary, string? secondary)
     {
-        string set = primary == null
-            ? "Set-DnsClientServerAddress -ResetServerAddresses"
-            : $"Set-DnsClientServerAddress -ServerAddresses '{primary}','{secondary}'";
-        return RunToolAsync("powershell.exe",
-            $"-NoProfile -Command \"Get-NetAdapter -Physical | Where-Object Status -eq 'Up' | ForEach-Object {{ {set} -InterfaceIndex $_.ifIndex }}; Clear-DnsClientCache\"")
-            .ContinueWith(t => (name ?? "DHCP") + ": " + t.Result);
+        var nics = DnsNics();
+        if (nics.Count == 0) return name + ": " + L("không có card mạng đang dùng", "no adapter in use");
+        var (v6p, v6s) = DnsPresetLogic.Ipv6For(primary);
+        string set = primary == null ? "-ResetServerAddresses"
+            : $"-ServerAddresses '{primary}','{secondary}'" + (v6p == null ? "" : $",'{v6p}','{v6s}'");
+        string run = await RunToolAsync("powershell.exe", "-NoProfile -Command \"" + string.Concat(nics.Select(n =>
+            $"Set-DnsClientServerAddress -InterfaceAlias '{n.Name.Replace("'", "''")}' {set}; ")) + "\"");
+        bool flushOk = (await RunToolAsync("ipconfig.exe", "/flushdns")).StartsWith("✔");
+        var outcomes = nics.Select(n =>
+        {
+            var v4 = DnsPresetLogic.CheckServers(NameServer("Tcpip", n.Id), primary, secondary);
+            var v6 = DnsPresetLogic.CheckServers(NameServer("Tcpip6", n.Id), v6p, v6s);
+            return DnsPresetLogic.NicOutcome(v4.Primary, v4.Secondary, v6.Primary, v6.Secondary);
+        }).ToList();
+        string result = DnsPresetLogic.Combine(outcomes, flushOk) switch
+        {
+            DnsPresetLogic.DnsOutcome.Success => L("đã đặt", "set"),
+            DnsPresetLogic.DnsOutcome.Partial => L("đặt được một phần", "partly set"),
+            _ => L("không đặt được", "not set"),
+        };
+        return name + ": " + result + "\n" + run + "\n" + CurrentDns();
+    }
+
+    /// <summary>The preset the first adapter in use has now (ActivePreset over its static servers).</summary>
+    private static string CurrentDns()
+    {
+        var n = DnsNics().FirstOrDefault();
+        if (n == null) return L("DNS hiện tại: không có card mạng đang dùng", "Current DNS: no adapter in use");
+        string key = DnsPresetLogic.ActivePreset(NameServer("Tcpip", n.Id), n.GetIPProperties().DnsAddresses.FirstOrDefault()?.ToString() ?? "");
+        string shown = key == "dhcp" ? DnsAuto : key == "" ? L("tùy chỉnh", "custom") : DnsPresetLogic.Presets.First(x => x.Primary == key).Name;
+        return L("DNS hiện tại (", "Current DNS (") + n.Name + "): " + shown;
     }
 }

@@ -137,8 +137,7 @@ public static class DiskPartitionExecutor
                 if (!string.IsNullOrEmpty(op.FileSystem) && op.FileSystem != "RAW")
                 {
                     Phase("Định dạng " + op.FileSystem);
-                    Ps($"Get-Partition -DiskNumber {op.DiskNumber} -PartitionNumber {pn} | Format-Volume -FileSystem {op.FileSystem} -NewFileSystemLabel {Q(op.Label)}" +
-                       (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + " -Confirm:$false -Force | Out-Null", log);
+                    FormatPart(op.DiskNumber, pn, op.FileSystem, op.Label, op.ClusterSize, false, log);
                 }
                 return pn;
             }
@@ -148,8 +147,7 @@ public static class DiskPartitionExecutor
                 return 0;
             case OpKind.Format:
                 Phase(op.FullFormat ? "Định dạng đầy đủ (ghi toàn bộ)" : "Định dạng nhanh");
-                Ps($"Get-Partition {Part(op)} | Format-Volume -FileSystem {op.FileSystem} -NewFileSystemLabel {Q(op.Label)}" +
-                   (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + (op.FullFormat ? " -Full" : "") + " -Confirm:$false -Force | Out-Null", log);
+                FormatPart(op.DiskNumber, op.PartitionNumber, op.FileSystem, op.Label, op.ClusterSize, op.FullFormat, log);
                 return 0;
             case OpKind.Label:
                 Ps($"Get-Partition {Part(op)} | Get-Volume | Set-Volume -NewFileSystemLabel {Q(op.Label)}", log);
@@ -407,18 +405,7 @@ public static class DiskPartitionExecutor
         Robocopy(root, hold, log);
         log($"  ✓ Đã chép và xác minh SHA-256 {VerifyCopy(root, hold, ct)} tệp trên {tmp}:");
         Phase("Định dạng nhanh " + fs + (op.ClusterSize > 0 ? " · cluster " + op.ClusterSize / 1024 + " KB" : ""));
-        var (off, len, _) = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
-        if (fs == "FAT32" && len > 32L << 30)
-        {
-            // Windows formats FAT32 only up to 32 GB; larger volumes get the program's own FAT32 layout.
-            var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
-            using (QuickVolumeLock.Acquire(vol.ToString(), dismount: true))
-            using (var dev = new PhysicalDiskDevice(op.DiskNumber, size, sector))
-                log("  ✓ " + Fat32Format.Format(dev, off, len, Math.Max(512, sector), op.Label, Fat32Format.NewSerial(), op.ClusterSize, Progress).Summary);
-        }
-        else
-            Ps($"Format-Volume -DriveLetter {vol} -FileSystem {fs} -NewFileSystemLabel {Q(toFat32 ? Fat32Format.Label(op.Label) : op.Label)}" +
-               (op.ClusterSize > 0 ? " -AllocationUnitSize " + op.ClusterSize : "") + " -Confirm:$false -Force | Out-Null", log);
+        FormatPart(op.DiskNumber, op.PartitionNumber, fs, toFat32 ? Fat32Format.Label(op.Label) : op.Label, op.ClusterSize, false, log);
         Phase("Chép trả về " + vol + ":");
         Robocopy(hold, root, log);
         log($"  ✓ Đã chép trả và xác minh SHA-256 {VerifyCopy(hold, root, ct)} tệp");
@@ -426,6 +413,25 @@ public static class DiskPartitionExecutor
         foreach (var f in Directory.EnumerateFiles(hold, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
             File.SetAttributes(f, FileAttributes.Normal);
         Directory.Delete(hold, true);
+    }
+
+    /// <summary>
+    /// Formats a partition with Windows' Format-Volume, except FAT32 above 32 GB, which Windows
+    /// refuses: that gets the program's own FAT32 layout (Fat32Format, a quick format) with the
+    /// volume locked and dismounted meanwhile.
+    /// </summary>
+    private static void FormatPart(int disk, int pn, string fs, string label, int cluster, bool full, Action<string> log)
+    {
+        if (fs == "FAT32" && DiskPartitionManagerService.CurrentPartition(disk, pn) is var (off, len, letter) && len > 32L << 30)
+        {
+            var (size, sector) = DiskPartitionManagerService.DiskInfo(disk);
+            using (letter != 0 ? QuickVolumeLock.Acquire(letter.ToString(), dismount: true) : null)
+            using (var dev = new PhysicalDiskDevice(disk, size, sector))
+                log("  ✓ " + Fat32Format.Format(dev, off, len, Math.Max(512, sector), label, Fat32Format.NewSerial(), cluster, Progress).Summary);
+            return;
+        }
+        Ps($"Get-Partition -DiskNumber {disk} -PartitionNumber {pn} | Format-Volume -FileSystem {fs} -NewFileSystemLabel {Q(label)}" +
+           (cluster > 0 ? " -AllocationUnitSize " + cluster : "") + (full ? " -Full" : "") + " -Confirm:$false -Force | Out-Null", log);
     }
 
     /// <summary>Files of a volume, without its System Volume Information and Recycle Bin, and without reparse points.</summary>

@@ -119,6 +119,7 @@ public sealed partial class ShopLicenseService
                 board = o["SerialNumber"]?.ToString() ?? "";
         }
         catch (Exception ex) { LicenseLog.WriteSilentLog("ShopLicense.Hardware", ex); }
+        // Each value is hashed under its own label (labels chosen here; the server is not in these sources).
         var set = new ShopHwSet
         {
             Uuid = ShopHw.HashValue("uuid", uuid),

@@ -7,10 +7,10 @@ namespace SysInfoWpf.Services.Licensing;
 
 public static class ShopVersionRule
 {
-    private static readonly Regex Simple = new Regex(@"^\d+(\.\d+){0,3}(\.\*)?$");
+    private static readonly Regex Simple = new Regex(@"^\d+(\.\d+){0,3}(\*)?$");
 
     /// <summary>
-    /// Strips all whitespace and lowercases. Accepts "1.2.3", "1.2.*", "&lt;=1.2" or "1.0-1.5" and
+    /// Strips all whitespace and lowercases. Accepts "1.2.3", "1.2*", "&lt;=1.2" or "1.0-1.5" and
     /// returns "" for anything else.
     /// </summary>
     public static string Clean(string p)
@@ -50,8 +50,6 @@ public static class ShopVersionRule
         }
         if (p.StartsWith("<=", StringComparison.Ordinal)) return v <= Parse(p.Substring(2));
         if (p.StartsWith("<", StringComparison.Ordinal)) return v < Parse(p.Substring(1));
-        if (p.StartsWith(">=", StringComparison.Ordinal)) return v >= Parse(p.Substring(2));
-        if (p.StartsWith(">", StringComparison.Ordinal)) return v > Parse(p.Substring(1));
         int dash = p.IndexOf('-');
         // Ranges include both ends.
         if (dash > 0) return v >= Parse(p.Substring(0, dash)) && v <= Parse(p.Substring(dash + 1));
