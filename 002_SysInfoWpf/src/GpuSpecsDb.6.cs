@@ -115,24 +115,24 @@ public static partial class GpuSpecsDb
 
         // ── Intel Arc Laptop (Alchemist GPU rời, ACM) ──
         Add(t, VendorIntel, Arc("Intel Arc A350M", "ACM-G11", 7200, 35, 6, 24, 48, 300, 1150, 64, 112, null, true)
-            .Extend(tgp: "25W – 35W (tùy thiết kế máy)", pcie: "PCIe 4.0 x8", vramGb: 4), 22164);
+            .Extend(tgpRange: "25W – 35W (tùy thiết kế máy)", pcieInterface: "PCIe 4.0 x8", vramGb: 4), 22164);
         // Bus width, bandwidth and VRAM are null, and no vramGb is passed, because the note says
         // they vary with the 4 or 8 GB SKU.
         Add(t, VendorIntel, Arc("Intel Arc A530M", "ACM-G12", null, 65, 12, 48, 96, 300, 1300, null, null, null, true,
             "Bus / băng thông tùy SKU (4 - 8 GB).")
-            .Extend(tgp: "65W – 95W (tùy thiết kế máy)", pcie: "PCIe 4.0 x8"), 22167);
+            .Extend(tgpRange: "65W – 95W (tùy thiết kế máy)", pcieInterface: "PCIe 4.0 x8"), 22167);
         Add(t, VendorIntel, Arc("Intel Arc A550M", "ACM-G10", 21700, 80, 16, 64, 128, 300, 900, 128, 224, null, true)
-            .Extend(tgp: "60W – 80W (tùy thiết kế máy)", pcie: "PCIe 4.0 x16", vramGb: 8), 22162);
+            .Extend(tgpRange: "60W – 80W (tùy thiết kế máy)", pcieInterface: "PCIe 4.0 x16", vramGb: 8), 22162);
         Add(t, VendorIntel, Arc("Intel Arc A570M", "ACM-G10", 21700, 95, 16, 64, 128, 300, 1300, 128, 224, null, true)
-            .Extend(tgp: "75W – 95W (tùy thiết kế máy)", pcie: "PCIe 4.0 x16", vramGb: 8), 22166);
+            .Extend(tgpRange: "75W – 95W (tùy thiết kế máy)", pcieInterface: "PCIe 4.0 x16", vramGb: 8), 22166);
         Add(t, VendorIntel, Arc("Intel Arc A770M", "ACM-G10", 21700, 150, 32, 128, 256, 300, 1650, 256, 512, null, true)
-            .Extend(tgp: "120W – 150W (tùy thiết kế máy)", pcie: "PCIe 4.0 x16", vramGb: 16), 22160);
+            .Extend(tgpRange: "120W – 150W (tùy thiết kế máy)", pcieInterface: "PCIe 4.0 x16", vramGb: 16), 22160);
 
         // ── Intel Arc Desktop (Alchemist, ACM) ──
         Add(t, VendorIntel, Arc("Intel Arc A580", "ACM-G10", 21700, 185, 24, 96, 192, 1700, 2000, 256, 512, null, false)
-            .Extend(pcie: "PCIe 4.0 x16", vramGb: 8), 22178, 22207);
+            .Extend(pcieInterface: "PCIe 4.0 x16", vramGb: 8), 22178, 22207);
         Add(t, VendorIntel, Arc("Intel Arc A310", "ACM-G11", 7200, 75, 6, 24, 48, 2000, 2000, 64, 124, null, false)
-            .Extend(pcie: "PCIe 4.0 x8", vramGb: 4), 22182, 22203);
+            .Extend(pcieInterface: "PCIe 4.0 x8", vramGb: 4), 22182, 22203);
         // These four lines add IDs to records by name. 22205 lands on the A350M record built above
         // for 22164.
         AddIdsByName(t, VendorIntel, "Intel Arc A380", 22202);
@@ -157,55 +157,55 @@ public static partial class GpuSpecsDb
             "BMG-G21", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)",
             19600, 190, 20, 80, 2670, KG6, 192, 456, 233,
             false, null)
-            .Extend(pcie: "PCIe 4.0 x8", aiTops: "Lên đến 233 AI TOPS (INT8, Intel công bố)", vramGb: 12, rtGen: "Gen 2"), 57867);
+            .Extend(pcieInterface: "PCIe 4.0 x8", aiTopsDesc: "Lên đến 233 AI TOPS (INT8, Intel công bố)", vramGb: 12, source: "Gen 2"), 57867);
         // The shader count is null for the B570 while the B580 passes 80. As above, 203 must agree
         // with the aiTopsDesc text.
         Add(t, VendorIntel, Xe2("Intel Arc B570 Graphics",
             "BMG-G21", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)",
             19600, 150, 18, null, 2500, KG6, 160, 380, 203,
             false, null)
-            .Extend(pcie: "PCIe 4.0 x8", aiTops: "Lên đến 203 AI TOPS (INT8, Intel công bố)", vramGb: 10, rtGen: "Gen 2"), 57868);
+            .Extend(pcieInterface: "PCIe 4.0 x8", aiTopsDesc: "Lên đến 203 AI TOPS (INT8, Intel công bố)", vramGb: 10, source: "Gen 2"), 57868);
         // Pro cards pass KG6Ecc instead of KG6, and their clocks and TOPS are null.
         Add(t, VendorIntel, Xe2("Intel Arc Pro B60 Graphics",
             "BMG-G21", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)",
             19600, 200, 20, null, null, KG6Ecc, 192, 456, null,
             false, null)
-            .Extend(null, "PCIe 5.0 x8", null, true, true, vramGb: 24, rtGen: "Gen 2"), 57873);
+            .Extend(null, "PCIe 5.0 x8", null, true, true, vramGb: 24, source: "Gen 2"), 57873);
         Add(t, VendorIntel, Xe2("Intel Arc Pro B50 Graphics",
             "BMG-G21", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)",
             19600, 70, 16, null, null, KG6Ecc, 128, 224, null,
             false, null)
-            .Extend(null, "PCIe 5.0 x8", null, true, true, vramGb: 16, rtGen: "Gen 2"), 57874);
+            .Extend(null, "PCIe 5.0 x8", null, true, true, vramGb: 16, source: "Gen 2"), 57874);
 
         // ── Các Device ID Battlemage G21 khác ──
         Add(t, VendorIntel, Family("Intel Graphics (Battlemage G21)",
             "BMG-G21", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)", "Shading Units", "Xe Cores", KG6, null, false, null)
-            .Extend(rtGen: "Gen 2"),
+            .Extend(source: "Gen 2"),
             57858, 57869, 57872, 57877, 57878);
 
         // ── Intel Arc Pro B65 / B70 (Battlemage G31) ──
         Add(t, VendorIntel, Family("Intel Arc Pro B65 / B70 (Battlemage G31)",
             "BMG-G31", "Xe2-HPG (Battlemage)", "5nm (TSMC N5)", "Shading Units", "Xe Cores",
             KG6Ecc, null, false, null)
-            .Extend(null, null, null, true, true, rtGen: "Gen 2"),
+            .Extend(null, null, null, true, true, source: "Gen 2"),
             57888, 57889, 57890, 57891);
 
         // ── Meteor Lake iGPU (Xe-LPG) ──
         Add(t, VendorIntel, Family("Intel Arc Graphics (Meteor Lake)",
             "Meteor Lake (GPU tile)", "Xe-LPG", "5nm (TSMC N5, GPU tile)", "Shading Units", "Xe Cores", KShared, null, true,
             "Core Ultra Series 1: 4 - 8 Xe-cores tùy SKU (bản 'Arc' cần RAM 2 kênh), xung tối đa 1.950 - 2.350 MHz. iGPU dùng chung RAM hệ thống nên không có bus/băng thông VRAM riêng.")
-            .Extend(rtGen: "Gen 1"), 32085);
+            .Extend(source: "Gen 1"), 32085);
 
         // ── Arrow Lake (Core Ultra 2 / "Intel Arc Graphics 130T / 140T", Xe-LPG+) ──
         Add(t, VendorIntel, Family("Intel Arc 130T / 140T GPU (Arrow Lake)",
             "Arrow Lake (GPU tile)", "Xe-LPG+", "5nm (TSMC N5P, GPU tile)", "Shading Units", "Xe Cores", KShared, null, true,
             "Core Ultra 200H: 7 - 8 Xe-cores có XMX. iGPU dùng chung RAM hệ thống nên không có bus/băng thông VRAM riêng.")
-            .Extend(rtGen: "Gen 1"), 32081);
+            .Extend(source: "Gen 1"), 32081);
 
         // ── Lunar Lake iGPU (Intel Ultra 200V "Arc 130V / 140V", Xe2-LPG) ──
         Add(t, VendorIntel, Family("Intel Arc 130V / 140V GPU (Lunar Lake)",
             "Lunar Lake", "Xe2-LPG", "3nm (TSMC N3B)", "Shading Units", "Xe Cores", "LPDDR5X (on-package, Shared)", null, true, null)
-            .Extend(rtGen: "Gen 2"), 25760);
+            .Extend(source: "Gen 2"), 25760);
         // No device ID follows; the record carries the alias "ARC 140V" instead. Lunar Lake ID
         // 25760 stays on the family record above, so the 8 Xe-core, 2050 MHz and 67 TOPS figures
         // here do not come from that ID.
@@ -215,7 +215,7 @@ public static partial class GpuSpecsDb
             true,
             "Core Ultra 200V (Lunar Lake). iGPU dùng chung RAM hệ thống nên không có bus/băng thông VRAM riêng.",
             new[] { "ARC 140V" })
-            .Extend(aiTops: "Lên đến 67 AI TOPS (INT8, Intel công bố)", rtGen: "Gen 2"));
+            .Extend(aiTopsDesc: "Lên đến 67 AI TOPS (INT8, Intel công bố)", source: "Gen 2"));
         // Same pattern as the 140V: the alias "ARC 130V" and no device ID. 60 must match the
         // aiTopsDesc text.
         Add(t, VendorIntel, Xe2("Intel Arc 130V GPU",
@@ -224,17 +224,17 @@ public static partial class GpuSpecsDb
             true,
             "Core Ultra 200V (Lunar Lake). iGPU dùng chung RAM hệ thống nên không có bus/băng thông VRAM riêng.",
             new[] { "ARC 130V" })
-            .Extend(aiTops: "Lên đến 60 AI TOPS (INT8, Intel công bố)", rtGen: "Gen 2"));
+            .Extend(aiTopsDesc: "Lên đến 60 AI TOPS (INT8, Intel công bố)", source: "Gen 2"));
 
         // ── Panther Lake (Core Ultra 3 / "Arc B390 / B370 GPU", Xe3) ──
         Add(t, VendorIntel, Family("Intel Arc B370 / B390 GPU (Panther Lake)",
             "Panther Lake (GPU tile)", "Xe3", "3nm (TSMC N3E, GPU tile)", "Shading Units", "Xe Cores", KShared, null, true,
             "Core Ultra Series 3 (Panther Lake): B390 12 Xe3-cores, B370 10 Xe3-cores. iGPU dùng chung RAM hệ thống nên không có bus/băng thông VRAM riêng.")
-            .Extend(rtGen: "Gen 3"), 45184, 45185, 45186, 45187);
+            .Extend(source: "Gen 3"), 45184, 45185, 45186, 45187);
         // The Pro Panther Lake IDs get a record of their own with a null note. They differ from
         // the consumer record above in the Extend flags.
         Add(t, VendorIntel, Family("Intel Arc Pro B370 / B390 GPU (Panther Lake)",
             "Panther Lake (GPU tile)", "Xe3", "3nm (TSMC N3E, GPU tile)", "Shading Units", "Xe Cores", KShared, null, true, null)
-            .Extend(null, null, null, null, true, rtGen: "Gen 3"), 45188, 45189, 45190, 45191);
+            .Extend(null, null, null, null, true, source: "Gen 3"), 45188, 45189, 45190, 45191);
     }
 }

@@ -268,13 +268,14 @@ public static partial class GpuSpecsDb
     /// <summary>
     /// An NVIDIA row: die, architecture, process, transistors (millions), board power, CUDA cores,
     /// TMUs, ROPs, base/boost clock, memory type, bus width, bandwidth (GB/s), compute capability,
-    /// RT and Tensor core counts, Tensor core generation, INT8 TOPS, laptop flag, notes.
+    /// RT and Tensor core counts, Tensor core generation, INT8 TOPS, laptop flag, notes. The Ada
+    /// rows name the laptop flag isLaptopVariant.
     /// </summary>
     private static GpuSpecRecord Nv(
         string name, string die, string arch, string process, double? transistorsM, double? tdp,
         int cores, int? tmus, int? rops, double? baseMhz = null, double? boostMhz = null, string mem = "",
         int? busBits = null, double? bandwidth = null, string? cc = null, int rtCores = 0, int tensorCores = 0,
-        string? tensorGen = null, double? int8Tops = null, bool laptop = false, string? notes = null)
+        string? tensorGen = null, double? int8Tops = null, bool isLaptopVariant = false, string? notes = null)
         => new()
         {
             CommercialName = name, Codename = die, Architecture = arch, ProcessNm = process,
@@ -283,8 +284,49 @@ public static partial class GpuSpecsDb
             BaseClockMhz = baseMhz, BoostClockMhz = boostMhz, MemoryType = mem, BusWidthBits = busBits,
             BandwidthGbps = bandwidth, CudaComputeCapability = cc, RtCores = rtCores, TensorCores = tensorCores,
             TensorCoreGen = tensorGen, EstimatedInt8Tops = int8Tops, CudaCores = cores, ShaderUnitLabel = "CUDA Cores",
-            IsLaptop = laptop, Notes = notes,
+            IsLaptop = isLaptopVariant, Notes = notes,
         };
+
+    /// <summary>
+    /// The named form the Turing rows use. archDisp is the architecture, archPlain the process
+    /// node, memMb the die's transistor count in millions (4700 for TU117), power the board power
+    /// in W, bw the bus width in bits, l2 the bandwidth in GB/s, rtGen the Tensor core generation
+    /// ("Gen 2" on Turing), editionHint the notes.
+    /// </summary>
+    private static GpuSpecRecord Nv(
+        string name, string die, string archDisp, string archPlain, double? memMb, double? power,
+        int cores, int? rops, int? tmus, double? boostMhz, string mem, int? bw, double? l2, string? cc,
+        double? baseMhz = null, int rtCores = 0, int tensorCores = 0, string? rtGen = null,
+        bool isLaptop = false, string? editionHint = null)
+        => Nv(name, die, archDisp, archPlain, memMb, power, cores, tmus, rops, baseMhz, boostMhz, mem,
+            bw, l2, cc, rtCores, tensorCores, rtGen, null, isLaptop, editionHint);
+
+    // The catalog files pass GpuSpecRecord.Extend's values under their own names; these forms map
+    // each name to the field its values fill.
+
+    /// <summary>Turing rows: powerRangeText is the TGP range, pcieGen the bus, codecGen the VRAM in GB.</summary>
+    private static GpuSpecRecord Extend(this GpuSpecRecord r, string? powerRangeText = null, string? pcieGen = null,
+        bool? eccAssumed = null, bool? isWorkstation = null, double? codecGen = null)
+        => r.Extend(tgp: powerRangeText, pcie: pcieGen, ecc: eccAssumed, workstation: isWorkstation, vramGb: codecGen);
+
+    /// <summary>Ampere rows: pwr is the TGP range, bus the PCIe link, boost the ECC flag (true with
+    /// KG6Ecc), ecc the workstation flag, mem the VRAM in GB.</summary>
+    private static GpuSpecRecord Extend(this GpuSpecRecord r, double? mem, string? pwr = null, string? bus = null,
+        bool? boost = null, bool? ecc = null)
+        => r.Extend(tgp: pwr, pcie: bus, ecc: boost, workstation: ecc, vramGb: mem);
+
+    /// <summary>Ada rows: fp8Tops is the AI TOPS text, memoryBandwidthGbps the VRAM in GB.</summary>
+    private static GpuSpecRecord Extend(this GpuSpecRecord r, string? tgpRangeLabel = null, string? pcieInterface = null,
+        string? fp8Tops = null, bool? isWorkstationGpu = null, bool? hasEccMemory = null, double? memoryBandwidthGbps = null)
+        => r.Extend(tgp: tgpRangeLabel, pcie: pcieInterface, aiTops: fp8Tops, ecc: hasEccMemory,
+            workstation: isWorkstationGpu, vramGb: memoryBandwidthGbps);
+
+    /// <summary>Intel rows: the first five in GpuSpecRecord.Extend's order, source the RT unit
+    /// generation ("Gen 2" on Battlemage).</summary>
+    private static GpuSpecRecord Extend(this GpuSpecRecord r, string? tgpRange = null, string? pcieInterface = null,
+        string? aiTopsDesc = null, bool? ecc = null, bool? workstation = null, double? vramGb = null, string? source = null)
+        => r.Extend(tgp: tgpRange, pcie: pcieInterface, aiTops: aiTopsDesc, ecc: ecc, workstation: workstation,
+            vramGb: vramGb, rtGen: source);
 
     /// <summary>
     /// An AMD row: shaders, TMUs, ROPs, clocks, memory, then compute units (one ray accelerator

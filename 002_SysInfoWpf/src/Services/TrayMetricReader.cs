@@ -103,6 +103,7 @@ namespace SysInfoWpf.Services
             TrayMetric.DiskWrite   => L("Ổ đĩa - Tốc độ ghi", "Disk - Write speed"),
             TrayMetric.FanRpm      => L("Quạt - Tốc độ (RPM)", "Fan - Speed (RPM)"),
             TrayMetric.Clock       => L("Đồng hồ (giờ:phút)", "Clock (hh:mm)"),
+            TrayMetric.LunarDate   => L("Lịch âm", "Lunar calendar"),
             _                      => L("Không hiển thị", "None"),
         };
 
