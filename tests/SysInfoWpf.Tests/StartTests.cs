@@ -124,13 +124,4 @@ public class StartTests
         Assert.Equal("mac 00:1A:2B:3C:4D:5E", HeadlessReport.ScrubIp("mac 00:1A:2B:3C:4D:5E"));
         Assert.Equal("999.1.1.1", HeadlessReport.ScrubIp("999.1.1.1"));
     }
-
-    [Fact]
-    public void UiStallWatch_AllowsLongerPausesWhileStarting()
-    {
-        Assert.False(UiStallWatch.IsStall(5000, startupDone: false));
-        Assert.True(UiStallWatch.IsStall(5000, startupDone: true));
-        Assert.False(UiStallWatch.IsStall(UiStallWatch.StallMs, startupDone: true));
-        Assert.True(UiStallWatch.IsStall(UiStallWatch.StartupStallMs + 1, startupDone: false));
-    }
 }

@@ -234,7 +234,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // value for the registered index.
         var aiVer = SemanticIndexFile.Hash(string.Join("\n",
             aiItems.Select(x => x.Key + "\t" + string.Join("\t", x.Texts)))).ToString("x");
-        Ai.SemanticSearchService.Instance.Register("newpc.picker", () => (aiVer, (IReadOnlyList<SemanticItem>)aiItems));
+        Ai.SemanticSearchService.Instance.Register("newpc.picker", () => (aiVer, aiItems));
         var order = rows.Select((r, i) => (r.Id, i)).GroupBy(x => x.Id)
             .ToDictionary(g => g.Key, g => g.First().i);
         List<string>? ai = null;
@@ -247,7 +247,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             if (catBox.SelectedIndex > 0 && r.Cat != catBox.SelectedIndex) return false;
             if (qSearch.Length == 0 || SysInfoWpf.Services.Phien5.HubSearchLogic.MatchesText(qSearch, r.Hay)) return true;
             if (!r.CanTick || ai == null) return false;
-            return ai.Contains(r.Id, StringComparer.OrdinalIgnoreCase);
+            return ai.Contains(r.Id, StringComparer.OrdinalIgnoreCase)
+                || Ai.AiSearchHook.FuzzyScore(qSearch, r.Hay) >= Ai.AiSearchHook.FuzzyPass;
         };
 
         // Restarting the timer on each keystroke debounces the filter refresh to 180 ms after
@@ -262,20 +263,23 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             // a new query. Queries shorter than 3 characters skip AI.
             ai = null; aiScores = null; view.Refresh(); okUpdate();
             var question = qSearch.Length < 3 ? "" : qSearch;
+            aiBox.Answer(question, "");
             if (question.Length == 0) return;
-            // Null while AI search is off or still preparing; onReady asks again once it has a result.
-            var ids = Ai.SemanticSearchService.Instance.Hits("newpc.picker", question,
-                () => Dispatcher.BeginInvoke(() => { if (qSearch == question) AskAi(); }));
-            if (ids == null) return;
-            // Only the top 8 ids widen the filter. The score falls linearly with rank:
-            // rank 0 gives 1.0, rank 4 gives 0.5, rank 8 gives 0, and later ranks go
-            // negative. A repeated id keeps its first rank.
-            ai = ids.Take(8).ToList();
-            aiScores = ids.Select((id, i) => (id, i)).GroupBy(x => x.id)
-                .ToDictionary(g => g.Key, g => 1d - g.First().i / 8d);
-            view.Refresh(); ai.ForEach(id => _ = LoadPickerIconsAsync(
-                rows.Where(r => string.Equals(r.Id, id, StringComparison.OrdinalIgnoreCase)).ToList(), win));
-            okUpdate();
+            aiBox.StatusLine.Visibility = Visibility.Visible;
+            aiBox.StatusLine.Text = L("AI đang xếp hạng gần đúng…", "AI is ranking semantic matches…");
+            _ = Ai.AiSearchHook.RunAsync(aiBox.Box, question, question, "newpc.picker", "",
+                ids => {
+                    // Only the top 8 ids widen the filter. The score falls linearly with rank:
+                    // rank 0 gives 1.0, rank 4 gives 0.5, rank 8 gives 0, and later ranks go
+                    // negative. A repeated id keeps its first rank.
+                    ai = ids.Take(8).ToList();
+                    aiScores = ids.Select((id, i) => (id, i)).GroupBy(x => x.id)
+                        .ToDictionary(g => g.Key, g => 1d - g.First().i / 8d);
+                    view.Refresh(); ai.ForEach(id => _ = LoadPickerIconsAsync(
+                        rows.Where(r => string.Equals(r.Id, id, StringComparison.OrdinalIgnoreCase)).ToList(), win));
+                    okUpdate();
+                },
+                aiBox.Answer);
         }
         catBox.SelectionChanged += (_, _) => { view.Refresh(); okUpdate(); };
         var pickerBody = new Grid();
@@ -308,7 +312,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             catch (Exception ex) { Diag.Silent("NewPc.picker.load", ex); }
         };
         win.ContentRendered += (_, _) =>
-            Diag.Log("NewPc.picker", "Info", $"Dialog opened in {LastPickerOpenMs} ms");
+            Hud.Message(L($"Hộp thoại mở xong trong {LastPickerOpenMs} ms",
+                $"Dialog opened in {LastPickerOpenMs} ms"));
+        win.Closed += (_, _) => Ai.SemanticSearchService.Instance.Unregister("newpc.picker");
         // Only OK applies the ticks. Cancel or closing the window discards them.
         if (win.ShowDialog() != true) return;
         ApplyPicked(appsAll.Select(e => (e.Id, Publisher: e.Publisher ?? "",

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services.AiSearch;
+using SysInfoWpf.Services.BrowserExt;
 
 namespace SysInfoWpf.Services.Ai
 {
@@ -97,6 +99,89 @@ namespace SysInfoWpf.Services.Ai
             owner.Unloaded += (_, __) => SemanticSearchService.Instance.Changed -= OnState;
             // An owner that is already loaded gets no Loaded event until it reloads.
             if (owner.IsLoaded) SemanticSearchService.Instance.Changed += OnState;
+        }
+
+        /// <summary>Lowest <see cref="FuzzyScore"/> that counts as a match.</summary>
+        public const double FuzzyPass = 0.75;
+
+        /// <summary>
+        /// How closely the query matches the haystack, 0..1. Both are folded (lower case, Vietnamese
+        /// marks removed) and split into words; each query word scores against its closest haystack
+        /// word: 1 when found inside it, else 1 - edit distance / longer length (two swapped letters
+        /// cost one edit). The score is the mean over the query words; an empty side scores 0.
+        /// </summary>
+        public static double FuzzyScore(string query, string hay)
+        {
+            var qw = BrowserExtLogic.Fold(query ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var hw = BrowserExtLogic.Fold(hay ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (qw.Length == 0 || hw.Length == 0) return 0;
+            return qw.Average(q => hw.Max(h => h.Contains(q, StringComparison.Ordinal) ? 1d
+                : 1d - (double)EditDistance(q, h) / Math.Max(q.Length, h.Length)));
+        }
+
+        static int EditDistance(string a, string b)
+        {
+            var d = new int[a.Length + 1, b.Length + 1];
+            for (int i = 0; i <= a.Length; i++) d[i, 0] = i;
+            for (int j = 0; j <= b.Length; j++) d[0, j] = j;
+            for (int i = 1; i <= a.Length; i++)
+                for (int j = 1; j <= b.Length; j++)
+                {
+                    d[i, j] = Math.Min(Math.Min(d[i - 1, j] + 1, d[i, j - 1] + 1), d[i - 1, j - 1] + (a[i - 1] == b[j - 1] ? 0 : 1));
+                    if (i > 1 && j > 1 && a[i - 1] == b[j - 2] && a[i - 2] == b[j - 1])
+                        d[i, j] = Math.Min(d[i, j], d[i - 2, j - 2] + 1);
+                }
+            return d[a.Length, b.Length];
+        }
+
+        /// <summary>Longest wait for the index build and the query before RunAsync gives up.</summary>
+        static readonly TimeSpan RunLimit = TimeSpan.FromMinutes(2);
+
+        /// <summary>
+        /// Asks the AI index registered as <paramref name="sourceId"/> for <paramref name="question"/>
+        /// and hands the ranked ids to <paramref name="onIds"/> and a short line to
+        /// <paramref name="answer"/> (question, text), on the box's UI thread. While the index or the
+        /// query is still being prepared it waits; it stops without a word once the box no longer
+        /// holds <paramref name="query"/> or is hidden. AI search off answers "" (nothing to show);
+        /// no match, or no result within <see cref="RunLimit"/>, answers <paramref name="noneText"/>.
+        /// </summary>
+        public static async Task RunAsync(TextBox box, string query, string question, string sourceId, string noneText,
+            Action<IReadOnlyList<string>> onIds, Action<string, string> answer)
+        {
+            var svc = SemanticSearchService.Instance;
+            var deadline = DateTime.UtcNow + RunLimit;
+            bool Current() => box == null || (box.IsVisible && box.Text.Trim() == (query ?? "").Trim());
+            void Ui(Action a)
+            {
+                if (box == null || box.Dispatcher.CheckAccess()) a();
+                else box.Dispatcher.BeginInvoke(a);
+            }
+            try
+            {
+                while (true)
+                {
+                    if (!svc.Enabled || !svc.IsReady || !SemanticRank.WorthAsking(question))
+                    { Ui(() => answer?.Invoke(question, "")); return; }
+                    var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    var ids = svc.Hits(sourceId, question, () => ready.TrySetResult(true));
+                    if (ids != null)
+                    {
+                        string text = ids.Count == 0 ? noneText ?? ""
+                            : LanguageManager.IsEnglish ? $"AI: {ids.Count} close matches" : $"AI: {ids.Count} kết quả gần nghĩa";
+                        Ui(() => { onIds?.Invoke(ids); answer?.Invoke(question, text); });
+                        return;
+                    }
+                    // Null means the index or the query is being prepared; onReady then asks again.
+                    while (!ready.Task.IsCompleted)
+                    {
+                        if (!Current()) return;
+                        if (DateTime.UtcNow > deadline) { Ui(() => answer?.Invoke(question, noneText ?? "")); return; }
+                        await Task.WhenAny(ready.Task, Task.Delay(500));
+                    }
+                    if (!Current()) return;
+                }
+            }
+            catch (Exception ex) { Diag.Silent("AiSearchHook.RunAsync", ex); }
         }
     }
 }

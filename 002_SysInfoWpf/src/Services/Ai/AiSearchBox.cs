@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace SysInfoWpf.Services.Ai;
 
@@ -13,7 +14,12 @@ internal sealed class AiSearchBox
 {
     public AiSearchButton Button { get; } = new();
 
+    /// <summary>The search text box.</summary>
+    public TextBox Box => _box;
+
     readonly TextBox _box;
+    readonly Panel _wrap;
+    TextBlock? _status;
     readonly TextBlock? _placeholder;
     readonly string? _plainHint;
     readonly string? _aiHint;
@@ -39,6 +45,7 @@ internal sealed class AiSearchBox
         _aiHint = aiHint;
         _frame = frame;
         _widen = widen;
+        _wrap = wrap;
         _ring = new Border
         {
             CornerRadius = radius,
@@ -56,6 +63,58 @@ internal sealed class AiSearchBox
         _box.Loaded += (_, _) => { svc.Changed -= onChanged; svc.Changed += onChanged; Paint(); };
         _box.Unloaded += (_, _) => svc.Changed -= onChanged;
         Button.Toggled += Paint;
+    }
+
+    /// <summary>
+    /// A small muted line under the box for what AI search is doing or found, collapsed until
+    /// shown. Made on first use: in a new row of <c>wrap</c> when it is a grid, else at its end;
+    /// it wraps within the box's width.
+    /// </summary>
+    public TextBlock StatusLine
+    {
+        get
+        {
+            if (_status != null) return _status;
+            _status = new TextBlock
+            {
+                FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 3, 2, 0),
+                HorizontalAlignment = HorizontalAlignment.Left, Visibility = Visibility.Collapsed,
+            };
+            _status.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
+            _status.SetBinding(FrameworkElement.MaxWidthProperty, new Binding(nameof(FrameworkElement.ActualWidth)) { Source = _box });
+            if (_wrap is Grid g)
+            {
+                // The grid's one implicit row holds the box, the ring and the button; the line goes below.
+                if (g.RowDefinitions.Count == 0) g.RowDefinitions.Add(new RowDefinition());
+                g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(_status, g.RowDefinitions.Count - 1);
+                if (g.ColumnDefinitions.Count > 1) Grid.SetColumnSpan(_status, g.ColumnDefinitions.Count);
+            }
+            _wrap.Children.Add(_status);
+            return _status;
+        }
+    }
+
+    /// <summary>
+    /// Shows <paramref name="text"/> on the status line as the answer to <paramref name="question"/>;
+    /// an empty text hides the line. An answer to a question the box no longer holds is dropped
+    /// (an empty question always applies).
+    /// </summary>
+    public void Answer(string question, string text)
+    {
+        try
+        {
+            var qn = (question ?? "").Trim();
+            if (qn.Length > 0 && _box.Text.Trim() != qn) return;
+            if (string.IsNullOrEmpty(text))
+            {
+                if (_status != null) { _status.Text = ""; _status.Visibility = Visibility.Collapsed; }
+                return;
+            }
+            StatusLine.Text = text;
+            StatusLine.Visibility = Visibility.Visible;
+        }
+        catch (Exception ex) { Diag.Silent("AiSearchBox.Answer", ex); }
     }
 
     static bool IsOn

@@ -217,6 +217,16 @@ public sealed class SemanticSearchService
     }
 
     /// <summary>
+    /// Removes a list that Register added, with its cached results and waiting callbacks. The
+    /// index saved on disk stays, so a later Register of the same id restores it.
+    /// </summary>
+    public void Unregister(string sourceId)
+    {
+        if (string.IsNullOrEmpty(sourceId)) return;
+        lock (_gate) _sources.Remove(sourceId);
+    }
+
+    /// <summary>
     /// Matching keys for a query, or null while search is off, the source is unknown,
     /// or this query is still being prepared; onReady is posted once a result exists.
     /// </summary>

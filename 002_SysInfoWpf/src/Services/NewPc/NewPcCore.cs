@@ -49,6 +49,10 @@ public sealed class NewPcTask
     /// </summary>
     public bool Plannable => !IsGroup && (Runnable || AwaitingTerms);
     public bool SystemTask { get; init; }
+    /// <summary>A step that takes a snapshot of the machine; a test run never makes it fail.</summary>
+    public bool Snapshot { get; init; }
+    /// <summary>Key of the machine setting this step writes, if any; a test run never makes such a step fail.</summary>
+    public string MachineConfigKey { get; init; } = "";
     /// <summary>The user clicked this line — later default passes must not re-default it.</summary>
     public bool Touched { get; set; }
     /// <summary>Set once the defaults have been seeded for this line.</summary>
@@ -174,6 +178,11 @@ public static class NewPcPlan
     public static void DropUnplannable(NewPcTask t)
     {
         if (!t.Touched && !t.Plannable) t.Selected = false;
+    }
+
+    public static void DropUnplannable(IEnumerable<NewPcTask> tasks)
+    {
+        foreach (var t in tasks ?? []) DropUnplannable(t);
     }
 
     /// <summary>Inverse package-id resolution: the catalog line owning a winget id.</summary>

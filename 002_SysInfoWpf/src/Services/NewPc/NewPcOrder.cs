@@ -306,6 +306,8 @@ public static class NewPcOrder
     {
         NewPcRuleAction.RunNext => Bi("làm ngay mục", "run next"),
         NewPcRuleAction.Skip => Bi("bỏ qua mục", "skip"),
+        NewPcRuleAction.Turn => Bi("bật/tắt mục", "turn on/off"),
+        NewPcRuleAction.Require => Bi("cần cả mục", "also needs"),
         _ => Bi("dừng cả kế hoạch", "stop the whole plan"),
     };
     public static (string Vi, string En) Describe(NewPcRule r, Func<string, (string Vi, string En)> name)
@@ -318,6 +320,13 @@ public static class NewPcOrder
         var t = name(r.Target);
         return ($"Sau khi {a.Vi} {w.Vi} → {act.Vi} {t.Vi}", $"When {a.En} {w.En} → {act.En} {t.En}");
     }
+    /// <summary>
+    /// Both lists in one, one task per id (ignoring case): the second list's order (the run
+    /// order), then any task found only in the first.
+    /// </summary>
+    public static List<NewPcTask> Merge(IEnumerable<NewPcTask> first, IEnumerable<NewPcTask> second)
+        => (second ?? []).Concat(first ?? []).Where(t => t != null)
+            .GroupBy(t => t.Id, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
     public static (string Vi, string En) RuleReason(NewPcRuleFired f, bool stop)
     {
         var w = WhenText(f.Rule.When);

@@ -6,4 +6,8 @@ public enum NewPcRuleAction
     RunNext,
     Skip,
     Stop,
+    /// <summary>Set the target's on/off to the value recorded with the rule (NewPcRule.Value).</summary>
+    Turn,
+    /// <summary>The target is needed too.</summary>
+    Require,
 }
