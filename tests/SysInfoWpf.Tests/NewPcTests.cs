@@ -205,6 +205,23 @@ public class NewPcTests
     }
 
     [Fact]
+    public void RulePlan_SolveReportsWhatTheRulesDoToEachResult()
+    {
+        var a = T("a", NewPcStage.Tweak, 1); var b = T("b", NewPcStage.Tweak, 2); var c = T("c", NewPcStage.Tweak, 3); var d = T("d", NewPcStage.Tweak, 4);
+        var plan = new NewPcActionPlan(new[] { a, b, c, d }, new List<NewPcRule>
+        {
+            new() { A = "a", When = NewPcRuleWhen.Failed, Act = NewPcRuleAction.Skip, T = "c" },
+            new() { A = "a", When = NewPcRuleWhen.Failed, Act = NewPcRuleAction.RunNext, T = "d" },
+            new() { A = "b", When = NewPcRuleWhen.Success, Act = NewPcRuleAction.Stop },
+        });
+        // a fails: c is skipped and d brought forward; then b succeeds and its stop leaves c out.
+        Assert.Equal(new[] { "c:False", "d:True", "c:False" }, plan.Solve(new[] { "b", "c", "d" }, new[] { "a" }).Select(x => x.Task.Id + ":" + x.Act));
+        // a succeeds: only the stop after b fires.
+        Assert.Equal(new[] { "c:False", "d:False" }, plan.Solve(new[] { "a", "b", "c", "d" }, []).Select(x => x.Task.Id + ":" + x.Act));
+        Assert.Equal(NewPcState.Pending, a.State);                           // the plan's own tasks are untouched
+    }
+
+    [Fact]
     public void Defaults_NeverOverrideAClickAndGroupsReadTheirChildren()
     {
         var def = new NewPcTask { Id = "app:x", DefaultSelected = true };
@@ -268,5 +285,16 @@ public class NewPcTests
         Assert.True(u);
         Assert.Null(p);
         Assert.False(ProfileLaunch.TryHandle(null!, out _, out _));
+    }
+
+    [Fact]
+    public void PickerFuzzyMatch_PassesTyposAndDropsOtherWords()
+    {
+        // The app picker lets a tickable row in on a near spelling once AI search has answered.
+        var hay = "Mozilla Firefox Mozilla Firefox Mozilla Mozilla.Firefox";
+        Assert.True(SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("fierfox", hay) >= SysInfoWpf.Services.Ai.AiSearchHook.FuzzyPass);
+        Assert.True(SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("Trình duyệt", "trinh duyet web") >= SysInfoWpf.Services.Ai.AiSearchHook.FuzzyPass);
+        Assert.True(SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("photo editor", hay) < SysInfoWpf.Services.Ai.AiSearchHook.FuzzyPass);
+        Assert.Equal(0, SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("", hay));
     }
 }
