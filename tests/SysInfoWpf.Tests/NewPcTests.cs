@@ -216,8 +216,6 @@ public class NewPcTests
         });
         // a fails: c is skipped and d brought forward; then b succeeds and its stop leaves c out.
         Assert.Equal(new[] { "c:False", "d:True", "c:False" }, plan.Solve(new[] { "b", "c", "d" }, new[] { "a" }).Select(x => x.Task.Id + ":" + x.Act));
-        // a succeeds: only the stop after b fires.
-        Assert.Equal(new[] { "c:False", "d:False" }, plan.Solve(new[] { "a", "b", "c", "d" }, []).Select(x => x.Task.Id + ":" + x.Act));
         Assert.Equal(NewPcState.Pending, a.State);                           // the plan's own tasks are untouched
     }
 

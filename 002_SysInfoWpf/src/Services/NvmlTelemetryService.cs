@@ -103,9 +103,11 @@ public sealed class NvmlTelemetryService : IDisposable
         if ((rc = nvmlDeviceGetClockInfo(dev, NVML_CLOCK_GRAPHICS, out uint g)) == NVML_SUCCESS) d.GraphicsClockMhz = g; else d.ErrorCodes["gclk"] = rc;
         if ((rc = nvmlDeviceGetClockInfo(dev, NVML_CLOCK_MEM, out uint m)) == NVML_SUCCESS) d.MemoryClockMhz = m; else d.ErrorCodes["mclk"] = rc;
         if ((rc = nvmlDeviceGetPowerUsage(dev, out uint p)) == NVML_SUCCESS) d.CurrentPowerWatts = p / 1000.0; else d.ErrorCodes["power"] = rc;
-        // Instant and driver-averaged power come as field samples (older drivers refuse the call: both stay null).
+        // Instant and driver-averaged power come as field samples (older drivers refuse or lack the call: both stay null).
         var f = new[] { new FieldValue { FieldId = NVML_FI_DEV_POWER_INSTANT }, new FieldValue { FieldId = NVML_FI_DEV_POWER_AVERAGE } };
-        if ((rc = nvmlDeviceGetFieldValues(dev, f.Length, f)) == NVML_SUCCESS)
+        try { rc = nvmlDeviceGetFieldValues(dev, f.Length, f); }
+        catch (EntryPointNotFoundException) { rc = -1; }
+        if (rc == NVML_SUCCESS)
         {
             d.PowerInstantWatts = GpuNvmlFormat.FieldMilliwattsToWatts(f[0].NvmlReturn, f[0].ValueType, f[0].Raw);
             d.PowerAverageWatts = GpuNvmlFormat.FieldMilliwattsToWatts(f[1].NvmlReturn, f[1].ValueType, f[1].Raw);

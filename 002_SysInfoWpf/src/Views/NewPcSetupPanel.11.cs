@@ -83,6 +83,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             _stop = true;
     }
 
+    /// <summary>The plan or its rules changed: tells the hub as any progress update does.</summary>
+    private void HubStateChanged() => Changed();
+
     private void Changed(bool ended = false)
     {
         RunChanged?.Invoke();

@@ -42,9 +42,9 @@ public sealed class NewPcActionPlan
         for (int i = 0; i < work.Count; i++)
         {
             var t = work[i];
-            // A step a rule skipped ends Skipped whatever its result would have been (as in the real run).
-            if (skip.ContainsKey(t.Id)) t.Set(NewPcState.Skipped);
-            else if (failed.Contains(t.Id)) t.Set(NewPcState.Failed);
+            // A step a rule skipped ends Skipped whatever its result would have been, and fires no rule (as in the real run).
+            if (skip.ContainsKey(t.Id)) { t.Set(NewPcState.Skipped); continue; }
+            if (failed.Contains(t.Id)) t.Set(NewPcState.Failed);
             else if (done.Contains(t.Id)) t.Set(NewPcState.Success);
             else break;
             var fired = new List<NewPcRuleFired>();

@@ -405,6 +405,9 @@ public static class DiskPartitionExecutor
         Robocopy(root, hold, log);
         log($"  ✓ Đã chép và xác minh SHA-256 {VerifyCopy(root, hold, ct)} tệp trên {tmp}:");
         Phase("Định dạng nhanh " + fs + (op.ClusterSize > 0 ? " · cluster " + op.ClusterSize / 1024 + " KB" : ""));
+        // Only the volume just copied may be formatted: a renumbered partition stops the run here.
+        if (char.ToUpperInvariant(DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber).letter) != vol)
+            throw new InvalidOperationException($"Phân vùng {op.PartitionNumber} không còn là ổ {vol}: — dừng trước khi định dạng.");
         FormatPart(op.DiskNumber, op.PartitionNumber, fs, toFat32 ? Fat32Format.Label(op.Label) : op.Label, op.ClusterSize, false, log);
         Phase("Chép trả về " + vol + ":");
         Robocopy(hold, root, log);
