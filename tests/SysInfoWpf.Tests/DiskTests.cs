@@ -254,4 +254,113 @@ public class DiskTests
         await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync("D:", new DiskBenchOptions { FileSizeMiB = 1, BlockSize = 3 * 4096 }));
         await Assert.ThrowsAsync<DiskBenchException>(() => DiskBenchmarkService.RunAsync(@"\\server\share"));
     }
+
+    [Fact]
+    public void ConvertKeep_WritesEveryPartitionWhereItWasAndRefusesWhatTheNewStyleCannotHold()
+    {
+        var mbr = Disk("MBR", Part(1, 1, 1024), Part(2, 1025, 2048, 'E'));
+        Assert.Equal("", LayoutConvert.CheckToGpt(mbr));
+        // The plan is queued encoded; the executor decodes it and builds the new table from it.
+        var plan = LayoutConvert.Decode(LayoutConvert.Encode(LayoutConvert.Plan(mbr, "GPT")));
+        var table = LayoutConvert.BuildGpt(new byte[LayoutConvert.Header], plan);
+        Assert.Equal(new[] { (MiB, 1024 * MiB), (1025 * MiB, 2048 * MiB) }, LayoutConvert.Entries(table));
+        Assert.NotEqual("", LayoutConvert.CheckToGpt(Disk("MBR", Part(1, 0, 1024))));   // no room for the primary GPT
+        // GPT → MBR drops the MSR; five back-to-back partitions leave no room for the EBRs.
+        var msr = Part(1, 1, 16); msr.Kind = PartKind.Msr;
+        var gpt = Disk("GPT", msr, Part(2, 17, 1024));
+        Assert.Equal("", LayoutConvert.CheckToMbr(gpt));
+        Assert.Equal(17 * MiB, Assert.Single(LayoutConvert.Plan(gpt, "MBR")).Offset);
+        Assert.NotEqual("", LayoutConvert.CheckToMbr(Disk("GPT", Part(1, 1, 10), Part(2, 11, 10), Part(3, 21, 10), Part(4, 31, 10), Part(5, 41, 10))));
+    }
+
+    [Fact]
+    public void TableCheck_PassesAGoodGptAndFlagsOverlapsAndARawDisk()
+    {
+        const long total = 4096;
+        var mbr = new byte[512];
+        (mbr[450], mbr[510], mbr[511]) = (0xEE, 0x55, 0xAA);   // protective MBR
+        var entries = new byte[128 * 128];
+        void Entry(int i, long first, long last)
+        {
+            LayoutEntry.BasicData.ToByteArray().CopyTo(entries, i * 128);
+            BitConverter.GetBytes(first).CopyTo(entries, i * 128 + 32);
+            BitConverter.GetBytes(last).CopyTo(entries, i * 128 + 40);
+        }
+        var diskId = Guid.NewGuid();
+        byte[] Header(long cur, long alt)
+        {
+            var h = new byte[512];
+            Encoding.ASCII.GetBytes("EFI PART").CopyTo(h, 0);
+            BitConverter.GetBytes(92).CopyTo(h, 12);
+            foreach (var (at, v) in new[] { (24, cur), (32, alt), (40, 34L), (48, total - 34), (72, cur == 1 ? 2 : total - 33) })
+                BitConverter.GetBytes(v).CopyTo(h, at);
+            diskId.ToByteArray().CopyTo(h, 56);
+            BitConverter.GetBytes(128).CopyTo(h, 80);
+            BitConverter.GetBytes(128).CopyTo(h, 84);
+            BitConverter.GetBytes(PartitionTableDiagnostics.Crc32(entries, 0, entries.Length)).CopyTo(h, 88);
+            BitConverter.GetBytes(PartitionTableDiagnostics.Crc32(h, 0, 92)).CopyTo(h, 16);
+            return h;
+        }
+        List<TableFinding> Check() => PartitionTableDiagnostics.Analyze(mbr, Header(1, total - 1), entries, Header(total - 1, 1), 512, total);
+        Entry(0, 2048, 3071);
+        Assert.DoesNotContain(Check(), f => f.Error);
+        Entry(1, 3071, 3500);   // starts on the first one's last sector
+        Assert.Equal("LBA 3071 ≥ 3071", Assert.Single(Check(), f => f.Error).Evidence);
+        Assert.True(Assert.Single(PartitionTableDiagnostics.Analyze(new byte[512], new byte[512], null!, new byte[512], 512, total)).Error);
+    }
+
+    [Fact]
+    public void MoveJournal_ResumesFromTheBackupPlusTheProgressLogAndRefusesWhenBothCopiesAreBroken()
+    {
+        var dir = Directory.CreateTempSubdirectory("mv").FullName;
+        try
+        {
+            string path = Path.Combine(dir, "move.json");
+            var j = new MoveJournal { Id = "m1", DiskNumber = 1, PartitionNumber = 2, OldOffset = MiB, NewOffset = 2 * MiB, Length = 100 * MiB, ChunkSize = 32 * (int)MiB, BootScheduled = true };
+            j.Save(path);
+            j.State = "copying";
+            j.Save(path);   // the first save is kept as .bak
+            foreach (var line in new[] { "I 2", "D 3", "I 3", "D" })   // the last line was torn by the power cut
+                MoveJournal.AppendProgress(path, line);
+            File.WriteAllText(path, "{\"Id\":");   // the main copy is damaged
+            var back = MoveJournal.Load(path);
+            Assert.Equal(("planned", 4L, 3L, 3L), (back.State, back.ChunkCount, back.ChunksDone, back.IntentChunk));
+            File.WriteAllText(path + ".bak", "{}");
+            Assert.Throws<InvalidDataException>(() => MoveJournal.Load(path));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void FatUndelete_FindsADeletedFileAndReportsItOverwrittenOnceItsClusterIsReused()
+    {
+        var dev = new MemDevice(64 * MiB);
+        var plan = Fat32Format.Format(dev, 0, dev.Length, 512, "X", 1);
+        long root = plan.DataStartSector * 512, fat = plan.ReservedSectors * 512L;
+        long slot = root;
+        while (dev.Data[slot] != 0) slot += 32;
+        var e = new byte[32];
+        Encoding.ASCII.GetBytes("XPHOTO  JPG").CopyTo(e, 0);
+        (e[0], e[11], e[26]) = (0xE5, 0x20, 5);   // deleted, archive, first cluster 5
+        BitConverter.GetBytes(500).CopyTo(e, 28);
+        dev.Write(slot, e, 32);
+        var f = Assert.Single(FatUndelete.Scan(dev, _ => { }, CancellationToken.None));
+        Assert.Equal(("_PHOTO.JPG", 500L, root + 3 * plan.ClusterBytes, -1.0), (f.Name, f.Size, f.RawOffset, f.Overwritten));
+        BitConverter.GetBytes(0x0FFFFFFF).CopyTo(dev.Data, fat + 5 * 4);   // cluster 5 now belongs to another file
+        Assert.Equal(1.0, Assert.Single(FatUndelete.Scan(dev, _ => { }, CancellationToken.None)).Overwritten);
+    }
+
+    [Fact]
+    public void SpaceTable_ListsTheLargestFirstWithItsShareAndLeavesOutFreeSpace()
+    {
+        // ScanSpaceTree lists folders through kernel32, so the tree it returns is built here.
+        var root = new StorageToolsService.SpaceNode { Name = "D:", IsDirectory = true };
+        root.Children.Add(new() { Name = "small.bin", Bytes = 2000, FileCount = 1 });
+        root.Children.Add(new() { Name = "big", IsDirectory = true, Bytes = 6000, FileCount = 2 });
+        root.Children.Add(new() { Name = "free", IsFreeSpace = true, Bytes = 90000 });
+        root.Children.Add(new() { Name = "empty", IsDirectory = true });
+        var rows = StorageToolsService.ToFolderUsageList(root);
+        Assert.Equal(new[] { ("big", "Folder", 6000L, 2L, 75.0), ("small.bin", "File", 2000L, 1L, 25.0) },
+            rows.Select(r => (r.Name, r.Kind, r.Bytes, r.Files, r.SharePercent)));
+    }
 }

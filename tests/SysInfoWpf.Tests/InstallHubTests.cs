@@ -195,4 +195,19 @@ public class InstallHubTests
         Assert.False(HubWorkLogic.TryNextVersion(true, false, true, SoftwareInstallError.UacDeclined, 1223));
         Assert.True(HubWorkLogic.TryNextVersion(true, false, true, SoftwareInstallError.InstallerFailed, 1603));
     }
+
+    // Catalog search: a card is listed when every word of the query, marks folded, is in its texts
+    // (catalog record included); listed cards rank by name, then id/publisher, then category.
+    [Fact]
+    public void HubSearch_MatchesEveryFoldedWord_NameRanksBeforeCategory()
+    {
+        var zalo = new CatalogApp { Id = "zalo", Name = "Zalo", NameVi = "Zalo", CategoryVi = "Nhắn tin", CategoryEn = "Chat" };
+        Assert.True(HubSearchLogic.Matches("nhan tin zalo", "zalo", "Zalo", zalo, "VNG", null));
+        Assert.False(HubSearchLogic.Matches("nhan tin telegram", "zalo", "Zalo", zalo, "VNG", null));
+        Assert.False(HubSearchLogic.Matches("  ", "zalo", "Zalo", zalo, "VNG", null));
+        int Rank(string q) => HubSearchRank.Rank(q, new[] { "Zalo", zalo.Name, zalo.NameVi }, "zalo VNG",
+            string.Join(" ", zalo.CategoryVi, zalo.CategoryEn, zalo.Site), "Gọi video miễn phí");
+        Assert.Equal(new[] { 0, 1, 3, 4, 5 }, new[] { "zalo", "zal", "vng", "nhắn tin", "goi video" }.Select(Rank));
+        Assert.Equal(HubSearchLogic.NoMatch, Rank("telegram"));
+    }
 }

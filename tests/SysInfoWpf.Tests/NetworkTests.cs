@@ -211,4 +211,23 @@ public class NetworkTests
         x.ExePath = @"C:\Program Files\Vendor\tool.exe";
         Assert.Empty(NetThreatLogic.Assess(x, true).Reasons);
     }
+
+    // ---- job: Tools > Firewall, block apps and the outbound whitelist ----
+
+    [Fact]
+    public void Firewall_WhitelistBacksUpOnceAndRestoresOnlyAFullBackup_RenameFollowsAction()
+    {
+        var on = FirewallBlockerLogic.PlanEnableWhitelist(new Dictionary<int, int> { [1] = 1, [2] = 0, [4] = 9 }, backupExists: false);
+        Assert.Equal(new Dictionary<int, int> { [1] = 1, [2] = 0, [4] = 1 }, on.BackupToSave);   // unreadable saved as Allow
+        Assert.Equal(new Dictionary<int, int> { [1] = 0, [2] = 0, [4] = 0 }, on.Target);
+        Assert.Empty(FirewallBlockerLogic.PlanEnableWhitelist(on.Target, backupExists: true).BackupToSave);
+
+        var off = FirewallBlockerLogic.PlanDisableWhitelist(on.BackupToSave.ToDictionary(kv => kv.Key, kv => (int?)kv.Value));
+        Assert.True(off.ClearBackup);
+        Assert.Equal(on.BackupToSave, off.Target);
+        Assert.False(FirewallBlockerLogic.PlanDisableWhitelist(new Dictionary<int, int?> { [1] = 1, [2] = 0, [4] = null }).ClearBackup);
+
+        Assert.Equal("EVVOVO Allow - game.exe", FirewallBlockerLogic.RenameForAction("evvovo block - game.exe", FirewallBlockerLogic.ActAllow));
+        Assert.Equal("Old EVVOVO Block - game.exe", FirewallBlockerLogic.RenameForAction("Old EVVOVO Block - game.exe", FirewallBlockerLogic.ActAllow));
+    }
 }

@@ -1,5 +1,6 @@
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
+using SysInfoWpf.Services.Profiles;
 using SysInfoWpf.Services.Wizard;
 using Xunit;
 
@@ -294,5 +295,49 @@ public class NewPcTests
         Assert.True(SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("Trình duyệt", "trinh duyet web") >= SysInfoWpf.Services.Ai.AiSearchHook.FuzzyPass);
         Assert.True(SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("photo editor", hay) < SysInfoWpf.Services.Ai.AiSearchHook.FuzzyPass);
         Assert.Equal(0, SysInfoWpf.Services.Ai.AiSearchHook.FuzzyScore("", hay));
+    }
+
+    [Fact]
+    public void Profile_SavedFromThePlanOpensIntact_AndAnEditedOneIsFlaggedOrRefused()
+    {
+        var app = T("app:7zip", NewPcStage.App); app.Options["wingetId"] = "7zip.7zip"; app.Approved = "24.08";
+        var tw = T("tweak:show_ext", NewPcStage.Tweak); tw.Options["want"] = "on"; tw.Options["productKey"] = "AAAAA";
+        var p = ProfilePlanLogic.FromTasks(new[] { app, tw, T("app:off", NewPcStage.App, sel: false) }, " Mine ", null, DateTime.UtcNow);
+        Assert.Equal(("7zip.7zip", "24.08"), (p.Software.Single().Id, p.Software.Single().Version));
+        Assert.Equal(new[] { "want" }, p.Settings.Single().Options.Keys);                 // a secret is never saved
+        var json = ProfileFormat.Serialize(p);
+        var opened = ProfileFormat.Parse(json);
+        Assert.Equal((ProfileOpenStatus.Ok, "Mine"), (opened.Status, opened.Profile!.Name));
+        Assert.Null(ProfileFormat.Validate(opened.Profile));
+        // Edited by hand: it still opens, flagged with the changed item; a command smuggled into an option is refused.
+        var edited = ProfileFormat.Parse(json.Replace("\"24.08\"", "\"99.0\""));
+        Assert.Equal((ProfileOpenStatus.Modified, "software:7zip.7zip"), (edited.Status, edited.Diff.Single().Key));
+        var bad = ProfileFormat.Parse(json.Replace("\"want\": \"on\"", "\"want\": \"on & calc.exe\""));
+        Assert.Equal((ProfileOpenStatus.Rejected, false), (bad.Status, bad.CanRun));
+    }
+
+    [Fact]
+    public void BitLocker_DecryptsOnlyAnEncryptedOsDriveOnMainsPower()
+    {
+        BlVolume Os(int conversion, int protection = 1) => new() { Drive = "C:", VolumeType = 0, Conversion = conversion, Protection = protection, Lock = 0, Protectors = new() { BitLockerProtectors.Kind.Tpm } };
+        var os = NewPcSystemLogic.OsVolume(new[] { new BlVolume { Drive = "D:", VolumeType = 1, Conversion = 1 }, Os(1) }, "C:\\");
+        Assert.Equal(NewPcState.Pending, NewPcSystemLogic.BitLockerPrecheck(true, true, false, os).State);        // go ahead
+        Assert.Equal(NewPcState.Present, NewPcSystemLogic.BitLockerPrecheck(true, true, true, Os(0, 0)).State);   // already decrypted
+        Assert.Equal(NewPcState.Unsupported, NewPcSystemLogic.BitLockerPrecheck(true, true, true, os).State);     // left to the organisation
+        os!.Protectors!.Add(BitLockerProtectors.Kind.TpmPin);
+        Assert.Equal(NewPcState.Present, NewPcSystemLogic.BitLockerPrecheck(true, true, false, os).State);       // user's PIN: kept on
+        Assert.Equal(NewPcState.NeedsAction, NewPcSystemLogic.BitLockerPowerGate(hasBattery: true, onAc: false)!.Value.State);
+        Assert.Null(NewPcSystemLogic.BitLockerPowerGate(hasBattery: true, onAc: true));
+        Assert.Null(NewPcSystemLogic.BitLockerPowerGate(hasBattery: false, onAc: false));
+    }
+
+    [Fact]
+    public void WuBlock_ReadBackMustMatchTheChosenMode()
+    {
+        Assert.Equal(NewPcState.Success, NewPcSystemLogic.WuVerify(allowStore: true, hardBlocked: false, storeFriendlyBlocked: true, hardPartial: false).State);
+        Assert.Equal(NewPcState.Success, NewPcSystemLogic.WuVerify(false, true, false, false).State);
+        Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(true, true, false, false).State);    // Store hard-blocked though kept was chosen
+        Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(false, false, true, false).State);   // hard block not reached
+        Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(true, false, false, true).State);    // only partly blocked
     }
 }

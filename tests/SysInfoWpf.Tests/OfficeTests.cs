@@ -76,6 +76,23 @@ public class OfficeTests
         Assert.Equal(OfficeUninstallRow.Removed, OfficeUninstallLogic.RowOutcome(store, r, false));
     }
 
+    [Fact]
+    public void Tools_ChannelUpdateRunsOnlyAfterTheSettingExits0_RollbackTakesOnlyABuild()
+    {
+        var runs = new List<(string, bool)>();
+        Func<string, bool, int?> Run(int? code) => (a, w) => { runs.Add((a, w)); return code; };
+        Assert.Equal(OfficeToolsLogic.ChannelStep.Done, OfficeToolsLogic.ChangeChannel("MonthlyEnterprise", Run(0)).Step);
+        Assert.Equal(new[] { ("/changesetting Channel=MonthlyEnterprise", true), (OfficeToolsLogic.UpdateArgs, false) }, runs);
+        runs.Clear();
+        Assert.Equal(new OfficeToolsLogic.ChannelResult(OfficeToolsLogic.ChannelStep.SettingFailed, 17), OfficeToolsLogic.ChangeChannel("Current", Run(17)));
+        Assert.Equal(OfficeToolsLogic.ChannelStep.SettingTimedOut, OfficeToolsLogic.ChangeChannel("Current", Run(null)).Step);
+        Assert.Equal(OfficeToolsLogic.ChannelStep.BadChannel, OfficeToolsLogic.ChangeChannel("current", Run(0)).Step);
+        Assert.Equal(2, runs.Count);                                  // the update never started
+        Assert.Equal("/update user updatetoversion=16.0.17928.20156 displaylevel=True forceappshutdown=True",
+            OfficeToolsLogic.RollbackArgs(" 16.0.17928.20156 "));
+        Assert.Null(OfficeToolsLogic.RollbackArgs("16.0.17928.20156 forceappshutdown=False"));
+    }
+
     // ---- rules and error paths ----------------------------------------------------------
 
     [Fact]

@@ -1,4 +1,5 @@
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Phien5;
 using Xunit;
 using static SysInfoWpf.Services.TweakLogic;
 
@@ -6,7 +7,7 @@ namespace SysInfoWpf.Tests;
 
 // Repair area: tweaks (apply → undo), Defender fix plan, driver block lists, startup restore,
 // full check history, help catalog, licence pick, block-restore summary, self-heal sensor sanity,
-// DNS presets (set, read back, show the active one).
+// DNS presets (set, read back, show the active one), repair by symptom.
 public class RepairTests
 {
     /// <summary>An in-memory registry for the tweak engine.</summary>
@@ -197,5 +198,50 @@ public class RepairTests
     {
         Assert.Equal(DnsPresetLogic.DnsOutcome.Failed, DnsPresetLogic.NicOutcome(false, true, true, true));
         Assert.Equal(DnsPresetLogic.DnsOutcome.Partial, DnsPresetLogic.NicOutcome(true, true, false, true));
+    }
+
+    /// <summary>A PC for the symptom engine: services stop and start as net.exe is told, folders rename.</summary>
+    private sealed class FakeSymptomHost : ISymptomHost, IProcRunner
+    {
+        public readonly Dictionary<string, SvcInfo> Svc = SymptomEngine.WuServices.ToDictionary(s => s, _ => new SvcInfo { Exists = true, StartType = 3, State = "Running" });
+        public readonly HashSet<string> Dirs = new() { Path.Combine("/win", "SoftwareDistribution"), Path.Combine("/win", "System32", "catroot2") };
+        public readonly List<string> Renamed = new();
+        public WuLockInfo Lock = new() { ReadOk = true };
+        public bool IsAdmin => true;
+        public bool Is64BitOs => true;
+        public string WindowsDir => "/win";
+        public string TempDir => "/tmp";
+        public DateTime Now => new(2026, 12, 13, 10, 0, 0);
+        public SvcInfo Service(string name) => Svc.TryGetValue(name, out var s) ? s : SvcInfo.Missing;
+        public WuLockInfo ReadWuLock() => Lock;
+        public bool DirectoryExists(string path) => Dirs.Contains(path);
+        public bool FileExists(string path) => false;
+        public bool Rename(string path, string newName, out string error) { error = ""; Renamed.Add(newName); return Dirs.Remove(path); }
+        public void TryDelete(string path) { }
+        public int? ReadHklmDword(string key, string value, bool view32) => null;
+        public DownloadResult Download(string url, string destPath) => new();
+        public SignatureInfo Signature(string path) => new();
+        public IProcRunner Runner => this;
+        public ProcResult Run(string file, IReadOnlyList<string> args, int timeoutMs, bool captureStdout = true)
+        {
+            if (args.Count > 1 && args[0] is "stop" or "start") Svc[args[1]].State = args[0] == "stop" ? "Stopped" : "Running";
+            return new ProcResult { Started = true, ExitCode = 0 };
+        }
+    }
+
+    [Fact]
+    public void Symptom_WindowsUpdate_DiagnoseFixAndRediagnose()
+    {
+        var h = new FakeSymptomHost();
+        var plan = SymptomEngine.Diagnose(Symptom.WindowsUpdate, h);
+        Assert.True(plan.CanRun);
+        var rep = SymptomEngine.Execute(plan, h);
+        Assert.True(rep.Ran && rep.Verified);
+        Assert.Equal(new[] { "SoftwareDistribution.evvovo-20261213-100000", "catroot2.evvovo-20261213-100000" }, h.Renamed);
+        Assert.All(SymptomEngine.WuServices, s => Assert.True(h.Service(s).Running));
+        // EVVOVO's own pause, set after the plan was shown, is found by the fresh diagnosis: nothing runs.
+        h.Lock.SoftPaused = true;
+        var refused = SymptomEngine.Execute(plan, h);
+        Assert.Equal((false, RepairGate.WuPausedByEvvovo), (refused.Ran, refused.After!.Gate));
     }
 }

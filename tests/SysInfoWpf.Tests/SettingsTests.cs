@@ -167,6 +167,38 @@ public class SettingsTests
         Assert.Equal(AppDecision.Skip, AutoUpdatePolicy.Decide(AppPolicy.Auto, false, false, false, false));
     }
 
+    // ---- app self-update (check / apply update) ----
+
+    [Fact]
+    public void Update_offer_is_taken_only_when_newer_hashed_and_https_or_a_trusted_browser_link()
+    {
+        static RemoteUpdateInfo U(string ver, string url, string? type = null) => new()
+        { HasUpdate = true, LatestVersion = ver, DownloadUrl = url, Sha256 = new string('a', 64), PackageType = type };
+        Assert.True(UpdateService.IsActionable(U("999.0", "https://dl.example/app.zip")));
+        Assert.False(UpdateService.IsActionable(U("0.0.1", "https://dl.example/app.zip")));       // downgrade
+        Assert.False(UpdateService.IsActionable(U("999.0", "http://dl.example/app.zip")));        // not HTTPS
+        Assert.False(UpdateService.IsActionable(new RemoteUpdateInfo { HasUpdate = true, LatestVersion = "999.0", DownloadUrl = "https://dl.example/app.zip" }));   // no hash
+        Assert.True(UpdateService.IsActionable(U("999.0", "https://www.vendor-site.example/dl", "browser_link")));
+        Assert.False(UpdateService.IsActionable(U("999.0", "https://xvendor-site.example/dl", "browser_link")));
+        Assert.False(UpdateInstallLogic.IsTrustedBrowserLink("https://vendor-site.example@evil.example/"));
+        Assert.False(UpdateInstallLogic.IsTrustedBrowserLink("http://vendor-site.example/"));
+    }
+
+    // ---- scheduled auto-update task ----
+
+    [Fact]
+    public void Auto_update_task_xml_reads_back_as_the_task_it_was_built_for()
+    {
+        var exe = Path.Combine(Path.GetTempPath(), "EVVOVO", "app.exe");
+        var t = AutoUpdateTaskXml.Parse(AutoUpdateTaskXml.Build(exe, "PC\\an", 510, false, new DateTime(2026, 3, 1)));
+        Assert.True(AutoUpdateTaskXml.Matches(t, exe, 510, false));
+        Assert.False(AutoUpdateTaskXml.Matches(t, exe, 540, false));            // time changed: re-register
+        Assert.False(AutoUpdateTaskXml.Matches(t, exe, 510, true));             // battery setting changed
+        Assert.False(AutoUpdateTaskXml.Matches(t, exe + ".old", 510, false));   // another exe
+        Assert.Null(AutoUpdateTaskXml.Parse("<not xml"));
+        Assert.Throws<ArgumentException>(() => AutoUpdateTaskXml.Build("app.exe", "u", 0, true, DateTime.Today));
+    }
+
     // ---- tray design (slot text as the design store and settings keep it) ----
 
     [Fact]

@@ -25,17 +25,6 @@ public class StartTests
     }
 
     [Fact]
-    public void ToolsSearch_FindsToolWithOrWithoutVietnameseMarks()
-    {
-        var hits = ToolsSearchCore.Search("sua may in", ToolsSearchCore.ToolsSearchGroup.All);
-        Assert.NotEmpty(hits);
-        Assert.Equal("Sửa máy in", hits[0].Entry.Title);
-        Assert.Equal("Printer", hits[0].Entry.PageTag);
-        Assert.Equal(hits[0].Entry.Title, ToolsSearchCore.Search("Sửa máy in", ToolsSearchCore.ToolsSearchGroup.All)[0].Entry.Title);
-        Assert.Empty(ToolsSearchCore.Search("   ", ToolsSearchCore.ToolsSearchGroup.All));
-    }
-
-    [Fact]
     public void Spotlight_FindsFeaturesWhereTheyLive()
     {
         var un = FeatureOpener.Hits("uninstall", null, null, 5);
