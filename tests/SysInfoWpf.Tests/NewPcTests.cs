@@ -1,5 +1,7 @@
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.NewPc;
+using SysInfoWpf.Services.Office;
 using SysInfoWpf.Services.Profiles;
 using SysInfoWpf.Services.Wizard;
 using Xunit;
@@ -339,5 +341,40 @@ public class NewPcTests
         Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(true, true, false, false).State);    // Store hard-blocked though kept was chosen
         Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(false, false, true, false).State);   // hard block not reached
         Assert.Equal(NewPcState.Failed, NewPcSystemLogic.WuVerify(true, false, false, true).State);    // only partly blocked
+    }
+
+    [Fact]
+    public void Office_PlanOptionsBecomeAValidInstallRequest_AndNoProductMeansNoRequest()
+    {
+        var o = new Dictionary<string, string>
+        {
+            [NewPcOffice.ProductKey] = "m365-apps-business", [NewPcOffice.AppsKey] = "Word.Excel.Teams",
+            [NewPcOffice.LangKey] = "VI-VN", [NewPcOffice.ArchKey] = "X64",
+            [NewPcOffice.ChannelKey] = "MonthlyEnterprise", [NewPcOffice.AddOnsKey] = "visio.bogus", [NewPcOffice.KeepCacheKey] = "1",
+        };
+        var r = NewPcOffice.Request(o, @" C:\cache ", NewPcOffice.KeepCache(o) ?? false)!;   // as the Office step calls it
+        Assert.Equal(new[] { OfficeApp.Word, OfficeApp.Excel }, r.Apps);      // Teams is not in this product
+        Assert.Equal(("m365-apps-business", "vi-vn", OfficeArch.X64, "MonthlyEnterprise", "visio", @"C:\cache", true),
+            (r.Product.Key, r.Languages.Single(), r.Arch, r.Channel, r.AddOns.Single(), r.WorkDir, r.KeepCache));
+        Assert.Equal(OfficeErrorCode.None, OfficeConfigXml.Validate(r, true, out _));
+        Assert.Null(NewPcOffice.Request(new Dictionary<string, string> { [NewPcOffice.ProductKey] = "" }, "C:\\cache"));  // step is skipped
+    }
+
+    [Fact]
+    public void BrowserExt_ProfilePickMapsToTheCatalogEntry_AndStateFollowsTheBrowsers()
+    {
+        const string id = "cjpalhdlnbpafiamejdnhcphjbkeiagm";
+        var ublock = new BrowserExtension { Id = "ublock", Name = "uBlock Origin", ChromeId = id, NewPcDefault = true };
+        var web = ExtWebSearchLogic.ToExtension(new ExtWebItem { Id = id, Name = "uBlock" })!;
+        Assert.Same(ublock, NewPcBrowserExt.CatalogMatch(new[] { web, ublock }, id));   // a web pick never stands for the catalog line
+        Assert.Null(NewPcBrowserExt.CatalogMatch(new[] { web }, id));
+        Dictionary<BrowserKind, ExtBrowserState> S(ExtBrowserState c, ExtBrowserState e) =>
+            new() { [BrowserKind.Chrome] = c, [BrowserKind.Edge] = e };
+        Assert.Equal(NewPcState.Present, NewPcBrowserExt.BaseState(S(ExtBrowserState.Installed, ExtBrowserState.NoBrowser)).State);
+        var some = NewPcBrowserExt.BaseState(S(ExtBrowserState.Installed, ExtBrowserState.NotInstalled));   // Edge still to do
+        Assert.Equal((NewPcState.Pending, ""), (some.State, some.En));
+        var none = NewPcBrowserExt.BaseState(S(ExtBrowserState.NoBrowser, ExtBrowserState.Unsupported));
+        Assert.Equal(NewPcState.Pending, none.State);
+        Assert.Contains("no matching Chrome / Edge", none.En);
     }
 }

@@ -93,6 +93,50 @@ public class OfficeTests
         Assert.Null(OfficeToolsLogic.RollbackArgs("16.0.17928.20156 forceappshutdown=False"));
     }
 
+    [Fact]
+    public void ResetClean_StartScreenSkipWritesOnlyUnmanagedAppsThatDiffer()
+    {
+        var vals = new[]
+        {
+            new OfficeStartScreenLogic.AppValue("Word", 1, null),      // already skipped
+            new OfficeStartScreenLogic.AppValue("Excel", 1, 0),        // policy 0 wins: shown, but managed
+            new OfficeStartScreenLogic.AppValue("PowerPoint", null, null),
+        };
+        Assert.Equal(OfficeStartScreenLogic.Overall.Mixed, OfficeStartScreenLogic.Combine(vals));
+        Assert.Equal(new[] { "PowerPoint" }, OfficeStartScreenLogic.ToWrite(vals, skip: true));
+        Assert.Equal(new[] { "Word" }, OfficeStartScreenLogic.ToWrite(vals, skip: false));
+    }
+
+    [Fact]
+    public void FormatPresets_VnPresetValidatesAndReadBackIsChecked()
+    {
+        var p = WordFormatPreset.VietnamAdmin;
+        Assert.Empty(p.Validate());
+        Assert.Equal(2, (p with { SizePt = double.NaN, LeftCm = 12, RightCm = 8 }).Validate().Count); // size; margins too wide for A4
+        double Pt(double cm) => WordFormatPreset.CmToPoints(cm);
+        var ok = new WordFormatPreset.ReadBack(WordFormatPreset.WdPaperA4, "times new roman", 14, WordFormatPreset.WdLineSpaceMultiple, 13.8,
+            Pt(2) + 0.05, Pt(2), Pt(3), Pt(2));
+        Assert.Empty(p.Mismatches(ok));
+        Assert.Equal(2, p.Mismatches(ok with { LineRule = 0, LeftPt = Pt(2.5) }).Count);            // line spacing, margins
+        Assert.Single(p.Mismatches(null!));
+    }
+
+    [Fact]
+    public void DesktopShortcuts_FoundAppsWithoutALinkAreMissing()
+    {
+        var files = new HashSet<string>
+        {
+            "/pf/Microsoft Office/root/Office16/WINWORD.EXE", "/pf/Microsoft Office/Office15/WINWORD.EXE",
+            @"C:\Program Files\Microsoft Office\root\Office16\EXCEL.EXE", @"C:\Tools\OUTLOOK.EXE", "/desk/Word.lnk",
+        };
+        string AppPath(string exe) => exe == "EXCEL.EXE" ? @" ""C:\Program Files\Microsoft Office\root\Office16\EXCEL.EXE"" "
+                                   : exe == "OUTLOOK.EXE" ? @"C:\Tools\OUTLOOK.EXE" : "";
+        var apps = OfficeShortcutLogic.Pick(OfficeShortcutLogic.CandidateDirs(new[] { "/pf", "", "/PF" }), files.Contains, AppPath);
+        Assert.Equal(new[] { "Word", "Excel" }, apps.Select(a => a.Name));
+        Assert.Equal("/pf/Microsoft Office/root/Office16/WINWORD.EXE", apps[0].ExePath);
+        Assert.Equal("Excel", Assert.Single(OfficeShortcutLogic.Missing(apps, "/desk", files.Contains)).Name);
+    }
+
     // ---- rules and error paths ----------------------------------------------------------
 
     [Fact]

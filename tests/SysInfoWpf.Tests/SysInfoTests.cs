@@ -382,4 +382,26 @@ public class SysInfoTests
         Assert.Equal(20, w);
         Assert.False(CpuThermal.TryGetCpuPackagePower(new[] { P("CPU Package", 4.29e9) }, out _));
     }
+
+    [Fact]
+    public void CopySpecs_OneLineWithoutServiceTagOrUsbDisks_AndResolutionsGetTheirSalesNames()
+    {
+        var q = new QuickSpecInfo
+        {
+            ModelName = "Dell XPS 15 9530", ServiceTag = "ABC1234", Cpu = "i7-13700H", Cores = 14, Threads = 20, TurboGhz = 5,
+            RamGB = 16, RamType = "DDR5", RamMts = 4800, RamStickBytes = { 8L << 30, 8L << 30 },
+            Gpus = { new QuickGpu("Intel Iris Xe Graphics", false), new QuickGpu("NVIDIA GeForce RTX 4050 Laptop GPU", true) },
+            PanelInches = 15.6, ResW = 1920, ResH = 1200, RefreshHz = 60, PanelType = "IPS",
+        };
+        var disks = new[]
+        {
+            new SysInfoWpf.Models.DiskDriveInfo { CapacityBytes = 512_110_190_592, InterfaceKind = SysInfoWpf.Models.DiskInterfaceKind.NVMe, FormFactor = "M.2 2280", PcieMaxGen = 4 },
+            new SysInfoWpf.Models.DiskDriveInfo { CapacityBytes = 1_000_204_886_016, BusType = "USB", MediaType = "HDD" },
+        };
+        Assert.Equal("Dell XPS 15 9530 | CPU: i7-13700H (14 nhân / 20 luồng - Turbo 5.0 GHz) | RAM: 16GB DDR5 4800 MT/s (2 x 8GB)"
+            + " | Ổ cứng: SSD 512GB M.2 PCIe Gen4 NVMe | Card đồ họa onboard: Intel Iris Xe Graphics"
+            + " | Card đồ họa rời: NVIDIA GeForce RTX 4050 Laptop GPU | Màn hình: 15.6\" FHD+ IPS 1920x1200",
+            QuickSpecs.Format(q, disks, includeServiceTag: false));   // what Copy specs puts on the clipboard
+        Assert.Equal(("FHD", "4K UHD", "1000x700"), (QuickSpecs.SalesResolution(1080, 1920), QuickSpecs.SalesResolution(3840, 2160), QuickSpecs.SalesResolution(1000, 700)));
+    }
 }
