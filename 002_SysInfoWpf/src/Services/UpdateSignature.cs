@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -14,67 +13,10 @@ namespace SysInfoWpf.Services;
 /// </summary>
 public static class UpdateSignature
 {
-    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct WINTRUST_FILE_INFO
-    {
-        public uint cbStruct;
-        [MarshalAs(UnmanagedType.LPWStr)] public string pcwszFilePath;
-        public nint hFile;
-        public nint pgKnownSubject;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct WINTRUST_DATA
-    {
-        public uint cbStruct;
-        public nint pPolicyCallbackData;
-        public nint pSIPClientData;
-        public uint dwUIChoice;
-        public uint fdwRevocationChecks;
-        public uint dwUnionChoice;
-        public nint pFile;
-        public uint dwStateAction;
-        public nint hWVTStateData;
-        public nint pwszURLReference;
-        public uint dwProvFlags;
-        public uint dwUIContext;
-        public nint pSignatureSettings;
-    }
-
-    [DllImport("wintrust.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
-    private static extern int WinVerifyTrust(nint hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WINTRUST_DATA data);
-
-    private static int VerifyCode(string path)
-    {
-        var fi = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = path };
-        var p = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
-        try
-        {
-            Marshal.StructureToPtr(fi, p, false);
-            var data = new WINTRUST_DATA
-            {
-                cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
-                dwUIChoice = 2,             // WTD_UI_NONE
-                fdwRevocationChecks = 0,    // WTD_REVOKE_NONE
-                dwUnionChoice = 1,          // WTD_CHOICE_FILE
-                pFile = p,
-                dwProvFlags = 0x80,         // WTD_CACHE_ONLY_URL_RETRIEVAL
-            };
-            return WinVerifyTrust(nint.Zero, GenericVerifyV2, ref data);
-        }
-        finally
-        {
-            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(p);
-            Marshal.FreeHGlobal(p);
-        }
-    }
-
     /// <summary>Tệp có chữ ký Authenticode hợp lệ (chuỗi chứng chỉ tin cậy, nội dung không bị sửa).</summary>
     public static bool IsTrustedFile(string path)
     {
-        try { return !string.IsNullOrEmpty(path) && File.Exists(path) && VerifyCode(path) == 0; }
+        try { return !string.IsNullOrEmpty(path) && File.Exists(path) && WindowsInstallHost.WinVerifyTrustCode(path) == 0; }
         catch (Exception ex) { Diag.Silent("UpdateSignature.Trust", ex); return false; }
     }
 

@@ -130,7 +130,7 @@ internal sealed class WindowsInstallHost : ISoftwareInstallHost
         public nint pSignatureSettings;
     }
 
-    private static int WinVerifyTrustCode(string path)
+    internal static int WinVerifyTrustCode(string path)
     {
         var fileInfo = new WINTRUST_FILE_INFO
         {
