@@ -9,7 +9,7 @@ using SysInfoWpf.Services;
 namespace SysInfoWpf.Views;
 
 /// <summary>Tools window, page "BitLocker": the drives and their state, turn BitLocker off (decrypt)
-/// on every drive, resume a paused conversion, suspend / resume protection, turn it on, and keep
+/// on every drive, unlock a drive with its recovery key, show a drive's recovery key, resume a paused conversion, suspend / resume protection, turn it on, and keep
 /// Windows from encrypting drives by itself (BitLockerService).</summary>
 public sealed partial class ToolsWindow
 {
@@ -38,11 +38,27 @@ public sealed partial class ToolsWindow
         Act(row, log, "BtnBitLockerScan", L("Quét ổ", "Scan drives"), Refresh, main: true);
         Act(row, log, "BtnBitLockerOffAll", L("Tắt BitLocker mọi ổ (giải mã)", "Turn BitLocker off on every drive (decrypt)"), async () =>
         {
-            var vols = (await BitLockerService.ScanStatusAsync()).Where(v => !BitLockerLogic.IsFullyOff(v)).ToList();
-            if (vols.Count == 0) return L("Không ổ nào đang bật BitLocker.", "No drive has BitLocker on.");
-            if (!Ask(L("Tắt BitLocker", "Turn BitLocker off"), L("Giải mã ", "Decrypt ") + string.Join(", ", vols.Select(v => v.Drive)) + L("? Giải mã chạy nền, có thể mất nhiều giờ.", "? Decryption runs in the background and may take hours."))) return null;
+            var vols = await BitLockerService.ScanStatusAsync();
+            // Locked drives first, the Windows drive last and its data-drive auto-unlock keys
+            // cleared before it; drives with a protector the user set are left alone.
+            var steps = BitLockerLogic.PlanTurnOffAll(vols);
+            var kept = BitLockerLogic.UserProtected(vols);
             var sb = new StringBuilder();
-            foreach (var v in vols) sb.Append(v.Drive).Append(": ").Append(OkText(await BitLockerService.DecryptAsync(v.Drive))).Append('\n');
+            foreach (var v in kept) sb.Append(v.Drive).Append(L(": bộ bảo vệ do người dùng đặt — giữ nguyên\n", ": protector set by the user — left as it is\n"));
+            if (steps.Count == 0) return sb + L("Không ổ nào cần tắt BitLocker.", "No drive needs BitLocker turned off.");
+            if (!Ask(L("Tắt BitLocker", "Turn BitLocker off"), L("Giải mã ", "Decrypt ") + string.Join(", ", steps.Select(s => s.Drive).Distinct()) + L("? Giải mã chạy nền, có thể mất nhiều giờ.", "? Decryption runs in the background and may take hours."))) return null;
+            foreach (var s in steps)
+            {
+                var d = s.Drive!;
+                sb.Append(s.Kind switch
+                {
+                    BitLockerLogic.StepKind.NeedUnlock => d + L(": đang khóa — nhập mã khôi phục 48 số rồi bấm Mở khóa", ": locked — enter its 48-digit recovery key, then Unlock"),
+                    BitLockerLogic.StepKind.AlreadyDecrypting => d + L(": đang giải mã", ": already decrypting"),
+                    BitLockerLogic.StepKind.ClearAutoUnlock => OkText(await BitLockerService.ClearAutoUnlockAsync(d)),
+                    BitLockerLogic.StepKind.ResumeDecrypt => OkText(await BitLockerService.ResumeConversionAsync(d)),
+                    _ => OkText(await BitLockerService.DecryptAsync(d)),
+                }).Append('\n');
+            }
             await Refresh();
             return sb.ToString();
         });
@@ -67,6 +83,25 @@ public sealed partial class ToolsWindow
             if (d == null) return L("Chọn một ổ trong danh sách.", "Pick a drive in the list.");
             if (!Ask(L("Bật BitLocker", "Turn BitLocker on"), L("Mã hóa ổ ", "Encrypt drive ") + d + L(". Hãy lưu mã khôi phục 48 số ở nơi an toàn.", ". Keep the 48-digit recovery key somewhere safe."), true)) return null;
             return await RunToolAsync("manage-bde.exe", "-on " + d + " -RecoveryPassword");
+        });
+        var key = new TextBox { Name = "TxtBitLockerKey", MinWidth = 420, Margin = new Thickness(0, 0, 8, 8), ToolTip = L("Mã khôi phục 48 số (hoặc mật khẩu)", "48-digit recovery key (or password)") };
+        row.Children.Add(key);
+        Act(row, log, "BtnBitLockerUnlock", L("Mở khóa ổ", "Unlock drive"), async () =>
+        {
+            var d = Selected();
+            if (d == null) return L("Chọn một ổ trong danh sách.", "Pick a drive in the list.");
+            if (string.IsNullOrWhiteSpace(key.Text)) return L("Nhập mã khôi phục 48 số.", "Enter the 48-digit recovery key.");
+            var r = await BitLockerService.UnlockAsync(d, key.Text.Trim());
+            if (r.Item1) { key.Clear(); await Refresh(); }
+            return r.Item2;
+        });
+        Act(row, log, "BtnBitLockerShowKey", L("Xem mã khôi phục", "Show recovery key"), async () =>
+        {
+            var d = Selected();
+            if (d == null) return L("Chọn một ổ trong danh sách.", "Pick a drive in the list.");
+            var v = (await BitLockerService.ScanAsync()).FirstOrDefault(x => string.Equals(x.Drive, d, StringComparison.OrdinalIgnoreCase));
+            if (v == null || v.RecoveryKeys.Count == 0) return d + L(": không có mã khôi phục (hoặc ổ đang khóa).", ": no recovery key (or the drive is locked).");
+            return d + L(" — mã khôi phục:\n", " — recovery key:\n") + string.Join("\n", v.RecoveryKeys);
         });
         p.Children.Add(drives);
 
