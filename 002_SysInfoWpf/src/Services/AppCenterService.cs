@@ -289,22 +289,6 @@ internal static class AppCenterService
         return (proc, verify == WingetVerify.Verified);
     }
 
-    /// <summary>winget install of the latest version, then the check that it is on the PC.</summary>
-    public static (ProcResult proc, WingetVerify verify, VersionFallback fallback) InstallAndVerify(string id, CancellationToken ct = default)
-        => AutoActEx(WingetAction.Install, id, null, ct: ct);
-
-    /// <summary>winget install for the current user only (catalog scope "user").</summary>
-    public static (ProcResult proc, WingetVerify verify, VersionFallback fallback) InstallUserAndVerify(string id, CancellationToken ct = default)
-        => AutoActEx(WingetAction.Install, id, null, catalogScope: "user", ct: ct);
-
-    /// <summary>winget install in the given installer language.</summary>
-    public static (ProcResult proc, WingetVerify verify, VersionFallback fallback) InstallLanguageAndVerify(string id, string locale, CancellationToken ct = default)
-        => AutoActEx(WingetAction.Install, id, null, locale: locale, ct: ct);
-
-    /// <summary>winget upgrade with --force (reinstall over the copy that is there).</summary>
-    public static (ProcResult proc, WingetVerify verify, VersionFallback fallback) ForceUpgradeAndVerify(string id, CancellationToken ct = default)
-        => AutoActEx(WingetAction.Upgrade, id, null, force: true, ct: ct);
-
     public static (ProcResult proc, WingetVerify verify, VersionFallback fallback) AutoActEx(
         WingetAction action, string id, Action<WingetProgress> onProgress,
         string approvedVersion = "", string approvedArchitecture = "", bool interactive = false,

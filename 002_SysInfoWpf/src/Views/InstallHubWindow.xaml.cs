@@ -94,13 +94,10 @@ namespace SysInfoWpf.Views
                     string wl = a.Locale ?? "";
                     // The catalog id is preferred; the item id is used when it is null or empty.
                     string wid = (id0 != null && id0.Length > 0) ? id0 : a.Id;
-                    // Branch priority: forced upgrade, then a language install, then user scope,
-                    // then a normal install.
-                    var (res, verify, fb) = await Task.Run(() =>
-                        force ? AppCenterService.ForceUpgradeAndVerify(wid, cts.Token)
-                        : wl.Length > 0 ? AppCenterService.InstallLanguageAndVerify(wid, wl, cts.Token)
-                        : string.Equals(a.Catalog!.ApprovedScope, "user", StringComparison.OrdinalIgnoreCase) ? AppCenterService.InstallUserAndVerify(wid, cts.Token)
-                        : AppCenterService.InstallAndVerify(wid, cts.Token));
+                    // The whole call (approved version, architecture, scope, store source, accepted
+                    // terms, progress and --force) goes through InstallRun.
+                    var run = new InstallRun { wid = wid, locale = wl, cts = cts, job = new InstallProgressJob { app = a, owner = this, force = force } };
+                    var (res, verify, fb) = await Task.Run(run.Run);
                     a.Fallback = fb;
                     // Only a Verified outcome counts. Any other verify result reports false even
                     // when the process returned.
