@@ -1,4 +1,8 @@
+using System.Security.Cryptography;
+using System.Text;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Licensing;
+using SysInfoWpf.Services.Uninstall;
 using SysInfoWpf.Services.Phien5;
 using Xunit;
 
@@ -44,5 +48,28 @@ public class InstallHubJobsTests
         var reinstall = FirstCall(WingetAction.Install, "Mozilla.Firefox", "", true, false);
         Assert.Equal("install", reinstall[0]);
         Assert.Contains("--force", reinstall);
+    }
+
+    [Fact]
+    public void AvTools_ComeFromTheSignedCatalogAndNoneWhenTheSignatureFails()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var ring = LicenseKeyRing.FromPem("KID", key.ExportSubjectPublicKeyInfoPem());
+        var json = """
+        {"schema":1,"revision":3,"issued_at":1000,"expires_at":2000,"alg":"ES256","kid":"KID","categories":[],
+         "packages":[{"slug":"avast","name_en":"Avast","deep_uninstall":{"mode":"gui",
+           "tool_url":"https://vendor.example/avastclear.exe","sha256":"%SHA%"}}]}
+        """.Replace("%SHA%", new string('a', 64));
+        var data = Encoding.UTF8.GetBytes(json);
+        var env = Convert.ToBase64String(data) + "." + Convert.ToBase64String(
+            key.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+
+        var tools = AvCleanService.Tools(env, ring, 1500);
+        Assert.Equal("avast", Assert.Single(tools).Slug);
+        Assert.True(AvCleanLogic.IsAv("Avast Free Antivirus", "Avast Software", [], tools));
+
+        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Empty(AvCleanService.Tools(env, LicenseKeyRing.FromPem("KID", other.ExportSubjectPublicKeyInfoPem()), 1500));
+        Assert.Empty(AvCleanService.Tools("", ring, 1500));
     }
 }

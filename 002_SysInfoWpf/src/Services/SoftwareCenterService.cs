@@ -257,6 +257,9 @@ internal static class SoftwareCenterService
     public static CatalogLoadResult LoadCachedCatalog()
         => SafeLoad(NewStore(), null, "", null);
 
+    /// <summary>The cached signed catalog envelope as downloaded; "" when there is none.</summary>
+    internal static string CachedEnvelope() => NewStore().ReadCached();
+
     /// <summary>Build the disk store with the machine-scope durable floor attached. The build
     /// stamp is a second, machine-independent floor so a wiped watermark cannot serve a cached
     /// catalog older than the build.</summary>

@@ -1,5 +1,8 @@
 using System.IO;
 using System.Management;
+using SysInfoWpf.Services.Licensing;
+using SysInfoWpf.Services.SoftwareCenter;
+using SysInfoWpf.Services.SoftwareCenter.Trust;
 
 namespace SysInfoWpf.Services.Uninstall;
 
@@ -40,10 +43,18 @@ internal static class AvCleanService
         return list;
     }
 
-    /// <summary>The vendor removal tools known to this build. The signed software catalog in the
-    /// tree carries no deep_uninstall_tools section (see AvCatalog.Parse), so the list is empty
-    /// and the antivirus check relies on Security Center's products.</summary>
-    public static List<AvTool> Tools() => new();
+    /// <summary>The vendor removal tools the cached signed software catalog carries
+    /// (<c>deep_uninstall_tools</c> / <c>packages[].deep_uninstall</c>); empty when there is no
+    /// cached catalog or it fails the signature check.</summary>
+    public static List<AvTool> Tools() => Tools(SoftwareCenterService.CachedEnvelope(), SoftwareCatalogKeys.Ring(), ApiSigner.UnixNow());
+
+    internal static List<AvTool> Tools(string envelope, LicenseKeyRing ring, long nowUnix)
+    {
+        // The same check the hub's catalog load makes (signature, kid, schema, dates).
+        if (envelope.Length == 0 || !SoftwareCatalogTrust.Verify(envelope, ring, nowUnix, 0).Ok) return new();
+        SignedBlob.Verify(envelope, ring, SoftwareCatalogTrust.MaxPayloadBytes, out var payload, out _);
+        return AvCatalog.Parse(System.Text.Encoding.UTF8.GetString(payload));
+    }
 
     /// <summary>The saved session; null when there is none or it is unreadable.</summary>
     public static AvCleanState? Load()
