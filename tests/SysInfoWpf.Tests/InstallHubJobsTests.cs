@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Bloat;
 using SysInfoWpf.Services.Licensing;
 using SysInfoWpf.Services.Uninstall;
 using SysInfoWpf.Services.Phien5;
@@ -14,10 +15,11 @@ public class InstallHubJobsTests
     private sealed class ArgsRunner : IProcRunner
     {
         public readonly List<string[]> Calls = new();
+        public int Exit = 1;
         public ProcResult Run(string file, IReadOnlyList<string> args, int timeoutMs, bool captureStdout = true)
         {
             lock (Calls) Calls.Add(args.ToArray());
-            return new ProcResult { Started = true, ExitCode = 1 };
+            return new ProcResult { Started = true, ExitCode = Exit };
         }
     }
 
@@ -71,5 +73,36 @@ public class InstallHubJobsTests
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Assert.Empty(AvCleanService.Tools(env, LicenseKeyRing.FromPem("KID", other.ExportSubjectPublicKeyInfoPem()), 1500));
         Assert.Empty(AvCleanService.Tools("", ring, 1500));
+    }
+
+    [Fact]
+    public async Task BloatRemoval_ForAllAccountsRemovesProvisionedCopyAndWritesHistory()
+    {
+        const string full = "SpotifyAB.SpotifyMusic_1.2.3.0_x64__zpdnekdrzrea0";
+        BloatScopePlan.Put(new AppxScopeInfo { Name = "SpotifyAB.SpotifyMusic", FullName = full, Provisioned = true,
+            ProvisionKnown = true, AllUsersInstalled = 2, ProvisionedNames = ["SpotifyAB.SpotifyMusic_2020.1.0.0_neutral_~_zpdnekdrzrea0"] });
+        var item = new BloatwareItem { Name = "Spotify", IsAppx = true, PackageFullName = full, PackageFamilyName = "SpotifyAB.SpotifyMusic_zpdnekdrzrea0" };
+        var path = Path.Combine(Path.GetTempPath(), "bloat_" + Guid.NewGuid().ToString("N") + ".json");
+        var runner = new ArgsRunner { Exit = 0 };
+        var old = BloatwareService.Runner;
+        BloatwareService.Runner = runner;
+        try
+        {
+            Assert.Equal(BloatRunResult.Applied, await BloatwareService.RemoveAppxAsync(item, AppRestoreLogic.AppxScope.AllUsersAndProvisioned, path));
+            var script = Encoding.Unicode.GetString(Convert.FromBase64String(runner.Calls[0][^1]));
+            Assert.Contains("Remove-AppxPackage -AllUsers", script);
+            Assert.Contains("-PackageName 'SpotifyAB.SpotifyMusic_2020.1.0.0_neutral_~_zpdnekdrzrea0'", script);
+
+            Assert.Equal(HistoryReadState.Ok, BloatHistoryStore.Read(path, out List<RemovedBloatwareEntry> hist, out _));
+            var e = Assert.Single(hist);
+            Assert.Equal(full, e.PackageFullName);
+            Assert.Equal("AllUsersAndProvisioned", e.RemovedScope);
+            // A failed removal adds nothing.
+            runner.Exit = 1;
+            Assert.Equal(BloatRunResult.Failed, await BloatwareService.RemoveAppxAsync(item, AppRestoreLogic.AppxScope.AllUsersAndProvisioned, path));
+            BloatHistoryStore.Read(path, out hist, out _);
+            Assert.Single(hist);
+        }
+        finally { BloatwareService.Runner = old; File.Delete(path); }
     }
 }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using SysInfoWpf.Services.Bloat;
+using SysInfoWpf.Services.Uninstall;
 
 namespace SysInfoWpf.Services;
 
@@ -12,7 +13,8 @@ namespace SysInfoWpf.Services;
 /// Finds the preinstalled software the uninstall page tags as bloat: Store packages provisioned
 /// with Windows or by the PC maker (<see cref="BloatScopePlan.ScanScript"/>), and Win32 programs of
 /// known OEM / trial-antivirus / promotional publishers installed with the OS
-/// (<see cref="BloatwarePreinstall"/>). Removal itself goes through the uninstall page.
+/// (<see cref="BloatwarePreinstall"/>). Win32 removal goes through the uninstall page; Store packages
+/// are removed here for the scope the page previews, and each removal is kept in the history.
 /// </summary>
 public static class BloatwareService
 {
@@ -165,6 +167,90 @@ public static class BloatwareService
         }
         catch (Exception ex) { Diag.Silent("Bloatware.OsDate", ex); }
         return BloatwarePreinstall.OriginalOsInstallDate(seconds);
+    }
+
+    /// <summary>Where each bloat removal is recorded (bloatware_history.json, see SettingsGroups).</summary>
+    public static string HistoryPath => Path.Combine(AppPaths.Local, "bloatware_history.json");
+
+    /// <summary>Runs the all-accounts removal script.</summary>
+    internal static IProcRunner Runner = new RealProcRunner();
+
+    /// <summary>Removes one Store package for <paramref name="scope"/> (as
+    /// <see cref="BloatScopePlan.PreviewLines"/> showed it) and writes the removal to the history.</summary>
+    public static async Task<BloatRunResult> RemoveAppxAsync(BloatwareItem it, AppRestoreLogic.AppxScope scope, string? historyPath = null)
+    {
+        var info = BloatScopePlan.Get(it.PackageFullName);
+        bool ok;
+        if (scope == AppRestoreLogic.AppxScope.ThisUserOnly)
+        {
+            // A package only provisioned is not installed for this account: the preview skips it.
+            if (info?.ProvisionedOnly ?? it.ProvisionedOnly) return BloatRunResult.Skipped;
+            var (vi, en) = await StoreAppService.RemoveAsync(it.PackageFullName).ConfigureAwait(false);
+            ok = vi.Length == 0 && en.Length == 0;
+            if (!ok) Diag.Log("Bloatware", "Warn", "remove " + it.PackageFullName + ": " + en);
+        }
+        else
+        {
+            var enc = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(RemoveAllScript(it, info)));
+            var r = await Task.Run(() => Runner.Run("powershell.exe",
+                ["-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-EncodedCommand", enc], 300000)).ConfigureAwait(false);
+            ok = r.Ok;
+            if (!ok) Diag.Log("Bloatware", "Warn", "remove all users " + it.PackageFullName + " exit " + r.ExitCode + ": " + r.Err.Trim());
+        }
+        if (!ok) return BloatRunResult.Failed;
+        Record(it, scope, historyPath ?? HistoryPath);
+        return BloatRunResult.Applied;
+    }
+
+    /// <summary>Every account's copy, then the provisioned package: by its listed names, or by
+    /// the package name when the provisioned list was unreadable.</summary>
+    private static string RemoveAllScript(BloatwareItem it, AppxScopeInfo? info)
+    {
+        static string Q(string v) => "'" + (v ?? "").Replace("'", "") + "'";
+        var name = info?.Name is { Length: > 0 } n ? n : (it.PackageFullName ?? "").Split('_')[0];
+        var sb = new System.Text.StringBuilder("$ErrorActionPreference='Stop'; ");
+        sb.Append("Get-AppxPackage -AllUsers -Name ").Append(Q(name)).Append(" | Remove-AppxPackage -AllUsers; ");
+        if (info is null || !info.ProvisionKnown)
+            sb.Append("Get-AppxProvisionedPackage -Online | Where-Object { $_.DisplayName -eq ").Append(Q(name))
+              .Append(" } | Remove-AppxProvisionedPackage -Online | Out-Null; ");
+        else
+            foreach (var pn in info.ProvisionedNames)
+                sb.Append("Remove-AppxProvisionedPackage -Online -PackageName ").Append(Q(pn)).Append(" | Out-Null; ");
+        return sb.Append("exit 0").ToString();
+    }
+
+    private static string IdentityKey(RemovedBloatwareEntry e) => BloatHistoryStore.IdentityKey(e.IsAppx,
+        e.PackageFamilyName, e.PackageFullName, e.Name, e.Publisher, e.RemovedScope, e.UserSid);
+
+    /// <summary>Adds the removal to the history; an earlier entry for the same package, scope and
+    /// account is replaced.</summary>
+    private static void Record(BloatwareItem it, AppRestoreLogic.AppxScope scope, string path)
+    {
+        string sid = "";
+        try { sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? ""; }
+        catch (Exception ex) { Diag.Silent("Bloatware.Sid", ex); }
+        var e = new RemovedBloatwareEntry
+        {
+            Name = it.Name, Publisher = it.Publisher, Version = it.Version, CategoryName = it.CategoryName, IsAppx = it.IsAppx,
+            PackageFullName = it.PackageFullName, PackageFamilyName = it.PackageFamilyName, InstallLocation = it.InstallLocation,
+            WingetId = it.WingetId, StoreProductId = it.StoreProductId, RemovedScope = scope.ToString(), UserSid = sid,
+        };
+        var key = IdentityKey(e);
+        if (!BloatHistoryStore.Update<RemovedBloatwareEntry>(path, l => { l.RemoveAll(x => IdentityKey(x) == key); l.Add(e); return true; }, out var err))
+            Diag.Log("Bloatware", "Warn", "history: " + err);
+    }
+
+    /// <summary>Puts a removed package back through <see cref="AppRestoreService"/>; a restored
+    /// entry leaves the history.</summary>
+    public static async Task<AppRestoreStep> RestoreAsync(RemovedBloatwareEntry e, IProgress<string> log, string? historyPath = null)
+    {
+        var id = !string.IsNullOrWhiteSpace(e.PackageFamilyName) ? e.PackageFamilyName : e.PackageFullName ?? "";
+        var entry = new AppRestoreEntry { Name = e.Name ?? "", PackageName = id.Length > 0 ? id.Split('_')[0] : e.Name ?? "", StoreId = e.StoreProductId ?? "" };
+        var step = await AppRestoreService.RestoreAsync(entry, log);
+        if (step == AppRestoreStep.Requested
+            && !BloatHistoryStore.Update<RemovedBloatwareEntry>(historyPath ?? HistoryPath, l => l.RemoveAll(x => x.Id == e.Id) > 0, out var err))
+            Diag.Log("Bloatware", "Warn", "history: " + err);
+        return step;
     }
 
     /// <summary>Runs a program hidden and waits up to <paramref name="timeoutMs"/>; true on exit code 0.</summary>
