@@ -13,9 +13,11 @@ namespace SysInfoWpf.Services;
 /// <summary>
 /// The notification-area icons: the app icon (open, tray settings, exit) and one live icon per
 /// enabled slot of the tray settings (AppSettings.GetTrayIcon, drawn by TrayIconRenderer from
-/// TrayMetricReader values, refreshed every AppSettings.TrayRefreshMs). A click on a live icon opens
-/// its TrayItemPopup. Runs beside the main window (Start) or alone in the tray-only process
-/// (StartTrayOnly), where "open" starts the full app. Nothing shows while AppSettings.TrayEnabled is off.
+/// TrayMetricReader values, refreshed every AppSettings.TrayRefreshMs), the taskbar dock strip
+/// (CustomTrayDockWindow, its cells from TrayDockStrip.Cells) and, with the Block battery style, a
+/// battery icon. A click on a live icon or a strip cell opens its TrayItemPopup. Runs beside the main
+/// window (Start) or alone in the tray-only process (StartTrayOnly), where "open" starts the full app.
+/// Nothing shows while AppSettings.TrayEnabled is off.
 /// </summary>
 public sealed class SystemTrayService : IDisposable
 {
@@ -23,6 +25,8 @@ public sealed class SystemTrayService : IDisposable
 
     public const int SlotCount = 6;
     private const int HistLength = 30;
+    /// <summary>The extra icon that draws the battery as a colour block (TrayBatteryStyle.Block).</summary>
+    private const int BatterySlot = SlotCount;
 
     /// <summary>The running tray, or null before Start / after Dispose.</summary>
     public static SystemTrayService? Instance { get; private set; }
@@ -33,12 +37,15 @@ public sealed class SystemTrayService : IDisposable
     private readonly Dispatcher _ui;
     private readonly Window? _main;
     private readonly Forms.NotifyIcon _appIcon;
-    private readonly Forms.NotifyIcon?[] _slots = new Forms.NotifyIcon?[SlotCount];
-    private readonly string?[] _slotKeys = new string?[SlotCount];
-    private readonly List<float>[] _hist = Enumerable.Range(0, SlotCount).Select(_ => new List<float>()).ToArray();
+    private readonly Forms.NotifyIcon?[] _slots = new Forms.NotifyIcon?[SlotCount + 1];
+    private readonly string?[] _slotKeys = new string?[SlotCount + 1];
+    private readonly string?[] _slotTips = new string?[SlotCount + 1];
+    private readonly List<float>[] _hist = Enumerable.Range(0, SlotCount + 1).Select(_ => new List<float>()).ToArray();
     private readonly TrayMetricReader _reader = new();
     private readonly DispatcherTimer _timer;
     private Window? _popupOwner;
+    private CustomTrayDockWindow? _dock;
+    private bool _mainClosed;
     private bool _disposed;
 
     [DllImport("user32.dll")]
@@ -48,6 +55,7 @@ public sealed class SystemTrayService : IDisposable
     {
         _ui = ui;
         _main = main;
+        try { AppSettings.EnsureStartupTrayIcons(); } catch (Exception ex) { Diag.Silent("Tray.Startup", ex); }
         _appIcon = new Forms.NotifyIcon { Text = AppTelemetryService.DefaultAppName, Icon = AppIcon() };
         var menu = new Forms.ContextMenuStrip();
         menu.Items.Add(L("Mở EVVOVO", "Open EVVOVO"), null, (_, _) => OpenApp());
@@ -74,7 +82,7 @@ public sealed class SystemTrayService : IDisposable
         try
         {
             Instance = new SystemTrayService(main.Dispatcher, main);
-            main.Closed += (_, _) => { if (ExitRequested) Instance?.Dispose(); };
+            main.Closed += (_, _) => { if (ExitRequested) Instance?.Dispose(); else Instance?.CloseDock(); };
         }
         catch (Exception ex) { Diag.Log("Tray", "Warn", "Không tạo được biểu tượng khay: " + Diag.Reason(ex), ex); }
     }
@@ -128,16 +136,54 @@ public sealed class SystemTrayService : IDisposable
         _appIcon.Visible = on;
         bool light = false;
         try { light = TrayIconRenderer.IsTaskbarLight(); } catch (Exception ex) { Diag.Silent("Tray.Theme", ex); }
-        for (int i = 0; i < SlotCount; i++)
+        bool hasBattery = false;
+        try { hasBattery = _reader.BatterySnap()?.HasBattery == true; } catch (Exception ex) { Diag.Silent("Tray.Battery", ex); }
+        for (int i = 0; i <= BatterySlot; i++)
         {
-            try { RefreshSlot(i, on, light); }
+            try { RefreshSlot(i, on, light, hasBattery); }
             catch (Exception ex) { Diag.Silent("Tray.Slot" + i, ex); }
         }
+        try { RefreshDock(on, light, hasBattery); }
+        catch (Exception ex) { Diag.Silent("Tray.Dock", ex); }
+        // TrayTooltipAll: every value in each icon's tip.
+        var all = on && AppSettings.TrayTooltipAll ? TrayDockStrip.AllTips(_slotTips) : "";
+        _appIcon.Text = all.Length > 0 ? all : AppTelemetryService.DefaultAppName;
+        if (all.Length > 0)
+            foreach (var n in _slots)
+                if (n != null) n.Text = all;
     }
 
-    private void RefreshSlot(int i, bool on, bool light)
+    /// <summary>The main window closed: the strip goes, so it keeps no process alive (the slot icons stay until exit).</summary>
+    private void CloseDock()
     {
-        var s = AppSettings.GetTrayIcon(i);
+        _mainClosed = true;
+        try { _dock?.Close(); } catch (Exception ex) { Diag.Silent("Tray.Dock.Close", ex); }
+        _dock = null;
+    }
+
+    /// <summary>The dock strip: shown with its cells while the tray is on and it has any, else hidden.</summary>
+    private void RefreshDock(bool on, bool light, bool hasBattery)
+    {
+        var cells = on && !_mainClosed
+            ? TrayDockStrip.Cells(AppSettings.TrayDock, AppSettings.NetWidgetEnabled, AppSettings.TrayBatteryStyle, hasBattery)
+            : new List<TrayDockCell>();
+        if (cells.Count == 0) { _dock?.Hide(); return; }
+        _dock ??= new CustomTrayDockWindow(OpenMetric, OpenTraySettings);
+        _dock.Update(cells, _reader, light);
+    }
+
+    /// <summary>Slot i of the tray settings, or for BatterySlot the battery block while that style is on.</summary>
+    private static TrayIconSlot? SlotFor(int i, bool hasBattery)
+    {
+        if (i < SlotCount) return AppSettings.GetTrayIcon(i);
+        if (!TrayDockStrip.BatteryInTray(AppSettings.TrayDock, AppSettings.TrayBatteryStyle, hasBattery)) return null;
+        return new TrayIconSlot { Enabled = true, Kind = TrayIconKind.Tile, Metric1 = TrayMetric.BatteryPercent, Metric2 = TrayMetric.None };
+    }
+
+    private void RefreshSlot(int i, bool on, bool light, bool hasBattery)
+    {
+        _slotTips[i] = null;
+        var s = SlotFor(i, hasBattery);
         if (!on || s == null || !s.Enabled || s.Kind == TrayIconKind.None)
         {
             if (_slots[i] != null) { _slots[i]!.Visible = false; _slots[i]!.Dispose(); _slots[i] = null; _slotKeys[i] = null; }
@@ -170,9 +216,10 @@ public sealed class SystemTrayService : IDisposable
             }
             finally { DestroyIcon(h); }
         }
-        var tip = string.Join("\n", new[] { v1.Tip, v2?.Tip }.Where(t => !string.IsNullOrEmpty(t)));
         // NotifyIcon tooltips are limited to 127 characters.
-        icon.Text = tip.Length > 127 ? tip[..127] : tip.Length == 0 ? TrayMetricReader.Describe(s) : tip;
+        var tip = TrayDockStrip.AllTips(new[] { v1.Tip, v2?.Tip });
+        _slotTips[i] = tip;
+        icon.Text = tip.Length == 0 ? TrayMetricReader.Describe(s) : tip;
         icon.Visible = true;
     }
 
@@ -189,8 +236,16 @@ public sealed class SystemTrayService : IDisposable
     {
         try
         {
-            var s = AppSettings.GetTrayIcon(slot);
-            TrayItemPopup.Open(PopupOwner(), s.Metric1, "tray", TrayMetricReader.Label(s.Metric1));
+            OpenMetric(slot == BatterySlot ? TrayMetric.BatteryPercent : AppSettings.GetTrayIcon(slot).Metric1);
+        }
+        catch (Exception ex) { Diag.Silent("Tray.OpenItem", ex); }
+    }
+
+    private void OpenMetric(TrayMetric m)
+    {
+        try
+        {
+            TrayItemPopup.Open(PopupOwner(), m, "tray", TrayMetricReader.Label(m));
             Array.Clear(_slotKeys);
             Refresh();
         }
@@ -251,6 +306,7 @@ public sealed class SystemTrayService : IDisposable
         }
         try { _reader.Dispose(); } catch { }
         try { _popupOwner?.Close(); } catch { }
+        try { _dock?.Close(); } catch { }
         if (ReferenceEquals(Instance, this)) Instance = null;
     }
 }

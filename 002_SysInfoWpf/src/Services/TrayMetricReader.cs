@@ -104,6 +104,7 @@ namespace SysInfoWpf.Services
             TrayMetric.FanRpm      => L("Quạt - Tốc độ (RPM)", "Fan - Speed (RPM)"),
             TrayMetric.Clock       => L("Đồng hồ (giờ:phút)", "Clock (hh:mm)"),
             TrayMetric.LunarDate   => L("Lịch âm", "Lunar calendar"),
+            TrayMetric.Weather     => L("Thời tiết", "Weather"),
             _                      => L("Không hiển thị", "None"),
         };
 
