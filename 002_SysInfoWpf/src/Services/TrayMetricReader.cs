@@ -57,6 +57,7 @@ namespace SysInfoWpf.Services
         private System.Diagnostics.PerformanceCounter _diskRead;
         private System.Diagnostics.PerformanceCounter _diskWrite;
         private bool _diskFailed;
+        private long _wxTick = -1;
 
         /// <summary>
         /// The setting is read on every call, so changing it takes effect on the next refresh.
@@ -441,6 +442,26 @@ namespace SysInfoWpf.Services
                         // Same lines as the tray settings preview: the date in the icon, both lines in the hint.
                         var (top, bottom) = VietLunarCalendar.TrayLines(VietLunarCalendar.ToLunar(DateTime.Today), AppSettings.TrayLunarFormat, LanguageManager.IsEnglish);
                         return new TrayMetricValue { Short = top, Tip = top + "  ·  " + bottom, Level = -1 };
+                    }
+
+                    case TrayMetric.Weather:
+                    {
+                        // The lunar calendar's weather card: its cached reading, refreshed from here
+                        // at most once a minute (the service keeps a reading for 30 minutes).
+                        long now = Environment.TickCount64;
+                        if (_wxTick < 0 || now - _wxTick > 60_000) { _wxTick = now; LunarWeatherService.RefreshAsync(); }
+                        var w = LunarWeatherService.State.Cache;
+                        if (w == null || double.IsNaN(w.Temp)) return TrayMetricValue.Missing(m);
+                        int t = (int)Math.Round(w.Temp);
+                        bool en = LanguageManager.IsEnglish;
+                        return new TrayMetricValue
+                        {
+                            Short = t.ToString(Inv) + "°" + (w.Aqi >= 0 ? " · " + w.Aqi.ToString(Inv) : ""),
+                            Tip = Label(m) + ": " + t.ToString(Inv) + " °C, " + LunarWeatherLogic.Describe(w.Code, en).Text
+                                + (w.Aqi >= 0 ? "  ·  AQI " + w.Aqi.ToString(Inv) + " (" + LunarWeatherLogic.AqiLevel(w.Aqi, en) + ")" : ""),
+                            Level = w.Aqi > 150 ? 2 : (w.Aqi > 100 ? 1 : -1),
+                            Raw = w.Temp,
+                        };
                     }
                 }
             }
