@@ -19,8 +19,9 @@ namespace SysInfoWpf.Services;
 ///   • Every value and service start type is captured once, before EVVOVO's first write, under
 ///     HKLM\SOFTWARE\EVVOVO\WuControl\Backup ("Captured"=1 only after the capture finished), so the
 ///     undo puts the PC back exactly as it was.
-///   • The Guard: a SYSTEM scheduled task running "--guard-update" hourly that re-applies the block
-///     when Windows (or another tool) turned it back on.
+///   • The Guard (turned on from Tools → Windows Update): a SYSTEM scheduled task running
+///     "--guard-update" every 30 minutes that re-applies the block when Windows (or another tool)
+///     turned it back on.
 ///   • Feature version pin (TargetReleaseVersion), with its own backup.
 /// Admin only; all writes go to the 64-bit registry view.
 /// </summary>
@@ -319,15 +320,14 @@ internal static class WindowsUpdateControlService
             EnsureBackup(hk, hard ? "hard" : "soft");
             ApplyBlock(hk, hard);
         });
-        await EnableGuardAsync();
         var s = Read();
         return hard ? s.HardBlocked : s.StoreFriendlyBlocked;
     }
 
-    /// <summary>Hard block (Store included), with the Guard. True when it reads back as blocked.</summary>
+    /// <summary>Hard block (Store included). True when it reads back as blocked.</summary>
     public static Task<bool> BlockHardAsync() => BlockAsync(true);
 
-    /// <summary>Block that keeps Microsoft Store working, with the Guard. True when it reads back.</summary>
+    /// <summary>Block that keeps Microsoft Store working. True when it reads back.</summary>
     public static Task<bool> BlockSoftAsync() => BlockAsync(false);
 
     /// <summary>Turns Windows Update back on: EVVOVO's backup is restored when there is one,
@@ -420,7 +420,10 @@ internal static class WindowsUpdateControlService
 
     // ── Guard ───────────────────────────────────────────────────────────────
 
-    static ProcResult Run(string file, params string[] args) => new RealProcRunner().Run(file, args, 60_000);
+    /// <summary>Runs schtasks and sc; tests pass their own.</summary>
+    internal static IProcRunner Runner = new RealProcRunner();
+
+    static ProcResult Run(string file, params string[] args) => Runner.Run(file, args, 60_000);
 
     static bool GuardExists()
     {
@@ -428,12 +431,12 @@ internal static class WindowsUpdateControlService
         return r.Started && r.ExitCode == 0;
     }
 
-    /// <summary>Creates (or replaces) the hourly SYSTEM task that runs this exe with --guard-update.</summary>
+    /// <summary>Creates (or replaces) the SYSTEM task that runs this exe with --guard-update every 30 minutes.</summary>
     public static Task EnableGuardAsync() => Task.Run(() =>
     {
         var exe = Environment.ProcessPath ?? throw new InvalidOperationException("ProcessPath");
         var r = Run("schtasks.exe", "/Create", "/TN", GuardTaskName, "/TR", "\"" + exe + "\" --guard-update",
-            "/SC", "HOURLY", "/RU", "SYSTEM", "/RL", "HIGHEST", "/F");
+            "/SC", "MINUTE", "/MO", "30", "/RU", "SYSTEM", "/RL", "HIGHEST", "/F");
         if (!r.Started || r.ExitCode != 0)
             throw new InvalidOperationException(L("Không tạo được tác vụ Guard: ", "Could not create the Guard task: ") + (r.Err ?? "").Trim());
     });
