@@ -12,6 +12,8 @@ namespace SysInfoWpf.Services.Partition;
 public static class PagefileReboot
 {
     private const string MmKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management";
+    private const string RunOnceKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
+    private const string RunOnceName = "QA98PagefileResume";
 
     public sealed class State
     {
@@ -72,7 +74,8 @@ public static class PagefileReboot
 
     /// <summary>
     /// Moves the paging file off <paramref name="from"/> for the next boot and saves the state that
-    /// the partition page reads after the restart (the queue to run then, the setting as it was).
+    /// the partition page reads after the restart (the queue to run then, the setting as it was);
+    /// RunOnce reopens that page with --pagefile-resume.
     /// The paging file goes to the fixed NTFS volume with the most free space.
     /// </summary>
     public static void Begin(char from, List<PartitionOperation> queue, Action<string> log)
@@ -89,6 +92,13 @@ public static class PagefileReboot
         var moved = Without(original, from, to, DiskPartitionManagerService.SystemLetter());
         k.SetValue("PagingFiles", moved, RegistryValueKind.MultiString);
         log("✓ Pagefile sẽ rời ổ " + from + ": sau khi khởi động lại (" + string.Join(", ", moved) + ")");
+        // Failing to set RunOnce is not fatal: the partition page asks again when it is opened.
+        try
+        {
+            using var ro = Registry.LocalMachine.CreateSubKey(RunOnceKey);
+            ro.SetValue(RunOnceName, "\"" + Environment.ProcessPath + "\" --pagefile-resume", RegistryValueKind.String);
+        }
+        catch (Exception ex) { log("⚠ Không đặt được tự mở app sau khởi động (" + ex.Message + ") - hãy tự mở lại trang phân vùng."); }
     }
 
     /// <summary>Deletes a pagefile.sys left on the volume after the paging file moved away.</summary>
@@ -118,6 +128,8 @@ public static class PagefileReboot
                 log?.Invoke("✓ Đã trả cài đặt pagefile như cũ: " + string.Join(", ", st.OriginalPagingFiles));
             }
             if (File.Exists(FilePath)) File.Delete(FilePath);
+            using (var ro = Registry.LocalMachine.OpenSubKey(RunOnceKey, true))
+                ro?.DeleteValue(RunOnceName, false);
         }
         catch (Exception ex)
         {
