@@ -141,12 +141,17 @@ namespace SysInfoWpf
                     // to the second mutex wait without asking the user.
                     if (others.Count > 0)
                     {
+                        // The dialog is the only window yet: explicit shutdown keeps its closing
+                        // from ending the app before the main window opens.
+                        var savedMode = ShutdownMode;
+                        ShutdownMode = ShutdownMode.OnExplicitShutdown;
                         var yes = AppDialog.Show(
                             L("EVVOVO đang chạy ngầm nhưng không phản hồi (có thể bị treo ở lần mở trước).\n\nĐóng bản đó và mở lại EVVOVO?",
                               "EVVOVO is running in the background but not responding (it may have hung on the last launch).\n\nClose it and reopen EVVOVO?"),
                             AppTelemetryService.DefaultAppName,
                             MessageBoxButton.YesNo,
                             MessageBoxImage.Warning);
+                        ShutdownMode = savedMode;
                         if (yes != MessageBoxResult.Yes)
                             return false;
                         foreach (var p in others)
