@@ -2,12 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SysInfoWpf.Services;
+using SysInfoWpf.Views;
 using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// Start and settings jobs: the Windows Update Guard task, the pagefile resume after a restart and
-// the tools window's remembered pages.
+// Start and settings jobs: the Windows Update Guard task and the tools window's recent tools,
+// kept in the settings file.
 public class StartSettingsJobsTests
 {
     /// <summary>Records every process the service asks for; each succeeds.</summary>
@@ -38,5 +39,23 @@ public class StartSettingsJobsTests
         Assert.Equal("MINUTE", Arg("/SC"));
         Assert.Equal("30", Arg("/MO"));
         Assert.Equal("SYSTEM", Arg("/RU"));
+    }
+
+    [Fact]
+    public void ToolsFromSearch_AreRememberedInTheSettingsFile_NewestFirst_AtMostEight()
+    {
+        var all = ToolsSearchCore.ToolsSearchGroup.All;
+        var dns = ToolsSearchCore.Search("doi dns", all)[0].Entry;
+        var printer = ToolsSearchCore.Search("sua may in", all)[0].Entry;
+        foreach (var e in ToolsSearchCore.AllEntries.Take(9)) ToolsWindowRoute.Remember(e);
+        ToolsWindowRoute.Remember(dns);
+        ToolsWindowRoute.Remember(printer);
+        ToolsWindowRoute.Remember(dns);
+
+        AppSettings.Reload();       // the next session reads them back from settings.ini
+        var recent = ToolsWindowRoute.Recent();
+        Assert.Equal(8, recent.Count);
+        Assert.Equal(new[] { dns, printer }, recent.Take(2));
+        Assert.Same(dns, ToolsWindowRoute.Suggestions(ToolsSearchCore.GroupLabel(all), recent)[0]);
     }
 }

@@ -265,6 +265,9 @@ public static partial class AppSettings
     /// <summary>Trang công cụ mở lại khi mở cửa sổ Công cụ không chỉ định trang; "" = trang đầu.</summary>
     public static string ToolsLastPage { get => GetText("ToolsLastPage"); set => SetRaw("ToolsLastPage", value ?? ""); }
 
+    /// <summary>Tools opened from search, newest first: "page/title" entries joined by '|' (ToolsWindowRoute).</summary>
+    public static string ToolsRecent { get => GetText("ToolsRecent"); set => SetRaw("ToolsRecent", value ?? ""); }
+
     // ---------- software hub ----------
 
     /// <summary>Giới hạn bộ nhớ đệm bộ cài (GB, 1..100, mặc định 10).</summary>

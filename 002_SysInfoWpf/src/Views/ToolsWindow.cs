@@ -23,10 +23,6 @@ namespace SysInfoWpf.Views;
 public sealed partial class ToolsWindow : Window
 {
     private static ToolsWindow? _open;
-    /// <summary>The page shown last, reopened when the window is asked for no page.</summary>
-    private static string? _lastPage;
-    /// <summary>Tools opened from search, newest first (offered again by the spotlight).</summary>
-    private static readonly List<ToolsSearchCore.SearchEntry> _recent = new();
 
     private static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
 
@@ -87,8 +83,7 @@ public sealed partial class ToolsWindow : Window
     public static List<SpotlightItem> SpotlightSuggestions(string groupLabel, Action<ToolsSearchCore.SearchEntry?> open)
     {
         bool en = LanguageManager.IsEnglish;
-        List<ToolsSearchCore.SearchEntry> recent;
-        lock (_recent) recent = _recent.ToList();
+        var recent = ToolsWindowRoute.Recent();
         return ToolsWindowRoute.Suggestions(groupLabel, recent).Select(e =>
         {
             var entry = e;
@@ -107,19 +102,14 @@ public sealed partial class ToolsWindow : Window
     // ───────────────────────────── opening ─────────────────────────────
 
     /// <summary>Shows the tools window on the page that <paramref name="tag"/> names (null: the
-    /// page shown last), reusing the open window if there is one.</summary>
-    public static void ShowSingle(Window? owner, string? tag) => Open(owner, ToolsWindowRoute.PageOf(tag, _lastPage), null);
+    /// page shown last, AppSettings.ToolsLastPage), reusing the open window if there is one.</summary>
+    public static void ShowSingle(Window? owner, string? tag) => Open(owner, ToolsWindowRoute.PageOf(tag, AppSettings.ToolsLastPage), null);
 
     /// <summary>Shows the page of a search entry and scrolls to its tool.</summary>
     public static void ShowForEntry(Window? owner, ToolsSearchCore.SearchEntry entry)
     {
         if (entry == null) { ShowSingle(owner, null); return; }
-        lock (_recent)
-        {
-            _recent.Remove(entry);
-            _recent.Insert(0, entry);
-            if (_recent.Count > 8) _recent.RemoveAt(_recent.Count - 1);
-        }
+        ToolsWindowRoute.Remember(entry);
         var (page, scroll) = ToolsWindowRoute.TargetOf(entry);
         Open(owner, page, scroll);
     }
@@ -170,6 +160,8 @@ public sealed partial class ToolsWindow : Window
         UseLayoutRounding = true;
         SetResourceReference(BackgroundProperty, "HubCanvasBrush");
         SetResourceReference(ForegroundProperty, "TextBrush");
+        // The Hub* brushes and the HubBtnMain / HubBtnSoft styles the pages ask for.
+        Resources.MergedDictionaries.Add(InstallHubWindow.LookResources());
         SourceInitialized += (_, _) => ApplyChrome();
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; Close(); } };
 
@@ -221,7 +213,7 @@ public sealed partial class ToolsWindow : Window
     private void Navigate(string page, string? scroll)
     {
         _page = page;
-        _lastPage = page;
+        AppSettings.ToolsLastPage = page;
         foreach (ListBoxItem it in _nav.Items)
             if ((string)it.Tag == page && !it.IsSelected) it.IsSelected = true;
         try

@@ -58,6 +58,24 @@ public static class ToolsWindowRoute
         return (page, string.IsNullOrEmpty(scroll) ? null : scroll);
     }
 
+    /// <summary>The tools opened from search, newest first, as AppSettings.ToolsRecent keeps them;
+    /// entries no longer in the catalogue are skipped.</summary>
+    public static List<ToolsSearchCore.SearchEntry> Recent() =>
+        AppSettings.ToolsRecent.Split('|', StringSplitOptions.RemoveEmptyEntries)
+            .Select(k => ToolsSearchCore.AllEntries.FirstOrDefault(e => Key(e) == k))
+            .OfType<ToolsSearchCore.SearchEntry>().Distinct().ToList();
+
+    /// <summary>Puts a tool opened from search first in AppSettings.ToolsRecent, keeping 8.</summary>
+    public static void Remember(ToolsSearchCore.SearchEntry entry)
+    {
+        var recent = Recent();
+        recent.Remove(entry);
+        recent.Insert(0, entry);
+        AppSettings.ToolsRecent = string.Join("|", recent.Take(8).Select(Key));
+    }
+
+    private static string Key(ToolsSearchCore.SearchEntry e) => e.PageTag + "/" + e.Title;
+
     /// <summary>
     /// The tools offered for an empty query in the group whose label (ToolsSearchCore.GroupLabel)
     /// is <paramref name="groupLabel"/>: the recently opened ones first, then one entry a page.
