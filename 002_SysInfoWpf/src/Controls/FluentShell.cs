@@ -351,6 +351,18 @@ public static class FluentShell
         return subText;
     }
 
+    /// <summary>
+    /// Apply as above, then opens the window maximised to the work area when
+    /// <paramref name="maximize"/> is true.
+    /// </summary>
+    public static System.Windows.Controls.TextBlock Apply(System.Windows.Window w, string glyph, string title, string? subtitle, bool maximize, bool resizable, string accentKey, bool backdrop = true)
+    {
+        var sub = Apply(w, glyph, title, subtitle, resizable, backdrop, accentKey);
+        if (maximize && w != null)
+            w.SourceInitialized += (_, _) => { if (w.WindowState != WindowState.Maximized) ToggleMax(w); };
+        return sub;
+    }
+
     /// <summary>Dialog kéo giãn: phóng to / khôi phục.</summary>
     public static void ToggleMax(Window w)
     {

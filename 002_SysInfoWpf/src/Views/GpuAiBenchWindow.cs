@@ -219,7 +219,7 @@ namespace SysInfoWpf.Views
                 "\uE950",
                 "Kiểm tra & Đo hiệu năng AI của GPU",
                 "Kiểm tra GPU có hỗ trợ AI phần cứng không & đo thông lượng Tensor INT8 / FP16 / FP32",
-                resizable: true, accentBrush: "AccentBrush");
+                maximize: true, resizable: true, accentKey: "AccentBrush");
 
             // These fill placeholders from the selected adapter. ShowFor calls Start right after
             // Show.
