@@ -602,9 +602,6 @@ public static partial class AppTelemetryService
 
     public static void EndForcedCollection() => ForceRefreshPending = false;
 
-    /// <summary>Gửi ngay dữ liệu phần cứng đang chờ.</summary>
-    public static void SyncHardwareDataNow() => _ = FlushAsync();
-
     private static readonly ConcurrentDictionary<string, byte> _panelInFlight = new(StringComparer.Ordinal);
 
     /// <summary>
