@@ -9,7 +9,7 @@ namespace SysInfoWpf;
 public static class GpuHelp
 {
     public static readonly DependencyProperty KeyProperty = DependencyProperty.RegisterAttached(
-        "Key", typeof(string), typeof(GpuHelp), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+        "Key", typeof(string), typeof(GpuHelp), new PropertyMetadata(null));
 
     public static string? GetKey(DependencyObject d) => d?.GetValue(KeyProperty) as string;
 

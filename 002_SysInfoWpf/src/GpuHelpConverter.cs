@@ -48,18 +48,24 @@ public static class GpuHelpConverter
 
     /// <summary>GpuHelpText key of the tile's texts: an integrated GPU's temperature is the SoC
     /// package reading and has its own texts.</summary>
-    public static string TextKey(string? key, FrameworkElement? owner)
+    public static string TextKey(string? key, FrameworkElement? owner) => TextKeyFor(key, GpuOf(owner));
+
+    /// <summary><see cref="TextKey(string?, FrameworkElement?)"/> for the tile's GPU.</summary>
+    public static string TextKeyFor(string? key, GpuInfo? gpu)
     {
         key ??= string.Empty;
-        if (key == "temp" && GpuOf(owner) is { IsDedicatedGpu: false }) return "temp.soc";
+        if (key == "temp" && gpu is { IsDedicatedGpu: false }) return "temp.soc";
         return key;
     }
 
     /// <summary>Source footnote of the tile's value and, for chip-table values, where to look it up.</summary>
     public static void SourceInfo(string? key, FrameworkElement? owner, out string source, out string website)
+        => SourceInfoFor(key, GpuOf(owner), out source, out website);
+
+    /// <summary><see cref="SourceInfo(string?, FrameworkElement?, out string, out string)"/> for the tile's GPU.</summary>
+    public static void SourceInfoFor(string? key, GpuInfo? gpu, out string source, out string website)
     {
         key ??= string.Empty;
-        var gpu = GpuOf(owner);
         string level;
         if (key == "temp" && gpu is { IsDedicatedGpu: false }) level = "soc";
         else if (LiveKeys.Contains(key)) level = "live";

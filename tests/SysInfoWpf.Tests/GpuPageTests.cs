@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using SysInfoWpf.Services;
 using Xunit;
 
@@ -15,6 +16,32 @@ public class GpuPageTests
         using (var gz = new GZipStream(ms, CompressionLevel.Fastest))
             gz.Write(Encoding.UTF8.GetBytes(text));
         return ms.ToArray();
+    }
+
+    [Fact]
+    public void CardTiles_HelpKeysResolveToTextsAndSource()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "002_SysInfoWpf", "src", "GpuDashboardCard.xaml"))) dir = dir.Parent!;
+        var xaml = File.ReadAllText(Path.Combine(dir.FullName, "002_SysInfoWpf", "src", "GpuDashboardCard.xaml"));
+        var keys = Regex.Matches(xaml, "GpuHelp\\.Key=\"([^\"]+)\"").Select(m => m.Groups[1].Value).ToList();
+        Assert.Contains("temp", keys);
+        Assert.Contains("vramcap", keys);
+        var igpu = new GpuInfo { Name = "Intel Iris Xe Graphics", IsDedicatedGpu = false };
+        var dgpu = new GpuInfo { Name = "NVIDIA GeForce RTX 4060", IsDedicatedGpu = true };
+        foreach (var key in keys)
+            foreach (var gpu in new[] { igpu, dgpu })
+            {
+                var textKey = GpuHelpConverter.TextKeyFor(key, gpu);
+                Assert.False(string.IsNullOrEmpty(GpuHelpText.T(textKey + ".title")), textKey);
+                Assert.False(string.IsNullOrEmpty(GpuHelpText.T(textKey + ".tech")), textKey);
+                GpuHelpConverter.SourceInfoFor(key, gpu, out var source, out _);
+                Assert.False(string.IsNullOrEmpty(source), key);
+            }
+        // An integrated GPU's temperature is the SoC package reading, with its own texts and source.
+        Assert.Equal("temp.soc", GpuHelpConverter.TextKeyFor("temp", igpu));
+        GpuHelpConverter.SourceInfoFor("temp", igpu, out var soc, out _);
+        Assert.Equal(GpuHelpText.T("srctext.soc"), soc);
     }
 
     [Fact]
