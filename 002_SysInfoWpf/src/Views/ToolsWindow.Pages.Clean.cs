@@ -122,17 +122,27 @@ public sealed partial class ToolsWindow
         return result;
     }
 
-    /// <summary>Runs a console tool hidden and returns its exit code and output.</summary>
-    private static Task<string> RunToolAsync(string exe, string args) => Task.Run(() =>
+    /// <summary>Runs a console tool hidden and returns its exit code and output, read in the tool's
+    /// own encoding (WindowsRepairService.OutputEncodingOf). With <paramref name="progress"/>, a line
+    /// that holds a percentage (SFC, DISM) reports it there instead of joining the output.</summary>
+    private static Task<string> RunToolAsync(string exe, string args, IProgress<int>? progress = null) => Task.Run(() =>
     {
+        var enc = WindowsRepairService.OutputEncodingOf(exe);
         var psi = new ProcessStartInfo(exe, args)
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = enc, StandardErrorEncoding = enc,
         };
         using var pr = Process.Start(psi)!;
         var err = pr.StandardError.ReadToEndAsync();
-        string output = pr.StandardOutput.ReadToEnd();
+        var output = new StringBuilder();
+        for (string? line; (line = pr.StandardOutput.ReadLine()) != null;)
+        {
+            var pct = progress == null ? null : RepairProgressParser.ParsePercent(line);
+            if (pct != null) progress!.Report(RepairProgressParser.MapToOverall(pct.Value, 0, 100));
+            else output.AppendLine(line.Replace("\0", ""));
+        }
         pr.WaitForExit();
         string text = (output + "\n" + err.Result).Trim();
         if (text.Length > 4000) text = text[^4000..];

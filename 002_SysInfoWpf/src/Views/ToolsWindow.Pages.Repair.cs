@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using SysInfoWpf.Services;
@@ -28,15 +30,28 @@ public sealed partial class ToolsWindow
 
         var net = Section(p, L("Mạng & Wi-Fi", "Network & Wi-Fi"));
         AddNetDiagButtons(net, log);
-        Act(net, log, "BtnRepairScanWifi", L("Làm mới mạng (flush DNS, Winsock)", "Refresh network (flush DNS, Winsock)"), async () =>
+        Act(net, log, "BtnRepairScanWifi", L("Xem mật khẩu Wi-Fi đã lưu", "Show saved Wi-Fi passwords"), async () =>
+        {
+            var list = await Task.Run(WindowsRepairService.GetSavedWifiProfiles);
+            if (list.Count == 0) return L("Máy không lưu mạng Wi-Fi nào.", "No saved Wi-Fi networks.");
+            var sb = new StringBuilder(list.Count + L(" mạng Wi-Fi đã lưu (tên · bảo mật · mật khẩu):", " saved Wi-Fi networks (name · security · password):"));
+            foreach (var w in list) sb.Append("\n   ").Append(w.Ssid).Append("  ·  ").Append(w.Security).Append("  ·  ").Append(w.PasswordDisplay);
+            if (!ElevationService.IsElevated) sb.Append("\n").Append(L("Mật khẩu chỉ hiện khi chạy với quyền Administrator.", "Passwords show only when run as Administrator."));
+            return sb.ToString();
+        });
+        Act(net, log, "BtnRepairResetNetwork", L("Làm mới mạng (flush DNS, Winsock)", "Refresh network (flush DNS, Winsock)"), async () =>
         {
             if (!Ask(L("Làm mới mạng", "Refresh network"), L("Xóa bộ nhớ đệm DNS và đặt lại Winsock/TCP-IP. Cần khởi động lại máy sau đó.", "Flushes the DNS cache and resets Winsock/TCP-IP. Restart the PC afterwards."))) return null;
             return await RunToolAsync("ipconfig.exe", "/flushdns") + "\n" + await RunToolAsync("netsh.exe", "winsock reset") + "\n" + await RunToolAsync("netsh.exe", "int ip reset");
         });
 
         var win = Section(p, L("Sửa lỗi Windows", "Windows repair"), L("Kiểm tra và sửa tệp hệ thống (cần quyền Administrator, có thể mất lâu).", "Checks and repairs system files (needs Administrator, may take long)."));
-        Act(win, log, "BtnRepairRam", L("Quét tệp hệ thống (SFC)", "Scan system files (SFC)"), () => RunToolAsync("sfc.exe", "/scannow"));
-        Act(win, log, "BtnRepairDism", L("Sửa ảnh Windows (DISM)", "Repair the Windows image (DISM)"), () => RunToolAsync("dism.exe", "/online /cleanup-image /restorehealth"));
+        // SFC and DISM report their percentage on this bar (RepairProgressParser) instead of the log.
+        var bar = new ProgressBar { Height = 6, Maximum = 100, Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed };
+        ((Panel)win.Parent).Children.Add(bar);
+        var progress = new Progress<int>(v => { bar.Visibility = Visibility.Visible; bar.Value = v; });
+        Act(win, log, "BtnRepairSfc", L("Quét tệp hệ thống (SFC)", "Scan system files (SFC)"), () => RunToolAsync("sfc.exe", "/scannow", progress));
+        Act(win, log, "BtnRepairDism", L("Sửa ảnh Windows (DISM)", "Repair the Windows image (DISM)"), () => RunToolAsync("dism.exe", "/online /cleanup-image /restorehealth", progress));
         AddSymptomButton(win);
 
         var st = Section(p, L("Bản quyền & TPM", "Licence & TPM"));
