@@ -27,4 +27,49 @@ public class RepairPageJobsTests
         Assert.Equal(Encoding.Unicode, WindowsRepairService.OutputEncodingOf(@"C:\Windows\System32\SFC.EXE"));
         Assert.NotEqual(Encoding.Unicode, WindowsRepairService.OutputEncodingOf("cscript.exe"));
     }
+
+    [Fact]
+    public void Minidumps_AreListedNewestFirstWithTheirBugCheckEvent()
+    {
+        var dumps = new[]
+        {
+            (@"C:\Windows\Minidump\010126-1-01.dmp", new DateTime(2026, 1, 1, 8, 0, 0)),
+            (@"C:\Windows\Minidump\020226-2-01.dmp", new DateTime(2026, 2, 2, 9, 30, 0)),
+        };
+        var events = new IReadOnlyList<string>[]
+        {
+            new[] { "0x000000d1 (0x0000000000000028, 0x0000000000000002, 0x0000000000000000, 0xfffff8012ab31f2e)", @"C:\WINDOWS\Minidump\020226-2-01.dmp", "a1b2" },
+            new[] { "0x0000007e (0xffffffffc0000005, 0x0, 0x0, 0x0)", @"C:\WINDOWS\MEMORY.DMP", "c3d4" },
+        };
+        var list = WindowsRepairService.BuildCrashList(dumps, events);
+        Assert.Equal(new[] { "020226-2-01.dmp", "010126-1-01.dmp" }, list.Select(c => c.FileName));
+        Assert.Equal("0x000000d1", list[0].BugCheckCode);
+        // A dump that no event names keeps its time but has no code.
+        Assert.Equal("?", list[1].BugCheckCode);
+    }
+
+    [Fact]
+    public void Licence_PicksTheActivatedProductAndMasksTheBiosKey()
+    {
+        var info = WindowsRepairService.LicenseFrom(new[] { (0u, "Volume:GVLK", 0L), (1u, "OEM:DM", 0L) }, " ABCDE-FGHIJ-KLMNO-PQRST-VWXYZ ");
+        Assert.Equal((RepairParsers.WinLicenseState.Licensed, "OEM:DM", true), (info.State, info.LicenseChannel, info.IsPermanentlyActivated));
+        Assert.Equal("XXXXX-XXXXX-XXXXX-XXXXX-VWXYZ", info.BiosProductKeyMasked);
+        // A KMS licence has grace time left: activated, not permanently.
+        Assert.False(WindowsRepairService.LicenseFrom(new[] { (1u, "Volume:GVLK", 259200L) }, null).IsPermanentlyActivated);
+        Assert.Equal(RepairParsers.WinLicenseState.Unknown, WindowsRepairService.LicenseFrom(Array.Empty<(uint, string, long)>(), null).State);
+    }
+
+    [Fact]
+    public void Tpm_VerdictComesFromTheWin32TpmRow()
+    {
+        WmiObj Row(object? enabled) => new(new Dictionary<string, object?>
+        {
+            ["SpecVersion"] = "2.0, 0, 1.38", ["IsEnabled_InitialValue"] = enabled, ["IsActivated_InitialValue"] = true, ["ManufacturerVersion"] = "7.2.0.1",
+        });
+        Assert.True(WindowsRepairService.TpmFrom(Row(true)).ReadyForWindows11);
+        Assert.False(WindowsRepairService.TpmFrom(Row(false)).ReadyForWindows11);
+        // An absent flag is unknown, not off.
+        Assert.True(WindowsRepairService.TpmFrom(Row(null)).ReadyForWindows11);
+        Assert.False(WindowsRepairService.TpmFrom(null).ReadyForWindows11);
+    }
 }

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 
 namespace SysInfoWpf.Services
 {
@@ -140,6 +144,183 @@ namespace SysInfoWpf.Services
                 return ProcUtil.Read(p, 15000, out _);
             }
             catch (Exception ex) { Diag.Log("WindowsRepair", "Warn", "netsh " + args + ": " + Diag.Reason(ex), ex); return ""; }
+        }
+
+        // ───────────── RAM, icon cache, Explorer ─────────────
+
+        [DllImport("psapi.dll")]
+        private static extern bool EmptyWorkingSet(IntPtr process);
+
+        /// <summary>Trims the working set of every process that can be opened: how many were
+        /// trimmed, how many were not, and the memory available before and after.</summary>
+        public static (int Trimmed, int Skipped, long AvailableBefore, long AvailableAfter) FreeRam()
+        {
+            long before = RamTurboEngine.GetSystemMemory().Available;
+            int trimmed = 0, skipped = 0;
+            foreach (var p in Process.GetProcesses())
+                using (p)
+                {
+                    // Protected and exited processes cannot be opened; they are only counted.
+                    try { if (EmptyWorkingSet(p.Handle)) trimmed++; else skipped++; }
+                    catch (Exception) { skipped++; }
+                }
+            return (trimmed, skipped, before, RamTurboEngine.GetSystemMemory().Available);
+        }
+
+        /// <summary>Closes Explorer, deletes this user's icon and thumbnail cache files, then starts
+        /// Explorer again (it rebuilds them). Returns how many files were deleted.</summary>
+        public static int RebuildIconCache()
+        {
+            var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var files = new List<string> { Path.Combine(local, "IconCache.db") };
+            var dir = Path.Combine(local, "Microsoft", "Windows", "Explorer");
+            if (Directory.Exists(dir))
+            {
+                files.AddRange(Directory.GetFiles(dir, "iconcache_*.db"));
+                files.AddRange(Directory.GetFiles(dir, "thumbcache_*.db"));
+            }
+            StopExplorer();
+            int deleted = 0;
+            foreach (var f in files)
+                try { if (File.Exists(f)) { File.Delete(f); deleted++; } }
+                catch (Exception ex) { Diag.Silent("WindowsRepair.IconCache", ex); }
+            StartExplorer();
+            return deleted;
+        }
+
+        /// <summary>Closes Explorer and starts it again, so shell changes take effect.</summary>
+        public static void RestartExplorer()
+        {
+            StopExplorer();
+            StartExplorer();
+        }
+
+        private static void StopExplorer()
+        {
+            foreach (var p in Process.GetProcessesByName("explorer"))
+                using (p)
+                    try { p.Kill(); p.WaitForExit(5000); }
+                    catch (Exception ex) { Diag.Silent("WindowsRepair.StopExplorer", ex); }
+        }
+
+        /// <summary>Windows usually brings the shell back by itself; else it is started at the user's level.</summary>
+        private static void StartExplorer()
+        {
+            for (int i = 0; i < 6; i++)
+            {
+                Thread.Sleep(500);
+                var running = Process.GetProcessesByName("explorer");
+                foreach (var p in running) p.Dispose();
+                if (running.Length > 0) return;
+            }
+            var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+            if (!ShellLaunch.RunAsUser(exe, ""))
+                Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true })?.Dispose();
+        }
+
+        // ───────────── blue screens (minidumps) ─────────────
+
+        /// <summary>
+        /// The minidumps newest first, each with the bug-check code and driver of the System log's
+        /// bug-check event (1001) that names its file. An event's properties are the code text
+        /// ("0x0000007e (0x…, …)"), the dump path and the report id; a driver shows only where
+        /// the event names a .sys file.
+        /// </summary>
+        public static List<BsodCrashItem> BuildCrashList(IEnumerable<(string Path, DateTime Time)> dumps, IEnumerable<IReadOnlyList<string>> bugCheckEvents)
+        {
+            var byFile = new Dictionary<string, (string Code, string Driver)>(StringComparer.OrdinalIgnoreCase);
+            foreach (var e in bugCheckEvents)
+            {
+                if (e == null || e.Count < 2) continue;
+                var file = FileOf(e[1]);
+                if (file.Length == 0 || byFile.ContainsKey(file)) continue;
+                var code = e[0].Trim().Split(' ', '(')[0];
+                var driver = string.Join(" ", e).Split(' ', '(', ')', ',', '\\').FirstOrDefault(t => t.EndsWith(".sys", StringComparison.OrdinalIgnoreCase)) ?? "";
+                byFile[file] = (code, driver);
+            }
+            return dumps.OrderByDescending(d => d.Time).Select(d =>
+            {
+                byFile.TryGetValue(FileOf(d.Path), out var ev);
+                return new BsodCrashItem
+                {
+                    FileName = FileOf(d.Path), FilePath = d.Path, CrashTime = d.Time,
+                    BugCheckCode = string.IsNullOrEmpty(ev.Code) ? "?" : ev.Code, CausedByDriver = ev.Driver ?? "",
+                };
+            }).ToList();
+        }
+
+        private static string FileOf(string? path) => Path.GetFileName((path ?? "").Trim().Replace('\\', '/'));
+
+        /// <summary>The files of %SystemRoot%\Minidump (reading it needs Administrator) matched with
+        /// the System log's bug-check events.</summary>
+        public static List<BsodCrashItem> GetBsodCrashes()
+        {
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Minidump");
+            var dumps = Directory.Exists(dir)
+                ? Directory.GetFiles(dir, "*.dmp").Select(f => (f, File.GetLastWriteTime(f))).ToList()
+                : new List<(string, DateTime)>();
+            var events = new List<IReadOnlyList<string>>();
+            if (dumps.Count > 0)
+                try
+                {
+                    var query = new EventLogQuery("System", PathType.LogName,
+                        "*[System[(EventID=1001) and Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting' or @Name='BugCheck']]]")
+                    { ReverseDirection = true };
+                    using var reader = new EventLogReader(query);
+                    for (EventRecord? r; events.Count < 200 && (r = reader.ReadEvent()) != null;)
+                        using (r) events.Add(r.Properties.Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture) ?? "").ToList());
+                }
+                catch (Exception ex) { Diag.Silent("WindowsRepair.BugCheckEvents", ex); }
+            return BuildCrashList(dumps, events);
+        }
+
+        // ───────────── Windows licence and BIOS key ─────────────
+
+        /// <summary>The licence to show among Windows' licensing entries that hold a key
+        /// (RepairParsers.PickLicenseIndex): its state, channel, and whether it is permanent (no
+        /// grace time left); the BIOS (OA3) key as read.</summary>
+        public static WindowsLicenseInfo LicenseFrom(IReadOnlyList<(uint Status, string Channel, long GraceMinutes)> products, string? biosKey)
+        {
+            var info = new WindowsLicenseInfo { BiosProductKey = (biosKey ?? "").Trim() };
+            int i = RepairParsers.PickLicenseIndex(products.Select(p => p.Status).ToList());
+            if (i < 0) { info.ActivationStatus = "Không tìm thấy bản quyền Windows (Not found)"; return info; }
+            var p = products[i];
+            info.State = RepairParsers.StateOf(p.Status);
+            info.ActivationStatus = RepairParsers.LicenseStatusLabel(p.Status);
+            info.LicenseChannel = p.Channel ?? "";
+            info.Permanent = p.GraceMinutes == 0;
+            return info;
+        }
+
+        /// <summary>Windows' licence and BIOS key from WMI, read as Collector's OS page reads them.</summary>
+        public static WindowsLicenseInfo GetWindowsLicenseInfo()
+        {
+            var rows = Wmi.Query("SoftwareLicensingProduct", @"root\cimv2",
+                "ApplicationID='55c92734-d682-4d71-983e-d6ec3f16059f' AND PartialProductKey IS NOT NULL", "License");
+            var products = rows.Select(o => ((uint)Math.Max(0L, Math.Min(uint.MaxValue, o.L("LicenseStatus"))),
+                o.S("ProductKeyChannel"), o.Has("GracePeriodRemaining") ? o.L("GracePeriodRemaining") : -1L)).ToList();
+            var bios = Wmi.First("SoftwareLicensingService", @"root\cimv2", null, "License")?.S("OA3xOriginalProductKey");
+            return LicenseFrom(products, bios);
+        }
+
+        // ───────────── TPM ─────────────
+
+        /// <summary>The verdict of a Win32_Tpm row (null: no TPM) from its spec version, the
+        /// enabled / activated / owned flags (absent: unknown) and the maker's version.</summary>
+        public static TpmStatus TpmFrom(WmiObj? tpm)
+        {
+            if (tpm == null) return TpmStatus.FromParts(false, "", null, null, null, "");
+            bool? Flag(string n) => tpm.Has(n) ? tpm.B(n) : null;
+            return TpmStatus.FromParts(true, tpm.S("SpecVersion"), Flag("IsEnabled_InitialValue"),
+                Flag("IsActivated_InitialValue"), Flag("IsOwned_InitialValue"), tpm.S("ManufacturerVersion"));
+        }
+
+        /// <summary>Reads Win32_Tpm, which only answers an Administrator.</summary>
+        public static TpmStatus GetTpmStatus()
+        {
+            if (!ElevationService.IsElevated)
+                return TpmStatus.FromUnavailable(LanguageManager.IsEnglish ? "run as Administrator to read the TPM" : "cần chạy với quyền Administrator");
+            return TpmFrom(Wmi.First("Win32_Tpm", @"root\cimv2\Security\MicrosoftTpm", null, "TPM"));
         }
 
         // ───────────── console tool output ─────────────

@@ -52,13 +52,51 @@ public sealed partial class ToolsWindow
         var progress = new Progress<int>(v => { bar.Visibility = Visibility.Visible; bar.Value = v; });
         Act(win, log, "BtnRepairSfc", L("Quét tệp hệ thống (SFC)", "Scan system files (SFC)"), () => RunToolAsync("sfc.exe", "/scannow", progress));
         Act(win, log, "BtnRepairDism", L("Sửa ảnh Windows (DISM)", "Repair the Windows image (DISM)"), () => RunToolAsync("dism.exe", "/online /cleanup-image /restorehealth", progress));
+        Act(win, log, "BtnRepairRam", L("Giải phóng RAM", "Free up RAM"), async () =>
+        {
+            var r = await Task.Run(WindowsRepairService.FreeRam);
+            return L("Đã thu gọn bộ nhớ của ", "Trimmed the memory of ") + r.Trimmed + L(" tiến trình (bỏ qua ", " processes (skipped ") + r.Skipped + ")\n   "
+                + L("RAM trống: ", "Free RAM: ") + StorageToolsService.FormatBytes(r.AvailableBefore) + " → " + StorageToolsService.FormatBytes(r.AvailableAfter);
+        });
+        Act(win, log, "BtnRepairIconCache", L("Làm mới bộ nhớ đệm icon", "Rebuild the icon cache"), async () =>
+        {
+            if (!Ask(L("Làm mới bộ nhớ đệm icon", "Rebuild the icon cache"), L("Explorer sẽ đóng rồi mở lại; các cửa sổ thư mục đang mở sẽ đóng.", "Explorer closes and starts again; open folder windows close."))) return null;
+            int n = await Task.Run(WindowsRepairService.RebuildIconCache);
+            return L("Đã xóa ", "Deleted ") + n + L(" tệp bộ nhớ đệm icon/thumbnail và khởi động lại Explorer.", " icon/thumbnail cache files and restarted Explorer.");
+        });
+        Act(win, log, "BtnRepairBsod", L("Lỗi màn hình xanh (BSOD)", "Blue screens (BSOD)"), async () =>
+        {
+            var list = await Task.Run(WindowsRepairService.GetBsodCrashes);
+            if (list.Count == 0) return L("Không có minidump nào: chưa ghi nhận lỗi màn hình xanh.", "No minidumps: no blue screen recorded.");
+            var sb = new StringBuilder(list.Count + L(" lần màn hình xanh:", " blue screens:"));
+            foreach (var c in list.Take(30)) sb.Append("\n   ").Append(c.CrashTimeDisplay).Append("  ").Append(c.Summary).Append("  (").Append(c.FileName).Append(')');
+            return sb.ToString();
+        });
         AddSymptomButton(win);
 
         var st = Section(p, L("Bản quyền & TPM", "Licence & TPM"));
-        Act(st, log, "TxtRepairLicenseStatus", L("Trạng thái bản quyền Windows", "Windows activation status"), () =>
+        Act(st, log, "TxtRepairLicenseStatus", L("Bản quyền Windows & key BIOS", "Windows licence & BIOS key"), async () =>
+        {
+            var i = _license = await Task.Run(WindowsRepairService.GetWindowsLicenseInfo);
+            return L("Bản quyền Windows: ", "Windows licence: ") + i.ActivationStatus
+                + "\n   " + L("Kênh: ", "Channel: ") + (i.LicenseChannel.Length > 0 ? i.LicenseChannel : "?")
+                + "\n   " + (i.IsPermanentlyActivated ? L("Kích hoạt vĩnh viễn", "Permanently activated") : L("Chưa kích hoạt vĩnh viễn", "Not permanently activated"))
+                + "\n   " + L("Key trong BIOS: ", "BIOS key: ") + (i.HasBiosKey ? i.BiosProductKeyMasked : L("không có", "none"));
+        });
+        Act(st, log, "BtnRepairCopyBiosKey", L("Chép key BIOS", "Copy the BIOS key"), async () =>
+        {
+            var i = _license ??= await Task.Run(WindowsRepairService.GetWindowsLicenseInfo);
+            if (!i.HasBiosKey) return L("Máy không có key Windows trong BIOS.", "This PC has no Windows key in its BIOS.");
+            Clipboard.SetText(i.BiosProductKey);
+            return L("Đã chép key BIOS ", "Copied the BIOS key ") + i.BiosProductKeyMasked;
+        });
+        Act(st, log, "BtnRepairSlmgr", L("Chi tiết (slmgr /dli)", "Details (slmgr /dli)"), () =>
             RunToolAsync("cscript.exe", "//nologo \"" + Path.Combine(Environment.SystemDirectory, "slmgr.vbs") + "\" /dli"));
-        Act(st, log, "TxtRepairTpmStatus", L("Trạng thái TPM", "TPM status"), () =>
-            RunToolAsync("powershell.exe", "-NoProfile -Command \"Get-Tpm | Format-List TpmPresent,TpmReady,TpmEnabled,ManufacturerVersion\""));
+        Act(st, log, "TxtRepairTpmStatus", L("TPM 2.0 / sẵn sàng Windows 11", "TPM 2.0 / ready for Windows 11"), async () =>
+        {
+            var t = await Task.Run(WindowsRepairService.GetTpmStatus);
+            return (t.ReadyForWindows11 ? "✔ " : "✖ ") + t.Verdict + "\n   " + t.Detail;
+        });
 
         var tools = Section(p, L("Công cụ hệ thống", "System tools"));
         Opener(tools, "BtnSysToolsDeviceManager", L("Quản lý thiết bị", "Device Manager"), () => ShellLaunch.Open("devmgmt.msc"));
@@ -84,6 +122,9 @@ public sealed partial class ToolsWindow
         });
         p.Children.Add(log);
     }
+
+    /// <summary>The licence read last, for the BIOS key's copy button.</summary>
+    private WindowsLicenseInfo? _license;
 
     private static string DnsAuto => L("Tự động (DHCP)", "Automatic (DHCP)");
 
