@@ -72,4 +72,14 @@ public class RepairPageJobsTests
         Assert.True(WindowsRepairService.TpmFrom(Row(null)).ReadyForWindows11);
         Assert.False(WindowsRepairService.TpmFrom(null).ReadyForWindows11);
     }
+
+    [Fact]
+    public void ContextMenuHandler_IsSwitchedByTheDashRename()
+    {
+        var on = new ContextMenuItem { RegistryPath = @"HKEY_CLASSES_ROOT\*\shellex\ContextMenuHandlers", KeyName = "SlowShellExt" };
+        Assert.Equal("-SlowShellExt", WindowsRepairService.ToggledKeyName(on));
+        var off = new ContextMenuItem { RegistryPath = on.RegistryPath, KeyName = "-SlowShellExt" };
+        Assert.False(off.IsEnabled);
+        Assert.Equal("SlowShellExt", WindowsRepairService.ToggledKeyName(off));
+    }
 }

@@ -90,6 +90,13 @@ internal static class SystemRepairService
         else DeleteValue(Registry.LocalMachine, GameDvrPolicyKey, "AllowGameDVR");
     });
 
+    /// <summary>disabled = true turns virtualization-based security off; it takes effect after a restart.</summary>
+    public static Task SetVbsStateAsync(bool disabled) => Task.Run(() =>
+    {
+        if (disabled) WriteInt(Registry.LocalMachine, VbsKey, "EnableVirtualizationBasedSecurity", 0);
+        else DeleteValue(Registry.LocalMachine, VbsKey, "EnableVirtualizationBasedSecurity");
+    });
+
     /// <summary>on = the hardware clock is read as UTC, as Linux keeps it.</summary>
     public static Task SetDualBootTimeFixAsync(bool on) => Task.Run(() =>
     {

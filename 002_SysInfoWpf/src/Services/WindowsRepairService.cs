@@ -9,6 +9,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace SysInfoWpf.Services
 {
@@ -321,6 +322,74 @@ namespace SysInfoWpf.Services
             if (!ElevationService.IsElevated)
                 return TpmStatus.FromUnavailable(LanguageManager.IsEnglish ? "run as Administrator to read the TPM" : "cần chạy với quyền Administrator");
             return TpmFrom(Wmi.First("Win32_Tpm", @"root\cimv2\Security\MicrosoftTpm", null, "TPM"));
+        }
+
+        // ───────────── right-click menu (shell extension handlers) ─────────────
+
+        /// <summary>The keys (under HKEY_CLASSES_ROOT) whose handlers fill the right-click menu.</summary>
+        private static readonly string[] MenuHandlerKeys =
+        {
+            @"*\shellex\ContextMenuHandlers", @"AllFilesystemObjects\shellex\ContextMenuHandlers",
+            @"Directory\shellex\ContextMenuHandlers", @"Directory\Background\shellex\ContextMenuHandlers",
+            @"Folder\shellex\ContextMenuHandlers", @"Drive\shellex\ContextMenuHandlers",
+        };
+
+        private const string ClassesRoot = @"HKEY_CLASSES_ROOT\";
+
+        /// <summary>Every handler of the usual keys, disabled ones ("-" name) included, with the DLL
+        /// that its CLSID (the key's name or default value) resolves to.</summary>
+        public static List<ContextMenuItem> GetContextMenuItems()
+        {
+            var list = new List<ContextMenuItem>();
+            foreach (var path in MenuHandlerKeys)
+                try
+                {
+                    using var k = Registry.ClassesRoot.OpenSubKey(path);
+                    if (k == null) continue;
+                    foreach (var name in k.GetSubKeyNames())
+                    {
+                        string value;
+                        using (var h = k.OpenSubKey(name)) value = h?.GetValue("") as string ?? "";
+                        var clsid = Guid.TryParse(name.TrimStart('-'), out _) ? name.TrimStart('-') : value;
+                        list.Add(new ContextMenuItem { RegistryPath = ClassesRoot + path, KeyName = name, ClsidOrCommand = clsid, TargetLocation = DllOf(clsid) });
+                    }
+                }
+                catch (Exception ex) { Diag.Silent("WindowsRepair.ContextMenu", ex); }
+            return list;
+        }
+
+        private static string DllOf(string clsid)
+        {
+            if (!Guid.TryParse(clsid, out _)) return "";
+            using var k = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + clsid.Trim() + @"\InprocServer32");
+            return Environment.ExpandEnvironmentVariables(k?.GetValue("") as string ?? "");
+        }
+
+        /// <summary>The name that switches a handler: a leading "-" disables it, the clean name enables it.</summary>
+        public static string ToggledKeyName(ContextMenuItem item) => item.IsEnabled ? "-" + item.KeyName : item.CleanName;
+
+        /// <summary>Disables or enables a handler by renaming its key (copied, then the old one
+        /// deleted); Explorer applies it after a restart.</summary>
+        public static void ToggleContextMenuItem(ContextMenuItem item)
+        {
+            var parentPath = item.RegistryPath.StartsWith(ClassesRoot, StringComparison.OrdinalIgnoreCase) ? item.RegistryPath.Substring(ClassesRoot.Length) : item.RegistryPath;
+            var newName = ToggledKeyName(item);
+            using var parent = Registry.ClassesRoot.OpenSubKey(parentPath, true) ?? throw new InvalidOperationException(item.RegistryPath);
+            using (var src = parent.OpenSubKey(item.KeyName) ?? throw new InvalidOperationException(item.FullKeyPath))
+            using (var dst = parent.CreateSubKey(newName, true))
+                CopyKey(src, dst);
+            parent.DeleteSubKeyTree(item.KeyName);
+            item.KeyName = newName;
+        }
+
+        private static void CopyKey(RegistryKey src, RegistryKey dst)
+        {
+            foreach (var n in src.GetValueNames())
+                dst.SetValue(n, src.GetValue(n, "", RegistryValueOptions.DoNotExpandEnvironmentNames)!, src.GetValueKind(n));
+            foreach (var sub in src.GetSubKeyNames())
+                using (var s = src.OpenSubKey(sub)!)
+                using (var d = dst.CreateSubKey(sub, true))
+                    CopyKey(s, d);
         }
 
         // ───────────── console tool output ─────────────

@@ -13,9 +13,11 @@ using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Views;
 
-/// <summary>Tools window, page "Repair": network (DNS, refresh, diagnosis, traceroute via
-/// NetworkDiagService), Windows files (SFC, DISM), licence and TPM status, system tools, reboot to
-/// firmware, driver backup, restore point (AutoUpdateService) and the symptom repair window.</summary>
+/// <summary>Tools window, page "Repair": network (DNS, saved Wi-Fi passwords, refresh, diagnosis,
+/// traceroute via NetworkDiagService), Windows repair (SFC, DISM, free RAM, icon cache, blue
+/// screens), licence, BIOS key and TPM (WindowsRepairService), system tools, one-click tweaks
+/// (SystemRepairService), right-click menu cleanup, reboot to firmware, driver backup and
+/// restore, restore point (AutoUpdateService) and the symptom repair window.</summary>
 public sealed partial class ToolsWindow
 {
     partial void BuildRepairPage(StackPanel p)
@@ -105,7 +107,47 @@ public sealed partial class ToolsWindow
         Opener(tools, "BtnSysToolsEvents", L("Nhật ký sự kiện", "Event Viewer"), () => ShellLaunch.Open("eventvwr.msc"));
         Opener(tools, "BtnSysToolsTaskMgr", L("Task Manager", "Task Manager"), () => ShellLaunch.Open("taskmgr.exe"));
         Opener(tools, "BtnSysToolsRegedit", "Registry Editor", () => ShellLaunch.Open("regedit.exe"));
-        Opener(tools, "BtnRepairToggleClassicMenu", L("Tinh chỉnh 1 chạm (menu chuột phải, Game DVR…)", "One-click tweaks (right-click menu, Game DVR…)"), () => Navigate("Tweaks", null));
+
+        var tw = Section(p, L("Tinh chỉnh 1 chạm", "One-click tweaks"), L("Bật/tắt ngay. Menu chuột phải cần khởi động lại Explorer; VBS và giờ UTC cần khởi động lại máy.", "Switch at once. The right-click menu needs an Explorer restart; VBS and the UTC clock need a PC restart."));
+        var tweaks = SystemRepairService.GetSystemTweaksStateAsync();
+        Switch(tw, log, tweaks, "BtnRepairToggleClassicMenu", L("Menu chuột phải kiểu cũ (Windows 10)", "Classic right-click menu (Windows 10)"), s => s.IsClassicContextMenuEnabled, SystemRepairService.SetClassicContextMenuStateAsync);
+        Switch(tw, log, tweaks, "ChkRepairGameDvr", L("Tắt Game DVR", "Game DVR off"), s => s.IsGameDvrDisabled, SystemRepairService.SetGameDvrStateAsync);
+        Switch(tw, log, tweaks, "ChkRepairVbs", L("Tắt VBS (tăng FPS)", "VBS off (more FPS)"), s => s.IsVbsDisabled, SystemRepairService.SetVbsStateAsync);
+        Switch(tw, log, tweaks, "ChkRepairDualBootTime", L("Giờ UTC khi cài song song Linux", "UTC clock for Linux dual boot"), s => s.IsDualBootTimeFixEnabled, SystemRepairService.SetDualBootTimeFixAsync);
+        Act(tw, log, "BtnRepairTimeSync", L("Đồng bộ giờ Việt Nam", "Sync Vietnam time"), async () =>
+        {
+            if (!Ask(L("Đồng bộ giờ", "Sync time"), L("Đặt múi giờ Việt Nam (UTC+07:00) rồi đồng bộ giờ với máy chủ thời gian của Windows.", "Sets the Vietnam time zone (UTC+07:00), then syncs the clock with Windows' time server."))) return null;
+            return await RunToolAsync("tzutil.exe", "/s \"SE Asia Standard Time\"") + "\n" + await RunToolAsync("net.exe", "start w32time")
+                + "\n" + await RunToolAsync("w32tm.exe", "/resync /rediscover");
+        });
+
+        var menu = Section(p, L("Menu chuột phải", "Right-click menu"), L("Mục chuột phải chậm hay treo thường do một shell extension: quét, chọn mục rồi tắt (tên khóa thêm \"-\"), sau đó khởi động lại Explorer.", "A slow or hanging right-click menu is often one shell extension: scan, pick the entry and disable it (\"-\" before its key name), then restart Explorer."));
+        var handlers = new ListBox { MaxHeight = 220, Margin = new Thickness(0, 0, 0, 8) };
+        handlers.SetResourceReference(BackgroundProperty, "HubCardBrush");
+        handlers.SetResourceReference(ForegroundProperty, "TextBrush");
+        ((Panel)menu.Parent).Children.Add(handlers);
+        Act(menu, log, "BtnRepairScanContextMenu", L("Quét menu chuột phải", "Scan the right-click menu"), async () =>
+        {
+            var items = await Task.Run(WindowsRepairService.GetContextMenuItems);
+            handlers.Items.Clear();
+            foreach (var it in items) handlers.Items.Add(new ListBoxItem { Content = HandlerText(it), Tag = it, ToolTip = it.FullKeyPath });
+            return items.Count + L(" mục mở rộng menu chuột phải, ", " right-click menu extensions, ") + items.Count(i => !i.IsEnabled) + L(" mục đang tắt.", " disabled.");
+        });
+        Act(menu, log, "BtnRepairToggleContextMenu", L("Tắt / bật mục đã chọn", "Disable / enable the selected entry"), async () =>
+        {
+            if (handlers.SelectedItem is not ListBoxItem { Tag: ContextMenuItem it }) return L("Hãy quét rồi chọn một mục.", "Scan, then pick an entry.");
+            string verb = it.IsEnabled ? L("Tắt", "Disable") : L("Bật", "Enable");
+            if (!Ask(verb, verb + " " + it.CleanName + "?\n" + it.FullKeyPath)) return null;
+            await Task.Run(() => WindowsRepairService.ToggleContextMenuItem(it));
+            ((ListBoxItem)handlers.SelectedItem).Content = HandlerText(it);
+            return "✔ " + verb + ": " + it.CleanName + L(" (khởi động lại Explorer để áp dụng)", " (restart Explorer to apply)");
+        });
+        Act(menu, log, "BtnRepairRestartExplorer", L("Khởi động lại Explorer", "Restart Explorer"), async () =>
+        {
+            if (!Ask(L("Khởi động lại Explorer", "Restart Explorer"), L("Thanh tác vụ và các cửa sổ thư mục sẽ đóng rồi mở lại.", "The taskbar and folder windows close and come back."))) return null;
+            await Task.Run(WindowsRepairService.RestartExplorer);
+            return L("Đã khởi động lại Explorer.", "Explorer restarted.");
+        });
 
         var safe = Section(p, L("Khôi phục & BIOS", "Restore & BIOS"));
         AddRestorePointButton(safe, log);
@@ -115,6 +157,17 @@ public sealed partial class ToolsWindow
             if (dir == null) return null;
             return await RunToolAsync("pnputil.exe", "/export-driver * \"" + dir + "\"");
         });
+        Act(safe, log, "BtnDriverRestore", L("Khôi phục driver…", "Restore drivers…"), async () =>
+        {
+            var dir = PickFolder(L("Chọn thư mục driver đã sao lưu", "Pick the folder of backed-up drivers"));
+            if (dir == null) return null;
+            if (!Directory.EnumerateFiles(dir, "*.inf", SearchOption.AllDirectories).Any()) return L("Thư mục không có driver (.inf): ", "The folder holds no driver (.inf): ") + dir;
+            if (!Ask(L("Khôi phục driver", "Restore drivers"), L("Thêm và cài mọi driver trong ", "Add and install every driver in ") + dir + "?")) return null;
+            int before = (await Task.Run(DriverStoreService.EnumThirdPartyDrivers)).Count;
+            var run = await RunToolAsync("pnputil.exe", "/add-driver \"" + Path.Combine(dir, "*.inf") + "\" /subdirs /install");
+            int after = (await Task.Run(DriverStoreService.EnumThirdPartyDrivers)).Count;
+            return L("Kho driver có thêm ", "The driver store gained ") + Math.Max(0, after - before) + L(" gói driver.", " driver packages.") + "\n" + run;
+        });
         Act(safe, log, "BtnRestartFirmware", L("Khởi động lại vào BIOS/UEFI", "Restart into BIOS/UEFI"), async () =>
         {
             if (!Ask(L("Vào BIOS/UEFI", "Enter BIOS/UEFI"), L("Máy sẽ khởi động lại ngay vào BIOS/UEFI. Lưu công việc trước.", "The PC restarts right away into BIOS/UEFI. Save your work first."), true)) return null;
@@ -122,6 +175,37 @@ public sealed partial class ToolsWindow
         });
         p.Children.Add(log);
     }
+
+    /// <summary>A switch of the one-click tweaks: shows <paramref name="read"/> of the state read
+    /// once for the page, and calls <paramref name="set"/> when clicked (set back if it fails).</summary>
+    private static void Switch(WrapPanel row, TextBox log, Task<SystemTweaksState> state, string name, string text,
+        Func<SystemTweaksState, bool> read, Func<bool, Task> set)
+    {
+        var cb = new CheckBox { Name = name, Content = text, IsEnabled = false, Margin = new Thickness(0, 4, 18, 8) };
+        cb.SetResourceReference(ForegroundProperty, "TextBrush");
+        row.Children.Add(cb);
+        state.ContinueWith(t =>
+        {
+            if (t.IsCompletedSuccessfully) { cb.IsChecked = read(t.Result); cb.IsEnabled = true; }
+            else Diag.Silent("ToolsWindow.Tweaks", t.Exception);
+        }, TaskScheduler.FromCurrentSynchronizationContext());
+        cb.Click += async (_, _) =>
+        {
+            bool on = cb.IsChecked == true;
+            cb.IsEnabled = false;
+            try { await set(on); Write(log, "✔ " + text + ": " + (on ? L("bật", "on") : L("tắt", "off"))); }
+            catch (Exception ex)
+            {
+                Diag.Log("ToolsWindow", "Warn", text + ": " + Diag.Reason(ex), ex);
+                Write(log, "✖ " + text + ": " + Diag.UserReason(ex));
+                cb.IsChecked = !on;
+            }
+            finally { cb.IsEnabled = true; }
+        };
+    }
+
+    private static string HandlerText(ContextMenuItem it) => (it.IsEnabled ? "✔ " : "✖ ") + it.CleanName
+        + (string.IsNullOrEmpty(it.TargetLocation) ? "" : "  —  " + it.TargetLocation) + "   [" + it.RegistryPath.Replace(@"HKEY_CLASSES_ROOT\", "") + "]";
 
     /// <summary>The licence read last, for the BIOS key's copy button.</summary>
     private WindowsLicenseInfo? _license;
