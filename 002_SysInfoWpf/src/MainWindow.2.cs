@@ -267,6 +267,9 @@ namespace SysInfoWpf
             catch (Exception ex) { Diag.Silent("MainWindow.TreePreviewMouseUp", ex); }
         }
 
+        /// <summary>The web test as its button runs it, for the tools window's Device page.</summary>
+        internal void OpenWebTest() => BtnWebTest_Click(this, new RoutedEventArgs());
+
         // Mở trang Test máy tính; link được dựng ngoài luồng UI.
         private async void BtnWebTest_Click(object sender, RoutedEventArgs e)
         {
