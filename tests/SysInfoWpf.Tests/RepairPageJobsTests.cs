@@ -82,4 +82,12 @@ public class RepairPageJobsTests
         Assert.False(off.IsEnabled);
         Assert.Equal("SlowShellExt", WindowsRepairService.ToggledKeyName(off));
     }
+
+    [Fact]
+    public void SymptomRepairFromSearch_StopsAtTheRepairPageGate()
+    {
+        var hit = FeatureOpener.Hits("windows update lỗi", e => e.Kind == SysInfoWpf.Services.AiSearch.FeatureKind.Symptom, null, 5)[0].Entry;
+        Assert.Equal("WindowsUpdate", hit.Target);
+        Assert.False(FeatureOpener.IsAllowed(hit));
+    }
 }

@@ -5,6 +5,7 @@ using System.Windows;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services.Ai;
 using SysInfoWpf.Services.AiSearch;
+using SysInfoWpf.Services.Licensing;
 using SysInfoWpf.Views;
 
 namespace SysInfoWpf.Services;
@@ -79,6 +80,18 @@ public static class FeatureOpener
         };
     }
 
+    /// <summary>
+    /// The licence gate an entry opens behind when it opens no tools page itself: a symptom repair
+    /// is offered behind the Repair tools page's gate, as the tools window offers it. The other
+    /// kinds open a page or window that holds its own gate.
+    /// </summary>
+    public static bool IsAllowed(FeatureEntry e)
+    {
+        if (e?.Kind != FeatureKind.Symptom) return true;
+        try { return ShopLicenseService.Instance.IsAllowed(ShopFeatureCatalog.ToolsPageFeatureId("Repair"), out _); }
+        catch (Exception ex) { Diag.Silent("FeatureOpener.Gate", ex); return false; }
+    }
+
     /// <summary>Opens the entry where it lives. Failures are logged.</summary>
     public static void Open(Window? owner, FeatureEntry e)
     {
@@ -106,6 +119,8 @@ public static class FeatureOpener
                     InstallHubWindow.OpenNewPcSetup(host);
                     break;
                 case FeatureKind.Symptom:
+                    // Refused, the Repair page shows its lock banner in the window's place.
+                    if (!IsAllowed(e)) { ToolsWindow.ShowSingle(host, "Repair"); break; }
                     var w = new SymptomRepairWindow(host);
                     if (Enum.TryParse<Phien5.Symptom>(e.Target, true, out var s)) w.Preselect(s);
                     w.Show();
