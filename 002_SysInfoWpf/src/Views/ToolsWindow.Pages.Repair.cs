@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.NewPc;
 
 namespace SysInfoWpf.Views;
 
@@ -116,9 +117,9 @@ public sealed partial class ToolsWindow
         Switch(tw, log, tweaks, "ChkRepairDualBootTime", L("Giờ UTC khi cài song song Linux", "UTC clock for Linux dual boot"), s => s.IsDualBootTimeFixEnabled, SystemRepairService.SetDualBootTimeFixAsync);
         Act(tw, log, "BtnRepairTimeSync", L("Đồng bộ giờ Việt Nam", "Sync Vietnam time"), async () =>
         {
-            if (!Ask(L("Đồng bộ giờ", "Sync time"), L("Đặt múi giờ Việt Nam (UTC+07:00) rồi đồng bộ giờ với máy chủ thời gian của Windows.", "Sets the Vietnam time zone (UTC+07:00), then syncs the clock with Windows' time server."))) return null;
-            return await RunToolAsync("tzutil.exe", "/s \"SE Asia Standard Time\"") + "\n" + await RunToolAsync("net.exe", "start w32time")
-                + "\n" + await RunToolAsync("w32tm.exe", "/resync /rediscover");
+            if (!Ask(L("Đồng bộ giờ", "Sync time"), L("Đặt múi giờ Việt Nam (UTC+07:00), tắt tự đổi múi giờ và chỉnh đồng hồ theo giờ mạng.", "Sets the Vietnam time zone (UTC+07:00), turns off the automatic time zone and sets the clock from network time."))) return null;
+            var r = await Task.Run(() => VnTimeLogic.Run(new VnTimeEnv()));
+            return (r.State is NewPcState.Success or NewPcState.Present ? "✔ " : "✖ ") + L(r.Vi, r.En);
         });
 
         var menu = Section(p, L("Menu chuột phải", "Right-click menu"), L("Mục chuột phải chậm hay treo thường do một shell extension: quét, chọn mục rồi tắt (tên khóa thêm \"-\"), sau đó khởi động lại Explorer.", "A slow or hanging right-click menu is often one shell extension: scan, pick the entry and disable it (\"-\" before its key name), then restart Explorer."));
