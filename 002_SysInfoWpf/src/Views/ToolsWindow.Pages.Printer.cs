@@ -23,7 +23,8 @@ public sealed partial class ToolsWindow
         var list = new ListBox { MinHeight = 60, Margin = new Thickness(0, 0, 0, 10) };
         list.SetResourceReference(BackgroundProperty, "HubCardBrush");
         list.SetResourceReference(ForegroundProperty, "TextBrush");
-        string? Selected() => (list.SelectedItem as ListBoxItem)?.Tag as string;
+        PrinterFixService.PrinterQueueInfo? SelectedQueue() => (list.SelectedItem as ListBoxItem)?.Tag as PrinterFixService.PrinterQueueInfo;
+        string? Selected() => SelectedQueue()?.Name;
 
         var row = Section(p, L("Sửa máy in", "Printer repair"), L("Chọn một máy in trong danh sách cho các thao tác theo máy.", "Pick a printer in the list for the per-printer actions."));
         Act(row, log, "BtnPrinterList", L("Đọc máy in", "Read printers"), async () =>
@@ -33,7 +34,7 @@ public sealed partial class ToolsWindow
             foreach (var q in qs)
                 list.Items.Add(new ListBoxItem
                 {
-                    Tag = q.Name,
+                    Tag = q,
                     Content = q.Name + (q.IsDefault ? L("  · mặc định", "  · default") : "") + (q.WorkOffline ? "  · offline" : "") + (q.IsPaused ? L("  · tạm dừng", "  · paused") : "") + (q.IsNetwork ? L("  · mạng", "  · network") : ""),
                 });
             var sp = await Task.Run(PrinterFixService.GetSpoolerInfo);
@@ -56,6 +57,43 @@ public sealed partial class ToolsWindow
             return OkText(await PrinterFixService.RemovePrinterAsync(n));
         });
         p.Children.Add(list);
+
+        var one = Section(p, L("Máy in đang chọn", "The selected printer"));
+        Act(one, log, "BtnPrinterDiagnose", L("Chẩn đoán máy in", "Diagnose the printer"), async () =>
+        {
+            if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
+            var d = await PrinterFixService.DiagnoseAsync(n, 0, await PrinterFixService.ReadDiagnoseSharedAsync());
+            var sb = new StringBuilder((d.Queue?.Name ?? n) + "  ·  " + PrinterFixService.WindowsVersionText());
+            if (d.Issues.Count == 0) sb.Append('\n').Append(L("✔ Không thấy lỗi.", "✔ No problem found."));
+            foreach (var i in d.Issues)
+            {
+                sb.Append('\n').Append(i.IsWarning ? "⚠ " : "✖ ").Append(i.Title).Append(": ").Append(i.Detail);
+                if (!string.IsNullOrWhiteSpace(i.ManualAction)) sb.Append("\n   → ").Append(i.ManualAction);
+            }
+            if (d.Discovery != null)
+                foreach (var line in d.Discovery.Findings.Concat(d.Discovery.Recommendations)) sb.Append("\n   • ").Append(line);
+            return sb.ToString();
+        }, main: true);
+        Act(one, log, "BtnPrinterInk", L("Mức mực", "Ink levels"), async () =>
+            SelectedQueue() is { } q ? OkText(await PrinterFixService.GetInkLevelsAsync(PrinterFixService.GetPortInfo(q.PortName))) : L("Chọn một máy in.", "Pick a printer."));
+        Act(one, log, "BtnPrinterCancelJob", L("Hủy lệnh in kẹt đầu hàng", "Cancel the stuck job at the head"), async () =>
+        {
+            if (SelectedQueue() is not { } q) return L("Chọn một máy in.", "Pick a printer.");
+            var job = q.Jobs.FirstOrDefault(j => PrinterFixCore.IsStuckJob(j.StatusFlags, j.AgeMinutes)) ?? q.Jobs.FirstOrDefault();
+            if (job == null) return L("Máy in này không có lệnh in nào.", "This printer has no print job.");
+            if (!Ask(L("Hủy lệnh in", "Cancel print job"), L("Hủy lệnh in #", "Cancel print job #") + job.Id + " (" + job.DocumentName + ")?")) return null;
+            return OkText(await PrinterFixService.CancelJobAsync(q.Name!, job.Id));
+        });
+        Act(one, log, "BtnPrinterSnmpOff", L("Tắt SNMP trên cổng (báo Offline sai)", "Turn off SNMP on the port (false Offline)"), async () =>
+            SelectedQueue() is { } q ? OkText(await PrinterFixService.SetSnmpOffAsync(q.PortName)) : L("Chọn một máy in.", "Pick a printer."));
+        var portBox = new TextBox { Name = "TxtPrinterLocalPort", MinWidth = 160, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4) };
+        one.Children.Add(portBox);
+        Act(one, log, "BtnPrinterLocalPort", L("Thêm cổng cục bộ và gán cho máy in", "Add a local port and assign it"), async () =>
+        {
+            if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
+            if (portBox.Text.Trim().Length == 0) return L("Nhập tên cổng (ví dụ \\\\máy-chủ\\máy-in hoặc C:\\in\\ra.prn) vào ô bên cạnh.", "Type a port name (e.g. \\\\server\\printer or C:\\print\\out.prn) in the box beside it.");
+            return OkText(await PrinterFixService.AddLocalPortAsync(portBox.Text, n));
+        });
 
         var lan = Section(p, L("Máy in chia sẻ LAN", "Shared LAN printers"), L("Lỗi 0x0000011b, 0x709, 0x7c khi in qua mạng.", "Errors 0x0000011b, 0x709, 0x7c when printing over the network."));
         Act(lan, log, "BtnPrinterCsr", L("Xóa bộ nhớ đệm máy chủ in", "Clear the print server cache"), async () =>
