@@ -108,6 +108,102 @@ public sealed partial class ToolsWindow
         });
         Act(lan, log, "BtnPrinterGuest", L("Cho phép truy cập chia sẻ khách", "Allow guest share access"), () => Task.FromResult<string?>(OkText(PrinterFixService.SetGuestShareAccess(true))));
         Act(lan, log, "BtnPrinterCred", L("Xem tài khoản đã lưu", "Show saved credentials"), async () => await PrinterFixService.ListSavedCredentialsAsync());
+        var userBox = new TextBox { Name = "TxtPrinterShareUser", MinWidth = 120, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), ToolTip = L("Tên tài khoản", "User name") };
+        var passBox = new PasswordBox { Name = "TxtPrinterSharePassword", MinWidth = 120, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), ToolTip = L("Mật khẩu", "Password") };
+        lan.Children.Add(userBox);
+        lan.Children.Add(passBox);
+        Act(lan, log, "BtnPrinterShareUser", L("Tạo tài khoản chia sẻ máy in", "Create a printer-sharing account"), async () =>
+            OkText(await PrinterFixService.CreateShareUserAsync(userBox.Text, passBox.Password)));
+        Act(lan, log, "BtnPrinterGhostConnections", L("Dọn máy in chia sẻ “ma”", "Clean ghost shared printers"), async () =>
+        {
+            var preview = await PrinterFixService.CleanGhostConnectionsAsync(false);
+            if (!preview.Item1 || preview.Item3.Count == 0) return OkText(Tuple.Create(preview.Item1, preview.Item2));
+            Write(log, preview.Item2);
+            if (!Ask(L("Dọn máy in “ma”", "Clean ghost printers"), preview.Item2 + L("\n\nGỡ các kết nối này (có sao lưu)?", "\n\nRemove these connections (backed up)?"))) return null;
+            var r = await PrinterFixService.CleanGhostConnectionsAsync(true);
+            return OkText(Tuple.Create(r.Item1, r.Item2));
+        });
+        var scanners = new ListBox { MinHeight = 40, Margin = new Thickness(0, 0, 0, 10) };
+        scanners.SetResourceReference(BackgroundProperty, "HubCardBrush");
+        scanners.SetResourceReference(ForegroundProperty, "TextBrush");
+        string? ScannerId() => ((scanners.SelectedItem as ListBoxItem)?.Tag as PrinterFixAllPlan.ScanDevice)?.PnpId;
+        Act(lan, log, "BtnPrinterScanners", L("Tìm máy scan mạng mất kết nối", "Find disconnected network scanners"), async () =>
+        {
+            var f = new PrinterFixAllPlan.ScannerFacts { Devices = await PrinterFixService.GetDisconnectedNetworkScannersAsync() };
+            await Task.Run(() => PrinterFixService.ReadScannerServices(f));
+            scanners.Items.Clear();
+            foreach (var d in f.Devices) scanners.Items.Add(new ListBoxItem { Tag = d, Content = d.Name + "  ·  " + d.PnpId });
+            var actions = PrinterFixAllPlan.BuildScanner(f);
+            if (actions.Count == 0) return L("Không có máy scan mạng nào mất kết nối.", "No network scanner is disconnected.");
+            return string.Join("\n", actions.Select(a => "• " + a.Why)) + L("\nChọn một máy scan rồi bấm Bật lại / Khởi động lại.", "\nPick a scanner, then Enable / Restart.");
+        });
+        Act(lan, log, "BtnPrinterScannerEnable", L("Bật lại máy scan", "Enable the scanner"), async () =>
+            ScannerId() is string id ? OkText(await PrinterFixService.EnablePnpDeviceAsync(id)) : L("Chọn một máy scan.", "Pick a scanner."));
+        Act(lan, log, "BtnPrinterScannerRestart", L("Khởi động lại máy scan", "Restart the scanner"), async () =>
+            ScannerId() is string id ? OkText(await PrinterFixService.RestartPnpDeviceAsync(id)) : L("Chọn một máy scan.", "Pick a scanner."));
+        Act(lan, log, "BtnPrinterScannerReset", L("Gỡ và dò lại máy scan", "Remove and re-detect the scanner"), async () =>
+        {
+            if (ScannerId() is not string id) return L("Chọn một máy scan.", "Pick a scanner.");
+            if (!Ask(L("Dò lại máy scan", "Re-detect scanner"), L("Gỡ thiết bị rồi để Windows dò lại: ", "Remove the device and let Windows detect it again: ") + id)) return null;
+            return OkText(await PrinterFixService.ResetPnpDeviceAsync(id));
+        });
+        p.Children.Add(scanners);
+
+        var spool = Section(p, L("Print Spooler", "Print Spooler"), L("Spooler tự tắt, thư mục spool hỏng, nhật ký lỗi in.", "The Spooler stopping by itself, a broken spool folder, the print error log."));
+        PrinterFixService.CrashAnalysis? crashes = null;
+        Act(spool, log, "BtnPrinterCrashes", L("Vì sao Spooler tự tắt", "Why the Spooler stops"), async () =>
+        {
+            crashes = await PrinterFixService.AnalyzeSpoolerCrashesAsync();
+            return crashes.Report + (crashes.CanIsolate ? L("\n→ Bấm “Cô lập thủ phạm” để tạm gỡ nó.", "\n→ Click “Isolate the culprit” to take it out for now.") : "");
+        }, main: true);
+        Act(spool, log, "BtnPrinterIsolate", L("Cô lập thủ phạm", "Isolate the culprit"), async () =>
+        {
+            if (crashes?.CanIsolate != true) return L("Bấm “Vì sao Spooler tự tắt” trước: chưa có thành phần nào cô lập được.", "Run “Why the Spooler stops” first: no component can be isolated yet.");
+            if (!Ask(L("Cô lập thành phần", "Isolate component"), crashes.Culprit!.Name + " (" + crashes.Culprit.Dll + ")?")) return null;
+            return OkText(await PrinterFixService.IsolateComponentAsync(crashes.Culprit));
+        });
+        Act(spool, log, "BtnPrinterRevertIsolation", L("Hoàn tác cô lập Spooler", "Undo Spooler isolation"), async () => OkText(await PrinterFixService.RevertIsolationAsync()));
+        Act(spool, log, "BtnPrinterSpoolerDefaults", L("Đặt lại cấu hình Spooler", "Reset the Spooler configuration"), async () =>
+            Ask(L("Đặt lại Spooler", "Reset Spooler"), L("Đặt Spooler về cấu hình mặc định của Windows rồi khởi động lại?", "Put the Spooler back to Windows' default configuration and restart it?"))
+                ? OkText(await PrinterFixService.RestoreSpoolerDefaultsAsync()) : null);
+        Act(spool, log, "BtnPrinterSpoolFolder", L("Sửa thư mục spool", "Fix the spool folder"), async () =>
+        {
+            var ok = await Task.Run(PrinterFixService.SpoolFolderOk);
+            if (!Ask(L("Thư mục spool", "Spool folder"), (ok ? L("Thư mục spool đang ổn. ", "The spool folder looks fine. ") : L("Thư mục spool bị hỏng. ", "The spool folder is broken. "))
+                + L("Đặt lại quyền (và thư mục nếu hỏng) rồi khởi động lại Spooler?", "Reset its permissions (and the folder if broken), then restart the Spooler?"))) return null;
+            return OkText(await PrinterFixService.FixSpoolFolderAsync());
+        });
+        Act(spool, log, "BtnPrinterLogging", L("Bật nhật ký in", "Turn on the print log"), async () => OkText(await PrinterFixService.EnablePrintLoggingAsync()));
+        Act(spool, log, "BtnPrinterHistory", L("Xem lỗi gần đây", "Recent errors"), async () =>
+        {
+            var h = await PrinterFixService.GetRecentErrorHistoryAsync();
+            return h.Count == 0 ? L("Không có lỗi in gần đây.", "No recent print errors.")
+                : string.Join("\n", h.Select(e => e.Time.ToString("dd/MM HH:mm") + "  " + e.Source + (e.EventId > 0 ? " #" + e.EventId : "") + "  " + e.MessageVn));
+        });
+
+        var files = Section(p, L("Máy in PDF & sao lưu", "PDF printer & backup"));
+        Act(files, log, "BtnPrinterPdf", L("Cài lại Microsoft Print to PDF", "Reinstall Microsoft Print to PDF"), async () => OkText(await PrinterFixService.InstallPrintToPdfAsync()));
+        Act(files, log, "BtnPrinterBackup", L("Sao lưu máy in + driver", "Back up printers + drivers"), async () =>
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "Printer backup (*.printerExport)|*.printerExport", FileName = "Printers_" + DateTime.Now.ToString("yyyyMMdd") + ".printerExport" };
+            return dlg.ShowDialog(this) == true ? OkText(await PrinterFixService.BackupPrintersAsync(dlg.FileName)) : null;
+        });
+        Act(files, log, "BtnPrinterRestore", L("Khôi phục máy in từ bản sao lưu", "Restore printers from a backup"), async () =>
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Printer backup (*.printerExport)|*.printerExport" };
+            if (dlg.ShowDialog(this) != true) return null;
+            if (!Ask(L("Khôi phục máy in", "Restore printers"), L("Khôi phục (ghi đè) máy in và driver từ ", "Restore (overwrite) printers and drivers from ") + dlg.FileName + "?")) return null;
+            return OkText(await PrinterFixService.RestorePrintersAsync(dlg.FileName));
+        });
+        Act(files, log, "BtnPrinterImportReg", L("Nhập lại bản sao lưu registry", "Import a registry backup"), async () =>
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Registry (*.reg)|*.reg", InitialDirectory = AdminBackupStore.Ensure("Printers") };
+            if (dlg.ShowDialog(this) != true) return null;
+            if (!Ask(L("Nhập registry", "Import registry"), L("Nhập lại ", "Import ") + dlg.FileName + "?")) return null;
+            return await PrinterFixService.ImportBackupRegAsync(dlg.FileName)
+                ? "✔ " + L("Đã nhập ", "Imported ") + dlg.FileName
+                : "✖ " + L("Không nhập được (chỉ nhận tệp trong thư mục sao lưu máy in): ", "Not imported (only files in the printer backup folder are accepted): ") + dlg.FileName;
+        });
 
         var code = Section(p, L("Sửa theo mã lỗi", "Fix by error code"));
         var box = new TextBox { Name = "TxtPrinterErrorCode", MinWidth = 160, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4) };
@@ -115,7 +211,7 @@ public sealed partial class ToolsWindow
         Act(code, log, "BtnPrinterErrorFind", L("Tra mã lỗi", "Look up"), () =>
         {
             var e = PrinterErrorCatalog.Find(box.Text.Trim());
-            return Task.FromResult<string?>(e == null ? L("Không có mã lỗi này trong danh mục.", "This code is not in the catalogue.")
+            return Task.FromResult<string?>(e == null ? L("Không có mã lỗi này trong danh mục.", "This code is not in the catalogue.") + "\n   " + PrinterFixCore.ErrorCodeHint(box.Text)
                 : e.Code + ": " + e.Short + "\n   " + e.Cause + "\n   " + L("Sửa ở: ", "Fix on: ") + e.Where + "\n   " + string.Join(", ", e.Steps ?? Array.Empty<PrinterErrorCatalog.FixStep>()) + "\n   " + e.After);
         });
 
@@ -173,6 +269,16 @@ public sealed partial class ToolsWindow
                 sb.Append(r.Ok ? "✔ " : "✖ ").Append(it.P.Name).Append(": ").Append(r.Message).Append('\n');
             }
             return sb.ToString();
+        });
+        Act(drv, log, "BtnPrinterInfInstall", L("Cài driver từ tệp .inf", "Install a driver from an .inf file"), async () =>
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Driver (*.inf)|*.inf" };
+            if (dlg.ShowDialog(this) != true) return null;
+            var (sig, signer) = await PrinterFixService.CheckInfSignatureAsync(dlg.FileName);
+            var about = L("Chữ ký: ", "Signature: ") + sig + (signer.Length > 0 ? " (" + signer + ")" : "");
+            Write(log, dlg.FileName + "\n   " + about);
+            if (!Ask(L("Cài driver", "Install driver"), about + L("\n\nCài driver từ ", "\n\nInstall the driver from ") + System.IO.Path.GetFileName(dlg.FileName) + "?", sig != PrinterSpoolerLogic.InfSignature.Valid)) return null;
+            return OkText(await PrinterFixService.InstallDriverFromInfAsync(dlg.FileName));
         });
         p.Children.Add(log);
     }
