@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -17,6 +18,16 @@ namespace SysInfoWpf.Views;
 /// catalogue (PrinterDriverCatalogService).</summary>
 public sealed partial class ToolsWindow
 {
+    /// <summary>Each real printer's diagnosed problems, for the before/after lines of "fix everything".</summary>
+    private static async Task<Dictionary<string, List<string>>> PrinterIssuesAsync()
+    {
+        var shared = await PrinterFixService.ReadDiagnoseSharedAsync();
+        var issues = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var q in shared.Queues!.Where(q => !q.IsVirtual && !string.IsNullOrWhiteSpace(q.Name)))
+            issues[q.Name!] = (await PrinterFixService.DiagnoseAsync(q.Name!, 0, shared)).Issues.Select(i => i.Title).ToList();
+        return issues;
+    }
+
     partial void BuildPrinterPage(StackPanel p)
     {
         var log = Log(null, "PnlPrinterResult");
@@ -25,6 +36,27 @@ public sealed partial class ToolsWindow
         list.SetResourceReference(ForegroundProperty, "TextBrush");
         PrinterFixService.PrinterQueueInfo? SelectedQueue() => (list.SelectedItem as ListBoxItem)?.Tag as PrinterFixService.PrinterQueueInfo;
         string? Selected() => SelectedQueue()?.Name;
+
+        var all = Section(p, L("Sửa tất cả", "Fix everything"), L("Đọc tình trạng máy, lập kế hoạch rồi sửa từng bước; bước có rủi ro chỉ chạy khi bạn đồng ý.", "Reads the machine, plans, then fixes step by step; risky steps run only if you agree."));
+        Act(all, log, "BtnPrinterFixAll", L("Sửa máy in: một lần là xong", "Fix printers in one go"), async () =>
+        {
+            var (facts, run) = await Task.Run(PrinterFixService.ReadFixAllFactsAsync);
+            var plan = PrinterFixAllPlan.Build(facts);
+            if (!plan.Any(s => s.Needed)) return L("Không cần sửa gì.", "Nothing needs fixing.");
+            Write(log, string.Join("\n", plan.Where(s => s.Needed).Select(s => "• " + s.Title + ": " + s.Why)));
+            var consent = PrinterFixAllPlan.ConsentText(plan);
+            var agreed = consent.Length > 0 && Ask(L("Các bước có rủi ro", "Risky steps"), consent, true);
+            var before = await PrinterIssuesAsync();
+            var results = await PrinterFixAllPlan.RunAsync(plan, agreed, id => Task.Run(() => PrinterFixService.RunFixAllStepAsync(id, run)),
+                onDone: r => Write(log, PrinterFixAllPlan.Line(r)));
+            await Task.Run(() => PrinterFixService.SaveFixAllUndo(run));
+            var after = await PrinterIssuesAsync();
+            return string.Join("\n", before.Select(b => PrinterFixAllPlan.BeforeAfterLine(b.Key, b.Value, after.TryGetValue(b.Key, out var a) ? a : new List<string>())))
+                + "\n" + PrinterFixAllPlan.Summary(results);
+        }, main: true);
+        Act(all, log, "BtnPrinterFixAllUndo", L("Hoàn tác “Sửa tất cả”", "Undo “Fix everything”"), async () =>
+            Ask(L("Hoàn tác", "Undo"), L("Trả lại các thay đổi của “Sửa tất cả” (mới nhất trước)?", "Put back the changes “Fix everything” made (newest first)?"))
+                ? OkText(await PrinterFixService.UndoFixAllAsync()) : null);
 
         var row = Section(p, L("Sửa máy in", "Printer repair"), L("Chọn một máy in trong danh sách cho các thao tác theo máy.", "Pick a printer in the list for the per-printer actions."));
         Act(row, log, "BtnPrinterList", L("Đọc máy in", "Read printers"), async () =>
@@ -41,7 +73,16 @@ public sealed partial class ToolsWindow
             return qs.Count + L(" máy in  ·  Print Spooler: ", " printers  ·  Print Spooler: ") + (sp.Running ? L("đang chạy", "running") : L("đang dừng", "stopped")) + " (" + sp.StartType + ")";
         }, main: true);
         Act(row, log, "BtnPrinterRestartSpooler", L("Khởi động lại Print Spooler", "Restart the Print Spooler"), async () => OkText(await PrinterFixService.RestartSpoolerAsync()));
-        Act(row, log, "BtnPrinterClearSpool", L("Xóa lệnh in bị kẹt", "Clear stuck print jobs"), async () => OkText(await PrinterFixService.ClearSpoolFolderAsync()));
+        Act(row, log, "BtnPrinterClearSpool", L("Xóa lệnh in bị kẹt", "Clear stuck print jobs"), async () =>
+        {
+            // The spool folder is cleared only when every job still there is one the user agreed to delete.
+            static IEnumerable<string> Jobs(List<PrinterFixService.PrinterQueueInfo> qs) => qs.SelectMany(q => q.Jobs.Select(j => q.Name + " #" + j.Id + " " + j.DocumentName));
+            var shown = Jobs(await PrinterFixService.GetQueuesAsync()).ToList();
+            if (shown.Count > 0 && !Ask(L("Xóa lệnh in bị kẹt", "Clear stuck print jobs"), L("Các lệnh in này sẽ bị xóa:\n", "These print jobs will be deleted:\n") + string.Join("\n", shown), true)) return null;
+            if (!PrinterSpoolerLogic.CanClearSpoolFolder(Jobs(await PrinterFixService.GetQueuesAsync()), new HashSet<string>(shown)))
+                return L("Có lệnh in mới từ lúc hỏi: chưa xóa gì, bấm lại để xem.", "New print jobs arrived since you were asked: nothing deleted, click again to review them.");
+            return OkText(await PrinterFixService.ClearSpoolFolderAsync());
+        });
         Act(row, log, "BtnPrinterTestPage", L("In trang test", "Print a test page"), async () =>
             Selected() is string n ? OkText(await PrinterFixService.PrintTestPageAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
         Act(row, log, "BtnPrinterPurge", L("Xóa hàng đợi máy in này", "Clear this printer's queue"), async () =>
