@@ -46,11 +46,11 @@ public sealed partial class ToolsWindow
             Write(log, string.Join("\n", plan.Where(s => s.Needed).Select(s => "• " + s.Title + ": " + s.Why)));
             var consent = PrinterFixAllPlan.ConsentText(plan);
             var agreed = consent.Length > 0 && Ask(L("Các bước có rủi ro", "Risky steps"), consent, true);
-            var before = await PrinterIssuesAsync();
+            var before = await Task.Run(PrinterIssuesAsync);
             var results = await PrinterFixAllPlan.RunAsync(plan, agreed, id => Task.Run(() => PrinterFixService.RunFixAllStepAsync(id, run)),
                 onDone: r => Write(log, PrinterFixAllPlan.Line(r)));
             await Task.Run(() => PrinterFixService.SaveFixAllUndo(run));
-            var after = await PrinterIssuesAsync();
+            var after = await Task.Run(PrinterIssuesAsync);
             return string.Join("\n", before.Select(b => PrinterFixAllPlan.BeforeAfterLine(b.Key, b.Value, after.TryGetValue(b.Key, out var a) ? a : new List<string>())))
                 + "\n" + PrinterFixAllPlan.Summary(results);
         }, main: true);
@@ -168,15 +168,29 @@ public sealed partial class ToolsWindow
         scanners.SetResourceReference(BackgroundProperty, "HubCardBrush");
         scanners.SetResourceReference(ForegroundProperty, "TextBrush");
         string? ScannerId() => ((scanners.SelectedItem as ListBoxItem)?.Tag as PrinterFixAllPlan.ScanDevice)?.PnpId;
+        var scanActions = new List<PrinterFixAllPlan.ScanAction>();
         Act(lan, log, "BtnPrinterScanners", L("Tìm máy scan mạng mất kết nối", "Find disconnected network scanners"), async () =>
         {
             var f = new PrinterFixAllPlan.ScannerFacts { Devices = await PrinterFixService.GetDisconnectedNetworkScannersAsync() };
             await Task.Run(() => PrinterFixService.ReadScannerServices(f));
             scanners.Items.Clear();
             foreach (var d in f.Devices) scanners.Items.Add(new ListBoxItem { Tag = d, Content = d.Name + "  ·  " + d.PnpId });
-            var actions = PrinterFixAllPlan.BuildScanner(f);
+            var actions = scanActions = PrinterFixAllPlan.BuildScanner(f);
             if (actions.Count == 0) return L("Không có máy scan mạng nào mất kết nối.", "No network scanner is disconnected.");
             return string.Join("\n", actions.Select(a => "• " + a.Why)) + L("\nChọn một máy scan rồi bấm Bật lại / Khởi động lại.", "\nPick a scanner, then Enable / Restart.");
+        });
+        Act(lan, log, "BtnPrinterScannerServices", L("Bật dịch vụ máy scan", "Start the scanner services"), async () =>
+        {
+            var svc = scanActions.Where(a => a.Fix == PrinterFixAllPlan.ScanFix.StartService).ToList();
+            if (svc.Count == 0) return L("Chưa có dịch vụ máy scan nào cần bật (bấm “Tìm máy scan mạng mất kết nối” trước).", "No scanner service needs starting (run “Find disconnected network scanners” first).");
+            var sb = new StringBuilder();
+            foreach (var a in svc)
+            {
+                if (a.SetAutomatic && !await PrinterFixService.SetServiceStartModeAsync(a.Target, "Auto"))
+                    sb.Append("✖ ").Append(a.Name).Append(L(": không đặt được Automatic", ": could not set Automatic")).Append('\n');
+                else sb.Append(OkText(await Task.Run(() => PrinterFixService.StartServiceWait(a.Target)))).Append('\n');
+            }
+            return sb.ToString();
         });
         Act(lan, log, "BtnPrinterScannerEnable", L("Bật lại máy scan", "Enable the scanner"), async () =>
             ScannerId() is string id ? OkText(await PrinterFixService.EnablePnpDeviceAsync(id)) : L("Chọn một máy scan.", "Pick a scanner."));
