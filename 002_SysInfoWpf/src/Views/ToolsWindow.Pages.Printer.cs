@@ -103,8 +103,8 @@ public sealed partial class ToolsWindow
         Act(one, log, "BtnPrinterDiagnose", L("Chẩn đoán máy in", "Diagnose the printer"), async () =>
         {
             if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
-            var d = await PrinterFixService.DiagnoseAsync(n, 0, await PrinterFixService.ReadDiagnoseSharedAsync());
-            var sb = new StringBuilder((d.Queue?.Name ?? n) + "  ·  " + PrinterFixService.WindowsVersionText());
+            var d = await Task.Run(async () => await PrinterFixService.DiagnoseAsync(n, 0, await PrinterFixService.ReadDiagnoseSharedAsync()));
+            var sb = new StringBuilder((d.Queue?.Name ?? n) + "  ·  " + await Task.Run(PrinterFixService.WindowsVersionText));
             if (d.Issues.Count == 0) sb.Append('\n').Append(L("✔ Không thấy lỗi.", "✔ No problem found."));
             foreach (var i in d.Issues)
             {
@@ -116,7 +116,7 @@ public sealed partial class ToolsWindow
             return sb.ToString();
         }, main: true);
         Act(one, log, "BtnPrinterInk", L("Mức mực", "Ink levels"), async () =>
-            SelectedQueue() is { } q ? OkText(await PrinterFixService.GetInkLevelsAsync(PrinterFixService.GetPortInfo(q.PortName))) : L("Chọn một máy in.", "Pick a printer."));
+            SelectedQueue() is { } q ? OkText(await PrinterFixService.GetInkLevelsAsync(await Task.Run(() => PrinterFixService.GetPortInfo(q.PortName)))) : L("Chọn một máy in.", "Pick a printer."));
         Act(one, log, "BtnPrinterCancelJob", L("Hủy lệnh in kẹt đầu hàng", "Cancel the stuck job at the head"), async () =>
         {
             if (SelectedQueue() is not { } q) return L("Chọn một máy in.", "Pick a printer.");
