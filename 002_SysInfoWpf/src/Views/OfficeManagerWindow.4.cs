@@ -130,12 +130,7 @@ internal sealed partial class OfficeManagerWindow : Window
         _channel.SelectedIndex = 0;
         _channel.Padding = new Thickness(8, 5, 8, 5);      // dropdown row parity
         _channel.FontSize = 13;
-        _btnChannel = Btn(L("Đổi kênh", "Change Channel"), _card, _line, (_, _) => UpdatesBusy(OStrings.UpdBusy, () =>
-        {
-            // Returns false without calling SetChannel when no channel tag is selected.
-            var ch = _channel.SelectedTag as string; if (ch == null) return false;
-            OfficeToolsLogic.SetChannel(ch); return true;
-        }));
+        _btnChannel = Btn(L("Đổi kênh", "Change Channel"), _card, _line, (_, _) => ChangeChannel());
         _rollVer.FontSize = 13;
         _rollVer.Padding = new Thickness(6, 4, 6, 4);
         _rollVer.Width = 170;
@@ -143,14 +138,7 @@ internal sealed partial class OfficeManagerWindow : Window
         // This handler reads _btnRoll, which is only assigned on the next line. Nothing may change
         // the text before then.
         _rollVer.TextChanged += (_, _) => _btnRoll.IsEnabled = Ver.TryParse(_rollVer.Text.Trim(), out _);
-        _btnRoll = Btn(L("Về bản này", "Go to Build"), _card, _line, (_, _) => UpdatesBusy(OStrings.UpdBusyRollback, () =>
-        {
-            // The build is checked again here, so clicking runs Rollback only for text that parses
-            // as a version.
-            if (!Ver.TryParse(_rollVer.Text.Trim(), out _)) return false;
-            OfficeToolsLogic.Rollback(_rollVer.Text.Trim());
-            return true;
-        }));
+        _btnRoll = Btn(L("Về bản này", "Go to Build"), _card, _line, (_, _) => Rollback());
         AddGroupCard("update", "update", G("\uE895", "#06B6D4", "#0E7490"), "Cập nhật Office ngay", "Update Office Now", "Bản vá mới nhất của kênh", "Latest build of the channel",
             () => UpdatesBusy(OStrings.UpdCheckingFor, OfficeToolsLogic.UpdateNow));
         AddGroupCard("update", "autoupd", G("\uE777", "#64748B", "#334155"), "Cập nhật tự động", "Automatic Updates", "Bật / tắt tự cập nhật", "Turn updates on or off", () => RunOfficeUpdate("Automatic Updates", L("Đã tắt tự cập nhật.", "Automatic updates turned off."), L("Đã bật tự cập nhật.", "Automatic updates turned on.")));
@@ -181,23 +169,8 @@ internal sealed partial class OfficeManagerWindow : Window
         _langPick.FontSize = 13;
         _langPick.Width = 190;
         _langPick.SelectionChanged += (_, _) => RefreshLangControls();
-        _btnLangAdd = Btn(L("Thêm", "Add"), _card, _line, (_, _) =>
-        {
-            if (_langPick.SelectedTag is not string l) return;
-            // The language is recorded as added before the install starts, so RefreshLangControls
-            // shows it at once. Nothing here removes the record if the install fails.
-            var done = OleRegistry.Seen("LangPackAdded"); done.Add(l); Prefs.Set("office.reset.LangPackAdded", done);
-            RefreshLangControls();
-            RunMaint(() => ResetHelper.InstallLanguagePack(l), OStrings.LangInstalled);
-        });
-        _btnLangRemove = Btn(L("Gỡ", "Remove"), _card, _line, (_, _) =>
-        {
-            if (_langPick.SelectedTag is not string l) return;
-            // The removal is recorded before the uninstall starts, for the same reason as Add.
-            OleRegistry.Set("LimpLanguageRemoved", "Remove", l);
-            RefreshLangControls();
-            RunMaint(() => ResetHelper.UninstallLanguagePack(l), OStrings.LangRemoved);
-        });
+        _btnLangAdd = Btn(L("Thêm", "Add"), _card, _line, async (_, _) => await DoLanguageAsync(true));
+        _btnLangRemove = Btn(L("Gỡ", "Remove"), _card, _line, async (_, _) => await DoLanguageAsync(false));
         Styled(_langNote, _sub).Margin = new Thickness(0, 8, 0, 0);
         var langBox = new StackPanel();
         langBox.Children.Add(GroupNote("Thêm gói ngôn ngữ (giao diện, soát chính tả) hoặc gỡ ngôn ngữ không dùng. Dùng Office Deployment Tool của Microsoft, giữ nguyên phiên bản đang cài; cần mạng.", "Add a language pack (interface, proofing) or remove one you don't use. Uses Microsoft's Office Deployment Tool and keeps the installed version; needs internet."));
@@ -211,15 +184,11 @@ internal sealed partial class OfficeManagerWindow : Window
         AddGroupCard("reset", "signout", G("\uE77B", "#8B5CF6", "#6D28D9"), "Đăng nhập lại Office", "Sign In to Office Again", "Lỗi tài khoản, kẹt đăng nhập", "Account errors, stuck sign-in", SignOutOffice);
         AddGroupCard("reset", "start", G("\uE8A5", "#EC4899", "#BE185D"), "Bỏ màn hình bắt đầu", "Skip the Start Screen", "Mở thẳng tài liệu trống", "Open a blank document", ToggleStartScreen);
         AddGroupCard("reset", "assoc", G("\uE8E5", "#10B981", "#047857"), "Chọn Office mở tệp", "Open Files with Office", ".docx, .xlsx không mở bằng Office", ".docx, .xlsx not opening in Office", OpenDefaultApps);
-        // The short keys go both into the card ids and to ResetHelper.ClearTab.
+        // The short keys go into the card ids, which ResetAppSettings hands to AskTool.
         var resetApps = new (OfficeApp a, string key)[] { (OfficeApp.Word, "word"), (OfficeApp.Excel, "excel"), (OfficeApp.PowerPoint, "ppt") };
         foreach (var (app, key) in resetApps)
-            AddGroupCard("reset", "reset-" + key, AppIcon(app), "Đặt lại " + AppName(app), "Reset " + AppName(app), "Thiết lập về mặc định, có sao lưu", "Default settings, backed up", () =>
-        {
-            // Passing true asks the user to confirm before their settings are reset.
-            if (!Confirm(L("Đặt lại " + AppName(app) + " về mặc định? Thiết lập cũ được sao lưu.", "Reset " + AppName(app) + " to default? Old settings are backed up."), true)) return;
-            RunMaint(() => ResetHelper.ClearTab(key), OStrings.ResetDone);
-        });
+            AddGroupCard("reset", "reset-" + key, AppIcon(app), "Đặt lại " + AppName(app), "Reset " + AppName(app), "Thiết lập về mặc định, có sao lưu", "Default settings, backed up",
+                () => ResetAppSettings(AppName(app), "reset-" + key));
         AddGroupCard("reset", "normal", G("\uE8A5", "#2563EB", "#1E40AF"), "Đặt lại mẫu Word", "Reset Word Template", "Normal.dotm, mẫu cũ được giữ", "Normal.dotm, old one kept", ResetNormalTemplate);
 
         _toolGroups.Add(("docs", "Tài liệu & mẫu", "Documents & Templates", "Dùng chính Word, Excel, PowerPoint trên máy; macro không chạy.", "Uses Word, Excel and PowerPoint on this PC; macros do not run."));
@@ -229,9 +198,8 @@ internal sealed partial class OfficeManagerWindow : Window
         AddGroupCard("docs", "format", G("\uE8D2", "#2563EB", "#1E40AF"), "Bộ định dạng Word, Excel, PowerPoint", "Word, Excel, PowerPoint format preset", "A4 · font · giãn dòng · lề", "A4 · font · line spacing · margins", BuildWordFormatGroup());
 
         _toolGroups.Add(("remove", "Gỡ cài đặt", "Uninstall", "Gỡ Office bằng phương thức chính thức: chọn bản, xem kế hoạch và đồng ý, rồi theo dõi tiến độ.", "Remove Office with official methods: pick the editions, review the plan and accept, then follow the progress."));
-        // Both callers create this window without an owner (the install hub and the new-PC panel
-        // host its content), so the uninstall page is opened the way MainWindow.Navigate opens it.
-        AddGroupCard("remove", "remove", G("\uE74D", "#EF4444", "#B91C1C"), "Gỡ Office", "Uninstall Office", "Gỡ thường hoặc gỡ sạch", "Standard or full removal", () => InstallHubWindow.OpenUninstall(Owner ?? Window.GetWindow(_toolGrid.Panel)));
+        // Office's own standard / full removal, shown over the tools view.
+        AddGroupCard("remove", "remove", G("\uE74D", "#EF4444", "#B91C1C"), "Gỡ Office", "Uninstall Office", "Gỡ thường hoặc gỡ sạch", "Standard or full removal", () => ShowUninstall(true));
 
         Styled(_toolChipNote, _sub).Margin = new Thickness(2, 0, 2, 8); _toolChipNote.FontSize = 12.5;
         root.Children.Add(_toolChips);

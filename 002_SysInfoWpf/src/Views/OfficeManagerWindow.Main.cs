@@ -14,8 +14,8 @@ using SysInfoWpf.Services.Office;
 namespace SysInfoWpf.Views;
 
 /// <summary>
-/// Office manager: the constructor that builds the window in code (Install, Tools, Uninstall and
-/// Inspect tabs) and the small helpers the Tools tab calls.
+/// Office manager: the constructor that builds the window in code (Install, Tools and Inspect
+/// tabs, with the uninstall page over the Tools view) and the small helpers the Tools tab calls.
 /// </summary>
 internal sealed partial class OfficeManagerWindow : Window
 {
@@ -141,7 +141,7 @@ internal sealed partial class OfficeManagerWindow : Window
         var options = new StackPanel();
         options.Children.Add(BuildSummary());
         options.Children.Add(Row(L("Ngôn ngữ", "Language"), Wrap(_sub), _lang));
-        options.Children.Add(Row(L("Kiến trúc", "Architecture"), _archHint, _arch));
+        options.Children.Add(Row(L("Kiến trúc", "Architecture"), ArchDesc(), _arch));
         options.Children.Add(Row(L("Kênh cập nhật", "Update channel"), Wrap(_sub), _deployChannel));
         var cacheRow = new DockPanel();
         var browse = Btn(L("Chọn…", "Browse…"), _card, _line, (_, _) => BrowseDir());
@@ -173,7 +173,9 @@ internal sealed partial class OfficeManagerWindow : Window
         install.RowDefinitions.Add(new RowDefinition());
         install.Children.Add(_steps);
         var pages = new Grid();
-        pages.Children.Add(Scroll(_pickPage));
+        // The pick page sits in a Grid inside the scroll view, so DetachPlanContent can take it
+        // out of its Panel parent.
+        pages.Children.Add(Scroll(new Grid { Children = { _pickPage } }));
         pages.Children.Add(_review);
         pages.Children.Add(_runPage);
         Grid.SetRow(pages, 1);
@@ -189,6 +191,7 @@ internal sealed partial class OfficeManagerWindow : Window
         _toolChipNote = new TextBlock { TextWrapping = TextWrapping.Wrap };
         _toolDetail = new ContentControl();
         _toolItems = new Dictionary<string, PickCardItem>();
+        _toolGroups = new List<(string Id, string Vi, string En, string ViNote, string EnNote)>();
         _wfFont = new TextBox(); _wfSize = new TextBox(); _wfLine = new TextBox();
         _wfTop = new TextBox(); _wfBottom = new TextBox(); _wfLeft = new TextBox(); _wfRight = new TextBox();
         _wfPreview = Wrap(_sub); _wfStatus = Wrap(_sub);
@@ -197,14 +200,15 @@ internal sealed partial class OfficeManagerWindow : Window
         _langNote = new TextBlock { TextWrapping = TextWrapping.Wrap };
         _stVersion = Wrap(); _stChannel = Wrap(); _stArch = Wrap(); _stLang = Wrap(); _stUpdates = Wrap(); _stLicense = Wrap();
 
-        // ---- Uninstall tab controls ----
+        // ---- Uninstall page controls ----
         _planList = new StackPanel();
         _unListInfo = Wrap(_sub);
         _modeStd = new RadioButton { Content = L("Gỡ thường", "Standard removal"), IsChecked = true, GroupName = "officeUnMode" };
         _modeDeep = new RadioButton { Content = L("Gỡ sạch", "Full removal"), GroupName = "officeUnMode" };
         _deepConfirm = new CheckBox { Content = L("Tôi hiểu, gỡ sạch Office", "I understand, remove Office completely") };
         _deepPst = Wrap(_warn);
-        _deepWarn = new Border { Child = _deepPst, Padding = new Thickness(12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = _warn, Visibility = Visibility.Collapsed };
+        // BuildUninstallTab fills and styles the border; _deepPst goes into its terms panel.
+        _deepWarn = new Border { Visibility = Visibility.Collapsed };
 
         // ---- Inspect tab controls ----
         _invInfo = Wrap(_sub);
@@ -221,17 +225,16 @@ internal sealed partial class OfficeManagerWindow : Window
         inspect.Children.Add(_btnInspect);
 
         // ---- Tabs ----
+        // The uninstall page is built first: the Tools tab lays it over its own scroll view
+        // (ShowUninstall), so it has no tab of its own.
         _tabs = new TabControl { Margin = new Thickness(0, 8, 0, 0) };
+        BuildUninstallTab();
         _tabInstall = new TabItem { Header = L("Cài đặt", "Install"), Content = install };
-        _tabTools = new TabItem { Header = L("Công cụ", "Tools"), Content = Scroll(BuildToolsTab()) };
-        _tabUninstall = new TabItem { Header = L("Gỡ cài đặt", "Uninstall") };
+        _tabTools = new TabItem { Header = L("Công cụ", "Tools"), Content = BuildToolsTab() };
         _tabInspect = new TabItem { Header = L("Kiểm tra", "Inspect"), Content = Scroll(inspect) };
         _tabs.Items.Add(_tabInstall);
         _tabs.Items.Add(_tabTools);
-        _tabs.Items.Add(_tabUninstall);
         _tabs.Items.Add(_tabInspect);
-        BuildUninstallTab();
-        _tabUninstall.Content = _unPage;
         StyleTabs(dark);
 
         // ---- Window layout: title, tabs, status and close ----
@@ -285,29 +288,12 @@ internal sealed partial class OfficeManagerWindow : Window
         finally { _c2rBusy = false; PaintTools(false); }
     }
 
-    /// <summary>Runs a maintenance job on the current tool card and says <paramref name="done"/>
-    /// when it finishes.</summary>
-    private void RunMaint(Action job, (string Vi, string En) done)
-        => RunCardJob(_toolCur!, async it =>
-        {
-            await Task.Run(job);
-            CardSay(it, L(done.Vi, done.En), _ok);
-        });
-
-    /// <summary>Enables Add / Remove for the picked language from what Office has installed,
-    /// counting the adds and removes recorded since the last detection.</summary>
+    /// <summary>Remembers the picked language and repaints Add / Remove from what Office has
+    /// installed (PaintToolsMore).</summary>
     private void RefreshLangControls()
     {
-        var have = (_installed?.Languages ?? Array.Empty<string>()).Select(x => x.ToLowerInvariant()).ToHashSet();
-        foreach (var l in OleRegistry.Seen("LangPackAdded")) have.Add(l);
-        foreach (var l in OleRegistry.Seen("LimpLanguageRemoved")) have.Remove(l);
-        var list = have.ToList();
-        var pick = _langPick.SelectedTag as string;
-        if (pick != null) Prefs.Set("office.tools.lang_pick", pick);
-        if (_btnLangAdd != null) _btnLangAdd.IsEnabled = pick != null && OfficeToolsLogic.CanAddLanguage(list, pick);
-        if (_btnLangRemove != null) _btnLangRemove.IsEnabled = pick != null && OfficeToolsLogic.CanRemoveLanguage(list, pick);
-        _langNote.Foreground = _sub;
-        _langNote.Text = list.Count == 0 ? "" : L("Đang có: ", "Installed: ") + string.Join(", ", list.Select(LangName));
+        if (_langPick.SelectedTag is string pick) Prefs.Set("office.tools.lang_pick", pick);
+        PaintTools(false);
     }
 
     private void RunRepair(string kind) => Repair(kind == "FullRepair");
@@ -335,11 +321,6 @@ internal sealed partial class OfficeManagerWindow : Window
     }
 
     private void RunConvert(string kind) => ConvertDocs(kind == "pdf");
-
-    /// <summary>Asks Yes/No when <paramref name="ask"/> is set; otherwise goes ahead.</summary>
-    private bool Confirm(string text, bool ask)
-        => !ask || AppDialog.Show(Window.GetWindow(_tabs) ?? this, text, L("Xác nhận", "Confirm"),
-               MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
     /// <summary>Office build numbers as typed in the rollback box (16.0.xxxxx.yyyyy).</summary>
     private static class Ver

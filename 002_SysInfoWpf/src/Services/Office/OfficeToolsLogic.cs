@@ -182,16 +182,6 @@ internal static class OfficeToolsLogic
     /// <summary>Asks the Click-to-Run client to check for and install updates now.</summary>
     public static bool UpdateNow() => RunC2RClient("/update user displaylevel=True", false) != null;
 
-    /// <summary>Moves Office to <paramref name="channel"/> through the Click-to-Run client.</summary>
-    public static ChannelResult SetChannel(string channel) => ChangeChannel(channel, RunC2RClient);
-
-    /// <summary>Asks the Click-to-Run client for the given build; text that is not a build runs nothing.</summary>
-    public static void Rollback(string version)
-    {
-        var args = RollbackArgs(version);
-        if (args != null) RunC2RClient(args, false);
-    }
-
     /// <summary>16.0.XXXXX.YYYYY — never accept a free-form string.</summary>
     public static bool IsBuild(string? v) =>
         v is not null && Regex.IsMatch(v.Trim(), @"^16\.0\.\d{4,5}\.\d{4,6}$");
