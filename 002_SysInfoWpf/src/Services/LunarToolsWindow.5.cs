@@ -399,7 +399,7 @@ public sealed partial class LunarToolsWindow : Window
         var panel = new StackPanel();
 
         panel.Children.Add(Field(L("Nhắc ngày giỗ, sinh nhật", "Anniversaries, birthdays"),
-            SoundPicker(H.DateSound, v => H.DateSound = v, HealthSound.Tone.Bell, L("theo loại ngày", "by date type")), 0));
+            SoundPicker(H.DateSound, v => { H.DateSound = v; PersistHealth(); }, HealthSound.Tone.Bell, L("theo loại ngày", "by date type")), 0));
 
         var bar = new DockPanel { Margin = new Thickness(0, 6, 0, 8) };
         var add = Btn(L("＋ Tải âm thanh lên", "＋ Upload a sound"), () => { if (UploadSound() != null) RefreshSoundPickers(); }, true);
@@ -451,7 +451,7 @@ public sealed partial class LunarToolsWindow : Window
                     // cleared if it pointed to this file. A null DateSound falls back to the "by
                     // date type" entry.
                     SoundLibrary.Delete(r.Name); HealthSound.Forget(r.Name);
-                    if (H.DateSound == r.Name) H.DateSound = null;
+                    if (H.DateSound == r.Name) { H.DateSound = null; PersistHealth(); }
                     RefreshSoundPickers();
                 }, false);
                 del.ToolTip = L("Xoá", "Delete");

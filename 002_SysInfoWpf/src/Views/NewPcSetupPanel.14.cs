@@ -109,7 +109,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         bool en = SysInfoWpf.Services.LanguageManager.IsEnglish;
         bool hibOff = BatteryHibOff();
         var rep = await System.Threading.Tasks.Task.Run(
-            () => BatteryPowerService.RunOneClickOptimization(25, 24, 20, en, hibOff, null));
+            () => BatteryPowerService.RunOneClickOptimization(25, 24, BextWebMax, en, hibOff, null));
         foreach (BatteryPowerService.OneClickStepReport s in rep.Steps)
             log?.Report(s.Title + ": " + (s.Success ? L("Thành công", "Succeeded") : s.ErrorMessage));
         BatteryPowerState st2 = await System.Threading.Tasks.Task.Run(BatteryPowerService.GetState);

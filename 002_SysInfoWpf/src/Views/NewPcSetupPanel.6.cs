@@ -107,6 +107,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     private void ShowFly(FrameworkElement anchor, FrameworkElement box)
     {
         _fly.Child = box;
+        _fly.Tag = null;   // OpenCart tags the cart after this
         _fly.PlacementTarget = anchor;
         // The offset is reset first so a shift computed for an earlier anchor does not carry over
         // when the layout can't be measured.

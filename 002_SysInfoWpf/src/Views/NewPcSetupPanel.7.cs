@@ -254,7 +254,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // Restarting the timer on each keystroke debounces the filter refresh to 180 ms after
         // typing stops.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-        timer.Tick += (_, _) => { timer.Stop(); if (q.Text.Trim() == qSearch) AskAi(); };
+        timer.Tick += (_, _) => { timer.Stop(); if (q.Text.Trim() == qSearch) { view.Refresh(); okUpdate(); } };
         q.TextChanged += (_, _) => { qSearch = q.Text.Trim(); timer.Stop(); timer.Start(); };
         Ai.AiSearchHook.Attach(list, AskAi);
         void AskAi()

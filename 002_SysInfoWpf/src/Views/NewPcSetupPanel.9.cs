@@ -64,6 +64,9 @@ namespace SysInfoWpf.Views
                     Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
                 };
                 badge.SetResourceReference(Border.BackgroundProperty, "HubAccentBrush");
+                badge.Cursor = System.Windows.Input.Cursors.Hand;
+                badge.ToolTip = L("Xem và bỏ mục đã chọn", "See and remove the picked items");
+                badge.MouseLeftButtonUp += (_, _) => OpenCart(badge);
                 head.Children.Add(badge);
             }
             _side.Children.Add(head);

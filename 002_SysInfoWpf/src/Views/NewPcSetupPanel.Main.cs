@@ -152,6 +152,7 @@ namespace SysInfoWpf.Views
         private readonly Stopwatch _runSw = new();
         private readonly TextBlock _statusPick = new(), _statusRun = new();
         private Border? _stuckBanner, _tabBar;
+        private Button? _addSw;
         private readonly StackPanel _tabs = new() { Orientation = Orientation.Horizontal };
         private readonly StackPanel _progressHost = new();
         private ColumnDefinition? _hubSideCol;
@@ -363,8 +364,13 @@ namespace SysInfoWpf.Views
                 if (e == null) return NewPcBrowserExt.Run(null!, null!, null!);
                 if (e.UsesZip)
                 {
-                    var z = NewPcBrowserExt.ZipBaseState(ExtZipState.NotInstalled);
-                    return new NewPcResult(NewPcState.NeedsAction, z.Vi, z.En);
+                    // Read before the unpack, as the install hub does, so the guide tells an update apart.
+                    bool update = panel._bextSnap?.ZipOf(e.Id) == ExtZipState.UpdateAvailable;
+                    var zr = await NewPcBrowserExt.RunZipAsync(e);
+                    // Nobody answers the guide in an unattended session.
+                    if (zr.State == NewPcState.Success && !panel.Unattended)
+                        panel.Dispatcher.Invoke(() => ExtZipGuide.ShowInstalled(Window.GetWindow(panel), e, ExtZipGuide.FolderOf(e), update));
+                    return zr;
                 }
                 var target = panel.KidTarget(t);
                 return await Task.Run(() =>
@@ -383,8 +389,15 @@ namespace SysInfoWpf.Views
                 => Task.FromResult(new NewPcResult(NewPcState.Skipped, "hoãn: máy đang không có mạng", "postponed: this PC is offline"));
         }
 
-        // ---- the cart (the flyout listing what the plan holds; nothing in the panel opens it now) ----
+        // ---- the cart (the flyout listing what the plan holds; the plan's count badge opens it) ----
         private bool CartOpen => _fly.IsOpen && Equals(_fly.Tag, "cart");
+
+        /// <summary>Opens the cart under <paramref name="anchor"/>.</summary>
+        private void OpenCart(FrameworkElement anchor)
+        {
+            ShowFly(anchor, CartBox());
+            _fly.Tag = "cart";
+        }
 
         /// <summary>Draws the open cart again; keepPlan = false repaints the side plan as well.</summary>
         private void PaintCart(bool keepPlan)
@@ -411,6 +424,10 @@ namespace SysInfoWpf.Views
                     rm.Click += (_, _) => CartRemove(line.Task);
                     DockPanel.SetDock(rm, Dock.Right);
                     row.Children.Add(rm);
+                    var icon = new Image { Source = TaskIcon(line.Task), Width = 20, Height = 20, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+                    DockPanel.SetDock(icon, Dock.Left);
+                    row.Children.Add(icon);
+                    if (AppDetail(line.Task) is { } d) row.ToolTip = string.Join(" · ", new[] { d.Publisher, d.Category }.Where(x => x.Length > 0));
                     var (sv, se) = NewPcCart.Status(line.Task);
                     row.Children.Add(PropLine(L(line.Task.Vi, line.Task.En), L(sv, se)));
                     box.Children.Add(row);

@@ -180,9 +180,16 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
         AutomationProperties.SetName(adv, L("Thứ tự chạy và luật nếu-thì cho kỹ thuật viên",
                                             "Run order and if-then rules for technicians"));
         adv.Click += (_, _) => OpenAdvanced();
+        // The Software tab's own opener for the catalog picker (OpenPicker).
+        _addSw = new Button { Content = L("Thêm phần mềm…", "Add software…"), Padding = new Thickness(12, 5, 12, 5),
+                              VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 12, 8, 0) };
+        _addSw.SetResourceReference(StyleProperty, "HubBtnSoft");
+        _addSw.Click += (_, _) => OpenPicker();
         var row = new DockPanel();
         DockPanel.SetDock(adv, Dock.Right);
         row.Children.Add(adv);
+        DockPanel.SetDock(_addSw, Dock.Right);
+        row.Children.Add(_addSw);
         row.Children.Add(_tabs);
         _tabBar = new Border { Child = row };
         AutomationProperties.SetName(_tabs, L("Nhóm thiết lập", "Setup groups"));
@@ -211,6 +218,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, SysInfoWpf.Controls
 
     private void PaintTabs()
     {
+        if (_addSw != null) _addSw.Visibility = _chip == ChipSw ? Visibility.Visible : Visibility.Collapsed;
         // The signature covers the active tab and every count, so the chips are rebuilt only when
         // one of these changes.
         string sig = _chip + "|" + string.Join(",", ChipDefs.Select(d => TabCount(d.Key)));

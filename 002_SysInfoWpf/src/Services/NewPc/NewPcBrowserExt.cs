@@ -341,6 +341,18 @@ public static class NewPcBrowserExt
         return new NewPcResult(NewPcState.Success, notice.Vi, notice.En);
     }
 
+    /// <summary>A personal (ZIP) build: downloaded, checked and unpacked into its own folder as the
+    /// install hub does (<see cref="ExtZipGuide.InstallAsync"/>); the staff then load that folder in
+    /// the browser.</summary>
+    public static async System.Threading.Tasks.Task<NewPcResult> RunZipAsync(BrowserExtension e)
+    {
+        var r = await ExtZipGuide.InstallAsync(e);
+        return r.Ok
+            ? new NewPcResult(NewPcState.Success, "đã giải nén vào " + r.Folder + " — tải vào trình duyệt bằng \"Tải tiện ích đã giải nén\"",
+                "unpacked to " + r.Folder + " — load it in the browser with \"Load unpacked\"")
+            : new NewPcResult(NewPcState.Failed, r.Vi, r.En);
+    }
+
     /// <summary>The notice <see cref="Run"/> leaves behind for THESE target browsers: on next launch the browser
     /// asks to enable the extension. Returns (vi, en).</summary>
     public static (string Vi, string En) InstalledNotice(IReadOnlyCollection<BrowserKind> targets)

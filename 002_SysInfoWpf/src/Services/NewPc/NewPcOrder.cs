@@ -259,8 +259,9 @@ public static class NewPcOrder
     /// Applies the rules whose After is the task at index done and whose When matches its state,
     /// and mutates plan and skip in place. Only tasks after done are searched as targets. RunNext
     /// targets are moved to just after done, one after another in rule order; a target already at
-    /// or before front keeps its place. Rules apply in sequence, so a later RunNext removes an
-    /// earlier Skip for the same task, and a later Skip replaces it. Stop does not end the loop:
+    /// or before front keeps its place. Turn sets a toggle target's on/off to the rule's Value;
+    /// Require selects the target, which keeps its place. Rules apply in sequence, so a later
+    /// RunNext or Require removes an earlier Skip for the same task, and a later Skip replaces it. Stop does not end the loop:
     /// all later matching rules still apply, and true is returned.
     /// </summary>
     public static bool Fire(List<NewPcTask> plan, int done, IDictionary<string, NewPcRuleFired> skip, IEnumerable<NewPcRule> rules, List<NewPcRuleFired> fired = null)
@@ -283,6 +284,15 @@ public static class NewPcOrder
                 continue;
             if (r.Action == NewPcRuleAction.Skip)
                 skip[plan[at].Id] = new NewPcRuleFired(r, src);
+            else if (r.Action == NewPcRuleAction.Turn)
+            {
+                if (plan[at].Toggle && r.Value is bool on) plan[at].Options["want"] = on ? "on" : "off";
+            }
+            else if (r.Action == NewPcRuleAction.Require)
+            {
+                plan[at].Selected = true;
+                skip.Remove(plan[at].Id);
+            }
             else
             {
                 skip.Remove(plan[at].Id);

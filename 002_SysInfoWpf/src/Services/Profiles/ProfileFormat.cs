@@ -48,7 +48,7 @@ public static class ProfileFormat
     static readonly string[] ScopeValues = ["", "user", "machine"];
     static readonly string[] PolicyValues = ["", "auto", "notify", "hold"];
     public static readonly string[] RuleWhenValues = ["success", "failed", "finished"];
-    public static readonly string[] RuleActionValues = ["run", "skip", "stop"];
+    public static readonly string[] RuleActionValues = ["run", "skip", "stop", "turn", "require"];
 
     static readonly JsonSerializerOptions Pretty = new()
     {

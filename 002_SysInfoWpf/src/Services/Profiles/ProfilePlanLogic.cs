@@ -376,7 +376,9 @@ public static class ProfilePlanLogic
             After = NewPcSystemLogic.MergedId(r.After),
             Target = NewPcSystemLogic.MergedId(r.Target),
             When = r.When == "failed" ? NewPcRuleWhen.Failed : r.When == "finished" ? NewPcRuleWhen.Finished : NewPcRuleWhen.Success,
-            Action = r.Action == "skip" ? NewPcRuleAction.Skip : r.Action == "stop" ? NewPcRuleAction.Stop : NewPcRuleAction.RunNext,
+            Action = r.Action == "skip" ? NewPcRuleAction.Skip : r.Action == "stop" ? NewPcRuleAction.Stop
+                : r.Action == "turn" ? NewPcRuleAction.Turn : r.Action == "require" ? NewPcRuleAction.Require : NewPcRuleAction.RunNext,
+            Value = r.Action == "turn" ? r.Value : null,
         })
         .Where(r => r.After.Length > 0 && !IsRetired(r.After) && !IsRetired(r.Target)).ToList();
 
@@ -396,7 +398,9 @@ public static class ProfilePlanLogic
                 After = r.After,
                 Target = r.Action == NewPcRuleAction.Stop ? "" : r.Target,
                 When = r.When == NewPcRuleWhen.Failed ? "failed" : r.When == NewPcRuleWhen.Finished ? "finished" : "success",
-                Action = r.Action == NewPcRuleAction.Skip ? "skip" : r.Action == NewPcRuleAction.Stop ? "stop" : "run",
+                Action = r.Action == NewPcRuleAction.Skip ? "skip" : r.Action == NewPcRuleAction.Stop ? "stop"
+                    : r.Action == NewPcRuleAction.Turn ? "turn" : r.Action == NewPcRuleAction.Require ? "require" : "run",
+                Value = r.Action == NewPcRuleAction.Turn ? r.Value : null,
             }).ToList();
         // Order ids are kept only for a custom order, filtered to known id shapes and capped at
         // 500.
