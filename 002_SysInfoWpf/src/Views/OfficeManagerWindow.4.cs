@@ -151,7 +151,7 @@ internal sealed partial class OfficeManagerWindow : Window
 
         _toolGroups.Add(("outlook", "Outlook & Teams", "Outlook & Teams", "Công cụ chính thức của Outlook. Đóng Outlook trước khi bấm; thư trên máy chủ không bị ảnh hưởng.", "Outlook's official tools. Close Outlook before clicking; mail on the server is not affected."));
         AddGroupCard("outlook", "ol-profiles", AppIcon(OfficeApp.Outlook), "Chọn hồ sơ Outlook", "Choose Outlook Profile", "Mở Outlook với hồ sơ khác", "Open with another profile",
-            ProfileManager.ChooseOne);
+            () => RunOutlookTool("/profiles"));
         AddGroupCard("outlook", "ol-navpane", G("\uE8A0", "#0EA5E9", "#0369A1"), "Dựng lại ngăn thư mục", "Rebuild Folder Pane", "Ngăn thư mục trống hoặc lỗi", "Folder pane empty or broken",
             () => RunOutlookTool("/resetnavpane"));
         AddGroupCard("outlook", "ol-views", G("\uE8FD", "#0EA5E9", "#0369A1"), "Đặt lại dạng xem", "Reset Folder Views", "Danh sách thư hiện lạ", "Mail list looks wrong", ResetFolderViews);
