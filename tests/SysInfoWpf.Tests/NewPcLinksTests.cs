@@ -13,6 +13,7 @@ namespace SysInfoWpf.Tests;
 
 /// <summary>New PC setup and lunar links (issue 32): rule actions Turn / Require in the run and the
 /// profile, the personal (ZIP) extension step, the anniversary sound the clock reads.</summary>
+[Collection("LunarReminderStore")]   // both write the reminders file
 public class NewPcLinksTests
 {
     private static NewPcTask T(string id, bool toggle = false)
