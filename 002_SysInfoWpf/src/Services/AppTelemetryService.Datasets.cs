@@ -12,7 +12,7 @@ namespace SysInfoWpf.Services;
 public static partial class AppTelemetryService
 {
     /// <summary>The HwDbCache datasets the app reads, by stored name.</summary>
-    private static readonly string[] HwDatasets = { "cpu", "panel", "pnp", GuessDb.Disk, GuessDb.RamPart, "jep106" };
+    private static readonly string[] HwDatasets = { "cpu", "panel", "pnp", GuessDb.Disk, GuessDb.RamPart, Collector.NaDataset, "jep106" };
 
     /// <summary>Sends the pending hardware reports, then fetches the hardware datasets anew.</summary>
     public static void SyncHardwareDataNow() => _ = SyncHardwareDataAsync();
@@ -66,7 +66,8 @@ public static partial class AppTelemetryService
                         Diag.Log("Telemetry", "Warn", "Bỏ qua bộ dữ liệu " + name + ": sha256 không khớp.");
                         continue;
                     }
-                    if (HwDbCache.Write(name, data, sha, (int)Long(d, "version")) != null) stored++;
+                    // GuessDb keeps each set it has read (disk, rampart, nafield) until reloaded.
+                    if (HwDbCache.Write(name, data, sha, (int)Long(d, "version")) != null) { stored++; GuessDb.Reload(name); }
                 }
                 catch (FormatException ex) { Diag.Silent("Telemetry.Dataset", ex); }
             }
@@ -77,8 +78,6 @@ public static partial class AppTelemetryService
             CpuOfficialDb.Reload();
             PanelSpecDb.Reload();
             PnpIdDb.Reload();
-            GuessDb.Reload(GuessDb.Disk);
-            GuessDb.Reload(GuessDb.RamPart);
         }
         if (StoreGpuSpecs(r)) stored++;
         return stored;
