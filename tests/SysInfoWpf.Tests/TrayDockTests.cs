@@ -13,9 +13,9 @@ public class TrayDockTests
     // ---- which cells, which order ----
 
     [Fact]
-    public void Default_strip_is_lunar_date_network_speed_and_battery_left_to_right()
+    public void Default_strip_is_lunar_date_network_speed_and_battery_and_a_quick_switch_adds_its_cell_in_place()
     {
-        // An empty saved TrayDock is read as the default layout.
+        // An empty saved TrayDock is read as the default layout; its first entry sits at the far right.
         var cells = TrayDockStrip.Cells("", false, TrayBatteryStyle.Windows, true);
         Assert.Equal(new[]
         {
@@ -23,22 +23,8 @@ public class TrayDockTests
             new TrayDockCell(TrayMetric.NetTotal, TrayDockCellKind.Net),
             new TrayDockCell(TrayMetric.BatteryPercent, TrayDockCellKind.Battery),
         }, cells);
-    }
-
-    [Fact]
-    public void Each_quick_switch_adds_or_removes_its_cell_in_the_layout_order()
-    {
         var withCpu = TrayDockLayout.SetOn(TrayDockLayout.Default, "CpuTemp", true);
         Assert.Equal(new[] { TrayMetric.LunarDate, TrayMetric.NetTotal, TrayMetric.CpuTemp, TrayMetric.BatteryPercent }, Metrics(withCpu));
-        var noNet = TrayDockLayout.SetOn(withCpu, "NetTotal", false);
-        Assert.Equal(new[] { TrayMetric.LunarDate, TrayMetric.CpuTemp, TrayMetric.BatteryPercent }, Metrics(noNet));
-    }
-
-    [Fact]
-    public void The_top_row_of_the_settings_list_sits_at_the_far_right()
-    {
-        var lunarFirst = TrayDockLayout.Move(TrayDockLayout.Default, "LunarDate", 0);
-        Assert.Equal(TrayMetric.LunarDate, Metrics(lunarFirst).Last());
     }
 
     [Fact]

@@ -34,11 +34,9 @@ public static class TrayDockStrip
     public static List<TrayDockCell> Cells(string? layout, bool netWidget, TrayBatteryStyle battery, bool hasBattery)
     {
         var cells = new List<TrayDockCell>();
-        foreach (var item in TrayDockLayout.Parse(layout))
+        foreach (var key in TrayDockLayout.LeftToRight(netWidget ? TrayDockLayout.SetOn(layout, nameof(TrayMetric.NetTotal), true) : layout))
         {
-            if (!System.Enum.TryParse(item.Key, out TrayMetric m)) continue;
-            bool on = item.On || (m == TrayMetric.NetTotal && netWidget);
-            if (!on) continue;
+            if (!System.Enum.TryParse(key, out TrayMetric m)) continue;
             if (m == TrayMetric.BatteryPercent && (!hasBattery || battery != TrayBatteryStyle.Windows)) continue;
             cells.Add(new TrayDockCell(m, m switch
             {
@@ -47,7 +45,6 @@ public static class TrayDockStrip
                 _ => TrayDockCellKind.Text,
             }));
         }
-        cells.Reverse();
         return cells;
     }
 
