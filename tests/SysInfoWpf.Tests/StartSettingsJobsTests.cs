@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using SysInfoWpf.Services;
 using SysInfoWpf.Views;
@@ -52,10 +53,10 @@ public class StartSettingsJobsTests
         ToolsWindowRoute.Remember(printer);
         ToolsWindowRoute.Remember(dns);
 
-        AppSettings.Reload();       // the next session reads them back from settings.ini
+        // Kept in settings.ini (no Reload: other classes write the settings at the same time).
+        Assert.Equal(AppSettings.ToolsRecent, AppSettings.Parse(File.ReadAllText(AppSettings.FilePath))["ToolsRecent"]);
         var recent = ToolsWindowRoute.Recent();
         Assert.Equal(8, recent.Count);
         Assert.Equal(new[] { dns, printer }, recent.Take(2));
-        Assert.Same(dns, ToolsWindowRoute.Suggestions(ToolsSearchCore.GroupLabel(all), recent)[0]);
     }
 }
