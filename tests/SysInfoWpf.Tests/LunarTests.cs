@@ -8,7 +8,6 @@ namespace SysInfoWpf.Tests;
 // Lunar area: solar↔lunar conversion, holidays, lunar reminder scheduling, snooze rules, quick
 // reminder text, health reminders, age checks, good days, the almanac fallback, the taskbar-clock
 // rules and trimming an uploaded sound.
-[Collection("LunarReminderStore")]
 public class LunarTests
 {
     [Fact]

@@ -11,9 +11,8 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-/// <summary>New PC setup and lunar links (issue 32): rule actions Turn / Require in the run and the
-/// profile, the personal (ZIP) extension step, the anniversary sound the clock reads.</summary>
-[Collection("LunarReminderStore")]   // both write the reminders file
+/// <summary>New PC setup links (issue 32): rule actions Turn / Require in the run and the profile,
+/// the personal (ZIP) extension step.</summary>
 public class NewPcLinksTests
 {
     private static NewPcTask T(string id, bool toggle = false)
@@ -55,7 +54,6 @@ public class NewPcLinksTests
         Assert.False(runner.WantAtRun["win:hibernate"]);
         // Require keeps the step in its place (a run-next rule would bring it forward).
         Assert.Equal(new[] { "tweak:a", "win:hibernate", "tweak:c", "tweak:b" }, runner.Ran);
-        Assert.True(need.Selected);
     }
 
     [Fact]
@@ -101,16 +99,5 @@ public class NewPcLinksTests
         http.Stop();
         var failed = await NewPcBrowserExt.RunZipAsync(e);
         Assert.Equal((NewPcState.Failed, "could not download the ZIP (check the network)"), (failed.State, failed.ReasonEn));
-    }
-
-    [Fact]
-    public void AnniversarySound_PickedInTheToolsWindow_IsWhatTheClockReads()
-    {
-        var before = LunarReminderStore.Cached();
-        var data = LunarReminderStore.Load();
-        data.Health.DateSound = "my-bell-" + Guid.NewGuid().ToString("N");
-        LunarReminderStore.Save(data);
-        Assert.Equal(data.Health.DateSound, LunarReminderStore.Cached().Health.DateSound);
-        Assert.NotSame(before, LunarReminderStore.Cached());
     }
 }

@@ -27,8 +27,4 @@ public enum NewPcState
     Unsupported,
     /// <summary>Not run: stopped, cancelled, postponed or skipped by a rule.</summary>
     Skipped,
-    /// <summary>Named by the browser-extension rescan's filter (NewPcSetupPanel.2.cs) among the states it refreshes.</summary>
-    Done,
-    /// <summary>Named with <see cref="Done"/> by the same filter.</summary>
-    Saved,
 }
