@@ -198,10 +198,20 @@ namespace SysInfoWpf.Services
 
         private static void StopExplorer()
         {
-            foreach (var p in Process.GetProcessesByName("explorer"))
+            foreach (var p in SessionExplorers())
                 using (p)
                     try { p.Kill(); p.WaitForExit(5000); }
                     catch (Exception ex) { Diag.Silent("WindowsRepair.StopExplorer", ex); }
+        }
+
+        /// <summary>The Explorer processes of this session: other signed-in users keep their shell.</summary>
+        private static List<Process> SessionExplorers()
+        {
+            int session = Process.GetCurrentProcess().SessionId;
+            var mine = new List<Process>();
+            foreach (var p in Process.GetProcessesByName("explorer"))
+                if (p.SessionId == session) mine.Add(p); else p.Dispose();
+            return mine;
         }
 
         /// <summary>Windows usually brings the shell back by itself; else it is started at the user's level.</summary>
@@ -210,9 +220,9 @@ namespace SysInfoWpf.Services
             for (int i = 0; i < 6; i++)
             {
                 Thread.Sleep(500);
-                var running = Process.GetProcessesByName("explorer");
+                var running = SessionExplorers();
                 foreach (var p in running) p.Dispose();
-                if (running.Length > 0) return;
+                if (running.Count > 0) return;
             }
             var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
             if (!ShellLaunch.RunAsUser(exe, ""))
