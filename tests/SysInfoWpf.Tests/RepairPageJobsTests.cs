@@ -36,16 +36,17 @@ public class RepairPageJobsTests
             (@"C:\Windows\Minidump\010126-1-01.dmp", new DateTime(2026, 1, 1, 8, 0, 0)),
             (@"C:\Windows\Minidump\020226-2-01.dmp", new DateTime(2026, 2, 2, 9, 30, 0)),
         };
-        var events = new IReadOnlyList<string>[]
+        var events = new (DateTime, IReadOnlyList<string>)[]
         {
-            new[] { "0x000000d1 (0x0000000000000028, 0x0000000000000002, 0x0000000000000000, 0xfffff8012ab31f2e)", @"C:\WINDOWS\Minidump\020226-2-01.dmp", "a1b2" },
-            new[] { "0x0000007e (0xffffffffc0000005, 0x0, 0x0, 0x0)", @"C:\WINDOWS\MEMORY.DMP", "c3d4" },
+            (new DateTime(2026, 2, 2, 9, 33, 0), new[] { "0x000000d1 (0x0000000000000028, 0x0000000000000002, 0x0000000000000000, 0xfffff8012ab31f2e)", @"C:\WINDOWS\Minidump\020226-2-01.dmp", "a1b2" }),
+            // The default automatic memory dump: the event names MEMORY.DMP, logged minutes after the minidump.
+            (new DateTime(2026, 1, 1, 8, 4, 0), new[] { "0x0000007e (0xffffffffc0000005, 0x0, 0x0, 0x0)", @"C:\WINDOWS\MEMORY.DMP", "c3d4" }),
         };
         var list = WindowsRepairService.BuildCrashList(dumps, events);
         Assert.Equal(new[] { "020226-2-01.dmp", "010126-1-01.dmp" }, list.Select(c => c.FileName));
-        Assert.Equal("0x000000d1", list[0].BugCheckCode);
-        // A dump that no event names keeps its time but has no code.
-        Assert.Equal("?", list[1].BugCheckCode);
+        Assert.Equal(new[] { "0x000000d1", "0x0000007e" }, list.Select(c => c.BugCheckCode));
+        // A dump that no event names, nor any logged near its time, keeps its time but has no code.
+        Assert.Equal("?", WindowsRepairService.BuildCrashList(dumps, events[..1])[1].BugCheckCode);
     }
 
     [Fact]

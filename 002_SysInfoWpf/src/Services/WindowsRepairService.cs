@@ -233,28 +233,34 @@ namespace SysInfoWpf.Services
 
         /// <summary>
         /// The minidumps newest first, each with the bug-check code and driver of the System log's
-        /// bug-check event (1001) that names its file. An event's properties are the code text
-        /// ("0x0000007e (0x…, …)"), the dump path and the report id; a driver shows only where
+        /// bug-check event (1001) that names its file, else, since with the default automatic
+        /// memory dump the event names MEMORY.DMP, of the one naming no listed minidump that was
+        /// logged nearest the dump's time, within half an hour. An event's properties are the code
+        /// text ("0x0000007e (0x…, …)"), the dump path and the report id; a driver shows only where
         /// the event names a .sys file.
         /// </summary>
-        public static List<BsodCrashItem> BuildCrashList(IEnumerable<(string Path, DateTime Time)> dumps, IEnumerable<IReadOnlyList<string>> bugCheckEvents)
+        public static List<BsodCrashItem> BuildCrashList(IEnumerable<(string Path, DateTime Time)> dumps, IEnumerable<(DateTime Time, IReadOnlyList<string> Props)> bugCheckEvents)
         {
-            var byFile = new Dictionary<string, (string Code, string Driver)>(StringComparer.OrdinalIgnoreCase);
-            foreach (var e in bugCheckEvents)
+            var files = dumps.OrderByDescending(d => d.Time).ToList();
+            var names = new HashSet<string>(files.Select(d => FileOf(d.Path)), StringComparer.OrdinalIgnoreCase);
+            var events = new List<(DateTime Time, string File, string Code, string Driver)>();
+            foreach (var (time, e) in bugCheckEvents)
             {
                 if (e == null || e.Count < 2) continue;
-                var file = FileOf(e[1]);
-                if (file.Length == 0 || byFile.ContainsKey(file)) continue;
                 var code = e[0].Trim().Split(' ', '(')[0];
                 var driver = string.Join(" ", e).Split(' ', '(', ')', ',', '\\').FirstOrDefault(t => t.EndsWith(".sys", StringComparison.OrdinalIgnoreCase)) ?? "";
-                byFile[file] = (code, driver);
+                events.Add((time, FileOf(e[1]), code, driver));
             }
-            return dumps.OrderByDescending(d => d.Time).Select(d =>
+            return files.Select(d =>
             {
-                byFile.TryGetValue(FileOf(d.Path), out var ev);
+                var file = FileOf(d.Path);
+                var ev = events.FirstOrDefault(x => string.Equals(x.File, file, StringComparison.OrdinalIgnoreCase));
+                if (ev.Code == null)
+                    ev = events.Where(x => !names.Contains(x.File) && Math.Abs((x.Time - d.Time).TotalMinutes) <= 30)
+                        .OrderBy(x => Math.Abs((x.Time - d.Time).Ticks)).FirstOrDefault();
                 return new BsodCrashItem
                 {
-                    FileName = FileOf(d.Path), FilePath = d.Path, CrashTime = d.Time,
+                    FileName = file, FilePath = d.Path, CrashTime = d.Time,
                     BugCheckCode = string.IsNullOrEmpty(ev.Code) ? "?" : ev.Code, CausedByDriver = ev.Driver ?? "",
                 };
             }).ToList();
@@ -270,7 +276,7 @@ namespace SysInfoWpf.Services
             var dumps = Directory.Exists(dir)
                 ? Directory.GetFiles(dir, "*.dmp").Select(f => (f, File.GetLastWriteTime(f))).ToList()
                 : new List<(string, DateTime)>();
-            var events = new List<IReadOnlyList<string>>();
+            var events = new List<(DateTime, IReadOnlyList<string>)>();
             if (dumps.Count > 0)
                 try
                 {
@@ -279,7 +285,7 @@ namespace SysInfoWpf.Services
                     { ReverseDirection = true };
                     using var reader = new EventLogReader(query);
                     for (EventRecord? r; events.Count < 200 && (r = reader.ReadEvent()) != null;)
-                        using (r) events.Add(r.Properties.Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture) ?? "").ToList());
+                        using (r) events.Add((r.TimeCreated ?? DateTime.MinValue, r.Properties.Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture) ?? "").ToList()));
                 }
                 catch (Exception ex) { Diag.Silent("WindowsRepair.BugCheckEvents", ex); }
             return BuildCrashList(dumps, events);
