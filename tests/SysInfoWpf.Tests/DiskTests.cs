@@ -147,13 +147,13 @@ public class DiskTests
     public void ApplyProgress_FollowsExecutorLinesAndMarksTheRestNotRunAfterAFailure()
     {
         var ap = new ApplyProgress(3);
-        ap.Feed("▶ [1/3] a");
+        ap.Feed("▶ Bước 1/3: a");
         Assert.Equal(OpRunState.Running, ap.States[0]);
-        ap.Feed("✔ [1/3] a");
-        ap.Feed("▶ [2/3] b");
-        ap.Feed("✖ Lỗi [2/3]: disk gone");
+        ap.Feed("✔ Bước 1/3: a");
+        ap.Feed("▶ Bước 2/3: b");
+        ap.Feed("✖ Lỗi Bước 2/3: disk gone");
         Assert.Equal(new[] { OpRunState.Done, OpRunState.Failed, OpRunState.NotRun }, ap.States);
-        ap.Feed("✔ [9/3] out of range");   // ignored
+        ap.Feed("✔ Bước 9/3: out of range");   // ignored
         Assert.Contains("1/3", ap.Summary(false));
     }
 
@@ -197,7 +197,7 @@ public class DiskTests
         var lines = new List<string>();
         var op = new PartitionOperation { Kind = OpKind.ConvertFat, DiskNumber = 1, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'd', Description = "D: NTFS → FAT32" };
         Assert.False(DiskPartitionExecutor.Run(new List<PartitionOperation> { op }, lines.Add));
-        Assert.Equal(new[] { "▶ [1/1] D: NTFS → FAT32", "✖ Lỗi [1/1]: Cần ký tự ổ của phân vùng và một ổ tạm khác nó." }, lines);
+        Assert.Equal(new[] { "▶ Bước 1/1: D: NTFS → FAT32", "✖ Lỗi Bước 1/1: Cần ký tự ổ của phân vùng và một ổ tạm khác nó." }, lines);
     }
 
     [Fact]

@@ -66,6 +66,14 @@ public partial class DiskPartitionView
         }
     }
 
+    /// <summary>After a run: only the operations that did not finish stay queued.</summary>
+    private void KeepQueue(IEnumerable<PartitionOperation> left)
+    {
+        var keep = left.ToList();
+        _vm.PendingOperations.Clear();
+        foreach (var o in keep) _vm.PendingOperations.Add(o);
+    }
+
     private async Task ApplyCore(List<PartitionOperation> ops)
     {
         // Both source and destination disks are checked for renumbering; a DestDisk below zero
@@ -339,7 +347,7 @@ public partial class DiskPartitionView
                 pdPre.ShowResultPopup = false;
                 pdPre.ShowDialog();
                 if (!pdPre.Success)
-                { Start(keepPending: true); Info("Các bước chạy trước đã lỗi (đã tự hoàn tác) - KHÔNG lên lịch khởi động lại."); return; }
+                { KeepQueue(pdPre.NotDone(pre).Concat(boot).Concat(post)); Start(keepPending: true); Info("Các bước chạy trước đã lỗi (đã tự hoàn tác) - KHÔNG lên lịch khởi động lại."); return; }
             }
             var lines = new StringBuilder();
             try
@@ -396,6 +404,7 @@ public partial class DiskPartitionView
             Info(L("Các thao tác đã chạy xong nhưng bước bật lại BitLocker / Windows RE / pagefile bị lỗi: " + Diag.UserReason(pex),
                    "The operations finished, but re-enabling BitLocker / Windows RE / pagefile failed: " + Diag.UserReason(pex)));
         }
+        KeepQueue(pd.NotDone(ops));
         Start(keepPending: true);
         Diag.Log("Partition", "Info", "⏱ Áp dụng: thực thi " + (pd.ElapsedMs / 1000.0).ToString("0.0")
             + " s; đọc lại bố cục khởi chạy sau " + swr.ElapsedMilliseconds + " ms");

@@ -4,12 +4,13 @@ namespace SysInfoWpf.Services.Partition;
 
 /// <summary>
 /// Follows the executor's log lines and keeps the state of each queued operation. The executor
-/// marks operation i of n with "[i/n]": "▶ [i/n] …" when it starts, "✔ [i/n] …" when it is done,
-/// "✖ Lỗi [i/n]: …" when it fails. When a run stops, every operation still pending is NotRun.
+/// marks operation i of n with "Bước i/n": "▶ Bước i/n: …" when it starts, "✔ Bước i/n: …" when it
+/// is done, "✖ Lỗi Bước i/n: …" when it fails, "⏹ … Bước i/n …" when a cancel stops it before i.
+/// When a run stops, every operation still pending is NotRun.
 /// </summary>
 public sealed class ApplyProgress
 {
-    private static readonly Regex Tag = new(@"\[(\d+)/(\d+)\]", RegexOptions.Compiled);
+    private static readonly Regex Tag = new(@"Bước (\d+)/(\d+)", RegexOptions.Compiled);
 
     private static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
 
@@ -30,13 +31,16 @@ public sealed class ApplyProgress
         var t = line.TrimStart();
         if (t.StartsWith("▶", StringComparison.Ordinal)) States[i - 1] = OpRunState.Running;
         else if (t.StartsWith("✔", StringComparison.Ordinal)) States[i - 1] = OpRunState.Done;
-        else if (t.StartsWith("✖", StringComparison.Ordinal))
+        else if (t.StartsWith("✖", StringComparison.Ordinal) || t.StartsWith("⏹", StringComparison.Ordinal))
         {
-            States[i - 1] = OpRunState.Failed;
+            if (t.StartsWith("✖", StringComparison.Ordinal)) States[i - 1] = OpRunState.Failed;
             // The run stops at the first failure: what was not reached never runs.
-            for (int k = i; k < Total; k++) if (States[k] == OpRunState.Pending) States[k] = OpRunState.NotRun;
+            for (int k = i - 1; k < Total; k++) if (States[k] == OpRunState.Pending) States[k] = OpRunState.NotRun;
         }
     }
+
+    /// <summary>The operations of the run that did not finish (in order): what stays queued after it.</summary>
+    public List<T> NotDone<T>(IList<T> ops) => ops.Where((_, k) => k >= Total || States[k] != OpRunState.Done).ToList();
 
     /// <summary>One line for the end of the run: how many operations were done, failed and skipped.</summary>
     public string Summary(bool success)

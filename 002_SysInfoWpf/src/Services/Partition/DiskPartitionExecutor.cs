@@ -7,8 +7,8 @@ namespace SysInfoWpf.Services.Partition;
 /// Runs the queued partition operations in order, in Windows: table and volume edits through the
 /// Storage cmdlets, moves through PartitionMover, wipes through WipeEngine, keep-data MBR↔GPT
 /// conversion through LayoutConvert with a journal. It stops at the first failure. Each
-/// operation i of n logs "▶ [i/n] …" when it starts, "✔ [i/n] …" when done and "✖ Lỗi [i/n]: …"
-/// when it fails (ApplyProgress follows these). <see cref="Status"/> is read by the progress
+/// operation i of n logs "▶ Bước i/n: …" when it starts, "✔ Bước i/n: …" when done and
+/// "✖ Lỗi Bước i/n: …" when it fails (ApplyProgress and the partition suite follow these). <see cref="Status"/> is read by the progress
 /// dialog while it runs.
 /// </summary>
 public static class DiskPartitionExecutor
@@ -59,33 +59,38 @@ public static class DiskPartitionExecutor
         lock (_gate) { _s.Determinate = true; _s.Fraction = Math.Clamp(f, 0, 1); }
     }
 
-    /// <summary>Runs the queue; true when every operation succeeded.</summary>
+    /// <summary>Runs the queue; true when every operation succeeded. A cancel stops before the
+    /// next operation (the running one finishes) and logs "⏹ …".</summary>
     public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
     {
         lock (_gate) _s = new Snapshot { OpCount = ops.Count };
         // Partitions the queue creates: CreatedNumber(i) → the number Windows gave them.
         var created = new Dictionary<int, int>();
+        // Partitions an earlier step moved: their queued offset no longer holds.
+        var moved = new HashSet<(int, int)>();
         for (int i = 0; i < ops.Count; i++)
         {
             var op = ops[i];
-            string tag = $"[{i + 1}/{ops.Count}]";
+            string tag = $"Bước {i + 1}/{ops.Count}";
+            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau không chạy"); return false; }
             lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
-            log($"▶ {tag} {op.Description}");
+            log($"▶ {tag}: {op.Description}");
             try
             {
-                ct.ThrowIfCancellationRequested();
                 var run = op.Clone();
-                if (run.PartitionNumber >= OperationPlanner.SimBase)
+                if (OperationPlanner.IsCreated(run.PartitionNumber))
                 {
                     if (!created.TryGetValue(run.PartitionNumber, out int real))
                         throw new InvalidOperationException("Phân vùng do hàng đợi tạo chưa có.");
                     run.PartitionNumber = real;
                 }
-                if (run.AuxPartition >= OperationPlanner.SimBase && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
+                if (OperationPlanner.IsCreated(run.AuxPartition) && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
+                if (moved.Contains((run.DiskNumber, run.PartitionNumber))) run.SourceOffset = 0;
                 int pn = RunOne(run, log, ct);
-                if (op.Kind is OpKind.Create or OpKind.CopyPartition && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                if (op.Kind is OpKind.Create or OpKind.CopyPartition or OpKind.Split && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                if (op.Kind == OpKind.Move || op.ShrinksLeft || op.LeftGrow) moved.Add((run.DiskNumber, run.PartitionNumber));
                 lock (_gate) _s.OpsDone = i + 1;
-                log($"✔ {tag} {op.Description}");
+                log($"✔ {tag}: {op.Description}");
             }
             catch (Exception ex)
             {
@@ -97,6 +102,23 @@ public static class DiskPartitionExecutor
         return true;
     }
 
+    /// <summary>
+    /// Why the partition an operation was queued for is not the one at its number now ("" when it
+    /// is): gone, at another offset than <see cref="PartitionOperation.SourceOffset"/>, or holding
+    /// another letter than <see cref="PartitionOperation.OldLetter"/>. Operations without a queued
+    /// offset (new partitions, whole-disk steps) are not compared.
+    /// </summary>
+    public static string Changed(PartitionOperation op, (long off, long len, char letter) now)
+    {
+        if (op.PartitionNumber <= 0 || op.SourceOffset <= 0) return "";
+        if (now.len <= 0) return $"Phân vùng {op.PartitionNumber} không còn trên ổ {op.DiskNumber}";
+        if (now.off != op.SourceOffset)
+            return $"Phân vùng {op.PartitionNumber} giờ nằm ở {now.off / 1048576} MB, không phải {op.SourceOffset / 1048576} MB như lúc xếp hàng";
+        if (op.OldLetter != 0 && now.letter != 0 && char.ToUpperInvariant(now.letter) != char.ToUpperInvariant(op.OldLetter))
+            return $"Phân vùng {op.PartitionNumber} giờ là ổ {now.letter}:, không phải {op.OldLetter}: như lúc xếp hàng";
+        return "";
+    }
+
     private static void Ps(string script, Action<string> log, int timeoutMs = -1)
     {
         var r = DiskPartitionManagerService.RunPs(script, timeoutMs);
@@ -104,9 +126,9 @@ public static class DiskPartitionExecutor
         if (r.Output.Length > 0) log("  " + r.Output);
     }
 
-    private static void Tool(string exe, string args, Action<string> log)
+    private static void Tool(string exe, string args, Action<string> log, string? input = null)
     {
-        int code = DiskPartitionManagerService.Run(exe, args, out string output);
+        int code = DiskPartitionManagerService.Run(exe, args, out string output, input);
         if (output.Length > 0) log("  " + output);
         if (code != 0) throw new InvalidOperationException(exe + " báo lỗi (mã " + code + ")");
     }
@@ -118,6 +140,11 @@ public static class DiskPartitionExecutor
     private static int RunOne(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
         op.DiskNumber = DiskPartitionManagerService.ResolveDisk(op.DiskNumber, op.DiskUniqueId, log);
+        if (op.PartitionNumber > 0 && op.SourceOffset > 0)
+        {
+            var changed = Changed(op, DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber));
+            if (changed.Length > 0) throw new InvalidOperationException(changed + " - từ chối, không ghi gì.");
+        }
         switch (op.Kind)
         {
             case OpKind.Create:
@@ -130,7 +157,7 @@ public static class DiskPartitionExecutor
                 // A logical partition asked for on MBR: the entry moves into the extended chain.
                 if (op.MbrKind == 2)
                 {
-                    var k = op.Clone(); k.Kind = OpKind.SetMbrKind; k.PartitionNumber = pn;
+                    var k = op.Clone(); k.Kind = OpKind.SetMbrKind; k.PartitionNumber = pn; k.Value = "L";
                     RunOne(k, log, ct);
                     pn = DiskPartitionManagerService.PartitionAt(op.DiskNumber, op.CreateOffset);
                 }
@@ -173,7 +200,7 @@ public static class DiskPartitionExecutor
                 return 0;
             }
             case OpKind.SetActive:
-                Ps($"Set-Partition {Part(op)} -IsActive $true", log);
+                Ps($"Set-Partition {Part(op)} -IsActive ${(op.Value == "0" ? "false" : "true")}", log);
                 return 0;
             case OpKind.ChangeType:
                 Ps(op.Value.StartsWith("{") ? $"Set-Partition {Part(op)} -GptType {Q(op.Value)}" : $"Set-Partition {Part(op)} -MbrType 0x{op.Value}", log);
@@ -186,10 +213,19 @@ public static class DiskPartitionExecutor
             }
             case OpKind.ConvertToNtfs:
                 Phase("Chuyển FAT → NTFS (convert.exe, giữ dữ liệu)");
-                Tool("convert.exe", $"{op.OldLetter}: /FS:NTFS /X", log);
+                // convert.exe asks for the current volume label on its standard input.
+                Tool("convert.exe", $"{op.OldLetter}: /FS:NTFS /X", log, op.Label);
                 return 0;
-            case OpKind.Resize:
             case OpKind.Split:
+            {
+                // Shrink, then create and format the new partition in the space freed.
+                Phase("Thu nhỏ (Windows dời dữ liệu nếu cần)");
+                DiskPartitionManagerService.ResizeTo(op.DiskNumber, op.PartitionNumber, op.NewSize, op.OldLetter, log);
+                var c = op.Clone();
+                c.Kind = OpKind.Create; c.PartitionNumber = 0; c.SourceOffset = 0; c.OldLetter = '\0';
+                return RunOne(c, log, ct);
+            }
+            case OpKind.Resize:
             case OpKind.ExtendPastRecovery:
                 if (op.NtfsLeftShrink)
                 {
@@ -217,6 +253,7 @@ public static class DiskPartitionExecutor
             case OpKind.Merge:
             {
                 // The second partition's files go into a folder of the first, then its space joins the first.
+                // The source root goes unquoted (a quoted "E:\" would escape its closing quote).
                 var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
                 var a = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
                 var b = lay.Parts.First(x => x.PartitionNumber == op.AuxPartition);
@@ -224,7 +261,7 @@ public static class DiskPartitionExecutor
                 if (b.Offset < a.Offset) throw new InvalidOperationException("Phân vùng giữ lại phải nằm trước phân vùng được gộp vào.");
                 string folder = $"{a.Letter}:\\{(op.Value.Length > 0 ? op.Value : "Merged_" + b.Letter)}";
                 Phase("Chép tệp " + b.Letter + ": → " + folder);
-                int rc = DiskPartitionManagerService.Run("robocopy.exe", $"\"{b.Letter}:\\\" \"{folder}\" /E /COPY:DAT /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP", out var outp);
+                int rc = DiskPartitionManagerService.Run("robocopy.exe", $"{b.Letter}:\\ \"{folder}\" /E /COPY:DAT /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP", out var outp);
                 if (rc >= 8) throw new InvalidOperationException("Chép tệp lỗi (robocopy mã " + rc + "): " + outp);
                 Phase("Xóa phân vùng đã chép, mở rộng phân vùng giữ lại");
                 Ps($"Remove-Partition -DiskNumber {op.DiskNumber} -PartitionNumber {op.AuxPartition} -Confirm:$false", log);
@@ -235,8 +272,11 @@ public static class DiskPartitionExecutor
             {
                 var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
                 var p = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+                // Windows refuses raw writes into a mounted volume: the volume stays locked and
+                // dismounted for the whole wipe, then its letter goes (it holds no file system now).
+                using (p.Letter != 0 ? QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true) : null)
+                    Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
                 if (p.Letter != 0) Ps($"Remove-PartitionAccessPath {Part(op)} -AccessPath '{p.Letter}:\\'", log);
-                Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
                 return 0;
             }
             case OpKind.DeleteAll:
@@ -287,7 +327,7 @@ public static class DiskPartitionExecutor
                 var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
                 var cur = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
                 using var dev = new PhysicalDiskDevice(op.DiskNumber, size, sector);
-                var nl = MbrChain.SetKind(dev.GetLayout(), cur.off, cur.len, op.MbrKind == 2, size, sector, out var why);
+                var nl = MbrChain.SetKind(dev.GetLayout(), cur.off, cur.len, op.Value == "L", size, sector, out var why);
                 if (nl == null || why.Length > 0) throw new InvalidOperationException(why.Length > 0 ? why : "Không đổi được kiểu phân vùng.");
                 dev.SetLayout(nl);
                 return 0;

@@ -44,15 +44,16 @@ public static class DiskPartitionManagerService
         return (code, so.Trim(), se.Trim());
     }
 
-    /// <summary>Runs a program hidden and returns its exit code (-1 when it could not start or timed out).</summary>
-    public static int Run(string exe, string args, out string output)
+    /// <summary>Runs a program hidden and returns its exit code (-1 when it could not start or timed out);
+    /// <paramref name="input"/>, when given, is written to its standard input.</summary>
+    public static int Run(string exe, string args, out string output, string? input = null)
     {
-        int code = RunCore(exe, args, 600_000, out var so, out var se);
+        int code = RunCore(exe, args, 600_000, out var so, out var se, input);
         output = (so + (se.Length > 0 ? Environment.NewLine + se : "")).Trim();
         return code;
     }
 
-    private static int RunCore(string exe, string args, int timeoutMs, out string stdout, out string stderr)
+    private static int RunCore(string exe, string args, int timeoutMs, out string stdout, out string stderr, string? input = null)
     {
         stdout = ""; stderr = "";
         try
@@ -60,10 +61,11 @@ public static class DiskPartitionManagerService
             using var p = Process.Start(new ProcessStartInfo(exe, args)
             {
                 UseShellExecute = false, CreateNoWindow = true,
-                RedirectStandardOutput = true, RedirectStandardError = true,
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = input != null,
                 StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
             });
             if (p == null) return -1;
+            if (input != null) { p.StandardInput.WriteLine(input); p.StandardInput.Close(); }
             var o = p.StandardOutput.ReadToEndAsync();
             var e = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(timeoutMs < 0 ? -1 : timeoutMs))

@@ -5,18 +5,22 @@ namespace SysInfoWpf.Services.Partition;
 /// layouts (<see cref="Simulate"/>), checks that each one can run in its order
 /// (<see cref="Validate"/>), tidies the order, compiles resize/move/extend/align requests into
 /// operations and splits a queue into steps run in Windows and before Windows starts.
-/// A partition created by queue entry i is numbered <see cref="CreatedNumber"/>(i) until it exists.
+/// A partition created by queue entry i is numbered <see cref="CreatedNumber"/>(i) until it exists:
+/// -1000 - i, as the page reads it (a number ≤ -1000 is a partition only the queue holds).
 /// </summary>
 public static class OperationPlanner
 {
     private const long MiB = 1048576;
-    /// <summary>Partition numbers from here on name partitions the queue creates (SimNo).</summary>
-    public const int SimBase = 10000;
+    /// <summary>Partition numbers from here down name partitions the queue creates (SimNo).</summary>
+    public const int SimBase = -1000;
 
-    public static int CreatedNumber(int opIndex) => SimBase + opIndex;
+    public static int CreatedNumber(int opIndex) => SimBase - opIndex;
+
+    /// <summary>True for a number that names a partition the queue creates.</summary>
+    public static bool IsCreated(int partitionNumber) => partitionNumber <= SimBase;
 
     /// <summary>Queue index of the operation that creates p; -1 for a partition that exists.</summary>
-    public static int OpIndexOf(PartInfo? p) => p != null && p.Simulated && p.PartitionNumber >= SimBase ? p.PartitionNumber - SimBase : -1;
+    public static int OpIndexOf(PartInfo? p) => p != null && p.Simulated && IsCreated(p.PartitionNumber) ? SimBase - p.PartitionNumber : -1;
 
     /// <summary>New space is aligned to 1 MiB: a create starts on a MiB boundary and its size is
     /// whole MiB; a resize's new size is whole MiB.</summary>
@@ -70,28 +74,7 @@ public static class OperationPlanner
         if (op.IsDiskOp || op.Kind is OpKind.InitGpt or OpKind.InitMbr)
             return ApplyDisk(sim, d, op, out why);
 
-        if (op.Kind == OpKind.Create)
-        {
-            long off = op.CreateOffset, size = op.CreateSize;
-            if (size < MiB) { why = "kích thước quá nhỏ"; return false; }
-            var gap = d.Parts.FirstOrDefault(p => p.Kind == PartKind.Unallocated && p.Offset <= off && off + size <= p.End);
-            if (gap == null) { why = "vùng chọn không còn trống"; return false; }
-            if (d.Style == "MBR")
-            {
-                bool logical = gap.IsLogical || op.MbrKind == 2;
-                if (!logical && op.MbrKind != 2 && d.MbrSlotsUsed >= 4 && !d.InExtended(off, size))
-                { why = "ổ MBR đã đủ 4 phân vùng chính"; return false; }
-            }
-            if (d.Style == "RAW") { why = "ổ chưa khởi tạo"; return false; }
-            Carve(d, gap, off, size, new PartInfo
-            {
-                DiskNumber = d.Number, PartitionNumber = CreatedNumber(index), Offset = off, Size = size,
-                Letter = op.NewLetter, Label = op.Label, FileSystem = op.FileSystem, Kind = PartKind.Data,
-                Simulated = true, VolumeSize = size, FreeBytes = size, IsLogical = gap.IsLogical || op.MbrKind == 2,
-                MbrType = 7, GptType = d.Style == "GPT" ? "{" + LayoutEntry.BasicData + "}" : "",
-            });
-            return true;
-        }
+        if (op.Kind == OpKind.Create) return CreateNew(d, op, index, out why);
 
         var part = d.Parts.FirstOrDefault(p => p.PartitionNumber == op.PartitionNumber && p.Kind != PartKind.Unallocated);
         if (part == null) { why = "không còn phân vùng " + op.PartitionNumber; return false; }
@@ -124,6 +107,8 @@ public static class OperationPlanner
             case OpKind.SetHidden: part.IsHidden = op.Value != "0" && !op.Value.Equals("false", StringComparison.OrdinalIgnoreCase); part.Simulated = true; return true;
             case OpKind.SetActive:
                 if (d.Style != "MBR") { why = "chỉ ổ MBR có phân vùng Active"; return false; }
+                // Value "0" unsets the flag (DoActive); setting it clears it on the others.
+                if (op.Value == "0") { part.IsActive = false; part.Simulated = true; return true; }
                 foreach (var p in d.Parts) p.IsActive = false;
                 part.IsActive = true; part.Simulated = true; return true;
             case OpKind.ChangeType:
@@ -132,9 +117,9 @@ public static class OperationPlanner
                 part.Simulated = true; return true;
             case OpKind.SetMbrKind:
                 if (d.Style != "MBR") { why = "chỉ ổ MBR"; return false; }
-                var kw = MbrKindWhy(d, part, op.MbrKind == 2);
+                var kw = MbrKindWhy(d, part, op.Value == "L");
                 if (kw.Length > 0) { why = kw; return false; }
-                part.IsLogical = op.MbrKind == 2; part.Simulated = true; return true;
+                part.IsLogical = op.Value == "L"; part.Simulated = true; return true;
             case OpKind.CopyPartition:
             {
                 var dest = sim.FirstOrDefault(x => x.Number == (op.DestDisk >= 0 ? op.DestDisk : op.DiskNumber));
@@ -150,8 +135,10 @@ public static class OperationPlanner
             case OpKind.ChangeSerial: case OpKind.WipePartition: case OpKind.ExtendPastRecovery:
                 part.Simulated = true; return true;
             case OpKind.Resize:
-            case OpKind.Split:
                 return Resize(d, part, op, out why);
+            case OpKind.Split:
+                // The kept part shrinks, then the new partition takes the space freed.
+                return Resize(d, part, op, out why) && CreateNew(d, op, index, out why);
             case OpKind.Move:
                 return Move(d, part, op.CreateOffset, out why);
             case OpKind.Merge:
@@ -170,6 +157,32 @@ public static class OperationPlanner
             default:
                 part.Simulated = true; return true;
         }
+    }
+
+    /// <summary>Carves the partition op creates (Create, or a Split's new part) out of the free
+    /// gap holding [CreateOffset, CreateOffset + CreateSize), numbered CreatedNumber(index).</summary>
+    private static bool CreateNew(DiskLayout d, PartitionOperation op, int index, out string why)
+    {
+        why = "";
+        long off = op.CreateOffset, size = op.CreateSize;
+        if (size < MiB) { why = "kích thước quá nhỏ"; return false; }
+        var gap = d.Parts.FirstOrDefault(p => p.Kind == PartKind.Unallocated && p.Offset <= off && off + size <= p.End);
+        if (gap == null) { why = "vùng chọn không còn trống"; return false; }
+        if (d.Style == "MBR")
+        {
+            bool logical = gap.IsLogical || op.MbrKind == 2;
+            if (!logical && op.MbrKind != 2 && d.MbrSlotsUsed >= 4 && !d.InExtended(off, size))
+            { why = "ổ MBR đã đủ 4 phân vùng chính"; return false; }
+        }
+        if (d.Style == "RAW") { why = "ổ chưa khởi tạo"; return false; }
+        Carve(d, gap, off, size, new PartInfo
+        {
+            DiskNumber = d.Number, PartitionNumber = CreatedNumber(index), Offset = off, Size = size,
+            Letter = op.NewLetter, Label = op.Label, FileSystem = op.FileSystem, Kind = PartKind.Data,
+            Simulated = true, VolumeSize = size, FreeBytes = size, IsLogical = gap.IsLogical || op.MbrKind == 2,
+            MbrType = 7, GptType = d.Style == "GPT" ? "{" + LayoutEntry.BasicData + "}" : "",
+        });
+        return true;
     }
 
     private static bool ApplyDisk(List<DiskLayout> sim, DiskLayout d, PartitionOperation op, out string why)
@@ -338,6 +351,33 @@ public static class OperationPlanner
             localNotes.Add(PartitionText.T("Bỏ cặp tạo rồi xóa cùng một phân vùng mới") + ": " + outOps[i].Description);
             outOps.RemoveAt(del); outOps.RemoveAt(i); i--;
         }
+        // Splits of one partition in a row: one shrink to the last kept size, then each new
+        // partition created (they keep the splits' ids, so references to them follow).
+        for (int i = 0; i < outOps.Count; i++)
+        {
+            var first = outOps[i];
+            if (first.Kind != OpKind.Split) continue;
+            int j = i + 1;
+            while (j < outOps.Count && outOps[j].Kind == OpKind.Split && outOps[j].DiskNumber == first.DiskNumber && outOps[j].PartitionNumber == first.PartitionNumber) j++;
+            if (j - i < 2) continue;
+            var run = outOps.GetRange(i, j - i);
+            var shrink = run[^1].Clone();
+            shrink.Id = Guid.NewGuid().ToString("N")[..8];
+            shrink.Kind = OpKind.Resize; shrink.OldSize = first.OldSize; shrink.SourceOffset = first.SourceOffset;
+            shrink.CreateOffset = shrink.CreateSize = 0; shrink.NewLetter = '\0'; shrink.Label = "";
+            shrink.Description = $"Thu nhỏ {(first.OldLetter != 0 ? first.OldLetter + ":" : "#" + first.PartitionNumber)} {PartFmt.Size(first.OldSize)} → {PartFmt.Size(shrink.NewSize)}";
+            var creates = run.Select(o =>
+            {
+                var c = o.Clone();
+                c.Kind = OpKind.Create; c.PartitionNumber = 0; c.OldLetter = '\0'; c.SourceOffset = c.OldSize = c.NewSize = 0;
+                return c;
+            }).ToList();
+            outOps.RemoveRange(i, run.Count);
+            outOps.Insert(i, shrink);
+            outOps.InsertRange(i + 1, creates);
+            localNotes.Add(PartitionText.T("Gộp các lần chia cùng phân vùng thành 1 lần thu nhỏ") + $": {run.Count} → 1 + {creates.Count}");
+            i += creates.Count;
+        }
         // Repeated edits of one partition: keep the last.
         foreach (var kind in new[] { OpKind.Label, OpKind.ChangeLetter, OpKind.Resize })
         {
@@ -374,8 +414,8 @@ public static class OperationPlanner
         }
         foreach (var o in after)
         {
-            if (o.PartitionNumber >= SimBase && map.TryGetValue(o.PartitionNumber, out var n)) o.PartitionNumber = n;
-            if (o.AuxPartition >= SimBase && map.TryGetValue(o.AuxPartition, out var a)) o.AuxPartition = a;
+            if (IsCreated(o.PartitionNumber) && map.TryGetValue(o.PartitionNumber, out var n)) o.PartitionNumber = n;
+            if (IsCreated(o.AuxPartition) && map.TryGetValue(o.AuxPartition, out var a)) o.AuxPartition = a;
         }
         return after;
     }

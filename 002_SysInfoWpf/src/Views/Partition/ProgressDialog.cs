@@ -42,6 +42,8 @@ public sealed class ProgressDialog : PDialog
     public long ElapsedMs { get; private set; }
     /// <summary>Tự hiện popup ✅/❌ kết quả khi áp dụng xong (mặc định bật).</summary>
     public bool ShowResultPopup = true;
+    /// <summary>The operations of the run that did not finish (the queue to keep after it).</summary>
+    public List<PartitionOperation> NotDone(IList<PartitionOperation> ops) => _ap.NotDone(ops);
 
     public ProgressDialog(Window owner, IList<PartitionOperation> ops) : this(owner, ops, null)
     {

@@ -1,0 +1,132 @@
+using SysInfoWpf.Services;
+using SysInfoWpf.Services.Partition;
+using Xunit;
+
+namespace SysInfoWpf.Tests;
+
+// Partition manager: the planner and executor rules the partition tab, its dialogs and
+// --partition-suite rest on (split, active, logical, queued numbering, re-check, log lines).
+public class PartitionJobsTests
+{
+    private const long MiB = 1048576, GiB = 1024 * MiB;
+
+    private static DiskLayout Disk(string style, params PartInfo[] parts)
+    {
+        var d = new DiskLayout { Number = 1, Size = 100 * GiB, Style = style, SectorSize = 512, UniqueId = "id1" };
+        d.Parts.AddRange(parts);
+        DiskPartitionManagerService.AddGaps(d);
+        return d;
+    }
+
+    private static PartInfo Part(int n, long offMiB, long sizeMiB, char letter = 'D') => new()
+    {
+        DiskNumber = 1, PartitionNumber = n, Offset = offMiB * MiB, Size = sizeMiB * MiB, Letter = letter,
+        Kind = PartKind.Data, FileSystem = "NTFS", VolumeSize = sizeMiB * MiB, FreeBytes = sizeMiB * MiB / 2,
+    };
+
+    /// <summary>A split as ResizeDialog queues it: keep <paramref name="keep"/>, the rest becomes a new partition.</summary>
+    private static PartitionOperation Split(PartInfo p, long keep, char letter) => new()
+    {
+        Kind = OpKind.Split, DiskNumber = 1, PartitionNumber = p.PartitionNumber, OldSize = p.Size, NewSize = keep,
+        OldLetter = p.Letter, SourceOffset = p.Offset, CreateOffset = p.Offset + keep, CreateSize = p.End - p.Offset - keep,
+        NewLetter = letter, Label = "N" + letter, FileSystem = "NTFS", Description = "split " + letter,
+    };
+
+    [Fact]
+    public void Split_SimulatesTheKeptPartAndTheNewPartition()
+    {
+        var disk = Disk("GPT", Part(2, 1, 8192));
+        var sim = OperationPlanner.Simulate(new[] { disk }, new[] { Split(disk.Parts[0], 6 * GiB, 'E') })[0];
+        Assert.Equal(6 * GiB, sim.Parts.Single(p => p.PartitionNumber == 2).Size);
+        var made = sim.Parts.Single(p => p.PartitionNumber == OperationPlanner.CreatedNumber(0));
+        Assert.Equal((MiB + 6 * GiB, 2 * GiB, 'E', "NE"), (made.Offset, made.Size, made.Letter, made.Label));
+    }
+
+    [Fact]
+    public void Splits_OfOnePartitionFoldIntoOneShrinkAndTheCreates()
+    {
+        // As the suite's split step: 8 → 6 → 4.5 → 3.5 GiB, each split queued on the simulated layout.
+        var disk = Disk("GPT", Part(2, 1, 8192));
+        var ops = new List<PartitionOperation>();
+        foreach (var (keep, letter) in new[] { (6 * GiB, 'E'), (9 * GiB / 2, 'F'), (7 * GiB / 2, 'G') })
+            ops.Add(Split(OperationPlanner.Simulate(new[] { disk }, ops)[0].Parts.Single(p => p.PartitionNumber == 2), keep, letter));
+        var notes = new List<string>();
+        var opt = OperationPlanner.OptimizeSmart(new[] { disk }, ops, notes);
+        Assert.Equal(new[] { OpKind.Resize, OpKind.Create, OpKind.Create, OpKind.Create }, opt.Select(o => o.Kind));
+        Assert.Equal((8 * GiB, 7 * GiB / 2), (opt[0].OldSize, opt[0].NewSize));
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, opt));
+        Assert.Single(notes);
+    }
+
+    [Fact]
+    public void SetActive_ValueZeroUnsetsAndOneMovesTheFlag()
+    {
+        var disk = Disk("MBR", Part(1, 1, 100), Part(2, 101, 100, 'E'));
+        disk.Parts.First(p => p.PartitionNumber == 1).IsActive = true;
+        PartitionOperation Active(int n, string v) => new() { Kind = OpKind.SetActive, DiskNumber = 1, PartitionNumber = n, Value = v, Description = "active" };
+        var unset = OperationPlanner.Simulate(new[] { disk }, new[] { Active(1, "0") })[0];
+        Assert.DoesNotContain(unset.Parts, p => p.IsActive);
+        var moved = OperationPlanner.Simulate(new[] { disk }, new[] { Active(2, "1") })[0];
+        Assert.Equal(2, moved.Parts.Single(p => p.IsActive).PartitionNumber);
+    }
+
+    [Fact]
+    public void SetMbrKind_ReadsTheLogicalOrPrimaryValueTheMenuQueues()
+    {
+        var disk = Disk("MBR", Part(1, 1, 100), Part(2, 200, 100, 'E'));
+        var op = new PartitionOperation { Kind = OpKind.SetMbrKind, DiskNumber = 1, PartitionNumber = 2, Value = "L", Description = "logical" };
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, new[] { op }));
+        Assert.True(OperationPlanner.Simulate(new[] { disk }, new[] { op })[0].Parts.Single(p => p.PartitionNumber == 2).IsLogical);
+        op.Value = "P";   // already primary: refused
+        Assert.Single(OperationPlanner.Validate(new[] { disk }, new[] { op }));
+    }
+
+    [Fact]
+    public void QueuedPartitions_AreNumberedFromMinus1000AsThePageRemovesThem()
+    {
+        var disk = Disk("GPT", Part(1, 1, 1024));
+        var ops = new[]
+        {
+            new PartitionOperation { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = 1, Label = "A", Description = "label" },
+            new PartitionOperation { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = 2 * GiB, CreateSize = GiB, Description = "new" },
+        };
+        var made = OperationPlanner.Simulate(new[] { disk }, ops)[0].Parts.Single(p => p.Simulated && p.Offset == 2 * GiB);
+        // DoDelete takes a number ≤ -1000 as "only in the queue" and removes entry -1000 - number.
+        Assert.True(made.PartitionNumber <= -1000);
+        Assert.Equal(1, -1000 - made.PartitionNumber);
+        Assert.Equal(1, OperationPlanner.OpIndexOf(made));
+    }
+
+    [Fact]
+    public void Executor_RefusesAPartitionThatMovedOrChangedLetterSinceQueued()
+    {
+        var op = new PartitionOperation { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = 3, OldLetter = 'E', SourceOffset = 100 * MiB };
+        Assert.Equal("", DiskPartitionExecutor.Changed(op, (100 * MiB, GiB, 'e')));
+        Assert.NotEqual("", DiskPartitionExecutor.Changed(op, (101 * MiB, GiB, 'E')));
+        Assert.NotEqual("", DiskPartitionExecutor.Changed(op, (100 * MiB, GiB, 'G')));
+        Assert.NotEqual("", DiskPartitionExecutor.Changed(op, (0, 0, '\0')));
+    }
+
+    [Fact]
+    public void Executor_LogsStepsAsTheSuiteWaitsForThemAndStopsOnCancel()
+    {
+        var lines = new List<string>();
+        var ops = new List<PartitionOperation>
+        {
+            new() { Kind = OpKind.ConvertFat, DiskNumber = 1, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'D', Description = "a" },
+            new() { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = 2, Label = "B", Description = "b" },
+        };
+        Assert.False(DiskPartitionExecutor.Run(ops, lines.Add));
+        Assert.StartsWith("▶ Bước 1/2: a", lines[0]);
+        Assert.StartsWith("✖ Lỗi Bước 1/2:", lines[1]);
+        var ap = new ApplyProgress(2);
+        lines.ForEach(ap.Feed);
+        Assert.Equal(ops, ap.NotDone(ops));   // nothing finished: the whole queue stays
+        lines.Clear();
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        Assert.False(DiskPartitionExecutor.Run(ops, lines.Add, cts.Token));
+        Assert.StartsWith("⏹", Assert.Single(lines));
+        Assert.Contains("Bước 1/2", lines[0]);
+    }
+}
