@@ -379,6 +379,13 @@ public static class DiskPartitionManagerService
         log?.Invoke($"✓ Đã gán ký tự {char.ToUpperInvariant(letter)}: cho phân vùng {partitionNumber} ổ {disk}");
     }
 
+    /// <summary>The least size Windows supports for the partition now (Get-PartitionSupportedSize); 0 when unknown.</summary>
+    public static long SupportedMin(int disk, int partitionNumber)
+    {
+        var r = RunPs($"(Get-PartitionSupportedSize -DiskNumber {disk} -PartitionNumber {partitionNumber}).SizeMin", 120_000);
+        return r.Code == 0 && long.TryParse(r.Output.Trim(), out long min) ? min : 0;
+    }
+
     /// <summary>Resizes a partition (and its file system) to <paramref name="newLength"/> bytes with Resize-Partition.</summary>
     public static void ResizeTo(int disk, int partitionNumber, long newLength, char letter, Action<string>? log)
     {

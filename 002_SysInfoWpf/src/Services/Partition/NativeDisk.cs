@@ -100,6 +100,57 @@ public static class NativeDisk
         catch (Exception ex) { Diag.Silent("NativeDisk.UsedBeyond", ex); return -1; }
     }
 
+    /// <summary>Byte just past the last used cluster of the volume (the least it shrinks to
+    /// without moving data); -1 when the bitmap cannot be read.</summary>
+    public static long LastUsedByte(char letter)
+    {
+        try
+        {
+            using var h = OpenVolume(letter, false);
+            long bpc = ClusterBytes(h), lcn = 0, last = 0;
+            var outBuf = new byte[1 << 20];
+            while (true)
+            {
+                bool ok = DeviceIoControl(h, FSCTL_GET_VOLUME_BITMAP, BitConverter.GetBytes(lcn), 8, outBuf, outBuf.Length, out int got, 0);
+                int err = ok ? 0 : Marshal.GetLastWin32Error();
+                if (!ok && err != ERROR_MORE_DATA) throw new IOException($"FSCTL_GET_VOLUME_BITMAP lỗi (mã {err})");
+                long start = BitConverter.ToInt64(outBuf, 0), bits = Math.Min(BitConverter.ToInt64(outBuf, 8), (long)(got - 16) * 8);
+                for (long i = bits - 1; i >= 0; i--)
+                    if ((outBuf[16 + (i >> 3)] & (1 << (int)(i & 7))) != 0) { last = (start + i + 1) * bpc; break; }
+                if (ok) return last;
+                lcn = start + bits;
+            }
+        }
+        catch (Exception ex) { Diag.Silent("NativeDisk.LastUsedByte", ex); return -1; }
+    }
+
+    /// <summary>
+    /// How far a mounted NTFS volume shrinks (ResizeDialog's hints): InstantMin = the end of its
+    /// last used cluster; HardMin = the end of a paging or swap file, which Windows cannot move
+    /// while it runs; SoftMin = the end of the hibernation file, or Windows' own supported minimum
+    /// <paramref name="windowsMin"/> when restore points pin it above the files. Null when the
+    /// volume cannot be read.
+    /// </summary>
+    public static ShrinkAnalysis? AnalyzeShrink(char letter, long windowsMin)
+    {
+        if (letter == 0) return null;
+        long lastUsed = LastUsedByte(letter);
+        if (lastUsed < 0) return null;
+        var a = new ShrinkAnalysis { InstantMin = lastUsed };
+        foreach (var name in new[] { "pagefile.sys", "swapfile.sys", "hiberfil.sys" })
+        {
+            var path = char.ToUpperInvariant(letter) + @":\" + name;
+            if (!File.Exists(path)) continue;
+            long end = LastByte(path);
+            if (end < 0) { if (!name.StartsWith("hiber")) { a.HardMin = -1; a.HardBlocker = name; } continue; }
+            if (name.StartsWith("hiber")) { a.SoftMin = end; a.SoftBlocker = name; }
+            else if (a.HardMin >= 0 && end > a.HardMin) { a.HardMin = end; a.HardBlocker = name; }
+        }
+        if (a.SoftMin == 0 && windowsMin > Math.Max(a.HardMin, 0) && windowsMin < lastUsed)
+        { a.SoftMin = windowsMin; a.SoftBlocker = "điểm khôi phục (VSS)"; }
+        return a;
+    }
+
     /// <summary>Number of set bits among the first <paramref name="bits"/> bits from byte <paramref name="at"/>.</summary>
     internal static long UsedBits(byte[] b, int at, long bits)
     {

@@ -103,6 +103,15 @@ public sealed class ResizeDialog : PDialog
                 if (min > 0) { _winMin = min; _min = Math.Max(_min, min); _bar.Min = _min; }
                 if (max > 0 && max < _max) { _max = max; _bar.Max = max; }
                 _info.Text = L($"Cho phép: {PartFmt.Size(_min)} - {PartFmt.Size(_max)}", $"Allowed: {PartFmt.Size(_min)} - {PartFmt.Size(_max)}");
+                // Shrink analysis of a mounted NTFS volume: used and unmovable data past each size.
+                if (_p.Letter != 0 && _p.FileSystem == "NTFS" && _p.PartitionNumber > 0 && !VirtualPartition)
+                {
+                    _anaText.Text = "⏳ " + L("Đang phân tích dữ liệu cuối ổ…", "Analysing the data at the end of the volume…");
+                    char letter = _p.Letter;
+                    int disk = _p.DiskNumber, pn = _p.PartitionNumber;
+                    _ana = await Task.Run(() => NativeDisk.AnalyzeShrink(letter, DiskPartitionManagerService.SupportedMin(disk, pn)));
+                    UpdateAnalysis();
+                }
             }
             catch (Exception ex) { Services.Diag.Silent("ResizeDialog.Propose", ex); }
         };
