@@ -58,13 +58,31 @@ public sealed partial class ToolsWindow
         });
 
         var zalo = Section(p, L("Quản lý Zalo", "Zalo folders"), L("Tìm thư mục dữ liệu Zalo và dung lượng của chúng.", "Finds Zalo's data folders and their sizes."));
+        List<StorageToolsService.FolderUsage>? zaloRows = null;
         Act(zalo, log, "BtnRecycleZalo", L("Quét dung lượng Zalo", "Scan Zalo usage"), async () =>
         {
-            var rows = await Task.Run(() => StorageToolsService.FindZalo(CancellationToken.None));
+            var rows = zaloRows = await Task.Run(() => StorageToolsService.FindZalo(CancellationToken.None));
             if (rows.Count == 0) return L("Không tìm thấy dữ liệu Zalo.", "No Zalo data found.");
             var sb = new StringBuilder(L("Zalo dùng ", "Zalo uses ") + StorageToolsService.FormatBytes(StorageToolsService.SumTopLevel(rows)));
             foreach (var r in rows.Take(15)) sb.Append("\n   ").Append(r.Path).Append(": ").Append(r.Size);
             return sb.ToString();
+        });
+        // Only the rows that are Zalo's received-files folders are recycled (chat data stays).
+        Act(zalo, log, "BtnRecycleZaloFiles", L("Chuyển tệp Zalo đã nhận vào Thùng rác", "Send Zalo's received files to the Recycle Bin"), async () =>
+        {
+            var rows = zaloRows ?? await Task.Run(() => StorageToolsService.FindZalo(CancellationToken.None));
+            var dirs = rows.Where(r => StorageToolsService.IsReceivedFiles(r.Path)).Select(r => r.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (dirs.Count == 0) return L("Không tìm thấy thư mục \"Zalo Received Files\".", "No \"Zalo Received Files\" folder found.");
+            var files = await Task.Run(() => dirs.SelectMany(d => System.IO.Directory.EnumerateFiles(d, "*",
+                new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })).ToList());
+            if (files.Count == 0) return L("Thư mục tệp Zalo đã nhận đang trống.", "Zalo's received-files folder is empty.");
+            long bytes = await Task.Run(() => files.Sum(f => new System.IO.FileInfo(f).Length));
+            if (!Ask(L("Dọn tệp Zalo đã nhận", "Clean Zalo's received files"), L("Chuyển ", "Send ") + files.Count + L(" tệp (", " files (") + StorageToolsService.FormatBytes(bytes)
+                + L(") trong ", ") in ") + string.Join(", ", dirs) + L(" vào Thùng rác?", " to the Recycle Bin?"))) return null;
+            var r = await RunStaResult(() => DuplicateFinderService.DeleteFilesToRecycleBinEx(files));
+            zaloRows = null;
+            return L("Đã chuyển ", "Recycled ") + r.Deleted + L(" tệp, bỏ qua ", " files, skipped ") + r.Skipped
+                + (r.Warnings.Count > 0 ? "\n   " + string.Join("\n   ", r.Warnings.Take(10)) : "");
         });
         Opener(zalo, null, L("Mở thư mục Zalo", "Open the Zalo folder"), () =>
             ShellLaunch.OpenFolder(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents", "Zalo Received Files")));
