@@ -129,4 +129,22 @@ public class PartitionJobsTests
         Assert.StartsWith("⏹", Assert.Single(lines));
         Assert.Contains("Bước 1/2", lines[0]);
     }
+
+    [Fact]
+    public void LeftEdgeDrag_OfNtfsWithExperimentalOnIsOneMetadataResize()
+    {
+        PartitionFeatures.SetForTest(true);
+        var disk = Disk("GPT", Part(2, 2048, 4096, 'E'));
+        var p = disk.Parts.Single(x => x.PartitionNumber == 2);
+        var grow = Assert.Single(OperationPlanner.CompileResizeMove(disk, p, 1024 * MiB, p.End - 1024 * MiB, 0));
+        Assert.Equal((OpKind.Resize, true, false, 5 * GiB, 4 * GiB, 2 * GiB), (grow.Kind, grow.LeftGrow, grow.NtfsLeftShrink, grow.NewSize, grow.OldSize, grow.SourceOffset));
+        var shrink = Assert.Single(OperationPlanner.CompileResizeMove(disk, p, 3 * GiB, p.End - 3 * GiB, 0));
+        Assert.Equal((true, false, 3 * GiB), (shrink.NtfsLeftShrink, shrink.LeftGrow, shrink.NewSize));
+        Assert.Equal(GiB, OperationPlanner.Simulate(new[] { disk }, new[] { grow })[0].Parts.Single(x => x.PartitionNumber == 2).Offset);
+        Assert.Equal(3 * GiB, OperationPlanner.Simulate(new[] { disk }, new[] { shrink })[0].Parts.Single(x => x.PartitionNumber == 2).Offset);
+        // Run in Windows on the locked volume, never scheduled for boot; without the switch, a move.
+        Assert.False(OperationPlanner.PlanBoot(new[] { disk }, new List<PartitionOperation> { grow, shrink }, _ => "locked", _ => true, 0).Any);
+        PartitionFeatures.SetForTest(false);
+        Assert.Contains(OperationPlanner.CompileResizeMove(disk, p, 1024 * MiB, p.End - 1024 * MiB, 0), o => o.Kind == OpKind.Move);
+    }
 }

@@ -227,9 +227,10 @@ public static class DiskPartitionExecutor
             }
             case OpKind.Resize:
             case OpKind.ExtendPastRecovery:
-                if (op.NtfsLeftShrink)
+                if (op.NtfsLeftShrink || op.LeftGrow)
                 {
-                    foreach (var step in OperationPlanner.ExpandLeftShrink(op)) RunOne(step, log, ct);
+                    if (FsEditLeft(op, log)) return 0;
+                    foreach (var step in op.LeftGrow ? OperationPlanner.ExpandLeftGrow(op) : OperationPlanner.ExpandLeftShrink(op)) RunOne(step, log, ct);
                     return 0;
                 }
                 if (op.ShrinksLeft && op.MetadataOnly)
@@ -346,6 +347,59 @@ public static class DiskPartitionExecutor
             default:
                 throw new NotSupportedException("Thao tác này chưa được hỗ trợ: " + op.Kind);
         }
+    }
+
+    /// <summary>
+    /// Grows (LeftGrow) or shrinks (NtfsLeftShrink) an NTFS volume on its left edge by rewriting
+    /// its metadata: the volume is locked and dismounted, an FsEditLog is built and
+    /// PartitionMover.RunFsEdit runs NtfsLeftShrink.PrepareExtendLeft (or Prepare, then CopyMoved
+    /// for the clusters in the cut part), so an interrupted edit resumes from the redo journal.
+    /// False when the volume cannot be locked or the edit is refused before anything is written
+    /// (the caller then takes the move path).
+    /// </summary>
+    private static bool FsEditLeft(PartitionOperation op, Action<string> log)
+    {
+        if (op.OldLetter == 0) return false;
+        QuickVolumeLock vlock;
+        try { vlock = QuickVolumeLock.Acquire(op.OldLetter.ToString(), dismount: true); }
+        catch (Exception ex)
+        {
+            log($"  ⓘ Không khóa được ổ {op.OldLetter}: ({Diag.UserReason(ex)}) - dùng đường dời cả phân vùng");
+            return false;
+        }
+        using (vlock)
+        {
+            var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+            long end = op.SourceOffset + op.OldSize, newOff = end - op.NewSize, delta = Math.Abs(newOff - op.SourceOffset);
+            var fl = new FsEditLog
+            {
+                Id = op.Id, Kind = "ntfs", DiskId = op.DiskUniqueId, DiskNumber = op.DiskNumber, PartitionNumber = op.PartitionNumber,
+                Sector = Math.Max(512, sector), OldOffset = op.SourceOffset, OldLength = op.OldSize, NewOffset = newOff, NewLength = op.NewSize, DiskSize = size,
+            };
+            using var dev = new PhysicalDiskDevice(op.DiskNumber, size, Math.Max(512, sector));
+            try
+            {
+                if (op.LeftGrow)
+                    PartitionMover.RunFsEdit(fl, dev, op.NewSize, (view, w) =>
+                    {
+                        log("  " + NtfsLeftShrink.PrepareExtendLeft(view, delta, newOff, true, w, newOff).Summary);
+                        return () => { };
+                    }, log, newOff);
+                else
+                    PartitionMover.RunFsEdit(fl, dev, op.OldSize, (view, w) =>
+                    {
+                        var plan = NtfsLeftShrink.Prepare(view, delta, newOff, true, w, op.SourceOffset);
+                        log("  " + plan.Summary);
+                        return () => NtfsLeftShrink.CopyMoved(view, plan, Progress);
+                    }, log);
+            }
+            catch (PartitionMover.FsEditRefused ex)
+            {
+                log($"  ⓘ {ex.Message} - dùng đường dời cả phân vùng");
+                return false;
+            }
+        }
+        return true;
     }
 
     /// <summary>

@@ -442,6 +442,16 @@ public static class OperationPlanner
             Kind = k, DiskNumber = p.DiskNumber, PartitionNumber = p.PartitionNumber, DiskUniqueId = disk.UniqueId,
             OldLetter = p.Letter, SourceOffset = p.Offset, OldSize = p.Size,
         };
+        // Experimental: only the left edge of an NTFS volume moves (its end stays): one resize
+        // that rewrites the file system's metadata instead of moving the whole partition.
+        if (PartitionFeatures.Experimental && p.FileSystem == "NTFS" && newOffset != p.Offset && Math.Abs(newOffset + newSize - p.End) < MiB)
+        {
+            var e = Base(OpKind.Resize);
+            e.NewSize = p.End - newOffset;
+            if (newOffset < p.Offset) e.LeftGrow = true; else e.NtfsLeftShrink = true;
+            e.Description = $"{(e.LeftGrow ? "Mở rộng" : "Thu nhỏ")} {name} từ trái {PartFmt.Size(p.Size)} → {PartFmt.Size(e.NewSize)} (chỉ sửa metadata NTFS)";
+            return new List<PartitionOperation> { e };
+        }
         long size = p.Size, off = p.Offset;
         if (newSize < size)
         {
@@ -632,6 +642,24 @@ public static class OperationPlanner
         return new List<PartitionOperation> { shrink, move };
     }
 
+    /// <summary>
+    /// A grow to the left of a volume that cannot be locked, as the steps Windows can do: move the
+    /// partition to the new start, then grow it on the right to the new size.
+    /// </summary>
+    public static List<PartitionOperation> ExpandLeftGrow(PartitionOperation op)
+    {
+        long newOffset = op.SourceOffset + op.OldSize - op.NewSize;
+        var move = op.Clone();
+        move.Id = Guid.NewGuid().ToString("N")[..8];
+        move.Kind = OpKind.Move; move.LeftGrow = false; move.CreateOffset = newOffset; move.NewSize = 0;
+        move.Description = op.Description + " (1/2: " + PartitionText.T("dời") + ")";
+        var grow = op.Clone();
+        grow.Id = Guid.NewGuid().ToString("N")[..8];
+        grow.LeftGrow = false; grow.SourceOffset = newOffset;
+        grow.Description = op.Description + " (2/2: " + PartitionText.T("mở rộng") + ")";
+        return new List<PartitionOperation> { move, grow };
+    }
+
     /// <summary>Steps split by where they run: Pre in Windows before the restart, Boot before
     /// Windows starts, Post in Windows afterwards. Why holds the reason by op id.</summary>
     public sealed class BootPlan
@@ -660,7 +688,9 @@ public static class OperationPlanner
         int first = -1;
         for (int i = 0; i < ops.Count; i++)
         {
-            var why = needsBoot(ops[i]);
+            // A left-edge metadata edit runs in Windows on the locked volume (or falls back to
+            // the executor's own move steps), never at boot.
+            var why = ops[i].LeftGrow || ops[i].NtfsLeftShrink ? "" : needsBoot(ops[i]);
             if (why.Length == 0) continue;
             plan.Why[ops[i].Id] = why;
             if (first < 0) first = i;
