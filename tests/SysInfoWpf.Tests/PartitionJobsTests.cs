@@ -147,4 +147,21 @@ public class PartitionJobsTests
         PartitionFeatures.SetForTest(false);
         Assert.Contains(OperationPlanner.CompileResizeMove(disk, p, 1024 * MiB, p.End - 1024 * MiB, 0), o => o.Kind == OpKind.Move);
     }
+
+    [Fact]
+    public void CopyDisk_LaysASmallerTargetOutWithWindowsShrunkAndRecoveryLast()
+    {
+        PartInfo Sys(int n, long off, long size, PartKind k) => new() { DiskNumber = 1, PartitionNumber = n, Offset = off * MiB, Size = size * MiB, Kind = k };
+        var win = Part(4, 717, 60 * 1024, 'C');
+        win.Kind = PartKind.Windows; win.VolumeSize = win.Size; win.FreeBytes = win.Size - 20 * GiB;
+        var src = Disk("GPT", Sys(1, 1, 100, PartKind.Esp), Sys(2, 101, 16, PartKind.Msr), Sys(3, 117, 600, PartKind.Recovery), win, Part(5, 62 * 1024, 30 * 1024, 'D'));
+        var layout = OperationPlanner.CopyLayout(src, true, 40 * GiB, out var why);
+        Assert.Equal("", why);
+        Assert.Equal(new[] { PartKind.Esp, PartKind.Msr, PartKind.Windows, PartKind.Recovery }, layout.Select(x => x.src.Kind));
+        Assert.Equal((MiB, 100 * MiB), (layout[0].off, layout[0].size));
+        Assert.InRange(layout[2].size, 22 * GiB, win.Size - 1);
+        Assert.Equal(40 * GiB - MiB, layout[3].off + layout[3].size);   // the GPT backup keeps its last MiB
+        Assert.Empty(OperationPlanner.CopyLayout(src, true, 16 * GiB, out why));   // under used space + 10 %
+        Assert.NotEqual("", why);
+    }
 }

@@ -403,54 +403,34 @@ public static class DiskPartitionExecutor
     }
 
     /// <summary>
-    /// Copies a partition sector for sector into free space (same or another disk): a new entry of
-    /// the same size, the source volume locked while it is read, each chunk read back and
-    /// compared, the boot sector's hidden-sectors field set for the new place, then the letter.
+    /// Copies a partition into free space (same or another disk): a new entry of the same size,
+    /// filled by CopyVolume (used clusters, read back and compared; a volume in use is read from
+    /// a shadow copy), then the letter.
     /// </summary>
     private static int CopyPartition(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
-        var src = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
-        if (src.len <= 0) throw new InvalidOperationException("Không còn phân vùng nguồn.");
+        var part = DiskPartitionManagerService.ReadLayout().FirstOrDefault(x => x.Number == op.DiskNumber)?.Parts
+            .FirstOrDefault(x => x.PartitionNumber == op.PartitionNumber && x.Kind != PartKind.Unallocated)
+            ?? throw new InvalidOperationException("Không còn phân vùng nguồn.");
         int destDisk = op.DestDisk >= 0 ? DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log) : op.DiskNumber;
-        var (free, why) = DiskPartitionManagerService.RegionFree(destDisk, op.CreateOffset, src.len);
+        var (free, why) = DiskPartitionManagerService.RegionFree(destDisk, op.CreateOffset, part.Size);
         if (!free) throw new InvalidOperationException("Vùng đích không trống: " + why);
         Phase("Tạo mục phân vùng đích");
-        Ps($"New-Partition -DiskNumber {destDisk} -Offset {op.CreateOffset} -Size {src.len} | Out-Null", log);
+        Ps($"New-Partition -DiskNumber {destDisk} -Offset {op.CreateOffset} -Size {part.Size} | Out-Null", log);
         int pn = DiskPartitionManagerService.PartitionAt(destDisk, op.CreateOffset);
         if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng đích vừa tạo.");
-        var (ss, sSec) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
-        var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
-        using (var qlock = src.letter != 0 ? QuickVolumeLock.Acquire(src.letter.ToString(), dismount: true) : null)
-        using (var sdev = new PhysicalDiskDevice(@"\\.\PhysicalDrive" + op.DiskNumber, Math.Max(512, sSec), false))
-        using (var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec)))
-        {
-            Phase("Chép dữ liệu (đọc lại xác minh)");
-            const int chunk = 4 * 1024 * 1024;
-            var buf = new byte[chunk]; var back = new byte[chunk];
-            for (long o = 0; o < src.len; o += chunk)
-            {
-                ct.ThrowIfCancellationRequested();
-                int n = (int)Math.Min(chunk, src.len - o);
-                sdev.Read(src.off + o, buf, n);
-                ddev.Write(op.CreateOffset + o, buf, n);
-                ddev.Read(op.CreateOffset + o, back, n);
-                if (!buf.AsSpan(0, n).SequenceEqual(back.AsSpan(0, n)))
-                    throw new IOException($"Đọc lại không khớp tại byte {o} của bản sao - ổ đích có lỗi ghi.");
-                lock (_gate) { _s.Determinate = true; _s.Read += n; _s.Written += n; _s.Verified += n; _s.Total = src.len; _s.Fraction = (double)(o + n) / src.len; }
-            }
-            ddev.Flush();
-            try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, op.CreateOffset, src.len, Math.Max(512, dSec))); }
-            catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
-        }
+        CopyVolume(op.DiskNumber, part, destDisk, pn, op.CreateOffset, part.Size, log, ct);
         if (op.NewLetter != 0) DiskPartitionManagerService.AssignLetter(destDisk, pn, op.NewLetter, log);
         return pn;
     }
 
     /// <summary>
     /// Copies a disk onto another (Value "all"), or only the partitions Windows needs ("os": all but
-    /// data partitions): the target is cleared and given the source's table style, then each
-    /// partition is copied sector for sector to the same offset (as CopyPartition) and given the
-    /// source's type. A partition that ends past the target's size is refused before anything is written.
+    /// data partitions): the target is cleared and given the source's table style, then laid out
+    /// as OperationPlanner.CopyLayout says (from 1 MiB on, Recovery last, Windows shrunk to fit a
+    /// smaller target). Each partition is copied with CopyVolume (used clusters only, a volume in
+    /// use read from a shadow copy) and given the source's type; then bcdboot writes the boot
+    /// files for the copied Windows into the copied EFI (or active) partition.
     /// </summary>
     private static void CopyDisk(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
@@ -458,26 +438,197 @@ public static class DiskPartitionExecutor
         var src = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
         int dest = DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log);
         if (dest == src.Number) throw new InvalidOperationException("Ổ đích trùng ổ nguồn.");
-        var parts = src.Parts.Where(p => p.Kind != PartKind.Unallocated && p.PartitionNumber > 0 && (!osOnly || p.Kind != PartKind.Data))
-            .OrderBy(p => p.Offset).ToList();
         var (destSize, _) = DiskPartitionManagerService.DiskInfo(dest);
-        var past = parts.FirstOrDefault(p => p.End > destSize - (src.Style == "GPT" ? 1L << 20 : 0));
-        if (past != null) throw new InvalidOperationException(past.Title + " nằm ngoài dung lượng ổ đích (" + PartFmt.Size(destSize) + ").");
+        var layout = OperationPlanner.CopyLayout(src, osOnly, destSize, out var why);
+        if (why.Length > 0) throw new InvalidOperationException(why + " (" + PartFmt.Size(destSize) + ").");
         Phase("Xóa ổ đích " + dest + ", tạo bảng " + src.Style);
         Ps($"Clear-Disk -Number {dest} -RemoveData -RemoveOEM -Confirm:$false -ErrorAction SilentlyContinue", log);
         Ps($"Initialize-Disk -Number {dest} -PartitionStyle {src.Style}", log);
-        // Windows may add its own reserved partition to a new GPT disk; the copies go to the source's offsets instead.
+        // Windows may add its own reserved partition to a new GPT disk; the copies go where the layout says instead.
         Ps($"Get-Partition -DiskNumber {dest} -ErrorAction SilentlyContinue | Remove-Partition -Confirm:$false -ErrorAction SilentlyContinue", log);
-        foreach (var p in parts)
+        var made = new List<(PartInfo p, int pn)>();
+        foreach (var (p, off, size) in layout)
         {
             ct.ThrowIfCancellationRequested();
-            var one = op.Clone();
-            one.Kind = OpKind.CopyPartition; one.PartitionNumber = p.PartitionNumber; one.CreateOffset = p.Offset;
-            one.DestDisk = dest; one.DestDiskId = ""; one.NewLetter = '\0';
-            log("  → " + p.Title + " · " + PartFmt.Size(p.Size));
-            int pn = CopyPartition(one, log, ct);
+            log("  → " + p.Title + " · " + PartFmt.Size(size) + (size < p.Size ? " (thu nhỏ từ " + PartFmt.Size(p.Size) + ")" : ""));
+            Ps($"New-Partition -DiskNumber {dest} -Offset {off} -Size {size} | Out-Null", log);
+            int pn = DiskPartitionManagerService.PartitionAt(dest, off);
+            if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng đích vừa tạo.");
+            CopyVolume(src.Number, p, dest, pn, off, size, log, ct);
             if (src.Style == "GPT" && p.GptType.StartsWith("{")) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -GptType {Q(p.GptType)}", log);
             else if (src.Style == "MBR" && p.MbrType > 0) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -MbrType {p.MbrType}" + (p.IsActive ? "; Set-Partition -DiskNumber " + dest + " -PartitionNumber " + pn + " -IsActive $true" : ""), log);
+            made.Add((p, pn));
+        }
+        MakeBootable(dest, src.Style, made, log);
+    }
+
+    /// <summary>Runs bcdboot for the copied Windows with the copied EFI partition (GPT) or the
+    /// active partition (MBR) as its system partition, each under a letter for the time it takes.</summary>
+    private static void MakeBootable(int dest, string style, List<(PartInfo p, int pn)> made, Action<string> log)
+    {
+        var win = made.FirstOrDefault(x => x.p.Kind == PartKind.Windows);
+        var sys = made.FirstOrDefault(x => style == "GPT" ? x.p.Kind == PartKind.Esp : x.p.IsActive);
+        if (win.p == null || sys.p == null) { log("  ⓘ Không có phân vùng Windows / khởi động trong bản sao - không chạy bcdboot"); return; }
+        Phase("Ghi tệp khởi động (bcdboot)");
+        var free = DiskPartitionManagerService.FreeLetters(DiskPartitionManagerService.ReadLayout());
+        if (free.Count < 2) throw new InvalidOperationException("Hết ký tự ổ trống để chạy bcdboot.");
+        char w = free[0], s = sys.pn == win.pn ? free[0] : free[1];
+        Ps($"Add-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {win.pn} -AccessPath '{w}:\\'", log);
+        if (s != w) Ps($"Add-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {sys.pn} -AccessPath '{s}:\\'", log);
+        try { Tool("bcdboot.exe", $"{w}:\\Windows /s {s}: /f {(style == "GPT" ? "UEFI" : "BIOS")}", log); }
+        finally
+        {
+            if (s != w)
+                try { Ps($"Remove-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {sys.pn} -AccessPath '{s}:\\'", log); }
+                catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.MakeBootable", ex); }
+        }
+        log($"  ✓ Đã ghi tệp khởi động cho {w}:\\Windows vào phân vùng {sys.pn}");
+    }
+
+    /// <summary>
+    /// Copies the volume of partition p into [destOff, destOff + destLen) of disk destDisk, each
+    /// piece read back and compared: only the clusters NTFS marks used (NtfsRawBitmap and
+    /// BlockMoveEngine.RangesFromBitmap), else every byte. The source is the locked volume, or a
+    /// shadow copy of it when it cannot be locked (the running Windows). A target smaller than
+    /// the volume gets the NTFS shrunk to it (NtfsLeftShrink.PrepareRight, with the clusters past
+    /// its end read from the source). The boot sector's hidden-sectors field is set for the new place.
+    /// </summary>
+    private static void CopyVolume(int srcDisk, PartInfo p, int destDisk, int destPn, long destOff, long destLen, Action<string> log, CancellationToken ct)
+    {
+        var (_, sSec) = DiskPartitionManagerService.DiskInfo(srcDisk);
+        var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
+        using var source = SourceVolume.Open(srcDisk, p, Math.Max(512, sSec), log);
+        using var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec));
+        var dview = new PartitionView(ddev, destOff, destLen);
+        Func<long, int, List<(int Off, int Len)>>? used = null;
+        if (p.FileSystem == "NTFS")
+            try
+            {
+                var bm = NtfsRawBitmap.Read(source.Dev);
+                used = BlockMoveEngine.RangesFromBitmap(bm.Bitmap!, bm.Clusters, bm.ClusterSize);
+                log("  ✓ Chỉ chép cluster đang dùng: " + PartFmt.Size(bm.UsedClusters * bm.ClusterSize) + " / " + PartFmt.Size(p.Size));
+            }
+            catch (Exception ex) { log("  ⓘ Không đọc được bitmap NTFS (" + ex.Message + ") - chép toàn bộ"); }
+        Phase("Chép dữ liệu (đọc lại xác minh)");
+        const int chunk = 4 * 1024 * 1024;
+        var buf = new byte[chunk]; var back = new byte[chunk];
+        long len = Math.Min(p.Size, destLen);
+        for (long o = 0; o < len; o += chunk)
+        {
+            ct.ThrowIfCancellationRequested();
+            int n = (int)Math.Min(chunk, len - o);
+            foreach (var (ro, rl) in used?.Invoke(o, n) ?? new List<(int Off, int Len)> { (0, n) })
+            {
+                source.Dev.Read(o + ro, buf, rl);
+                dview.Write(o + ro, buf, rl);
+                dview.Read(o + ro, back, rl);
+                if (!buf.AsSpan(0, rl).SequenceEqual(back.AsSpan(0, rl)))
+                    throw new IOException($"Đọc lại không khớp tại byte {o + ro} của bản sao - ổ đích có lỗi ghi.");
+                lock (_gate) { _s.Read += rl; _s.Written += rl; _s.Verified += rl; }
+            }
+            lock (_gate) { _s.Determinate = true; _s.Total = len; _s.Fraction = (double)(o + n) / len; }
+        }
+        ddev.Flush();
+        if (destLen < p.Size) ShrinkCopy(source.Dev, ddev, destDisk, destPn, destOff, destLen, log);
+        try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, destOff, destLen, Math.Max(512, dSec))); }
+        catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
+    }
+
+    /// <summary>Shrinks the copied NTFS to destLen: clusters in use past the new end are copied in
+    /// from the source, then the metadata is rewritten through a redo journal.</summary>
+    private static void ShrinkCopy(IBlockDevice source, PhysicalDiskDevice ddev, int destDisk, int destPn, long destOff, long destLen, Action<string> log)
+    {
+        Phase("Thu nhỏ NTFS của bản sao cho vừa phân vùng đích");
+        if (FsEditLog.SecureDir() == null) throw new UnauthorizedAccessException("Không khoá được thư mục nhật ký " + FsEditLog.Dir + ".");
+        var fl = new FsEditLog
+        {
+            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskNumber = destDisk, PartitionNumber = destPn, Sector = 512,
+            OldOffset = destOff, OldLength = destLen, NewOffset = destOff, NewLength = destLen, DiskSize = ddev.Length,
+        };
+        var whole = new CopiedVolume(new PartitionView(ddev, destOff, destLen), source, destLen);
+        using (var w = fl.BeginWrite())
+        {
+            var plan = NtfsLeftShrink.PrepareRight(whole, destLen, true, w, destOff);
+            log("  " + plan.Summary);
+            NtfsLeftShrink.CopyMoved(whole, plan, Progress);
+            w.Commit(fl.FilePath);
+        }
+        var opened = FsEditLog.Open(fl.FilePath) ?? throw new InvalidDataException("Nhật ký redo hỏng: " + fl.FilePath);
+        opened.Replay(ddev);
+        opened.MarkDone();
+    }
+
+    /// <summary>The copied volume as the source was: bytes before <c>cut</c> from the copy (which
+    /// takes the writes), the rest from the source.</summary>
+    private sealed class CopiedVolume(IBlockDevice copy, IBlockDevice source, long cut) : IBlockDevice
+    {
+        public long Length => source.Length;
+        public bool WriteThrough => true;
+        public void Read(long o, byte[] b, int n)
+        {
+            if (o + n <= cut) { copy.Read(o, b, n); return; }
+            if (o >= cut) { source.Read(o, b, n); return; }
+            int head = (int)(cut - o);
+            var tail = new byte[n - head];
+            copy.Read(o, b, head);
+            source.Read(cut, tail, tail.Length);
+            Array.Copy(tail, 0, b, head, tail.Length);
+        }
+        public void Write(long o, byte[] b, int n) => copy.Write(o, b, n);
+        public void Flush() => copy.Flush();
+        public void Dispose() { }
+    }
+
+    /// <summary>A partition's volume opened for reading: locked and read from the disk, or, when
+    /// it cannot be locked, read from a shadow copy (Win32_ShadowCopy) removed again afterwards.</summary>
+    private sealed class SourceVolume : IDisposable
+    {
+        public IBlockDevice Dev = null!;
+        private Action? _close;
+
+        public static SourceVolume Open(int disk, PartInfo p, int sector, Action<string> log)
+        {
+            QuickVolumeLock? lk = null;
+            if (p.Letter != 0)
+            {
+                try { lk = QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true); }
+                catch (Exception ex)
+                {
+                    var (device, id) = CreateShadow(p.Letter);
+                    log($"  ⓘ Ổ {p.Letter}: đang dùng ({Diag.UserReason(ex)}) - đọc từ bản chụp VSS {device}");
+                    return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(device, sector, false), 0, p.Size, true), _close = () => DeleteShadow(id) };
+                }
+            }
+            return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() };
+        }
+
+        public void Dispose() { Dev.Dispose(); _close?.Invoke(); }
+
+        /// <summary>Win32_ShadowCopy.Create for the volume; (snapshot device path, shadow id).</summary>
+        private static (string device, string id) CreateShadow(char letter)
+        {
+            using var cls = new System.Management.ManagementClass(@"root\cimv2", "Win32_ShadowCopy", null);
+            using var inp = cls.GetMethodParameters("Create");
+            inp["Volume"] = char.ToUpperInvariant(letter) + @":\";
+            inp["Context"] = "ClientAccessible";
+            using var outp = cls.InvokeMethod("Create", inp, null);
+            uint rc = Convert.ToUInt32(outp["ReturnValue"]);
+            if (rc != 0) throw new InvalidOperationException($"Không tạo được bản chụp VSS của ổ {letter}: (mã {rc}).");
+            string id = (string)outp["ShadowID"];
+            using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='{id}'");
+            foreach (System.Management.ManagementObject o in q.Get())
+                using (o) return ((string)o["DeviceObject"], id);
+            throw new InvalidOperationException("Không thấy bản chụp VSS vừa tạo.");
+        }
+
+        private static void DeleteShadow(string id)
+        {
+            try
+            {
+                using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT * FROM Win32_ShadowCopy WHERE ID='{id}'");
+                foreach (System.Management.ManagementObject o in q.Get()) using (o) o.Delete();
+            }
+            catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.DeleteShadow", ex); }
         }
     }
 

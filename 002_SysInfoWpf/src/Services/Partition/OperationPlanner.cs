@@ -220,16 +220,50 @@ public static class OperationPlanner
                 if (dest == null) { why = "không có ổ đích " + op.DestDisk; return false; }
                 if (dest.Number == d.Number) { why = "ổ đích trùng ổ nguồn"; return false; }
                 if (dest.IsBoot || dest.IsSystem) { why = "ổ đích là ổ đang chạy Windows"; return false; }
-                var src = d.Parts.Where(p => p.Kind != PartKind.Unallocated).ToList();
-                long need = src.Count == 0 ? 0 : src.Max(p => p.End);
-                if (need > dest.Size && op.EstimatedCopyBytes > dest.Size) { why = "ổ đích nhỏ hơn dữ liệu cần chép"; return false; }
-                dest.Style = d.Style; dest.Parts = src.Where(p => p.End <= dest.Size).Select(p => { var c = p.Clone(); c.DiskNumber = dest.Number; c.Letter = '\0'; c.Simulated = true; c.IsBoot = c.IsSystem = false; return c; }).ToList();
+                var layout = CopyLayout(d, op.Value.Split('|')[0] == "os", dest.Size, out why);
+                if (why.Length > 0) return false;
+                dest.Style = d.Style; dest.ExtOffset = dest.ExtSize = 0;
+                dest.Parts = layout.Select(x => { var c = x.src.Clone(); c.DiskNumber = dest.Number; c.Offset = x.off; c.Size = x.size; c.Letter = '\0'; c.Simulated = true; c.IsBoot = c.IsSystem = false; c.IsLogical = false; return c; }).ToList();
                 DiskPartitionManagerService.AddGaps(dest);
                 return true;
             }
             default:
                 return true;   // RebuildBoot and other whole-disk steps keep the layout.
         }
+    }
+
+    /// <summary>
+    /// Where a disk copy puts each partition on a target of <paramref name="destSize"/> bytes:
+    /// from 1 MiB on, one after the other on 1 MiB boundaries, in the source's order with Recovery
+    /// last ("os": without data partitions). Partitions keep their size unless the target is too
+    /// small: then the Windows partition, then the largest NTFS data partitions, shrink towards
+    /// the space their used data needs (RequiredCopySpace). Empty with <paramref name="why"/> when
+    /// even that does not fit.
+    /// </summary>
+    public static List<(PartInfo src, long off, long size)> CopyLayout(DiskLayout src, bool osOnly, long destSize, out string why)
+    {
+        why = "";
+        var parts = src.Parts.Where(p => p.Kind != PartKind.Unallocated && p.PartitionNumber > 0 && (!osOnly || p.Kind != PartKind.Data))
+            .OrderBy(p => p.Kind == PartKind.Recovery ? 1 : 0).ThenBy(p => p.Offset).ToList();
+        if (src.Style == "MBR" && parts.Count > 4) { why = "bản sao MBR chỉ có 4 phân vùng chính"; return new(); }
+        var size = parts.ToDictionary(p => p, p => p.Size);
+        long room = PartFmt.AlignDown(destSize - (src.Style == "GPT" ? MiB : 0)) - MiB;
+        long deficit = parts.Sum(p => PartFmt.AlignUp(size[p])) - room;
+        foreach (var p in parts.Where(p => p.FileSystem == "NTFS" && p.Kind is PartKind.Windows or PartKind.Data)
+                     .OrderBy(p => p.Kind == PartKind.Windows ? 0 : 1).ThenByDescending(p => p.Size))
+        {
+            if (deficit <= 0) break;
+            long cut = Math.Min(deficit, PartFmt.AlignDown(p.Size - DiskPartitionWindowsOptimizationService.RequiredCopySpace(p)));
+            if (cut <= 0) continue;
+            size[p] = PartFmt.AlignDown(p.Size - cut);
+            deficit = parts.Sum(x => PartFmt.AlignUp(size[x])) - room;
+        }
+        if (deficit > 0)
+        { why = $"ổ đích nhỏ hơn dữ liệu cần chép (thiếu {PartFmt.Size(deficit)})"; return new(); }
+        var list = new List<(PartInfo, long, long)>();
+        long off = MiB;
+        foreach (var p in parts) { list.Add((p, off, size[p])); off += PartFmt.AlignUp(size[p]); }
+        return list;
     }
 
     private static void Carve(DiskLayout d, PartInfo gap, long off, long size, PartInfo np)
