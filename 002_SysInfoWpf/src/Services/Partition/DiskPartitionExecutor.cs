@@ -247,8 +247,10 @@ public static class DiskPartitionExecutor
             {
                 var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
                 string lockPath = op.OldLetter != 0 ? @"\\.\" + op.OldLetter + ":" : "";
-                if (op.MetadataOnly) PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log);
-                else PartitionMover.Move(op, lockPath, size, sector, log);
+                if (op.MetadataOnly)
+                    try { PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log); return 0; }
+                    catch (PartitionMover.NotBlankException ex) { log("  ⓘ " + ex.Message + " - dời cả dữ liệu"); }
+                PartitionMover.Move(op, lockPath, size, sector, log);
                 return 0;
             }
             case OpKind.Merge:

@@ -497,6 +497,8 @@ public static class OperationPlanner
         {
             if (!Movable(disk, p)) throw new InvalidOperationException(PartitionText.T("Phân vùng này không dời được."));
             var m = Base(OpKind.Move); m.CreateOffset = newOffset; m.OldSize = size;
+            // A data partition without a file system has nothing to copy: only its table entry moves.
+            m.MetadataOnly = p.Kind == PartKind.Data && p.FileSystem is "" or "RAW";
             m.Description = $"Dời {name} {off / MiB} MB → {newOffset / MiB} MB";
             ops.Add(m);
         }
