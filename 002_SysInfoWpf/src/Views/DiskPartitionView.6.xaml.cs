@@ -365,6 +365,7 @@ public partial class DiskPartitionView
             {
                 Info(L("Không lên lịch được thao tác lúc khởi động: ", "Could not schedule the boot-time operation: ") + Diag.UserReason(sex) + "\n" + lines
                      + L("\nChưa thay đổi gì ở bước Dời.", "\nNothing was changed in the Move step."));
+                KeepQueue(boot.Concat(post));
                 Start(keepPending: true);
                 return;
             }
@@ -377,6 +378,7 @@ public partial class DiskPartitionView
             {
                 Info(L("Đã lên lịch nhưng không tự khởi động lại được (", "Scheduled, but could not restart automatically (") + Diag.UserReason(sex)
                      + L(").\nHãy Restart máy (không dùng Shut down) để thực hiện:\n", ").\nRestart the PC (do not use Shut down) to run:\n") + lines);
+                KeepQueue(Array.Empty<PartitionOperation>());   // all of it is scheduled
                 Start(keepPending: true);
             }
             return;
