@@ -531,20 +531,20 @@ public static class DiskPartitionExecutor
             lock (_gate) { _s.Determinate = true; _s.Total = len; _s.Fraction = (double)(o + n) / len; }
         }
         ddev.Flush();
-        if (destLen < p.Size) ShrinkCopy(source.Dev, ddev, destDisk, destPn, destOff, destLen, log);
+        if (destLen < p.Size) ShrinkCopy(source.Dev, ddev, destDisk, destPn, destOff, destLen, Math.Max(512, dSec), log);
         try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, destOff, destLen, Math.Max(512, dSec))); }
         catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
     }
 
     /// <summary>Shrinks the copied NTFS to destLen: clusters in use past the new end are copied in
     /// from the source, then the metadata is rewritten through a redo journal.</summary>
-    private static void ShrinkCopy(IBlockDevice source, PhysicalDiskDevice ddev, int destDisk, int destPn, long destOff, long destLen, Action<string> log)
+    private static void ShrinkCopy(IBlockDevice source, PhysicalDiskDevice ddev, int destDisk, int destPn, long destOff, long destLen, int sector, Action<string> log)
     {
         Phase("Thu nhỏ NTFS của bản sao cho vừa phân vùng đích");
         if (FsEditLog.SecureDir() == null) throw new UnauthorizedAccessException("Không khoá được thư mục nhật ký " + FsEditLog.Dir + ".");
         var fl = new FsEditLog
         {
-            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskNumber = destDisk, PartitionNumber = destPn, Sector = 512,
+            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskNumber = destDisk, PartitionNumber = destPn, Sector = sector,
             OldOffset = destOff, OldLength = destLen, NewOffset = destOff, NewLength = destLen, DiskSize = ddev.Length,
         };
         var whole = new CopiedVolume(new PartitionView(ddev, destOff, destLen), source, destLen);
