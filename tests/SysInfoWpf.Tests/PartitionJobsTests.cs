@@ -122,6 +122,9 @@ public class PartitionJobsTests
         var ap = new ApplyProgress(2);
         lines.ForEach(ap.Feed);
         Assert.Equal(ops, ap.NotDone(ops));   // nothing finished: the whole queue stays
+        var done = new ApplyProgress(2);
+        done.Feed("✔ Bước 1/2: a");
+        Assert.Equal(new[] { ops[1] }, done.NotDone(ops));   // after Apply only what did not run is queued again
         lines.Clear();
         using var cts = new CancellationTokenSource();
         cts.Cancel();
