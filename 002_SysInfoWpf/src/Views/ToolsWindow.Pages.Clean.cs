@@ -59,7 +59,7 @@ public sealed partial class ToolsWindow
 
         var zalo = Section(p, L("Quản lý Zalo", "Zalo folders"), L("Tìm thư mục dữ liệu Zalo và dung lượng của chúng.", "Finds Zalo's data folders and their sizes."));
         List<StorageToolsService.FolderUsage>? zaloRows = null;
-        Act(zalo, log, "BtnRecycleZalo", L("Quét dung lượng Zalo", "Scan Zalo usage"), async () =>
+        Act(zalo, log, "BtnScanZalo", L("Quét dung lượng Zalo", "Scan Zalo usage"), async () =>
         {
             var rows = zaloRows = await Task.Run(() => StorageToolsService.FindZalo(CancellationToken.None));
             if (rows.Count == 0) return L("Không tìm thấy dữ liệu Zalo.", "No Zalo data found.");
@@ -68,7 +68,7 @@ public sealed partial class ToolsWindow
             return sb.ToString();
         });
         // Only the rows that are Zalo's received-files folders are recycled (chat data stays).
-        Act(zalo, log, "BtnRecycleZaloFiles", L("Chuyển tệp Zalo đã nhận vào Thùng rác", "Send Zalo's received files to the Recycle Bin"), async () =>
+        Act(zalo, log, "BtnRecycleZalo", L("Chuyển tệp Zalo đã nhận vào Thùng rác", "Send Zalo's received files to the Recycle Bin"), async () =>
         {
             var rows = zaloRows ?? await Task.Run(() => StorageToolsService.FindZalo(CancellationToken.None));
             var dirs = rows.Where(r => StorageToolsService.IsReceivedFiles(r.Path)).Select(r => r.Path).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
