@@ -7,8 +7,8 @@ namespace SysInfoWpf.Services.Partition;
 /// Runs the queued partition operations in order, in Windows: table and volume edits through the
 /// Storage cmdlets, moves through PartitionMover, wipes through WipeEngine, keep-data MBR↔GPT
 /// conversion through LayoutConvert with a journal. It stops at the first failure. Each
-/// operation i of n logs "▶ [i/n] …" when it starts, "✔ [i/n] …" when done and "✖ Lỗi [i/n]: …"
-/// when it fails (ApplyProgress follows these). <see cref="Status"/> is read by the progress
+/// operation i of n logs "▶ Bước i/n: …" when it starts, "✔ Bước i/n: …" when done and
+/// "✖ Lỗi Bước i/n: …" when it fails (ApplyProgress and the partition suite follow these). <see cref="Status"/> is read by the progress
 /// dialog while it runs.
 /// </summary>
 public static class DiskPartitionExecutor
@@ -59,33 +59,38 @@ public static class DiskPartitionExecutor
         lock (_gate) { _s.Determinate = true; _s.Fraction = Math.Clamp(f, 0, 1); }
     }
 
-    /// <summary>Runs the queue; true when every operation succeeded.</summary>
+    /// <summary>Runs the queue; true when every operation succeeded. A cancel stops before the
+    /// next operation (the running one finishes) and logs "⏹ …".</summary>
     public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
     {
         lock (_gate) _s = new Snapshot { OpCount = ops.Count };
         // Partitions the queue creates: CreatedNumber(i) → the number Windows gave them.
         var created = new Dictionary<int, int>();
+        // Partitions an earlier step moved: their queued offset no longer holds.
+        var moved = new HashSet<(int, int)>();
         for (int i = 0; i < ops.Count; i++)
         {
             var op = ops[i];
-            string tag = $"[{i + 1}/{ops.Count}]";
+            string tag = $"Bước {i + 1}/{ops.Count}";
+            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau không chạy"); return false; }
             lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
-            log($"▶ {tag} {op.Description}");
+            log($"▶ {tag}: {op.Description}");
             try
             {
-                ct.ThrowIfCancellationRequested();
                 var run = op.Clone();
-                if (run.PartitionNumber >= OperationPlanner.SimBase)
+                if (OperationPlanner.IsCreated(run.PartitionNumber))
                 {
                     if (!created.TryGetValue(run.PartitionNumber, out int real))
                         throw new InvalidOperationException("Phân vùng do hàng đợi tạo chưa có.");
                     run.PartitionNumber = real;
                 }
-                if (run.AuxPartition >= OperationPlanner.SimBase && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
+                if (OperationPlanner.IsCreated(run.AuxPartition) && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
+                if (moved.Contains((run.DiskNumber, run.PartitionNumber))) run.SourceOffset = 0;
                 int pn = RunOne(run, log, ct);
-                if (op.Kind is OpKind.Create or OpKind.CopyPartition && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                if (op.Kind is OpKind.Create or OpKind.CopyPartition or OpKind.Split && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
+                if (op.Kind == OpKind.Move || op.ShrinksLeft || op.LeftGrow) moved.Add((run.DiskNumber, run.PartitionNumber));
                 lock (_gate) _s.OpsDone = i + 1;
-                log($"✔ {tag} {op.Description}");
+                log($"✔ {tag}: {op.Description}");
             }
             catch (Exception ex)
             {
@@ -97,6 +102,23 @@ public static class DiskPartitionExecutor
         return true;
     }
 
+    /// <summary>
+    /// Why the partition an operation was queued for is not the one at its number now ("" when it
+    /// is): gone, at another offset than <see cref="PartitionOperation.SourceOffset"/>, or holding
+    /// another letter than <see cref="PartitionOperation.OldLetter"/>. Operations without a queued
+    /// offset (new partitions, whole-disk steps) are not compared.
+    /// </summary>
+    public static string Changed(PartitionOperation op, (long off, long len, char letter) now)
+    {
+        if (op.PartitionNumber <= 0 || op.SourceOffset <= 0) return "";
+        if (now.len <= 0) return $"Phân vùng {op.PartitionNumber} không còn trên ổ {op.DiskNumber}";
+        if (now.off != op.SourceOffset)
+            return $"Phân vùng {op.PartitionNumber} giờ nằm ở {now.off / 1048576} MB, không phải {op.SourceOffset / 1048576} MB như lúc xếp hàng";
+        if (op.OldLetter != 0 && now.letter != 0 && char.ToUpperInvariant(now.letter) != char.ToUpperInvariant(op.OldLetter))
+            return $"Phân vùng {op.PartitionNumber} giờ là ổ {now.letter}:, không phải {op.OldLetter}: như lúc xếp hàng";
+        return "";
+    }
+
     private static void Ps(string script, Action<string> log, int timeoutMs = -1)
     {
         var r = DiskPartitionManagerService.RunPs(script, timeoutMs);
@@ -104,9 +126,9 @@ public static class DiskPartitionExecutor
         if (r.Output.Length > 0) log("  " + r.Output);
     }
 
-    private static void Tool(string exe, string args, Action<string> log)
+    private static void Tool(string exe, string args, Action<string> log, string? input = null)
     {
-        int code = DiskPartitionManagerService.Run(exe, args, out string output);
+        int code = DiskPartitionManagerService.Run(exe, args, out string output, input);
         if (output.Length > 0) log("  " + output);
         if (code != 0) throw new InvalidOperationException(exe + " báo lỗi (mã " + code + ")");
     }
@@ -118,6 +140,11 @@ public static class DiskPartitionExecutor
     private static int RunOne(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
         op.DiskNumber = DiskPartitionManagerService.ResolveDisk(op.DiskNumber, op.DiskUniqueId, log);
+        if (op.PartitionNumber > 0 && op.SourceOffset > 0)
+        {
+            var changed = Changed(op, DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber));
+            if (changed.Length > 0) throw new InvalidOperationException(changed + " - từ chối, không ghi gì.");
+        }
         switch (op.Kind)
         {
             case OpKind.Create:
@@ -130,7 +157,7 @@ public static class DiskPartitionExecutor
                 // A logical partition asked for on MBR: the entry moves into the extended chain.
                 if (op.MbrKind == 2)
                 {
-                    var k = op.Clone(); k.Kind = OpKind.SetMbrKind; k.PartitionNumber = pn;
+                    var k = op.Clone(); k.Kind = OpKind.SetMbrKind; k.PartitionNumber = pn; k.Value = "L";
                     RunOne(k, log, ct);
                     pn = DiskPartitionManagerService.PartitionAt(op.DiskNumber, op.CreateOffset);
                 }
@@ -173,7 +200,7 @@ public static class DiskPartitionExecutor
                 return 0;
             }
             case OpKind.SetActive:
-                Ps($"Set-Partition {Part(op)} -IsActive $true", log);
+                Ps($"Set-Partition {Part(op)} -IsActive ${(op.Value == "0" ? "false" : "true")}", log);
                 return 0;
             case OpKind.ChangeType:
                 Ps(op.Value.StartsWith("{") ? $"Set-Partition {Part(op)} -GptType {Q(op.Value)}" : $"Set-Partition {Part(op)} -MbrType 0x{op.Value}", log);
@@ -186,14 +213,24 @@ public static class DiskPartitionExecutor
             }
             case OpKind.ConvertToNtfs:
                 Phase("Chuyển FAT → NTFS (convert.exe, giữ dữ liệu)");
-                Tool("convert.exe", $"{op.OldLetter}: /FS:NTFS /X", log);
+                // convert.exe asks for the current volume label on its standard input.
+                Tool("convert.exe", $"{op.OldLetter}: /FS:NTFS /X", log, op.Label);
                 return 0;
-            case OpKind.Resize:
             case OpKind.Split:
+            {
+                // Shrink, then create and format the new partition in the space freed.
+                Phase("Thu nhỏ (Windows dời dữ liệu nếu cần)");
+                DiskPartitionManagerService.ResizeTo(op.DiskNumber, op.PartitionNumber, op.NewSize, op.OldLetter, log);
+                var c = op.Clone();
+                c.Kind = OpKind.Create; c.PartitionNumber = 0; c.SourceOffset = 0; c.OldLetter = '\0';
+                return RunOne(c, log, ct);
+            }
+            case OpKind.Resize:
             case OpKind.ExtendPastRecovery:
-                if (op.NtfsLeftShrink)
+                if (op.NtfsLeftShrink || op.LeftGrow)
                 {
-                    foreach (var step in OperationPlanner.ExpandLeftShrink(op)) RunOne(step, log, ct);
+                    if (FsEditLeft(op, log)) return 0;
+                    foreach (var step in op.LeftGrow ? OperationPlanner.ExpandLeftGrow(op) : OperationPlanner.ExpandLeftShrink(op)) RunOne(step, log, ct);
                     return 0;
                 }
                 if (op.ShrinksLeft && op.MetadataOnly)
@@ -210,13 +247,16 @@ public static class DiskPartitionExecutor
             {
                 var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
                 string lockPath = op.OldLetter != 0 ? @"\\.\" + op.OldLetter + ":" : "";
-                if (op.MetadataOnly) PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log);
-                else PartitionMover.Move(op, lockPath, size, sector, log);
+                if (op.MetadataOnly)
+                    try { PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log); return 0; }
+                    catch (PartitionMover.NotBlankException ex) { log("  ⓘ " + ex.Message + " - dời cả dữ liệu"); }
+                PartitionMover.Move(op, lockPath, size, sector, log);
                 return 0;
             }
             case OpKind.Merge:
             {
                 // The second partition's files go into a folder of the first, then its space joins the first.
+                // The source root goes unquoted (a quoted "E:\" would escape its closing quote).
                 var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
                 var a = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
                 var b = lay.Parts.First(x => x.PartitionNumber == op.AuxPartition);
@@ -224,7 +264,7 @@ public static class DiskPartitionExecutor
                 if (b.Offset < a.Offset) throw new InvalidOperationException("Phân vùng giữ lại phải nằm trước phân vùng được gộp vào.");
                 string folder = $"{a.Letter}:\\{(op.Value.Length > 0 ? op.Value : "Merged_" + b.Letter)}";
                 Phase("Chép tệp " + b.Letter + ": → " + folder);
-                int rc = DiskPartitionManagerService.Run("robocopy.exe", $"\"{b.Letter}:\\\" \"{folder}\" /E /COPY:DAT /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP", out var outp);
+                int rc = DiskPartitionManagerService.Run("robocopy.exe", $"{b.Letter}:\\ \"{folder}\" /E /COPY:DAT /R:1 /W:1 /XD \"System Volume Information\" \"$RECYCLE.BIN\" /NP", out var outp);
                 if (rc >= 8) throw new InvalidOperationException("Chép tệp lỗi (robocopy mã " + rc + "): " + outp);
                 Phase("Xóa phân vùng đã chép, mở rộng phân vùng giữ lại");
                 Ps($"Remove-Partition -DiskNumber {op.DiskNumber} -PartitionNumber {op.AuxPartition} -Confirm:$false", log);
@@ -235,8 +275,11 @@ public static class DiskPartitionExecutor
             {
                 var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
                 var p = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+                // Windows refuses raw writes into a mounted volume: the volume stays locked and
+                // dismounted for the whole wipe, then its letter goes (it holds no file system now).
+                using (p.Letter != 0 ? QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true) : null)
+                    Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
                 if (p.Letter != 0) Ps($"Remove-PartitionAccessPath {Part(op)} -AccessPath '{p.Letter}:\\'", log);
-                Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
                 return 0;
             }
             case OpKind.DeleteAll:
@@ -287,7 +330,7 @@ public static class DiskPartitionExecutor
                 var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
                 var cur = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
                 using var dev = new PhysicalDiskDevice(op.DiskNumber, size, sector);
-                var nl = MbrChain.SetKind(dev.GetLayout(), cur.off, cur.len, op.MbrKind == 2, size, sector, out var why);
+                var nl = MbrChain.SetKind(dev.GetLayout(), cur.off, cur.len, op.Value == "L", size, sector, out var why);
                 if (nl == null || why.Length > 0) throw new InvalidOperationException(why.Length > 0 ? why : "Không đổi được kiểu phân vùng.");
                 dev.SetLayout(nl);
                 return 0;
@@ -309,54 +352,87 @@ public static class DiskPartitionExecutor
     }
 
     /// <summary>
-    /// Copies a partition sector for sector into free space (same or another disk): a new entry of
-    /// the same size, the source volume locked while it is read, each chunk read back and
-    /// compared, the boot sector's hidden-sectors field set for the new place, then the letter.
+    /// Grows (LeftGrow) or shrinks (NtfsLeftShrink) an NTFS volume on its left edge by rewriting
+    /// its metadata: the volume is locked and dismounted, an FsEditLog is built and
+    /// PartitionMover.RunFsEdit runs NtfsLeftShrink.PrepareExtendLeft (or Prepare, then CopyMoved
+    /// for the clusters in the cut part), so an interrupted edit resumes from the redo journal.
+    /// False when the volume cannot be locked or the edit is refused before anything is written
+    /// (the caller then takes the move path).
+    /// </summary>
+    private static bool FsEditLeft(PartitionOperation op, Action<string> log)
+    {
+        if (op.OldLetter == 0) return false;
+        QuickVolumeLock vlock;
+        try { vlock = QuickVolumeLock.Acquire(op.OldLetter.ToString(), dismount: true); }
+        catch (Exception ex)
+        {
+            log($"  ⓘ Không khóa được ổ {op.OldLetter}: ({Diag.UserReason(ex)}) - dùng đường dời cả phân vùng");
+            return false;
+        }
+        using (vlock)
+        {
+            var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+            long end = op.SourceOffset + op.OldSize, newOff = end - op.NewSize, delta = Math.Abs(newOff - op.SourceOffset);
+            var fl = new FsEditLog
+            {
+                Id = op.Id, Kind = "ntfs", DiskId = op.DiskUniqueId, DiskNumber = op.DiskNumber, PartitionNumber = op.PartitionNumber,
+                Sector = Math.Max(512, sector), OldOffset = op.SourceOffset, OldLength = op.OldSize, NewOffset = newOff, NewLength = op.NewSize, DiskSize = size,
+            };
+            using var dev = new PhysicalDiskDevice(op.DiskNumber, size, Math.Max(512, sector));
+            try
+            {
+                if (op.LeftGrow)
+                    PartitionMover.RunFsEdit(fl, dev, op.NewSize, (view, w) =>
+                    {
+                        log("  " + NtfsLeftShrink.PrepareExtendLeft(view, delta, newOff, true, w, newOff).Summary);
+                        return () => { };
+                    }, log, newOff);
+                else
+                    PartitionMover.RunFsEdit(fl, dev, op.OldSize, (view, w) =>
+                    {
+                        var plan = NtfsLeftShrink.Prepare(view, delta, newOff, true, w, op.SourceOffset);
+                        log("  " + plan.Summary);
+                        return () => NtfsLeftShrink.CopyMoved(view, plan, Progress);
+                    }, log);
+            }
+            catch (PartitionMover.FsEditRefused ex)
+            {
+                log($"  ⓘ {ex.Message} - dùng đường dời cả phân vùng");
+                return false;
+            }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Copies a partition into free space (same or another disk): a new entry of the same size,
+    /// filled by CopyVolume (used clusters, read back and compared; a volume in use is read from
+    /// a shadow copy), then the letter.
     /// </summary>
     private static int CopyPartition(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
-        var src = DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber);
-        if (src.len <= 0) throw new InvalidOperationException("Không còn phân vùng nguồn.");
+        var part = DiskPartitionManagerService.ReadLayout().FirstOrDefault(x => x.Number == op.DiskNumber)?.Parts
+            .FirstOrDefault(x => x.PartitionNumber == op.PartitionNumber && x.Kind != PartKind.Unallocated)
+            ?? throw new InvalidOperationException("Không còn phân vùng nguồn.");
         int destDisk = op.DestDisk >= 0 ? DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log) : op.DiskNumber;
-        var (free, why) = DiskPartitionManagerService.RegionFree(destDisk, op.CreateOffset, src.len);
+        var (free, why) = DiskPartitionManagerService.RegionFree(destDisk, op.CreateOffset, part.Size);
         if (!free) throw new InvalidOperationException("Vùng đích không trống: " + why);
         Phase("Tạo mục phân vùng đích");
-        Ps($"New-Partition -DiskNumber {destDisk} -Offset {op.CreateOffset} -Size {src.len} | Out-Null", log);
+        Ps($"New-Partition -DiskNumber {destDisk} -Offset {op.CreateOffset} -Size {part.Size} | Out-Null", log);
         int pn = DiskPartitionManagerService.PartitionAt(destDisk, op.CreateOffset);
         if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng đích vừa tạo.");
-        var (ss, sSec) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
-        var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
-        using (var qlock = src.letter != 0 ? QuickVolumeLock.Acquire(src.letter.ToString(), dismount: true) : null)
-        using (var sdev = new PhysicalDiskDevice(@"\\.\PhysicalDrive" + op.DiskNumber, Math.Max(512, sSec), false))
-        using (var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec)))
-        {
-            Phase("Chép dữ liệu (đọc lại xác minh)");
-            const int chunk = 4 * 1024 * 1024;
-            var buf = new byte[chunk]; var back = new byte[chunk];
-            for (long o = 0; o < src.len; o += chunk)
-            {
-                ct.ThrowIfCancellationRequested();
-                int n = (int)Math.Min(chunk, src.len - o);
-                sdev.Read(src.off + o, buf, n);
-                ddev.Write(op.CreateOffset + o, buf, n);
-                ddev.Read(op.CreateOffset + o, back, n);
-                if (!buf.AsSpan(0, n).SequenceEqual(back.AsSpan(0, n)))
-                    throw new IOException($"Đọc lại không khớp tại byte {o} của bản sao - ổ đích có lỗi ghi.");
-                lock (_gate) { _s.Determinate = true; _s.Read += n; _s.Written += n; _s.Verified += n; _s.Total = src.len; _s.Fraction = (double)(o + n) / src.len; }
-            }
-            ddev.Flush();
-            try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, op.CreateOffset, src.len, Math.Max(512, dSec))); }
-            catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
-        }
+        CopyVolume(op.DiskNumber, part, destDisk, pn, op.CreateOffset, part.Size, log, ct);
         if (op.NewLetter != 0) DiskPartitionManagerService.AssignLetter(destDisk, pn, op.NewLetter, log);
         return pn;
     }
 
     /// <summary>
     /// Copies a disk onto another (Value "all"), or only the partitions Windows needs ("os": all but
-    /// data partitions): the target is cleared and given the source's table style, then each
-    /// partition is copied sector for sector to the same offset (as CopyPartition) and given the
-    /// source's type. A partition that ends past the target's size is refused before anything is written.
+    /// data partitions): the target is cleared and given the source's table style, then laid out
+    /// as OperationPlanner.CopyLayout says (from 1 MiB on, Recovery last, Windows shrunk to fit a
+    /// smaller target). Each partition is copied with CopyVolume (used clusters only, a volume in
+    /// use read from a shadow copy) and given the source's type; then bcdboot writes the boot
+    /// files for the copied Windows into the copied EFI (or active) partition.
     /// </summary>
     private static void CopyDisk(PartitionOperation op, Action<string> log, CancellationToken ct)
     {
@@ -364,26 +440,197 @@ public static class DiskPartitionExecutor
         var src = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
         int dest = DiskPartitionManagerService.ResolveDisk(op.DestDisk, op.DestDiskId, log);
         if (dest == src.Number) throw new InvalidOperationException("Ổ đích trùng ổ nguồn.");
-        var parts = src.Parts.Where(p => p.Kind != PartKind.Unallocated && p.PartitionNumber > 0 && (!osOnly || p.Kind != PartKind.Data))
-            .OrderBy(p => p.Offset).ToList();
         var (destSize, _) = DiskPartitionManagerService.DiskInfo(dest);
-        var past = parts.FirstOrDefault(p => p.End > destSize - (src.Style == "GPT" ? 1L << 20 : 0));
-        if (past != null) throw new InvalidOperationException(past.Title + " nằm ngoài dung lượng ổ đích (" + PartFmt.Size(destSize) + ").");
+        var layout = OperationPlanner.CopyLayout(src, osOnly, destSize, out var why);
+        if (why.Length > 0) throw new InvalidOperationException(why + " (" + PartFmt.Size(destSize) + ").");
         Phase("Xóa ổ đích " + dest + ", tạo bảng " + src.Style);
         Ps($"Clear-Disk -Number {dest} -RemoveData -RemoveOEM -Confirm:$false -ErrorAction SilentlyContinue", log);
         Ps($"Initialize-Disk -Number {dest} -PartitionStyle {src.Style}", log);
-        // Windows may add its own reserved partition to a new GPT disk; the copies go to the source's offsets instead.
+        // Windows may add its own reserved partition to a new GPT disk; the copies go where the layout says instead.
         Ps($"Get-Partition -DiskNumber {dest} -ErrorAction SilentlyContinue | Remove-Partition -Confirm:$false -ErrorAction SilentlyContinue", log);
-        foreach (var p in parts)
+        var made = new List<(PartInfo p, int pn)>();
+        foreach (var (p, off, size) in layout)
         {
             ct.ThrowIfCancellationRequested();
-            var one = op.Clone();
-            one.Kind = OpKind.CopyPartition; one.PartitionNumber = p.PartitionNumber; one.CreateOffset = p.Offset;
-            one.DestDisk = dest; one.DestDiskId = ""; one.NewLetter = '\0';
-            log("  → " + p.Title + " · " + PartFmt.Size(p.Size));
-            int pn = CopyPartition(one, log, ct);
+            log("  → " + p.Title + " · " + PartFmt.Size(size) + (size < p.Size ? " (thu nhỏ từ " + PartFmt.Size(p.Size) + ")" : ""));
+            Ps($"New-Partition -DiskNumber {dest} -Offset {off} -Size {size} | Out-Null", log);
+            int pn = DiskPartitionManagerService.PartitionAt(dest, off);
+            if (pn == 0) throw new InvalidOperationException("Windows không thấy phân vùng đích vừa tạo.");
+            CopyVolume(src.Number, p, dest, pn, off, size, log, ct);
             if (src.Style == "GPT" && p.GptType.StartsWith("{")) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -GptType {Q(p.GptType)}", log);
             else if (src.Style == "MBR" && p.MbrType > 0) Ps($"Set-Partition -DiskNumber {dest} -PartitionNumber {pn} -MbrType {p.MbrType}" + (p.IsActive ? "; Set-Partition -DiskNumber " + dest + " -PartitionNumber " + pn + " -IsActive $true" : ""), log);
+            made.Add((p, pn));
+        }
+        MakeBootable(dest, src.Style, made, log);
+    }
+
+    /// <summary>Runs bcdboot for the copied Windows with the copied EFI partition (GPT) or the
+    /// active partition (MBR) as its system partition, each under a letter for the time it takes.</summary>
+    private static void MakeBootable(int dest, string style, List<(PartInfo p, int pn)> made, Action<string> log)
+    {
+        var win = made.FirstOrDefault(x => x.p.Kind == PartKind.Windows);
+        var sys = made.FirstOrDefault(x => style == "GPT" ? x.p.Kind == PartKind.Esp : x.p.IsActive);
+        if (win.p == null || sys.p == null) { log("  ⓘ Không có phân vùng Windows / khởi động trong bản sao - không chạy bcdboot"); return; }
+        Phase("Ghi tệp khởi động (bcdboot)");
+        var free = DiskPartitionManagerService.FreeLetters(DiskPartitionManagerService.ReadLayout());
+        if (free.Count < 2) throw new InvalidOperationException("Hết ký tự ổ trống để chạy bcdboot.");
+        char w = free[0], s = sys.pn == win.pn ? free[0] : free[1];
+        Ps($"Add-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {win.pn} -AccessPath '{w}:\\'", log);
+        if (s != w) Ps($"Add-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {sys.pn} -AccessPath '{s}:\\'", log);
+        try { Tool("bcdboot.exe", $"{w}:\\Windows /s {s}: /f {(style == "GPT" ? "UEFI" : "BIOS")}", log); }
+        finally
+        {
+            if (s != w)
+                try { Ps($"Remove-PartitionAccessPath -DiskNumber {dest} -PartitionNumber {sys.pn} -AccessPath '{s}:\\'", log); }
+                catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.MakeBootable", ex); }
+        }
+        log($"  ✓ Đã ghi tệp khởi động cho {w}:\\Windows vào phân vùng {sys.pn}");
+    }
+
+    /// <summary>
+    /// Copies the volume of partition p into [destOff, destOff + destLen) of disk destDisk, each
+    /// piece read back and compared: only the clusters NTFS marks used (NtfsRawBitmap and
+    /// BlockMoveEngine.RangesFromBitmap), else every byte. The source is the locked volume, or a
+    /// shadow copy of it when it cannot be locked (the running Windows). A target smaller than
+    /// the volume gets the NTFS shrunk to it (NtfsLeftShrink.PrepareRight, with the clusters past
+    /// its end read from the source). The boot sector's hidden-sectors field is set for the new place.
+    /// </summary>
+    private static void CopyVolume(int srcDisk, PartInfo p, int destDisk, int destPn, long destOff, long destLen, Action<string> log, CancellationToken ct)
+    {
+        var (_, sSec) = DiskPartitionManagerService.DiskInfo(srcDisk);
+        var (ds, dSec) = DiskPartitionManagerService.DiskInfo(destDisk);
+        using var source = SourceVolume.Open(srcDisk, p, Math.Max(512, sSec), log);
+        using var ddev = new PhysicalDiskDevice(destDisk, ds, Math.Max(512, dSec));
+        var dview = new PartitionView(ddev, destOff, destLen);
+        Func<long, int, List<(int Off, int Len)>>? used = null;
+        if (p.FileSystem == "NTFS")
+            try
+            {
+                var bm = NtfsRawBitmap.Read(source.Dev);
+                used = BlockMoveEngine.RangesFromBitmap(bm.Bitmap!, bm.Clusters, bm.ClusterSize);
+                log("  ✓ Chỉ chép cluster đang dùng: " + PartFmt.Size(bm.UsedClusters * bm.ClusterSize) + " / " + PartFmt.Size(p.Size));
+            }
+            catch (Exception ex) { log("  ⓘ Không đọc được bitmap NTFS (" + ex.Message + ") - chép toàn bộ"); }
+        Phase("Chép dữ liệu (đọc lại xác minh)");
+        const int chunk = 4 * 1024 * 1024;
+        var buf = new byte[chunk]; var back = new byte[chunk];
+        long len = Math.Min(p.Size, destLen);
+        for (long o = 0; o < len; o += chunk)
+        {
+            ct.ThrowIfCancellationRequested();
+            int n = (int)Math.Min(chunk, len - o);
+            foreach (var (ro, rl) in used?.Invoke(o, n) ?? new List<(int Off, int Len)> { (0, n) })
+            {
+                source.Dev.Read(o + ro, buf, rl);
+                dview.Write(o + ro, buf, rl);
+                dview.Read(o + ro, back, rl);
+                if (!buf.AsSpan(0, rl).SequenceEqual(back.AsSpan(0, rl)))
+                    throw new IOException($"Đọc lại không khớp tại byte {o + ro} của bản sao - ổ đích có lỗi ghi.");
+                lock (_gate) { _s.Read += rl; _s.Written += rl; _s.Verified += rl; }
+            }
+            lock (_gate) { _s.Determinate = true; _s.Total = len; _s.Fraction = (double)(o + n) / len; }
+        }
+        ddev.Flush();
+        if (destLen < p.Size) ShrinkCopy(source.Dev, ddev, destDisk, destPn, destOff, destLen, Math.Max(512, dSec), log);
+        try { log("  ✓ " + BootGeometry.PatchHiddenAt(ddev, destOff, destLen, Math.Max(512, dSec))); }
+        catch (Exception ex) { log("  ⚠ Không đồng bộ được HiddenSectors: " + ex.Message); }
+    }
+
+    /// <summary>Shrinks the copied NTFS to destLen: clusters in use past the new end are copied in
+    /// from the source, then the metadata is rewritten through a redo journal.</summary>
+    private static void ShrinkCopy(IBlockDevice source, PhysicalDiskDevice ddev, int destDisk, int destPn, long destOff, long destLen, int sector, Action<string> log)
+    {
+        Phase("Thu nhỏ NTFS của bản sao cho vừa phân vùng đích");
+        if (FsEditLog.SecureDir() == null) throw new UnauthorizedAccessException("Không khoá được thư mục nhật ký " + FsEditLog.Dir + ".");
+        var fl = new FsEditLog
+        {
+            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskNumber = destDisk, PartitionNumber = destPn, Sector = sector,
+            OldOffset = destOff, OldLength = destLen, NewOffset = destOff, NewLength = destLen, DiskSize = ddev.Length,
+        };
+        var whole = new CopiedVolume(new PartitionView(ddev, destOff, destLen), source, destLen);
+        using (var w = fl.BeginWrite())
+        {
+            var plan = NtfsLeftShrink.PrepareRight(whole, destLen, true, w, destOff);
+            log("  " + plan.Summary);
+            NtfsLeftShrink.CopyMoved(whole, plan, Progress);
+            w.Commit(fl.FilePath);
+        }
+        var opened = FsEditLog.Open(fl.FilePath) ?? throw new InvalidDataException("Nhật ký redo hỏng: " + fl.FilePath);
+        opened.Replay(ddev);
+        opened.MarkDone();
+    }
+
+    /// <summary>The copied volume as the source was: bytes before <c>cut</c> from the copy (which
+    /// takes the writes), the rest from the source.</summary>
+    private sealed class CopiedVolume(IBlockDevice copy, IBlockDevice source, long cut) : IBlockDevice
+    {
+        public long Length => source.Length;
+        public bool WriteThrough => true;
+        public void Read(long o, byte[] b, int n)
+        {
+            if (o + n <= cut) { copy.Read(o, b, n); return; }
+            if (o >= cut) { source.Read(o, b, n); return; }
+            int head = (int)(cut - o);
+            var tail = new byte[n - head];
+            copy.Read(o, b, head);
+            source.Read(cut, tail, tail.Length);
+            Array.Copy(tail, 0, b, head, tail.Length);
+        }
+        public void Write(long o, byte[] b, int n) => copy.Write(o, b, n);
+        public void Flush() => copy.Flush();
+        public void Dispose() { }
+    }
+
+    /// <summary>A partition's volume opened for reading: locked and read from the disk, or, when
+    /// it cannot be locked, read from a shadow copy (Win32_ShadowCopy) removed again afterwards.</summary>
+    private sealed class SourceVolume : IDisposable
+    {
+        public IBlockDevice Dev = null!;
+        private Action? _close;
+
+        public static SourceVolume Open(int disk, PartInfo p, int sector, Action<string> log)
+        {
+            QuickVolumeLock? lk = null;
+            if (p.Letter != 0)
+            {
+                try { lk = QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true); }
+                catch (Exception ex)
+                {
+                    var (device, id) = CreateShadow(p.Letter);
+                    log($"  ⓘ Ổ {p.Letter}: đang dùng ({Diag.UserReason(ex)}) - đọc từ bản chụp VSS {device}");
+                    return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(device, sector, false), 0, p.Size, true), _close = () => DeleteShadow(id) };
+                }
+            }
+            return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() };
+        }
+
+        public void Dispose() { Dev.Dispose(); _close?.Invoke(); }
+
+        /// <summary>Win32_ShadowCopy.Create for the volume; (snapshot device path, shadow id).</summary>
+        private static (string device, string id) CreateShadow(char letter)
+        {
+            using var cls = new System.Management.ManagementClass(@"root\cimv2", "Win32_ShadowCopy", null);
+            using var inp = cls.GetMethodParameters("Create");
+            inp["Volume"] = char.ToUpperInvariant(letter) + @":\";
+            inp["Context"] = "ClientAccessible";
+            using var outp = cls.InvokeMethod("Create", inp, null);
+            uint rc = Convert.ToUInt32(outp["ReturnValue"]);
+            if (rc != 0) throw new InvalidOperationException($"Không tạo được bản chụp VSS của ổ {letter}: (mã {rc}).");
+            string id = (string)outp["ShadowID"];
+            using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='{id}'");
+            foreach (System.Management.ManagementObject o in q.Get())
+                using (o) return ((string)o["DeviceObject"], id);
+            throw new InvalidOperationException("Không thấy bản chụp VSS vừa tạo.");
+        }
+
+        private static void DeleteShadow(string id)
+        {
+            try
+            {
+                using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT * FROM Win32_ShadowCopy WHERE ID='{id}'");
+                foreach (System.Management.ManagementObject o in q.Get()) using (o) o.Delete();
+            }
+            catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.DeleteShadow", ex); }
         }
     }
 

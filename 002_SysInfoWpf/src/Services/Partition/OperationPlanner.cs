@@ -5,18 +5,22 @@ namespace SysInfoWpf.Services.Partition;
 /// layouts (<see cref="Simulate"/>), checks that each one can run in its order
 /// (<see cref="Validate"/>), tidies the order, compiles resize/move/extend/align requests into
 /// operations and splits a queue into steps run in Windows and before Windows starts.
-/// A partition created by queue entry i is numbered <see cref="CreatedNumber"/>(i) until it exists.
+/// A partition created by queue entry i is numbered <see cref="CreatedNumber"/>(i) until it exists:
+/// -1000 - i, as the page reads it (a number ≤ -1000 is a partition only the queue holds).
 /// </summary>
 public static class OperationPlanner
 {
     private const long MiB = 1048576;
-    /// <summary>Partition numbers from here on name partitions the queue creates (SimNo).</summary>
-    public const int SimBase = 10000;
+    /// <summary>Partition numbers from here down name partitions the queue creates (SimNo).</summary>
+    public const int SimBase = -1000;
 
-    public static int CreatedNumber(int opIndex) => SimBase + opIndex;
+    public static int CreatedNumber(int opIndex) => SimBase - opIndex;
+
+    /// <summary>True for a number that names a partition the queue creates.</summary>
+    public static bool IsCreated(int partitionNumber) => partitionNumber <= SimBase;
 
     /// <summary>Queue index of the operation that creates p; -1 for a partition that exists.</summary>
-    public static int OpIndexOf(PartInfo? p) => p != null && p.Simulated && p.PartitionNumber >= SimBase ? p.PartitionNumber - SimBase : -1;
+    public static int OpIndexOf(PartInfo? p) => p != null && p.Simulated && IsCreated(p.PartitionNumber) ? SimBase - p.PartitionNumber : -1;
 
     /// <summary>New space is aligned to 1 MiB: a create starts on a MiB boundary and its size is
     /// whole MiB; a resize's new size is whole MiB.</summary>
@@ -70,28 +74,7 @@ public static class OperationPlanner
         if (op.IsDiskOp || op.Kind is OpKind.InitGpt or OpKind.InitMbr)
             return ApplyDisk(sim, d, op, out why);
 
-        if (op.Kind == OpKind.Create)
-        {
-            long off = op.CreateOffset, size = op.CreateSize;
-            if (size < MiB) { why = "kích thước quá nhỏ"; return false; }
-            var gap = d.Parts.FirstOrDefault(p => p.Kind == PartKind.Unallocated && p.Offset <= off && off + size <= p.End);
-            if (gap == null) { why = "vùng chọn không còn trống"; return false; }
-            if (d.Style == "MBR")
-            {
-                bool logical = gap.IsLogical || op.MbrKind == 2;
-                if (!logical && op.MbrKind != 2 && d.MbrSlotsUsed >= 4 && !d.InExtended(off, size))
-                { why = "ổ MBR đã đủ 4 phân vùng chính"; return false; }
-            }
-            if (d.Style == "RAW") { why = "ổ chưa khởi tạo"; return false; }
-            Carve(d, gap, off, size, new PartInfo
-            {
-                DiskNumber = d.Number, PartitionNumber = CreatedNumber(index), Offset = off, Size = size,
-                Letter = op.NewLetter, Label = op.Label, FileSystem = op.FileSystem, Kind = PartKind.Data,
-                Simulated = true, VolumeSize = size, FreeBytes = size, IsLogical = gap.IsLogical || op.MbrKind == 2,
-                MbrType = 7, GptType = d.Style == "GPT" ? "{" + LayoutEntry.BasicData + "}" : "",
-            });
-            return true;
-        }
+        if (op.Kind == OpKind.Create) return CreateNew(d, op, index, out why);
 
         var part = d.Parts.FirstOrDefault(p => p.PartitionNumber == op.PartitionNumber && p.Kind != PartKind.Unallocated);
         if (part == null) { why = "không còn phân vùng " + op.PartitionNumber; return false; }
@@ -124,6 +107,8 @@ public static class OperationPlanner
             case OpKind.SetHidden: part.IsHidden = op.Value != "0" && !op.Value.Equals("false", StringComparison.OrdinalIgnoreCase); part.Simulated = true; return true;
             case OpKind.SetActive:
                 if (d.Style != "MBR") { why = "chỉ ổ MBR có phân vùng Active"; return false; }
+                // Value "0" unsets the flag (DoActive); setting it clears it on the others.
+                if (op.Value == "0") { part.IsActive = false; part.Simulated = true; return true; }
                 foreach (var p in d.Parts) p.IsActive = false;
                 part.IsActive = true; part.Simulated = true; return true;
             case OpKind.ChangeType:
@@ -132,9 +117,9 @@ public static class OperationPlanner
                 part.Simulated = true; return true;
             case OpKind.SetMbrKind:
                 if (d.Style != "MBR") { why = "chỉ ổ MBR"; return false; }
-                var kw = MbrKindWhy(d, part, op.MbrKind == 2);
+                var kw = MbrKindWhy(d, part, op.Value == "L");
                 if (kw.Length > 0) { why = kw; return false; }
-                part.IsLogical = op.MbrKind == 2; part.Simulated = true; return true;
+                part.IsLogical = op.Value == "L"; part.Simulated = true; return true;
             case OpKind.CopyPartition:
             {
                 var dest = sim.FirstOrDefault(x => x.Number == (op.DestDisk >= 0 ? op.DestDisk : op.DiskNumber));
@@ -150,8 +135,10 @@ public static class OperationPlanner
             case OpKind.ChangeSerial: case OpKind.WipePartition: case OpKind.ExtendPastRecovery:
                 part.Simulated = true; return true;
             case OpKind.Resize:
-            case OpKind.Split:
                 return Resize(d, part, op, out why);
+            case OpKind.Split:
+                // The kept part shrinks, then the new partition takes the space freed.
+                return Resize(d, part, op, out why) && CreateNew(d, op, index, out why);
             case OpKind.Move:
                 return Move(d, part, op.CreateOffset, out why);
             case OpKind.Merge:
@@ -170,6 +157,32 @@ public static class OperationPlanner
             default:
                 part.Simulated = true; return true;
         }
+    }
+
+    /// <summary>Carves the partition op creates (Create, or a Split's new part) out of the free
+    /// gap holding [CreateOffset, CreateOffset + CreateSize), numbered CreatedNumber(index).</summary>
+    private static bool CreateNew(DiskLayout d, PartitionOperation op, int index, out string why)
+    {
+        why = "";
+        long off = op.CreateOffset, size = op.CreateSize;
+        if (size < MiB) { why = "kích thước quá nhỏ"; return false; }
+        var gap = d.Parts.FirstOrDefault(p => p.Kind == PartKind.Unallocated && p.Offset <= off && off + size <= p.End);
+        if (gap == null) { why = "vùng chọn không còn trống"; return false; }
+        if (d.Style == "MBR")
+        {
+            bool logical = gap.IsLogical || op.MbrKind == 2;
+            if (!logical && op.MbrKind != 2 && d.MbrSlotsUsed >= 4 && !d.InExtended(off, size))
+            { why = "ổ MBR đã đủ 4 phân vùng chính"; return false; }
+        }
+        if (d.Style == "RAW") { why = "ổ chưa khởi tạo"; return false; }
+        Carve(d, gap, off, size, new PartInfo
+        {
+            DiskNumber = d.Number, PartitionNumber = CreatedNumber(index), Offset = off, Size = size,
+            Letter = op.NewLetter, Label = op.Label, FileSystem = op.FileSystem, Kind = PartKind.Data,
+            Simulated = true, VolumeSize = size, FreeBytes = size, IsLogical = gap.IsLogical || op.MbrKind == 2,
+            MbrType = 7, GptType = d.Style == "GPT" ? "{" + LayoutEntry.BasicData + "}" : "",
+        });
+        return true;
     }
 
     private static bool ApplyDisk(List<DiskLayout> sim, DiskLayout d, PartitionOperation op, out string why)
@@ -207,16 +220,50 @@ public static class OperationPlanner
                 if (dest == null) { why = "không có ổ đích " + op.DestDisk; return false; }
                 if (dest.Number == d.Number) { why = "ổ đích trùng ổ nguồn"; return false; }
                 if (dest.IsBoot || dest.IsSystem) { why = "ổ đích là ổ đang chạy Windows"; return false; }
-                var src = d.Parts.Where(p => p.Kind != PartKind.Unallocated).ToList();
-                long need = src.Count == 0 ? 0 : src.Max(p => p.End);
-                if (need > dest.Size && op.EstimatedCopyBytes > dest.Size) { why = "ổ đích nhỏ hơn dữ liệu cần chép"; return false; }
-                dest.Style = d.Style; dest.Parts = src.Where(p => p.End <= dest.Size).Select(p => { var c = p.Clone(); c.DiskNumber = dest.Number; c.Letter = '\0'; c.Simulated = true; c.IsBoot = c.IsSystem = false; return c; }).ToList();
+                var layout = CopyLayout(d, op.Value.Split('|')[0] == "os", dest.Size, out why);
+                if (why.Length > 0) return false;
+                dest.Style = d.Style; dest.ExtOffset = dest.ExtSize = 0;
+                dest.Parts = layout.Select(x => { var c = x.src.Clone(); c.DiskNumber = dest.Number; c.Offset = x.off; c.Size = x.size; c.Letter = '\0'; c.Simulated = true; c.IsBoot = c.IsSystem = false; c.IsLogical = false; return c; }).ToList();
                 DiskPartitionManagerService.AddGaps(dest);
                 return true;
             }
             default:
                 return true;   // RebuildBoot and other whole-disk steps keep the layout.
         }
+    }
+
+    /// <summary>
+    /// Where a disk copy puts each partition on a target of <paramref name="destSize"/> bytes:
+    /// from 1 MiB on, one after the other on 1 MiB boundaries, in the source's order with Recovery
+    /// last ("os": without data partitions). Partitions keep their size unless the target is too
+    /// small: then the Windows partition, then the largest NTFS data partitions, shrink towards
+    /// the space their used data needs (RequiredCopySpace). Empty with <paramref name="why"/> when
+    /// even that does not fit.
+    /// </summary>
+    public static List<(PartInfo src, long off, long size)> CopyLayout(DiskLayout src, bool osOnly, long destSize, out string why)
+    {
+        why = "";
+        var parts = src.Parts.Where(p => p.Kind != PartKind.Unallocated && p.PartitionNumber > 0 && (!osOnly || p.Kind != PartKind.Data))
+            .OrderBy(p => p.Kind == PartKind.Recovery ? 1 : 0).ThenBy(p => p.Offset).ToList();
+        if (src.Style == "MBR" && parts.Count > 4) { why = "bản sao MBR chỉ có 4 phân vùng chính"; return new(); }
+        var size = parts.ToDictionary(p => p, p => p.Size);
+        long room = PartFmt.AlignDown(destSize - (src.Style == "GPT" ? MiB : 0)) - MiB;
+        long deficit = parts.Sum(p => PartFmt.AlignUp(size[p])) - room;
+        foreach (var p in parts.Where(p => p.FileSystem == "NTFS" && p.Kind is PartKind.Windows or PartKind.Data)
+                     .OrderBy(p => p.Kind == PartKind.Windows ? 0 : 1).ThenByDescending(p => p.Size))
+        {
+            if (deficit <= 0) break;
+            long cut = Math.Min(deficit, PartFmt.AlignDown(p.Size - DiskPartitionWindowsOptimizationService.RequiredCopySpace(p)));
+            if (cut <= 0) continue;
+            size[p] = PartFmt.AlignDown(p.Size - cut);
+            deficit = parts.Sum(x => PartFmt.AlignUp(size[x])) - room;
+        }
+        if (deficit > 0)
+        { why = $"ổ đích nhỏ hơn dữ liệu cần chép (thiếu {PartFmt.Size(deficit)})"; return new(); }
+        var list = new List<(PartInfo, long, long)>();
+        long off = MiB;
+        foreach (var p in parts) { list.Add((p, off, size[p])); off += PartFmt.AlignUp(size[p]); }
+        return list;
     }
 
     private static void Carve(DiskLayout d, PartInfo gap, long off, long size, PartInfo np)
@@ -338,6 +385,33 @@ public static class OperationPlanner
             localNotes.Add(PartitionText.T("Bỏ cặp tạo rồi xóa cùng một phân vùng mới") + ": " + outOps[i].Description);
             outOps.RemoveAt(del); outOps.RemoveAt(i); i--;
         }
+        // Splits of one partition in a row: one shrink to the last kept size, then each new
+        // partition created (they keep the splits' ids, so references to them follow).
+        for (int i = 0; i < outOps.Count; i++)
+        {
+            var first = outOps[i];
+            if (first.Kind != OpKind.Split) continue;
+            int j = i + 1;
+            while (j < outOps.Count && outOps[j].Kind == OpKind.Split && outOps[j].DiskNumber == first.DiskNumber && outOps[j].PartitionNumber == first.PartitionNumber) j++;
+            if (j - i < 2) continue;
+            var run = outOps.GetRange(i, j - i);
+            var shrink = run[^1].Clone();
+            shrink.Id = Guid.NewGuid().ToString("N")[..8];
+            shrink.Kind = OpKind.Resize; shrink.OldSize = first.OldSize; shrink.SourceOffset = first.SourceOffset;
+            shrink.CreateOffset = shrink.CreateSize = 0; shrink.NewLetter = '\0'; shrink.Label = "";
+            shrink.Description = $"Thu nhỏ {(first.OldLetter != 0 ? first.OldLetter + ":" : "#" + first.PartitionNumber)} {PartFmt.Size(first.OldSize)} → {PartFmt.Size(shrink.NewSize)}";
+            var creates = run.Select(o =>
+            {
+                var c = o.Clone();
+                c.Kind = OpKind.Create; c.PartitionNumber = 0; c.OldLetter = '\0'; c.SourceOffset = c.OldSize = c.NewSize = 0;
+                return c;
+            }).ToList();
+            outOps.RemoveRange(i, run.Count);
+            outOps.Insert(i, shrink);
+            outOps.InsertRange(i + 1, creates);
+            localNotes.Add(PartitionText.T("Gộp các lần chia cùng phân vùng thành 1 lần thu nhỏ") + $": {run.Count} → 1 + {creates.Count}");
+            i += creates.Count;
+        }
         // Repeated edits of one partition: keep the last.
         foreach (var kind in new[] { OpKind.Label, OpKind.ChangeLetter, OpKind.Resize })
         {
@@ -374,8 +448,8 @@ public static class OperationPlanner
         }
         foreach (var o in after)
         {
-            if (o.PartitionNumber >= SimBase && map.TryGetValue(o.PartitionNumber, out var n)) o.PartitionNumber = n;
-            if (o.AuxPartition >= SimBase && map.TryGetValue(o.AuxPartition, out var a)) o.AuxPartition = a;
+            if (IsCreated(o.PartitionNumber) && map.TryGetValue(o.PartitionNumber, out var n)) o.PartitionNumber = n;
+            if (IsCreated(o.AuxPartition) && map.TryGetValue(o.AuxPartition, out var a)) o.AuxPartition = a;
         }
         return after;
     }
@@ -402,6 +476,16 @@ public static class OperationPlanner
             Kind = k, DiskNumber = p.DiskNumber, PartitionNumber = p.PartitionNumber, DiskUniqueId = disk.UniqueId,
             OldLetter = p.Letter, SourceOffset = p.Offset, OldSize = p.Size,
         };
+        // Experimental: only the left edge of an NTFS volume moves (its end stays): one resize
+        // that rewrites the file system's metadata instead of moving the whole partition.
+        if (PartitionFeatures.Experimental && p.FileSystem == "NTFS" && newOffset != p.Offset && Math.Abs(newOffset + newSize - p.End) < MiB)
+        {
+            var e = Base(OpKind.Resize);
+            e.NewSize = p.End - newOffset;
+            if (newOffset < p.Offset) e.LeftGrow = true; else e.NtfsLeftShrink = true;
+            e.Description = $"{(e.LeftGrow ? "Mở rộng" : "Thu nhỏ")} {name} từ trái {PartFmt.Size(p.Size)} → {PartFmt.Size(e.NewSize)} (chỉ sửa metadata NTFS)";
+            return new List<PartitionOperation> { e };
+        }
         long size = p.Size, off = p.Offset;
         if (newSize < size)
         {
@@ -413,6 +497,8 @@ public static class OperationPlanner
         {
             if (!Movable(disk, p)) throw new InvalidOperationException(PartitionText.T("Phân vùng này không dời được."));
             var m = Base(OpKind.Move); m.CreateOffset = newOffset; m.OldSize = size;
+            // A data partition without a file system has nothing to copy: only its table entry moves.
+            m.MetadataOnly = p.Kind == PartKind.Data && p.FileSystem is "" or "RAW";
             m.Description = $"Dời {name} {off / MiB} MB → {newOffset / MiB} MB";
             ops.Add(m);
         }
@@ -592,6 +678,24 @@ public static class OperationPlanner
         return new List<PartitionOperation> { shrink, move };
     }
 
+    /// <summary>
+    /// A grow to the left of a volume that cannot be locked, as the steps Windows can do: move the
+    /// partition to the new start, then grow it on the right to the new size.
+    /// </summary>
+    public static List<PartitionOperation> ExpandLeftGrow(PartitionOperation op)
+    {
+        long newOffset = op.SourceOffset + op.OldSize - op.NewSize;
+        var move = op.Clone();
+        move.Id = Guid.NewGuid().ToString("N")[..8];
+        move.Kind = OpKind.Move; move.LeftGrow = false; move.CreateOffset = newOffset; move.NewSize = 0;
+        move.Description = op.Description + " (1/2: " + PartitionText.T("dời") + ")";
+        var grow = op.Clone();
+        grow.Id = Guid.NewGuid().ToString("N")[..8];
+        grow.LeftGrow = false; grow.SourceOffset = newOffset;
+        grow.Description = op.Description + " (2/2: " + PartitionText.T("mở rộng") + ")";
+        return new List<PartitionOperation> { move, grow };
+    }
+
     /// <summary>Steps split by where they run: Pre in Windows before the restart, Boot before
     /// Windows starts, Post in Windows afterwards. Why holds the reason by op id.</summary>
     public sealed class BootPlan
@@ -620,7 +724,9 @@ public static class OperationPlanner
         int first = -1;
         for (int i = 0; i < ops.Count; i++)
         {
-            var why = needsBoot(ops[i]);
+            // A left-edge metadata edit runs in Windows on the locked volume (or falls back to
+            // the executor's own move steps), never at boot.
+            var why = ops[i].LeftGrow || ops[i].NtfsLeftShrink ? "" : needsBoot(ops[i]);
             if (why.Length == 0) continue;
             plan.Why[ops[i].Id] = why;
             if (first < 0) first = i;
