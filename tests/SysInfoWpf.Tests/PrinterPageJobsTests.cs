@@ -28,33 +28,22 @@ public class PrinterPageJobsTests
     [Fact]
     public async Task FixAll_Runner_SendsEachStepToTheServiceMemberThatDoesIt()
     {
-        // On Linux each member stops at the Windows API it needs; what it reports names the member.
+        // Joined as the page joins it. Only steps whose member, on a machine with nothing of its
+        // kind to fix, answers "nothing to do" without changing anything are run; each must give
+        // that member's own answer. The other members go straight to WMI, the registry or a
+        // process and offer no seam, so they are not run here.
         var run = new PrinterFixService.FixAllRun();
-        var paused = new PrinterFixService.PrinterQueueInfo { Name = "P1", IsPaused = true, IsDefault = true };
-        paused.Jobs.Add(new PrinterFixService.PrinterJobInfo { Id = 7, StatusFlags = PrinterFixCore.JobError });
-        run.Queues.Add(paused);
-        run.Queues.Add(new PrinterFixService.PrinterQueueInfo { Name = "Canon LBP2900", DriverName = "Canon LBP2900", PortName = "USB001" });
-        var plan = Enum.GetValues<StepId>().Select(id => new Step { Id = id, Needed = true, Title = Title(id) }).ToList();
+        run.Queues.Add(new PrinterFixService.PrinterQueueInfo { Name = "Microsoft Print to PDF", IsVirtual = true });
+        var ids = new[] { StepId.CsrCache, StepId.DriverIsolation, StepId.GhostPorts, StepId.UnusedDrivers, StepId.DefaultPrinter };
+        var plan = ids.Select(id => new Step { Id = id, Needed = true, Title = Title(id) }).ToList();
 
         var r = (await RunAsync(plan, true, id => PrinterFixService.RunFixAllStepAsync(id, run))).ToDictionary(x => x.Step.Id);
-        string D(StepId id) => r[id].Detail;
 
-        Assert.Contains("RpcSs", D(StepId.SpoolerService));
-        Assert.Contains("System.Printing", D(StepId.QueueState));   // the print queue it resumes
-        Assert.Contains("System.Printing", D(StepId.StuckJobs));    // the job it cancels
-        Assert.Contains("mscms.dll", D(StepId.Mscms));
-        Assert.Contains("Canon LBP2900", D(StepId.CanonCapt));
-        Assert.Contains("UpdatePromptSettings", D(StepId.ShareRpc));
-        Assert.Contains("MpsSvc", D(StepId.LanSharing));
-        Assert.Contains("upnphost", D(StepId.Discovery));
-        Assert.Contains("cache", D(StepId.CsrCache));
-        Assert.Contains("driver", D(StepId.DriverIsolation), StringComparison.OrdinalIgnoreCase);
-        Assert.Contains(StaleDriverMonths.ToString(), D(StepId.UnusedDrivers));
-        Assert.Contains("LegacyDefaultPrinterMode", D(StepId.DefaultPrinter));   // a default exists: stop Windows moving it
-        Assert.Contains("Spooler", D(StepId.RestartSpooler));                     // CanonCapt was done
-        Assert.Contains("Windows", D(StepId.Troubleshooter));                     // steps failed
-        // The spool folder, guest SMB and ghost connections open the registry first, which Linux lacks.
-        Assert.All(new[] { StepId.SpoolFolder, StepId.GuestSmb, StepId.GhostShares }, id => Assert.Equal(Outcome.Failed, r[id].Outcome));
-        Assert.Equal(Outcome.Done, r[StepId.GhostPorts].Outcome);
+        Assert.Equal((await PrinterFixService.ClearCsrCacheAsync()).Item2, r[StepId.CsrCache].Detail);
+        Assert.Equal(PrinterFixService.ClearDriverIsolationPolicy().Item2, r[StepId.DriverIsolation].Detail);
+        Assert.Equal((await PrinterFixService.RemoveGhostTcpPortsAsync()).Item2, r[StepId.GhostPorts].Detail);
+        Assert.Contains(StaleDriverMonths.ToString(), r[StepId.UnusedDrivers].Detail);
+        // Only a virtual queue: no real printer to make the default.
+        Assert.Equal(Outcome.Failed, r[StepId.DefaultPrinter].Outcome);
     }
 }

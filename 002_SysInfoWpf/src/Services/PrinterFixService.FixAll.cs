@@ -239,9 +239,17 @@ public static partial class PrinterFixService
             case StepId.RestartSpooler:
                 return await RestartSpoolerAsync();
             default:
-                return ShellLaunch.Open("ms-settings:troubleshoot")
-                    ? Tuple.Create(true, L("Đã mở Trình khắc phục sự cố của Windows: chọn “Máy in”", "Opened the Windows troubleshooters: pick “Printer”"))
-                    : Tuple.Create(false, L("Không mở được Trình khắc phục sự cố của Windows", "Could not open the Windows troubleshooters"));
+                // An ms-settings: URI opens only through the shell (ShellLaunch.Open takes http/https alone).
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:troubleshoot") { UseShellExecute = true })?.Dispose();
+                    return Tuple.Create(true, L("Đã mở Trình khắc phục sự cố của Windows: chọn “Máy in”", "Opened the Windows troubleshooters: pick “Printer”"));
+                }
+                catch (Exception ex)
+                {
+                    Diag.Silent("Printer.Troubleshooter", ex);
+                    return Tuple.Create(false, L("Không mở được Trình khắc phục sự cố của Windows", "Could not open the Windows troubleshooters"));
+                }
         }
     }
 
