@@ -220,7 +220,7 @@ public static partial class PrinterFixService
             }
             case StepId.DefaultPrinter:
             {
-                if (real.Any(q => q.IsDefault))
+                if (run.Queues.Any(q => q.IsDefault))   // as the HasDefault fact reads it
                 {
                     var old = LegacyDefaultMode();
                     if (!SetLegacyDefaultPrinterMode())
