@@ -55,7 +55,7 @@ public sealed partial class ToolsWindow
             Show(snap);
             return result;
         });
-        Opener(row, "BtnDefenderSecurity", L("Mở Bảo mật Windows", "Open Windows Security"), () => ShellLaunch.Open("windowsdefender:"));
+        Opener(row, "BtnDefenderSecurity", L("Mở Bảo mật Windows", "Open Windows Security"), () => OpenUri("windowsdefender:"));
         p.Children.Add(checks);
         p.Children.Add(log);
         // A fix that waited for a restart (App opens this page then): check again right away.

@@ -18,8 +18,8 @@ public sealed partial class ToolsWindow
         web.SetResourceReference(StyleProperty, "HubBtnMain");
         AddKeyboardButton(row);
         Opener(row, "BtnScreenTest", L("🖥 Test màn hình", "🖥 Screen test"), () => new DisplayTestWindow(0) { Owner = this }.ShowDialog());
-        Opener(row, "BtnSoundTest", L("🔊 Loa & micro", "🔊 Speakers & microphone"), () => ShellLaunch.Open("ms-settings:sound"));
-        Opener(row, "BtnCameraTest", L("📷 Camera", "📷 Camera"), () => ShellLaunch.Open("microsoft.windows.camera:"));
+        Opener(row, "BtnSoundTest", L("🔊 Loa & micro", "🔊 Speakers & microphone"), () => OpenUri("ms-settings:sound"));
+        Opener(row, "BtnCameraTest", L("📷 Camera", "📷 Camera"), () => OpenUri("microsoft.windows.camera:"));
 
         var more = Section(p, L("Kiểm tra chuyên sâu", "In-depth checks"),
             L("Danh sách kiểm tra đầy đủ cho kỹ thuật viên, và phòng thử RAM.", "The technician's full checklist, and the RAM lab."));

@@ -305,7 +305,7 @@ public sealed partial class ToolsWindow
             var r = await PrinterFixService.RediscoverPrintersAsync();
             return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
         });
-        Opener(scan, "BtnPrinterSettings", L("Máy in của Windows", "Windows printers"), () => ShellLaunch.Open("ms-settings:printers"));
+        Opener(scan, "BtnPrinterSettings", L("Máy in của Windows", "Windows printers"), () => OpenUri("ms-settings:printers"));
         p.Children.Add(netList);
 
         var drv = Section(p, L("Driver máy in", "Printer drivers"), L("Cài driver cho máy in đang thiếu: driver trong danh mục trước, rồi Windows Update.", "Installs the driver a printer lacks: the catalogue driver first, then Windows Update."));

@@ -39,7 +39,7 @@ public sealed partial class ToolsWindow
             }
             return L("Đã đọc ", "Read ") + items.Count + L(" mục, ", " items, ") + items.Count(i => !i.IsEnabled) + L(" đang tắt.", " switched off.");
         }, main: true);
-        Opener(list, "BtnStartupSettings", L("Mở trang Khởi động của Windows", "Open Windows' Startup page"), () => ShellLaunch.Open("ms-settings:startupapps"));
+        Opener(list, "BtnStartupSettings", L("Mở trang Khởi động của Windows", "Open Windows' Startup page"), () => OpenUri("ms-settings:startupapps"));
         Opener(list, "BtnStartupTaskMgr", "Task Manager", () => ShellLaunch.Open("taskmgr.exe"));
         p.Children.Add(apps);
 

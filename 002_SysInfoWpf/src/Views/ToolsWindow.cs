@@ -464,4 +464,8 @@ public sealed partial class ToolsWindow : Window
         => ToolsFluentDialog.ShowConfirm(this, title, null, message, L("Tiếp tục", "Continue"), danger);
 
     private static string OkText(Tuple<bool, string> r) => (r.Item1 ? "✔ " : "✖ ") + r.Item2;
+
+    /// <summary>Opens a shell URI (ms-settings:, windowsdefender: ...), which ShellLaunch refuses:
+    /// it opens only http(s) links, files and programs.</summary>
+    private static void OpenUri(string uri) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true })?.Dispose();
 }
