@@ -32,6 +32,7 @@ public sealed partial class ToolsWindow
                 });
             return L("Đã đọc ", "Read ") + vols.Count + L(" ổ.", " drives.");
         }
+        var key = new TextBox { Name = "TxtBitLockerKey", MinWidth = 420, Margin = new Thickness(0, 0, 8, 8), ToolTip = L("Mã khôi phục 48 số (hoặc mật khẩu)", "48-digit recovery key (or password)") };
         string? Selected() => (drives.SelectedItem as ListBoxItem)?.Tag as string;
 
         var row = Section(p, L("BitLocker — tắt hết / bật lại mọi ổ", "BitLocker — off / on for every drive"), null, "TxtRepairBitLockerStatus");
@@ -47,12 +48,22 @@ public sealed partial class ToolsWindow
             foreach (var v in kept) sb.Append(v.Drive).Append(L(": bộ bảo vệ do người dùng đặt — giữ nguyên\n", ": protector set by the user — left as it is\n"));
             if (steps.Count == 0) return sb + L("Không ổ nào cần tắt BitLocker.", "No drive needs BitLocker turned off.");
             if (!Ask(L("Tắt BitLocker", "Turn BitLocker off"), L("Giải mã ", "Decrypt ") + string.Join(", ", steps.Select(s => s.Drive).Distinct()) + L("? Giải mã chạy nền, có thể mất nhiều giờ.", "? Decryption runs in the background and may take hours."))) return null;
+            // A locked drive is unlocked with the key typed in the box; while it stays locked its
+            // decrypt step is skipped.
+            var locked = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            async Task<string> Unlock(string d)
+            {
+                var r = string.IsNullOrWhiteSpace(key.Text) ? null : await BitLockerService.UnlockAsync(d, key.Text.Trim());
+                if (r?.Item1 != true) locked.Add(d);
+                return r?.Item2 ?? d + L(": đang khóa — nhập mã khôi phục 48 số vào ô rồi chạy lại", ": locked — type its 48-digit recovery key in the box and run again");
+            }
             foreach (var s in steps)
             {
                 var d = s.Drive!;
                 sb.Append(s.Kind switch
                 {
-                    BitLockerLogic.StepKind.NeedUnlock => d + L(": đang khóa — nhập mã khôi phục 48 số rồi bấm Mở khóa", ": locked — enter its 48-digit recovery key, then Unlock"),
+                    BitLockerLogic.StepKind.NeedUnlock => await Unlock(d),
+                    BitLockerLogic.StepKind.Decrypt when locked.Contains(d) => d + L(": vẫn khóa — bỏ qua", ": still locked — skipped"),
                     BitLockerLogic.StepKind.AlreadyDecrypting => d + L(": đang giải mã", ": already decrypting"),
                     BitLockerLogic.StepKind.ClearAutoUnlock => OkText(await BitLockerService.ClearAutoUnlockAsync(d)),
                     BitLockerLogic.StepKind.ResumeDecrypt => OkText(await BitLockerService.ResumeConversionAsync(d)),
@@ -84,7 +95,6 @@ public sealed partial class ToolsWindow
             if (!Ask(L("Bật BitLocker", "Turn BitLocker on"), L("Mã hóa ổ ", "Encrypt drive ") + d + L(". Hãy lưu mã khôi phục 48 số ở nơi an toàn.", ". Keep the 48-digit recovery key somewhere safe."), true)) return null;
             return await RunToolAsync("manage-bde.exe", "-on " + d + " -RecoveryPassword");
         });
-        var key = new TextBox { Name = "TxtBitLockerKey", MinWidth = 420, Margin = new Thickness(0, 0, 8, 8), ToolTip = L("Mã khôi phục 48 số (hoặc mật khẩu)", "48-digit recovery key (or password)") };
         row.Children.Add(key);
         Act(row, log, "BtnBitLockerUnlock", L("Mở khóa ổ", "Unlock drive"), async () =>
         {
