@@ -23,7 +23,7 @@ public class DiskTests
         public void Dispose() { }
     }
 
-    private static DiskLayout Disk(string style, params PartInfo[] parts)
+    internal static DiskLayout Disk(string style, params PartInfo[] parts)
     {
         var d = new DiskLayout { Number = 1, Size = 100 * 1024 * MiB, Style = style, SectorSize = 512, UniqueId = "id1" };
         d.Parts.AddRange(parts);
@@ -31,7 +31,7 @@ public class DiskTests
         return d;
     }
 
-    private static PartInfo Part(int n, long offMiB, long sizeMiB, char letter = 'D') => new()
+    internal static PartInfo Part(int n, long offMiB, long sizeMiB, char letter = 'D') => new()
     {
         DiskNumber = 1, PartitionNumber = n, Offset = offMiB * MiB, Size = sizeMiB * MiB, Letter = letter,
         Kind = PartKind.Data, FileSystem = "NTFS", VolumeSize = sizeMiB * MiB, FreeBytes = sizeMiB * MiB / 2,

@@ -1,6 +1,7 @@
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Partition;
 using Xunit;
+using static SysInfoWpf.Tests.DiskTests;
 
 namespace SysInfoWpf.Tests;
 
@@ -9,20 +10,6 @@ namespace SysInfoWpf.Tests;
 public class PartitionJobsTests
 {
     private const long MiB = 1048576, GiB = 1024 * MiB;
-
-    private static DiskLayout Disk(string style, params PartInfo[] parts)
-    {
-        var d = new DiskLayout { Number = 1, Size = 100 * GiB, Style = style, SectorSize = 512, UniqueId = "id1" };
-        d.Parts.AddRange(parts);
-        DiskPartitionManagerService.AddGaps(d);
-        return d;
-    }
-
-    private static PartInfo Part(int n, long offMiB, long sizeMiB, char letter = 'D') => new()
-    {
-        DiskNumber = 1, PartitionNumber = n, Offset = offMiB * MiB, Size = sizeMiB * MiB, Letter = letter,
-        Kind = PartKind.Data, FileSystem = "NTFS", VolumeSize = sizeMiB * MiB, FreeBytes = sizeMiB * MiB / 2,
-    };
 
     /// <summary>A split as ResizeDialog queues it: keep <paramref name="keep"/>, the rest becomes a new partition.</summary>
     private static PartitionOperation Split(PartInfo p, long keep, char letter) => new()
@@ -108,27 +95,28 @@ public class PartitionJobsTests
     }
 
     [Fact]
-    public void Executor_LogsStepsAsTheSuiteWaitsForThemAndStopsOnCancel()
+    public void Executor_LogsStepsAsTheSuiteWaitsForThem_RequeuesWhatDidNotRun_AndStopsOnCancel()
     {
         var lines = new List<string>();
+        // Step 1 has nothing to do and passes; step 2, a create, fails here; step 3 edits what step 2 creates.
         var ops = new List<PartitionOperation>
         {
-            new() { Kind = OpKind.ConvertFat, DiskNumber = 1, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'D', Description = "a" },
-            new() { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = 2, Label = "B", Description = "b" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 2, Description = "a" },
+            new() { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = GiB, CreateSize = GiB, Description = "b" },
+            new() { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" },
         };
         Assert.False(DiskPartitionExecutor.Run(ops, lines.Add));
-        Assert.StartsWith("▶ Bước 1/2: a", lines[0]);
-        Assert.StartsWith("✖ Lỗi Bước 1/2:", lines[1]);
-        var ap = new ApplyProgress(2);
+        Assert.Equal(new[] { "▶ Bước 1/3: a", "✔ Bước 1/3: a", "▶ Bước 2/3: b" }, lines.Take(3));
+        Assert.StartsWith("✖ Lỗi Bước 2/3:", lines[^1]);
+        var ap = new ApplyProgress(3);
         lines.ForEach(ap.Feed);
-        Assert.Equal(ops, ap.NotDone(ops));   // nothing finished: the whole queue stays
-        var done = new ApplyProgress(2);
-        done.Feed("✔ Bước 1/2: a");
-        Assert.Equal(new[] { ops[1] }, done.NotDone(ops));   // after Apply only what did not run is queued again
+        var kept = ap.NotDone(ops);
+        Assert.Equal(ops.Skip(1), kept);   // after Apply only what did not finish is queued again,
+        Assert.Equal(OperationPlanner.CreatedNumber(0), kept[1].PartitionNumber);   // naming the create at its place there
         lines.Clear();
         using var cts = new CancellationTokenSource();
         cts.Cancel();
-        Assert.False(DiskPartitionExecutor.Run(ops, lines.Add, cts.Token));
+        Assert.False(DiskPartitionExecutor.Run(kept, lines.Add, cts.Token));
         Assert.StartsWith("⏹", Assert.Single(lines));
         Assert.Contains("Bước 1/2", lines[0]);
     }

@@ -60,19 +60,21 @@ public static class DiskPartitionExecutor
     }
 
     /// <summary>Runs the queue; true when every operation succeeded. A cancel stops before the
-    /// next operation (the running one finishes) and logs "⏹ …".</summary>
+    /// next operation (the running one finishes) and logs "⏹ …". On a stop, the steps not done
+    /// are renumbered to stand as a queue of their own (<see cref="Settle"/>).</summary>
     public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
     {
         lock (_gate) _s = new Snapshot { OpCount = ops.Count };
         // Partitions the queue creates: CreatedNumber(i) → the number Windows gave them.
         var created = new Dictionary<int, int>();
-        // Partitions an earlier step moved: their queued offset no longer holds.
+        // Partitions an earlier step moved: not re-checked against their queued offset, which may
+        // predate the move (the offset itself stays: a later move reads its source from it).
         var moved = new HashSet<(int, int)>();
         for (int i = 0; i < ops.Count; i++)
         {
             var op = ops[i];
             string tag = $"Bước {i + 1}/{ops.Count}";
-            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau không chạy"); return false; }
+            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau không chạy"); Settle(ops, i, created); return false; }
             lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
             log($"▶ {tag}: {op.Description}");
             try
@@ -85,8 +87,7 @@ public static class DiskPartitionExecutor
                     run.PartitionNumber = real;
                 }
                 if (OperationPlanner.IsCreated(run.AuxPartition) && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
-                if (moved.Contains((run.DiskNumber, run.PartitionNumber))) run.SourceOffset = 0;
-                int pn = RunOne(run, log, ct);
+                int pn = RunOne(run, log, ct, !moved.Contains((run.DiskNumber, run.PartitionNumber)));
                 if (op.Kind is OpKind.Create or OpKind.CopyPartition or OpKind.Split && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
                 if (op.Kind == OpKind.Move || op.ShrinksLeft || op.LeftGrow) moved.Add((run.DiskNumber, run.PartitionNumber));
                 lock (_gate) _s.OpsDone = i + 1;
@@ -96,10 +97,20 @@ public static class DiskPartitionExecutor
             {
                 Diag.Log("Partition", "Warn", "Thao tác lỗi: " + op.Description + " · " + Diag.Reason(ex), ex);
                 log($"✖ Lỗi {tag}: {Diag.UserReason(ex)}");
+                Settle(ops, i, created);
                 return false;
             }
         }
         return true;
+    }
+
+    /// <summary>After a stop at step <paramref name="from"/>, the steps left (what stays queued)
+    /// name a partition the run created by its number now, and one still to be created by
+    /// CreatedNumber of its step's place among them.</summary>
+    private static void Settle(IList<PartitionOperation> ops, int from, Dictionary<int, int> created)
+    {
+        int Fix(int n) => !OperationPlanner.IsCreated(n) ? n : created.TryGetValue(n, out int real) ? real : n + from;
+        foreach (var o in ops.Skip(from)) { o.PartitionNumber = Fix(o.PartitionNumber); o.AuxPartition = Fix(o.AuxPartition); }
     }
 
     /// <summary>
@@ -137,10 +148,10 @@ public static class DiskPartitionExecutor
     private static string Q(string s) => "'" + (s ?? "").Replace("'", "''") + "'";
 
     /// <summary>Runs one operation; returns the partition number it created (Create), else 0.</summary>
-    private static int RunOne(PartitionOperation op, Action<string> log, CancellationToken ct)
+    private static int RunOne(PartitionOperation op, Action<string> log, CancellationToken ct, bool recheck = true)
     {
         op.DiskNumber = DiskPartitionManagerService.ResolveDisk(op.DiskNumber, op.DiskUniqueId, log);
-        if (op.PartitionNumber > 0 && op.SourceOffset > 0)
+        if (recheck && op.PartitionNumber > 0 && op.SourceOffset > 0)
         {
             var changed = Changed(op, DiskPartitionManagerService.CurrentPartition(op.DiskNumber, op.PartitionNumber));
             if (changed.Length > 0) throw new InvalidOperationException(changed + " - từ chối, không ghi gì.");
