@@ -145,8 +145,11 @@ public class PartitionJobsTests
         Assert.Equal((true, false, 3 * GiB), (shrink.NtfsLeftShrink, shrink.LeftGrow, shrink.NewSize));
         Assert.Equal(GiB, OperationPlanner.Simulate(new[] { disk }, new[] { grow })[0].Parts.Single(x => x.PartitionNumber == 2).Offset);
         Assert.Equal(3 * GiB, OperationPlanner.Simulate(new[] { disk }, new[] { shrink })[0].Parts.Single(x => x.PartitionNumber == 2).Offset);
-        // Run in Windows on the locked volume, never scheduled for boot; without the switch, a move.
-        Assert.False(OperationPlanner.PlanBoot(new[] { disk }, new List<PartitionOperation> { grow, shrink }, _ => "locked", _ => true, 0).Any);
+        // Run in Windows on the locked volume, never scheduled for boot; a volume whose move must wait
+        // for the restart grows as today (the move at boot, then the grow); without the switch, a move.
+        Assert.False(OperationPlanner.PlanBoot(new[] { disk }, new List<PartitionOperation> { shrink }, _ => "locked", _ => true, 0).Any);
+        var plan = OperationPlanner.PlanBoot(new[] { disk }, new List<PartitionOperation> { grow }, o => o.Kind == OpKind.Move ? "locked" : "", _ => true, 0);
+        Assert.Equal((OpKind.Move, GiB, OpKind.Resize, 5 * GiB), (Assert.Single(plan.Boot).Kind, plan.Boot[0].CreateOffset, Assert.Single(plan.Post).Kind, plan.Post[0].NewSize));
         PartitionFeatures.SetForTest(false);
         Assert.Contains(OperationPlanner.CompileResizeMove(disk, p, 1024 * MiB, p.End - 1024 * MiB, 0), o => o.Kind == OpKind.Move);
     }

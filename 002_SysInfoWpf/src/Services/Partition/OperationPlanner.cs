@@ -724,6 +724,10 @@ public static class OperationPlanner
         int first = -1;
         for (int i = 0; i < ops.Count; i++)
         {
+            // A left grow of a volume whose move needs the boot runner (in use, pagefile) keeps
+            // today's path: the move at boot, then the grow (as the view splits a left shrink).
+            var split = ops[i].LeftGrow ? ExpandLeftGrow(ops[i]) : null;
+            if (split != null && needsBoot(split[0]).Length > 0) { ops.RemoveAt(i); ops.Insert(i, split[1]); ops.Insert(i, split[0]); }
             // A left-edge metadata edit runs in Windows on the locked volume (or falls back to
             // the executor's own move steps), never at boot.
             var why = ops[i].LeftGrow || ops[i].NtfsLeftShrink ? "" : needsBoot(ops[i]);
