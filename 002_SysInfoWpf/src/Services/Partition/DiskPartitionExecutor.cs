@@ -544,7 +544,7 @@ public static class DiskPartitionExecutor
         if (FsEditLog.SecureDir() == null) throw new UnauthorizedAccessException("Không khoá được thư mục nhật ký " + FsEditLog.Dir + ".");
         var fl = new FsEditLog
         {
-            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskNumber = destDisk, PartitionNumber = destPn, Sector = sector,
+            Id = Guid.NewGuid().ToString("N")[..12], Kind = "ntfs", DiskId = DiskPartitionManagerService.DiskIdFor(destDisk, null), DiskNumber = destDisk, PartitionNumber = destPn, Sector = sector,
             OldOffset = destOff, OldLength = destLen, NewOffset = destOff, NewLength = destLen, DiskSize = ddev.Length,
         };
         var whole = new CopiedVolume(new PartitionView(ddev, destOff, destLen), source, destLen);
@@ -597,8 +597,12 @@ public static class DiskPartitionExecutor
                 catch (Exception ex)
                 {
                     var (device, id) = CreateShadow(p.Letter);
-                    log($"  ⓘ Ổ {p.Letter}: đang dùng ({Diag.UserReason(ex)}) - đọc từ bản chụp VSS {device}");
-                    return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(device, sector, false), 0, p.Size, true), _close = () => DeleteShadow(id) };
+                    try
+                    {
+                        log($"  ⓘ Ổ {p.Letter}: đang dùng ({Diag.UserReason(ex)}) - đọc từ bản chụp VSS {device}");
+                        return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(device, sector, false), 0, p.Size, true), _close = () => DeleteShadow(id) };
+                    }
+                    catch { DeleteShadow(id); throw; }   // the snapshot cannot be read: it goes again
                 }
             }
             return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() };
@@ -617,10 +621,14 @@ public static class DiskPartitionExecutor
             uint rc = Convert.ToUInt32(outp["ReturnValue"]);
             if (rc != 0) throw new InvalidOperationException($"Không tạo được bản chụp VSS của ổ {letter}: (mã {rc}).");
             string id = (string)outp["ShadowID"];
-            using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='{id}'");
-            foreach (System.Management.ManagementObject o in q.Get())
-                using (o) return ((string)o["DeviceObject"], id);
-            throw new InvalidOperationException("Không thấy bản chụp VSS vừa tạo.");
+            try
+            {
+                using var q = new System.Management.ManagementObjectSearcher(@"root\cimv2", $"SELECT DeviceObject FROM Win32_ShadowCopy WHERE ID='{id}'");
+                foreach (System.Management.ManagementObject o in q.Get())
+                    using (o) return ((string)o["DeviceObject"], id);
+                throw new InvalidOperationException("Không thấy bản chụp VSS vừa tạo.");
+            }
+            catch { DeleteShadow(id); throw; }
         }
 
         private static void DeleteShadow(string id)
