@@ -616,7 +616,8 @@ public static class DiskPartitionExecutor
                     catch { DeleteShadow(id); throw; }   // the snapshot cannot be read: it goes again
                 }
             }
-            return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() };
+            try { return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() }; }
+            catch { lk?.Dispose(); throw; }   // the raw disk cannot be opened: the volume is unlocked again
         }
 
         public void Dispose() { Dev.Dispose(); _close?.Invoke(); }
