@@ -155,4 +155,33 @@ public class PartitionJobsTests
         Assert.Empty(OperationPlanner.CopyLayout(src, true, 16 * GiB, out why));   // under used space + 10 %
         Assert.NotEqual("", why);
     }
+
+    [Fact]
+    public void Executor_RunsAQueueOverTwoDisksAsOneSequencePerDisk_AndRequeuesWhatDidNotRun()
+    {
+        var lines = new List<string>();
+        // Letter steps with nothing to do pass here; disk 1 holds steps 1 and 3, disk 2 step 2.
+        var ops = new List<PartitionOperation>
+        {
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 2, Description = "a" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = 2, PartitionNumber = 1, Description = "b" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 3, Description = "c" },
+        };
+        Assert.True(DiskPartitionExecutor.Run(ops, lines.Add));
+        Assert.Equal("⇉ Chạy song song trên 2 ổ: Ổ 1, Ổ 2", lines[0]);
+        Assert.True(lines.IndexOf("✔ Bước 1/3: a") < lines.IndexOf("▶ Bước 3/3: c"));
+        var ap = new ApplyProgress(3);
+        lines.ForEach(ap.Feed);
+        Assert.All(ap.States, s => Assert.Equal(OpRunState.Done, s));
+        // Disk 2's create fails here: its later step stays queued, naming the create at its place there.
+        ops[1] = new() { Kind = OpKind.Create, DiskNumber = 2, CreateOffset = GiB, CreateSize = GiB, Description = "b" };
+        ops[2] = new() { Kind = OpKind.Label, DiskNumber = 2, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" };
+        lines.Clear();
+        Assert.False(DiskPartitionExecutor.Run(ops, lines.Add));
+        ap = new ApplyProgress(3);
+        lines.ForEach(ap.Feed);
+        var kept = ap.NotDone(ops);
+        Assert.Equal(ops.Skip(1), kept.Skip(kept.Count - 2));
+        Assert.Equal(OperationPlanner.CreatedNumber(kept.IndexOf(ops[1])), ops[2].PartitionNumber);
+    }
 }

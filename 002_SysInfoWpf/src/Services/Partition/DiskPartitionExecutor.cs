@@ -6,7 +6,8 @@ namespace SysInfoWpf.Services.Partition;
 /// <summary>
 /// Runs the queued partition operations in order, in Windows: table and volume edits through the
 /// Storage cmdlets, moves through PartitionMover, wipes through WipeEngine, keep-data MBR↔GPT
-/// conversion through LayoutConvert with a journal. It stops at the first failure. Each
+/// conversion through LayoutConvert with a journal (a queue over several disks runs one sequence
+/// per disk at once, after a "⇉ Chạy song song …" line). It stops at the first failure. Each
 /// operation i of n logs "▶ Bước i/n: …" when it starts, "✔ Bước i/n: …" when done and
 /// "✖ Lỗi Bước i/n: …" when it fails (ApplyProgress and the partition suite follow these). <see cref="Status"/> is read by the progress
 /// dialog while it runs.
@@ -61,7 +62,9 @@ public static class DiskPartitionExecutor
 
     /// <summary>Runs the queue; true when every operation succeeded. A cancel stops before the
     /// next operation (the running one finishes) and logs "⏹ …". On a stop, the steps not done
-    /// are renumbered to stand as a queue of their own (<see cref="Settle"/>).</summary>
+    /// are renumbered to stand as a queue of their own (<see cref="Settle"/>). A queue over two
+    /// or more disks, none reaching across disks, runs one sequence per disk at the same time
+    /// (<see cref="RunParallel"/>).</summary>
     public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
     {
         lock (_gate) _s = new Snapshot { OpCount = ops.Count };
@@ -70,16 +73,59 @@ public static class DiskPartitionExecutor
         // Partitions an earlier step moved: not re-checked against their queued offset, which may
         // predate the move (the offset itself stays: a later move reads its source from it).
         var moved = new HashSet<(int, int)>();
+        var disks = ops.Select(o => o.DiskNumber).Distinct().ToList();
+        if (disks.Count > 1 && ops.All(o => o.DestDisk < 0 || o.DestDisk == o.DiskNumber))
+            return RunParallel(ops, disks, log, ct, created, moved);
         for (int i = 0; i < ops.Count; i++)
         {
-            var op = ops[i];
-            string tag = $"Bước {i + 1}/{ops.Count}";
-            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau không chạy"); Settle(ops, i, created); return false; }
-            lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
-            log($"▶ {tag}: {op.Description}");
-            try
+            if (ct.IsCancellationRequested) { log($"⏹ Đã dừng trước Bước {i + 1}/{ops.Count} (đã bấm Hủy) - các bước sau không chạy"); Settle(ops, k => k < i, created); return false; }
+            if (!Step(ops, i, log, ct, created, moved)) { Settle(ops, k => k < i, created); return false; }
+        }
+        return true;
+    }
+
+    /// <summary>One sequence per disk, all at once, after a "⇉" line. Each keeps its steps' order
+    /// and global numbers; a cancel, or a failure on another disk, stops it before its next step.</summary>
+    private static bool RunParallel(IList<PartitionOperation> ops, List<int> disks, Action<string> log, CancellationToken ct,
+        Dictionary<int, int> created, HashSet<(int, int)> moved)
+    {
+        var logGate = new object();
+        void Log(string s) { lock (logGate) log(s); }
+        Log($"⇉ Chạy song song trên {disks.Count} ổ: " + string.Join(", ", disks.Select(d => "Ổ " + d)));
+        var done = new bool[ops.Count];
+        int failed = 0;
+        var seqs = disks.Select(d => Task.Run(() =>
+        {
+            for (int i = 0; i < ops.Count; i++)
             {
-                var run = op.Clone();
+                if (ops[i].DiskNumber != d) continue;
+                string tag = $"Bước {i + 1}/{ops.Count}";
+                if (ct.IsCancellationRequested) { Log($"⏹ Đã dừng trước {tag} (đã bấm Hủy) - các bước sau trên ổ {d} không chạy"); return; }
+                if (Volatile.Read(ref failed) != 0) { Log($"⏹ Đã dừng trước {tag} (ổ khác lỗi) - các bước sau trên ổ {d} không chạy"); return; }
+                if (!Step(ops, i, Log, ct, created, moved)) { Interlocked.Exchange(ref failed, 1); return; }
+                done[i] = true;
+            }
+        })).ToArray();
+        Task.WaitAll(seqs);
+        if (done.All(x => x)) return true;
+        Settle(ops, k => done[k], created);
+        return false;
+    }
+
+    /// <summary>Runs step i of the queue between its "▶" and "✔"/"✖ Lỗi" lines; true when done.</summary>
+    private static bool Step(IList<PartitionOperation> ops, int i, Action<string> log, CancellationToken ct,
+        Dictionary<int, int> created, HashSet<(int, int)> moved)
+    {
+        var op = ops[i];
+        string tag = $"Bước {i + 1}/{ops.Count}";
+        lock (_gate) { _s.Op = i + 1; _s.OpTitle = op.Description; _s.OpStart = DateTime.Now; _s.Phase = ""; _s.Determinate = false; }
+        log($"▶ {tag}: {op.Description}");
+        try
+        {
+            var run = op.Clone();
+            bool recheck;
+            lock (created)
+            {
                 if (OperationPlanner.IsCreated(run.PartitionNumber))
                 {
                     if (!created.TryGetValue(run.PartitionNumber, out int real))
@@ -87,30 +133,35 @@ public static class DiskPartitionExecutor
                     run.PartitionNumber = real;
                 }
                 if (OperationPlanner.IsCreated(run.AuxPartition) && created.TryGetValue(run.AuxPartition, out int aux)) run.AuxPartition = aux;
-                int pn = RunOne(run, log, ct, !moved.Contains((run.DiskNumber, run.PartitionNumber)));
+                recheck = !moved.Contains((run.DiskNumber, run.PartitionNumber));
+            }
+            int pn = RunOne(run, log, ct, recheck);
+            lock (created)
+            {
                 if (op.Kind is OpKind.Create or OpKind.CopyPartition or OpKind.Split && pn > 0) created[OperationPlanner.CreatedNumber(i)] = pn;
                 if (op.Kind == OpKind.Move || op.ShrinksLeft || op.LeftGrow) moved.Add((run.DiskNumber, run.PartitionNumber));
-                lock (_gate) _s.OpsDone = i + 1;
-                log($"✔ {tag}: {op.Description}");
             }
-            catch (Exception ex)
-            {
-                Diag.Log("Partition", "Warn", "Thao tác lỗi: " + op.Description + " · " + Diag.Reason(ex), ex);
-                log($"✖ Lỗi {tag}: {Diag.UserReason(ex)}");
-                Settle(ops, i, created);
-                return false;
-            }
+            lock (_gate) _s.OpsDone++;
+            log($"✔ {tag}: {op.Description}");
+            return true;
         }
-        return true;
+        catch (Exception ex)
+        {
+            Diag.Log("Partition", "Warn", "Thao tác lỗi: " + op.Description + " · " + Diag.Reason(ex), ex);
+            log($"✖ Lỗi {tag}: {Diag.UserReason(ex)}");
+            return false;
+        }
     }
 
-    /// <summary>After a stop at step <paramref name="from"/>, the steps left (what stays queued)
-    /// name a partition the run created by its number now, and one still to be created by
-    /// CreatedNumber of its step's place among them.</summary>
-    private static void Settle(IList<PartitionOperation> ops, int from, Dictionary<int, int> created)
+    /// <summary>After a stop, the steps not done (what stays queued, in order) name a partition
+    /// the run created by its number now, and one still to be created by CreatedNumber of its
+    /// step's place among them.</summary>
+    private static void Settle(IList<PartitionOperation> ops, Func<int, bool> done, Dictionary<int, int> created)
     {
-        int Fix(int n) => !OperationPlanner.IsCreated(n) ? n : created.TryGetValue(n, out int real) ? real : n + from;
-        foreach (var o in ops.Skip(from)) { o.PartitionNumber = Fix(o.PartitionNumber); o.AuxPartition = Fix(o.AuxPartition); }
+        var left = Enumerable.Range(0, ops.Count).Where(k => !done(k)).ToList();
+        int Fix(int n) => !OperationPlanner.IsCreated(n) ? n : created.TryGetValue(n, out int real) ? real
+            : left.IndexOf(OperationPlanner.SimBase - n) is int at and >= 0 ? OperationPlanner.CreatedNumber(at) : n;
+        foreach (var o in left.Select(k => ops[k])) { o.PartitionNumber = Fix(o.PartitionNumber); o.AuxPartition = Fix(o.AuxPartition); }
     }
 
     /// <summary>
