@@ -674,6 +674,8 @@ public static class DiskPartitionExecutor
         public void Dispose() { Dev.Dispose(); _close?.Invoke(); }
 
         /// <summary>Win32_ShadowCopy.Create for the volume; (snapshot device path, shadow id).</summary>
+        // VSS creates one shadow copy at a time: disks running at once wait for each other.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private static (string device, string id) CreateShadow(char letter)
         {
             using var cls = new System.Management.ManagementClass(@"root\cimv2", "Win32_ShadowCopy", null);
@@ -820,6 +822,8 @@ public static class DiskPartitionExecutor
             catch (Exception ex) { Diag.Silent("ConvertJournal.Pending", ex); return null; }
         }
 
+        // One journal file: disks running at once convert one after the other.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         internal static void Run(PartitionOperation op, Action<string> log)
         {
             var lay = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber);
