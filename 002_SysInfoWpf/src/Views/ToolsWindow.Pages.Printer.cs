@@ -106,6 +106,8 @@ public sealed partial class ToolsWindow
             var d = await Task.Run(async () => await PrinterFixService.DiagnoseAsync(n, 0, await PrinterFixService.ReadDiagnoseSharedAsync()));
             var sb = new StringBuilder((d.Queue?.Name ?? n) + "  ·  " + await Task.Run(PrinterFixService.WindowsVersionText));
             if (d.Issues.Count == 0) sb.Append('\n').Append(L("✔ Không thấy lỗi.", "✔ No problem found."));
+            if (PrinterFixCore.HasPrimaryHardwareFault(d.Issues))
+                sb.Append('\n').Append(L("Lỗi ở chính máy in (kẹt giấy, hết mực, mở nắp…): xử lý bằng tay trước, phần mềm không sửa được.", "A fault at the printer itself (jam, out of ink, cover open…): handle it by hand first; software can't fix it."));
             foreach (var i in d.Issues)
             {
                 sb.Append('\n').Append(i.IsWarning ? "⚠ " : "✖ ").Append(i.Title).Append(": ").Append(i.Detail);
