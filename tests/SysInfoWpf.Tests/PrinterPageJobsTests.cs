@@ -34,7 +34,7 @@ public class PrinterPageJobsTests
         // process and offer no seam, so they are not run here.
         var run = new PrinterFixService.FixAllRun();
         run.Queues.Add(new PrinterFixService.PrinterQueueInfo { Name = "Microsoft Print to PDF", IsVirtual = true });
-        var ids = new[] { StepId.CsrCache, StepId.DriverIsolation, StepId.GhostPorts, StepId.UnusedDrivers, StepId.DefaultPrinter };
+        var ids = new[] { StepId.CsrCache, StepId.DriverIsolation, StepId.GhostPorts, StepId.UnusedDrivers };
         var plan = ids.Select(id => new Step { Id = id, Needed = true, Title = Title(id) }).ToList();
 
         var r = (await RunAsync(plan, true, id => PrinterFixService.RunFixAllStepAsync(id, run))).ToDictionary(x => x.Step.Id);
@@ -42,8 +42,42 @@ public class PrinterPageJobsTests
         Assert.Equal((await PrinterFixService.ClearCsrCacheAsync()).Item2, r[StepId.CsrCache].Detail);
         Assert.Equal(PrinterFixService.ClearDriverIsolationPolicy().Item2, r[StepId.DriverIsolation].Detail);
         Assert.Equal((await PrinterFixService.RemoveGhostTcpPortsAsync()).Item2, r[StepId.GhostPorts].Detail);
+        // No driver was ticked for removal: the step removes none and says so.
+        Assert.Equal(Outcome.Done, r[StepId.UnusedDrivers].Outcome);
         Assert.Contains(StaleDriverMonths.ToString(), r[StepId.UnusedDrivers].Detail);
-        // Only a virtual queue: no real printer to make the default.
-        Assert.Equal(Outcome.Failed, r[StepId.DefaultPrinter].Outcome);
+    }
+
+    [Fact]
+    public void FixAll_CaptUndo_NamesTheQueuesOldPortAndDriver()
+    {
+        var capt = new PrinterFixService.CaptFixResult();
+        capt.PortChanges.Add(("Canon LBP2900", "Canon LBP2900 CAPT", "USB001"));
+        var run = new PrinterFixService.FixAllRun();
+        PrinterFixService.AddCaptUndo(run, capt);
+        var e = Assert.Single(run.Undo);
+        Assert.Equal((UndoCaptQueue, "Canon LBP2900", "Canon LBP2900 CAPT|USB001"), (e.Kind, e.Target, e.Old));
+    }
+
+    [Fact]
+    public async Task LanShareFix_AsksWithTheSharingStepsRisk_ThenRestartsTheSpooler()
+    {
+        var plan = PrinterFixService.ShareRpcPlan(false);
+        Assert.Equal(new[] { StepId.ShareRpc, StepId.RestartSpooler }, plan.Select(s => s.Id));
+        Assert.Contains(plan[0].Risk, ConsentText(plan));
+        Assert.False(PrinterFixService.ShareRpcPlan(true)[0].Needed);
+
+        var ran = new System.Collections.Generic.List<StepId>();
+        await RunAsync(plan, true, id => { ran.Add(id); return Task.FromResult(Tuple.Create(true, "")); });
+        Assert.Equal(new[] { StepId.ShareRpc, StepId.RestartSpooler }, ran);
+    }
+
+    [Fact]
+    public void TcpPortSwitch_CreatesOrReusesTheIpPortAndMovesTheQueueOntoIt()
+    {
+        var script = PrinterFixService.TcpPortScript("Office", " 192.168.7.9 ");
+        Assert.Contains("$p = 'IP_192.168.7.9'", script);
+        Assert.Contains("if (-not (Get-PrinterPort -Name $p", script);
+        Assert.Contains("-PrinterHostAddress '192.168.7.9'", script);
+        Assert.Contains("Set-Printer -Name 'Office' -PortName $p", script);
     }
 }

@@ -197,6 +197,22 @@ namespace SysInfoWpf.Services
                 : L($"✓ Đã thêm cổng cục bộ “{p}” và gán cho “{printerName}”.", $"✓ Added local port “{p}” and assigned it to “{printerName}”."));
         }
 
+        /// <summary>Moves a queue onto the Standard TCP/IP port of <paramref name="ip"/>, named and created as
+        /// the network install does (an existing port of that name is reused); the old port and the printer stay.</summary>
+        public static async Task<Tuple<bool, string>> MoveToTcpPortAsync(string printerName, string ip)
+        {
+            var port = PrinterNetScanLogic.TcpPortName(ip);
+            var (code, o, err) = await RunPsAsync(TcpPortScript(printerName, ip), 60000);
+            return code == 0
+                ? Tuple.Create(true, L($"✓ Đã chuyển “{printerName}” sang cổng TCP/IP {port} (cổng cũ vẫn giữ).", $"✓ Moved “{printerName}” onto TCP/IP port {port} (the old port is kept)."))
+                : Tuple.Create(false, L("✗ Không chuyển được sang cổng ", "✗ Could not move onto port ") + port + ": " + Tail(err.Length > 0 ? err : o, 300));
+        }
+
+        internal static string TcpPortScript(string printerName, string ip)
+            => "$p = " + PsQ(PrinterNetScanLogic.TcpPortName(ip)) + "\nif (-not (Get-PrinterPort -Name $p -ErrorAction SilentlyContinue))"
+               + " { Add-PrinterPort -Name $p -PrinterHostAddress " + PsQ(ip.Trim()) + " -PortNumber 9100 -ErrorAction Stop }\n"
+               + "Set-Printer -Name " + PsQ(printerName) + " -PortName $p -ErrorAction Stop\n'ok'";
+
         // ── Máy in ảo PDF / XPS ──
         /// <summary>Bật lại thành phần "Microsoft Print to PDF" + tạo máy in đúng kiểu.</summary>
         public static async Task<Tuple<bool, string>> InstallPrintToPdfAsync()

@@ -37,7 +37,7 @@ public static partial class PrinterFixService
         public List<string> Fixed = new();
         public List<string> NotFixed = new();
         public List<string> Manual = new();
-        public List<(string Queue, string OldPort, string NewPort)> PortChanges = new();
+        public List<(string Queue, string Driver, string OldPort)> PortChanges = new();
     }
 
     public sealed class PrinterQueueInfo

@@ -69,7 +69,7 @@ public static partial class PrinterFixService
                 StuckJobs = q.Sum(x => x.Jobs.Count(j => PrinterFixCore.IsStuckJob(j.StatusFlags, j.AgeMinutes))),
                 HasCanonCapt = q.Any(IsCaptQueue),
                 UsesSharing = UsesPrinterSharing(),
-                ShareRpcAlreadySet = ShareRpcItems.All(i => RegInt(i.Key, i.Name) == i.Value),
+                ShareRpcAlreadySet = ShareRpcSet(),
                 AnyNetworkPrinter = q.Any(x => x.IsNetwork),
                 DiscoveryServicesDown = PrinterDiscovery.DiscoveryServiceNames.Count(n =>
                 {
@@ -97,6 +97,15 @@ public static partial class PrinterFixService
         });
         return (f, run);
     }
+
+    /// <summary>True when the four values of the shared-printer step already hold the values it sets.</summary>
+    public static bool ShareRpcSet() => ShareRpcItems.All(i => RegInt(i.Key, i.Name) == i.Value);
+
+    /// <summary>The plan of the “Sửa lỗi máy in chia sẻ LAN” button: the sharing step of “Fix all”
+    /// (with its own why/risk text) and the spooler restart that follows it.</summary>
+    public static List<Step> ShareRpcPlan(bool alreadySet) =>
+        Build(new Facts { UsesSharing = true, ShareRpcAlreadySet = alreadySet })
+            .Where(s => s.Id is StepId.ShareRpc or StepId.RestartSpooler).ToList();
 
     private static Tuple<bool, string> Joined(IEnumerable<Tuple<bool, string>> parts)
     {
@@ -158,9 +167,7 @@ public static partial class PrinterFixService
             case StepId.CanonCapt:
             {
                 var r = await FixCanonCaptAsync(run.Queues);
-                if (r.UsbPortListBackup != null) AddUndo(run, UndoRegFile, r.UsbPortListBackup, "");
-                foreach (var (queue, oldPort, _) in r.PortChanges)
-                    AddUndo(run, UndoCaptQueue, queue, run.Queues.FirstOrDefault(q => q.Name == queue)?.DriverName + "|" + oldPort);
+                AddCaptUndo(run, r);
                 var lines = r.Fixed.Select(x => "✓ " + x).Concat(r.NotFixed.Select(x => "✗ " + x)).Concat(r.Manual.Select(x => "• " + x));
                 return Tuple.Create(r.NotFixed.Count == 0, string.Join("\n", lines));
             }
@@ -251,6 +258,14 @@ public static partial class PrinterFixService
                     return Tuple.Create(false, L("Không mở được Trình khắc phục sự cố của Windows", "Could not open the Windows troubleshooters"));
                 }
         }
+    }
+
+    /// <summary>Logs the CAPT step's undo: the Usbportlist backup, and each moved queue as driver|old port.</summary>
+    public static void AddCaptUndo(FixAllRun run, CaptFixResult r)
+    {
+        if (r.UsbPortListBackup != null) AddUndo(run, UndoRegFile, r.UsbPortListBackup, "");
+        foreach (var (queue, driver, oldPort) in r.PortChanges)
+            AddUndo(run, UndoCaptQueue, queue, driver + "|" + oldPort);
     }
 
     private static Tuple<bool, string> RegFileLogged(FixAllRun run, Tuple<bool, string, string?> r)

@@ -124,8 +124,8 @@ public static partial class PrinterFixService
     }
 
     /// <summary>
-    /// Copies System32\mscms.dll into every printer-driver folder (spool\drivers\&lt;arch&gt;\3) that lacks
-    /// it; a missing mscms.dll there makes vendor driver installs fail.
+    /// Copies Windows' mscms.dll into every printer-driver folder (spool\drivers\&lt;arch&gt;\3) that lacks
+    /// it, the 32-bit copy (SystemX86) into W32X86; a missing mscms.dll there makes vendor driver installs fail.
     /// </summary>
     private static (bool, string) CopyMscmsToDriverFolders()
     {
@@ -140,7 +140,7 @@ public static partial class PrinterFixService
             try
             {
                 if (!Directory.Exists(dir) || File.Exists(dst)) continue;
-                File.Copy(src, dst, false);
+                File.Copy(arch == "W32X86" ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "mscms.dll") : src, dst, false);
                 copied++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

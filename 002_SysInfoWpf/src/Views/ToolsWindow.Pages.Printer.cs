@@ -89,7 +89,7 @@ public sealed partial class ToolsWindow
             Selected() is string n ? OkText(await PrinterFixService.PurgeQueueAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
         Act(row, log, "BtnPrinterOnline", L("Đưa máy in về Online", "Set the printer online"), async () =>
             Selected() is string n ? OkText(await PrinterFixService.ResumeQueueAsync(n)) + "\n" + OkText(PrinterFixService.TrySetWorkOnline(n)) : L("Chọn một máy in.", "Pick a printer."));
-        Act(row, log, "BtnPrinterDefault", L("Đặt làm mặc định", "Set as default"), async () =>
+        Act(row, log, "BtnPrinterDefault", L("Đặt làm máy in mặc định", "Set as default printer"), async () =>
             Selected() is string n ? OkText(await PrinterFixService.SetDefaultPrinterAsync(n)) : L("Chọn một máy in.", "Pick a printer."));
         Act(row, log, "BtnPrinterRemove", L("Gỡ máy in (bản trùng Copy 1…)", "Remove the printer (Copy 1 duplicates…)"), async () =>
         {
@@ -115,6 +115,7 @@ public sealed partial class ToolsWindow
             }
             if (d.Discovery != null)
                 foreach (var line in d.Discovery.Findings.Concat(d.Discovery.Recommendations)) sb.Append("\n   • ").Append(line);
+            foreach (var tip in PrinterErrorCatalog.BrandTips(n, d.Queue?.DriverName ?? "")) sb.Append("\n💡 ").Append(tip);
             return sb.ToString();
         }, main: true);
         Act(one, log, "BtnPrinterInk", L("Mức mực", "Ink levels"), async () =>
@@ -137,8 +138,27 @@ public sealed partial class ToolsWindow
             if (portBox.Text.Trim().Length == 0) return L("Nhập tên cổng (ví dụ \\\\máy-chủ\\máy-in hoặc C:\\in\\ra.prn) vào ô bên cạnh.", "Type a port name (e.g. \\\\server\\printer or C:\\print\\out.prn) in the box beside it.");
             return OkText(await PrinterFixService.AddLocalPortAsync(portBox.Text, n));
         });
+        var ipBox = new TextBox { Name = "TxtPrinterCurrentIp", MinWidth = 120, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), ToolTip = L("IP hiện tại", "Current IP") };
+        one.Children.Add(ipBox);
+        Act(one, log, "BtnPrinterTcpPort", L("Chuyển sang cổng TCP/IP", "Switch to a TCP/IP port"), async () =>
+        {
+            if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
+            if (!PrinterNetScanLogic.IsValidIPv4(ipBox.Text)) return L("Nhập IP hiện tại của máy in (xem trên màn hình máy in / router) vào ô “IP hiện tại”.", "Type the printer's current IP (see the printer's screen / the router) in the “Current IP” box.");
+            return OkText(await PrinterFixService.MoveToTcpPortAsync(n, ipBox.Text));
+        });
 
         var lan = Section(p, L("Máy in chia sẻ LAN", "Shared LAN printers"), L("Lỗi 0x0000011b, 0x709, 0x7c khi in qua mạng.", "Errors 0x0000011b, 0x709, 0x7c when printing over the network."));
+        Act(lan, log, "BtnPrinterShareFix", L("Sửa lỗi máy in chia sẻ LAN", "LAN shared printer fix"), async () =>
+        {
+            var plan = PrinterFixService.ShareRpcPlan(await Task.Run(PrinterFixService.ShareRpcSet));
+            if (!plan[0].Needed) return "✔ " + plan[0].Title + ": " + plan[0].Why;
+            if (!Ask(L("Sửa lỗi máy in chia sẻ LAN", "LAN shared printer fix"), PrinterFixAllPlan.ConsentText(plan), true)) return null;
+            var run = new PrinterFixService.FixAllRun();
+            var results = await PrinterFixAllPlan.RunAsync(plan, true, id => Task.Run(() => PrinterFixService.RunFixAllStepAsync(id, run)),
+                onDone: r => Write(log, PrinterFixAllPlan.Line(r)));
+            await Task.Run(() => PrinterFixService.SaveFixAllUndo(run));
+            return PrinterFixAllPlan.Summary(results);
+        }, main: true);
         Act(lan, log, "BtnPrinterCsr", L("Xóa bộ nhớ đệm máy chủ in", "Clear the print server cache"), async () =>
         {
             var r = await PrinterFixService.ClearCsrCacheAsync();
@@ -208,14 +228,14 @@ public sealed partial class ToolsWindow
 
         var spool = Section(p, L("Print Spooler", "Print Spooler"), L("Spooler tự tắt, thư mục spool hỏng, nhật ký lỗi in.", "The Spooler stopping by itself, a broken spool folder, the print error log."));
         PrinterFixService.CrashAnalysis? crashes = null;
-        Act(spool, log, "BtnPrinterCrashes", L("Vì sao Spooler tự tắt", "Why the Spooler stops"), async () =>
+        Act(spool, log, "BtnPrinterCrashes", L("Spooler hay tự tắt: tìm thủ phạm", "Spooler keeps stopping: find the culprit"), async () =>
         {
             crashes = await PrinterFixService.AnalyzeSpoolerCrashesAsync();
             return crashes.Report + (crashes.CanIsolate ? L("\n→ Bấm “Cô lập thủ phạm” để tạm gỡ nó.", "\n→ Click “Isolate the culprit” to take it out for now.") : "");
         }, main: true);
         Act(spool, log, "BtnPrinterIsolate", L("Cô lập thủ phạm", "Isolate the culprit"), async () =>
         {
-            if (crashes?.CanIsolate != true) return L("Bấm “Vì sao Spooler tự tắt” trước: chưa có thành phần nào cô lập được.", "Run “Why the Spooler stops” first: no component can be isolated yet.");
+            if (crashes?.CanIsolate != true) return L("Bấm “Spooler hay tự tắt: tìm thủ phạm” trước: chưa có thành phần nào cô lập được.", "Run “Spooler keeps stopping: find the culprit” first: no component can be isolated yet.");
             if (!Ask(L("Cô lập thành phần", "Isolate component"), crashes.Culprit!.Name + " (" + crashes.Culprit.Dll + ")?")) return null;
             return OkText(await PrinterFixService.IsolateComponentAsync(crashes.Culprit));
         });
@@ -269,7 +289,7 @@ public sealed partial class ToolsWindow
         {
             var e = PrinterErrorCatalog.Find(box.Text.Trim());
             return Task.FromResult<string?>(e == null ? L("Không có mã lỗi này trong danh mục.", "This code is not in the catalogue.") + "\n   " + PrinterFixCore.ErrorCodeHint(box.Text)
-                : e.Code + ": " + e.Short + "\n   " + e.Cause + "\n   " + L("Sửa ở: ", "Fix on: ") + e.Where + "\n   " + string.Join(", ", e.Steps ?? Array.Empty<PrinterErrorCatalog.FixStep>()) + "\n   " + e.After);
+                : e.Code + ": " + e.Short + "\n   " + e.Cause + "\n   " + L("Sửa ở: ", "Fix on: ") + e.Where + "\n   " + string.Join("\n   ", (e.Steps ?? Array.Empty<PrinterErrorCatalog.FixStep>()).Select(s => "• " + PrinterErrorCatalog.StepLabel(s))) + "\n   " + e.After);
         });
 
         var scan = Section(p, L("Tự tìm & cài máy in trong mạng", "Find & install network printers"), null, "PnlNetPrinterScan");
@@ -285,7 +305,7 @@ public sealed partial class ToolsWindow
             if (found.Count == 0) return L("Không thấy máy in nào trong mạng.", "No printer found on the network.");
             return found.Count + L(" máy in — chọn một máy rồi bấm Cài.", " printers — pick one, then Install.");
         });
-        Act(scan, log, "BtnPrinterNetInstall", L("Cài máy in đã chọn", "Install the selected printer"), async () =>
+        Act(scan, log, "BtnPrinterNetInstall", L("Cài máy in tự động", "Install Printers Automatically"), async () =>
         {
             if ((netList.SelectedItem as ListBoxItem)?.Tag is not PrinterNetScanner.FoundPrinter f)
                 return L("Quét mạng rồi chọn một máy in.", "Scan the network, then pick a printer.");
@@ -302,16 +322,18 @@ public sealed partial class ToolsWindow
             });
             return (r.Ok ? "✔ " : "✖ ") + r.QueueName + ": " + r.Message;
         }, main: true);
-        Act(scan, log, "BtnPrinterRediscover", L("Dò lại máy in", "Rediscover printers"), async () =>
+        Act(scan, log, "BtnPrinterRediscover", L("Tìm lại máy in ngay", "Find the printers again now"), async () =>
         {
             var r = await PrinterFixService.RediscoverPrintersAsync();
             return (r.Item1 ? "✔ " : "✖ ") + r.Item2;
         });
+        Act(scan, log, "BtnPrinterDiscoveryServices", L("Bật + chạy 4 dịch vụ tìm thiết bị", "Turn on + start the 4 discovery services"), async () =>
+            string.Join("\n", await PrinterFixService.FixDiscoveryServicesAsync()));
         Opener(scan, "BtnPrinterSettings", L("Máy in của Windows", "Windows printers"), () => OpenUri("ms-settings:printers"));
         p.Children.Add(netList);
 
         var drv = Section(p, L("Driver máy in", "Printer drivers"), L("Cài driver cho máy in đang thiếu: driver trong danh mục trước, rồi Windows Update.", "Installs the driver a printer lacks: the catalogue driver first, then Windows Update."));
-        Act(drv, log, "BtnPrinterDriverInstall", L("Tìm & cài driver còn thiếu", "Find & install missing drivers"), async () =>
+        Act(drv, log, "BtnPrinterDriverInstall", L("Tìm driver", "Find driver"), async () =>
         {
             // Loading the catalogue also sets the fix rules that the install's retry reads.
             var cat = await PrinterDriverCatalogService.LoadAsync();
@@ -327,7 +349,7 @@ public sealed partial class ToolsWindow
             }
             return sb.ToString();
         });
-        Act(drv, log, "BtnPrinterInfInstall", L("Cài driver từ tệp .inf", "Install a driver from an .inf file"), async () =>
+        Act(drv, log, "BtnPrinterInfInstall", L("Cài driver từ file INF…", "Install a driver from an INF file…"), async () =>
         {
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Driver (*.inf)|*.inf" };
             if (dlg.ShowDialog(this) != true) return null;
