@@ -279,6 +279,12 @@ public partial class MainWindow : Window
         BtnNoticeClose.ToolTip = Tr("sponsor.close");
         TxtBtnSettings.Text = Tr("btn.settings");
         BtnSettings.ToolTip = Tr("btn.settings");
+        TxtBenchDrive.Text = L("Ổ đĩa", "Drive");
+        TxtBenchSize.Text = L("Dung lượng test (MB)", "Test size (MB)");
+        BtnBenchAll.Content = L("Đo tất cả", "Run all");
+        BtnBenchRead.Content = TxtBenchRead.Text = L("Đọc", "Read");
+        BtnBenchWrite.Content = TxtBenchWrite.Text = L("Ghi", "Write");
+        BtnBenchSuite.Content = L("Bộ đo ổ đĩa", "Disk suite");
         // Brand + quyền + quảng bá + cập nhật
         if (AppTelemetryService.Current is { } t) ApplyRemoteConfig(t);
         ApplyBrand(_brandName);

@@ -105,4 +105,14 @@ public class InstallHubJobsTests
         }
         finally { BloatwareService.Runner = old; File.Delete(path); }
     }
+
+    [Fact]
+    public void BloatRestore_TakesTheStoreIdFromTheCatalogueByPackageName()
+    {
+        var calc = BloatwareService.RestoreEntry(new RemovedBloatwareEntry { Name = "Calculator", IsAppx = true,
+            PackageFamilyName = "Microsoft.WindowsCalculator_8wekyb3d8bbwe", RemovedScope = "AllUsersAndProvisioned" });
+        Assert.Equal(("Microsoft.WindowsCalculator", "9WZDNCRFHVN5"), (calc.PackageName, calc.StoreId));
+        // A package the catalogue does not list keeps no id (the restore then sends the user to the Store).
+        Assert.Equal("", BloatwareService.RestoreEntry(new RemovedBloatwareEntry { Name = "Spotify", PackageFamilyName = "SpotifyAB.SpotifyMusic_zpdnekdrzrea0" }).StoreId);
+    }
 }

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-/// <summary>New PC setup links (issue 32): rule actions Turn / Require in the run and the profile,
+/// <summary>New PC setup links: rule actions Turn / Require in the run and the profile,
 /// the personal (ZIP) extension step.</summary>
 public class NewPcLinksTests
 {
@@ -92,12 +92,22 @@ public class NewPcLinksTests
         });
         var e = new BrowserExtension { Id = "links-test-zip", ZipUrl = $"http://localhost:{port}/mine.zip",
             ZipSha256 = Convert.ToHexString(SHA256.HashData(bytes)), ZipSize = bytes.Length };
-        var ok = await NewPcBrowserExt.RunZipAsync(e);
-        Assert.Equal(NewPcState.Success, ok.State);
-        Assert.True(File.Exists(Path.Combine(ExtZipGuide.FolderOf(e), "manifest.json")));
-        // The server is gone now: the line fails with the download reason.
-        http.Stop();
-        var failed = await NewPcBrowserExt.RunZipAsync(e);
-        Assert.Equal((NewPcState.Failed, "could not download the ZIP (check the network)"), (failed.State, failed.ReasonEn));
+        var dir = ExtZipGuide.FolderOf(e);
+        try
+        {
+            var ok = await NewPcBrowserExt.RunZipAsync(e);
+            Assert.Equal(NewPcState.Success, ok.State);
+            Assert.True(File.Exists(Path.Combine(dir, "manifest.json")));
+            // The server is gone now: the line fails with the download reason.
+            http.Stop();
+            var failed = await NewPcBrowserExt.RunZipAsync(e);
+            Assert.Equal((NewPcState.Failed, "could not download the ZIP (check the network)"), (failed.State, failed.ReasonEn));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            var parent = Path.GetDirectoryName(dir)!;
+            if (Directory.Exists(parent) && !Directory.EnumerateFileSystemEntries(parent).Any()) Directory.Delete(parent);
+        }
     }
 }

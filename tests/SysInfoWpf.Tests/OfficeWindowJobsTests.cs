@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-/// <summary>The Office Tools cards as the window wires them (issue 28): Uninstall Office,
+/// <summary>The Office Tools cards as the window wires them: Uninstall Office,
 /// languages, app resets and the update channel.</summary>
 public class OfficeWindowJobsTests
 {

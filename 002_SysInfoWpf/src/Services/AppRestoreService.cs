@@ -153,7 +153,7 @@ public static class AppRestoreService
                     ? "✓ " + it.Name + ": đã yêu cầu Windows cài lại Store (có thể mất 1–3 phút, xuất hiện trong Start)."
                     : "✕ " + it.Name + ": wsreset -i thất bại.");
             }
-            else
+            else if (!string.IsNullOrWhiteSpace(it.StoreId))
             {
                 // Gói bình thường bị xóa → tải bản chính chủ từ Microsoft Store.
                 it.Message = "Đang tải bản chính chủ từ Microsoft Store…";
@@ -170,6 +170,15 @@ public static class AppRestoreService
             if (ok)
             {
                 return AppRestoreStep.Requested;
+            }
+            if (string.IsNullOrWhiteSpace(it.StoreId))
+            {
+                // No Store id: an empty Store page would help nobody.
+                it.Message = LanguageManager.IsEnglish ? "Find this app in Microsoft Store" : "Hãy tìm ứng dụng này trong Microsoft Store";
+                log?.Report("→ " + it.Name + (LanguageManager.IsEnglish
+                    ? ": could not reinstall it automatically and its Store id is unknown — search for it in Microsoft Store."
+                    : ": không cài tự động được và chưa biết mã Microsoft Store — hãy tìm ứng dụng trong Microsoft Store."));
+                return AppRestoreStep.StoreFailed;
             }
             log?.Report("→ " + it.Name + ": không cài tự động được — mở trang Microsoft Store để bạn bấm Tải.");
             try

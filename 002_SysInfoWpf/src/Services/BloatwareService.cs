@@ -244,13 +244,22 @@ public static class BloatwareService
     /// entry leaves the history.</summary>
     public static async Task<AppRestoreStep> RestoreAsync(RemovedBloatwareEntry e, IProgress<string> log, string? historyPath = null)
     {
-        var id = !string.IsNullOrWhiteSpace(e.PackageFamilyName) ? e.PackageFamilyName : e.PackageFullName ?? "";
-        var entry = new AppRestoreEntry { Name = e.Name ?? "", PackageName = id.Length > 0 ? id.Split('_')[0] : e.Name ?? "", StoreId = e.StoreProductId ?? "" };
-        var step = await AppRestoreService.RestoreAsync(entry, log);
+        var step = await AppRestoreService.RestoreAsync(RestoreEntry(e), log);
         if (step == AppRestoreStep.Requested
             && !BloatHistoryStore.Update<RemovedBloatwareEntry>(historyPath ?? HistoryPath, l => l.RemoveAll(x => x.Id == e.Id) > 0, out var err))
             Diag.Log("Bloatware", "Warn", "history: " + err);
         return step;
+    }
+
+    /// <summary>The entry AppRestoreService restores: the scan leaves StoreProductId empty, so the
+    /// Store id comes from AppRestoreService.Catalog() by package name.</summary>
+    internal static AppRestoreEntry RestoreEntry(RemovedBloatwareEntry e)
+    {
+        var id = !string.IsNullOrWhiteSpace(e.PackageFamilyName) ? e.PackageFamilyName : e.PackageFullName ?? "";
+        var pkg = id.Length > 0 ? id.Split('_')[0] : e.Name ?? "";
+        var store = !string.IsNullOrWhiteSpace(e.StoreProductId) ? e.StoreProductId
+            : AppRestoreService.Catalog().FirstOrDefault(c => string.Equals(c.PackageName, pkg, StringComparison.OrdinalIgnoreCase))?.StoreId ?? "";
+        return new AppRestoreEntry { Name = e.Name ?? "", PackageName = pkg, StoreId = store };
     }
 
     /// <summary>Runs a program hidden and waits up to <paramref name="timeoutMs"/>; true on exit code 0.</summary>

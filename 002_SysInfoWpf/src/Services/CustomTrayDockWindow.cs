@@ -15,7 +15,8 @@ namespace SysInfoWpf.Services;
 /// with one cell per dock entry of the tray settings (TrayDockStrip.Cells: AppSettings.TrayDock,
 /// NetWidgetEnabled, TrayBatteryStyle), its values from TrayMetricReader. It places itself against
 /// the taskbar (TrayDockStrip.Place; AppSettings.TrayDockLeft puts it left of Start), so
-/// WindowFitAll leaves it where it is. A click opens the cell's TrayItemPopup, the wheel resizes
+/// WindowFitAll leaves it where it is. A click opens the cell's TrayItemPopup (the lunar-date and
+/// weather cells open the lunar calendar, which holds the weather card), the wheel resizes
 /// the cells, a right-click opens its menu. SystemTrayService creates, refreshes and hides it.
 /// </summary>
 public sealed class CustomTrayDockWindow : Window
@@ -90,7 +91,12 @@ public sealed class CustomTrayDockWindow : Window
         e.VerticalAlignment = VerticalAlignment.Center;
         e.Cursor = Cursors.Hand;
         var m = c.Metric;
-        e.MouseLeftButtonUp += (_, ev) => { ev.Handled = true; _openItem(m); };
+        e.MouseLeftButtonUp += (_, ev) =>
+        {
+            ev.Handled = true;
+            if (m is TrayMetric.LunarDate or TrayMetric.Weather) LunarCalendarWindow.ShowFor(this);
+            else _openItem(m);
+        };
         e.MouseWheel += (_, ev) =>
         {
             ev.Handled = true;

@@ -29,8 +29,9 @@ public static class StartupAppsService
         ReadRun(list, RegistryHive.CurrentUser, RunKey, StartupRestoreLogic.ApprovedRunKey, StartupSource.RegistryUser);
         ReadRun(list, RegistryHive.LocalMachine, RunKey, StartupRestoreLogic.ApprovedRunKey, StartupSource.RegistryMachine);
         ReadRun(list, RegistryHive.LocalMachine, RunKey32, StartupRestoreLogic.ApprovedRun32Key, StartupSource.RegistryMachine);
-        ReadFolder(list, RegistryHive.CurrentUser, Environment.GetFolderPath(Environment.SpecialFolder.Startup), StartupSource.StartupFolderUser);
-        ReadFolder(list, RegistryHive.LocalMachine, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), StartupSource.StartupFolderMachine);
+        using var fs = new RealDeepFs();
+        ReadFolder(list, RegistryHive.CurrentUser, Environment.GetFolderPath(Environment.SpecialFolder.Startup), StartupSource.StartupFolderUser, fs.ShortcutTarget);
+        ReadFolder(list, RegistryHive.LocalMachine, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), StartupSource.StartupFolderMachine, fs.ShortcutTarget);
         return list.OrderBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
@@ -62,7 +63,7 @@ public static class StartupAppsService
         catch (Exception ex) { Diag.Silent("StartupApps.Run", ex); }
     }
 
-    private static void ReadFolder(List<StartupAppItem> list, RegistryHive hive, string folder, StartupSource source)
+    private static void ReadFolder(List<StartupAppItem> list, RegistryHive hive, string folder, StartupSource source, Func<string, string> shortcutTarget)
     {
         try
         {
@@ -70,20 +71,27 @@ public static class StartupAppsService
             using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
             foreach (var file in Directory.GetFiles(folder))
             {
-                var fileName = Path.GetFileName(file);
-                if (fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
-                var it = Item(root, Path.GetFileNameWithoutExtension(file), file, file, StartupRestoreLogic.ApprovedFolderKey, fileName, source, null);
-                it.FilePath = file;
-                list.Add(it);
+                if (Path.GetFileName(file).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
+                list.Add(FolderItem(root, file, source, shortcutTarget));
             }
         }
         catch (Exception ex) { Diag.Silent("StartupApps.Folder", ex); }
     }
 
-    private static StartupAppItem Item(RegistryKey root, string name, string cmd, string exe, string approvedKey, string approvedName, StartupSource source, string? regPath)
+    /// <summary>One file of a Startup folder; a shortcut's publisher and impact are read from its
+    /// target (the shortcut itself when the target can't be read).</summary>
+    internal static StartupAppItem FolderItem(RegistryKey? root, string file, StartupSource source, Func<string, string> shortcutTarget)
+    {
+        var target = Path.GetExtension(file).Equals(".lnk", StringComparison.OrdinalIgnoreCase) ? shortcutTarget(file) : "";
+        var it = Item(root, Path.GetFileNameWithoutExtension(file), file, target.Length > 0 ? target : file, StartupRestoreLogic.ApprovedFolderKey, Path.GetFileName(file), source, null);
+        it.FilePath = file;
+        return it;
+    }
+
+    private static StartupAppItem Item(RegistryKey? root, string name, string cmd, string exe, string approvedKey, string approvedName, StartupSource source, string? regPath)
     {
         byte[]? approved = null;
-        try { using var ak = root.OpenSubKey(approvedKey); approved = ak?.GetValue(approvedName) as byte[]; }
+        try { using var ak = root?.OpenSubKey(approvedKey); approved = ak?.GetValue(approvedName) as byte[]; }
         catch (Exception ex) { Diag.Silent("StartupApps.Approved", ex); }
         var it = new StartupAppItem
         {

@@ -437,13 +437,6 @@ namespace SysInfoWpf.Services
                         };
                     }
 
-                    case TrayMetric.LunarDate:
-                    {
-                        // Same lines as the tray settings preview: the date in the icon, both lines in the hint.
-                        var (top, bottom) = VietLunarCalendar.TrayLines(VietLunarCalendar.ToLunar(DateTime.Today), AppSettings.TrayLunarFormat, LanguageManager.IsEnglish);
-                        return new TrayMetricValue { Short = top, Tip = top + "  ·  " + bottom, Level = -1 };
-                    }
-
                     case TrayMetric.Weather:
                     {
                         // The lunar calendar's weather card: its cached reading, refreshed from here

@@ -174,8 +174,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         btnBar.Children.Add(ok);
         DockPanel.SetDock(btnBar, Dock.Bottom);
         root.Children.Add(btnBar);
-        // Ids already selected in _sw are ticked again when the picker reopens. The same set is
-        // passed to ApplyPicked.
+        // Ids already selected in _sw are ticked again when the picker reopens. Each row's tick
+        // adds or drops its id, and the set is passed to ApplyPicked.
         var keep = new HashSet<string>(_sw.Where(t => t.Selected && t.Options.ContainsKey("wingetId"))
             .Select(t => t.Options["wingetId"]), StringComparer.OrdinalIgnoreCase);
         var rows = new List<NewPcPickerRow>(appsAll.Count);
@@ -201,7 +201,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
                 Checked = keep.Contains(a.Id),
             };
             if (_swIcons.TryGetValue(a.Id, out var mem)) row.Icon = mem;
-            row.Changed = _ => okUpdate();
+            row.Changed = r => { if (r.Checked) keep.Add(r.Id); else keep.Remove(r.Id); okUpdate(); };
             rows.Add(row);
         }
 

@@ -180,7 +180,7 @@ internal static class OfficeToolsLogic
     }
 
     /// <summary>Asks the Click-to-Run client to check for and install updates now.</summary>
-    public static bool UpdateNow() => RunC2RClient("/update user displaylevel=True", false) != null;
+    public static bool UpdateNow() => RunC2RClient(UpdateArgs, false) != null;
 
     /// <summary>16.0.XXXXX.YYYYY — never accept a free-form string.</summary>
     public static bool IsBuild(string? v) =>
