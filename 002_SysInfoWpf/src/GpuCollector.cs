@@ -24,12 +24,20 @@ public sealed class GpuCollector : IDisposable
     private readonly Dictionary<long, GpuTelemetryGate> _gates = new();
     private volatile bool _disposed;
     private int _ticking;
+    /// <summary>The UI thread's context, taken where the window makes the collector; null without one.</summary>
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
     /// <summary>Raised (on a worker thread) once the first adapter list is ready.</summary>
     public event EventHandler? Enumerated;
 
     /// <summary>Raised (on a worker thread) when <see cref="RefreshAdapters"/> finds cards added or gone.</summary>
     public event EventHandler<GpuAdaptersChangedEventArgs>? AdaptersChanged;
+
+    /// <summary>Listens to <see cref="GpuSpecsDb.Reloaded"/> until disposed.</summary>
+    public GpuCollector() => GpuSpecsDb.Reloaded += OnSpecsReloaded;
+
+    /// <summary>A collector over cards already listed.</summary>
+    internal GpuCollector(IEnumerable<GpuInfo> gpus) : this() => _gpus = gpus.ToList();
 
     /// <summary>Snapshot of the current cards.</summary>
     public IReadOnlyList<GpuInfo> Gpus { get { lock (_sync) return _gpus.ToArray(); } }
@@ -268,6 +276,24 @@ public sealed class GpuCollector : IDisposable
         g.IsWorkstationGpu = rec.IsWorkstation;
     }
 
+    /// <summary>
+    /// The spec database changed ("resync hardware data"): each card's specs are applied again on
+    /// the UI thread (inline when raised there or when there is none), so the open GPU page shows them.
+    /// </summary>
+    private void OnSpecsReloaded()
+    {
+        if (_disposed) return;
+        var ui = _ui;
+        if (ui == null || ui == SynchronizationContext.Current) ReapplySpecs();
+        else ui.Post(_ => ReapplySpecs(), null);
+    }
+
+    private void ReapplySpecs()
+    {
+        if (_disposed) return;
+        foreach (var g in Gpus) ApplySpecs(g);
+    }
+
     // ── Telemetry ───────────────────────────────────────────────────────
 
     private void StartTelemetry()
@@ -340,6 +366,7 @@ public sealed class GpuCollector : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        GpuSpecsDb.Reloaded -= OnSpecsReloaded;
         try { _timer?.Dispose(); } catch (Exception ex) { Diag.Silent("GpuCollector.Dispose", ex); }
         try { _engine?.Dispose(); } catch (Exception ex) { Diag.Silent("GpuCollector.Dispose", ex); }
         try { _memory?.Dispose(); } catch (Exception ex) { Diag.Silent("GpuCollector.Dispose", ex); }

@@ -176,7 +176,7 @@ namespace SysInfoWpf
             ShowDetail(owner);
         }
 
-        private static bool HasVisibleDot(FrameworkElement owner)
+        internal static bool HasVisibleDot(FrameworkElement owner)
         {
             var key = GpuHelp.GetKey(owner);
             if (string.IsNullOrEmpty(key)) return false;
@@ -390,5 +390,35 @@ namespace SysInfoWpf
             if (badge == "[REF]") return GpuHelpText.T("src.ref");
             return string.Empty;
         }
+    }
+
+    /// <summary>
+    /// A spec tile's value: <see cref="GpuSpecConverter"/>'s line read through <see cref="GpuBadgeConverter"/>
+    /// (source tag and fallback mark taken off), as every other tile's value is.
+    /// </summary>
+    public sealed class GpuSpecBadgeConverter : System.Windows.Data.IMultiValueConverter
+    {
+        private static readonly GpuSpecConverter Spec = new GpuSpecConverter();
+        private static readonly GpuBadgeConverter Badge = new GpuBadgeConverter();
+
+        public object Convert(object[] values, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            => Badge.Convert(Spec.Convert(values, targetType, parameter, culture), targetType, null, culture);
+
+        public object[] ConvertBack(object value, System.Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+            => throw new System.NotSupportedException();
+    }
+
+    /// <summary>
+    /// A tile's help dot (values: the tile, its content): shown only where a click on the tile opens
+    /// the flyout (<see cref="GpuDashboardCard.HasVisibleDot"/>); the content re-runs it when a value turns into a guess.
+    /// </summary>
+    public sealed class GpuDotVisibilityConverter : System.Windows.Data.IMultiValueConverter
+    {
+        public object Convert(object[] values, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            => values.Length > 0 && values[0] is FrameworkElement owner && GpuDashboardCard.HasVisibleDot(owner)
+                ? Visibility.Visible : Visibility.Collapsed;
+
+        public object[] ConvertBack(object value, System.Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+            => throw new System.NotSupportedException();
     }
 }

@@ -19,6 +19,24 @@ public class GpuTests
     }
 
     [Fact]
+    public void Collector_ReappliesSpecsWhenTheDatabaseIsReloaded()
+    {
+        var g = new GpuInfo { VendorId = 0x10DE, DeviceId = 0xFFF1, Name = "Zeta Reload Probe 77" };
+        GpuCollector.ApplySpecs(g);
+        Assert.Equal(3, g.SpecMatchTier);
+        using var collector = new GpuCollector(new[] { g });
+        try
+        {
+            Assert.True(GpuSpecsDb.LoadRemoteSpecsFromJson(
+                "{\"version\":\"t\",\"gpus\":[{\"vendor\":\"nvidia\",\"name\":\"Zeta Reload Probe 77\",\"device_ids\":[\"0xFFF1\"],\"architecture\":\"Zeta\",\"bus_width_bits\":96}]}") > 0);
+            Assert.Equal(1, g.SpecMatchTier);
+            Assert.Equal("Zeta", g.Architecture);
+            Assert.Equal(96, g.BusWidthBits);
+        }
+        finally { GpuSpecsDb.Reload(); }
+    }
+
+    [Fact]
     public void SpecLookup_FallsBackToNameThenPatternThenReference()
     {
         var byName = GpuSpecsDb.FindSpecs(0x10DE, 0, "NVIDIA GeForce RTX 4060 Laptop GPU");
