@@ -195,7 +195,7 @@ public class DiskTests
     public void KeepDataReformat_IsRunByTheExecutorAndRefusesTheVolumeAsItsOwnTempDrive()
     {
         var lines = new List<string>();
-        var op = new PartitionOperation { Kind = OpKind.ConvertFat, DiskNumber = 1, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'd', Description = "D: NTFS → FAT32" };
+        var op = new PartitionOperation { Kind = OpKind.ConvertFat, DiskNumber = 90001, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'd', Description = "D: NTFS → FAT32" };
         Assert.False(DiskPartitionExecutor.Run(new List<PartitionOperation> { op }, lines.Add));
         Assert.Equal(new[] { "▶ Bước 1/1: D: NTFS → FAT32", "✖ Lỗi Bước 1/1: Cần ký tự ổ của phân vùng và một ổ tạm khác nó." }, lines);
     }

@@ -10,6 +10,8 @@ namespace SysInfoWpf.Tests;
 public class PartitionJobsTests
 {
     private const long MiB = 1048576, GiB = 1024 * MiB;
+    /// <summary>Disk numbers no machine has: an executor step here can never reach a real disk.</summary>
+    private const int NoDisk = 90001, NoDisk2 = 90002;
 
     /// <summary>A split as ResizeDialog queues it: keep <paramref name="keep"/>, the rest becomes a new partition.</summary>
     private static PartitionOperation Split(PartInfo p, long keep, char letter) => new()
@@ -101,9 +103,9 @@ public class PartitionJobsTests
         // Step 1 has nothing to do and passes; step 2, a create, fails here; step 3 edits what step 2 creates.
         var ops = new List<PartitionOperation>
         {
-            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 2, Description = "a" },
-            new() { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = GiB, CreateSize = GiB, Description = "b" },
-            new() { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = NoDisk, PartitionNumber = 2, Description = "a" },
+            new() { Kind = OpKind.Create, DiskNumber = NoDisk, CreateOffset = GiB, CreateSize = GiB, Description = "b" },
+            new() { Kind = OpKind.Label, DiskNumber = NoDisk, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" },
         };
         Assert.False(DiskPartitionExecutor.Run(ops, lines.Add));
         Assert.Equal(new[] { "▶ Bước 1/3: a", "✔ Bước 1/3: a", "▶ Bước 2/3: b" }, lines.Take(3));
@@ -166,19 +168,19 @@ public class PartitionJobsTests
         // Letter steps with nothing to do pass here; disk 1 holds steps 1 and 3, disk 2 step 2.
         var ops = new List<PartitionOperation>
         {
-            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 2, Description = "a" },
-            new() { Kind = OpKind.ChangeLetter, DiskNumber = 2, PartitionNumber = 1, Description = "b" },
-            new() { Kind = OpKind.ChangeLetter, DiskNumber = 1, PartitionNumber = 3, Description = "c" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = NoDisk, PartitionNumber = 2, Description = "a" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = NoDisk2, PartitionNumber = 1, Description = "b" },
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = NoDisk, PartitionNumber = 3, Description = "c" },
         };
         Assert.True(DiskPartitionExecutor.Run(ops, lines.Add));
-        Assert.Equal("⇉ Chạy song song trên 2 ổ: Ổ 1, Ổ 2", lines[0]);
+        Assert.Equal($"⇉ Chạy song song trên 2 ổ: Ổ {NoDisk}, Ổ {NoDisk2}", lines[0]);
         Assert.True(lines.IndexOf("✔ Bước 1/3: a") < lines.IndexOf("▶ Bước 3/3: c"));
         var ap = new ApplyProgress(3);
         lines.ForEach(ap.Feed);
         Assert.All(ap.States, s => Assert.Equal(OpRunState.Done, s));
         // Disk 2's create fails here: its later step stays queued, naming the create at its place there.
-        ops[1] = new() { Kind = OpKind.Create, DiskNumber = 2, CreateOffset = GiB, CreateSize = GiB, Description = "b" };
-        ops[2] = new() { Kind = OpKind.Label, DiskNumber = 2, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" };
+        ops[1] = new() { Kind = OpKind.Create, DiskNumber = NoDisk2, CreateOffset = GiB, CreateSize = GiB, Description = "b" };
+        ops[2] = new() { Kind = OpKind.Label, DiskNumber = NoDisk2, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "c" };
         lines.Clear();
         Assert.False(DiskPartitionExecutor.Run(ops, lines.Add));
         ap = new ApplyProgress(3);
@@ -186,5 +188,49 @@ public class PartitionJobsTests
         var kept = ap.NotDone(ops);
         Assert.Equal(ops.Skip(1), kept.Skip(kept.Count - 2));
         Assert.Equal(OperationPlanner.CreatedNumber(kept.IndexOf(ops[1])), ops[2].PartitionNumber);
+    }
+
+    [Fact]
+    public void BootModeStop_KeepsAQueueThatValidatesAndNamesTheSamePartitions()
+    {
+        var disk = Disk("GPT", Part(2, 1, 8192));
+        disk.Number = NoDisk;
+        disk.Parts.ForEach(p => p.DiskNumber = NoDisk);
+        // Pre: a step with nothing to do, a create (fails here); boot: a shrink; post: a create, a label of it and one of the pre create.
+        var all = new List<PartitionOperation>
+        {
+            new() { Kind = OpKind.ChangeLetter, DiskNumber = NoDisk, PartitionNumber = 2, Description = "a" },
+            new() { Kind = OpKind.Create, DiskNumber = NoDisk, CreateOffset = 10 * GiB, CreateSize = GiB, FileSystem = "NTFS", Description = "b" },
+            new() { Kind = OpKind.Resize, DiskNumber = NoDisk, PartitionNumber = 2, OldSize = 8 * GiB, NewSize = 4 * GiB, SourceOffset = MiB, Description = "c" },
+            new() { Kind = OpKind.Create, DiskNumber = NoDisk, CreateOffset = 20 * GiB, CreateSize = GiB, FileSystem = "NTFS", Description = "d" },
+            new() { Kind = OpKind.Label, DiskNumber = NoDisk, PartitionNumber = OperationPlanner.CreatedNumber(3), Label = "N", Description = "e" },
+            new() { Kind = OpKind.Label, DiskNumber = NoDisk, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "M", Description = "f" },
+        };
+        var plan = OperationPlanner.PlanBoot(new[] { disk }, all, o => o.Description == "c" ? "locked" : "", _ => false, 0);
+        Assert.Equal((2, 1, 3), (plan.Pre.Count, plan.Boot.Count, plan.Post.Count));
+        (long, string)[] Labels(DiskLayout d, IEnumerable<PartitionOperation> q) =>
+            OperationPlanner.Simulate(new[] { d }, q)[0].Parts.Where(p => p.Label.Length > 0).Select(p => (p.Offset, p.Label)).OrderBy(x => x).ToArray();
+        var before = Labels(disk, all);
+        // A pre step fails: its run gets copies (as the page gives it), the rest is kept.
+        var lines = new List<string>();
+        var created = new Dictionary<int, int>();
+        Assert.False(DiskPartitionExecutor.Run(plan.Pre.Select(o => o.Clone()).ToList(), lines.Add, default, created));
+        var ap = new ApplyProgress(plan.Pre.Count);
+        lines.ForEach(ap.Feed);
+        var kept = OperationPlanner.Keep(all, ap.NotDone(plan.Pre).Concat(plan.Boot).Concat(plan.Post), created);
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, kept));
+        Assert.Equal(before, Labels(disk, kept));
+        // The pre steps ran (Windows numbered the create 3), the schedule fails: boot and post are kept, and post is saved for after the restart.
+        var made = Part(3, 10 * 1024, 1024);
+        made.DiskNumber = NoDisk;
+        var ran = Disk("GPT", disk.Parts[0], made);
+        ran.Number = NoDisk;
+        created[OperationPlanner.CreatedNumber(1)] = 3;
+        foreach (var q in new[] { plan.Boot.Concat(plan.Post), plan.Post })
+        {
+            kept = OperationPlanner.Keep(all, q, created);
+            Assert.Empty(OperationPlanner.Validate(new[] { ran }, kept));
+            Assert.Equal(before, Labels(ran, kept));
+        }
     }
 }

@@ -339,15 +339,21 @@ public partial class DiskPartitionView
             var pre = plan!.Pre;
             var boot = plan.Boot;
             var post = plan.Post;
+            // Steps name the partitions the queue creates by their place in it: what is kept or
+            // scheduled is renumbered as a queue of its own (OperationPlanner.Keep).
+            var all = plan.All;
+            var created = new Dictionary<int, int>();
             // Pre steps run in Windows first; if they fail, no reboot is scheduled.
             if (pre.Count > 0)
             {
-                var pdPre = new ProgressDialog(Owner!, pre, DiskPartitionExecutor.PerfLog ? perf.ToString() : null);
+                // The run renumbers the steps it leaves: it gets copies, so Keep reads the queue's numbers.
+                var pdPre = new ProgressDialog(Owner!, pre.Select(o => o.Clone()).ToList(), DiskPartitionExecutor.PerfLog ? perf.ToString() : null);
                 // No result popup, because scheduling and a restart follow straight away.
                 pdPre.ShowResultPopup = false;
                 pdPre.ShowDialog();
+                created = pdPre.Created;
                 if (!pdPre.Success)
-                { KeepQueue(pdPre.NotDone(pre).Concat(boot).Concat(post)); Start(keepPending: true); Info("Các bước chạy trước đã lỗi (đã tự hoàn tác) - KHÔNG lên lịch khởi động lại."); return; }
+                { KeepQueue(OperationPlanner.Keep(all, pdPre.NotDone(pre).Concat(boot).Concat(post), created)); Start(keepPending: true); Info("Các bước chạy trước đã lỗi (đã tự hoàn tác) - KHÔNG lên lịch khởi động lại."); return; }
             }
             var lines = new StringBuilder();
             try
@@ -357,7 +363,7 @@ public partial class DiskPartitionView
                 {
                     // Scheduler messages are collected so they can be shown if scheduling or the
                     // restart fails.
-                    NativeBootService.Schedule(boot, post,
+                    NativeBootService.Schedule(OperationPlanner.Keep(all, boot, created), OperationPlanner.Keep(all, post, created),
                         l => { lines.AppendLine(l); PartitionLog.Line(l); });
                 });
             }
@@ -365,7 +371,7 @@ public partial class DiskPartitionView
             {
                 Info(L("Không lên lịch được thao tác lúc khởi động: ", "Could not schedule the boot-time operation: ") + Diag.UserReason(sex) + "\n" + lines
                      + L("\nChưa thay đổi gì ở bước Dời.", "\nNothing was changed in the Move step."));
-                KeepQueue(boot.Concat(post));
+                KeepQueue(OperationPlanner.Keep(all, boot.Concat(post), created));
                 Start(keepPending: true);
                 return;
             }

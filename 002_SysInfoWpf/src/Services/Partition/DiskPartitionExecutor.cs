@@ -64,12 +64,12 @@ public static class DiskPartitionExecutor
     /// next operation (the running one finishes) and logs "⏹ …". On a stop, the steps not done
     /// are renumbered to stand as a queue of their own (<see cref="Settle"/>). A queue over two
     /// or more disks, none reaching across disks, runs one sequence per disk at the same time
-    /// (<see cref="RunParallel"/>).</summary>
-    public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default)
+    /// (<see cref="RunParallel"/>). <paramref name="created"/> takes the partitions the run
+    /// created: CreatedNumber(i) → the number Windows gave them.</summary>
+    public static bool Run(IList<PartitionOperation> ops, Action<string> log, CancellationToken ct = default, Dictionary<int, int>? created = null)
     {
         lock (_gate) _s = new Snapshot { OpCount = ops.Count };
-        // Partitions the queue creates: CreatedNumber(i) → the number Windows gave them.
-        var created = new Dictionary<int, int>();
+        created ??= new Dictionary<int, int>();
         // Partitions an earlier step moved: not re-checked against their queued offset, which may
         // predate the move (the offset itself stays: a later move reads its source from it).
         var moved = new HashSet<(int, int)>();
@@ -309,10 +309,8 @@ public static class DiskPartitionExecutor
             {
                 var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
                 string lockPath = op.OldLetter != 0 ? @"\\.\" + op.OldLetter + ":" : "";
-                if (op.MetadataOnly)
-                    try { PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log); return 0; }
-                    catch (PartitionMover.NotBlankException ex) { log("  ⓘ " + ex.Message + " - dời cả dữ liệu"); }
-                PartitionMover.Move(op, lockPath, size, sector, log);
+                if (op.MetadataOnly) PartitionMover.MoveMetadataOnly(op, lockPath, size, sector, log);
+                else PartitionMover.Move(op, lockPath, size, sector, log);
                 return 0;
             }
             case OpKind.Merge:

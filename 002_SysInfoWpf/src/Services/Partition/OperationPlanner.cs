@@ -435,6 +435,23 @@ public static class OperationPlanner
     }
 
     /// <summary>
+    /// The steps kept when part of <paramref name="all"/> ran (a boot-mode stop, the queue saved
+    /// for after the restart), as a queue of their own: copies naming a partition a finished step
+    /// created by the number Windows gave it (<paramref name="created"/>), one still to be created
+    /// by its step's place among them.
+    /// </summary>
+    public static List<PartitionOperation> Keep(IList<PartitionOperation> all, IEnumerable<PartitionOperation> kept, IReadOnlyDictionary<int, int> created)
+    {
+        var after = kept.Select(o => o.Clone()).ToList();
+        foreach (var o in after)
+        {
+            if (created.TryGetValue(o.PartitionNumber, out int n)) o.PartitionNumber = n;
+            if (created.TryGetValue(o.AuxPartition, out int a)) o.AuxPartition = a;
+        }
+        return Renumber(all, after);
+    }
+
+    /// <summary>
     /// After reordering or dropping steps, references to partitions the queue creates
     /// (CreatedNumber of the creating step's index) are pointed at that step's new index.
     /// </summary>
@@ -497,8 +514,6 @@ public static class OperationPlanner
         {
             if (!Movable(disk, p)) throw new InvalidOperationException(PartitionText.T("Phân vùng này không dời được."));
             var m = Base(OpKind.Move); m.CreateOffset = newOffset; m.OldSize = size;
-            // A data partition without a file system has nothing to copy: only its table entry moves.
-            m.MetadataOnly = p.Kind == PartKind.Data && p.FileSystem is "" or "RAW";
             m.Description = $"Dời {name} {off / MiB} MB → {newOffset / MiB} MB";
             ops.Add(m);
         }

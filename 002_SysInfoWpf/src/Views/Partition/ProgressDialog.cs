@@ -44,6 +44,8 @@ public sealed class ProgressDialog : PDialog
     public bool ShowResultPopup = true;
     /// <summary>The operations of the run that did not finish (the queue to keep after it).</summary>
     public List<PartitionOperation> NotDone(IList<PartitionOperation> ops) => _ap.NotDone(ops);
+    /// <summary>The partitions the run created: CreatedNumber(i) → the number Windows gave them.</summary>
+    public readonly Dictionary<int, int> Created = new();
 
     public ProgressDialog(Window owner, IList<PartitionOperation> ops) : this(owner, ops, null)
     {
@@ -138,7 +140,7 @@ public sealed class ProgressDialog : PDialog
                         var i = line.IndexOf(':');
                         ErrorText = i >= 0 ? line[(i + 1)..].Trim() : line;
                     }
-                }));
+                }, default, Created));
                 Success = ok;
             }
             catch (Exception ex)
