@@ -216,6 +216,43 @@ public class DiskTests
     }
 
     [Fact]
+    public void Fat32Resize_GrowsThroughTheRedoJournalAndKeepsAFile()
+    {
+        // A FAT32 volume at 1 MiB with one file whose cluster the larger FAT covers: grown 64 → 72 MiB.
+        var dev = new MemDevice(80 * MiB);
+        var f = Fat32Format.Format(dev, MiB, 64 * MiB, 512, "X", 1, 512);
+        long heap = MiB + f.DataStartSector * 512;
+        var e = new byte[32];
+        Encoding.ASCII.GetBytes("A       BIN").CopyTo(e, 0);
+        (e[11], e[26]) = (0x20, 5);
+        BitConverter.GetBytes(512).CopyTo(e, 28);
+        dev.Write(heap + 32, e, 32);   // root directory (cluster 2), after the label entry
+        BitConverter.GetBytes(0x0FFFFFFF).CopyTo(dev.Data, MiB + f.ReservedSectors * 512L + 5 * 4);
+        BitConverter.GetBytes(0x0FFFFFFF).CopyTo(dev.Data, MiB + (f.ReservedSectors + f.FatSectors) * 512L + 5 * 4);
+        Array.Fill(dev.Data, (byte)0x7E, (int)(heap + 3 * 512), 512);
+        var dir = Path.Combine(Path.GetTempPath(), "fat32edit_" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // As RunFsEdit: plan into the journal, copy the moved clusters, commit, replay.
+            var path = Path.Combine(dir, "t.redo");
+            using (var w = new FsEditLog { Id = "t", Kind = "fat32", Sector = 512 }.BeginWrite(path))
+            {
+                DiskPartitionExecutor.Fat32Edit(72 * MiB, MiB, _ => { })(new PartitionView(dev, MiB, 72 * MiB), w)();
+                w.Commit(path);
+            }
+            FsEditLog.Open(path)!.Replay(dev, null, path);
+        }
+        finally { Directory.Delete(dir, true); }
+        var g = Fat32Resizer.ReadGeo(new PartitionView(dev, MiB, 72 * MiB));
+        Assert.Equal(72 * MiB, g.Tot * 512);
+        var root = new byte[512];
+        dev.Read(MiB + g.Heap * 512 + (g.Root - 2) * 512, root, 512);
+        long c = BitConverter.ToUInt16(root, 32 + 20) << 16 | BitConverter.ToUInt16(root, 32 + 26);
+        Assert.NotEqual(5, c);
+        Assert.All(dev.Data.Skip((int)(MiB + g.Heap * 512 + (c - 2) * 512)).Take(512), b => Assert.Equal(0x7E, b));
+    }
+
+    [Fact]
     public void PagefileMove_LeavesNoPagingFileOnTheVolumeAndKnowsWhenItHasLeft()
     {
         // The automatic "?:" entry is on the system drive; other volumes' entries stay.

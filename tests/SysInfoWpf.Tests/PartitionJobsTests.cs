@@ -191,6 +191,19 @@ public class PartitionJobsTests
     }
 
     [Fact]
+    public void Executor_RunsInOrderWhenAKeepDataStepsTempDriveIsOnAnotherDiskOfTheQueue()
+    {
+        var ops = new List<PartitionOperation>
+        {
+            new() { Kind = OpKind.ConvertFat, DiskNumber = NoDisk, PartitionNumber = 2, OldLetter = 'D', AuxLetter = 'E', Description = "a" },
+            new() { Kind = OpKind.Format, DiskNumber = NoDisk2, PartitionNumber = 1, Description = "b" },
+        };
+        Assert.Empty(DiskPartitionExecutor.ParallelDisks(ops, l => l == 'E' ? NoDisk2 : NoDisk));
+        // A temp drive on a disk the queue leaves alone keeps the disks at once.
+        Assert.Equal(new[] { NoDisk, NoDisk2 }, DiskPartitionExecutor.ParallelDisks(ops, l => l == 'E' ? 7 : NoDisk));
+    }
+
+    [Fact]
     public void BootModeStop_KeepsAQueueThatValidatesAndNamesTheSamePartitions()
     {
         var disk = Disk("GPT", Part(2, 1, 8192));

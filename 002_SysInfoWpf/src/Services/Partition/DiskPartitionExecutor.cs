@@ -73,8 +73,15 @@ public static class DiskPartitionExecutor
         // Partitions an earlier step moved: not re-checked against their queued offset, which may
         // predate the move (the offset itself stays: a later move reads its source from it).
         var moved = new HashSet<(int, int)>();
-        var disks = ops.Select(o => o.DiskNumber).Distinct().ToList();
-        if (disks.Count > 1 && ops.All(o => o.DestDisk < 0 || o.DestDisk == o.DiskNumber))
+        List<DiskLayout>? lay = null;
+        int DiskOf(char letter)
+        {
+            try { lay ??= DiskPartitionManagerService.ReadLayout(); }
+            catch (Exception ex) { Diag.Silent("DiskPartitionExecutor.Catch", ex); return -1; }
+            return lay.FirstOrDefault(d => d.Parts.Any(p => p.Letter != 0 && char.ToUpperInvariant(p.Letter) == char.ToUpperInvariant(letter)))?.Number ?? -1;
+        }
+        var disks = ParallelDisks(ops, DiskOf);
+        if (disks.Count > 1)
             return RunParallel(ops, disks, log, ct, created, moved);
         for (int i = 0; i < ops.Count; i++)
         {
@@ -82,6 +89,20 @@ public static class DiskPartitionExecutor
             if (!Step(ops, i, log, ct, created, moved)) { Settle(ops, k => k < i, created); return false; }
         }
         return true;
+    }
+
+    /// <summary>The disks of a queue that may run at once, one sequence each (none: it runs in
+    /// order): two or more, when no step reaches across disks: a copy to another disk, or a
+    /// keep-data reformat whose temp drive (AuxLetter, on the disk <paramref name="diskOf"/> names)
+    /// holds its only copy on another disk of the queue, where a step could run between the
+    /// format and the copy back.</summary>
+    public static List<int> ParallelDisks(IList<PartitionOperation> ops, Func<char, int> diskOf)
+    {
+        var disks = ops.Select(o => o.DiskNumber).Distinct().ToList();
+        if (disks.Count < 2 || ops.Any(o => o.DestDisk >= 0 && o.DestDisk != o.DiskNumber)) return new();
+        foreach (var o in ops.Where(o => o.Kind is OpKind.ReformatKeepData or OpKind.ChangeClusterKeep or OpKind.ConvertFat or OpKind.NtfsToFat32 && o.AuxLetter != 0))
+            if (diskOf(o.AuxLetter) is int d && d != o.DiskNumber && disks.Contains(d)) return new();
+        return disks;
     }
 
     /// <summary>One sequence per disk, all at once, after a "⇉" line. Each keeps its steps' order
@@ -303,6 +324,7 @@ public static class DiskPartitionExecutor
                     return 0;
                 }
                 Phase(op.NewSize < op.OldSize ? "Thu nhỏ (Windows dời dữ liệu nếu cần)" : "Mở rộng");
+                if (PartitionFeatures.Experimental && Fat32Resize(op, log)) return 0;
                 DiskPartitionManagerService.ResizeTo(op.DiskNumber, op.PartitionNumber, op.NewSize, op.OldLetter, log);
                 return 0;
             case OpKind.Move:
@@ -337,7 +359,7 @@ public static class DiskPartitionExecutor
                 var p = lay.Parts.First(x => x.PartitionNumber == op.PartitionNumber);
                 // Windows refuses raw writes into a mounted volume: the volume stays locked and
                 // dismounted for the whole wipe, then its letter goes (it holds no file system now).
-                using (p.Letter != 0 ? QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true) : null)
+                using (LockVolume(p))
                     Wipe(op, lay.Size, lay.SectorSize, p.Offset, p.Size, ct);
                 if (p.Letter != 0) Ps($"Remove-PartitionAccessPath {Part(op)} -AccessPath '{p.Letter}:\\'", log);
                 return 0;
@@ -463,6 +485,47 @@ public static class DiskPartitionExecutor
         }
         return true;
     }
+
+    /// <summary>A lock (dismounted) on p's volume: by its letter, else by its volume path when it
+    /// holds a file system; null when it has neither.</summary>
+    private static QuickVolumeLock? LockVolume(PartInfo p) =>
+        p.Letter != 0 ? QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true)
+        : p.FileSystem is not ("" or "RAW") && p.VolumePath.Length > 0 ? QuickVolumeLock.Acquire(p.VolumePath, dismount: true) : null;
+
+    /// <summary>
+    /// With the Experimental switch on, a FAT32 volume (which Windows' Resize-Partition refuses)
+    /// gets its new size at its right edge by rewriting its metadata: the volume is locked and
+    /// dismounted, an FsEditLog of kind "fat32" is built and PartitionMover.RunFsEdit runs
+    /// <see cref="Fat32Edit"/>, so an interrupted edit resumes from the redo journal. False when
+    /// the volume is not FAT32 (the caller resizes through Windows).
+    /// </summary>
+    private static bool Fat32Resize(PartitionOperation op, Action<string> log)
+    {
+        var p = DiskPartitionManagerService.ReadLayout().First(x => x.Number == op.DiskNumber).Parts.First(x => x.PartitionNumber == op.PartitionNumber);
+        if (p.FileSystem != "FAT32") return false;
+        var (size, sector) = DiskPartitionManagerService.DiskInfo(op.DiskNumber);
+        var fl = new FsEditLog
+        {
+            Id = op.Id, Kind = "fat32", DiskId = op.DiskUniqueId, DiskNumber = op.DiskNumber, PartitionNumber = op.PartitionNumber,
+            Sector = Math.Max(512, sector), OldOffset = p.Offset, OldLength = p.Size, NewOffset = p.Offset, NewLength = op.NewSize, DiskSize = size,
+        };
+        using (LockVolume(p))
+        using (var dev = new PhysicalDiskDevice(op.DiskNumber, size, fl.Sector))
+            PartitionMover.RunFsEdit(fl, dev, Math.Max(p.Size, op.NewSize), Fat32Edit(op.NewSize, p.Offset, log), log);
+        return true;
+    }
+
+    /// <summary>The FAT32 resize as RunFsEdit runs it on the volume at <paramref name="partOffset"/>:
+    /// Fat32Resizer.Prepare plans it (read only) and its metadata writes go into the redo journal
+    /// at their disk offsets; the step returned copies the moved clusters (read back) before the
+    /// journal is committed and replayed.</summary>
+    public static Func<IBlockDevice, FsEditLog.Writer, Action> Fat32Edit(long newSize, long partOffset, Action<string> log) => (view, w) =>
+    {
+        var plan = Fat32Resizer.Prepare(view, newSize);
+        foreach (var (off, data) in plan.Writes) w.Add(partOffset + off, data);
+        log("  " + plan.Summary);
+        return () => Fat32Resizer.CopyMoved(view, plan, Progress);
+    };
 
     /// <summary>
     /// Copies a partition into free space (same or another disk): a new entry of the same size,
