@@ -704,7 +704,8 @@ public static class DiskPartitionExecutor
         public void Dispose() { }
     }
 
-    /// <summary>A partition's volume opened for reading: locked and read from the disk, or, when
+    /// <summary>A partition's volume opened for reading: locked and read from the disk (an unlocked
+    /// BitLocker volume through the locked volume's own handle, which reads it decrypted), or, when
     /// it cannot be locked, read from a shadow copy (Win32_ShadowCopy) removed again afterwards.</summary>
     private sealed class SourceVolume : IDisposable
     {
@@ -714,8 +715,10 @@ public static class DiskPartitionExecutor
         public static SourceVolume Open(int disk, PartInfo p, int sector, Action<string> log)
         {
             QuickVolumeLock? lk = null;
+            bool bitLocker = false;
             if (p.Letter != 0)
             {
+                bitLocker = DiskPartitionSafetyGuard.BitLocker(p.Letter).MaybeEncrypted;
                 try { lk = QuickVolumeLock.Acquire(p.Letter.ToString(), dismount: true); }
                 catch (Exception ex)
                 {
@@ -728,7 +731,12 @@ public static class DiskPartitionExecutor
                     catch { DeleteShadow(id); throw; }   // the snapshot cannot be read: it goes again
                 }
             }
-            try { return new SourceVolume { Dev = new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true), _close = () => lk?.Dispose() }; }
+            try
+            {
+                var dev = lk != null && bitLocker ? new SubRangeDevice(new VolumeHandleDevice(lk.Handle), 0, p.Size, true)
+                    : new SubRangeDevice(new PhysicalDiskDevice(@"\\.\PhysicalDrive" + disk, sector, false), p.Offset, p.Size, true);
+                return new SourceVolume { Dev = dev, _close = () => lk?.Dispose() };
+            }
             catch { lk?.Dispose(); throw; }   // the raw disk cannot be opened: the volume is unlocked again
         }
 

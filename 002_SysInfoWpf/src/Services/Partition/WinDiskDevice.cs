@@ -41,6 +41,9 @@ internal sealed class QuickVolumeLock : IDisposable
 
     public long AcquireMs { get; private set; }
 
+    /// <summary>The locked volume's handle (reads through it see the volume as Windows does).</summary>
+    public SafeFileHandle Handle => _h ?? throw new ObjectDisposedException(nameof(QuickVolumeLock));
+
     /// <summary>Did the lock actually invalidate cached handles / dismount the volume?</summary>
     public bool Dismounted { get; private set; }
 
