@@ -1137,6 +1137,11 @@ namespace SysInfoWpf
             nameof(IsOnboard), nameof(IsDiscrete), nameof(SelectorTitle), nameof(RoleBadgeText),
             nameof(IsRunning), nameof(IsSleeping), nameof(PowerStatusText), nameof(StatusText) };
 
+        /// <summary>The rows <see cref="HasReferenceGuess"/> reads.</summary>
+        private static readonly string[] GuessRows = { nameof(ArchitectureText), nameof(ProcessText), nameof(ShaderUnitsText),
+            nameof(RayTracingText), nameof(TensorText), nameof(AiTopsText), nameof(BusWidthText), nameof(BandwidthText),
+            nameof(MemoryTypeText), nameof(PcieText), nameof(ComputeCapabilityText) };
+
         /// <summary>
         /// Runs on whichever thread GpuInfo raises from. Only the first change after a flush
         /// schedules work; later changes just join the pending set, so a burst of sensor updates
@@ -1198,6 +1203,8 @@ namespace SysInfoWpf
                     break;
                 }
             }
+            // A spec row that changed (e.g. re-applied from the database) can turn the guess notice on or off.
+            if (!wildcard && dirty.Overlaps(GuessRows)) dirty.Add(nameof(HasReferenceGuess));
             // AllProperties is a static array and dirty is already deduplicated, so each VM name
             // is raised at most once per flush.
             var names = wildcard ? AllProperties : (System.Collections.Generic.IEnumerable<string>)dirty;
