@@ -100,7 +100,7 @@ public sealed partial class ToolsWindow
         p.Children.Add(list);
 
         var one = Section(p, L("Máy in đang chọn", "The selected printer"));
-        Act(one, log, "BtnPrinterDiagnose", L("Chẩn đoán máy in", "Diagnose the printer"), async () =>
+        Func<Task<string?>> diagnose = async () =>
         {
             if (Selected() is not string n) return L("Chọn một máy in.", "Pick a printer.");
             var d = await Task.Run(async () => await PrinterFixService.DiagnoseAsync(n, 0, await PrinterFixService.ReadDiagnoseSharedAsync()));
@@ -117,7 +117,9 @@ public sealed partial class ToolsWindow
                 foreach (var line in d.Discovery.Findings.Concat(d.Discovery.Recommendations)) sb.Append("\n   • ").Append(line);
             foreach (var tip in PrinterErrorCatalog.BrandTips(n, d.Queue?.DriverName ?? "")) sb.Append("\n💡 ").Append(tip);
             return sb.ToString();
-        }, main: true);
+        };
+        Act(one, log, "BtnPrinterDiagnose", L("Chẩn đoán máy in", "Diagnose the printer"), diagnose, main: true);
+        Act(one, log, "BtnPrinterRecheck", L("Kiểm tra lại", "Check again"), diagnose);
         Act(one, log, "BtnPrinterInk", L("Mức mực", "Ink levels"), async () =>
             SelectedQueue() is { } q ? OkText(await PrinterFixService.GetInkLevelsAsync(await Task.Run(() => PrinterFixService.GetPortInfo(q.PortName)))) : L("Chọn một máy in.", "Pick a printer."));
         Act(one, log, "BtnPrinterCancelJob", L("Hủy lệnh in kẹt đầu hàng", "Cancel the stuck job at the head"), async () =>
@@ -239,6 +241,9 @@ public sealed partial class ToolsWindow
             if (!Ask(L("Cô lập thành phần", "Isolate component"), crashes.Culprit!.Name + " (" + crashes.Culprit.Dll + ")?")) return null;
             return OkText(await PrinterFixService.IsolateComponentAsync(crashes.Culprit));
         });
+        Act(spool, log, "BtnPrinterDeepRepair", L("Sửa sâu (DISM + SFC)", "Deep repair (DISM + SFC)"), async () =>
+            await RunToolAsync("dism.exe", "/online /cleanup-image /restorehealth", new Progress<int>()) + "\n" + await RunToolAsync("sfc.exe", "/scannow", new Progress<int>()));
+        Opener(spool, "BtnPrinterTroubleshooter", L("Mở trình khắc phục sự cố Windows", "Open the Windows troubleshooter"), () => OpenUri("ms-settings:troubleshoot"));
         Act(spool, log, "BtnPrinterRevertIsolation", L("Hoàn tác cô lập Spooler", "Undo Spooler isolation"), async () => OkText(await PrinterFixService.RevertIsolationAsync()));
         Act(spool, log, "BtnPrinterSpoolerDefaults", L("Đặt lại cấu hình Spooler", "Reset the Spooler configuration"), async () =>
             Ask(L("Đặt lại Spooler", "Reset Spooler"), L("Đặt Spooler về cấu hình mặc định của Windows rồi khởi động lại?", "Put the Spooler back to Windows' default configuration and restart it?"))
