@@ -260,6 +260,7 @@ public sealed class GpuCollector : IDisposable
             if (rec.CudaCores.HasValue) { g.CudaCoresCount = rec.CudaCores; g.CudaCoresCountSource = R; }
             if (rec.RopsCount.HasValue) { g.RopsCount = rec.RopsCount; g.RopsCountSource = R; }
             if (rec.TmusCount.HasValue) { g.TmusCount = rec.TmusCount; g.TmusCountSource = R; }
+            if (rec.Fp32Tflops.HasValue) { g.Fp32Tflops = rec.Fp32Tflops; g.Fp32TflopsSource = R; }
             if (rec.RtCores > 0) { g.RayTracingCoresCount = rec.RtCores; g.RayTracingCoresCountSource = R; }
             if (rec.TensorCores > 0) { g.TensorCoresCount = rec.TensorCores; g.TensorCoresCountSource = R; }
         }

@@ -15,6 +15,7 @@ public class GpuTests
         Assert.Equal("Ampere", g.Architecture);
         Assert.Equal(DataSource.DatabaseRef, g.ArchitectureSource);
         Assert.Equal(10496, g.CudaCoresCount);
+        Assert.True(g.Fp32Tflops > 30);
         Assert.Equal(24, GpuSpecsDb.FindByPciId(0x10DE, 0x2204)!.VramGb);
     }
 
