@@ -145,6 +145,22 @@ public class PartitionJobsTests
     }
 
     [Fact]
+    public void LeftGrowSplitForBoot_KeepsALaterStepNamingTheQueuesNewPartition()
+    {
+        var disk = Disk("GPT", Part(2, 2048, 4096, 'E'));
+        var ops = new List<PartitionOperation>
+        {
+            new() { Kind = OpKind.Resize, LeftGrow = true, DiskNumber = 1, PartitionNumber = 2, SourceOffset = 2 * GiB, OldSize = 4 * GiB, NewSize = 5 * GiB, Description = "g" },
+            new() { Kind = OpKind.Create, DiskNumber = 1, CreateOffset = 10 * GiB, CreateSize = GiB, FileSystem = "NTFS", Description = "c" },
+            new() { Kind = OpKind.Label, DiskNumber = 1, PartitionNumber = OperationPlanner.CreatedNumber(1), Label = "N", Description = "l" },
+        };
+        var plan = OperationPlanner.PlanBoot(new[] { disk }, ops, o => o.Kind == OpKind.Move ? "locked" : "", _ => true, 0);
+        Assert.Equal(4, plan.All.Count);
+        Assert.Empty(OperationPlanner.Validate(new[] { disk }, plan.All));
+        Assert.Equal(10 * GiB, OperationPlanner.Simulate(new[] { disk }, plan.All)[0].Parts.Single(p => p.Label == "N").Offset);
+    }
+
+    [Fact]
     public void CopyDisk_LaysASmallerTargetOutWithWindowsShrunkAndRecoveryLast()
     {
         PartInfo Sys(int n, long off, long size, PartKind k) => new() { DiskNumber = 1, PartitionNumber = n, Offset = off * MiB, Size = size * MiB, Kind = k };

@@ -214,6 +214,7 @@ public partial class DiskPartitionView
             sw.Restart();
             // Walking backwards lets InsertRange grow the list without shifting entries not yet
             // visited. An OldLetter of 0 means no letter, so there is nothing to probe.
+            var unsplit = ops.ToList();
             for (int p = ops.Count - 1; p >= 0; p--)
             {
                 if (ops[p].NtfsLeftShrink && ops[p].OldLetter != 0
@@ -224,6 +225,8 @@ public partial class DiskPartitionView
                     ops.InsertRange(p, expanded);
                 }
             }
+            // Steps naming a partition the queue creates follow their step to its new place.
+            if (ops.Count > unsplit.Count) ops = OperationPlanner.Keep(unsplit, ops, new Dictionary<int, int>());
             // -1 is passed when no disk is marked as the boot disk.
             var bootDisk = _vm.Disks.FirstOrDefault(d => d.IsBoot)?.Number ?? -1;
             plan = OperationPlanner.PlanBoot(_vm.Disks, ops, NativeBootService.NeedsBootReason, NativeBootService.IsHard, bootDisk);

@@ -736,6 +736,7 @@ public static class OperationPlanner
         Func<PartitionOperation, string> needsBoot, Func<PartitionOperation, bool> isHard, int bootDisk)
     {
         var plan = new BootPlan();
+        var unsplit = ops.ToList();
         int first = -1;
         for (int i = 0; i < ops.Count; i++)
         {
@@ -750,6 +751,8 @@ public static class OperationPlanner
             plan.Why[ops[i].Id] = why;
             if (first < 0) first = i;
         }
+        // A split lengthens the queue: steps naming a partition it creates follow their step.
+        if (ops.Count > unsplit.Count) { var re = Renumber(unsplit, ops.Select(o => o.Clone()).ToList()); for (int j = 0; j < re.Count; j++) ops[j] = re[j]; }
         if (first < 0) return plan;   // nothing needs the boot runner: the queue runs as it is
         plan.Pre.AddRange(ops.Take(first));
         int k = first;
