@@ -173,6 +173,8 @@ public sealed partial class ToolsWindow
         });
         Act(lan, log, "BtnPrinterGuest", L("Cho phép truy cập chia sẻ khách", "Allow guest share access"), () => Task.FromResult<string?>(OkText(PrinterFixService.SetGuestShareAccess(true))));
         Act(lan, log, "BtnPrinterCred", L("Xem tài khoản đã lưu", "Show saved credentials"), async () => await PrinterFixService.ListSavedCredentialsAsync());
+        Opener(lan, "BtnPrinterServerAccount", L("Tài khoản máy chủ", "Server account"), () =>
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("control.exe", "/name Microsoft.CredentialManager") { UseShellExecute = true })?.Dispose());
         var userBox = new TextBox { Name = "TxtPrinterShareUser", MinWidth = 120, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), ToolTip = L("Tên tài khoản", "User name") };
         var passBox = new PasswordBox { Name = "TxtPrinterSharePassword", MinWidth = 120, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(6, 4, 6, 4), ToolTip = L("Mật khẩu", "Password") };
         lan.Children.Add(userBox);
@@ -343,6 +345,8 @@ public sealed partial class ToolsWindow
             // Loading the catalogue also sets the fix rules that the install's retry reads.
             var cat = await PrinterDriverCatalogService.LoadAsync();
             var found = await PrinterDriverCatalogService.DetectAsync();
+            found.AddRange(await PrinterDriverCatalogService.DetectScannersAsync());
+            if ((netList.SelectedItem as ListBoxItem)?.Tag is PrinterNetScanner.FoundPrinter nf) found.Add(PrinterDriverCatalogService.FromNetwork(nf));
             var (plan, noMatch) = PrinterDriverAutoPlan.Decide(found, cat.Catalog!, PrinterDriverCatalogService.MachineOs, PrinterDriverCatalogService.MachineArch);
             var sb = new StringBuilder(cat.Catalog == null ? L("Chưa tải được danh mục driver (", "Driver catalogue not loaded (") + cat.Error + ").\n" : "");
             if (plan.Count + noMatch.Count == 0) return sb + L("Không có máy in nào thiếu driver.", "No printer is missing a driver.");
