@@ -15,9 +15,10 @@ namespace SysInfoWpf.Services;
 /// with one cell per dock entry of the tray settings (TrayDockStrip.Cells: AppSettings.TrayDock,
 /// NetWidgetEnabled, TrayBatteryStyle), its values from TrayMetricReader. It places itself against
 /// the taskbar (TrayDockStrip.Place; AppSettings.TrayDockLeft puts it left of Start), so
-/// WindowFitAll leaves it where it is. A click opens the cell's TrayItemPopup (the lunar-date and
-/// weather cells open the lunar calendar, which holds the weather card), the wheel resizes
-/// the cells, a right-click opens its menu. SystemTrayService creates, refreshes and hides it.
+/// WindowFitAll leaves it where it is. A click on the battery or network cell opens its
+/// TrayItemPopup (the lunar-date and weather cells open the lunar calendar, which holds the weather
+/// card; the other cells have no popup), the wheel resizes the cells, a right-click opens its menu.
+/// SystemTrayService creates, refreshes and hides it.
 /// </summary>
 public sealed class CustomTrayDockWindow : Window
 {
@@ -95,7 +96,7 @@ public sealed class CustomTrayDockWindow : Window
         {
             ev.Handled = true;
             if (m is TrayMetric.LunarDate or TrayMetric.Weather) LunarCalendarWindow.ShowFor(this);
-            else _openItem(m);
+            else if (HasPopup(m)) _openItem(m);
         };
         e.MouseWheel += (_, ev) =>
         {
@@ -107,6 +108,9 @@ public sealed class CustomTrayDockWindow : Window
         e.ContextMenu = Menu(m);
         return e;
     }
+
+    /// <summary>The metrics TrayItemPopup has a section for.</summary>
+    private static bool HasPopup(TrayMetric m) => m is TrayMetric.BatteryPercent or TrayMetric.NetTotal or TrayMetric.LunarDate;
 
     private ContextMenu Menu(TrayMetric m)
     {
@@ -123,7 +127,7 @@ public sealed class CustomTrayDockWindow : Window
         left.Click += (_, _) => AppSettings.TrayDockLeft = left.IsChecked;
         var settings = new MenuItem { Header = L("Cài đặt khay...", "Tray settings...") };
         settings.Click += (_, _) => _openSettings();
-        menu.Items.Add(custom);
+        if (HasPopup(m)) menu.Items.Add(custom);
         menu.Items.Add(hide);
         menu.Items.Add(left);
         menu.Items.Add(new Separator());
