@@ -90,8 +90,8 @@ public sealed class CustomTrayDockWindow : Window
         };
         e.Margin = new Thickness(4, 0, 4, 0);
         e.VerticalAlignment = VerticalAlignment.Center;
-        e.Cursor = Cursors.Hand;
         var m = c.Metric;
+        if (HasPopup(m) || m is TrayMetric.Weather) e.Cursor = Cursors.Hand;
         e.MouseLeftButtonUp += (_, ev) =>
         {
             ev.Handled = true;
