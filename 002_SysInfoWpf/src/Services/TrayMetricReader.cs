@@ -314,6 +314,9 @@ namespace SysInfoWpf.Services
                         return Pct(m, SystemMetricService.GetGpuUtilization(), 60, 85);
                     }
 
+                    case TrayMetric.GpuTemp:
+                        return ReadGpuTemp();
+
                     case TrayMetric.BatteryPercent:
                     {
                         var b = BatterySnap();
