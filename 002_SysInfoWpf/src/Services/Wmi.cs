@@ -78,13 +78,38 @@ public static class Wmi
         }
         catch (Exception ex)
         {
-            var key = (ns ?? "") + "|" + what;
-            if (_warned.TryAdd(key, 0))
-                Diag.Log(string.IsNullOrEmpty(area) ? "WMI" : area, "Warn", "Truy vấn WMI lỗi (" + (ns ?? "") + " " + what + "): " + Diag.Reason(ex), ex);
-            else
-                Diag.Silent("Wmi." + what, ex);
+            Failed(ns, area, what, ex);
         }
         return list;
+    }
+
+    /// <summary>
+    /// A query's first failure is logged as a warning and, when it is a real WMI/COM fault, counted
+    /// for SelfHealService's WMI repair; later failures of the same query only silently.
+    /// </summary>
+    internal static void Failed(string ns, string area, string what, Exception ex)
+    {
+        var key = (ns ?? "") + "|" + what;
+        if (_warned.TryAdd(key, 0))
+        {
+            Diag.Log(string.IsNullOrEmpty(area) ? "WMI" : area, "Warn", "Truy vấn WMI lỗi (" + (ns ?? "") + " " + what + "): " + Diag.Reason(ex), ex);
+            if (IsRealFault(ex)) SelfHealService.NoteWmiError();
+        }
+        else
+            Diag.Silent("Wmi." + what, ex);
+    }
+
+    /// <summary>
+    /// A WMI/COM fault, not a normal miss of a healthy PC: a class or namespace the machine lacks,
+    /// not supported, access denied without admin, or a bad query.
+    /// </summary>
+    private static bool IsRealFault(Exception ex)
+    {
+        int hr = ex is ManagementException me ? (int)me.ErrorCode : ex is COMException ? ex.HResult : 0;
+        return hr != 0 && hr != unchecked((int)0x80070005)
+            && (ManagementStatus)hr is not (ManagementStatus.InvalidClass or ManagementStatus.InvalidNamespace
+                or ManagementStatus.NotSupported or ManagementStatus.AccessDenied
+                or ManagementStatus.InvalidQuery or ManagementStatus.InvalidQueryType);
     }
 
     // ---- Monitor ↔ display adapter (GDI device) matching ----
