@@ -129,6 +129,7 @@ namespace SysInfoWpf.Services
         private int _lastPercent;
         private int _dropTotal;
         private int _lastVoltMV;
+        private long _designMWh, _fullMWh;   // dung lượng thiết kế / sạc đầy (mWh) lúc bắt đầu; 0 = không có số liệu
         private DateTime _stepStart;
         private DateTime _startTime;
         private bool _firstStep;
@@ -328,6 +329,9 @@ namespace SysInfoWpf.Services
                     StartPercent = first.Percent;
                     _lastPercent = first.Percent;
                     _lastVoltMV = first.VoltageMV;
+                    // Capacities are kept only when the battery reports them in mWh, not in relative units.
+                    _designMWh = first.CapacityRelative ? 0 : first.DesignedMWh;
+                    _fullMWh = first.CapacityRelative ? 0 : first.FullChargedMWh;
                     _startTime = DateTime.Now;
                     _stepStart = _startTime;
                     _firstStep = true;
@@ -1586,6 +1590,8 @@ namespace SysInfoWpf.Services
                 CpuLoadEnabled     = _loadEnabled,
                 CpuLoadPercent     = _load,
                 KeepAwake          = _keepAwake,
+                DesignCapacityMWh  = _designMWh,
+                FullChargeCapacityMWh = _fullMWh,
                 Events             = new List<string>(_events),
             };
             s.Profile            = _profile < 0 ? (BatteryTestProfile?)null : (BatteryTestProfile)_profile;
