@@ -91,16 +91,8 @@ public sealed partial class LunarToolsWindow : Window
         voiceRow.Children.Add(row);
         gs.voiceNote = note; gs.install = install; gs.voiceRow = voiceRow; gs.speak = speakSwitch;
 
-        _voiceNote = () =>
-        {
-            bool ok = HealthSpeech.HasVoice(En);
-            note.Foreground = (Brush)FindResource(ok ? "OkBrush" : "WarnBrush");
-            note.Text = ok
-                ? L("✓ Đã cài giọng tiếng Việt. Bấm \"Nghe thử\".", "✓ Voice installed. Click \"Listen\".")
-                : L("Chưa cài được (bị huỷ quyền Admin, mất mạng hoặc Windows chặn). Thử Cài đặt › Thời gian và ngôn ngữ › Giọng nói › Thêm giọng.",
-                    "Couldn't install (admin prompt cancelled, offline or blocked). Try Settings › Time & language › Speech › Add voices.");
-            install.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
-        };
+        // What to do when no voice is installed, and the row hidden while "Đọc to lời nhắc" is off.
+        _voiceNote = gs.UpdateVoiceNote;
         // Hooked only once per window, although this card can be rebuilt. Each build replaces
         // _voiceNote, so Activated always refreshes the latest note.
         if (!_voiceHooked) { _voiceHooked = true; Activated += (_, _) => _voiceNote?.Invoke(); }

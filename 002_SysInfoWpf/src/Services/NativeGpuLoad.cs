@@ -366,6 +366,19 @@ public static class BitLockerLogic
             if (int.Parse(g) % 11 != 0) return null;
         return s;
     }
+
+    /// <summary>
+    /// Why "Bật BitLocker" stops before encrypting <paramref name="drive"/>: the drive already has
+    /// BitLocker (BitLockerProtectors.TurnOnGuard), else the TPM / Windows RE precheck
+    /// (BitLockerTpmPrecheck) when its diagnosis is not Unknown. Text null = go on.</summary>
+    public static (string? Text, BitLockerTpmPrecheck.Diagnosis Diagnosis) TurnOnStop(string drive, BitLockerStatus? s,
+        IList<BitLockerProtectors.Kind>? kinds, bool? tpmReady, string reagentcInfo, bool imagePresent)
+    {
+        if (BitLockerProtectors.TurnOnGuard(drive, s, kinds) is { } g)
+            return (LanguageManager.IsEnglish ? g.En : g.Vi, BitLockerTpmPrecheck.Diagnosis.Unknown);
+        var d = BitLockerTpmPrecheck.Diagnose(tpmReady, BitLockerTpmPrecheck.ParseReagentcStatus(reagentcInfo), imagePresent);
+        return (d == BitLockerTpmPrecheck.Diagnosis.Unknown ? null : BitLockerTpmPrecheck.Explain(d), d);
+    }
 }
 
 /// <summary>

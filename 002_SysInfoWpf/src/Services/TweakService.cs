@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using Microsoft.Win32;
@@ -16,13 +14,12 @@ public static partial class TweakService
 
     private static readonly object StoreLock = new();
     private static readonly object ApplyLock = new();
-    /// <summary>Windows feature states read by DISM ("1" on, "0" off); reads are slow, so they are kept.</summary>
-    private static readonly ConcurrentDictionary<string, string> FeatureCache = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Reads and writes through the Windows registry, service start types and DISM.</summary>
+    /// <summary>Reads and writes through the Windows registry, service start types and Windows features
+    /// (WindowsComponentService: DISM when elevated, else WMI; a feature not in the image reads as missing).</summary>
     public sealed class RealReg : TweakLogic.IReg
     {
-        /// <summary>Never run DISM to read a feature: an unread feature reads as unknown (null).</summary>
+        /// <summary>Never read a feature afresh: one not in WindowsComponentService's cache reads as unknown (null).</summary>
         public bool NoSlowReads { get; init; }
 
         public TweakLogic.Snapshot? Read(TweakLogic.RegRef r)
@@ -30,12 +27,12 @@ public static partial class TweakService
             switch (r.Hive)
             {
                 case TweakLogic.Hive.Feature:
-                    if (FeatureCache.TryGetValue(r.Path, out var v)) return new(true, TweakLogic.Kind.DWord, v);
-                    if (NoSlowReads) return null;
-                    var s = ReadFeature(r.Path);
-                    if (s == null) return TweakLogic.Snapshot.Missing;
-                    FeatureCache[r.Path] = s;
-                    return new(true, TweakLogic.Kind.DWord, s);
+                    if (!WindowsComponentService.TryCached(r.Path, out var f))
+                    {
+                        if (NoSlowReads) return null;
+                        f = WindowsComponentService.ReadFeature(r.Path);
+                    }
+                    return WindowsComponentService.ToValue(f) is { } s ? new(true, TweakLogic.Kind.DWord, s) : TweakLogic.Snapshot.Missing;
                 case TweakLogic.Hive.Service:
                     return ReadValue(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Services\" + r.Path, "Start");
                 default:
@@ -48,8 +45,7 @@ public static partial class TweakService
             switch (r.Hive)
             {
                 case TweakLogic.Hive.Feature:
-                    RunDism((v == "1" ? "/enable-feature" : "/disable-feature") + " /featurename:" + r.Path + " /norestart");
-                    FeatureCache.TryRemove(r.Path, out _);
+                    WindowsComponentService.SetFeature(r.Path, v == "1");
                     break;
                 case TweakLogic.Hive.Service:
                     using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + r.Path, writable: true)
@@ -92,9 +88,9 @@ public static partial class TweakService
         }
     }
 
-    /// <summary>A feature that was never read (the slow DISM read is still to do).</summary>
+    /// <summary>A feature not read yet (the slow read is still to do).</summary>
     public static bool SlowPending(TweakLogic.Tweak t) =>
-        t != null && t.Ops.Any(o => o.Ref.Hive == TweakLogic.Hive.Feature && !FeatureCache.ContainsKey(o.Ref.Path));
+        t != null && t.Ops.Any(o => o.Ref.Hive == TweakLogic.Hive.Feature && !WindowsComponentService.TryCached(o.Ref.Path, out _));
 
     /// <summary>Reads the features of slow tweaks into the cache (off the UI thread).</summary>
     public static void WarmSlow(IEnumerable<TweakLogic.Tweak> tweaks)
@@ -105,30 +101,6 @@ public static partial class TweakService
             try { reg.Read(op.Ref); }
             catch (Exception ex) { Diag.Silent("Tweak.warm", ex); }
         }
-    }
-
-    /// <summary>"1" enabled, "0" disabled, null when DISM does not know the feature.</summary>
-    private static string? ReadFeature(string name)
-    {
-        var output = RunDism("/get-featureinfo /featurename:" + name + " /English");
-        var line = output.Split('\n').FirstOrDefault(l => l.TrimStart().StartsWith("State", StringComparison.OrdinalIgnoreCase));
-        if (line == null) return null;
-        var state = line[(line.IndexOf(':') + 1)..].Trim();
-        return state.StartsWith("Enable", StringComparison.OrdinalIgnoreCase) ? "1" : "0";
-    }
-
-    private static string RunDism(string args)
-    {
-        var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "dism.exe"), "/online " + args)
-        {
-            UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        using var p = Process.Start(psi) ?? throw new InvalidOperationException("dism did not start");
-        var o = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        // 3010: done, a restart is needed.
-        if (p.ExitCode != 0 && p.ExitCode != 3010) throw new InvalidOperationException("dism " + p.ExitCode + ": " + o.Trim());
-        return o;
     }
 
     public static TweakLogic.Store LoadStore()

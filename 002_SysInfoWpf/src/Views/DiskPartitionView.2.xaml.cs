@@ -291,6 +291,12 @@ public partial class DiskPartitionView : UserControl
             ("\uE9D9", "Benchmark", () => BenchRequested?.Invoke(), "Chuyển sang tab Đo tốc độ"),
             ("\uE8F1", TestVhdService.Exists ? "Gỡ ổ ảo thử" : "Ổ ảo thử nghiệm", DoTestVhd,
              "Tạo / gỡ ổ ảo VHDX 8 GB để tập chia ổ"),
+            ("\uEDE1", "Xuất nhật ký + bản sao lưu", () =>
+            {
+                // One zip on the Desktop with the logs and partition table backups, for a technician.
+                try { Info(L("Đã xuất nhật ký + bản sao lưu bảng phân vùng:\n", "Logs + partition table backups exported:\n") + TestVhdService.ExportLogs()); }
+                catch (System.Exception ex) { Info(L("Không xuất được nhật ký: ", "Could not export the logs: ") + Diag.UserReason(ex)); }
+            }, "Gom nhật ký chia ổ và bản sao lưu bảng phân vùng vào một tệp .zip trên Desktop để gửi kỹ thuật viên"),
             ("\uE9D5", "Tự kiểm tra", RunSuite,
              "Chạy toàn bộ thao tác chia ổ trên 2 ổ ảo tạm (không đụng ổ thật) - kiểm tra máy này chia ổ có ổn không"),
             (PartitionFeatures.Experimental ? "\uE73E" : "\uE9CE",

@@ -160,12 +160,14 @@ internal sealed partial class NewPcSetupPanel
 
         body.Children.Add(ToolsButton("Update", RereadWindows));
 
-        // The current state line, and why the option is locked while the Update guard is on.
+        // The state now with the plan, and the Guard line (NewPcSystemLogic); the option stays
+        // locked while the Update guard is on.
         void WuNowText()
         {
-            now.Text = ToggleNowLine(wu);
-            guard.Text = _wuGuard ? L("Windows Update Guard đang bật: tắt Guard trước khi đổi tùy chọn này.",
-                "Windows Update Guard is on: turn the guard off before changing this option.") : "";
+            var st = NewPcSystemLogic.WuStateLine(_wuSnap.Item1, _wuSnap.Item4, _wuSnap.Item5, wu.Selected, NewPcSystemLogic.AllowStore(wu));
+            var gl = NewPcSystemLogic.WuGuardLine(_wuSnap.Item1, _wuGuard, wu.Selected);
+            now.Text = L(st.Vi, st.En);
+            guard.Text = L(gl.Vi, gl.En);
             guard.Visibility = guard.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             store.IsEnabled = !Busy && !_wuGuard;
         }

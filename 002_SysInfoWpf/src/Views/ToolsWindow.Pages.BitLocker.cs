@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Partition;
 
 namespace SysInfoWpf.Views;
 
@@ -88,13 +90,46 @@ public sealed partial class ToolsWindow
             var d = Selected();
             return d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : await RunToolAsync("manage-bde.exe", "-protectors -enable " + d);
         });
+        // Turning on stops at the drive's own BitLocker (manage-bde -status and its protectors) and
+        // at the TPM / Windows RE precheck (reagentc /info, Win32_Tpm, Winre.wim); a disabled
+        // Windows RE whose image is there shows “Bật WinRE”.
+        Button winRe = null!;
+        async Task<string?> TurnOn(string d)
+        {
+            var kinds = (await BitLockerService.ScanStatusAsync()).FirstOrDefault(x => string.Equals(x.Drive, d, StringComparison.OrdinalIgnoreCase))?.Protectors;
+            var status = BitLockerStatus.ParseManageBdeStatus(await RunToolAsync("manage-bde.exe", "-status " + d));
+            var (info, tpm) = await Task.Run(() =>
+            {
+                DiskPartitionManagerService.Run("reagentc.exe", "/info", out string outs);
+                // Win32_Tpm answers only an administrator; without admin the TPM stays unknown.
+                var t = ElevationService.IsElevated ? Wmi.First("Win32_Tpm", @"root\cimv2\Security\MicrosoftTpm", null, "BitLocker") : null;
+                bool? Flag(string n) => t != null && t.Has(n) ? t.B(n) : null;
+                return (outs, ElevationService.IsElevated ? BitLockerTpmPrecheck.TpmReady(t != null, Flag("IsEnabled_InitialValue"), Flag("IsActivated_InitialValue")) : null);
+            });
+            var stop = BitLockerLogic.TurnOnStop(d, status, kinds, tpm, info, File.Exists(Path.Combine(Environment.SystemDirectory, "Recovery", "Winre.wim")));
+            winRe.Visibility = stop.Diagnosis == BitLockerTpmPrecheck.Diagnosis.EnableWinRe ? Visibility.Visible : Visibility.Collapsed;
+            if (stop.Text != null) return stop.Text;
+            if (!Ask(L("Bật BitLocker", "Turn BitLocker on"), L("Mã hóa ổ ", "Encrypt drive ") + d + L(". Hãy lưu mã khôi phục 48 số ở nơi an toàn.", ". Keep the 48-digit recovery key somewhere safe."), true)) return null;
+            return await RunToolAsync("manage-bde.exe", "-on " + d + " -RecoveryPassword");
+        }
         Act(row, log, "BtnBitLockerOn", L("Bật BitLocker (mã hóa ổ)", "Turn BitLocker on (encrypt)"), async () =>
         {
             var d = Selected();
-            if (d == null) return L("Chọn một ổ trong danh sách.", "Pick a drive in the list.");
-            if (!Ask(L("Bật BitLocker", "Turn BitLocker on"), L("Mã hóa ổ ", "Encrypt drive ") + d + L(". Hãy lưu mã khôi phục 48 số ở nơi an toàn.", ". Keep the 48-digit recovery key somewhere safe."), true)) return null;
-            return await RunToolAsync("manage-bde.exe", "-on " + d + " -RecoveryPassword");
+            return d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : await TurnOn(d);
         });
+        winRe = Act(row, log, "BtnBitLockerWinRe", L("Bật WinRE", "Enable WinRE"), async () =>
+        {
+            var (code, outs) = await Task.Run(() => (DiskPartitionManagerService.Run("reagentc.exe", "/enable", out string o), o));
+            if (BitLockerTpmPrecheck.IsFileNotFound(code, outs))
+            {
+                winRe.Visibility = Visibility.Collapsed;
+                return BitLockerTpmPrecheck.Explain(BitLockerTpmPrecheck.Diagnosis.WinReImageMissing);
+            }
+            if (code != 0) return "✖ reagentc.exe (" + code + ")\n" + outs;
+            var d = Selected();
+            return "✔ reagentc /enable\n" + (d == null ? L("Chọn một ổ trong danh sách.", "Pick a drive in the list.") : await TurnOn(d));
+        });
+        winRe.Visibility = Visibility.Collapsed;
         row.Children.Add(key);
         Act(row, log, "BtnBitLockerUnlock", L("Mở khóa ổ", "Unlock drive"), async () =>
         {

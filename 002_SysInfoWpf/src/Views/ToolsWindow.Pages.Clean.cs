@@ -6,8 +6,10 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services;
+using SysInfoWpf.Services.Prefs;
 
 namespace SysInfoWpf.Views;
 
@@ -27,17 +29,26 @@ public sealed partial class ToolsWindow
         var junk = Section(p, L("Dọn rác", "Junk cleanup"),
             L("Quét tệp tạm và bộ nhớ đệm trước, xem dung lượng rồi mới xóa.", "Scan temp files and caches first, check the size, then delete."));
         var log = Log(null);
+        // The file-age mode (StorageToolsService.IsOldEnough: 0 older than 1 hour, 1 every unlocked
+        // temp file, 2 older than 7 days), kept in the pref clean.temp_age; the scans take it.
+        var age = new ComboBox { Name = "CmbTempAge", MinWidth = 220, Margin = new Thickness(0, 0, 8, 8), ToolTip = L("Chế độ lọc tuổi tệp", "File-age mode") };
+        foreach (var m in new[] { L("An toàn (tệp cũ hơn 1 giờ)", "Safe (files older than 1 hour)"), L("Tất cả tệp tạm không bị khóa", "All unlocked temp files"), L("Chỉ tệp cũ hơn 7 ngày", "Only files older than 7 days") })
+            age.Items.Add(m);
+        age.SelectedIndex = (int)UserPrefs.Current.Get<long>("clean.temp_age", 0);
+        age.SelectionChanged += (_, _) => UserPrefs.Current.Set("clean.temp_age", (long)age.SelectedIndex);
+        junk.Children.Add(age);
+        static StorageToolsService.TempPreview Scan() => StorageToolsService.PreviewTempByMode(CancellationToken.None, (int)UserPrefs.Current.Get<long>("clean.temp_age", 0));
         Act(junk, log, "BtnScanTemp", L("Quét rác Temp", "Scan temp files"), async () =>
         {
-            _tempPreview = await Task.Run(() => StorageToolsService.PreviewTemp(CancellationToken.None));
+            _tempPreview = await Task.Run(Scan);
             var sb = new StringBuilder(L("Có thể dọn ", "Can free ") + StorageToolsService.FormatBytes(_tempPreview.Bytes)
                 + " (" + _tempPreview.EligibleFiles.Count + L(" tệp)", " files)"));
-            foreach (var c in _tempPreview.Categories.Take(12)) sb.Append("\n   ").Append(c.Category).Append(": ").Append(c.SizeText);
+            foreach (var c in StorageToolsService.GroupTempCategories(_tempPreview.Categories).Take(12)) sb.Append("\n   ").Append(c.Category).Append(": ").Append(c.SizeText);
             return sb.ToString();
         }, main: true);
         Act(junk, log, "BtnCleanTemp", L("Dọn rác Temp", "Clean temp files"), async () =>
         {
-            var pv = _tempPreview ?? await Task.Run(() => StorageToolsService.PreviewTemp(CancellationToken.None));
+            var pv = _tempPreview ?? await Task.Run(Scan);
             if (!Ask(L("Dọn rác Temp", "Clean temp files"), L("Xóa ", "Delete ") + pv.EligibleFiles.Count + L(" tệp tạm (", " temp files (") + StorageToolsService.FormatBytes(pv.Bytes) + ")?")) return null;
             var r = await Task.Run(() => StorageToolsService.DeletePreviewedTemp(pv, CancellationToken.None));
             _tempPreview = null;
