@@ -42,6 +42,13 @@ internal sealed partial class InstallHubWindow : Window
             ToggleSelect(a);
             e.Handled = true;
         };
+        // Right-click menu (pick, details, uninstall, update policy, website) and the focus frame.
+        // The empty menu lets WPF open one; CardMenu replaces it on every open.
+        var h = new CardHandlers { app = a, owner = this, card = card };
+        card.ContextMenu = new ContextMenu();
+        card.ContextMenuOpening += h.OnContextMenuOpening;
+        card.GotKeyboardFocus += h.OnGotFocus;
+        card.LostKeyboardFocus += h.OnLostFocus;
         return card;
     }
 
