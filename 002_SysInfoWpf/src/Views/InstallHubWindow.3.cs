@@ -643,9 +643,14 @@ internal sealed partial class InstallHubWindow : Window
             // Every 2 seconds the awake guard is set from whether any install or uninstall is
             // busy. When the work ends, the next tick releases it.
             awake.Tick += (_, _) => InstallAwakeGuard.Set(AnyWorkBusy);
-            // Errors from stopping the timer are logged and swallowed, so the rest of the close
-            // handlers still run.
-            Closed += (_, _) => { try { awake.Stop(); } catch (Exception ex) { Diag.Silent("InstallHub.AwakeGuard.Stop", ex); } };
+            // Compact layout, the chevron of the apps entry, and the keep-awake release on close.
+            var scope = new WindowScope { owner = this, awake = awake, searchBox = searchBox };
+            SizeChanged += scope.OnWindowSizeChanged;
+            _nav.PreviewMouseLeftButtonDown += scope.OnNavMouseDown;
+            _nav.PreviewMouseLeftButtonUp += scope.OnNavMouseUp;
+            // Errors from stopping the timer or releasing the guard are logged and swallowed, so
+            // the rest of the close handlers still run.
+            Closed += (s, e) => { try { scope.OnClosed(s, e); } catch (Exception ex) { Diag.Silent("InstallHub.AwakeGuard.Stop", ex); } };
             awake.Start();
             Closed += (_, _) =>
             {
