@@ -81,7 +81,9 @@ internal sealed partial class InstallHubWindow
         var scan = new CheckBox { IsChecked = true, Margin = new Thickness(0, 8, 0, 0) };
         scan.Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = L("Quét tàn dư sau khi gỡ (thư mục, registry, lối tắt, dịch vụ) để bạn chọn xoá", "Scan for leftovers after uninstalling (folders, registry, shortcuts, services) for you to pick") };
         var levels = new WrapPanel { Margin = new Thickness(26, 4, 0, 0) };
-        BuildLevels();
+        // The levels are labelled from LevelDefs, each with its tip.
+        var opts = new wo { kts = this, levels = levels };
+        opts.RenderLevels();
         // The level choices are hidden while the scan is off and keep the last chosen level.
         scan.Checked += (_, _) => { _unScan = true; levels.Visibility = Visibility.Visible; };
         scan.Unchecked += (_, _) => { _unScan = false; levels.Visibility = Visibility.Collapsed; };
@@ -103,8 +105,11 @@ internal sealed partial class InstallHubWindow
         }
         // Read after the admin override so the field matches what the checkbox shows.
         _unRestorePoint = restore.IsChecked == true;
-        restore.Checked += (_, _) => _unRestorePoint = true;
-        restore.Unchecked += (_, _) => _unRestorePoint = false;
+        // The user's tick / untick is saved as the preference read above.
+        opts.prefs = prefs;
+        opts.restore = restore;
+        restore.Checked += opts.OnRestoreChecked;
+        restore.Unchecked += opts.OnRestoreUnchecked;
         body.Children.Add(restore);
         Sub(L("Sau khi gỡ, QA98 quét tàn dư để bạn chọn xoá: thư mục / lối tắt vào Thùng rác, registry và dịch vụ được sao lưu để Hoàn tác.", "After uninstalling, QA98 scans leftovers for you to pick: folders / shortcuts go to the Recycle Bin, registry and services are backed up for Undo."), "TextMutedBrush", false, 10);
 
@@ -153,19 +158,6 @@ internal sealed partial class InstallHubWindow
             }
             FillStops(stops, apps);
             UpdateUnHint(page);
-        }
-
-        void BuildLevels()
-        {
-            levels.Children.Clear();
-            foreach (var level in Enum.GetValues<LeftoverLevel>())
-            {
-                // Each handler captures its own loop value, so every button sets its own level.
-                // The initially checked button follows _unLevel.
-                var option = new RadioButton { Content = level.ToString(), GroupName = "unLevel", IsChecked = level == _unLevel, Margin = new Thickness(0, 0, 12, 0) };
-                option.Checked += (_, _) => _unLevel = level;
-                levels.Children.Add(option);
-            }
         }
     }
 
