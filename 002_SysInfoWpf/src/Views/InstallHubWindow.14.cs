@@ -37,15 +37,12 @@ internal sealed partial class InstallHubWindow : Window
         catch (Exception ex) { Diag.Silent("NewPc.search.ai", ex); }
         // Direct items are never searchable here.
         var haystack = _apps.Where(a => !a.Direct).ToList();
-        // Same text match and rank as the hub's own search, over every query.
-        bool VSearch(AppItem a, IReadOnlyList<string> qs) => qs.Any(x => TextMatch(a, x));
-        int CatOrder(AppItem a) => queries.Count == 0 ? 0 : queries.Min(x => Services.Phien5.HubSearchRank.Rank(x, new[] { a.Name, a.Catalog?.Name, a.Catalog?.NameVi },
-            a.Id + " " + a.Publisher, string.Join(" ", a.CategoryVi, a.CategoryEn, a.Site), a.Package?.DescriptionVi + " · " + a.Package?.DescriptionEn));
-        float ScoreOf(AppItem a) => ai is not null && ai.Scores.TryGetValue(AiKey(a), out var s) ? s : float.NaN;
-        bool LeadOf(AppItem a) => ai is not null && ai.Scores.ContainsKey(AiKey(a));
-        var matched = new HashSet<AppItem>(haystack.Where(a => VSearch(a, queries)));
+        // Same text match and rank as the hub's own search, over every query (q is not empty, so
+        // neither is queries). Only the AI hits lead, so a vague query cannot flood the list.
+        var scope = new MultiQueryScope { queries = queries, ai = ai };
+        var matched = new HashSet<AppItem>(haystack.Where(scope.MatchesAny));
         foreach (var a in SysInfoWpf.Services.AiSearch.SemanticRank.Blend<AppItem>(haystack,
-                     matched.Contains, CatOrder, ScoreOf, LeadOf, ai is not null))
+                     matched.Contains, scope.BestRank, scope.AiScore, scope.IsAiHit, ai is not null))
             res.Add(new SysInfoWpf.Services.NewPc.NewPcFound(NewPcKey(a), a.CategoryVi ?? "", a.CategoryEn ?? "",
                 AiOnly: !matched.Contains(a)));
         return res;
@@ -175,31 +172,25 @@ internal sealed partial class InstallHubWindow : Window
         // Continuations run asynchronously so the code after `await left.Task` never runs inline
         // inside the queue's ItemLeftQueue raise or inside the cancellation callback.
         var left = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var cancelledQueued = false;
-        void OnLeft(AppItem x) { if (object.ReferenceEquals(x, a)) left.TrySetResult(); }
+        var wait = new QueueWaitScope { a = a, left = left, owner = this };
         // Subscribed before RunQueue starts the queue, so an item that leaves the queue quickly
         // still signals this wait. OnLeft ignores every other item by reference.
-        ItemLeftQueue += OnLeft;
+        ItemLeftQueue += wait.OnLeft;
         try
         {
             using var reg = ct.Register(() =>
             {
-                // While the item is still Queued, cancelling marks it Skipped and releases the
-                // wait at once, without waiting for the queue to reach it.
-                if (a.State == ItemState.Queued)
-                {
-                    cancelledQueued = a.State == ItemState.Queued;   // đã dời khỏi Queue bởi Stop → mô tả "hủy"
-                    a.State = ItemState.Skipped; UpdateOverall();
-                    left.TrySetResult();
-                }
+                // While the item is still Queued, cancelling takes it out of the batch and finishes
+                // its job (its saved job ends, the counts drop), which releases the wait at once.
+                if (a.State == ItemState.Queued) wait.CancelIfQueued();
                 else if (ReferenceEquals(_running, a)) StopCurrent();
             });
             if (_running is null) RunQueue();
             log?.Report(a.Name);
             await left.Task;
         }
-        finally { ItemLeftQueue -= OnLeft; }
-        if (cancelledQueued) return new(SysInfoWpf.Services.NewPc.NewPcState.Skipped, "Đã hủy trước khi bắt đầu.", "Cancelled before starting.");
+        finally { ItemLeftQueue -= wait.OnLeft; }
+        if (wait.cancelledQueued) return new(SysInfoWpf.Services.NewPc.NewPcState.Skipped, "Đã hủy trước khi bắt đầu.", "Cancelled before starting.");
         // _newPcEndId is set by NewPcEndInstaller before it stops the item. It is cleared here so
         // a later install of the same package is not read as stopped. If the installer still
         // finished OK, the normal result is reported.
