@@ -255,8 +255,11 @@ internal sealed partial class InstallHubWindow : Window
         TintHero(hero, null, key);
         // Fire-and-forget: the card is returned right away with the default icon, and the fetched
         // icon replaces it later. ExtIconSourceAsync catches its own errors, so the discarded task
-        // never faults from them.
-        _ = LoadExtHeroIcon();
+        // never faults from them. A full-size card with a Store banner shows the banner instead
+        // (the icon when the banner does not load).
+        _ = !dense && ExtWebSearchLogic.IsStoreIcon(s.HeroUrl)
+            ? new ExtCardScope { s = s, hero = hero, big = big, key = key }.LoadHeroAsync()
+            : LoadExtHeroIcon();
         async System.Threading.Tasks.Task LoadExtHeroIcon()
         {
             var src = s.IconSource is { } load ? await load() : null;

@@ -217,15 +217,12 @@ internal sealed partial class InstallHubWindow
         _extBulkSel.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
         wrap.Children.Add(_extBulkSel);
 
+        // The labels join _extBulkMore, so they hide with the buttons they name.
+        var bar = new ExtBulkBar { wrap = wrap, owner = this };
         foreach (bool inst in new[] { true, false })
         {
-            wrap.Children.Add(new TextBlock
-            {
-                Text = inst ? L("Cài vào:", "Install into:") : L("Gỡ khỏi:", "Remove from:"),
-                VerticalAlignment = VerticalAlignment.Center,
-                Margin = new Thickness(inst ? 0 : 8, 0, 6, 6),
-                TextWrapping = TextWrapping.NoWrap,
-            });
+            bar.AddLabel(inst ? L("Cài vào:", "Install into:") : L("Gỡ khỏi:", "Remove from:"),
+                new Thickness(inst ? 0 : 8, 0, 6, 6));
             foreach (ExtTarget t in new[] { ExtTarget.Chrome, ExtTarget.Edge, ExtTarget.Both })
             {
                 string aName = inst
