@@ -175,7 +175,10 @@ internal sealed partial class InstallHubWindow : Window
                 InstallJobStore.ConcludeVerify(j, a?.IsInstalled == true);
             }
             _jobs = store;
-            if (demoted.Count > 0) SaveJobs(demoted.ToArray());
+            // Saved with the time Recover gave them (their last heartbeat), not the reopen time;
+            // background "auto" jobs stay unsaved here, as SaveJobs skips them.
+            if (demoted.Count > 0)
+                InstallJobStore.Update(JobsPath, d => { foreach (var j in demoted.Where(j => j.Source != "auto")) d.UpsertKeepTime(j); });
         }
         catch (Exception ex) { Diag.Log("InstallHub", "Warn", "recover jobs", ex); }
     }
