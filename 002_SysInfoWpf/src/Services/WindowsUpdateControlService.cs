@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Management;
 using System.Threading.Tasks;
@@ -51,14 +52,14 @@ internal static class WindowsUpdateControlService
         (WuPol, "DisableWindowsUpdateAccess", 1),
     };
 
-    /// <summary>Services the hard block disables, with the start type Windows ships (used when no
-    /// backup says otherwise).</summary>
-    static readonly (string Name, int DefaultStart)[] HardServices =
+    /// <summary>Services the hard block disables (the main ones and WindowsUpdateAuthority.ExtraServices),
+    /// with the start type Windows ships (used when no backup says otherwise).</summary>
+    static readonly (string Name, int DefaultStart)[] HardServices = new[]
     {
         ("wuauserv", WindowsUpdateAuthority.DefaultServiceStart),
         ("UsoSvc", 2),
         ("WaaSMedicSvc", 3),
-    };
+    }.Concat(WindowsUpdateAuthority.ExtraServices.Select(n => (n, WindowsUpdateAuthority.DefaultServiceStart))).ToArray();
 
     static string L(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
     static RegistryKey Hklm() => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -187,6 +188,224 @@ internal static class WindowsUpdateControlService
         }
         catch (Exception ex) { Diag.Silent("WuControl.Mdm", ex); }
         return WuOpenPlanner.ClassifyManagement(domain, mdm, wsus);
+    }
+
+    // ── Cross-check, other blocking tools, advice ───────────────────────────
+
+    const string Ifeo = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
+    static string HostsPath => Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
+
+    /// <summary>Folders of Windows Update's own scheduled tasks, read as this PC has them.</summary>
+    static readonly string[] WuTaskFolders = { @"Microsoft\Windows\WindowsUpdate", @"Microsoft\Windows\UpdateOrchestrator", @"Microsoft\Windows\WaaSMedic" };
+
+    /// <summary>A trace of another blocking tool. Kind: "task" (task path), "service" (name), "ifeo"
+    /// (update program with a Debugger value), "hosts" (the line), "policy" (key|value).</summary>
+    public sealed record ForeignTrace(string Kind, string Name);
+
+    public static string Describe(ForeignTrace t) => t.Kind switch
+    {
+        "task" => L("Tác vụ ", "Task ") + t.Name,
+        "service" => L("Dịch vụ ", "Service ") + t.Name,
+        "ifeo" => "IFEO Debugger " + t.Name,
+        "hosts" => "hosts: " + t.Name,
+        _ => L("Chính sách ", "Policy ") + t.Name.Replace('|', '\\'),
+    };
+
+    /// <summary>The lines of a hosts text that send a Windows Update server to a loopback address.</summary>
+    internal static List<string> HostsBlockLines(string text) =>
+        text.Split('\n').Select(l => l.TrimEnd('\r')).Where(WindowsUpdateAuthority.IsUpdateHostsBlockLine).ToList();
+
+    /// <summary>The hosts text with those lines commented out.</summary>
+    internal static string CommentOutHostsBlocks(string text) =>
+        string.Join("\n", text.Split('\n').Select(l => WindowsUpdateAuthority.IsUpdateHostsBlockLine(l) ? "# " + l : l));
+
+    /// <summary>A scheduled task of another blocking tool: by its name or by the program it runs.</summary>
+    internal static bool IsForeignTask(string name, string command)
+    {
+        var exe = (command ?? "").Trim().Trim('"');
+        return WindowsUpdateAuthority.IsForeignBlockerName(name)
+            || WindowsUpdateAuthority.IsForeignBlockerName(exe[(exe.LastIndexOfAny(new[] { '\\', '/' }) + 1)..]);
+    }
+
+    /// <summary>Traces of other blocking tools still in force: tasks not disabled and services not
+    /// disabled whose names match, a Debugger on an update program, hosts lines, and update policies
+    /// EVVOVO's block does not write (read only on a PC verified as not managed: otherwise they may be
+    /// the organisation's).</summary>
+    public static List<ForeignTrace> ReadForeignTraces()
+    {
+        var list = new List<ForeignTrace>();
+        var sys = Uninstall.DeepSystem.ReadSystem(firewall: false);
+        var tasks = Path.Combine(Environment.SystemDirectory, "Tasks");
+        foreach (var t in sys.Tasks.Where(t => IsForeignTask(t.Name, t.Command)))
+        {
+            bool? on = null;
+            try { on = WindowsUpdateAuthority.ParseTaskEnabled(File.ReadAllText(tasks + t.Name)); }
+            catch (Exception ex) { Diag.Silent("WuControl.ForeignTask", ex); }
+            if (on != false) list.Add(new ForeignTrace("task", t.Name));
+        }
+        using var hk = Hklm();
+        foreach (var s in sys.Services.Where(s => WindowsUpdateAuthority.IsForeignBlockerName(s.Name) || WindowsUpdateAuthority.IsForeignBlockerName(s.DisplayName)))
+            if (ServiceStart(hk, s.Name) != 4) list.Add(new ForeignTrace("service", s.Name));
+        foreach (var exe in WindowsUpdateAuthority.IfeoTargets)
+        {
+            using var k = hk.OpenSubKey(Ifeo + "\\" + exe);
+            if (k?.GetValue("Debugger") is string d && d.Trim().Length > 0) list.Add(new ForeignTrace("ifeo", exe));
+        }
+        try { list.AddRange(HostsBlockLines(File.ReadAllText(HostsPath)).Select(l => new ForeignTrace("hosts", l.Trim()))); }
+        catch (Exception ex) { Diag.Silent("WuControl.Hosts", ex); }
+        if (DetectManagement() == WuOpenPlanner.Management.NotManaged)
+            foreach (var (key, names) in new[] { (WuPol, WindowsUpdateAuthority.ForeignPolicyValuesWu), (AuPol, WindowsUpdateAuthority.ForeignPolicyValuesAu) })
+            {
+                using var k = hk.OpenSubKey(key);
+                foreach (var n in names)
+                    if (k?.GetValue(n) != null && !AllValues.Any(v => v.Key == key && v.Name == n)) list.Add(new ForeignTrace("policy", key + "|" + n));
+            }
+        return list;
+    }
+
+    /// <summary>Disables each trace (task disabled, service disabled and stopped, Debugger removed,
+    /// hosts lines commented out, policy value removed) and reports each.</summary>
+    static void DisableForeign(IEnumerable<ForeignTrace> traces, IProgress<string>? progress)
+    {
+        using var hk = Hklm();
+        bool hostsDone = false;
+        foreach (var t in traces)
+        {
+            bool ok = true;
+            try
+            {
+                switch (t.Kind)
+                {
+                    case "task":
+                        var r = Run("schtasks.exe", "/Change", "/TN", t.Name, "/Disable");
+                        ok = r.Started && r.ExitCode == 0;
+                        break;
+                    case "service":
+                        ok = SetServiceStart(hk, t.Name, 4);
+                        Run("sc.exe", "stop", t.Name);
+                        break;
+                    case "ifeo":
+                        using (var k = hk.OpenSubKey(Ifeo + "\\" + t.Name, true)) k?.DeleteValue("Debugger", false);
+                        break;
+                    case "hosts":
+                        if (!hostsDone) File.WriteAllText(HostsPath, CommentOutHostsBlocks(File.ReadAllText(HostsPath)));
+                        hostsDone = true;
+                        break;
+                    case "policy":
+                        var i = t.Name.IndexOf('|');
+                        using (var k = hk.OpenSubKey(t.Name[..i], true)) k?.DeleteValue(t.Name[(i + 1)..], false);
+                        break;
+                }
+            }
+            catch (Exception ex) { ok = false; Diag.Silent("WuControl.Foreign." + t.Kind, ex); }
+            progress?.Report((ok ? "✔ " : "✖ ") + L("Vô hiệu hóa: ", "Disable: ") + Describe(t));
+        }
+    }
+
+    /// <summary>EVVOVO's block no longer reads as the mode its backup was taken in (what the Guard
+    /// re-applies).</summary>
+    internal static bool Drifted(WuState s) => s.HardBackup ? !s.HardBlocked : s.SoftBackup && !s.StoreFriendlyBlocked;
+
+    /// <summary>WindowsUpdateAuthority.Recommend for a state: partial = the hard-partial state or a
+    /// drifted block; the saved Store choice = the backup's mode.</summary>
+    internal static WindowsUpdateAuthority.Advice Advise(WuState s, int foreignCount, bool isAdmin) =>
+        WindowsUpdateAuthority.Recommend(isAdmin, s.Blocked, s.HardPartial || Drifted(s), s.GuardEnabled,
+            s.HardBackup || s.SoftBackup, s.HardBackup ? false : s.SoftBackup ? true : null,
+            s.WuAccessBlocked, s.DoNotConnect, s.ServiceDisabled, s.SoftPaused, foreignCount);
+
+    /// <summary>What the cross-check read: the state, the backup, Windows Update's tasks, the other
+    /// tools' traces, one line per value read, and the six layers (true = applied as the chosen mode
+    /// says: EVVOVO's backup mode, or open without one; null = nothing known).</summary>
+    public sealed class WuCheck
+    {
+        public WuState State { get; init; } = new();
+        public WuOpenPlanner.BackupState Backup { get; init; }
+        public List<ForeignTrace> Foreign { get; init; } = new();
+        public int TasksKnown { get; init; }
+        /// <summary>Windows Update tasks found disabled that count as a lock trace.</summary>
+        public int TasksDisabled { get; init; }
+        public List<string> Lines { get; init; } = new();
+
+        bool Block => State.HardBackup || State.SoftBackup;
+        bool ForeignTasks => Foreign.Any(f => f.Kind == "task");
+        public bool Drifted => WindowsUpdateControlService.Drifted(State);
+        public bool Partial => State.HardPartial || Drifted;
+        public bool LockTrace => WindowsUpdateAuthority.HasLockTrace(State.AutoPolicyOff, State.DisableOsUpgrade, State.DoNotConnect,
+            State.WuAccessBlocked, State.ServiceDisabled, State.UsoDisabled, State.MedicDisabled, State.SoftPaused,
+            Block, TasksDisabled, Foreign.Count);
+        public WindowsUpdateAuthority.Advice Advice(bool isAdmin) => Advise(State, Foreign.Count, isAdmin);
+
+        public bool Policy => State.HardBackup
+            ? State.AutoPolicyOff && State.UxAccessOff && State.DisableOsUpgrade && State.DoNotConnect && State.WuAccessBlocked
+            : State.SoftBackup
+                ? State.AutoPolicyOff && State.UxAccessOff && State.DisableOsUpgrade && !State.DoNotConnect && !State.WuAccessBlocked
+                : !State.AutoPolicyOff && !State.UxAccessOff && !State.DisableOsUpgrade && !State.DoNotConnect && !State.WuAccessBlocked && !Foreign.Any(f => f.Kind == "policy");
+        public bool Orchestration => State.HardBackup
+            ? State.ServiceDisabled && State.UsoDisabled
+            : !State.ServiceDisabled && !State.UsoDisabled && !State.MedicDisabled && !State.BitsDisabled;
+        public bool? Tasks => TasksKnown == 0 && !ForeignTasks ? null : !ForeignTasks && (Block || TasksDisabled == 0);
+        public bool Store => State.HardBackup ? !State.StoreAllowed : State.StoreAllowed;
+        public bool Guard => State.GuardEnabled == Block;
+        public bool BackupOk => Backup == WuOpenPlanner.BackupState.Present ? Block : Backup == WuOpenPlanner.BackupState.None && !State.Blocked;
+    }
+
+    /// <summary>Reads everything the cross-check shows ("Kiểm tra lại").</summary>
+    public static WuCheck Check()
+    {
+        var s = Read();
+        var backup = ReadQa98BackupState();
+        var lines = new List<string>();
+        int known = 0, disabled = 0;
+        using (var hk = Hklm())
+        {
+            foreach (var (key, name, _) in AllValues)
+                lines.Add($@"HKLM\{key}\{name} = {Dword(hk, key, name)?.ToString(CultureInfo.InvariantCulture) ?? "—"}");
+            foreach (var svc in HardServices.Select(h => h.Name).Append("BITS"))
+                lines.Add($"{svc}: Start = {ServiceStart(hk, svc)?.ToString(CultureInfo.InvariantCulture) ?? "—"}");
+            using (var ux = hk.OpenSubKey(UxSettings))
+                lines.Add($@"HKLM\{UxSettings}\PauseUpdatesExpiryTime = {ux?.GetValue("PauseUpdatesExpiryTime") ?? "—"}{(s.SoftPaused ? "  (Pause)" : "")}");
+            lines.Add($@"HKLM\{BackupKey}: {backup}, Mode = {BackupMode(hk) ?? "—"}");
+        }
+        lines.Add($"{GuardTaskName}: {(s.GuardEnabled ? L("có", "present") : L("không có", "absent"))}");
+        var root = Path.Combine(Environment.SystemDirectory, "Tasks");
+        foreach (var dir in WuTaskFolders)
+        {
+            try
+            {
+                var full = Path.Combine(root, dir);
+                if (!Directory.Exists(full)) continue;
+                foreach (var f in Directory.EnumerateFiles(full))
+                {
+                    var on = WindowsUpdateAuthority.ParseTaskEnabled(File.ReadAllText(f));
+                    if (on == null) continue;
+                    known++;
+                    if (on == false && WindowsUpdateAuthority.CountsAsTaskLockTrace(f[root.Length..], s.HardBackup)) disabled++;
+                    lines.Add($"{f[root.Length..]}: {(on == true ? "Enabled" : "Disabled")}");
+                }
+            }
+            catch (Exception ex) { Diag.Silent("WuControl.Tasks", ex); }
+        }
+        var foreign = ReadForeignTraces();
+        lines.AddRange(foreign.Select(t => L("Phần mềm chặn khác · ", "Other blocking tool · ") + Describe(t)));
+        return new WuCheck { State = s, Backup = backup, Foreign = foreign, TasksKnown = known, TasksDisabled = disabled, Lines = lines };
+    }
+
+    /// <summary>Runs the advice's action. The other tools' traces are disabled first; FinishBlock and
+    /// ReapplyBlock then block again in the advice's Store mode and turn the Guard on when it is off;
+    /// ForceOpen opens through <see cref="TakeControlAsync"/> with the intent the backup calls for.</summary>
+    public static async Task<string> RunAdviceAsync(WindowsUpdateAuthority.Advice advice, WuCheck check, IProgress<string>? progress)
+    {
+        await Task.Run(() => DisableForeign(check.Foreign, progress));
+        if (advice.Plan == WindowsUpdateAuthority.Plan.ForceOpen)
+        {
+            var intent = WuOpenPlanner.IntentFor(await Task.Run(ReadQa98BackupState));
+            var r = await TakeControlAsync(true, false, progress, null, intent, false);
+            return (r.Success && !r.Partial ? "✔ " : "✖ ") + r.Message;
+        }
+        bool ok = await (advice.AllowStore ? BlockSoftAsync() : BlockHardAsync());
+        if (!check.State.GuardEnabled) await EnableGuardAsync();
+        return ok ? L("✔ Đã chặn lại", "✔ Blocked again") + (advice.AllowStore ? L(" (giữ Store).", " (Store kept).") : L(" (chặn cứng).", " (hard)."))
+                  : L("✖ Chặn chưa đọc lại đủ các lớp.", "✖ The block does not read back in full.");
     }
 
     // ── Backup ──────────────────────────────────────────────────────────────
@@ -331,7 +550,8 @@ internal static class WindowsUpdateControlService
     public static Task<bool> BlockSoftAsync() => BlockAsync(false);
 
     /// <summary>Turns Windows Update back on: EVVOVO's backup is restored when there is one,
-    /// otherwise the block values are removed and services get their Windows start types.
+    /// otherwise the block values are removed and services get their Windows start types (also when
+    /// only an old Pause or a disabled BITS is left, which go too).
     /// The Guard is removed unless <paramref name="keepGuard"/>. True when it reads back open.</summary>
     public static async Task<bool> UnblockHardAsync(bool keepGuard)
     {
@@ -344,10 +564,10 @@ internal static class WindowsUpdateControlService
             else if (state == WuOpenPlanner.BackupState.Broken)
                 throw new InvalidOperationException(WuOpenPlanner.StopMessage(WuOpenPlanner.Action.StopBackupBroken));
             var s = Read();
-            if (s.Blocked || s.AutoPolicyOff || s.ServiceDisabled) OpenAll(hk, true);
+            if (s.Blocked || s.AutoPolicyOff || s.ServiceDisabled || s.SoftPaused || s.BitsDisabled) OpenAll(hk, true);
         });
         var after = Read();
-        return !after.Blocked && !after.AutoPolicyOff && !after.ServiceDisabled && !after.HardBackup;
+        return !after.Blocked && !after.AutoPolicyOff && !after.ServiceDisabled && !after.HardBackup && !after.SoftPaused && !after.BitsDisabled;
     }
 
     /// <summary>Result of <see cref="TakeControlAsync"/>.</summary>
@@ -463,7 +683,7 @@ internal static class WindowsUpdateControlService
         }
         bool hard = mode == "hard";
         var s = Read();
-        if (hard ? s.HardBlocked : s.StoreFriendlyBlocked) return 0;
+        if (!Drifted(s)) return 0;
         Diag.Log("WuControl", "Warn", "Guard: block drifted, re-applying (" + mode + ")");
         await Task.Run(() => { using var hk = Hklm(); ApplyBlock(hk, hard); });
         var after = Read();
