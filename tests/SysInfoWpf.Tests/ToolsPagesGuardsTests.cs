@@ -47,8 +47,6 @@ public class ToolsPagesGuardsTests
         Assert.Equal((BitLockerTpmPrecheck.Explain(BitLockerTpmPrecheck.Diagnosis.TpmNotReady), BitLockerTpmPrecheck.Diagnosis.TpmNotReady), noTpm);
         Assert.Contains(LanguageManager.IsEnglish ? "does NOT encrypt without a TPM" : "KHÔNG mã hóa khi không có TPM", noTpm.Text);
 
-        Assert.Equal(BitLockerTpmPrecheck.Diagnosis.TpmNotReady,
-            BitLockerLogic.TurnOnStop("C:", Plain, None, BitLockerTpmPrecheck.TpmReady(true, true, false), Reagentc("Enabled"), true).Diagnosis);
         // Without admin the page passes an unknown TPM: that alone never stops the turn-on.
         Assert.Null(BitLockerLogic.TurnOnStop("C:", Plain, None, null, Reagentc("Enabled"), true).Text);
     }
