@@ -195,8 +195,9 @@ internal static class WindowsUpdateControlService
     const string Ifeo = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
     static string HostsPath => Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
 
-    /// <summary>Folders of Windows Update's own scheduled tasks, read as this PC has them.</summary>
-    static readonly string[] WuTaskFolders = { @"Microsoft\Windows\WindowsUpdate", @"Microsoft\Windows\UpdateOrchestrator", @"Microsoft\Windows\WaaSMedic" };
+    /// <summary>Folders of the Windows Update tasks that WindowsUpdateAuthority.DefaultDisabledTasks names,
+    /// read as this PC has them.</summary>
+    static readonly string[] WuTaskFolders = WindowsUpdateAuthority.DefaultDisabledTasks.Select(t => t[1..t.LastIndexOf('\\')]).Distinct().ToArray();
 
     /// <summary>A trace of another blocking tool. Kind: "task" (task path), "service" (name), "ifeo"
     /// (update program with a Debugger value), "hosts" (the line), "policy" (key|value).</summary>
@@ -486,8 +487,9 @@ internal static class WindowsUpdateControlService
             }
             foreach (var (svc, def) in HardServices)
             {
-                var saved = Convert.ToString(k.GetValue("svc|" + svc));
-                if (saved != "absent") SetServiceStart(hk, svc, int.TryParse(saved, out var v) ? v : def);
+                var saved = k.GetValue("svc|" + svc) as string;
+                // A backup taken before this service was locked has no entry: only a disabled start goes back to Windows'.
+                if (saved == null ? ServiceStart(hk, svc) == 4 : saved != "absent") SetServiceStart(hk, svc, int.TryParse(saved, out var v) ? v : def);
             }
         }
         hk.DeleteSubKeyTree(BackupKey, false);
