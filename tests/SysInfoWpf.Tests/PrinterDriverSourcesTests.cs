@@ -21,8 +21,8 @@ public class PrinterDriverSourcesTests
 
         var it = Assert.Single(plan);
         Assert.Empty(noMatch);
-        Assert.Equal(("hp-m404", DetectedPrinter.Origin.Network, "10.20.30.40"), (it.D.Id, it.P.Source, it.P.Ip));
-        // The install adds the IP queue onto the driver it installs.
+        Assert.Equal(("hp-m404", DetectedPrinter.Origin.Network, "10.20.30.40", true), (it.D.Id, it.P.Source, it.P.Ip, it.P.Raw9100));
+        // The install adds the IP queue (raw 9100 port) onto the driver it installs.
         Assert.True(PrinterDriverAutoPlan.AttachesQueue(it.D, it.P));
     }
 }
