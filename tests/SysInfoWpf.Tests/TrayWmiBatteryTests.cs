@@ -57,8 +57,8 @@ public class TrayWmiBatteryTests
             return string.Join(" | ", r.StartText, r.DurationText, r.DropText, r.RateText, r.DesignText, r.FullText,
                 r.WearText, r.HealthText, r.ViewText, r.DeleteText, r.CanDelete);
         });
-        Assert.Equal("05/03/2026 14:07 | 62 phút 05 giây | 20% / 8.000 mWh | 8.000 mW | 50.000 mWh | 40.000 mWh | 20,0% | Khá | Xem chi tiết | Xóa | True", vi);
-        Assert.Equal("05/03/2026 14:07 | 62 phút 05 giây | 20% / 8,000 mWh | 8,000 mW | 50,000 mWh | 40,000 mWh | 20.0% | Fair | View Details | Delete | True", en);
+        Assert.Equal("05/03/2026 14:07 | 01:02:05 | 20% / 8.000 mWh | 8.000 mW | 50.000 mWh | 40.000 mWh | 20,0% | Khá | Xem chi tiết | Xóa | True", vi);
+        Assert.Equal("05/03/2026 14:07 | 01:02:05 | 20% / 8,000 mWh | 8,000 mW | 50,000 mWh | 40,000 mWh | 20.0% | Fair | View Details | Delete | True", en);
 
         var detail = LanguageManager.Both(() => BatteryHistoryRows.Detail(s)).Vi;
         Assert.Contains("Số nấc % ghi nhận: 1", detail);

@@ -271,7 +271,7 @@ public sealed class BatteryTestView : UserControl
             {
                 // In Vietnamese the report's state/source cells and their column heads are translated first.
                 if (!LanguageManager.IsEnglish)
-                    File.WriteAllText(file, WinBatteryReportI18n.ToVietnamese(File.ReadAllText(file)), System.Text.Encoding.UTF8);
+                    await Task.Run(() => File.WriteAllText(file, WinBatteryReportI18n.ToVietnamese(File.ReadAllText(file)), System.Text.Encoding.UTF8));
                 ShellLaunch.Open(file);
             }
             else AppDialog.Show(Window.GetWindow(this), L("Không tạo được báo cáo pin của Windows.", "Could not create the Windows battery report."),
@@ -312,7 +312,7 @@ internal static class BatteryHistoryRows
         {
             Session = s,
             StartText = s.StartTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture),
-            DurationText = BatteryTestEngine.FormatDuration(TimeSpan.FromSeconds(s.ElapsedSec)),
+            DurationText = BatteryTestEngine.FormatClock(TimeSpan.FromSeconds(s.ElapsedSec)),
             DropText = s.DropPercent + "%" + (s.DropMWh is long d ? " / " + N0(d) + " mWh" : ""),
             RateText = s.AvgRateMW is long mw ? N0(mw) + " mW" : na,
             DesignText = s.DesignCapacityMWh > 0 ? N0(s.DesignCapacityMWh) + " mWh" : na,
