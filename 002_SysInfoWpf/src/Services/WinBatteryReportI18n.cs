@@ -30,9 +30,9 @@ public static class WinBatteryReportI18n
         html = Cell(html, "state", State);
         html = Cell(html, "acdc", Source);
         html = Regex.Replace(html,
-            @"(<th class=""centered"">)\s*STATE\s*(</th>)", "$1TRẠNG THÁI$2");
+            @"(<t[hd] class=""centered"">)\s*STATE\s*(</t[hd]>)", "$1TRẠNG THÁI$2");
         html = Regex.Replace(html,
-            @"(<th class=""centered"">)\s*SOURCE\s*(</th>)", "$1NGUỒN ĐIỆN$2");
+            @"(<t[hd] class=""centered"">)\s*SOURCE\s*(</t[hd]>)", "$1NGUỒN ĐIỆN$2");
         return html;
     }
 
