@@ -176,13 +176,12 @@ public static class DiskPartitionExecutor
 
     /// <summary>After a stop, the steps not done (what stays queued, in order) name a partition
     /// the run created by its number now, and one still to be created by CreatedNumber of its
-    /// step's place among them.</summary>
+    /// step's place among them (as OperationPlanner.Keep numbers them, here in place).</summary>
     private static void Settle(IList<PartitionOperation> ops, Func<int, bool> done, Dictionary<int, int> created)
     {
-        var left = Enumerable.Range(0, ops.Count).Where(k => !done(k)).ToList();
-        int Fix(int n) => !OperationPlanner.IsCreated(n) ? n : created.TryGetValue(n, out int real) ? real
-            : left.IndexOf(OperationPlanner.SimBase - n) is int at and >= 0 ? OperationPlanner.CreatedNumber(at) : n;
-        foreach (var o in left.Select(k => ops[k])) { o.PartitionNumber = Fix(o.PartitionNumber); o.AuxPartition = Fix(o.AuxPartition); }
+        var left = Enumerable.Range(0, ops.Count).Where(k => !done(k)).Select(k => ops[k]).ToList();
+        var kept = OperationPlanner.Keep(ops, left, created);
+        for (int j = 0; j < left.Count; j++) (left[j].PartitionNumber, left[j].AuxPartition) = (kept[j].PartitionNumber, kept[j].AuxPartition);
     }
 
     /// <summary>
