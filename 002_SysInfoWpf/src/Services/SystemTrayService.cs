@@ -232,14 +232,7 @@ public sealed class SystemTrayService : IDisposable
         return _popupOwner;
     }
 
-    private void OpenItem(int slot)
-    {
-        try
-        {
-            OpenMetric(slot == BatterySlot ? TrayMetric.BatteryPercent : AppSettings.GetTrayIcon(slot).Metric1);
-        }
-        catch (Exception ex) { Diag.Silent("Tray.OpenItem", ex); }
-    }
+    private void OpenItem(int slot) => OpenMetric(slot == BatterySlot ? TrayMetric.BatteryPercent : AppSettings.GetTrayIcon(slot).Metric1);
 
     private void OpenMetric(TrayMetric m)
     {
