@@ -192,7 +192,6 @@ internal static class WindowsUpdateControlService
 
     // ── Cross-check, other blocking tools, advice ───────────────────────────
 
-    const string Ifeo = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
     static string HostsPath => Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts");
 
     /// <summary>Folders of the Windows Update tasks that WindowsUpdateAuthority.DefaultDisabledTasks names,
@@ -249,7 +248,7 @@ internal static class WindowsUpdateControlService
             if (ServiceStart(hk, s.Name) != 4) list.Add(new ForeignTrace("service", s.Name));
         foreach (var exe in WindowsUpdateAuthority.IfeoTargets)
         {
-            using var k = hk.OpenSubKey(Ifeo + "\\" + exe);
+            using var k = hk.OpenSubKey(DefenderLogic.IfeoRoot + "\\" + exe);
             if (k?.GetValue("Debugger") is string d && d.Trim().Length > 0) list.Add(new ForeignTrace("ifeo", exe));
         }
         try { list.AddRange(HostsBlockLines(File.ReadAllText(HostsPath)).Select(l => new ForeignTrace("hosts", l.Trim()))); }
@@ -286,7 +285,7 @@ internal static class WindowsUpdateControlService
                         Run("sc.exe", "stop", t.Name);
                         break;
                     case "ifeo":
-                        using (var k = hk.OpenSubKey(Ifeo + "\\" + t.Name, true)) k?.DeleteValue("Debugger", false);
+                        using (var k = hk.OpenSubKey(DefenderLogic.IfeoRoot + "\\" + t.Name, true)) k?.DeleteValue("Debugger", false);
                         break;
                     case "hosts":
                         if (!hostsDone) File.WriteAllText(HostsPath, CommentOutHostsBlocks(File.ReadAllText(HostsPath)));
