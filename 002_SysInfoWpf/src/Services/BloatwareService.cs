@@ -242,11 +242,11 @@ public static class BloatwareService
 
     /// <summary>Puts a removed package back through <see cref="AppRestoreService"/>; a restored
     /// entry leaves the history.</summary>
-    public static async Task<AppRestoreStep> RestoreAsync(RemovedBloatwareEntry e, IProgress<string> log, string? historyPath = null)
+    public static async Task<AppRestoreStep> RestoreAsync(RemovedBloatwareEntry e, IProgress<string> log)
     {
         var step = await AppRestoreService.RestoreAsync(RestoreEntry(e), log);
         if (step == AppRestoreStep.Requested
-            && !BloatHistoryStore.Update<RemovedBloatwareEntry>(historyPath ?? HistoryPath, l => l.RemoveAll(x => x.Id == e.Id) > 0, out var err))
+            && !BloatHistoryStore.Update<RemovedBloatwareEntry>(HistoryPath, l => l.RemoveAll(x => x.Id == e.Id) > 0, out var err))
             Diag.Log("Bloatware", "Warn", "history: " + err);
         return step;
     }

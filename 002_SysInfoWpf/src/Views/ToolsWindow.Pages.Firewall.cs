@@ -22,13 +22,12 @@ public sealed partial class ToolsWindow
         running.SetResourceReference(BackgroundProperty, "HubCardBrush");
         running.SetResourceReference(ForegroundProperty, "TextBrush");
 
-        string AddText(FirewallBlockerService.AddResult r, int action) => (action == FirewallBlockerLogic.ActAllow ? L("Đã cho phép ", "Allowed ") : L("Đã chặn ", "Blocked "))
-            + (r.Added + r.Updated) + (r.Failed.Count > 0 ? L(", lỗi: ", ", failed: ") + string.Join(", ", r.Failed) : "");
         async Task<string?> Add(System.Collections.Generic.IList<string> exes, int action)
         {
             var r = await Task.Run(() => FirewallBlockerService.AddApplications(exes, dir, action));
             await ListRules();
-            return AddText(r, action);
+            return (action == FirewallBlockerLogic.ActAllow ? L("Đã cho phép ", "Allowed ") : L("Đã chặn ", "Blocked "))
+                + (r.Added + r.Updated) + (r.Failed.Count > 0 ? L(", lỗi: ", ", failed: ") + string.Join(", ", r.Failed) : "");
         }
         async Task<string?> PickAndAdd(int action)
         {
