@@ -61,7 +61,7 @@ public static partial class PrinterFixService
     }
 
     public static int LanServicesDown()
-        => new[] { "LanmanWorkstation", "LanmanServer", "MpsSvc" }.Count(n =>
+        => LanServiceNames.Count(n =>
         {
             var (ok, state) = GetServiceState(n);
             // A service counts as down when its state cannot be read or when it is Disabled, so

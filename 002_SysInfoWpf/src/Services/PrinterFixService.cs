@@ -105,10 +105,7 @@ namespace SysInfoWpf.Services
             var ports = await System.Threading.Tasks.Task.Run(() => GetUsbPrintPorts());
             // Only local, non-virtual CAPT queues that are on a USB port or have no port are
             // handled. A CAPT queue on any other port is left alone.
-            var capt = list.Where(q => !q.IsVirtual && !q.IsNetwork
-                    && PrinterFixCore.IsCanonCaptPrinter(q.Name, q.DriverName)
-                    && (string.IsNullOrWhiteSpace(q.PortName) || q.PortName.StartsWith("USB", StringComparison.OrdinalIgnoreCase)))
-                .ToList();
+            var capt = list.Where(IsCaptQueue).ToList();
             // Cổng đang thuộc queue khác thì không lấy cho Canon
             var usedByOthers = new HashSet<string>(
                 list.Where(q => !capt.Contains(q)).Select(q => (q.PortName ?? "").Trim()),
