@@ -131,7 +131,7 @@ namespace SysInfoWpf.Services
             return list;
         }
 
-        /// <summary>netsh's output, decoded in the console's OEM code page as Collector reads it.</summary>
+        /// <summary>netsh's output, decoded as OutputEncodingOf decodes it (the console's OEM code page).</summary>
         private static string Netsh(string args)
         {
             try
@@ -139,7 +139,7 @@ namespace SysInfoWpf.Services
                 var psi = new ProcessStartInfo("netsh.exe", args)
                 {
                     UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true,
-                    StandardOutputEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage),
+                    StandardOutputEncoding = OutputEncodingOf("netsh.exe"),
                 };
                 using var p = Process.Start(psi)!;
                 return ProcUtil.Read(p, 15000, out _);
