@@ -229,8 +229,8 @@ internal static class WindowsUpdateControlService
 
     /// <summary>Traces of other blocking tools still in force: tasks not disabled and services not
     /// disabled whose names match, a Debugger on an update program, hosts lines, and update policies
-    /// EVVOVO's block does not write (read only on a PC verified as not managed: otherwise they may be
-    /// the organisation's).</summary>
+    /// EVVOVO's block and its driver block do not write (read only on a PC verified as not managed:
+    /// otherwise they may be the organisation's).</summary>
     public static List<ForeignTrace> ReadForeignTraces()
     {
         var list = new List<ForeignTrace>();
@@ -258,7 +258,7 @@ internal static class WindowsUpdateControlService
             {
                 using var k = hk.OpenSubKey(key);
                 foreach (var n in names)
-                    if (k?.GetValue(n) != null && !AllValues.Any(v => v.Key == key && v.Name == n)) list.Add(new ForeignTrace("policy", key + "|" + n));
+                    if (k?.GetValue(n) != null && !AllValues.Any(v => v.Key == key && v.Name == n) && $@"HKLM\{key}\{n}" != DriverBlockVerify.WuExcludeKey) list.Add(new ForeignTrace("policy", key + "|" + n));
             }
         return list;
     }
