@@ -161,12 +161,15 @@ internal sealed partial class NewPcSetupPanel
         body.Children.Add(ToolsButton("Update", RereadWindows));
 
         // The state now with the plan, and the Guard line (NewPcSystemLogic); the option stays
-        // locked while the Update guard is on.
+        // locked while the Update guard is on. Both take "selected" as "block"; with "Bật" picked
+        // only the state now is shown (the impact text carries the plan).
         void WuNowText()
         {
-            var st = NewPcSystemLogic.WuStateLine(_wuSnap.Item1, _wuSnap.Item4, _wuSnap.Item5, wu.Selected, NewPcSystemLogic.AllowStore(wu));
-            var gl = NewPcSystemLogic.WuGuardLine(_wuSnap.Item1, _wuGuard, wu.Selected);
+            bool block = wu.Selected && !wu.WantOn;
+            var st = NewPcSystemLogic.WuStateLine(_wuSnap.Item1, _wuSnap.Item4, _wuSnap.Item5, block, NewPcSystemLogic.AllowStore(wu));
+            var gl = NewPcSystemLogic.WuGuardLine(_wuSnap.Item1, _wuGuard, block);
             now.Text = L(st.Vi, st.En);
+            if (wu.Selected && wu.WantOn) now.Text = now.Text.Split(" · ")[0];
             guard.Text = L(gl.Vi, gl.En);
             guard.Visibility = guard.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             store.IsEnabled = !Busy && !_wuGuard;
