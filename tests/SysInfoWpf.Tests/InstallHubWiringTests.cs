@@ -4,8 +4,8 @@ using Xunit;
 
 namespace SysInfoWpf.Tests;
 
-// Install hub jobs whose window parts now join first-commit code: the New PC app search, and the
-// install jobs recovered after the app was closed mid-run.
+// Install hub wiring: the New PC app search keeps only text matches and AI hits, and an install
+// job recovered after the app was closed mid-run keeps the time of its last heartbeat.
 public class InstallHubWiringTests
 {
     // New PC app search: text matches first, then only the AI hits (as the hub's own search), so
