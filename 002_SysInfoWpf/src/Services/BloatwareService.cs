@@ -206,16 +206,15 @@ public static class BloatwareService
     /// the package name when the provisioned list was unreadable.</summary>
     private static string RemoveAllScript(BloatwareItem it, AppxScopeInfo? info)
     {
-        static string Q(string v) => "'" + (v ?? "").Replace("'", "") + "'";
         var name = info?.Name is { Length: > 0 } n ? n : (it.PackageFullName ?? "").Split('_')[0];
         var sb = new System.Text.StringBuilder("$ErrorActionPreference='Stop'; ");
-        sb.Append("Get-AppxPackage -AllUsers -Name ").Append(Q(name)).Append(" | Remove-AppxPackage -AllUsers; ");
+        sb.Append("Get-AppxPackage -AllUsers -Name ").Append(PsQuoting.Quote(name)).Append(" | Remove-AppxPackage -AllUsers; ");
         if (info is null || !info.ProvisionKnown)
-            sb.Append("Get-AppxProvisionedPackage -Online | Where-Object { $_.DisplayName -eq ").Append(Q(name))
+            sb.Append("Get-AppxProvisionedPackage -Online | Where-Object { $_.DisplayName -eq ").Append(PsQuoting.Quote(name))
               .Append(" } | Remove-AppxProvisionedPackage -Online | Out-Null; ");
         else
             foreach (var pn in info.ProvisionedNames)
-                sb.Append("Remove-AppxProvisionedPackage -Online -PackageName ").Append(Q(pn)).Append(" | Out-Null; ");
+                sb.Append("Remove-AppxProvisionedPackage -Online -PackageName ").Append(PsQuoting.Quote(pn)).Append(" | Out-Null; ");
         return sb.Append("exit 0").ToString();
     }
 
