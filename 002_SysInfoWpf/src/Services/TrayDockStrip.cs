@@ -63,7 +63,7 @@ public static class TrayDockStrip
         if (double.IsNaN(startLeft)) return dockLeft;
         double centre = taskbar.Left + taskbar.Width / 2;
         bool centred = startLeft - taskbar.Left > width + 2 * Gap;
-        bool roomRight = !centred || notify.Left - Gap - width >= 2 * centre - startLeft;
+        bool roomRight = notify.Left - Gap - width >= 2 * centre - startLeft;
         return centred && (dockLeft || !roomRight);
     }
 
