@@ -691,11 +691,11 @@ public static class PrinterFixAllPlan
         public string Why = "";
     }
 
-    private static bool IsAuto(string m) =>
+    internal static bool IsAuto(string m) =>
         string.Equals((m ?? "").Trim(), "Auto", StringComparison.OrdinalIgnoreCase)
         || string.Equals((m ?? "").Trim(), "Automatic", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsDisabled(string m) =>
+    internal static bool IsDisabled(string m) =>
         string.Equals((m ?? "").Trim(), "Disabled", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>

@@ -35,8 +35,6 @@ public static partial class PrinterFixService
 
     private static string FixAllUndoFile => Path.Combine(BackupDir, "PrinterFixAllUndo.txt");
 
-    private static bool IsAutoMode(string? m) => m is not null && (m.Equals("Auto", StringComparison.OrdinalIgnoreCase) || m.Equals("Automatic", StringComparison.OrdinalIgnoreCase));
-
     private static bool IsCaptQueue(PrinterQueueInfo q) => !q.IsVirtual && !q.IsNetwork
         && PrinterFixCore.IsCanonCaptPrinter(q.Name, q.DriverName)
         && (string.IsNullOrWhiteSpace(q.PortName) || q.PortName.StartsWith("USB", StringComparison.OrdinalIgnoreCase));
@@ -89,7 +87,7 @@ public static partial class PrinterFixService
                 IsolationPolicyOff = GetDriverIsolationPolicy() == 0,
                 SpoolerCrashes = crashes,
                 SpoolerRunning = spooler.Running,
-                SpoolerAutomatic = IsAutoMode(spooler.StartType),
+                SpoolerAutomatic = IsAuto(spooler.StartType),
                 RpcRunning = GetServiceState("RpcSs").Item1,
                 SpoolFolderOk = SpoolFolderOk(),
                 HasDefault = q.Any(x => x.IsDefault),
@@ -120,7 +118,7 @@ public static partial class PrinterFixService
     private static async Task<Tuple<bool, string>> StartServiceLoggedAsync(FixAllRun run, string name, bool auto)
     {
         var old = GetServiceState(name).Item2;
-        if ((auto && !IsAutoMode(old)) || old.Equals("Disabled", StringComparison.OrdinalIgnoreCase))
+        if ((auto && !IsAuto(old)) || IsDisabled(old))
         {
             if (await SetServiceStartModeAsync(name, "Auto")) { if (ScStartArg(old) != null) AddUndo(run, UndoService, name, old); }
             else return Tuple.Create(false, name + L(": không đặt được Automatic", ": could not set Automatic"));
