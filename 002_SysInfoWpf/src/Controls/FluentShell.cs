@@ -321,13 +321,14 @@ public static class FluentShell
             }
             if (max)
             {
-                // Phóng to = full màn: tháo trần kích thước
-                w.MaxWidth = double.PositiveInfinity;
-                w.MaxHeight = double.PositiveInfinity;
+                // Phóng to = vùng làm việc: giữ trần theo vùng làm việc, không che taskbar
+                var work = DialogSizing.GetWorkAreaDips(w);
+                w.MaxWidth = work.Width;
+                w.MaxHeight = work.Height;
             }
             else
             {
-                // Restores the screen-based size cap that was lifted while maximized.
+                // Restores the normal window's screen-based size cap.
                 DialogSizing.RefreshMaxBounds(w);   // giữ đúng trần sau khi thôi phóng to
             }
         };
