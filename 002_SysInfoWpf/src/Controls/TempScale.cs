@@ -7,7 +7,7 @@ namespace SysInfoWpf.Controls;
 public static class TempScale
 {
     public const double CoolBelow = 50;
-    public const double WarnFrom = 95;
+    public const double WarnFrom = 85;
     public const double HotFrom = 95;
 
     public static Color Cool { get; private set; } = Color.FromRgb(0x05, 0x96, 0x69);
@@ -56,13 +56,13 @@ public static class TempScale
     }
 
     public static string Level(double c) =>
-        c >= WarnFrom ? "Hot" : c >= WarnFrom ? "Warn" : c >= CoolBelow ? "Norm" : "Cool";
+        c >= HotFrom ? "Hot" : c >= WarnFrom ? "Warn" : c >= CoolBelow ? "Norm" : "Cool";
 
     public static Color ColorOf(double c) =>
-        c >= WarnFrom ? Hot : c >= WarnFrom ? Warm : c >= CoolBelow ? Normal : Cool;
+        c >= HotFrom ? Hot : c >= WarnFrom ? Warm : c >= CoolBelow ? Normal : Cool;
 
     public static Brush BrushOf(double c) =>
-        c >= WarnFrom ? BHot! : c >= WarnFrom ? BWarm! : c >= CoolBelow ? BNormal! : BCool!;
+        c >= HotFrom ? BHot! : c >= WarnFrom ? BWarm! : c >= CoolBelow ? BNormal! : BCool!;
 
     /// <summary>
     /// Needs a leading number with a dot or comma decimal, then °C. For example, " 72,5 °C" parses
