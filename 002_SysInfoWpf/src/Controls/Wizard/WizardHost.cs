@@ -277,7 +277,7 @@ public sealed class WizardHost : UserControl
         // describe delegate and the key, then register again.
         bool first = _aiSource == null;
         _aiSource = sourceId;
-        _aiDescribe = describe;
+        _aiDescribe = describe ?? DefaultAiItem;
         // A null key keeps the previous key.
         if (key != null) _aiKey = key;
         RegisterAiItems();
