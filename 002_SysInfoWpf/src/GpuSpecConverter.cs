@@ -286,10 +286,10 @@ namespace SysInfoWpf
                         // equal and give the short form. The combined line uses the gen source.
                         if (gen.Length > 0 && running.Length > 0 &&
                             !string.Equals(gen, running, StringComparison.OrdinalIgnoreCase))
-                            return With(gen + L(" (tối đa ", " (max ") + running + ")", Src(values, 1));
+                            return With(gen + L(" (đang chạy ", " (running ") + running + ")", Src(values, 1));
                         if (gen.Length > 0)
                             return With(gen, Src(values, 1));
-                        return With(L("Tối đa ", "Max ") + running, Src(values, 3));
+                        return With(L("Đang chạy ", "Running ") + running, Src(values, 3));
                     }
 
                 // MemType: {0}=Type 1=Source 2=IsDedicated
