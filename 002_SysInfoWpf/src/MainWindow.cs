@@ -640,7 +640,6 @@ namespace SysInfoWpf
                 ChipRamLbl.Text = LanguageManager.Translate("RAM đang dùng");
                 ChipTempLbl.Text = LanguageManager.Translate("Nhiệt độ");
             }
-            ColHudTemp.Width = new GridLength(0);
             // The battery column is resized only when _hudBat is true.
             if (_hudBat == true) ColHudBat.Width = dual ? new GridLength(HudCompactColW) : new GridLength(1, GridUnitType.Star);
             ChipRamSub.Visibility = dual ? Visibility.Collapsed : Visibility.Visible;
