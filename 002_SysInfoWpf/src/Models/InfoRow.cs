@@ -425,6 +425,9 @@ namespace SysInfoWpf.Models
                 Raise(nameof(IsGuess));
                 Raise(nameof(IsEstimate));
                 Raise(nameof(HasHelp));
+                Raise(nameof(ShowGuessTag));
+                Raise(nameof(ShowProvenanceTag));
+                Raise(nameof(ProvenanceKind));
             }
         }
 
