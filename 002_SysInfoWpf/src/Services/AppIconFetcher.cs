@@ -415,8 +415,11 @@ namespace SysInfoWpf.Services
             try
             {
                 using var ms = new MemoryStream(bytes);
-                var frame = BitmapDecoder.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad)
-                                         .Frames.OrderByDescending(f => f.PixelWidth).FirstOrDefault();
+                // Read frame sizes from headers first; pixels are decoded only for the
+                // chosen frame, which must fit the same bounds as catalog icons.
+                var frame = BitmapDecoder.Create(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None)
+                                         .Frames.Where(f => f.PixelWidth <= 1024 && f.PixelHeight <= 1024)
+                                         .OrderByDescending(f => f.PixelWidth).FirstOrDefault();
                 if (frame == null || frame.PixelWidth < 16) return null;
                 BitmapSource img = frame;
                 if (frame.PixelWidth > 64)
