@@ -552,7 +552,7 @@ namespace SysInfoWpf.Services
             /// the same 32-bit pattern read unsigned and signed, so either stored form matches.
             /// </summary>
             internal bool IsBuiltIn(string instance) => conn.TryGetValue(instance, out long t)
-                && (t == 2147483648L || t == -2147483648L || t == 11 || t == 6 || t == 13 || t == 16);
+                && (t == 2147483648L || t == -2147483648L || t == 11 || t == 6 || t == 13);
         }
 
         // ── Ghép mode (EDID max ↔ mode hiện tại) + dòng thông số màn hình ────
