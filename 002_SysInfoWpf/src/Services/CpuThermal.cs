@@ -584,8 +584,9 @@ namespace SysInfoWpf.Services
                 {
                     var snap = App.Sensors.Latest;          // LHM: thread nền, không chạm UI
                     // WMI is queried only while LHM yields no CPU temperature. While LHM does
-                    // report, the zone arrays keep their last contents.
+                    // report, the zone arrays are emptied.
                     if (FromLhm(snap ?? NoSnap) == null) PollWmiOnce();        // WMI chỉ khi LHM không cho nhiệt
+                    else { _zWin = NoZones; _zAcpi = NoZones; _zDell = NoZones; _zDellWmi = NoZones; }
                 }
                 catch (Exception ex) { Diag.Silent("ThermalPoll", ex); }
                 Thread.Sleep(2000);
