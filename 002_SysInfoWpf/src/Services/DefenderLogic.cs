@@ -813,8 +813,11 @@ public static class DefenderLogic
         /// key is reached only by its explicit path.
         /// </summary>
         public string ToRegExe() => Delete
-            ? $"reg.exe delete \"HKLM\\{Key}\" /v \"{Value}\" /f /reg:64"
+            ? $"reg.exe delete \"HKLM\\{Key}\" /v \"{QuoteTail(Value)}\" /f /reg:64"
             : $"reg.exe add \"HKLM\\{Key}\" /v \"{Value}\" /t REG_DWORD /d {Dword} /f /reg:64";
+
+        // Trailing backslashes are doubled so the closing quote stays a delimiter.
+        internal static string QuoteTail(string v) => v + new string('\\', v.Length - v.TrimEnd('\\').Length);
 
         /// <summary>
         /// A delete is satisfied when the value reads back null; a write is satisfied only when it

@@ -304,7 +304,7 @@ public static class DefenderService
             sb.Append(v == null
                 ? $"reg.exe delete \"HKLM\\{op.Key}\" /v \"{op.Value}\" /f /reg:64\r\n"
                 : kind is RegistryValueKind.DWord or RegistryValueKind.QWord
-                    ? $"reg.exe add \"HKLM\\{op.Key}\" /v \"{op.Value}\" /t REG_{(kind == RegistryValueKind.DWord ? "DWORD" : "QWORD")} /d {v} /f /reg:64\r\n"
+                    ? $"reg.exe add \"HKLM\\{op.Key}\" /v \"{DefenderLogic.RegOp.QuoteTail(op.Value)}\" /t REG_{(kind == RegistryValueKind.DWord ? "DWORD" : "QWORD")} /d {v} /f /reg:64\r\n"
                     : $"reg.exe add \"HKLM\\{op.Key}\" /v \"{op.Value}\" /t REG_SZ /d \"{v}\" /f /reg:64\r\n");
         }
         File.WriteAllText(path, sb.ToString());
