@@ -1513,9 +1513,11 @@ public static class DiskInfoService
     static bool AtaSmartPlausible(DiskDriveInfo d, out string why)
     {
         why = "";
-        // The SCT row comes from the temperature step, not from the table, so it does not count as
-        // evidence either way.
-        var list = d.AtaAttributes.Where(a => a.Id != "SCT").ToList();
+        // The SCT row comes from the temperature step, and Windows counter rows from
+        // MSFT_StorageReliabilityCounter, not from the table, so neither counts as evidence either
+        // way.
+        var list = d.AtaAttributes.Where(a => a.Id != "SCT"
+                                              && a.Source != "Windows (MSFT_StorageReliabilityCounter)").ToList();
         if (list.Count == 0) return true;
 
         // Ids are parsed as hex, e.g. "C2" gives 194.
