@@ -40,7 +40,7 @@ public static class DriverStoreService
     private static (DateTime Date, Version Ver) ParseVersion(string? text)
     {
         var parts = (text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        DateTime.TryParse(parts.Length > 0 ? parts[0] : "", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date);
+        DateTime.TryParse(parts.Length > 0 ? parts[0] : "", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var date);
         Version.TryParse(parts.Length > 1 ? parts[1] : "", out var ver);
         return (date, ver ?? new Version(0, 0));
     }
