@@ -49,15 +49,15 @@ namespace SysInfoWpf.Services
         {
             var m = Regex.Match(s ?? "", @"(\d+(?:[.,]\d+)?)\s*GHz", RegexOptions.IgnoreCase);
             if (m.Success) return ParseNum(m.Groups[1].Value);
-            // A GHz reading is preferred. The MHz fallback needs 3 to 5 digits, so "4700 MHz"
-            // gives 4.7.
-            m = Regex.Match(s ?? "", @"(\d{3,5})\s*MHz", RegexOptions.IgnoreCase);
+            // A GHz reading is preferred. The MHz fallback needs 3 to 5 digits or a thousands
+            // grouping, so "4700 MHz" and "4,700 MHz" give 4.7.
+            m = Regex.Match(s ?? "", @"(\d{1,2},\d{3}|\d{3,5})\s*MHz", RegexOptions.IgnoreCase);
             return m.Success ? ParseNum(m.Groups[1].Value) / 1000.0 : double.NaN;
         }
 
         private static double Gb(string s)
         {
-            var m = Regex.Match(s ?? "", @"(\d+(?:[.,]\d+)?)\s*(TB|GB)", RegexOptions.IgnoreCase);
+            var m = Regex.Match(s ?? "", @"(\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+(?:[.,]\d+)?)\s*(TB|GB)", RegexOptions.IgnoreCase);
             if (!m.Success) return double.NaN;
             var v = ParseNum(m.Groups[1].Value);
             // TB is scaled by 1000, not 1024, so "2 TB" gives 2000. Sizes in MB or smaller give
