@@ -255,9 +255,9 @@ namespace SysInfoWpf.Services
 
             if (fl.Contains("siêu phân luồng") || fl.Contains("hyper-threading") || fl.Contains("smt"))
             {
-                // Only explicit on words count here, so an empty or unrecognised value reads as
-                // off.
-                bool isOn = vLow.Contains("bật") || vLow.Contains("có") || vLow.Contains("enabled") || vLow.Contains("supported");
+                // Only explicit on words count here, unless a negation is present, so an empty or
+                // unrecognised value reads as off.
+                bool isOn = (vLow.Contains("bật") || vLow.Contains("có") || vLow.Contains("enabled") || vLow.Contains("supported")) && !vLow.Contains("không") && !vLow.Contains("tắt") && !vLow.Contains("not") && !vLow.Contains("unsupported");
                 return new StateToggleInfo
                 {
                     Header = "🔀 Ý NGHĨA TRẠNG THÁI BẬT / TẮT (SIÊU PHÂN LUỒNG - SMT / HT)",
@@ -302,7 +302,7 @@ namespace SysInfoWpf.Services
             }
             if (fl.Contains("dep") || fl.Contains("data execution") || fl.Contains("nx") || fl.Contains("xd bit"))
             {
-                bool isOn = !vLow.Contains("tắt") && !vLow.Contains("disabled");
+                bool isOn = !vLow.Contains("tắt") && !vLow.Contains("không") && !vLow.Contains("disabled");
                 return new StateToggleInfo
                 {
                     Header = "🔀 Ý NGHĨA TRẠNG THÁI BẬT / TẮT (BẢO VỆ BỘ NHỚ DEP / NX-BIT)",
@@ -315,9 +315,9 @@ namespace SysInfoWpf.Services
             }
             if (fl.Contains("secure boot") || fl.Contains("khởi động an toàn"))
             {
-                // "có" counts as on only when "tắt" is absent, while "bật" or "enabled" count
-                // regardless.
-                bool isOn = vLow.Contains("bật") || vLow.Contains("enabled") || (vLow.Contains("có") && !vLow.Contains("tắt"));
+                // "có" counts as on only when "tắt" is absent, and no on word counts when "không"
+                // or "chưa" is present.
+                bool isOn = (vLow.Contains("bật") || vLow.Contains("enabled") || (vLow.Contains("có") && !vLow.Contains("tắt"))) && !vLow.Contains("không") && !vLow.Contains("chưa");
                 return new StateToggleInfo
                 {
                     Header = "🔀 Ý NGHĨA TRẠNG THÁI BẬT / TẮT (UEFI SECURE BOOT)",
@@ -358,7 +358,7 @@ namespace SysInfoWpf.Services
             }
             if (fl.Contains("bitlocker") || fl.Contains("mã hóa ổ"))
             {
-                bool isOn = vLow.Contains("bật") || vLow.Contains("đã mã hóa") || vLow.Contains("on") || vLow.Contains("encrypted");
+                bool isOn = (vLow.Contains("bật") || vLow.Contains("đã mã hóa") || Regex.IsMatch(vLow, @"\bon\b") || vLow.Contains("encrypted")) && !vLow.Contains("not") && !vLow.Contains("unencrypted") && !vLow.Contains("tắt");
                 return new StateToggleInfo
                 {
                     Header = "🔀 Ý NGHĨA TRẠNG THÁI BẬT / TẮT (MÃ HÓA Ổ ĐĨA BITLOCKER)",
