@@ -90,18 +90,22 @@ public static class HwDbCache
 
     public static string? ReadState(string file)
     {
-        // The first directory containing the file wins; later copies are never read.
+        // The most recently written copy across the directories wins.
+        string? best = null;
+        var bestTime = DateTime.MinValue;
         foreach (var d in SearchDirs())
         {
             try
             {
                 var f = Path.Combine(d, file);
-                if (File.Exists(f)) return File.ReadAllText(f, Encoding.UTF8);
+                if (!File.Exists(f)) continue;
+                var t = File.GetLastWriteTimeUtc(f);
+                if (best == null || t > bestTime) { best = File.ReadAllText(f, Encoding.UTF8); bestTime = t; }
             }
             catch (IOException ex) { Diag.Silent("HwDbCache.Catch", ex); }
             catch (UnauthorizedAccessException ex) { Diag.Silent("HwDbCache.Catch", ex); }
         }
-        return null;
+        return best;
     }
 
     public static bool WriteState(string file, string text)
