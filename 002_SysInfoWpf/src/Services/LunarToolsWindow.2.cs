@@ -442,9 +442,12 @@ public sealed partial class LunarToolsWindow : System.Windows.Window
             if (!int.TryParse(b2.Text.Trim(), out int n)) { outB.Children.Add(Tb(L("Nhập số ngày.", "Enter a number of days."), 13, brush: "TextMutedBrush")); return; }
             // Only index 1 subtracts; anything else, including no selection, adds.
             int sign = dir.SelectedIndex == 1 ? -1 : 1;
-            var res = d1.Date.AddDays(sign * n);
+            System.DateTime res;
+            LunarDate lunar;
+            try { res = d1.Date.AddDays(sign * n); lunar = VietLunarCalendar.ToLunar(res); }
+            catch (System.ArgumentOutOfRangeException) { outB.Children.Add(Tb(L("Số ngày quá lớn.", "Number of days is too large."), 13, brush: "TextMutedBrush")); return; }
             outB.Children.Add(Tb(L($"{Weekday(res)}, {res:dd/MM/yyyy}", $"{Weekday(res)}, {res:dd/MM/yyyy}"), 18, bold: true));
-            outB.Children.Add(Tb(VietLunarCalendar.LongLunar(VietLunarCalendar.ToLunar(res), En), 12.5, brush: "TextMutedBrush"));
+            outB.Children.Add(Tb(VietLunarCalendar.LongLunar(lunar, En), 12.5, brush: "TextMutedBrush"));
         }
         b1.SelectedDateChanged += (_, _) => RefreshB();
         b2.TextChanged += (_, _) => RefreshB();
