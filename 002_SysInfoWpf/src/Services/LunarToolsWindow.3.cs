@@ -39,9 +39,10 @@ public sealed partial class LunarToolsWindow : Window
             int gender = sex.SelectedIndex == 1 ? 1 : 0;
             int age = VietLunarCalendar.AgeByLunar(d, y);
             var rows = new List<(string Item, string Value, string? Accent)>();
-            // This row appears only when GetKimLau returns a value.
-            if (VietFengShui.GetKimLau(age) is { } kl)
-                rows.Add((L($"Tuổi làm nhà (mụ) năm {y}", $"Lunar age to build in {y}"), $"{age}", null));
+            rows.Add((L($"Tuổi làm nhà (mụ) năm {y}", $"Lunar age to build in {y}"), $"{age}", null));
+            // A null GetKimLau result means the age is not a Kim lau age.
+            int[]? kl = VietFengShui.GetKimLau(age);
+            rows.Add((L("Tuổi Kim lâu", "Tuoi Kim lau"), kl is null ? L("Không tuổi Kim lâu", "No Kim lau year") : L("Có tuổi Kim lâu", "Kim lau year"), kl is null ? "OkBrush" : "WarnBrush"));
             int hoang = VietFengShui.GetHoangOc(gender, age);
             rows.Add((L("Tuổi Hoang ốc", "Tuoi Hoang oc"), hoang == 1 ? L("Có tuổi Hoang ốc", "Hoang oc year") : L("Không tuổi Hoang ốc", "No Hoang oc year"), hoang == 1 ? "WarnBrush" : "OkBrush"));
             int[]? tt = VietFengShui.GetTamTai(age);
@@ -244,10 +245,17 @@ public sealed partial class LunarToolsWindow : Window
             // SelectedIndex is zero-based, so +1 gives months 1–12, and no selection clamps to
             // January. A year that does not parse falls back to today's year.
             int m = Math.Clamp(((ComboBox)month).SelectedIndex + 1, 1, 12), y = NumOr(year, DateTime.Today.Year);
+            if (y is < 1000 or > 2999)
+            {
+                count.Text = L("Nhập năm từ 1000 đến 2999.", "Enter a year between 1000 and 2999.");
+                return;
+            }
             var activity = (VietPhongThuy.GoodDayActivity)act.SelectedIndex;
-            // An empty or non-numeric birth field becomes -1. That value is passed to both
-            // GetKimLau and DayRating.
+            // An empty or non-numeric birth field gives an age of -1. Otherwise the birth year
+            // becomes the lunar age in the chosen year. That age is passed to both GetKimLau and
+            // DayRating.
             if (!int.TryParse(birth.Text.Trim(), out int age)) age = -1;
+            else age = y - age + 1;
             // This is computed once per render, outside the day loop. A null result turns off the
             // Kim lau filter below.
             int[]? tuoi = VietFengShui.GetKimLau(age);
