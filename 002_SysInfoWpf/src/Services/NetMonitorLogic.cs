@@ -110,9 +110,9 @@ namespace SysInfoWpf.Services
             n = 0;
             var parts = (s ?? "").Split('.');
             // Each segment must be 1-3 digits, so int.Parse cannot overflow and "1..2.3" fails.
-            // The full text is parsed only after this check passes.
+            // The segments are read as decimal only after this check passes.
             if (parts.Length != 4 || parts.Any(p => p.Length == 0 || p.Length > 3 || !p.All(char.IsDigit) || int.Parse(p, CultureInfo.InvariantCulture) > 255)) return false;
-            n = ToNum(IPAddress.Parse(s));
+            n = parts.Aggregate(0u, (acc, p) => (acc << 8) | uint.Parse(p, CultureInfo.InvariantCulture));
             return true;
         }
 
@@ -159,6 +159,7 @@ namespace SysInfoWpf.Services
             // Địa chỉ đơn lẻ, chấp nhận IPv6. Phải tỏ ra IP rõ ràng (có ':' hoặc 4 phần) để chuỗi bậy kiểu "a.b" không lọt.
             else
             {
+                if (TryV4(s, out var v4)) return Single(FromNum(v4), v4);
                 // Requiring a colon or four dotted parts keeps short forms like "10.1" out.
                 // IPAddress.TryParse would otherwise accept them as addresses.
                 bool lookLikeIp = s.Contains(':') || s.Split('.').Length == 4;
@@ -170,7 +171,7 @@ namespace SysInfoWpf.Services
             // Prefix 32 needs its own branch because C# masks a uint shift count to five bits.
             // 0xFFFFFFFF >> 32 shifts by 0, and the mask would come out as 0.
             uint mask  = prefix == 32 ? 0xFFFFFFFFu : ~(0xFFFFFFFFu >> prefix);
-            uint start = ToNum(IPAddress.Parse(baseIp)) & mask, end = start | ~mask;
+            uint start = (TryV4(baseIp, out var baseNum) ? baseNum : 0u) & mask, end = start | ~mask;
             // /32 = đúng 1 máy, không phải "dải": bỏ "/32" khỏi nhãn.
             return prefix == 32 ? Single(FromNum(start), start)
                                 : new NetBlockTarget { Key = FromNum(start) + "/" + prefix, IsRange = true, Start = start, End = end };
