@@ -118,7 +118,8 @@ public static class NetThreatLogic
 
         // MiningHints are plain substrings anywhere in the domain, not suffixes. "eu.pool.example"
         // matches through "pool.".
-        bool miningName = !string.IsNullOrEmpty(x.Domain) && MiningHints.Any(h => x.Domain.IndexOf(h, System.StringComparison.OrdinalIgnoreCase) >= 0);
+        // Time sync on port 123 (NTP) is not treated as a mining domain.
+        bool miningName = !string.IsNullOrEmpty(x.Domain) && x.Port != 123 && MiningHints.Any(h => x.Domain.IndexOf(h, System.StringComparison.OrdinalIgnoreCase) >= 0);
         // A mining domain hint is Danger on its own, signed or not. A stratum port alone needs an
         // outbound, unsigned connection and is only Warn.
         if (miningName || (!x.Inbound && StratumPorts.Contains(x.Port) && x.Unsigned))
