@@ -187,7 +187,8 @@ namespace SysInfoWpf.Services
             sw.Restart();
             try
             {
-                var body = (await http.GetStringAsync(NcsiUrl, ct).ConfigureAwait(false)).Trim();
+                using var nresp = await http.GetAsync(NcsiUrl, ct).ConfigureAwait(false);
+                var body = (await nresp.Content.ReadAsStringAsync(ct).ConfigureAwait(false)).Trim();
                 // An exact match after Trim means the content was not replaced. Any other body,
                 // such as a redirect's body, is reported as a sign-in or blocking page.
                 bool clean = body == "Microsoft Connect Test";
@@ -203,7 +204,7 @@ namespace SysInfoWpf.Services
             { Add(new NetworkDiagLogic.Result { Step = NetworkDiagLogic.Step.Portal, Ok = null, Ms = sw.ElapsedMilliseconds, Detail = L("không kiểm tra được", "could not check") + ": " + (nex is TaskCanceledException ? L("hết giờ", "timed out") : Short(nex)) }); }
 
             // No cancel check after the portal step. A user cancel during it propagates from
-            // GetStringAsync because the filter lets it through.
+            // GetAsync or ReadAsStringAsync because the filter lets it through.
             return list;
         }
 
