@@ -202,8 +202,8 @@ namespace SysInfoWpf.Services.Office
             var code = Validate(request, true, out var reason);
             if (code != OfficeErrorCode.None) throw new ArgumentException(reason, nameof(request));
 
-            // && binds tighter than ||. Auto accepts either resolved value; an explicit choice
-            // must match it.
+            // && binds tighter than ||. Auto accepts either resolved value here (32-bit support is
+            // checked against the catalog below); an explicit choice must match it.
             if (request.Arch == OfficeArch.X64 && resolvedArch != "64" ||
                 request.Arch == OfficeArch.X86 && resolvedArch != "32")
                 throw new ArgumentException(L("Kiến trúc đã chọn không khớp kiến trúc sẽ cài.", "The selected architecture does not match the resolved one."), nameof(resolvedArch));
@@ -214,6 +214,8 @@ namespace SysInfoWpf.Services.Office
 
             // Validate has just found this entry, so it is non-null.
             var cat = OfficeCatalog.Find(request.Product.Key)!;
+            if (resolvedArch == "32" && !cat.Supports32Bit)
+                throw new ArgumentException(L(cat.NameVi + " không có bản 32-bit.", cat.NameEn + " has no 32-bit edition."), nameof(resolvedArch));
 
             // MatchOS falls back to en-us.
             var app = new XElement("Product", new XAttribute("ID", cat.ProductId));
