@@ -113,7 +113,7 @@ namespace SysInfoWpf.Services.Partition
             }
             if (id.StartsWith("EVVOVO:", StringComparison.Ordinal))
             {
-                var p = id.Substring(5).Split('|'); // dạng cũ: page83|sê-ri|model|dung lượng
+                var p = id.Substring("EVVOVO:".Length).Split('|'); // dạng cũ: page83|sê-ri|model|dung lượng
                 f.Page83 = p.Length > 0 ? p[0].Trim() : "";
                 f.Serial = p.Length > 1 ? p[1].Trim() : "";
                 f.Model = p.Length > 2 ? p[2].Trim() : "";
