@@ -70,11 +70,12 @@ public sealed class MoveJournal
                    FileShare.Read | FileShare.Write | FileShare.Delete))
         using (var rd = new StreamReader(rs, Encoding.ASCII))
             lines = rd.ReadToEnd().Split('\n');
-        foreach (string ln in lines)
+        // The text after the last '\n' is an unterminated (possibly half-written) line and is skipped.
+        foreach (string ln in lines[..^1])
         {
             string t = ln.Trim();
-            // Each line is one letter, a space and a number. Short, torn or non-numeric lines,
-            // such as a half-written last line after power loss, fail this test and are skipped.
+            // Each line is one letter, a space and a number. Short or non-numeric lines
+            // fail this test and are skipped.
             if (t.Length >= 3 && t[1] == ' ' && long.TryParse(t[2..], out long num))
             {
                 if (t[0] == 'I') j.IntentChunk = num;
