@@ -113,11 +113,20 @@ public static class PartitionTableDiagnostics
                        && mbr[450] == 0xEE;
 
         var hdr = ParseHeader(primary);
-        // With no primary GPT header, only MBR or nothing is reported, and every GPT check below
-        // is skipped.
+        // With no primary GPT header, a protective MBR means a damaged GPT (only the backup header
+        // is examined); otherwise only MBR or nothing is reported. Every GPT check below is skipped.
         if (!hdr.Valid)
         {
-            if (mbr != null && mbr.Length >= 512 && mbr[510] == 0x55 && mbr[511] == 0xAA)
+            if (protMbr)
+            {
+                bad(f, "Tiêu đề GPT chính không có hoặc hỏng, dù MBR bảo vệ (loại EE) có mặt.", "LBA 1");
+                var bk = ParseHeader(backup);
+                if (bk.Valid && bk.HeaderCrc == bk.ComputedCrc)
+                    good(f, "GPT dự phòng (cuối ổ) còn hợp lệ (CRC32 khớp).", $"LBA {totalSectors - 1}");
+                else
+                    bad(f, "GPT DỰ PHÒNG (cuối ổ) không có hoặc hỏng.", $"LBA {totalSectors - 1}");
+            }
+            else if (mbr != null && mbr.Length >= 512 && mbr[510] == 0x55 && mbr[511] == 0xAA)
                 good(f, "Ổ dùng bảng MBR (không phải GPT).", "chữ ký MBR 55AA");
             else
                 bad(f, "Không thấy bảng phân vùng hợp lệ (không có MBR 55AA, không có GPT 'EFI PART').", "LBA 0 / LBA 1");
