@@ -444,7 +444,12 @@ public sealed class PhysicalDiskDevice : IBlockDevice, IDisposable, IParallelRea
         var sec = new byte[_sector];
         Read(start, sec, _sector);
         p.Fs = BootGeometry.Detect(sec);
-        // For None and ExFat the plan ends here. There is no size check, no hidden-sector patch,
+        // exFAT gets a size check only: VolumeLength (in sectors) sits at offset 72 and
+        // BytesPerSectorShift at offset 108.
+        if (p.Fs == BootFsKind.ExFat && (BitConverter.ToInt64(sec, 72) << sec[108]) > len)
+            throw new InvalidOperationException(
+                $"Hệ thống tệp {p.Fs} ({BitConverter.ToInt64(sec, 72) << sec[108]} B) lớn hơn vùng mới ({len} B) - cắt sẽ mất dữ liệu. Thu nhỏ FS trước. Chưa thay đổi gì.");
+        // For None and ExFat the plan ends here. There is no hidden-sector patch,
         // and the dirty flags stay false.
         if (p.Fs == BootFsKind.None || p.Fs == BootFsKind.ExFat) return p;
 
