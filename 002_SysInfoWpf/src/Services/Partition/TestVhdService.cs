@@ -23,7 +23,7 @@ public static class TestVhdService
         // The script goes to a uniquely named temp file so parallel runs don't collide, and the
         // finally block deletes it even when diskpart fails or times out.
         var temp = Path.Combine(Path.GetTempPath(), "evvovo_dp_" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllText(temp, script, Encoding.ASCII);
+        File.WriteAllText(temp, script, Encoding.Unicode);
         try
         {
             using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("diskpart.exe", "/s \"" + temp + "\"")
