@@ -358,7 +358,7 @@ internal static class WingetLogic
     public const string AppInstallerStoreUri =
         "ms-windows-store://pdp/?ProductId=9NBLGGH4NNS1";
     public const string AppInstallerFamily = "Microsoft.DesktopAppInstaller_8wekyb3d8bbwe";
-    public const int ErrNoManifestFound = unchecked((int)0x8A150016); // -1978335210
+    public const int ErrNoManifestFound = unchecked((int)0x8A150017); // -1978335209
 
     /// <summary>
     /// Returns success and hands back the failure text through error, which MissingAppRuntime then
