@@ -148,9 +148,9 @@ public static class PrefsMerge
             // Same newer-edit guard as the rejected path above: a value
             // edited while this push was in flight keeps its fresh dirty.
             if (byKey.TryGetValue(k, out var t) && it.T != t) continue;
-            it.Dirty = false;
-            // Some failures cannot be retried into success without the value changing.
-            if (code is "too_large" or "too_many" or "bad_key" or "bad_value") it.Blocked = true;
+            // Some failures cannot be retried into success without the value changing; any
+            // other error leaves the key dirty so a later push retries it.
+            if (code is "too_large" or "too_many" or "bad_key" or "bad_value") { it.Dirty = false; it.Blocked = true; }
         }
         return changed;
     }
