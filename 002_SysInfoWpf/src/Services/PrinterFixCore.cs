@@ -470,10 +470,9 @@ public static class PrinterFixCore
     {
         // Null or blank input yields an empty string, not the generic text.
         if (string.IsNullOrWhiteSpace(code)) return "";
-        // Every "0x" is removed but leading zeros stay, so "0x7E" becomes "7e" and matches, while
-        // "0x0000007e" becomes "0000007e" and falls to the generic text. Decimal input such as
-        // "126" is not converted either.
-        string c = code.Trim().ToLowerInvariant().Replace("0x", "");
+        // Every "0x" and any leading zeros are removed, so both "0x7E" and "0x0000007e" become
+        // "7e" and match. Decimal input such as "126" is not converted.
+        string c = code.Trim().ToLowerInvariant().Replace("0x", "").TrimStart('0');
         return c switch
         {
             "7e" => "0x0000007e ERROR_MOD_NOT_FOUND — thiếu file DLL của driver / driver sai kiến trúc (thường là phía host/máy chủ in). Sửa ở phía host: cài lại driver đúng kiến trúc. PrintService/Admin 808 với 0x7e là cùng lỗi này.",
