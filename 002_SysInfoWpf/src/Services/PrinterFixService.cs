@@ -409,7 +409,7 @@ namespace SysInfoWpf.Services
                                         };
                                         // Submission times later than now give a negative age,
                                         // which is clamped to 0.
-                                        info.AgeMinutes = System.Math.Max(0, (System.DateTime.Now - info.Submitted).TotalMinutes);
+                                        info.AgeMinutes = System.Math.Max(0, (System.DateTime.UtcNow - info.Submitted).TotalMinutes);
                                         j.Jobs.Add(info);
                                     }
                                     catch { }
