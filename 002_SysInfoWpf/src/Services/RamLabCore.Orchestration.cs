@@ -101,6 +101,7 @@ namespace SysInfoWpf.Services
                             && IsFullCoverageVerify(ph.AlgorithmId)) verifiedFullNonSampled = true;
                         result.Timeline.Add($"Pha {ph.AlgorithmId} (pass {p}): {found} lỗi mới (tổng {ctx.Errors.Count}).");
                         ReportProgress(ctx, ph.AlgorithmId, 1.0, (double)phaseIdx / Math.Max(1, totalPhases), $"Pha {ph.NameVi} xong.");
+                        if (ctx.StopOnFirstError && found > 0) { stopped = true; break; }
                     }
                 }
                 result.ElapsedSeconds = sw.Elapsed.TotalSeconds;
