@@ -1691,14 +1691,15 @@ namespace SysInfoWpf.Services
 
                     bool spike = false; string spikeLine = "";
                     // Throttling is flagged when Distance to TjMax is ≤ 2, or else when any other
-                    // CPU temperature is ≥ 99.
+                    // CPU temperature reading (not a TjMax limit row) is ≥ 99.
                     var ctj = readings.FirstOrDefault(x => x.Kind == SensorKind.Temperature && x.HardwareType == "Cpu"
                         && x.Name.IndexOf("Distance to TjMax", StringComparison.OrdinalIgnoreCase) >= 0 && x.Value <= 2d);
                     if (ctj != null) { spike = true; spikeLine = ctj.Name + " = " + ctj.Value.ToString("F0") + " °C"; }
                     else
                     {
                         var ct = readings.FirstOrDefault(x => x.Kind == SensorKind.Temperature && x.HardwareType == "Cpu"
-                            && x.Name.IndexOf("Distance", StringComparison.OrdinalIgnoreCase) < 0 && x.Value >= 99d);
+                            && x.Name.IndexOf("Distance", StringComparison.OrdinalIgnoreCase) < 0
+                            && x.Name.IndexOf("TjMax", StringComparison.OrdinalIgnoreCase) < 0 && x.Value >= 99d);
                         if (ct != null) { spike = true; spikeLine = ct.Name + " = " + ct.Value.ToString("F0") + " °C"; }
                     }
                     // At ≥ 90 % load, a top core clock below 85 % of base for 3 ticks in a row
