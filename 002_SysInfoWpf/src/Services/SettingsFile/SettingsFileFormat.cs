@@ -257,7 +257,7 @@ namespace SysInfoWpf.Services.SettingsFile
         public static System.Collections.Generic.IEnumerable<string> UnknownFields(string json)
         {
             // Because the method yields, parsing happens on first enumeration, not at the call.
-            var root = JsonNode.Parse(json, null, new JsonDocumentOptions()) as JsonObject;
+            var root = JsonNode.Parse(json, null, new JsonDocumentOptions { AllowTrailingCommas = true }) as JsonObject;
             foreach (var kv in root!) if (!RootFields.Contains(kv.Key)) yield return kv.Key;
             if (root["groups"] is JsonObject groups)
                 foreach (var g in groups)
