@@ -368,6 +368,7 @@ public sealed class DownloadFirstPlan
                     "Lỗi khi cài: " + UserErrorText.Describe(ex, false),
                     "Install error: " + UserErrorText.Describe(ex, true));
             }
+            if (itemI.Status != FlowStatus.Installing) continue; // stopped before its callback landed
             // Any status other than Installed or AlreadyPresent, including Cancelled, is recorded
             // as InstallFailed.
             plan.Set(itemI, r.Status is FlowStatus.Installed or FlowStatus.AlreadyPresent
