@@ -160,7 +160,7 @@ internal sealed partial class InstallHubWindow : Window
         RenderExtPage();
     }
     /// <summary>After the catalog loads: jobs of the store whose process died mid-run become
-    /// Interrupted; those cut off while retrying or cancelling are verified at once against what
+    /// Interrupted; those cut off while running, retrying or cancelling are verified at once against what
     /// the hub sees installed. The history page offers the rest for resuming.</summary>
     private void RecoverJobs()
     {

@@ -112,9 +112,9 @@ public sealed class InstallJobStore
     public static RecoveryAction NextAction(InstallJob? j)
     {
         if (j is null || j.State != JobState.Interrupted) return RecoveryAction.None;
-        // A job interrupted in Retrying or Cancelling must be verified first. Any other phase,
+        // A job interrupted in Running, Retrying or Cancelling must be verified first. Any other phase,
         // including Queued, Preparing and PausedReboot, gives Resume.
-        return j.Phase is JobState.Retrying or JobState.Cancelling ? RecoveryAction.VerifyFirst : RecoveryAction.Resume;
+        return j.Phase is JobState.Running or JobState.Retrying or JobState.Cancelling ? RecoveryAction.VerifyFirst : RecoveryAction.Resume;
     }
 
     /// <summary>Kết cục khi xác minh xong: thấy phần mềm trên máy → Installed, không thấy → Failed,
