@@ -150,9 +150,9 @@ internal static class SoftwareCenterService
     {
         var store = NewStore();
 
-        // The picker receives the sources in the reverse of the order Ordered returns.
+        // The picker receives the sources in the order Ordered returns.
         var outcome = await Picker.LoadAsync(
-            Enumerable.Reverse(CatalogSourcePicker.Ordered(PagesBaseUrl, CatalogUrl, CpanelFreshnessUrl))
+            CatalogSourcePicker.Ordered(PagesBaseUrl, CatalogUrl, CpanelFreshnessUrl)
                 .ToList(),
             ReadMeta().Item1,
             store.ReadCached().Length > 0,
