@@ -267,10 +267,10 @@ public static class ToolsI18n
     }
     private static string? LiveTr(string? s)
     {
-        if (string.IsNullOrEmpty(s) || !LanguageManager.HasVietnamese(s)) return null;
+        if (!LanguageManager.IsEnglish || string.IsNullOrEmpty(s) || !LanguageManager.HasVietnamese(s)) return null;
         var r = LanguageManager.Translate(s, true);
-        // Null means "leave as is": empty text, no Vietnamese, or a translation identical to the
-        // input.
+        // Null means "leave as is": English not active, empty text, no Vietnamese, or a
+        // translation identical to the input.
         return r != null && r != s ? r : null;
     }
 
