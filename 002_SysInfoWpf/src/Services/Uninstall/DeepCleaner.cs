@@ -440,6 +440,7 @@ internal static class DeepCleaner
         try { undo = JsonSerializer.Deserialize<List<DeepUndo>>(File.ReadAllText(Path.Combine(dir, Manifest))) ?? new(); }
         catch (Exception ex) { Diag.Log("Uninstall", "Warn", "deep undo read", ex); return (0, 1, 0); }
         var env = DeepSystem.Env();
+        var done = new HashSet<DeepUndo>(ReferenceEqualityComparer.Instance);
         // Reverse order recreates keys before their values and files before services, undoing the
         // Order sequence.
         foreach (var u in undo.AsEnumerable().Reverse())
@@ -487,12 +488,14 @@ internal static class DeepCleaner
                     default: continue;
                 }
                 ok++;
+                done.Add(u);
             }
             catch (Exception ex) { fail++; Diag.Log("Uninstall", "Warn", "deep undo " + u.Kind + " " + (u.Original.Length > 0 ? u.Original : u.Path + u.Name), ex); }
         }
         // The undo record is removed only when every entry came back. Otherwise it stays so the
         // restore can be retried.
         if (fail == 0) UninstallUndoStore.Remove(dir);
+        else Save(dir, undo.Where(x => !done.Contains(x)).ToList());
         return (ok, fail, moved);
     }
 
