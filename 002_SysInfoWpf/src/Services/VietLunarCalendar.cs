@@ -530,7 +530,7 @@ public static class VietLunarCalendar
         (5, 5, "Tết Đoan Ngọ", "Dragon Boat Festival", false),
         (7, 7, "Tết Thất Tịch", "Qixi (Double Seventh) Festival", false),
         (15, 7, "Lễ Vu Lan", "Vu Lan (Ghost Festival)", false),
-        (15, 8, "Tết Trung Thu", "Mid-Autumn Festival", true),
+        (15, 8, "Tết Trung Thu", "Mid-Autumn Festival", false),
         (9, 9, "Tết Trùng Cửu", "Double Ninth Festival", false),
         (10, 10, "Lễ cơm mới", "New Rice Festival", false),
         (15, 10, "Tết Hạ Nguyên", "Ha Nguyen Festival", false),
