@@ -110,7 +110,18 @@ public static class Win11Chrome
                 int backdrop = MicaOn && w == Application.Current?.MainWindow ? DWMSBT_MAINWINDOW : DWMSBT_NONE;
                 // SetResourceReference keeps the background tied to the WindowBgBrush resource, so
                 // a theme that replaces that resource also updates this window.
-                w.SetResourceReference(Control.BackgroundProperty, "WindowBgBrush");
+                var margins = new MARGINS();
+                if (backdrop == DWMSBT_MAINWINDOW)
+                {
+                    // Mica on the main window: a transparent background and a frame extended over the client area let the backdrop show.
+                    w.Background = System.Windows.Media.Brushes.Transparent;
+                    if (HwndSource.FromHwnd(h)?.CompositionTarget is { } ct)
+                        ct.BackgroundColor = System.Windows.Media.Colors.Transparent;
+                    margins = new MARGINS { L = -1, R = -1, T = -1, B = -1 };
+                }
+                else
+                    w.SetResourceReference(Control.BackgroundProperty, "WindowBgBrush");
+                DwmExtendFrameIntoClientArea(h, ref margins);
                 // Every window other than the main window is set to DWMSBT_NONE explicitly, so
                 // turning Mica off removes the backdrop on the next Apply.
                 DwmSetWindowAttribute(h, DWMWA_SYSTEMBACKDROP_TYPE, ref backdrop, 4);
