@@ -129,8 +129,8 @@ public partial class StressTestWindow : Window
             ChkLowPri.IsChecked = false;
             var opts = _runOpts;
             // The stop sequence is read before this block issues its own Stop, and
-            // StartIfNotStoppedSince is given that value, so the restart is tied to the run in
-            // which the heal was decided rather than to whatever happens during the 1.6 s wait.
+            // StartIfNotStoppedSince is given that value plus the one step of that Stop, so any
+            // other Stop, also one during the heal's Stop or the 1.6 s wait, cancels the restart.
             var healSeq = StressEngine.StopSeq;   // chuỗi dừng lúc máy này bắt đầu + sửa
             // Phải DỪNG TRƯỚC (thread mới kiểm tra đã dừng ngay và kết thúc) rồi mới
             // chạy lại (1,5s/bước thử lại) - đảo thứ tự là lỗi.
@@ -140,7 +140,7 @@ public partial class StressTestWindow : Window
                 await Task.Delay(1600);
                 // The 1600 ms delay comes before this call so that Stop, which runs on a worker
                 // thread, has returned and the old load threads have exited before new ones start.
-                StressEngine.StartIfNotStoppedSince(opts, healSeq);
+                StressEngine.StartIfNotStoppedSince(opts, healSeq + 1);
                 await Task.Delay(9000);
                 var after = _sensors.CpuLoad;
                 AddLog("Kết quả tự sửa: tải CPU giờ " + after.ToString("F0", Inv) + " %" +
