@@ -70,7 +70,7 @@ namespace SysInfoWpf.Views
                 ("Khôi phục phân vùng",                      DoScanLost),
                 ("Xóa sạch ổ",                               On(d => DiskOp(d, OpKind.WipeDisk))),
                 ("Chuyển GPT ↔ MBR / Khởi tạo ổ (ổ trống)",
-                                                             On(d => DiskOp(d, d.Style == "RAW" ? OpKind.InitGpt : OpKind.InitMbr))),
+                                                             On(d => DiskOp(d, d.Style == "GPT" ? OpKind.InitMbr : OpKind.InitGpt))),
                 ("Chuyển MBR sang GPT (ổ Windows, giữ dữ liệu)", On(DoMbr2Gpt)),
                 ("Dựng lại khởi động (MBR / BCD)",           On(DoRebuildBoot)),
                 ("Chuyển GPT ↔ MBR giữ dữ liệu (ổ dữ liệu)", On(DoConvertKeep)),
