@@ -282,7 +282,9 @@ public partial class FullCheckWindow : Window
         try
         {
             StoreCurrent();
-            _session = selected;
+            // The list's copy can be older than the stored file (the current session included),
+            // so the session is read back from the store.
+            _session = FullCheckStore.Recent(int.MaxValue).Find(s => s.Id == selected.Id) ?? selected;
             ShowSession();
             var stamp = selected.StartedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
             TxtSaveInfo.Text = L($"Đã mở lịch sử {stamp}.", $"Opened history from {stamp}.");
