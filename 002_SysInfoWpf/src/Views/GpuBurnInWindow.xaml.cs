@@ -1651,7 +1651,7 @@ OnTestStopped();
                 double ranSeconds = (DateTime.UtcNow - _startedUtc).TotalSeconds;
                 // A stop counts as early only when the user stopped a fixed-duration run more than
                 // 1 s before its end.
-                bool earlyStop = reason == StopByUser && _durationSeconds > 0
+                bool earlyStop = (reason == StopByUser || reason == "Người dùng bấm Esc") && _durationSeconds > 0
                                   && ranSeconds < _durationSeconds - 1.0;
 
                 // Title priority: TDR, then over-temperature, then early stop, then an
