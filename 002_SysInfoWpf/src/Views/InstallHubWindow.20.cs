@@ -396,6 +396,7 @@ namespace SysInfoWpf.Views
                     var hl = new Hyperlink(new Run(url));
                     hl.Click += (_, _) => { try { SoftwareCenterService.OpenUrl(url); } catch (Exception ex) { Diag.Silent("InstallHub.TermsLink", ex); } };
                     tb.Inlines.Add(hl);
+                    if (hu + url.Length < ln.Length) tb.Inlines.Add(new Run(ln[(hu + url.Length)..]));
                 }
                 else
                 {
