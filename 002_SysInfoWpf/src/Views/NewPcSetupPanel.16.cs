@@ -162,11 +162,11 @@ namespace SysInfoWpf.Views
                 try { applicable = def.Applicable?.Invoke() ?? true; } catch (Exception ex) { Diag.Silent("NewPc.toggle.applicable", ex); }
                 if (!applicable) _toggleBlock[def.Id] = new NewPcResult(NewPcState.Unsupported, "Máy này không có mục này", "Not available on this PC");
                 else if (!admin) _toggleBlock[def.Id] = new NewPcResult(NewPcState.NeedsAction, "Cần quyền quản trị: mở EVVOVO bằng quyền quản trị", "Needs administrator rights: run EVVOVO as administrator");
-                else if (def.Block != null) { var why = await def.Block(); if (why.HasValue) _toggleBlock[def.Id] = new NewPcResult(NewPcState.Unsupported, why.Value.Item1, why.Value.Item2); }
+                else if (def.Block != null) { try { var why = await def.Block(); if (why.HasValue) _toggleBlock[def.Id] = new NewPcResult(NewPcState.Unsupported, why.Value.Item1, why.Value.Item2); } catch (Exception ex) { Diag.Silent("NewPc.toggle.block", ex); } }
 
                 // The current state is read even for blocked toggles, so their real state is still
                 // recorded.
-                _now[def.Id] = await def.Read();
+                try { _now[def.Id] = await def.Read(); } catch (Exception ex) { Diag.Silent("NewPc.toggle.read", ex); _now[def.Id] = null; }
                 if (!Busy) ToggleRecalc(task);
             }
             if (!Busy) { EnforcePowerRule(); PaintAll(); }
