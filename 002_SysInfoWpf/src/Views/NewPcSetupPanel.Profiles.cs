@@ -81,7 +81,7 @@ internal sealed partial class NewPcSetupPanel
             .GroupBy(i => i.Id, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
         // An app counts as installed when present, updatable or carrying an installed version; a
         // null version is stored as "".
-        var installed = catalog.Where(i => i.Present || i.HasUpdate || i.Installed.Length > 0)
+        var installed = catalog.Where(i => i.Present || i.HasUpdate || (i.Installed ?? "").Length > 0)
             .Select(i => (i.Id, i.Installed ?? "")).ToList();
         Say("Đang đọc danh sách ứng dụng đã cài…", "Reading installed apps…");
         // Names in both languages are kept, so an uninstall entry matching either one is not made
