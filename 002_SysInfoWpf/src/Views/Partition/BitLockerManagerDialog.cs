@@ -45,7 +45,7 @@ public sealed class BitLockerManagerDialog : PDialog
         {
             // Piping the array to ConvertTo-Json can still yield a single object for one volume,
             // so Fill accepts either shape.
-            var r = await Task.Run(() => DiskPartitionManagerService.RunPs("@(Get-BitLockerVolume | Select-Object MountPoint,VolumeStatus,ProtectionStatus,LockStatus,EncryptionPercentage) | ConvertTo-Json -Compress", 60000));
+            var r = await Task.Run(() => DiskPartitionManagerService.RunPs("@(Get-BitLockerVolume | Select-Object MountPoint,@{n='VolumeStatus';e={[string]$_.VolumeStatus}},@{n='ProtectionStatus';e={[string]$_.ProtectionStatus}},@{n='LockStatus';e={[string]$_.LockStatus}},EncryptionPercentage) | ConvertTo-Json -Compress", 60000));
             // The dialog may have closed during the query; nothing is drawn then.
             if (!IsLoaded) return;
             Fill(r.Code, r.Output, r.Error);
