@@ -296,7 +296,17 @@ namespace SysInfoWpf.Views
             _running = true;
             _lastPreset = presetId;
             // A custom run with no saved options uses the Standard settings.
-            var opt = presetId == "custom" ? (_customOpt ?? OptionsFor("standard")) : OptionsFor(presetId);
+            var opt = presetId == "custom"
+                ? (_customOpt != null
+                    ? new RamTurboEngine.Options
+                    {
+                        TimeBudgetSeconds = _customOpt.TimeBudgetSeconds,
+                        MinCycles = _customOpt.MinCycles,
+                        MaxCycles = _customOpt.MaxCycles,
+                        BitFadeSeconds = _customOpt.BitFadeSeconds,
+                    }
+                    : OptionsFor("standard"))
+                : OptionsFor(presetId);
             var feat = RamProfile();
             // The RAM-type multiplier applies only when bit-fade is already on, so Quick stays at
             // 0. For example, Standard's 20 s becomes 30 s on DDR5, and Extreme's 90 s becomes 135
