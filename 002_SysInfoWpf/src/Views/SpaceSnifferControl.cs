@@ -1063,7 +1063,7 @@ namespace SysInfoWpf.Views
             // file or group is opened in Explorer.
             if (e.ClickCount == 2)
             {
-                if (box.Node.IsDirectory) ZoomInto(box.Node);
+                if (box.Node.IsDirectory) ZoomInto(ResolveLive(box.Node));
                 else if (!box.Node.IsFreeSpace) OpenInExplorer(box.Node);
                 e.Handled = true;
             }
@@ -1100,7 +1100,7 @@ namespace SysInfoWpf.Views
                         ? $"Zoom into \"{node.Name}\" ({node.SizeText})"
                         : $"Phóng to vào \"{node.Name}\" ({node.SizeText})"
                 };
-                zoomItem.Click += (s, a) => ZoomInto(node);
+                zoomItem.Click += (s, a) => ZoomInto(ResolveLive(node));
                 menu.Items.Add(zoomItem);
             }
             if (CanGoUp)
@@ -1215,15 +1215,16 @@ namespace SysInfoWpf.Views
                 StatusMessage?.Invoke(permanent
                     ? LanguageManager.IsEnglish ? $"Permanently deleted \"{node.Name}\" ({node.SizeText})." : $"Đã xóa vĩnh viễn \"{node.Name}\" ({node.SizeText})."
                     : $"Đã chuyển \"{node.Name}\" ({node.SizeText}) vào Thùng rác.");
-                if (node.Parent?.Children != null)
+                var live = ResolveLive(node);
+                if (live.Parent?.Children != null)
                 {
                     // The node is dropped from its parent's children, and its size is subtracted
                     // from every ancestor up to the root. Only Bytes is carried up the chain; file
                     // and folder counts stay as they were.
-                    node.Parent.Children.Remove(node);
-                    for (SpaceNode? up = node.Parent; up != null; up = up.Parent)
+                    live.Parent.Children.Remove(live);
+                    for (SpaceNode? up = live.Parent; up != null; up = up.Parent)
                     {
-                        up.Bytes = Math.Max(0, up.Bytes - node.Bytes);
+                        up.Bytes = Math.Max(0, up.Bytes - live.Bytes);
                     }
                     InvalidateVisual();
                     ViewNodeChanged?.Invoke(ViewNode);
