@@ -763,7 +763,7 @@ public partial class TraySettingsPanel : System.Windows.Controls.UserControl
                     ChkNetWidget.IsChecked = AppSettings.NetWidgetEnabled;
                 RefreshQuickToggles();
                 // Refilling recreates the ComboBox items, so it only happens when one of the
-                // compared combos no longer matches the stored value.
+                // compared combos or switches no longer matches the stored value.
                 if (GlobalsDiffer()) LoadTrayGlobals();
                 // Thẻ nào khác cài đặt đã lưu thì dựng lại cả bộ thẻ; không thì chỉ cập nhật bố cục.
                 bool cardsDiffer = false;
@@ -785,6 +785,13 @@ public partial class TraySettingsPanel : System.Windows.Controls.UserControl
             // A combo with no usable selection counts as different, so it gets refilled.
             if (!TryTag<bool>(CboTraySpeed, out var bpp) || bpp != AppSettings.TraySpeedBits) return true;
             if (!TryTag<int>(CboTrayRefresh, out var rf) || rf != AppSettings.TrayRefreshMs) return true;
+            if ((ChkTrayUnits.IsChecked == true) != AppSettings.TrayShowUnits
+                || (ChkTrayAutoPin.IsChecked == true) != AppSettings.TrayAutoPin
+                || (ChkTraySingle.IsChecked == true) != AppSettings.TraySingleClick
+                || (ChkTrayDockLeft.IsChecked == true) != AppSettings.TrayDockLeft
+                || (ChkTrayTooltip.IsChecked == true) != AppSettings.TrayTooltipAll) return true;
+            var colorKey = AppSettings.TrayColorMode == TrayColorMode.Threshold ? "T" : "F:" + AppSettings.TrayFixedColor;
+            if (!TryTag<string>(CboTrayColor, out var ck) || ck != colorKey) return true;
             return !TryTag<TrayTextSize>(CboTraySize, out var size) || size != AppSettings.TrayTextSize
                 || !TryTag<TrayBatteryStyle>(CboTrayBattery, out var bat) || bat != AppSettings.TrayBatteryStyle
                 || !TryTag<TrayFont>(CboTrayFont, out var font) || font != AppSettings.TrayFont;
