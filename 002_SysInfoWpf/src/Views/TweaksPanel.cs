@@ -834,7 +834,7 @@ public sealed class TweaksPanel : UserControl
         // This second save happens after the run. A failure here is not fatal: the values are
         // already written, so it becomes a warning line in the result and a warning icon instead
         // of an abort.
-        try { TweakService.SaveStore(_store); }
+        try { TweakService.SaveStore(store); }
         catch (Exception ex) { saveNote = ex.Message; Diag.Log("Tweaks", "Error", "Không lưu được bản sao lưu tinh chỉnh: " + Diag.Reason(ex), ex); }
 
         // The change is broadcast only when a Region tweak was in the selection.
