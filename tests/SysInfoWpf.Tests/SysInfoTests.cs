@@ -312,6 +312,26 @@ public class SysInfoTests
         Assert.Contains("checksum", m.Validate().reason);
     }
 
+    private sealed class StuckBitMemory : RamLabCore.IRamLabMemory
+    {
+        private readonly ulong[] _w = new ulong[64];
+        public long LengthWords => _w.Length;
+        public string AllocationId => "stuck";
+        public ulong Read(long index) => _w[index];
+        public void Write(long index, ulong value) => _w[index] = index == 5 ? value & ~1UL : value;
+    }
+
+    [Fact]
+    public void RamLab_StopOnFirstErrorEndsTheRunAtTheFailingPhase()
+    {
+        var preset = new RamDeepPreset { Id = "t", StopMode = RamDeepStopMode.StopOnFirstError, PassBudget = 2 };
+        preset.Phases.Add(new RamDeepPhaseSpec { AlgorithmId = "solid" });
+        preset.Phases.Add(new RamDeepPhaseSpec { AlgorithmId = "march-c" });
+        var r = RamLabCore.RunPreset(new RamLabCore.RamLabRunRequest { Preset = preset, Memory = new StuckBitMemory(), ConfirmErrors = false });
+        Assert.Equal(RamDeepResultState.ErrorsDetected, r.State);
+        Assert.Single(r.Timeline, t => t.StartsWith("Pha "));
+    }
+
     [Fact]
     public void RamDeepImport_RejectsBrokenAndForeignFiles()
     {
