@@ -369,6 +369,23 @@ public class DiskTests
     }
 
     [Fact]
+    public void MoveJournal_SkipsAnUnterminatedLastLineInsteadOfReadingItsCutNumber()
+    {
+        var dir = Directory.CreateTempSubdirectory("mv").FullName;
+        try
+        {
+            string path = Path.Combine(dir, "move.json");
+            new MoveJournal { Id = "m2", OldOffset = MiB, NewOffset = 32 * MiB, Length = 20 * MiB, ChunkSize = (int)MiB }.Save(path);
+            foreach (var line in new[] { "I 12", "D 13" })
+                MoveJournal.AppendProgress(path, line);
+            File.AppendAllText(path + ".log", "I 1");   // "I 13" cut off by the power loss
+            var back = MoveJournal.Load(path);
+            Assert.Equal((13L, -1L), (back.ChunksDone, back.IntentChunk));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public void FatUndelete_FindsADeletedFileAndReportsItOverwrittenOnceItsClusterIsReused()
     {
         var dev = new MemDevice(64 * MiB);
