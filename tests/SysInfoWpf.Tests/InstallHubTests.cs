@@ -129,7 +129,7 @@ public class InstallHubTests
         var demoted = store.Recover(pid => pid == 10, now);
 
         Assert.Equal(new[] { dead, stale }, demoted);
-        Assert.Equal(RecoveryAction.Resume, InstallJobStore.NextAction(dead));
+        Assert.Equal(RecoveryAction.VerifyFirst, InstallJobStore.NextAction(dead));
         Assert.Equal(RecoveryAction.VerifyFirst, InstallJobStore.NextAction(stale));
         Assert.Equal(RecoveryAction.None, InstallJobStore.NextAction(alive));
     }
