@@ -52,6 +52,18 @@ public class InstallHubJobsTests
         Assert.Contains("--force", reinstall);
     }
 
+    // A pinned version winget no longer has ("no manifest found") is tried once more unpinned.
+    [Fact]
+    public void WingetCall_PinnedVersionWithNoManifestIsRetriedUnpinned()
+    {
+        var runner = new ArgsRunner { Exit = unchecked((int)0x8A150017) };
+        var old = AppCenterService.Runner;
+        AppCenterService.Runner = runner;
+        try { AppCenterService.AutoActEx(WingetAction.Install, "Mozilla.Firefox", _ => { }, "128.0", "x64", false, true, false, "", "", default, false); }
+        finally { AppCenterService.Runner = old; }
+        Assert.Contains(runner.Calls.Skip(1), c => c[0] == "install" && !c.Contains("--version"));
+    }
+
     [Fact]
     public void AvTools_ComeFromTheSignedCatalogAndNoneWhenTheSignatureFails()
     {
