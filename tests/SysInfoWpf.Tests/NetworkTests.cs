@@ -145,6 +145,13 @@ public class NetworkTests
         Assert.False(NetMonitorLogic.Covers("10.0.0.1-10.0.0.50", "10.0.0.51"));
     }
 
+    [Fact]
+    public void Block_ManualInput_ZeroPaddedSegmentsReadAsDecimal()
+    {
+        var t = NetMonitorLogic.ParseTargets("10.0.0.08-10.0.0.09 192.168.001.010", out _, out _);
+        Assert.Equal(new[] { "10.0.0.8-10.0.0.9", "192.168.1.10" }, t.Select(x => x.Key));
+    }
+
     // ---- job: resync the saved block list with the firewall ----
 
     [Fact]
