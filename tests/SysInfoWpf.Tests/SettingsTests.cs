@@ -151,6 +151,19 @@ public class SettingsTests
         Assert.Empty(RoamDefaults.ApplyInitial(target, new JsonObject { ["ui.scale"] = 130 }, 6));   // not 100/110/125
     }
 
+    [Fact]
+    public void Push_error_keeps_the_edit_for_the_next_push_unless_the_server_refuses_the_value()
+    {
+        var doc = Doc(("ui.theme", JsonValue.Create("dark")!), ("ui.mica", JsonValue.Create(true)!));
+        foreach (var it in doc.Items.Values) it.Dirty = true;
+        var sent = PrefsMerge.BuildPush(doc);
+        var res = new PushResult { Errors = { ("ui.theme", "busy"), ("ui.mica", "bad_value") } };
+        PrefsMerge.ApplyPushResult(doc, sent, res);
+        Assert.Equal(new[] { "ui.theme" }, PrefsMerge.BuildPush(doc).Select(i => i.K));
+        Assert.True(doc.Items["ui.mica"].Blocked);
+        Assert.False(doc.Items["ui.mica"].Dirty);
+    }
+
     // ---- scheduled auto-update rules ----
 
     [Fact]
