@@ -33,6 +33,13 @@ public class LunarTests
     }
 
     [Fact]
+    public void NextMajorHoliday_SkipsMidAutumnWhichIsNoDayOff()
+    {
+        // Mid-Autumn (15/8 lunar) fell on 6 Oct 2025; the next public holiday is New Year's Day.
+        Assert.Equal(new DateTime(2026, 1, 1), VietLunarCalendar.NextMajorHoliday(new DateTime(2025, 9, 3))!.Value.Solar);
+    }
+
+    [Fact]
     public void Reminder_YearlyLunarNextOccurrence()
     {
         // Rằm tháng 7 (15/7 lunar) fell on 6 Sep 2025.
