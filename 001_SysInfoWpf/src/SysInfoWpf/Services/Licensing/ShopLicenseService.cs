@@ -224,7 +224,7 @@ public sealed partial class ShopLicenseService
 
     private static bool DirAclApplied;
 
-#if false // repeat of NCryptOpenStorageProvider, NCryptGetProperty, NCryptFreeObject in ShopLicenseService.2.cs
+#if false // repeat of NCryptOpenStorageProvider, NCryptGetProperty, NCryptFreeObject in ShopLicenseService.Offline.cs
     [global::System.Runtime.InteropServices.DllImport("ncrypt.dll", EntryPoint = "NCryptOpenStorageProvider", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern int NCryptOpenStorageProvider(out nint p0, string p1, int p2);
 
