@@ -213,7 +213,7 @@ public sealed partial class NetMonitorPanel : UserControl
         public const string Search = "\uE721";
     }
 
-    private static class G
+    private static class ToolGlyphs
     {
         public const string Block = "\uE733";
         public const string Unblock = "\uE73E";

@@ -150,22 +150,22 @@ namespace SysInfoWpf.Views
 
             // ---- stat cards ----
             var cards = new UniformGrid { Rows = 1, Margin = new Thickness(0, 0, 0, 12) };
-            cards.Children.Add(StatCard(L("Đang kết nối", "Open now"), "OkBrush", G.Live, out _stOpen));
-            cards.Children.Add(StatCard(L("Tổng số dòng", "Total rows"), "LinkBrush", G.History, out _stTotal));
-            cards.Children.Add(StatCard(L("Đang chặn", "Blocked"), "ErrBrush", G.Block, out _stBlocked));
-            cards.Children.Add(StatCard(L("Chương trình lạ", "New programs"), "WarnBrush", G.Star, out _stNew));
-            cards.Children.Add(StatCard(L("Nguy hiểm", "Dangerous"), "ErrBrush", G.Warn, out _stThreat));
-            cards.Children.Add(WithSpark(StatCard(L("Tốc độ toàn máy", "Whole-PC speed"), "LinkBrush", G.Speed, out _stSpeed)));
+            cards.Children.Add(StatCard(L("Đang kết nối", "Open now"), "OkBrush", ToolGlyphs.Live, out _stOpen));
+            cards.Children.Add(StatCard(L("Tổng số dòng", "Total rows"), "LinkBrush", ToolGlyphs.History, out _stTotal));
+            cards.Children.Add(StatCard(L("Đang chặn", "Blocked"), "ErrBrush", ToolGlyphs.Block, out _stBlocked));
+            cards.Children.Add(StatCard(L("Chương trình lạ", "New programs"), "WarnBrush", ToolGlyphs.Star, out _stNew));
+            cards.Children.Add(StatCard(L("Nguy hiểm", "Dangerous"), "ErrBrush", ToolGlyphs.Warn, out _stThreat));
+            cards.Children.Add(WithSpark(StatCard(L("Tốc độ toàn máy", "Whole-PC speed"), "LinkBrush", ToolGlyphs.Speed, out _stSpeed)));
             _stSpeed.Text = "↓ 0 B/s   ↑ 0 B/s";
 
             // ---- toolbar ----
             var bar = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-            bar.Children.Add(ToolBtn(G.Block, L("Chặn", "Block"), "ErrBrush", OnBlockSelected,
+            bar.Children.Add(ToolBtn(ToolGlyphs.Block, L("Chặn", "Block"), "ErrBrush", OnBlockSelected,
                 L("Chặn các IP đang chọn (giữ Ctrl / Shift để chọn nhiều)", "Block the selected IPs (hold Ctrl / Shift for several)")));
-            bar.Children.Add(ToolBtn(G.Unblock, L("Bỏ chặn", "Unblock"), "OkBrush", OnUnblockSelected,
+            bar.Children.Add(ToolBtn(ToolGlyphs.Unblock, L("Bỏ chặn", "Unblock"), "OkBrush", OnUnblockSelected,
                 L("Bỏ chặn các IP đang chọn", "Unblock the selected IPs")));
             Button? btnTemp = null;
-            btnTemp = ToolBtn(G.Block, L("Chặn tạm…", "Temp block…"), "WarnBrush", () =>
+            btnTemp = ToolBtn(ToolGlyphs.Block, L("Chặn tạm…", "Temp block…"), "WarnBrush", () =>
             {
                 var m = new ContextMenu { PlacementTarget = btnTemp };
                 foreach (var (d, label) in new[] { (TimeSpan.FromMinutes(15), L("15 phút", "15 minutes")),
@@ -176,24 +176,24 @@ namespace SysInfoWpf.Views
                 m.IsOpen = true;
             }, L("Chặn tạm các IP đang chọn, hết giờ tự bỏ chặn", "Block the selected IPs for a while; they unblock by themselves"));
             bar.Children.Add(btnTemp);
-            bar.Children.Add(ToolBtn(G.Add, L("Chặn IP / dải…", "Block IP / range…"), "ErrBrush", () => OnManualBlock(""),
+            bar.Children.Add(ToolBtn(ToolGlyphs.Add, L("Chặn IP / dải…", "Block IP / range…"), "ErrBrush", () => OnManualBlock(""),
                 L("Nhập tay IP hoặc dải IP cần chặn", "Type the IPs or ranges to block")));
-            bar.Children.Add(ToolBtn(G.Globe, L("Bỏ chặn trang web…", "Unblock website…"), "LinkBrush", () => _ = OnUnblockWebAsync(""),
+            bar.Children.Add(ToolBtn(ToolGlyphs.Globe, L("Bỏ chặn trang web…", "Unblock website…"), "LinkBrush", () => _ = OnUnblockWebAsync(""),
                 L("Tìm IP của trang web và bỏ chặn", "Find a website's IPs and unblock them")));
             bar.Children.Add(BarSep());
-            _btnBlocked = ToolBtn(G.List, L("Danh sách chặn", "Block list"), "TextMutedBrush", OnBlockedList,
+            _btnBlocked = ToolBtn(ToolGlyphs.List, L("Danh sách chặn", "Block list"), "TextMutedBrush", OnBlockedList,
                 L("Mọi IP, dải IP và chương trình đang chặn", "Every IP, range and program being blocked"));
             bar.Children.Add(_btnBlocked);
-            _btnSync = ToolBtn(G.Sync, L("Đồng bộ", "Sync"), "LinkBrush", OnSync,
+            _btnSync = ToolBtn(ToolGlyphs.Sync, L("Đồng bộ", "Sync"), "LinkBrush", OnSync,
                 L("Đồng bộ Firewall với danh sách chặn đã lưu", "Sync the Firewall with the saved block list"));
             bar.Children.Add(_btnSync);
-            bar.Children.Add(ToolBtn(G.Note, L("Ghi chú", "Notes"), "OkBrush", OnManageNotes,
+            bar.Children.Add(ToolBtn(ToolGlyphs.Note, L("Ghi chú", "Notes"), "OkBrush", OnManageNotes,
                 L("Xem và xoá ghi chú IP / dải IP", "View and delete IP / range notes")));
             bar.Children.Add(BarSep());
-            _btnPause = ToolBtn(G.Pause, L("Tạm dừng", "Pause"), "WarnBrush", TogglePause,
+            _btnPause = ToolBtn(ToolGlyphs.Pause, L("Tạm dừng", "Pause"), "WarnBrush", TogglePause,
                 L("Tạm dừng / tiếp tục cập nhật trực tiếp", "Pause / resume live updates"));
             bar.Children.Add(_btnPause);
-            _btnGroup = ToolBtn(G.Group, L("Gộp theo chương trình", "Group by program"), "TextMutedBrush", ToggleGroup,
+            _btnGroup = ToolBtn(ToolGlyphs.Group, L("Gộp theo chương trình", "Group by program"), "TextMutedBrush", ToggleGroup,
                 L("Gộp các dòng theo chương trình", "Group the rows by program"));
             bar.Children.Add(_btnGroup);
 
@@ -201,12 +201,12 @@ namespace SysInfoWpf.Views
             var chips = new WrapPanel { Margin = new Thickness(0, 0, 0, 6) };
             foreach (var (q, glyph, text, brush) in new[]
             {
-                (Quick.All, G.All, L("Tất cả", "All"), "TextMutedBrush"),
-                (Quick.Threat, G.Warn, L("Nguy hiểm", "Dangerous"), "ErrBrush"),
-                (Quick.Open, G.Live, L("Đang kết nối", "Open"), "OkBrush"),
-                (Quick.Blocked, G.Block, L("Đã chặn", "Blocked"), "ErrBrush"),
-                (Quick.New, G.Star, L("Chương trình lạ", "New programs"), "WarnBrush"),
-                (Quick.Unsigned, G.Shield, L("Chưa ký số", "Unsigned"), "WarnBrush"),
+                (Quick.All, ToolGlyphs.All, L("Tất cả", "All"), "TextMutedBrush"),
+                (Quick.Threat, ToolGlyphs.Warn, L("Nguy hiểm", "Dangerous"), "ErrBrush"),
+                (Quick.Open, ToolGlyphs.Live, L("Đang kết nối", "Open"), "OkBrush"),
+                (Quick.Blocked, ToolGlyphs.Block, L("Đã chặn", "Blocked"), "ErrBrush"),
+                (Quick.New, ToolGlyphs.Star, L("Chương trình lạ", "New programs"), "WarnBrush"),
+                (Quick.Unsigned, ToolGlyphs.Shield, L("Chưa ký số", "Unsigned"), "WarnBrush"),
             })
             {
                 var b = new ToggleButton
@@ -224,7 +224,7 @@ namespace SysInfoWpf.Views
             _filter = new TextBox { Width = 240, Height = 28, Margin = new Thickness(0, 0, 10, 6), VerticalContentAlignment = VerticalAlignment.Center,
                 ToolTip = L("Lọc theo chương trình, IP, tên miền, tổ chức, ghi chú…", "Filter by program, IP, domain, owner, note…") };
             _filter.TextChanged += (_, _) => ApplyFilter();
-            opts.Children.Add(Glyph(G.Search, 14, "TextMutedBrush"));
+            opts.Children.Add(Glyph(ToolGlyphs.Search, 14, "TextMutedBrush"));
             ((FrameworkElement)opts.Children[0]).Margin = new Thickness(0, 0, 6, 6);
             opts.Children.Add(_filter);
             _sort = new ComboBox { Width = 210, Height = 28, Margin = new Thickness(0, 0, 10, 6) };
