@@ -191,7 +191,7 @@ public sealed partial class NetMonitorPanel : UserControl
         public string Modified = "";
     }
 
-    private static class DG
+    private static class DetailGlyphs
     {
         public const string Shield = "\uEA18";
         public const string Warn = "\uE7BA";
