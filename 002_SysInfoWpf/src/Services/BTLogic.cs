@@ -12,7 +12,7 @@ public static class NetHistory
 
     /// <summary>把记录转成要保存的历史条目（<paramref name="records"/> 可为 null——良性空处理）。</summary>
     public static List<NetHistoryEntry> ToSave(IEnumerable<NetRecord>? records, DateTime now,
-                                               int keepDays = 30, int maxRows = 5000)
+                                               int keepDays = KeepDays, int maxRows = 5000)
         => (records ?? Enumerable.Empty<NetRecord>())
             .Where(r => r.Last >= now.AddDays(-keepDays) && !string.IsNullOrEmpty(r.Ip))
             .OrderByDescending(r => r.Last).Take(maxRows)
@@ -24,7 +24,7 @@ public static class NetHistory
             }).ToList();
 
     /// <summary>加载历史后裁剪：丢弃 null 条目和最近时间超出保留天数的条目（<paramref name="saved"/> 为 null 时返回空列表）。</summary>
-    public static List<NetHistoryEntry> Prune(IEnumerable<NetHistoryEntry>? saved, DateTime now, int keepDays = 30)
+    public static List<NetHistoryEntry> Prune(IEnumerable<NetHistoryEntry>? saved, DateTime now, int keepDays = KeepDays)
         => (saved ?? Enumerable.Empty<NetHistoryEntry>())
             .Where(h => h != null && h.Last >= now.AddDays(-keepDays))
             .ToList();

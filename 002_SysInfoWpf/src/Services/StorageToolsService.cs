@@ -335,7 +335,7 @@ namespace SysInfoWpf.Services
 
         public static bool TryListDirectoryWithIds(string dirPath, List<DirEntry> into, CancellationToken cancellation)
         {
-            using (var handle = CreateFileW(ToExtendedPath(dirPath), 1, 7, IntPtr.Zero, 3, FlagBackupSemantics, IntPtr.Zero))
+            using (var handle = CreateFileW(ToExtendedPath(dirPath), 1, ShareAll, IntPtr.Zero, OpenExisting, FlagBackupSemantics, IntPtr.Zero))
             {
                 if (handle.IsInvalid)
                 {
@@ -1734,7 +1734,7 @@ namespace SysInfoWpf.Services
         {
             try
             {
-                using (var h = CreateFileW(ToExtendedPath(root.TrimEnd('\\')), FileReadAttributes, 7, IntPtr.Zero, 3 /*OPEN_EXISTING*/,
+                using (var h = CreateFileW(ToExtendedPath(root.TrimEnd('\\')), FileReadAttributes, ShareAll, IntPtr.Zero, OpenExisting,
                     FlagBackupSemantics | FlagOpenReparsePoint, IntPtr.Zero))
                 {
                     if (h.IsInvalid) return null;
@@ -1772,7 +1772,7 @@ namespace SysInfoWpf.Services
         {
             length = 0;
             const uint access = DeleteAccess | FileReadAttributes;
-            using (var h = CreateFileW(ToExtendedPath(path), access, 7, IntPtr.Zero, 3 /*OPEN_EXISTING*/,
+            using (var h = CreateFileW(ToExtendedPath(path), access, ShareAll, IntPtr.Zero, OpenExisting,
                 FlagOpenReparsePoint, IntPtr.Zero))
             {
                 if (h.IsInvalid) return ClassifyWin32DeleteError(Marshal.GetLastWin32Error());
