@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services;
 using Wpf.Ui.Controls;
-using CommandLineControl = System.Windows.Controls.Primitives.ToggleButton;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 using ComboBox = System.Windows.Controls.ComboBox;
