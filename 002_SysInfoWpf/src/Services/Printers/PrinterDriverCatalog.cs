@@ -337,7 +337,7 @@ public static class PrinterDriverCatalog
     public static string NormName(string? s) => System.Text.RegularExpressions.Regex.Replace((s ?? "").ToUpperInvariant(), "[^A-Z0-9]", "");
 
     /// <summary>
-    /// Drop the vendor words a printer lists itself under from an ALREADY NORMALISED name (F9). HP is the case
+    /// Drop the vendor words a printer lists itself under from an ALREADY NORMALISED name. HP is the case
     /// that matters: its services report "Hewlett Packard HP LaserJet…" while the catalogue brand is "HP",
     /// so a name the user really owns would never reach the brand check. One leading token is all that is
     /// ever stripped, and never the whole name.
