@@ -174,7 +174,7 @@ namespace SysInfoWpf
                 || f.IndexOf("đang dùng", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-#if false // repeat of RunSelfHealAsync(int) in MainWindow.9.xaml.cs, which is built
+#if false // repeat of RunSelfHealAsync(int) in MainWindow.SelfHeal.cs, which is built
         /// <summary>Background self-verification: detect, route by confidence, repair, and
         /// re-verify only the affected data page instead of rebuilding the whole inventory.</summary>
         private async Task RunSelfHealAsync(int delaySeconds)
