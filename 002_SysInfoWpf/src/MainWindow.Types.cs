@@ -22,10 +22,7 @@ using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Automation.Peers;
 using Microsoft.Win32;
-using WebView2Window = Microsoft.Web.WebView2.Wpf.WebView2;
 using WindowsApplication = System.Windows.Application;
-using WindowsButtons = System.Windows.MessageBoxButton;
-using WindowsMessage = System.Windows.MessageBox;
 using WindowsWindowState   = System.Windows.WindowState;
 using WindowsVisibility    = System.Windows.Visibility;
 using WindowsForms   = System.Windows.Forms;
@@ -33,7 +30,6 @@ using DrawingColor   = System.Drawing.Color;
 using DrawingPoint   = System.Drawing.Point;
 using DrawingSize    = System.Drawing.Size;
 using DrawingBitmap  = System.Drawing.Bitmap;
-using CswControlChars = System.Windows.Forms.Control;
 using SdButtons      = System.Windows.Forms.MessageBoxButtons;
 using SdIcon         = System.Windows.Forms.MessageBoxIcon;
 
