@@ -5,7 +5,7 @@ namespace SysInfoWpf.Services
     public sealed partial class Collector
     {
         // CIE xy pair as shown in the colour rows, e.g. "(0.640, 0.330)".
-        private static string gfv((double X, double Y) p) => "(" + p.X.ToString("0.000", Inv) + ", " + p.Y.ToString("0.000", Inv) + ")";
+        private static string CieXy((double X, double Y) p) => "(" + p.X.ToString("0.000", Inv) + ", " + p.Y.ToString("0.000", Inv) + ")";
 
         // Texts of the battery wear rows: live snapshot values first, the capacities collected
         // by the battery section (WMI / powercfg report) as fallback.

@@ -337,7 +337,7 @@ public sealed partial class Collector
             if (ed is not null && ed.Rx > 0.1)
             {
                 (double, double)[] ch = { (ed.Rx, ed.Ry), (ed.Gx, ed.Gy), (ed.Bx, ed.By) };
-                Put("disp", sec, "disp", "Tọa độ màu R / G / B (EDID, CIE 1931 xy)", $"R {gfv(ch[0])}   G {gfv(ch[1])}   B {gfv(ch[2])}", false, false, sn: "EDID Chromaticity (byte 25-34)");
+                Put("disp", sec, "disp", "Tọa độ màu R / G / B (EDID, CIE 1931 xy)", $"R {CieXy(ch[0])}   G {CieXy(ch[1])}   B {CieXy(ch[2])}", false, false, sn: "EDID Chromaticity (byte 25-34)");
                 Put("disp", sec, "disp", "Độ phủ màu sRGB", Gamut.Cover(ch, Gamut.SRgb).ToString() + "%   (tính theo tọa độ màu EDID khai báo, không gian xy - chưa phải số đo thực tế)", false, false, sn: "EDID Chromaticity (byte 25-34) - tính toán");
                 AttachGoogleIn(sec, "Độ phủ màu sRGB", googleGamut, "Tra cứu trên Google để đối chiếu thông số chuẩn");
                 Put("disp", sec, "disp", "Độ phủ màu DCI-P3", Gamut.Cover(ch, Gamut.P3).ToString() + "%   (tính theo tọa độ màu EDID khai báo, không gian xy - chưa phải số đo thực tế)", false, false, sn: "EDID Chromaticity (byte 25-34) - tính toán");
