@@ -17,11 +17,11 @@ public sealed partial class Collector
     // Xung Turbo theo thong so (1 dong): Max Turbo, kem P-core / E-core khi co ca hai
     private static string FmtSpecTurbo(CpuSpecInfo s)
     {
-        static string g(double x) => x.ToString("F2", Inv) + " GHz";
-        var v = g(s.MaxTurbo);
+        static string Ghz(double x) => x.ToString("F2", Inv) + " GHz";
+        var v = Ghz(s.MaxTurbo);
         // The per-type part is added only when both P and E turbo are known.
         if (s.PCoreTurbo is not null && s.ECoreTurbo is not null)
-            v += $" (P-core: {g(s.PCoreTurbo.Value)}, E-core: {g(s.ECoreTurbo.Value)})";
+            v += $" (P-core: {Ghz(s.PCoreTurbo.Value)}, E-core: {Ghz(s.ECoreTurbo.Value)})";
         return v + " - Thông số công bố";
     }
 
