@@ -344,7 +344,7 @@ public static partial class LanguageManager
 }
 
 /// <summary>
-/// Lookup tables the translator (LanguageManager.2/.3) works from, all built once from the
+/// Lookup tables the translator (LanguageManager.RxRules/.Translate) works from, all built once from the
 /// [vi, en] string table: exact maps both ways, the message templates with {n} parameters, the
 /// phrase list, and the regex rules.
 /// </summary>
