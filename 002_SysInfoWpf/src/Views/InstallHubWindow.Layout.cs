@@ -146,7 +146,7 @@ internal sealed partial class InstallHubWindow : Window
         if (e.HeightChanged) FitCards();
     }
 
-    // The side-menu click on empty space (InstallHubWindow.3.cs) reads the page shown as a number:
+    // The side-menu click on empty space (InstallHubWindow.Fields.cs) reads the page shown as a number:
     // 0 the list ("All"), 3 the browser-extension page, 1 any other page.
     private int _page => _navKey.Length == 0 ? 0 : IsBrowserExt ? 3 : 1;
 

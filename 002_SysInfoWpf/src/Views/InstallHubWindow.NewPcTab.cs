@@ -5,7 +5,7 @@ namespace SysInfoWpf.Views;
 
 partial class InstallHubWindow
 {
-#if false // repeat: NewPcAppInfo's properties are the positional members in InstallHubWindow.24.cs (kept there)
+#if false // repeat: NewPcAppInfo's properties are the positional members in InstallHubWindow.Handlers.cs (kept there)
     /// <summary>Một dòng app compact: tick, tên, trạng thái (@ver / chưa cài / cập nhật có / hold).</summary>
     internal sealed partial record NewPcAppInfo
     {

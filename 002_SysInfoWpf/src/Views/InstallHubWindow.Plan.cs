@@ -311,7 +311,7 @@ internal sealed partial class InstallHubWindow
 
     // ── Tiện ích trình duyệt: khám phá Chrome Web Store theo danh mục ──
     // Mỗi danh mục (slug) giữ trạng thái riêng; trang đã tải được cache trong bộ nhớ, và gửi tối đa 1 yêu cầu/giây.
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     private readonly Dictionary<string, ExtBrowseState> _extBrowse = new();
 #endif
 

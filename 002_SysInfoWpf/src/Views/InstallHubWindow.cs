@@ -34,7 +34,7 @@ internal sealed partial class InstallHubWindow : Window
     /// when its probe finished without throwing. A missing key means no reading was taken for that
     /// item.
     /// </summary>
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<AppItem, bool> _avWriteBefore = new();
 #endif
     bool _avGuideShown;
@@ -45,7 +45,7 @@ internal sealed partial class InstallHubWindow : Window
     SysInfoWpf.Services.SoftwareCenter.CatalogLoadResult? _syncPending;
     SysInfoWpf.Services.SoftwareCenter.CatalogLoadResult _shownResult;
     bool _syncInFlight, _syncDeferred;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly DispatcherTimer _syncTimer, _syncResume;
     readonly List<AppItem> _apps;
     readonly Services.SoftwareDetectService _detector;
@@ -53,12 +53,12 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     bool _inventoryAvailable;
     bool _usingSignedCatalog;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _catalogSource;
     List<AppItem> _updates;
 #endif
     SoftwareCatalog? _catalogModel;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly HashSet<LicenseLabel> _lic;
     readonly DispatcherTimer _searchTimer;
 #endif
@@ -66,13 +66,13 @@ internal sealed partial class InstallHubWindow : Window
     /// AntivirusToEnd rebuilds this queue by clearing it and re-enqueuing, so its order can change
     /// between dequeues.
     /// </summary>
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Queue<AppItem> _queue = new();
 #endif
     AppItem? _running;
     int _queueTotal, _queueDone;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly ListBox _nav;
     readonly TextBlock _pageTitle;
     readonly TextBlock _pageSub;
@@ -87,7 +87,7 @@ internal sealed partial class InstallHubWindow : Window
     readonly Border _emptyBox;          // (alias của _grid.Empty)
     readonly TextBlock _emptyText;      // (alias của _grid.EmptyText)
     readonly Button _btnStore, _btnSearchAll;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Grid _appsPage;
     readonly Grid _cardsHost;          // chứa lưới thẻ + thanh ⌕ nổi
     readonly ContentControl _officeHost;
@@ -100,7 +100,7 @@ internal sealed partial class InstallHubWindow : Window
     };
     readonly FrameworkElement _footer;
     readonly Border _progressBox;   // Phân 6
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _selInfo;
 #endif
     readonly Button _btnGo, _btnClear, _btnSelectAll, _btnRemove;
@@ -111,7 +111,7 @@ internal sealed partial class InstallHubWindow : Window
     /// Static, so this flag is shared by every instance of the window in the process.
     /// </summary>
     static bool _hasWinget;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string _navKey, _status;
     readonly ComboBox _sort;
 #endif
@@ -121,36 +121,36 @@ internal sealed partial class InstallHubWindow : Window
     readonly SysInfoWpf.Services.Phien5.HubStartTiming? _startTiming; // Phiên 5: mốc hiện cửa sổ
 #endif
     const double SideWide=252,SideNarrow=212;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly ColumnDefinition _sideCol=new();
 #endif
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly DispatcherTimer _navTimer;
 #endif
     Border? _termsBox;
     Border? _header, _statusBar;
     Border? _wingetCard;
     Button? _btnPopular, _btnRetryLoad, _btnClearSearch;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _wingetTech;
 #endif
     bool _cachedReady;
     bool _wingetChecking;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _wingetBootstrapError;
 #endif
     bool _afterUninstallBusy;
     bool _navPicked;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     bool _appsOpen;
 #endif
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string _appsKey;                    // nav key đang hiển thị lưới app ('' = bỏ nav)
     string _navCountSig;                // chữ ký số đếm — chống vẽ lại lưới nav
 #endif
     bool _navRebuilding;                // chặn InstalledRefreshed cascade khi đang vẽ lại nav
     bool _installStale;                 // inventory đổi khi đang cài => quét lại sau khi xong
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     HashSet<AppItem> _aiOnly = new(); // Phân 3: mục chỉ hiện ở Cài đặt cho tôi
     readonly WrapPanel _licBar;
 #endif
@@ -161,13 +161,13 @@ internal sealed partial class InstallHubWindow : Window
     /// Initial count 1 and maximum 1 allow only one holder at a time. A Release without a matching
     /// wait throws SemaphoreFullException.
     /// </summary>
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly SemaphoreSlim _machineGate = new(1, 1);
 #endif
     CancellationTokenSource? _gateCts;
     bool _unHooked;
     Button? _btnNewPc; // nút "Thêm tính năng cho máy" trên trang Cài đặt
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string _installLocale; // "vi","en" hoặc "" (Mặc định)
 #endif
     AppItem? _progPaintItem; long _progPaintAt; // throttle vẽ lại bảng
@@ -181,7 +181,7 @@ internal sealed partial class InstallHubWindow : Window
     bool _restartAsk;
     const long IconCacheGeneration = 1;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     List<AppItem>? _shownList;                               // mục đang hiện
 #endif
     const double CardStatusWidth = 170;              // cột trạng thái cố định
@@ -191,7 +191,7 @@ internal sealed partial class InstallHubWindow : Window
     /// OrdinalIgnoreCase makes keys that differ only in letter case share one entry, whatever the
     /// current culture.
     /// </summary>
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string, DeepTarget> _unSnap = new(StringComparer.OrdinalIgnoreCase);
 #endif
     bool _unAvAsked;
@@ -199,11 +199,11 @@ internal sealed partial class InstallHubWindow : Window
     Button? _btnDockClose;    // nút đóng nhanh của khung phải
     Border? _dock;            // panel trượt bên phải
     Border? _dockHead;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _dockTitle;
 #endif
     ScrollViewer? _dockScroll;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly ColumnDefinition _dockCol;
     readonly TranslateTransform _dockSlide;
 #endif
@@ -211,7 +211,7 @@ internal sealed partial class InstallHubWindow : Window
     bool _dockOpen;
     bool _dockLaidOut;        // đã sắp vị trí lần đầu
     Border? _queueEmpty;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _dockQueue;
     readonly StackPanel _pickPlan;     // danh sách đã chọn trong thẻ "Lựa chọn của bạn" (khung phải)
     readonly StackPanel _planList;
@@ -223,7 +223,7 @@ internal sealed partial class InstallHubWindow : Window
     string _planSig,_planTermsKey;     // chữ ký đã vẽ — bỏ qua nếu y nguyên
     const string ExtGroupStore="*cws";
     StackPanel? _extBrowseBox;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _extBrowseSlug;
     readonly Dictionary<string,ExtBrowseState> _extBrowse=new(StringComparer.OrdinalIgnoreCase);
 #endif
@@ -241,7 +241,7 @@ internal sealed partial class InstallHubWindow : Window
     bool _extPainting; bool _extRepaintQueued;
     Button? _extInstall,_extRescan;
     DispatcherTimer? _extSearchTimer;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string,ExtWebItem> _extWebPicked=new(StringComparer.OrdinalIgnoreCase); // web store giữ lại khi đổi nhóm/tìm
     readonly Dictionary<string,string> _extInstPicked=new(StringComparer.OrdinalIgnoreCase);    // Installed giữ lại (key→tên)
     readonly HashSet<string> _extShownCat=new(StringComparer.OrdinalIgnoreCase);
@@ -251,7 +251,7 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     TextBlock? _extBulkSel;
     Button? _extSelAll,_extSelNone;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<(bool web,ExtTarget),Button> _extBulkBtns=new();
     readonly List<UIElement> _extBulkMore=new();
 #endif
@@ -261,7 +261,7 @@ internal sealed partial class InstallHubWindow : Window
     BrowserExtSnapshot? _extSnap;
     bool _extBusy;
     bool _extGroupSync;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _extBusyText;
     string? _extGroup;
     readonly HashSet<string> _extPicked=new(StringComparer.OrdinalIgnoreCase);
@@ -280,7 +280,7 @@ internal sealed partial class InstallHubWindow : Window
     StackPanel? _extDetailBody;
     TextBlock? _extDetailNote; Func<ExtDetailSpec>? _extDetailSrc;
     bool _extDetailNoteWarn;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _extDetailNoteText;
 #endif
     /// <summary>
@@ -289,7 +289,7 @@ internal sealed partial class InstallHubWindow : Window
     const long ExtWebMaxIconBytes=256*1024; // rác / data URI khổng lồ
     StackPanel? _extWebBox; DispatcherTimer? _extWebTimer; CancellationTokenSource? _extWebCts;
     string? _extWebQuery; bool _extWebLoading; ExtWebError _extWebErr=ExtWebError.None;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     List<ExtWebItem>? _extWebItems;
     DateTime _extWebLastCall=DateTime.MinValue;
 #endif
@@ -297,7 +297,7 @@ internal sealed partial class InstallHubWindow : Window
     ExtSort _extSort=ExtSort.Featured;
     bool? _gridViewPref; // null = tự chọn theo nhóm; true/false = anh đã bấm tay (giữ khi đổi sang nhóm khác)
     bool _gridResizeHooked; // chỉ nối 1 lần lên panel của trình duyệt
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly List<(Button active,Button off)> _viewToggles=new();
 #endif
     const double ExtSearchMin=170;
@@ -307,7 +307,7 @@ internal sealed partial class InstallHubWindow : Window
     /// </summary>
     const long ExtWebMaxHeroBytes=3L*1024*1024; // ảnh quảng cáo chi tiết có thể to hơn icon extension, nhưng vẫn chặn ảnh khổng lồ
     FrameworkElement? _histPage;        // cột Lịch sử
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _histList;
     readonly WrapPanel _histChips;
     readonly WrapPanel _histRangeChips; // khoảng thời gian
@@ -316,29 +316,29 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     HistoryResult? _histResult;
     HistoryRange _histRange=HistoryRange.Week;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     internal Func<SysInfoWpf.Services.SoftwareCenter.Install.InstallJobStore?>? HistoryLoad;
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Services.Phien5.HubInstalledWatch _instWatch;
     readonly DispatcherTimer _instTimer;
 #endif
     bool _instProbing,_instRefreshing;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     SysInfoWpf.Services.SoftwareCenter.Install.InstallJobStore? _jobs;
     readonly Dictionary<AppItem,SysInfoWpf.Services.SoftwareCenter.Install.InstallJob> _jobOf=new();
 #endif
     DateTime _lastJobSave; // gom ghi khi cập nhật %
     DispatcherTimer? _heartbeat;
     int _resumeCount;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<SysInfoWpf.Services.SoftwareCenter.Install.InstallJob,int> _jobsUnsynced=new();
     readonly HashSet<SysInfoWpf.Services.SoftwareCenter.Install.InstallJob> _jobsDirty=new();
 #endif
     bool _jobRetryArmed; int _jobRetryCount;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly SysInfoWpf.Services.SoftwareCenter.Install.InstallJobSaveQueue _jobSaver;
 #endif
     int _jobSaveSeq;
@@ -346,12 +346,12 @@ internal sealed partial class InstallHubWindow : Window
     CheckBox? _keepBox; TextBlock? _keepDir, _keepSize;
     Button? _keepClear;
     int _keepPaintSeq;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string,string> _launchOf=new();
     readonly Dictionary<string,List<Action>> _launchWait=new();
 #endif
     Task<(HashSet<string>,List<(string,string,string)>)>? _launchScan;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly SemaphoreSlim _launchGate;
     readonly HashSet<Action> _launchRepaint=new();
 #endif
@@ -366,14 +366,14 @@ internal sealed partial class InstallHubWindow : Window
 
     string _newPcEndId;
     NewPcSetupPanel? _newPc;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Border _newPcPlanHost; readonly StackPanel _dockSel;
 #endif
     bool _openNewPcWhenReady; bool _newPcBuildQueued;
     Border? _newPcWait;
 
     // ---- Auto-update (Week 7) ----
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     AutoUpdateStore? _au;
     Dictionary<string,SysInfoWpf.Services.AutoUpdate.WingetPin> _auPins=new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<AppItem,TextBlock> _policyTag=new();
@@ -385,7 +385,7 @@ internal sealed partial class InstallHubWindow : Window
     /// needs those assemblies rebuilt too.
     /// </summary>
     public const int MaxPrefetch=3;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly HashSet<AppItem> _prefetching=new();
     readonly HashSet<AppItem> _prefetched=new();
 #endif
@@ -396,12 +396,12 @@ internal sealed partial class InstallHubWindow : Window
     bool _downloadPhase;
     DateTime _flowNoteAt;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly HashSet<AppItem> _newPcDl=new();
     readonly List<AppItem> _batch=new();             // gói đang chạy lúc này
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _pTitle,_pSub,_pPct;
     readonly Border _pIcon;
     readonly TextBlock _pBig;
@@ -410,7 +410,7 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     Button? _btnStop,_btnRetry,_btnDetail;
     ScrollViewer? _pScroll;              // phân 6b
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     bool _pDetailOpen;
 #endif
     bool _pDetailUser; // đóng tay thì thôi — đừng mở lại giữa chừng
@@ -421,22 +421,22 @@ internal sealed partial class InstallHubWindow : Window
     AppItem? _qRunFor;
     TextBlock? _qRunStep,_qRunPct;
     ProgressBar? _qRunBar;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _pNotices;
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _pNow;
 #endif
     string _runNoticeSig;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly ContentControl _pAdminHost,_reviewAdminHost; // khung xin lại khi quyền thiếu
 #endif
     string _pAdminSig,_reviewAdminSig;
     string _batchSig;
     Border? _rebootBanner;
     string _rebootLaterSig;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<AppItem,Border> _failRows=new();
 #endif
     TextBlock? _qRunTime;
@@ -447,16 +447,16 @@ internal sealed partial class InstallHubWindow : Window
     // ---- E85 Uninstall integration ----
     CancellationTokenSource? _removeCts;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string,AppItem> _extItems=new(StringComparer.OrdinalIgnoreCase);
 #endif
     AppItem? _suggestAll;
     DispatcherTimer? _allWebTimer; CancellationTokenSource? _allWebCts;
     string? _allWebWant,_allWebQuery;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     List<ExtWebItem>? _allWebItems;
 #endif
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string,AppItem> _webItems=new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string,AppItem> _featItems=new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string,Border> _extRowOf=new(StringComparer.OrdinalIgnoreCase);
@@ -464,14 +464,14 @@ internal sealed partial class InstallHubWindow : Window
     string? _focusExtWhenReady;
 
     Border? _selPanel; ScrollViewer? _selScroll;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _selList;
 #endif
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _selHead, _selNotes; readonly StackPanel _selNotices; readonly CheckBox _agree;
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly ComboBox _lang; string _agreeSig, _selSig, _selStateSig;
     readonly Dictionary<AppItem, Border> _selRows = new();
 #endif
@@ -480,36 +480,36 @@ internal sealed partial class InstallHubWindow : Window
 
     // ---- Phân 5: bảng chi tiết (panel phải) cho thẻ đang chọn ----
     Border? _detail;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _detailBody;
 #endif
     AppItem? _detailFor; Button? _detailPick; TextBlock? _detailState;
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Border _wingetPill;
     readonly TextBlock _wingetPillText;
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _statusText;
     readonly System.Windows.Shapes.Ellipse _statusDot;
 #endif
     Border? _banner; TextBlock? _bannerDesc;
 
     HashSet<string> _lnkBefore;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<string, Task<Services.Phien5.WingetShowInfo>> _termsCache = new(StringComparer.OrdinalIgnoreCase);
 #endif
 
     FrameworkElement? _unPage; WizardHost? _unWiz;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _unLeftList; readonly TextBlock _unStatus;
     readonly TextBlock _unLeftHead;readonly TextBlock _unInfo;
     readonly ComboBox _unSort; readonly WrapPanel _unLevelChips;
 #endif
     Button? _unRefresh, _unUndo, _unUndoPick, _unLeftDel, _unLeftKeep;
     Border? _unLeftBox;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     List<InstalledApp>? _unApps;
     readonly Dictionary<InstalledApp,PickCardItem> _unItemOf=new();
 #endif
@@ -517,11 +517,11 @@ internal sealed partial class InstallHubWindow : Window
     bool _unLoaded,_unLoadingNow,_unBusy,_unShowSys;
     UninstallFilter _unFilter=UninstallFilter.User; UninstallSort _unSortBy=UninstallSort.InstallDateDesc;
     bool _unForce,_unRestorePoint=true;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     LeftoverLevel _unLevel=LeftoverLevel.Standard; bool _unScan=true;
 #endif
     int _unRemoved; bool _unReboot; DateTime _unLoadedAt; string _unShownSig;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<InstalledApp,(string Proc,List<RelatedTarget> Targets)> _unRel=new();
     internal List<UnLeft> _unLeft=new();          // phần mềm bị gỡ không sạch
     readonly List<string> _unBackups=new();
@@ -530,24 +530,24 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     internal Func<string,string,CancellationToken,RunResult>? UnRunCmd;
     Border? _unSkipBar; TextBlock? _unSkipText; DispatcherTimer? _unSkipTick;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly List<Action> _unLeftSync=new();
 #endif
     int _unIconGen;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Dictionary<InstalledApp,List<Border>> _unLogos=new();
 #endif
     DateTime _unSkipStart; CancellationTokenSource? _unSkipCts; volatile bool _unSkipInteractive;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     string? _unSkipName;
 #endif
 
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly HashSet<AppItem> _pinnedRun=new();
 #endif
     SoftwareInstallRequest? _pinnedReq;
     HubStep _step;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly Grid _pickLayer;
     readonly ChipBar _chipBar;          // chip trạng thái phía trên
     readonly StepHeader _stepBar;       // thanh 1→4 trong thẻ Chọn
@@ -560,7 +560,7 @@ internal sealed partial class InstallHubWindow : Window
     FrameworkElement? _reviewPage;      // Kiểm tra
     FrameworkElement? _runPage;         // Cài
     StackPanel? _runStack;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _pickNames;
 #endif
     TextBlock? _runTitle; Border? _runWhy;

@@ -25,7 +25,7 @@ internal sealed partial class InstallHubWindow : Window
 {
     private sealed partial class wo
     {
-        // The captured state of BuildUnReview (InstallHubWindow.22.cs) that these handlers share.
+        // The captured state of BuildUnReview (InstallHubWindow.UninstallReview.cs) that these handlers share.
         public InstallHubWindow kts;
         public WrapPanel levels;
         public UserPrefs? prefs;
