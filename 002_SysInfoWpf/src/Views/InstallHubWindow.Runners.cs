@@ -23,7 +23,7 @@ namespace SysInfoWpf.Views;
 
 internal sealed partial class InstallHubWindow : Window
 {
-    private sealed partial class wo
+    private sealed partial class UninstallReviewState
     {
         // The captured state of BuildUnReview (InstallHubWindow.UninstallReview.cs) that these handlers share.
         public InstallHubWindow kts;
