@@ -26,7 +26,7 @@ internal sealed partial class InstallHubWindow : Window
     private sealed partial class UninstallReviewState
     {
         // The captured state of BuildUnReview (InstallHubWindow.UninstallReview.cs) that these handlers share.
-        public InstallHubWindow kts;
+        public InstallHubWindow owner;
         public WrapPanel levels;
         public UserPrefs? prefs;
         public CheckBox restore;
@@ -51,9 +51,9 @@ internal sealed partial class InstallHubWindow : Window
                 var key = level;
                 // Each chip shows as active when its level is the current one. A click stores the
                 // level and redraws every chip.
-                Border chip = FilterChip(L(vi, en), kts._unLevel == key, () =>
+                Border chip = FilterChip(L(vi, en), owner._unLevel == key, () =>
                 {
-                    kts._unLevel = key;
+                    owner._unLevel = key;
                     RenderLevels();
                 }, true);
                 chip.ToolTip = L(tipVi, tipEn);
@@ -63,26 +63,26 @@ internal sealed partial class InstallHubWindow : Window
 
         internal void OnScanChecked(object sender, RoutedEventArgs _)
         {
-            kts._unScan = true;
+            owner._unScan = true;
             // Scan levels can be changed only while scanning is on.
             levels.IsEnabled = true;
         }
 
         internal void OnScanUnchecked(object sender, RoutedEventArgs _)
         {
-            kts._unScan = false;
+            owner._unScan = false;
             levels.IsEnabled = false;
         }
 
         internal void OnRestoreChecked(object sender, RoutedEventArgs _)
         {
-            kts._unRestorePoint = true;
+            owner._unRestorePoint = true;
             prefs?.Set("uninstall.restore_point", true);
         }
 
         internal void OnRestoreUnchecked(object sender, RoutedEventArgs _)
         {
-            kts._unRestorePoint = false;
+            owner._unRestorePoint = false;
             // Only a user-made uncheck is saved. When the checkbox is disabled, the stored
             // preference is left as it was.
             if (restore.IsEnabled)
@@ -93,7 +93,7 @@ internal sealed partial class InstallHubWindow : Window
         {
             // Store apps, entries that are not UninstallEntry, and apps already in the cache need
             // no read.
-            return !app.Store && app.Entry is UninstallEntry && !kts._unRel.ContainsKey(app);
+            return !app.Store && app.Entry is UninstallEntry && !owner._unRel.ContainsKey(app);
         }
 
         internal List<(InstalledApp, (string, List<RelatedTarget>))> ReadRelated()
@@ -103,17 +103,17 @@ internal sealed partial class InstallHubWindow : Window
 
         internal DispatcherOperation ApplyRelated(Task<List<(InstalledApp, (string, List<RelatedTarget>))>> t)
         {
-            return kts.Dispatcher.BeginInvoke(new Action(() =>
+            return owner.Dispatcher.BeginInvoke(new Action(() =>
             {
                 // A faulted or cancelled read caches nothing. Reading t.Result here would rethrow
                 // the task's exception.
                 if (t.Status != TaskStatus.RanToCompletion) return;
                 foreach (var (app, related) in t.Result)
-                    kts._unRel[app] = related;
+                    owner._unRel[app] = related;
                 // The stop list is refilled only while the options host still shows this body. If
                 // the user has moved on, the cache is updated but no UI is touched.
                 if (page.OptionsHost.Content == body)
-                    kts.FillStops(stops, apps);
+                    owner.FillStops(stops, apps);
             }));
         }
     }

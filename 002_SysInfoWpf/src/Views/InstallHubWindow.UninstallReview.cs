@@ -82,7 +82,7 @@ internal sealed partial class InstallHubWindow
         scan.Content = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = L("Quét tàn dư sau khi gỡ (thư mục, registry, lối tắt, dịch vụ) để bạn chọn xoá", "Scan for leftovers after uninstalling (folders, registry, shortcuts, services) for you to pick") };
         var levels = new WrapPanel { Margin = new Thickness(26, 4, 0, 0) };
         // The levels are labelled from LevelDefs, each with its tip.
-        var opts = new UninstallReviewState { kts = this, levels = levels };
+        var opts = new UninstallReviewState { owner = this, levels = levels };
         opts.RenderLevels();
         // The level choices are hidden while the scan is off and keep the last chosen level.
         scan.Checked += (_, _) => { _unScan = true; levels.Visibility = Visibility.Visible; };
