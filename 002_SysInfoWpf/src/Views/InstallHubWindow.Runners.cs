@@ -613,7 +613,7 @@ internal sealed partial class InstallHubWindow : Window
         }
     }
 
-    private sealed partial class zw
+    private sealed partial class ExtBulkPlanState
     {
         public HashSet<string> catKeys;
         public Dictionary<string, ExtWebItem> webOf;
