@@ -12,7 +12,7 @@ using System.Windows.Documents;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using WS = System.Windows.Automation.AutomationProperties;
+using System.Windows.Automation;
 
 namespace SysInfoWpf.Views;
 
@@ -68,7 +68,7 @@ internal sealed partial class InstallHubWindow
                 Margin = new Thickness(0, 0, 6, 6),
             };
             cb.SetResourceReference(FrameworkElement.StyleProperty, on ? "HubBtnMain" : "HubBtnSoft");
-            WS.SetName(cb, L("Danh mục " + k.NameVi, "Category " + k.NameEn));
+            AutomationProperties.SetName(cb, L("Danh mục " + k.NameVi, "Category " + k.NameEn));
             string slug = k.Slug;
             cb.Click += (_, _) =>
             {
@@ -165,7 +165,7 @@ internal sealed partial class InstallHubWindow
                 IsEnabled = !state.Loading,
             };
             moreBtn.SetResourceReference(FrameworkElement.StyleProperty, "HubBtnSoft");
-            WS.SetName(moreBtn, L("Xem thêm tiện ích trong " + cat.NameVi, "Load more extensions in " + cat.NameEn));
+            AutomationProperties.SetName(moreBtn, L("Xem thêm tiện ích trong " + cat.NameVi, "Load more extensions in " + cat.NameEn));
             // retry is captured at paint time, so Try again passes false and Load more passes
             // true.
             moreBtn.Click += (_, _) => _ = ExtBrowseLoadAsync(!retry);
@@ -196,7 +196,7 @@ internal sealed partial class InstallHubWindow
     private FrameworkElement BuildExtBulkBar()
     {
         var wrap = new WrapPanel { Margin = new Thickness(0, 8, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        WS.SetName(wrap, L("Thao tác với tiện ích đã chọn", "Actions for selected extensions"));
+        AutomationProperties.SetName(wrap, L("Thao tác với tiện ích đã chọn", "Actions for selected extensions"));
         // The bar is rebuilt each time, so the old button list is dropped. _extBulkBtns is
         // assigned by key and gets overwritten.
         _extBulkMore.Clear();
