@@ -16,7 +16,7 @@ using SysInfoWpf.Services.NewPc;
 
 namespace SysInfoWpf.Views;
 
-// ── lịch sử cài đặt (ISSUE 2B) ────────────────────────────────────────────────
+// ── lịch sử cài đặt ───────────────────────────────────────────────────────────
 internal sealed partial class InstallHubWindow
 {
     // ════════════════════════════════════════════════════════════════════════════
@@ -97,7 +97,7 @@ internal sealed partial class InstallHubWindow
     }
 
     // ════════════════════════════════════════════════════════════════════════════
-    // LỊCH SỬ CÀI ĐẶT / CẬP NHẬT (ISSUE 2B) — trang riêng
+    // LỊCH SỬ CÀI ĐẶT / CẬP NHẬT — trang riêng
     // ════════════════════════════════════════════════════════════════════════════
     private bool IsHistory => _navKey == "*history";
     private FrameworkElement BuildHistoryPage()
@@ -238,7 +238,7 @@ internal sealed partial class InstallHubWindow
     }
 
     // Tìm ra nhưng không có lượt khớp → nói lịch sử CÓ dữ liệu, và để bấm 1 phát xoá lọc
-    // (PHASE-9 B1: tìm không ra lượt vừa lỗi là cái bẫy lớn nhất của màn này).
+    // (tìm không ra lượt vừa lỗi là cái bẫy lớn nhất của màn này).
     private FrameworkElement HistoryNoMatch(string q)
     {
         var row = new StackPanel

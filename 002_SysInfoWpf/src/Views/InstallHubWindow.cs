@@ -99,7 +99,7 @@ internal sealed partial class InstallHubWindow : Window
         CornerRadius=new CornerRadius(6),Padding=new Thickness(10),Margin=new Thickness(0,0,0,10),Visibility=Visibility.Collapsed
     };
     readonly FrameworkElement _footer;
-    readonly Border _progressBox;   // Phân 6
+    readonly Border _progressBox;
 #if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly TextBlock _selInfo;
 #endif
@@ -151,7 +151,7 @@ internal sealed partial class InstallHubWindow : Window
     bool _navRebuilding;                // chặn InstalledRefreshed cascade khi đang vẽ lại nav
     bool _installStale;                 // inventory đổi khi đang cài => quét lại sau khi xong
 #if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
-    HashSet<AppItem> _aiOnly = new(); // Phân 3: mục chỉ hiện ở Cài đặt cho tôi
+    HashSet<AppItem> _aiOnly = new(); // mục chỉ hiện ở Cài đặt cho tôi
     readonly WrapPanel _licBar;
 #endif
     bool _rebootPendingMsi;
@@ -409,7 +409,7 @@ internal sealed partial class InstallHubWindow : Window
     readonly StackPanel _qList;
 #endif
     Button? _btnStop,_btnRetry,_btnDetail;
-    ScrollViewer? _pScroll;              // phân 6b
+    ScrollViewer? _pScroll;
 #if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     bool _pDetailOpen;
 #endif
@@ -478,7 +478,7 @@ internal sealed partial class InstallHubWindow : Window
     bool _langSync; string? _localePref; string? _noticeSig;
     TextBlock? _goHint;
 
-    // ---- Phân 5: bảng chi tiết (panel phải) cho thẻ đang chọn ----
+    // ---- Bảng chi tiết (panel phải) cho thẻ đang chọn ----
     Border? _detail;
 #if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly StackPanel _detailBody;
