@@ -1,4 +1,4 @@
-// Three files import SysInfoWpf.Helpers (LunarCalendarWindow.5, NewPcSetupPanel.6, OfficeManagerWindow.4)
+// Three files import SysInfoWpf.Helpers (LunarCalendarWindow.5, NewPcSetupPanel.Office, OfficeManagerWindow.4)
 // but use no type from it: this declares the namespace so those imports resolve.
 namespace SysInfoWpf.Helpers
 {
