@@ -12,7 +12,6 @@ using SysInfoWpf.Services.Office;
 using Forms = System.Windows.Forms;
 using WpfButton = System.Windows.Controls.Button;
 using WpfImage = System.Windows.Controls.Image;
-using WpfItems = System.Windows.Controls.ItemCollection;
 using WpfLabel = System.Windows.Controls.Label;
 using WpfMenu = System.Windows.Controls.ContextMenu;
 using WpfMenuItem = System.Windows.Controls.MenuItem;
