@@ -136,7 +136,7 @@ public static class NetworkDiagLogic
         return sb.ToString().TrimEnd();
     }
 
-    /// <summary>Kết luận cặp gateway/adapter (v3.0.1.0 đợt 2).</summary>
+    /// <summary>Kết luận cặp gateway/adapter.</summary>
     public enum GatewayKind
     {
         /// <summary>Gateway của NIC chứa route mặc định — bình thường.</summary>
@@ -203,7 +203,7 @@ public static class NetworkDiagLogic
 
     /// <summary>
     /// Dòng "Card mạng thật" trong diag/Full — nói thật gateway tìm được thuộc card nào
-    /// và route thực tế đi qua card nào (v3.0.1.0 đợt 2).
+    /// và route thực tế đi qua card nào.
     /// </summary>
     public static string AdapterDetail(GatewayPick p, string? firstPhysical)
     {
@@ -265,7 +265,7 @@ public static class NetworkDiagLogic
             ? L($"{pingDetail} · card {p.Nic} (tuyến mặc định đi qua {p.RouteNic})", $"{pingDetail} · adapter {p.Nic} (default route goes via {p.RouteNic})")
             : L($"{pingDetail} · card {p.Nic}", $"{pingDetail} · adapter {p.Nic}");
 
-    // ---------------- Trace route (v3.0.1.0 đợt 2) ----------------
+    // ---------------- Trace route ----------------
 
     /// <summary>Trần cứng 30 chặng.</summary>
     public const int TraceMaxHops = 30;

@@ -1,7 +1,7 @@
 namespace SysInfoWpf.Services.NewPc;
 
 /// <summary>
-/// Phát hiện .NET Framework 4.8 / 3.5 + quyết định hub (F9 #5) — pure, không
+/// Phát hiện .NET Framework 4.8 / 3.5 + quyết định hub — pure, không
 /// đụng OS. Giá trị `Release` DWORD ≥ 528040 nghĩa là .NET Framework 4.8 đã cài.
 /// </summary>
 public static class NetFxDetectLogic

@@ -5,7 +5,7 @@ using System.Linq;
 namespace SysInfoWpf.Services.Office;
 
 /// <summary>
-/// The vetted office-suite catalog (Phase 3). Fixed, deterministic - none of it comes from
+/// The vetted office-suite catalog. Fixed, deterministic - none of it comes from
 /// the network, so the page enumerates in under a second at any network state.
 /// </summary>
 public static class OfficeCatalog

@@ -4,7 +4,7 @@ using System.IO;
 namespace SysInfoWpf.Services.Office;
 
 /// <summary>
-/// "Mẫu văn bản hành chính VN" cho Word — pure rules (F9 #1).
+/// "Mẫu văn bản hành chính VN" cho Word — pure rules.
 /// </summary>
 public sealed record WordFormatPreset(string Font, double SizePt, double LineSpacing,
                                       double TopCm, double BottomCm, double LeftCm, double RightCm)
