@@ -14,7 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
-using TC = System.Drawing;
+using Drawing = System.Drawing;
 
 namespace SysInfoWpf.Views;
 
@@ -887,7 +887,7 @@ public partial class TraySettingsPanel : System.Windows.Controls.UserControl
         }
 
         /// <summary>Vẽ ô mẫu bằng cùng trình dựng với biểu tượng khay thật.</summary>
-        private static TC.Bitmap RenderSlot(TrayIconSlot s, bool light)
+        private static Drawing.Bitmap RenderSlot(TrayIconSlot s, bool light)
         {
             // Battery slots ignore the metric combos and always draw a sample level of 76.
             if (s.Kind == TrayIconKind.Battery)
@@ -940,12 +940,12 @@ public partial class TraySettingsPanel : System.Windows.Controls.UserControl
 
         // ==================== DÙNG CHUNG ====================
 
-        private static System.Windows.Media.Imaging.BitmapImage ToSource(TC.Bitmap bmp)
+        private static System.Windows.Media.Imaging.BitmapImage ToSource(Drawing.Bitmap bmp)
         {
             var src = new System.Windows.Media.Imaging.BitmapImage();
             using (var ms = new MemoryStream())
             {
-                bmp.Save(ms, TC.Imaging.ImageFormat.Png);
+                bmp.Save(ms, Drawing.Imaging.ImageFormat.Png);
                 // The stream is at its end after Save. It has to be rewound, or the decoder reads
                 // nothing.
                 ms.Position = 0;
@@ -967,7 +967,7 @@ public partial class TraySettingsPanel : System.Windows.Controls.UserControl
         /// Mock-taskbar images are drawn at 2× with nearest-neighbour sampling, so single pixels
         /// stay visible.
         /// </summary>
-        private static System.Windows.Controls.Image PreviewImage(TC.Bitmap bmp)
+        private static System.Windows.Controls.Image PreviewImage(Drawing.Bitmap bmp)
         {
             var img = new System.Windows.Controls.Image
             {
