@@ -313,7 +313,7 @@ public static class HwDbCache
         set { try { WriteState(PanelVerFile, value ?? ""); } catch (Exception ex) { Diag.Silent("PanelCache.PvSave", ex); } }
     }
 
-    public static void PanelPutUnknown(string fingerprint, string compositeId, DateTime nowUtc, int days = 7,
+    public static void PanelPutUnknown(string fingerprint, string compositeId, DateTime nowUtc, int days = NegativeTtlDays,
         string fieldsJson = "", string hint = "")
         => PanelPut(new PanelCacheEntry
         {
@@ -449,7 +449,7 @@ public static class HwDbCache
     public static PanelCacheEntry? ParsePanelResponse(string json, string fp, string id, string etag, out int retryDays)
     {
         // Defaults to 7 when retry_days is absent or not an int32, and is clamped to 1..30.
-        retryDays = 7;
+        retryDays = NegativeTtlDays;
         try
         {
             // A null body becomes "", which JsonDocument rejects with JsonException, so it ends as
