@@ -6,24 +6,24 @@ namespace SysInfoWpf.Services.NewPc
 {
     /// <summary>
     /// Builds Vietnamese/English text pairs for the setup plan. Every pair here is Vietnamese
-    /// first, except ErrorSides.
+    /// first.
     /// </summary>
     public static class NewPcWording
     {
         private static (string vi, string en) Bi(string vi, string en) => (vi, en);
 
         /// <summary>
-        /// Returns English first. The english flag says which language err is already in, and only
+        /// Returns Vietnamese first. The english flag says which language err is already in, and only
         /// the other side is translated. Null or blank input gives two empty strings.
         /// </summary>
-        public static (string en, string vi) ErrorSides(string err, bool english)
+        public static (string vi, string en) ErrorSides(string err, bool english)
         {
             var raw = (err ?? "").Trim();
             if (raw.Length == 0) return ("", "");
-            string en = english ? LanguageManager.Translate(raw, false) : raw;
-            string vi = english ? raw : LanguageManager.Translate(raw, true);
-            if (LanguageManager.HasVietnamese(vi)) vi = "";
-            return (en ?? "", vi ?? "");
+            string vi = english ? LanguageManager.Translate(raw, false) : raw;
+            string en = english ? raw : LanguageManager.Translate(raw, true);
+            if (LanguageManager.HasVietnamese(en)) en = "";
+            return (vi ?? "", en ?? "");
         }
         public static bool IsInstallTask(NewPcTask t)
         {
