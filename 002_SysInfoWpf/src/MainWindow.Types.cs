@@ -30,8 +30,6 @@ using DrawingColor   = System.Drawing.Color;
 using DrawingPoint   = System.Drawing.Point;
 using DrawingSize    = System.Drawing.Size;
 using DrawingBitmap  = System.Drawing.Bitmap;
-using SdButtons      = System.Windows.Forms.MessageBoxButtons;
-using SdIcon         = System.Windows.Forms.MessageBoxIcon;
 
 namespace SysInfoWpf
 {
