@@ -4,7 +4,6 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.Bloat;
 using SysInfoWpf.Services.Licensing;
 using SysInfoWpf.Services.Uninstall;
-using SysInfoWpf.Services.Phien5;
 using Xunit;
 
 namespace SysInfoWpf.Tests;

@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using SysInfoWpf.Services.Licensing;
-using SysInfoWpf.Services.Phien5;
+using SysInfoWpf.Services;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.History;
 using SysInfoWpf.Services.SoftwareCenter.Install;

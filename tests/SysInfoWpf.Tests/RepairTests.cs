@@ -1,5 +1,4 @@
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using Xunit;
 using static SysInfoWpf.Services.TweakLogic;
 

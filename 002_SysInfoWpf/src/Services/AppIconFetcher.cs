@@ -102,8 +102,8 @@ namespace SysInfoWpf.Services
             string displayName, string alternateName, string publisher = "") =>
             Entries().FirstOrDefault(x =>
                 SoftwareDetectLogic.PublishersCompatible(publisher, x.Publisher) &&
-                (Phien5.HubListLogic.SameProductFamily(displayName, x.Name) ||
-                 Phien5.HubListLogic.SameProductFamily(alternateName, x.Name)))?.Name;
+                (HubListLogic.SameProductFamily(displayName, x.Name) ||
+                 HubListLogic.SameProductFamily(alternateName, x.Name)))?.Name;
 
         /// <summary>Lệnh gỡ cài của dòng registry khớp — cùng luật với FindInstalled
         /// (qua FindEntry/Pick).</summary>
@@ -504,7 +504,7 @@ namespace SysInfoWpf.Services
                                 Location = k.GetValue("InstallLocation") as string ?? "",
                                 Uninstall = k.GetValue("UninstallString") as string ?? "",
                                 Publisher = k.GetValue("Publisher") as string ?? "",
-                                PerUser = Phien5.HubListLogic.IsPerUserInstall(
+                                PerUser = HubListLogic.IsPerUserInstall(
                                     hive == RegistryHive.CurrentUser,
                                     k.GetValue("InstallLocation") as string, home)
                             });

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SysInfoWpf.Services.AutoUpdate;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.History;
 using SysInfoWpf.Services.SoftwareCenter.Install;
@@ -451,13 +450,13 @@ internal static class AutoUpdateRunner
                 // These three winget exit codes are checked before the general classification.
                 // They count as SkippedRunning, so the job ends as Cancelled, not Failed.
                 outcome = res.ExitCode is (-1978334975 or -1978334973 or -1978334959) ? ItemOutcome.SkippedRunning
-                    : Phien5.HubListLogic.ClassifyWinget(res.TimedOut, res.ExitCode, verify == WingetVerify.Verified) switch
+                    : HubListLogic.ClassifyWinget(res.TimedOut, res.ExitCode, verify == WingetVerify.Verified) switch
                     {
-                        WingetOutcome.Done => Phien5.HubListLogic.IsRebootExit(res.ExitCode) ? ItemOutcome.UpdatedNeedsReboot : ItemOutcome.Updated,
+                        WingetOutcome.Done => HubListLogic.IsRebootExit(res.ExitCode) ? ItemOutcome.UpdatedNeedsReboot : ItemOutcome.Updated,
                         WingetOutcome.Unverified => ItemOutcome.Unverified,
                         _ => ItemOutcome.Failed
                     };
-                if (outcome != ItemOutcome.Updated) Diag.Log(cap, "Warn", "winget " + a.Id + " exit " + code + ": " + Phien5.WingetLogic.Tail(res.Out + "\n" + res.Err, 4));
+                if (outcome != ItemOutcome.Updated) Diag.Log(cap, "Warn", "winget " + a.Id + " exit " + code + ": " + WingetLogic.Tail(res.Out + "\n" + res.Err, 4));
                 // The fallback note is kept only on success, so a failed item never shows a
                 // substituted version.
                 fallback = outcome is ItemOutcome.Updated or ItemOutcome.UpdatedNeedsReboot ? fb : null;

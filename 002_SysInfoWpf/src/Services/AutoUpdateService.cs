@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using SysInfoWpf.Services.AutoUpdate;
-using SysInfoWpf.Services.Phien5;
 using Microsoft.Win32;
 
 namespace SysInfoWpf.Services

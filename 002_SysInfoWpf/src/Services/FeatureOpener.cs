@@ -122,7 +122,7 @@ public static class FeatureOpener
                     // Refused, the Repair page shows its lock banner in the window's place.
                     if (!IsAllowed(e)) { ToolsWindow.ShowSingle(host, "Repair"); break; }
                     var w = new SymptomRepairWindow(host);
-                    if (Enum.TryParse<Phien5.Symptom>(e.Target, true, out var s)) w.Preselect(s);
+                    if (Enum.TryParse<Symptom>(e.Target, true, out var s)) w.Preselect(s);
                     w.Show();
                     break;
                 case FeatureKind.Tweak:

@@ -756,7 +756,7 @@ namespace SysInfoWpf.Services
                 var fi = _host.Signature(path);
                 subject = fi.Subject;
                 // A trusted signature for any other subject is never accepted.
-                return fi.Trusted && Phien5.SymptomEngine.IsMicrosoftSubject(fi.Subject);
+                return fi.Trusted && SymptomEngine.IsMicrosoftSubject(fi.Subject);
             }
 
             // ---------------------------------------------------------- processes

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using SysInfoWpf.Services.Office;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.Uninstall;
 
 namespace SysInfoWpf.Services;

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Services;
 

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using DiagnosticsProcess = System.Diagnostics.Process;
 using Microsoft.Win32;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Services
 {

@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Windows.Threading;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.SoftwareCenter.History;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SysInfoWpf.Services;
-using Phien5 = SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Views;
 
@@ -151,7 +150,7 @@ internal sealed partial class InstallHubWindow : Window
         if (ct.IsCancellationRequested) return new(SysInfoWpf.Services.NewPc.NewPcState.Skipped, "Đã hủy trước khi bắt đầu.", "Cancelled before starting.");
 
         // Đặt lại về trạng thái MỚI cho mọi gói; Action dựng lại theo cài/nâng cấp/cài lại.
-        a.Reinstall = Phien5.HubQueueLogic.IsReinstall(a.IsInstalled, a.HasUpdate);
+        a.Reinstall = HubQueueLogic.IsReinstall(a.IsInstalled, a.HasUpdate);
         // Counters and batch are reset only when the queue is fully idle, so the progress totals
         // of a batch already running are kept.
         if (_running is null && _queue.Count == 0) { _queueTotal = 0; _queueDone = 0; _batch.Clear(); }
@@ -161,7 +160,7 @@ internal sealed partial class InstallHubWindow : Window
             _newPcEndId = null;    // cài lại gói lần trước bị dừng — không được ăn nhầm Skipped nữa
         // An installed item with an update is queued as Upgrade, unless IsReinstall decided it is
         // a reinstall. Everything else is queued as Install.
-        a.Action = a.HasUpdate && !a.Reinstall ? Phien5.WingetAction.Upgrade : Phien5.WingetAction.Install;
+        a.Action = a.HasUpdate && !a.Reinstall ? WingetAction.Upgrade : WingetAction.Install;
         a.State = ItemState.Queued; a.Result = ""; a.Progress = default; a.VerifyReboot = false;
         _queue.Enqueue(a); _queueTotal++;
         JobQueued(a);
@@ -208,11 +207,11 @@ internal sealed partial class InstallHubWindow : Window
         if (a.State == ItemState.Done && a.ResultOk && a.ExitCode == 1638)
             return new(SysInfoWpf.Services.NewPc.NewPcState.Present, "Đã có sẵn (máy đã có bản mới hơn)", "Already present (a newer version is installed)");
         // Gói cần khởi động lại (VerifyReboot) không được tính là "đã có sẵn".
-        if (a.State == ItemState.Done && a.ResultOk && !a.VerifyReboot && Phien5.HubWorkLogic.AlreadyPresentExit(a.ExitCode))
+        if (a.State == ItemState.Done && a.ResultOk && !a.VerifyReboot && HubWorkLogic.AlreadyPresentExit(a.ExitCode))
             return BiResult(SysInfoWpf.Services.NewPc.NewPcState.Present, msg);
         if (a.State == ItemState.Done && a.ResultOk) return BiResult(a.VerifyReboot ? SysInfoWpf.Services.NewPc.NewPcState.NeedsReboot : SysInfoWpf.Services.NewPc.NewPcState.Success, msg);
         // A cancel exit code becomes NeedsAction, not Failed, so the user can retry.
-        if (a.State == ItemState.Failed && Phien5.HubListLogic.IsCancelExit(a.ExitCode))
+        if (a.State == ItemState.Failed && HubListLogic.IsCancelExit(a.ExitCode))
             return new(SysInfoWpf.Services.NewPc.NewPcState.NeedsAction, "Đã hủy hộp thoại quyền quản trị (UAC) hoặc trình cài.", "The administrator prompt (UAC) or the installer was cancelled.");
         return BiResult(SysInfoWpf.Services.NewPc.NewPcState.Failed, msg);
     }

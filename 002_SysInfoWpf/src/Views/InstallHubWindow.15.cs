@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 

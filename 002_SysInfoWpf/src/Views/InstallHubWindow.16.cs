@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 

@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.Uninstall;
 using AiSearch = SysInfoWpf.Services.AiSearch;

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SysInfoWpf.Controls.Wizard;
-using SysInfoWpf.Services.Phien5;
+using SysInfoWpf.Services;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.SoftwareCenter;
 

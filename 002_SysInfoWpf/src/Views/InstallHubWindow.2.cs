@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Trust;
 

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Install = SysInfoWpf.Services.SoftwareCenter.Install;
 using Uninstall = SysInfoWpf.Services.Uninstall;
-using Phien5 = SysInfoWpf.Services.Phien5;
 using Wizard = SysInfoWpf.Services.Wizard;
 using NewPc = SysInfoWpf.Services.NewPc;
 
@@ -114,7 +113,7 @@ internal sealed partial class InstallHubWindow : Window
         // Any result other than Yes or No, including dismissing the dialog, counts as Cancel.
         var choice = r == MessageBoxResult.Yes ? Install.CloseChoice.RunInBackground
             : r == MessageBoxResult.No ? Install.CloseChoice.StopAllAndClose : Install.CloseChoice.Cancel;
-        var action = Phien5.HubWorkLogic.Close(busy, officeBusy, choice);
+        var action = HubWorkLogic.Close(busy, officeBusy, choice);
         if (action == Install.CloseAction.StopAndClose)
         {
             StopAllForClose();
@@ -178,7 +177,7 @@ internal sealed partial class InstallHubWindow : Window
         // Only the first three flags depend on their _bg flag, so they only count work seen while
         // this hide was active. _bgOffice is passed on by itself.
         if (!Install.HubCloseLogic.CloseWhenDrained(_hiddenInBackground, AnyWorkBusy || _unBusy || _batch.Any(x => x.BgPending))) return;
-        var attention = Phien5.HubWorkLogic.AttentionPage(
+        var attention = HubWorkLogic.AttentionPage(
             _bgApps && _batch.Any(x => x.State == ItemState.Failed || x.VerifyReboot || x.Unverified),
             _bgUn && (_unLeft.Count > 0 || _unReboot || (_unWiz != null && Wizard.WizardLogic.Counts(_unWiz.State).Failed > 0)),
             _bgNewPc && _newPc != null && _newPc.Tasks.Any(t => !t.IsGroup && (t.State is NewPc.NewPcState.NeedsReboot or NewPc.NewPcState.Failed

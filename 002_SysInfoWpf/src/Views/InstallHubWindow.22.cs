@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.Uninstall;
 using SysInfoWpf.Services.Wizard;

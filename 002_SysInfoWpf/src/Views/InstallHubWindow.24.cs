@@ -19,7 +19,6 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
 using static SysInfoWpf.Services.AppCenterService;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;

@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.Uninstall;
 

@@ -9,7 +9,6 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
 using SysInfoWpf.Services.AutoUpdate;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.Uninstall;
 

@@ -17,7 +17,6 @@ using SysInfoWpf.Services;
 using SysInfoWpf.Services.Ai;
 using SysInfoWpf.Services.AutoUpdate;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;

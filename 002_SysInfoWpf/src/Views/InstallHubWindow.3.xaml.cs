@@ -10,7 +10,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using EVVOVO.Licensing;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Inventory;
 using SysInfoWpf.Services.SoftwareCenter.Install;

@@ -14,7 +14,6 @@ using SysInfoWpf.Services.AutoUpdate;
 using SysInfoWpf.Services.Prefs;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Views;
 

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.AiSearch;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 
 namespace SysInfoWpf.Views;

@@ -14,7 +14,7 @@ using System.Windows.Threading;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services.Ai;
-using SysInfoWpf.Services.Phien5;
+using SysInfoWpf.Services;
 using SysInfoWpf.Services.SoftwareCenter;
 
 namespace SysInfoWpf.Views

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 

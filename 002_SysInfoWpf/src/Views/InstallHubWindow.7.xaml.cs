@@ -17,7 +17,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;

@@ -81,8 +81,8 @@ internal sealed partial class InstallHubWindow : Window
         if (ExtWebConfig.Mode == ExtSearchMode.Off) return list;
         // Web items carry no status or license. They show only if the status filter accepts "not
         // installed, no update" and the license filter accepts Unknown.
-        if (!Services.Phien5.HubWorkLogic.MatchStatus(_status, false, false)
-            || !Services.Phien5.HubListLogic.LicenseMatch(LicenseLabel.Unknown, _lic)) return list;
+        if (!Services.HubWorkLogic.MatchStatus(_status, false, false)
+            || !Services.HubListLogic.LicenseMatch(LicenseLabel.Unknown, _lic)) return list;
         // Catalog entries with an empty ChromeId are left out of the list handed to the filter.
         List<string> installed = ExtCatalog.Where(e => e.ChromeId.Length > 0).Select(e => e.ChromeId).ToList();
         HashSet<string> have = new(shown.Where(a => a.Ext is not null && a.Ext.ChromeId.Length > 0)

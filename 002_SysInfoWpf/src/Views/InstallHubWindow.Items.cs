@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.SoftwareCenter.History;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using SysInfoWpf.Services.Phien5;
+using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Views;
 

@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
-using SysInfoWpf.Services.Phien5;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;
 

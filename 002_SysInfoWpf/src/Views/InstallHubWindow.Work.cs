@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.AutoUpdate;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.History;
 using SysInfoWpf.Services.SoftwareCenter.Install;

@@ -118,7 +118,7 @@ internal sealed partial class InstallHubWindow : Window
     Border? _searchBox;
     bool _syncNav;
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)
-    readonly SysInfoWpf.Services.Phien5.HubStartTiming? _startTiming; // Phiên 5: mốc hiện cửa sổ
+    readonly SysInfoWpf.Services.HubStartTiming? _startTiming; // Phiên 5: mốc hiện cửa sổ
 #endif
     const double SideWide=252,SideNarrow=212;
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)
@@ -256,7 +256,7 @@ internal sealed partial class InstallHubWindow : Window
     readonly List<UIElement> _extBulkMore=new();
 #endif
     Grid? _extBar;
-    Services.Phien5.CardGridLogic.CardSize _cardSize=Services.Phien5.CardGridLogic.CardSize.Large; // nhớ qua gõ tìm/lọc nhóm; xem Phien5.CardGridLogic
+    Services.CardGridLogic.CardSize _cardSize=Services.CardGridLogic.CardSize.Large; // nhớ qua gõ tìm/lọc nhóm; xem CardGridLogic
     DispatcherTimer? _cardSizeTimer;
     BrowserExtSnapshot? _extSnap;
     bool _extBusy;
@@ -321,7 +321,7 @@ internal sealed partial class InstallHubWindow : Window
 #endif
 
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)
-    readonly Services.Phien5.HubInstalledWatch _instWatch;
+    readonly Services.HubInstalledWatch _instWatch;
     readonly DispatcherTimer _instTimer;
 #endif
     bool _instProbing,_instRefreshing;
@@ -498,7 +498,7 @@ internal sealed partial class InstallHubWindow : Window
 
     HashSet<string> _lnkBefore;
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)
-    readonly Dictionary<string, Task<Services.Phien5.WingetShowInfo>> _termsCache = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, Task<Services.WingetShowInfo>> _termsCache = new(StringComparer.OrdinalIgnoreCase);
 #endif
 
     FrameworkElement? _unPage; WizardHost? _unWiz;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Wizard;
 using Button = System.Windows.Controls.Button;

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.NewPc;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Inventory;
 using SysInfoWpf.Controls.Wizard;

@@ -245,7 +245,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         {
             if (o is not NewPcPickerRow r) return false;
             if (catBox.SelectedIndex > 0 && r.Cat != catBox.SelectedIndex) return false;
-            if (qSearch.Length == 0 || SysInfoWpf.Services.Phien5.HubSearchLogic.MatchesText(qSearch, r.Hay)) return true;
+            if (qSearch.Length == 0 || SysInfoWpf.Services.HubSearchLogic.MatchesText(qSearch, r.Hay)) return true;
             if (!r.CanTick || ai == null) return false;
             return ai.Contains(r.Id, StringComparer.OrdinalIgnoreCase)
                 || Ai.AiSearchHook.FuzzyScore(qSearch, r.Hay) >= Ai.AiSearchHook.FuzzyPass;

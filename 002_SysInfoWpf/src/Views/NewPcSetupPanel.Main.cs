@@ -13,7 +13,6 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.BrowserExt;
 using SysInfoWpf.Services.NewPc;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.Wizard;
 
 namespace SysInfoWpf.Views

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Views;
 
@@ -42,7 +41,7 @@ internal sealed class SymptomRepairWindow : Window
     public Action OpenWindowsUpdatePage { get; set; }
 
     /// <summary>Preselect a specific symptom in the list once the window has loaded.</summary>
-    public void Preselect(SysInfoWpf.Services.Phien5.Symptom s)
+    public void Preselect(SysInfoWpf.Services.Symptom s)
     {
         // This only takes effect if called before the window loads. Selecting the item raises
         // SelectionChanged, which starts the diagnosis, so no separate call is needed. Each call
@@ -50,7 +49,7 @@ internal sealed class SymptomRepairWindow : Window
         Loaded += (_, _) =>
         {
             foreach (var o in _list.Items)
-                if (o is ListBoxItem li && li.Tag is SysInfoWpf.Services.Phien5.Symptom k && k == s)
+                if (o is ListBoxItem li && li.Tag is SysInfoWpf.Services.Symptom k && k == s)
                 {
                     _list.SelectedItem = li;
                     li.BringIntoView();

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using SysInfoWpf.Services.Phien5;
+using SysInfoWpf.Services;
 
 namespace SysInfoWpf.Controls.Wizard;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using Microsoft.Win32;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Services.NewPc;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using SysInfoWpf.Services.Phien5;
 
 namespace SysInfoWpf.Services.SoftwareCenter;
 

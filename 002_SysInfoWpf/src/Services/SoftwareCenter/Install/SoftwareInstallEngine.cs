@@ -15,7 +15,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using SysInfoWpf.Services;
-using SysInfoWpf.Services.Phien5;
 using SysInfoWpf.Services.SoftwareCenter.Trust;
 
 namespace SysInfoWpf.Services.SoftwareCenter.Install;
@@ -1036,7 +1035,7 @@ public sealed class SoftwareInstallEngine : ISoftwareInstaller
                 });
                 cmd.Args.Add("--silent");
                 // a pinned version must run the exact build it names
-                if (Phien5.AppCatalog.IsPinnedVersion(v.Version)) cmd.Args.AddRange(new[] { "--version", v.Version });
+                if (AppCatalog.IsPinnedVersion(v.Version)) cmd.Args.AddRange(new[] { "--version", v.Version });
                 var wa = v.Arch switch
                 {
                     CpuArch.X64 => "x64", CpuArch.X86 => "x86", CpuArch.Arm64 => "arm64", _ => "",

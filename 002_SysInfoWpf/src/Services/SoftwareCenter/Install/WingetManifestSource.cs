@@ -52,7 +52,7 @@ public static class WingetManifestSource
 	public static string? InstallerUrl(string id, string version)
 	{
 		// Without a safe id and a pinned version there is no URL, so no request is made.
-		if (!SoftwareCatalogParser.IsSafeWingetId(id) || !Phien5.AppCatalog.IsPinnedVersion(version))
+		if (!SoftwareCatalogParser.IsSafeWingetId(id) || !AppCatalog.IsPinnedVersion(version))
 			return null;
 		// Example: id "Foo.Bar" with version "1.2" gives
 		// ".../manifests/f/Foo/Bar/1.2/Foo.Bar.installer.yaml".

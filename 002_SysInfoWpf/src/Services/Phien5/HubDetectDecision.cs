@@ -1,9 +1,0 @@
-namespace SysInfoWpf.Services.Phien5;
-
-/// <summary>Whether the hub shows a catalog app as installed.</summary>
-public enum HubDetectDecision
-{
-    Unknown,
-    NotInstalled,
-    Installed,
-}

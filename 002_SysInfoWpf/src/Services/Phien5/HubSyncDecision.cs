@@ -1,9 +1,0 @@
-namespace SysInfoWpf.Services.Phien5;
-
-/// <summary>Whether the hub checks the catalog now.</summary>
-public enum HubSyncDecision
-{
-    None,
-    Defer,
-    Check,
-}

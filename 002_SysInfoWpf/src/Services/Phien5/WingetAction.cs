@@ -1,9 +1,0 @@
-namespace SysInfoWpf.Services.Phien5;
-
-/// <summary>winget command.</summary>
-public enum WingetAction
-{
-    Install,
-    Upgrade,
-    Uninstall,
-}

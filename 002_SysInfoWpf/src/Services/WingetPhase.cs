@@ -1,0 +1,9 @@
+namespace SysInfoWpf.Services;
+
+/// <summary>Phase parsed from winget progress output.</summary>
+public enum WingetPhase
+{
+    Preparing,
+    Downloading,
+    Installing,
+}
