@@ -26,7 +26,7 @@ internal static class AppCatalog
     /// eligible Store version, else (when a direct installer is given) the newest
     /// direct version the installer accepts. A direct pick takes precedence; the
     /// Winget pick then becomes the card's next version. Packages that share a winget
-    /// Id are merged, HubRound4Logic.PreferDuplicate deciding which one survives.
+    /// Id are merged, HubDecisionLogic.PreferDuplicate deciding which one survives.
     /// </summary>
     public static IReadOnlyList<CatalogApp> FromSignedCatalog(
         SoftwareCatalog catalog, CpuArch arch, string clientVersion, int osBuild,
@@ -243,7 +243,7 @@ internal static class AppCatalog
                 // of the card currently held.
                 priorityByKey[key] = p.Slug;
             }
-            else if (HubRound4Logic.PreferDuplicate(
+            else if (HubDecisionLogic.PreferDuplicate(
                 item.ApprovedVersion.Length > 0, p.Slug, existing.ApprovedVersion.Length > 0,
                 priorityByKey[key]))
             {

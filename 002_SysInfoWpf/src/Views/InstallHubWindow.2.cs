@@ -303,7 +303,7 @@ internal sealed partial class InstallHubWindow : Window
         // A swap is only considered when the revision is unchanged. It compares the shown result's
         // freshness and blocked state with the new one's.
         bool swap = shown.Revision == next.Revision && _shownResult != null
-            && HubRound4Logic.NeedsSwap(_shownResult.Trust?.Catalog?.Revision ?? shown.Revision,
+            && HubDecisionLogic.NeedsSwap(_shownResult.Trust?.Catalog?.Revision ?? shown.Revision,
                 _shownResult.Freshness, _shownResult.Blocked, next.Revision, result.Freshness, result.Blocked);
         var diff = HubCatalogSyncLogic.Diff(shown.Revision, AppIds(shown), ExtIds(shown), next.Revision, AppIds(next), ExtIds(next), swap);
         // No change means any earlier notice is stale, so it is dropped.

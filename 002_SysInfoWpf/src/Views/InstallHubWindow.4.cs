@@ -110,7 +110,7 @@ namespace SysInfoWpf.Views
 
             // Reuse returns one slot per catalogue ID, in src order, so reuse[i] belongs to
             // src[i]. A null slot means no existing item has that ID.
-            var reuse = HubRound4Logic.Reuse(src.Select(c => c.Id).ToList(), news, x => x.Id);
+            var reuse = HubDecisionLogic.Reuse(src.Select(c => c.Id).ToList(), news, x => x.Id);
             var kept = new List<AppItem>(src.Count);
             for (int i = 0; i < src.Count; i++)
             {
@@ -261,7 +261,7 @@ namespace SysInfoWpf.Views
 
                     // The cache lifts the loading block only while it has not expired. An expired
                     // cache stays visible but still blocks.
-                    _cachedReady = HubRound4Logic.CachedUsable(true, cached.Trust.Catalog.ExpiresAt,
+                    _cachedReady = HubDecisionLogic.CachedUsable(true, cached.Trust.Catalog.ExpiresAt,
                         ApiSigner.UnixNow());
                     SetWingetInfo(L("Đang tìm bản danh mục mới nhất…", "Looking for the latest catalog…"));
                     Render();
@@ -280,7 +280,7 @@ namespace SysInfoWpf.Views
 
             // Chỉ thay danh sách khi bản mới cần thay bản đang hiện.
             if ((loaded.Trust?.Ok ?? false) && (shown == null
-                || HubRound4Logic.NeedsSwap(shown.Trust.Catalog.Revision, shown.Freshness, shown.Blocked,
+                || HubDecisionLogic.NeedsSwap(shown.Trust.Catalog.Revision, shown.Freshness, shown.Blocked,
                                             loaded.Trust.Catalog.Revision, loaded.Freshness, loaded.Blocked)))
             {
                 // A swap discards any pending sync offer, so its bar is hidden.
@@ -295,7 +295,7 @@ namespace SysInfoWpf.Views
                     await ReadInstalledAsync(AllItems(),
                         new Dictionary<string, WingetRow>(), new Dictionary<string, WingetRow>());
                 _inventoryAvailable = true;
-                _cachedReady = HubRound4Logic.CachedUsable(true, loaded.Trust.Catalog.ExpiresAt,
+                _cachedReady = HubDecisionLogic.CachedUsable(true, loaded.Trust.Catalog.ExpiresAt,
                     ApiSigner.UnixNow());
                 // SetCatalog may have cleared _detailFor. A surviving detail view is redrawn with
                 // the new data.

@@ -32,7 +32,7 @@ internal sealed partial class InstallHubWindow : Window {
                 updates.TryGetValue(a.Id, out var upd);
                 var d = a.Catalog?.Detection;
                 var det = d != null ? _detector.Detect(null, d) : null;
-                var vr = HubRound4Logic.Decide(det, d?.Detect);
+                var vr = HubDecisionLogic.Decide(det, d?.Detect);
                 var decision = vr.Item1;
                 var reason = vr.Item2;
                 // The registry is only read when winget has no row and the probe did not rule the app out.
@@ -41,7 +41,7 @@ internal sealed partial class InstallHubWindow : Window {
                 // A winget row with an empty version still counts as installed and is shown as
                 // "?".
                 var installedVer = inst != null ? (inst.Version.Length > 0 ? inst.Version : "?")
-                    : HubRound4Logic.InstalledVersion(decision, reason, regVer.DisplayVersion);
+                    : HubDecisionLogic.InstalledVersion(decision, reason, regVer.DisplayVersion);
                 var installedName = inst?.Name ?? regVer.DisplayName ?? a.Name;
                 // The update table wins over the installed row. An empty string means there is no
                 // update.

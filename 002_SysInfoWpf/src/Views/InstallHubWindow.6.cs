@@ -128,7 +128,7 @@ namespace SysInfoWpf.Views
             }
             else if (empty)
             {
-                _emptyText.Text = HubRound4Logic.EmptyKind(query, _status) switch
+                _emptyText.Text = HubDecisionLogic.EmptyKind(query, _status) switch
                 {
                     HubEmptyKind.NoResults => L("Không tìm thấy “" + query + "”.", "No results for “" + query + "”."),
                     HubEmptyKind.AllUpToDate => L("Mọi ứng dụng đều đã là bản mới nhất.", "All apps are up to date."),

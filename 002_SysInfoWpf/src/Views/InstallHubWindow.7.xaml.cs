@@ -621,7 +621,7 @@ internal sealed partial class InstallHubWindow : Window
 
         internal PreCheckItem ToPreCheckItem(AppItem a)
         {
-            string probe = HubRound4Logic.RunningProbeName(a.Name, a.Catalog?.Name, procs);
+            string probe = HubDecisionLogic.RunningProbeName(a.Name, a.Catalog?.Name, procs);
             // Size is 0 and the type is Winget when no direct version is known. Machine-wide means
             // an MSI, or an ApprovedScope of "machine" in any case.
             return new PreCheckItem(probe, a.Catalog?.DirectVersion?.Type ?? InstallerType.Winget, a.Catalog?.DirectVersion?.Size ?? 0, a.Catalog?.DirectVersion?.Type == InstallerType.Msi || string.Equals(a.Catalog?.ApprovedScope, "machine", StringComparison.OrdinalIgnoreCase), a.IsInstalled);

@@ -11,7 +11,7 @@ namespace SysInfoWpf.Services;
 /// Phien5 – Hub Round 4: pure decision/shaping rules for the Hub, so they can be
 /// exercised without a window, catalog discovery or a machine scan.
 /// </summary>
-internal static class HubRound4Logic
+internal static class HubDecisionLogic
 {
     // ── 1-1 + 1-6: duplicate merge & definite (WinGet-able) rule ────────────
 
