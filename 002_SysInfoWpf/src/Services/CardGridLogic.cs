@@ -144,13 +144,13 @@ internal static class CardGridLogic
         // Saturation is clamped to 0.35..0.85 and lightness fixed at 0.5 before blending. A grey
         // input has hue 0.
         var (tr, tg, tb) = FromHsl(h, Math.Min(0.85, Math.Max(0.35, s)), 0.5);
-        const double ear = 0.78, hea = 0.84; // giữ sắc để biết đổi màu
+        const double darkKeep = 0.78, lightKeep = 0.84; // giữ sắc để biết đổi màu
         byte Mix(byte a, double bas, double keep) => (byte)Math.Round(bas * keep + a * (1 - keep));
         // Dark themes keep 78% of (38,42,48) and light themes 84% of white. Pure red gives
         // (82,37,42) on dark and (252,217,217) on light.
         return dark
-            ? (Mix(tr, 38, ear), Mix(tg, 42, ear), Mix(tb, 48, ear))
-            : (Mix(tr, 255, hea), Mix(tg, 255, hea), Mix(tb, 255, hea));
+            ? (Mix(tr, 38, darkKeep), Mix(tg, 42, darkKeep), Mix(tb, 48, darkKeep))
+            : (Mix(tr, 255, lightKeep), Mix(tg, 255, lightKeep), Mix(tb, 255, lightKeep));
     }
 
     /// <summary>Màu theo tên dùng khi không lấy được nét nào (bình chưa có ảnh): 12 mức sắc chia đều vòng tròn, giữ độ sáng 50%.</summary>
