@@ -161,8 +161,8 @@ public static class AutoUpdatePolicy
         // header containing a space therefore stays one column when some row has text under that
         // space. Past-end positions count as blank, so short rows never block a start.
         for (int c = 0; c < header.Length; c++)
-            if (!hab(header, c) && (c <= 0 || hab(header, c - 1)) &&
-                (c == 0 || rows.All(r => hab(r, c - 1)))) starts.Add(c);
+            if (!IsBlankAt(header, c) && (c <= 0 || IsBlankAt(header, c - 1)) &&
+                (c == 0 || rows.All(r => IsBlankAt(r, c - 1)))) starts.Add(c);
         // The pin type is read from the fifth column, so a narrower table gives an empty list.
         if (starts.Count < 5) return pins;
 
@@ -257,7 +257,7 @@ public static class AutoUpdatePolicy
     }
 
     /// <summary>True past the end of the line or on whitespace.</summary>
-    internal static bool hab(string s, int c) => c >= s.Length || char.IsWhiteSpace(s[c]);
+    internal static bool IsBlankAt(string s, int c) => c >= s.Length || char.IsWhiteSpace(s[c]);
 }
 
 /// <summary>Machine state read by the condition gate, already resolved.</summary>
