@@ -23,7 +23,7 @@ internal sealed record CatalogApp
     public string ApprovedVersion { get; init; } = ""; // "" nếu catalog/package chưa approve bản nào
     public string ApprovedArchitecture { get; init; } = ""; // "" nếu không approve; arch của dòng Winget pin
     public string ApprovedScope { get; init; } = "";        // "" nếu không approve; scope pin (user/machine)
-    public bool Interactive { get; init; }                      // Phiên 29: approved setup chạy trên desktop — ẩn buộc Nâng cao chạy hộp thoại
+    public bool Interactive { get; init; }                      // approved setup chạy trên desktop — ẩn buộc Nâng cao chạy hộp thoại
     public SoftwareVersion? Detection { get; init; }              // dữ liệu phát hiện cài — null = uninstall_only
     public SoftwarePackage? DirectPackage { get; init; }          // gói cài của bản approve DIRECT
     public SoftwareVersion? DirectVersion { get; init; }          // null nếu không phải bản approve DIRECT
@@ -43,18 +43,18 @@ internal sealed record CatalogApp
         InstallSourceKind.None;                                     // chỉ manifest/uninstall_only ingest — ẩn nút Cài
     public SoftwarePackage? ApprovedWingetPackage { get; init; }  // installer (factory) + MSIX DependencyRows
     public InstallBlocker Blocker { get; init; }                  // computed by CatalogService, never parsed
-    public bool Featured { get; init; }                           // M51 Phiên 3: catalog "featured"
+    public bool Featured { get; init; }                           // catalog "featured"
     /// <summary>
     /// Record equality compares this list by reference. Two apps with equal vendor lists in
     /// separate instances are therefore unequal.
     /// </summary>
-    public IReadOnlyList<string> HwVendor { get; init; } = Array.Empty<string>(); // M51 Phiên 3: gợi ý OEM app
-    public PostInstallSpec? PostInstall { get; init; }            // M43 Phiên 3: hook sau khi cài
-    public int MinOsBuild { get; init; }                          // M44: gate OS build (0 = không gate)
-    public string Arches { get; init; } = "";                     // M56: kiến trúc máy hỗ trợ
+    public IReadOnlyList<string> HwVendor { get; init; } = Array.Empty<string>(); // gợi ý OEM app
+    public PostInstallSpec? PostInstall { get; init; }            // hook sau khi cài
+    public int MinOsBuild { get; init; }                          // gate OS build (0 = không gate)
+    public string Arches { get; init; } = "";                     // kiến trúc máy hỗ trợ
     /// <summary>
     /// Record equality and ToString follow this link too, so a chain of versions is compared and
     /// printed in full.
     /// </summary>
-    public CatalogApp? NextVersion { get; init; }                 // M52 Phiên 4: bản khác trong cụm phiên bản
+    public CatalogApp? NextVersion { get; init; }                 // bản khác trong cụm phiên bản
 }

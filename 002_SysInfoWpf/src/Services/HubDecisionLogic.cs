@@ -8,7 +8,7 @@ using SysInfoWpf.Services.SoftwareCenter.Trust;
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Phien5 – Hub Round 4: pure decision/shaping rules for the Hub, so they can be
+/// Pure decision/shaping rules for the Hub, so they can be
 /// exercised without a window, catalog discovery or a machine scan.
 /// </summary>
 internal static class HubDecisionLogic

@@ -6,7 +6,7 @@ using SysInfoWpf.Services.SoftwareCenter.Install;
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Phien5 – Hub Round 4: rules for the install queue — whether the installer may start,
+/// Rules for the install queue — whether the installer may start,
 /// when a row is a reinstall, and how a finished job that awaits post-install
 /// re-verification is moved to Done.
 /// </summary>

@@ -8,7 +8,7 @@ using SysInfoWpf.Services.SoftwareCenter.History;
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Pure helpers for the WinGet hub (V3.0.1 / Phase 5). No UI, no process calls.
+/// Pure helpers for the WinGet hub. No UI, no process calls.
 /// Factored out so the A, B and C tabs share one definition of "what winget
 /// said", and so the parser can be tested deterministically — winget's table
 /// output varies with the console width, so a parser that trusts one captured

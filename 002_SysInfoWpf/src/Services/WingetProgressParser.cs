@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Phien5 – Round 3: WinGet prints download progress as carriage-return spinner glyphs plus
+/// WinGet prints download progress as carriage-return spinner glyphs plus
 /// "12.5 MB / 54.3 MB" byte counts with no trailing newline. The parser strips ANSI escapes
 /// from each chunk and reports the latest cleanly parsed byte count or percentage.
 /// </summary>

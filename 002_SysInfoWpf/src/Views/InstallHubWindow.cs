@@ -79,7 +79,7 @@ internal sealed partial class InstallHubWindow : Window
     readonly TextBox _query;
     readonly TextBlock _queryHint;
     readonly Grid _searchWrap;
-    readonly PickCardGrid _grid;        // PickCardGrid (Phiên 1) thay _cards/_cardsScroll tay.
+    readonly PickCardGrid _grid;        // PickCardGrid thay _cards/_cardsScroll tay.
 #endif
     const double CardCell = 380;        // thẻ dày giống Ninite, ~3 cột
     readonly WrapPanel _cards;          // (alias của _grid.Panel, giữ API cũ)
@@ -118,7 +118,7 @@ internal sealed partial class InstallHubWindow : Window
     Border? _searchBox;
     bool _syncNav;
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)
-    readonly SysInfoWpf.Services.HubStartTiming? _startTiming; // Phiên 5: mốc hiện cửa sổ
+    readonly SysInfoWpf.Services.HubStartTiming? _startTiming; // mốc hiện cửa sổ
 #endif
     const double SideWide=252,SideNarrow=212;
 #if false // repeat: declared in InstallHubWindow.3.cs (kept there)

@@ -9,7 +9,7 @@ using SysInfoWpf.Services;
 namespace SysInfoWpf.Views;
 
 /// <summary>
-/// Phiên 5 — Sửa theo triệu chứng: cửa sổ chẩn đoán + sửa 4 triệu chứng phổ biến.
+/// Sửa theo triệu chứng: cửa sổ chẩn đoán + sửa 4 triệu chứng phổ biến.
 ///
 /// Trình tự trên mọi luồng sửa: chẩn đoán (chỉ đọc) → liệt kê việc sẽ làm → xác nhận →
 /// chạy → chẩn đoán LẠI. Không cho đóng cửa sổ khi đang chạy.
