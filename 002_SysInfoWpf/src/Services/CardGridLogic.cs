@@ -45,7 +45,7 @@ internal static class CardGridLogic
     public static double CellFor(double width, double gap)
         => double.IsNaN(width) || double.IsInfinity(width) || width <= 0
             ? MinCell + gap
-            : Math.Max(MinCell + gap, Math.Ceiling(width / 6) + 0.5);
+            : Math.Max(MinCell + gap, Math.Ceiling(width / MaxCols) + 0.5);
 
     public static string PrefOf(bool grid) => grid ? GridValue : ListValue;
     /// <summary>

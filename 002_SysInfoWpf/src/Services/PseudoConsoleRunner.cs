@@ -302,7 +302,7 @@ internal static class PseudoConsoleRunner
         // pid lookup or kill fails, and the 2 s wait only decides what is logged.
         try { using var p = Process.GetProcessById(pid); p.Kill(entireProcessTree: true); }
         catch (Exception ex) { Diag.Silent("PseudoConsole.KillTree", ex); }
-        TerminateProcess(hProcess, 1223);
+        TerminateProcess(hProcess, CancelledExitCode);
         bool reaped = WaitForSingleObject(hProcess, 2000) == 0;
         Diag.Log("PseudoConsole", "Warn",
             (reaped ? "da diet" : "KHONG diet duoc") + " cay tien trinh pid " + pid + " (het gio / huy)");
