@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Lexend = System.Windows.Media.FontFamily;
 
 namespace SysInfoWpf.Services;
 
@@ -521,7 +520,7 @@ public sealed partial class LunarToolsWindow : Window
         {
             Content = L("Lời khác", "Another thought"),
             Padding = new Thickness(10, 2, 10, 2),
-            FontFamily = new Lexend("Lexend"), FontSize = 12,
+            FontFamily = new FontFamily("Lexend"), FontSize = 12,
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 6, 0, 0),
         };
