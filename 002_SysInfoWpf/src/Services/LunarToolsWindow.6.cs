@@ -12,15 +12,15 @@ using HL = HealthLogic;
 
 public sealed partial class LunarToolsWindow : Window
 {
-    private sealed partial class cjg
+    private sealed partial class SearchState
     {
         public ListBox list;
         public TextBox box;
-        public LunarToolsWindow xaw;
+        public LunarToolsWindow owner;
         public void Refresh()
         {
             list.Items.Clear();
-            foreach (var h in xaw.SearchItems(box.Text))
+            foreach (var h in owner.SearchItems(box.Text))
             {
                 var row = new StackPanel { Margin = new Thickness(2, 3, 2, 3) };
                 row.Children.Add(Tb(h.Text, 14, true, "TextBrush"));
@@ -40,7 +40,7 @@ public sealed partial class LunarToolsWindow : Window
             if (list.SelectedItem is ListBoxItem { Tag: SearchHit h })
             {
                 // The popup is closed before the hit runs, so it is shut even if Go throws.
-                xaw._search.IsOpen = false;
+                owner._search.IsOpen = false;
                 h.Go();
             }
         }
@@ -78,7 +78,7 @@ public sealed partial class LunarToolsWindow : Window
             }
             if (e.Key == System.Windows.Input.Key.Escape)
             {
-                xaw._search.IsOpen = false;
+                owner._search.IsOpen = false;
                 e.Handled = true;
             }
         }
