@@ -596,14 +596,14 @@ public sealed partial class LunarToolsWindow : Window
             owner.PersistHealth();
         }
     }
-    private sealed partial class cjy
+    private sealed partial class SoundComboState
     {
         public bool filling;
         public ComboBox cb;
         public string defLabel;
         public HealthSound.Tone def;
         public string selected;
-        public LunarToolsWindow xdo;
+        public LunarToolsWindow owner;
         public Action<string> set;
         public bool pendingPlay;
     }
