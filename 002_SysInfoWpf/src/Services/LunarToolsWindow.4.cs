@@ -228,7 +228,7 @@ public sealed partial class LunarToolsWindow
             row.Children.Add(del);
         }
         row.Children.Add(Btn(L("Huỷ", "Cancel"), st.Cancel));
-#if false // repeat of CustomFormState (Save/Preview/Delete/Cancel) in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of CustomFormState (Save/Preview/Delete/Cancel) in LunarToolsWindow.6.cs
         row.Children.Add(Btn(L("Lưu", "Save"), () => { if (!SaveCustom(c)) return; _customEditing = null; RefreshCustom(); _customForm!.Visibility = Visibility.Collapsed; }, primary: true));
         row.Children.Add(Btn(L("Thử thông báo", "Test"), () =>
         {
@@ -259,7 +259,7 @@ public sealed partial class LunarToolsWindow
 
         title.Focus();
 
-#if false // repeat of CustomFormState (HighlightIcon/UpdateMode/ReadInto/Save) in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of CustomFormState (HighlightIcon/UpdateMode/ReadInto/Save) in LunarToolsWindow.6.cs
         void RefreshIconBorders()
         {
             foreach (var (glyph, border) in iconBorders)
@@ -363,7 +363,7 @@ public sealed partial class LunarToolsWindow
         details.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(it.Sound, water.SetSound, HealthSound.ToneFor(HealthKind.Water)), 0));
         return Card(card);
 
-#if false // repeat of WaterState.Apply in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of WaterState.Apply in LunarToolsWindow.6.cs
         // Live preview of the day's slots; a user change is also stored.
         void RefreshSlots(bool save)
         {

@@ -63,7 +63,7 @@ public sealed partial class LunarToolsWindow
         // edits can redraw it without rebuilding the page.
         var state = new UpcomingState { list = list, owner = this };
         _upcomingRefresh = state.Refresh;
-#if false // repeat of UpcomingState.Refresh in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of UpcomingState.Refresh in LunarToolsWindow.6.cs
         // Stored so quick add and other edits can redraw this list without rebuilding the page.
         _upcomingRefresh = () =>
         {
@@ -159,7 +159,7 @@ public sealed partial class LunarToolsWindow
         grid.Children.Add(btn);
         box.TextChanged += state.OnTextChanged;
         box.KeyDown += state.OnKeyDown;
-#if false // repeat of QuickAddState (UpdatePreview/Add) in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of QuickAddState (UpdatePreview/Add) in LunarToolsWindow.6.cs
         (HealthReminder r, string when)? parsed = null;
         var btn = Btn(L("Thêm", "Add"), () =>
         {

@@ -42,7 +42,7 @@ public sealed partial class LunarToolsWindow
         // PrayersView (LunarToolsWindow.9.cs) re-renders the prayer on every change and stores
         // the pick back so a rebuilt tab and the search jump reopen the same prayer.
         var view = new PrayersView { en = En, owner = this, pick = pick, text = text, name = name, addr = addr, fam = fam, info = info };
-#if false // repeat of PrayersView.Refresh in LunarToolsWindow.9.cs (see repeats.tsv)
+#if false // repeat of PrayersView.Refresh in LunarToolsWindow.9.cs
         // Re-renders from scratch on every keystroke. The When-to-pray line appears only when the
         // prayer has an On value, so a Note without On is never shown.
         void Fill()

@@ -102,7 +102,7 @@ public sealed partial class LunarToolsWindow
                 box.TextChanged += view.OnTextChanged;
                 box.PreviewKeyDown += view.OnKeyDown;
                 list.MouseDoubleClick += view.OnDoubleClick;
-#if false // repeat of SearchState (Refresh/OnKeyDown/OpenSelected) in LunarToolsWindow.6.cs (see repeats.tsv)
+#if false // repeat of SearchState (Refresh/OnKeyDown/OpenSelected) in LunarToolsWindow.6.cs
                 void Show()
                 {
                     list.Items.Clear();
