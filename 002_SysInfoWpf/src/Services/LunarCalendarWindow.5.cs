@@ -256,8 +256,7 @@ internal sealed partial class LunarCalendarWindow : Window
                 break;
         }
 
-        var vb = new Viewbox { Width = size, Height = size, Child = c, Stretch = Stretch.Uniform };
-        return vb;
+        return new Viewbox { Width = size, Height = size, Child = c, Stretch = Stretch.Uniform };
     }
 
     /// <summary>Chi tiết một ngày dự báo: ngày + nhiệt + mưa/gió/UV/nắng + dải giờ.</summary>
