@@ -59,11 +59,11 @@ public sealed partial class LunarToolsWindow
     private UIElement BuildUpcoming()
     {
         var list = new StackPanel();
-        // UpcomingState (LunarToolsWindow.6.cs) draws the list; stored so quick add and other
+        // UpcomingState (LunarToolsWindow.States.cs) draws the list; stored so quick add and other
         // edits can redraw it without rebuilding the page.
         var state = new UpcomingState { list = list, owner = this };
         _upcomingRefresh = state.Refresh;
-#if false // repeat of UpcomingState.Refresh in LunarToolsWindow.6.cs
+#if false // repeat of UpcomingState.Refresh in LunarToolsWindow.States.cs
         // Stored so quick add and other edits can redraw this list without rebuilding the page.
         _upcomingRefresh = () =>
         {
@@ -145,7 +145,7 @@ public sealed partial class LunarToolsWindow
             }
         }
         var preview = Tb("", 13.5, true, "AccentBrush", new Thickness(0, 8, 0, 0));
-        // QuickAddState (LunarToolsWindow.6.cs) parses, previews and adds the reminder.
+        // QuickAddState (LunarToolsWindow.States.cs) parses, previews and adds the reminder.
         var state = new QuickAddState { owner = this, box = box, preview = preview };
         var mic = Btn("🎤 " + L("Nói", "Speak"), state.StartVoiceInput, false);
         mic.Margin = new Thickness(8, 0, 0, 0);
@@ -159,7 +159,7 @@ public sealed partial class LunarToolsWindow
         grid.Children.Add(btn);
         box.TextChanged += state.OnTextChanged;
         box.KeyDown += state.OnKeyDown;
-#if false // repeat of QuickAddState (UpdatePreview/Add) in LunarToolsWindow.6.cs
+#if false // repeat of QuickAddState (UpdatePreview/Add) in LunarToolsWindow.States.cs
         (HealthReminder r, string when)? parsed = null;
         var btn = Btn(L("Thêm", "Add"), () =>
         {

@@ -39,10 +39,10 @@ public sealed partial class LunarToolsWindow
         text.SetResourceReference(Control.ForegroundProperty, "TextBrush");
         var info = new StackPanel();
 
-        // PrayersView (LunarToolsWindow.9.cs) re-renders the prayer on every change and stores
+        // PrayersView (LunarToolsWindow.Views.cs) re-renders the prayer on every change and stores
         // the pick back so a rebuilt tab and the search jump reopen the same prayer.
         var view = new PrayersView { en = En, owner = this, pick = pick, text = text, name = name, addr = addr, fam = fam, info = info };
-#if false // repeat of PrayersView.Refresh in LunarToolsWindow.9.cs
+#if false // repeat of PrayersView.Refresh in LunarToolsWindow.Views.cs
         // Re-renders from scratch on every keystroke. The When-to-pray line appears only when the
         // prayer has an On value, so a Note without On is never shown.
         void Fill()

@@ -96,13 +96,13 @@ public sealed partial class LunarToolsWindow
                 var list = new ListBox { MaxHeight = 380, BorderThickness = new Thickness(0),
                     Background = System.Windows.Media.Brushes.Transparent };
                 ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
-                // SearchState (LunarToolsWindow.6.cs) fills the list with text + detail rows and handles
+                // SearchState (LunarToolsWindow.States.cs) fills the list with text + detail rows and handles
                 // the keys, the double-click and each opening.
                 var view = new SearchState { list = list, box = box, owner = this };
                 box.TextChanged += view.OnTextChanged;
                 box.PreviewKeyDown += view.OnKeyDown;
                 list.MouseDoubleClick += view.OnDoubleClick;
-#if false // repeat of SearchState (Refresh/OnKeyDown/OpenSelected) in LunarToolsWindow.6.cs
+#if false // repeat of SearchState (Refresh/OnKeyDown/OpenSelected) in LunarToolsWindow.States.cs
                 void Show()
                 {
                     list.Items.Clear();

@@ -14,7 +14,7 @@ public sealed partial class LunarToolsWindow : Window
 
     private UIElement BuildCouple() => Page(L("Xem hợp tuổi vợ chồng", "Couple compatibility"), L("Nhập ngày sinh của nam và nữ: tự đổi ra tuổi âm, mệnh, cung mệnh và chấm điểm hợp nhau.", "Enter the man's and woman's dates of birth: lunar year, element and life palace are worked out and scored."), CoupleSection());
 
-#if false // repeat of AgeSection and CoupleSection in LunarToolsWindow.8.cs
+#if false // repeat of AgeSection and CoupleSection in LunarToolsWindow.Sections.cs
     private UIElement BuildAge()
     {
         // This is the lunar year of today, which can differ from the calendar year around the
@@ -190,9 +190,9 @@ public sealed partial class LunarToolsWindow : Window
             row.Children.Add(dot);
             row.Children.Add(Tb(th.NameFor(En), 13.5, true, "TextBrush"));
             card.Child = row;
-            // ThemeTile (LunarToolsWindow.9.cs) applies the theme, then the cards are repainted.
+            // ThemeTile (LunarToolsWindow.Views.cs) applies the theme, then the cards are repainted.
             card.MouseLeftButtonUp += new ThemeTile { id = th.Id, refresh = Paint }.OnClick;
-#if false // repeat of ThemeTile.OnClick in LunarToolsWindow.9.cs
+#if false // repeat of ThemeTile.OnClick in LunarToolsWindow.Views.cs
             card.MouseLeftButtonUp += (_, _) =>
             {
                 ThemeManager.ApplyTheme(th.Id);
@@ -238,7 +238,7 @@ public sealed partial class LunarToolsWindow : Window
         var count = Tb("", 13, true, "TextMutedBrush", new Thickness(0, 0, 0, 8));
         var list = new StackPanel();
         var view = new GoodDaysList { owner = this, list = list, year = year, count = count, birth = birth, month = month, act = act };
-#if false // repeat of GoodDaysList.Refresh in LunarToolsWindow.9.cs
+#if false // repeat of GoodDaysList.Refresh in LunarToolsWindow.Views.cs
         void Render()
         {
             list.Children.Clear();
@@ -325,7 +325,7 @@ public sealed partial class LunarToolsWindow : Window
         var outBig = Tb("", 22, true, "AccentBrush", new Thickness(0, 6, 0, 2));
         var table = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
         var conv = new UnitsConverter { en = en, group = group, from = from, to = to, val = val, outBig = outBig, table = table };
-#if false // repeat of UnitsConverter.FillUnits/Refresh in LunarToolsWindow.9.cs
+#if false // repeat of UnitsConverter.FillUnits/Refresh in LunarToolsWindow.Views.cs
         bool filling = false;
         void FillUnits()
         {
@@ -408,7 +408,7 @@ public sealed partial class LunarToolsWindow : Window
         var birth = new DatePicker { SelectedDate = new DateTime(1990, 1, 1), Width = 170 };
         var outA = new StackPanel();
         var view = new NumerologyView { outA = outA, birth = birth, en = En };
-#if false // repeat of NumerologyView.Refresh in LunarToolsWindow.9.cs
+#if false // repeat of NumerologyView.Refresh in LunarToolsWindow.Views.cs
         void Calc()
         {
             outA.Children.Clear();
@@ -481,7 +481,7 @@ public sealed partial class LunarToolsWindow : Window
         _dreamBox = box;
         var list = new StackPanel();
         var view = new DreamsView { list = list, box = box, en = en };
-#if false // repeat of DreamsView.Refresh in LunarToolsWindow.9.cs
+#if false // repeat of DreamsView.Refresh in LunarToolsWindow.Views.cs
         void Show()
         {
             list.Children.Clear();

@@ -140,7 +140,7 @@ public sealed partial class LunarToolsWindow
         // Sound and icon are edited in the form state, so Cancel leaves the reminder untouched; Save
         // copies them onto it.
         var soundSel = c.Sound;
-        // CustomFormState (LunarToolsWindow.6.cs) holds the form, validates and saves it.
+        // CustomFormState (LunarToolsWindow.States.cs) holds the form, validates and saves it.
         var st = new CustomFormState { c = c, isNew = isNew, owner = this, title = title, note = note, soundSel = soundSel };
         f.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(soundSel, st.SetSound, HealthSound.Tone.Bell), 0));
 
@@ -228,7 +228,7 @@ public sealed partial class LunarToolsWindow
             row.Children.Add(del);
         }
         row.Children.Add(Btn(L("Huỷ", "Cancel"), st.Cancel));
-#if false // repeat of CustomFormState (Save/Preview/Delete/Cancel) in LunarToolsWindow.6.cs
+#if false // repeat of CustomFormState (Save/Preview/Delete/Cancel) in LunarToolsWindow.States.cs
         row.Children.Add(Btn(L("Lưu", "Save"), () => { if (!SaveCustom(c)) return; _customEditing = null; RefreshCustom(); _customForm!.Visibility = Visibility.Collapsed; }, primary: true));
         row.Children.Add(Btn(L("Thử thông báo", "Test"), () =>
         {
@@ -259,7 +259,7 @@ public sealed partial class LunarToolsWindow
 
         title.Focus();
 
-#if false // repeat of CustomFormState (HighlightIcon/UpdateMode/ReadInto/Save) in LunarToolsWindow.6.cs
+#if false // repeat of CustomFormState (HighlightIcon/UpdateMode/ReadInto/Save) in LunarToolsWindow.States.cs
         void RefreshIconBorders()
         {
             foreach (var (glyph, border) in iconBorders)
@@ -349,7 +349,7 @@ public sealed partial class LunarToolsWindow
             Field(L("Uống mấy lần", "Glasses per day"), times, 120)));
         var slots = Tb("", 13.5, bold: true, brush: "AccentBrush", m: new Thickness(0, 0, 0, 4));
         details.Children.Add(slots);
-        // WaterState (LunarToolsWindow.6.cs) stores a change and shows the day's slots.
+        // WaterState (LunarToolsWindow.States.cs) stores a change and shows the day's slots.
         var water = new WaterState { it = it, fh = fh, fm = fm, th = th, tm = tm, times = times, slots = slots, owner = this };
         water.changedHandler = water.OnChanged;
         foreach (var box in new[] { fh, fm, th, tm, times })
@@ -363,7 +363,7 @@ public sealed partial class LunarToolsWindow
         details.Children.Add(Field(L("Âm thanh", "Sound"), SoundPicker(it.Sound, water.SetSound, HealthSound.ToneFor(HealthKind.Water)), 0));
         return Card(card);
 
-#if false // repeat of WaterState.Apply in LunarToolsWindow.6.cs
+#if false // repeat of WaterState.Apply in LunarToolsWindow.States.cs
         // Live preview of the day's slots; a user change is also stored.
         void RefreshSlots(bool save)
         {

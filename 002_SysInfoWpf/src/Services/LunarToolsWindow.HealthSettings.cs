@@ -17,7 +17,7 @@ public sealed partial class LunarToolsWindow : Window
     UIElement BuildHealthItem(HealthKind k)
     {
         var it = H.Get(k);
-        // ItemState (LunarToolsWindow.6.cs) stores the item's changes and persists them.
+        // ItemState (LunarToolsWindow.States.cs) stores the item's changes and persists them.
         var st = new ItemState { it = it, owner = this };
         var panel = new StackPanel();
         var body = new StackPanel();
@@ -69,7 +69,7 @@ public sealed partial class LunarToolsWindow : Window
     UIElement BuildHealthGeneral()
     {
         var panel = new StackPanel();
-        // GeneralState (LunarToolsWindow.6.cs) stores each setting and persists it.
+        // GeneralState (LunarToolsWindow.States.cs) stores each setting and persists it.
         var gs = new GeneralState { h = H, owner = this };
 
         panel.Children.Add(SwitchRow(L("Âm thanh", "Sounds"),

@@ -313,7 +313,7 @@ namespace SysInfoWpf.Services
             return row;
         }
 
-#if false // repeat of BuildSounds in LunarToolsWindow.5.cs
+#if false // repeat of BuildSounds in LunarToolsWindow.HealthSettings.cs
         /// <summary>Khung âm thanh: chọn âm cho nhắc ngày, tải lên, danh sách tệp với nút xoá và nghe thử.</summary>
         public FrameworkElement BuildSoundPanel(HealthSettings h)
         {
@@ -402,7 +402,7 @@ namespace SysInfoWpf.Services
             return (v => { moonOn = v; save(); }, v => { holOn = v; save(); });
         }
 
-#if false // repeat of RefreshList in LunarToolsWindow.2.cs
+#if false // repeat of RefreshList in LunarToolsWindow.Reminders.cs
         /// <summary>Danh sách nhắc, sắp theo lần tới gần nhất; bấm vào một nhắc để sửa.</summary>
         void RenderReminderList(StackPanel host, List<LunarReminder> list, DateTime today)
         {
