@@ -1,4 +1,4 @@
-// Three files import SysInfoWpf.Helpers (LunarCalendarWindow.5, NewPcSetupPanel.Office, OfficeManagerWindow.4)
+// Three files import SysInfoWpf.Helpers (LunarCalendarWindow.Side, NewPcSetupPanel.Office, OfficeManagerWindow.WordFormatCom)
 // but use no type from it: this declares the namespace so those imports resolve.
 namespace SysInfoWpf.Helpers
 {

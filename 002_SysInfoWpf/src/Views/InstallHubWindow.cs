@@ -117,7 +117,7 @@ internal sealed partial class InstallHubWindow : Window
 #endif
     Border? _searchBox;
     bool _syncNav;
-#if false // repeat: declared in InstallHubWindow.3.cs (kept there)
+#if false // repeat: declared in InstallHubWindow.Fields.cs (kept there)
     readonly SysInfoWpf.Services.HubStartTiming? _startTiming; // mốc hiện cửa sổ
 #endif
     const double SideWide=252,SideNarrow=212;
