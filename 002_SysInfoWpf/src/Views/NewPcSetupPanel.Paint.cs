@@ -421,65 +421,65 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         {
             return false;
         }
-        IReadOnlyList<PickCardItem> items2 = Host.Items;
-        if (items2.Count == 0 || items2.Count != items.Count)
+        IReadOnlyList<PickCardItem> hostItems = Host.Items;
+        if (hostItems.Count == 0 || hostItems.Count != items.Count)
         {
             return false;
         }
         for (int i = 0; i < items.Count; i++)
         {
-            if (items2[i] != items[i])
+            if (hostItems[i] != items[i])
             {
                 return false;
             }
         }
         IReadOnlyList<PickCardItem> shown = Host.Cards.Shown;
-        List<PickCardItem> list = items.Where((PickCardItem it) => ((IWizardFlow)this).Matches(it, _chip, "")).ToList();
-        if (list.Count != shown.Count)
+        List<PickCardItem> wanted = items.Where((PickCardItem it) => ((IWizardFlow)this).Matches(it, _chip, "")).ToList();
+        if (wanted.Count != shown.Count)
         {
             return false;
         }
-        for (int j = 0; j < list.Count; j++)
+        for (int j = 0; j < wanted.Count; j++)
         {
-            if (list[j] != shown[j])
+            if (wanted[j] != shown[j])
             {
                 return false;
             }
         }
-        List<PickCard> list2 = Host.Cards.Panel.Children.OfType<PickCard>().ToList();
-        List<(PickCard, PickCardItem)> list3 = new List<(PickCard, PickCardItem)>();
-        foreach (PickCard item in list2)
+        List<PickCard> cards = Host.Cards.Panel.Children.OfType<PickCard>().ToList();
+        List<(PickCard, PickCardItem)> changed = new List<(PickCard, PickCardItem)>();
+        foreach (PickCard card in cards)
         {
             // A card with no recorded signature cannot be compared, so a full rebuild is forced.
-            if (!(item.Tag is PickCardItem pickCardItem) || !_cardSig.TryGetValue(item, out string value))
+            if (!(card.Tag is PickCardItem cardItem) || !_cardSig.TryGetValue(card, out string sig))
             {
                 return false;
             }
-            if (!(value == CardSig(pickCardItem)))
+            if (!(sig == CardSig(cardItem)))
             {
                 // Only toggle cards on the toggle tab can be redecorated in place. Any other
                 // changed card needs a full rebuild.
-                if (!ToggleTab || !IsToggleCard(pickCardItem))
+                if (!ToggleTab || !IsToggleCard(cardItem))
                 {
                     return false;
                 }
-                list3.Add((item, pickCardItem));
+                changed.Add((card, cardItem));
             }
         }
         double verticalOffset = Host.Cards.Scroll.VerticalOffset;
-        foreach (var item2 in list3)
+        foreach (var pair in changed)
         {
-            PickCard item3 = item2.Item1;
-            PickCardItem item4 = item2.Item2;
+            PickCard item3 = pair.Item1;
+            PickCardItem item4 = pair.Item2;
             DecorateCard(item3, item4);
         }
         Host.SyncPicked();
         PaintTabs();
-        if (list3.Count > 0)
+        if (changed.Count > 0)
         {
             if (focusName != null)
             {
-                Button button = list3.SelectMany(((PickCard Card, PickCardItem Item) r) => LogicalDescendants(r.Card)).OfType<Button>()
+                Button button = changed.SelectMany(((PickCard Card, PickCardItem Item) r) => LogicalDescendants(r.Card)).OfType<Button>()
                     .FirstOrDefault((Button b) => AutomationProperties.GetName(b) == focusName && b.IsEnabled);
                 if (button != null)
                 {
