@@ -469,9 +469,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         double verticalOffset = Host.Cards.Scroll.VerticalOffset;
         foreach (var pair in changed)
         {
-            PickCard item3 = pair.Item1;
-            PickCardItem item4 = pair.Item2;
-            DecorateCard(item3, item4);
+            DecorateCard(pair.Item1, pair.Item2);
         }
         Host.SyncPicked();
         PaintTabs();
