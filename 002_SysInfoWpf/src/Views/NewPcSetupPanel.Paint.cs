@@ -83,9 +83,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
                     {
                         NewPcPlan.SetGroup(list, kvp.Value.Selected);
                     }
-                    foreach (NewPcTask item2 in list)
+                    foreach (NewPcTask child in list)
                     {
-                        Remember(item2);
+                        Remember(child);
                     }
                     this.SelectionChanged?.Invoke(newPcTask);
                 }
@@ -231,12 +231,12 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     {
         try
         {
-            Dictionary<string, string> dictionary = Prefs?.Get<Dictionary<string, string>>(OptKey(t.Id));
-            if (dictionary != null)
+            Dictionary<string, string> saved = Prefs?.Get<Dictionary<string, string>>(OptKey(t.Id));
+            if (saved != null)
             {
                 // Only keys that PersistOption accepts are loaded, matching what SaveOptions
                 // writes.
-                foreach (KeyValuePair<string, string> item in dictionary.Where((KeyValuePair<string, string> kv) => NewPcSystemLogic.PersistOption(kv.Key)))
+                foreach (KeyValuePair<string, string> item in saved.Where((KeyValuePair<string, string> kv) => NewPcSystemLogic.PersistOption(kv.Key)))
                 {
                     t.Options[item.Key] = item.Value;
                 }
@@ -303,8 +303,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // Scroll offset and focused button name are captured before the cards are rebuilt, so both
         // can be restored afterwards.
         double verticalOffset = Host.Cards.Scroll.VerticalOffset;
-        Button button = Keyboard.FocusedElement as Button;
-        string focusName = ((button != null && Host.Cards.Panel.IsAncestorOf(button)) ? AutomationProperties.GetName(button) : null);
+        Button focused = Keyboard.FocusedElement as Button;
+        string focusName = ((focused != null && Host.Cards.Panel.IsAncestorOf(focused)) ? AutomationProperties.GetName(focused) : null);
         HubStartTiming hubStartTiming = (LastRefreshTiming = new HubStartTiming());
         FitCellForTab();
         List<PickCardItem> list;
@@ -350,11 +350,11 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             }
             if (focusName != null)
             {
-                Button button2 = Host.Cards.Panel.Children.OfType<PickCard>().SelectMany((PickCard c) => LogicalDescendants(c)).OfType<Button>()
+                Button refocus = Host.Cards.Panel.Children.OfType<PickCard>().SelectMany((PickCard c) => LogicalDescendants(c)).OfType<Button>()
                     .FirstOrDefault((Button b) => AutomationProperties.GetName(b) == focusName && b.IsEnabled);
-                if (button2 != null)
+                if (refocus != null)
                 {
-                    button2.Focus();
+                    refocus.Focus();
                 }
             }
             using (hubStartTiming.Step("layout"))
@@ -498,9 +498,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         foreach (DependencyObject item in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
             yield return item;
-            foreach (DependencyObject item2 in LogicalDescendants(item))
+            foreach (DependencyObject descendant in LogicalDescendants(item))
             {
-                yield return item2;
+                yield return descendant;
             }
         }
     }
