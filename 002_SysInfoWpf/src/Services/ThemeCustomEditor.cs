@@ -43,14 +43,14 @@ public static class ThemeCustomEditor
         var rows = new StackPanel();
 
         // Hàng chuyển nền sáng / tối.
-        var och1 = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
+        var darkRow = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
         var sw = new ToggleButton { IsChecked = cc.Dark, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
         if (Look("Switch") is Style sw1) sw.Style = sw1;
         DockPanel.SetDock(sw, Dock.Right);
-        och1.Children.Add(sw);
-        var oht1 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        oht1.Children.Add(new TextBlock { Text = L("Nền tối", "Dark base"), FontWeight = FontWeights.SemiBold });
-        oht1.Children.Add(new TextBlock
+        darkRow.Children.Add(sw);
+        var darkText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        darkText.Children.Add(new TextBlock { Text = L("Nền tối", "Dark base"), FontWeight = FontWeights.SemiBold });
+        darkText.Children.Add(new TextBlock
         {
             Text = L("Đổi nền sáng / tối: nền, thẻ, chữ tự về bộ màu hợp, màu nhấn giữ nguyên.",
                      "Switch light / dark: background, cards and text reset to matching colors, accent is kept."),
@@ -58,8 +58,8 @@ public static class ThemeCustomEditor
             Opacity = 0.75,
             FontSize = 12.5,
         });
-        och1.Children.Add(oht1);
-        root.Children.Add(och1);
+        darkRow.Children.Add(darkText);
+        root.Children.Add(darkRow);
         root.Children.Add(rows);
 
         void Save() { ThemeManager.SaveCustom(cc); }
