@@ -290,7 +290,7 @@ public sealed partial class Collector
             // On a tie the EDID source is credited.
             string bitsSrc = bits == 0 ? "" : (eBits >= osBits ? "EDID (Video Input Definition)" : "Windows API (DXGI BitsPerColor)");
             if (bits > 0) Put("disp", sec, "disp", "Độ sâu màu", FmtBitDepth(bits), false, true, sn: bitsSrc);
-            else { Put("disp", sec, "disp", "Độ sâu màu", "Không khai báo qua EDID / Windows", false, false, sn: "Chưa công bố"); var _rb0 = _cur ?? _out; if (_rb0.Count > 0) _rb0[^1].State = "NA"; }
+            else { Put("disp", sec, "disp", "Độ sâu màu", "Không khai báo qua EDID / Windows", false, false, sn: "Chưa công bố"); var rows = _cur ?? _out; if (rows.Count > 0) rows[^1].State = "NA"; }
 
             // DDC/CI: do sang hien tai (VCP 0x10), model va phien ban MCCS tu chuoi kha nang.
             DdcInfo? dd = DdcCi.Match(ddc, inst);
