@@ -157,8 +157,8 @@ public sealed partial class Collector
         if (baseTip is not null)
         {
             // The tip goes only on the base-clock row, in case PutOfficial wrote nothing.
-            var brm = (_cur ?? _out).LastOrDefault();
-            if (brm is not null && brm.Field == "Xung cơ bản (Base)") brm.Tip = baseTip;
+            var baseRow = (_cur ?? _out).LastOrDefault();
+            if (baseRow is not null && baseRow.Field == "Xung cơ bản (Base)") baseRow.Tip = baseTip;
         }
 
         // ---- Xung toi da: Max Turbo Frequency (Intel) / Max. Boost Clock (AMD).
