@@ -255,9 +255,9 @@ public sealed partial class Collector
                 {
                     // Relies on the Put just above being the last row. The Field check avoids
                     // tagging some other row.
-                    var cgm = (_cur ?? _out).LastOrDefault();
-                    if (cgm is not null && cgm.Field == "Dải màu")
-                        cgm.Tip = "CSDL màn hình ghi " + facts.Gamut + " - lệch nhiều so với số tính từ EDID. Một số tấm nền ghi tọa độ màu mặc định trong EDID, nên hãy kiểm tra lại bằng nút Google.";
+                    var gamutRow = (_cur ?? _out).LastOrDefault();
+                    if (gamutRow is not null && gamutRow.Field == "Dải màu")
+                        gamutRow.Tip = "CSDL màn hình ghi " + facts.Gamut + " - lệch nhiều so với số tính từ EDID. Một số tấm nền ghi tọa độ màu mặc định trong EDID, nên hãy kiểm tra lại bằng nút Google.";
                 }
                 AttachGoogleIn(sec, "Dải màu", googleGamut, "Tra cứu trên Google để đối chiếu thông số chuẩn");
             }
