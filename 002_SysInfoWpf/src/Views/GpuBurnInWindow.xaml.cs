@@ -1237,9 +1237,9 @@ namespace SysInfoWpf.Views
             try
             {
                 _selectedGpu = SelectedGpu();
-                bool rời = _selectedGpu is not null && _selectedGpu.IsDiscrete;
-                string kindTag = _selectedGpu is null ? "" : (rời ? " (RỜI)" : " (ON)");
-                string kindEnTag = _selectedGpu is null ? "" : (rời ? " (DISCRETE)" : " (INTEGRATED)");
+                bool discrete = _selectedGpu is not null && _selectedGpu.IsDiscrete;
+                string kindTag = _selectedGpu is null ? "" : (discrete ? " (RỜI)" : " (ON)");
+                string kindEnTag = _selectedGpu is null ? "" : (discrete ? " (DISCRETE)" : " (INTEGRATED)");
                 LblTemp.Text = L("NHIỆT GPU" + kindTag, "GPU TEMP" + kindEnTag);
                 _lblLoadKindVi = kindTag; _lblLoadKindEn = kindEnTag;
                 SetLoadLabel(_selectedGpu is null ? GpuVendorTelemetry.Source.None : GpuVendorTelemetry.PlanFor(_selectedGpu.Vendor, _selectedGpu.IsDiscrete).Load);
