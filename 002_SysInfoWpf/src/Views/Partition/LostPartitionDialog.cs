@@ -44,7 +44,7 @@ public sealed class LostPartitionDialog : PDialog
     private static Brush LostBrush() => new SolidColorBrush(Color.FromRgb(220, 38, 38));
 
     /// <summary>Muted text brush of the current theme.</summary>
-    private static Brush FGM() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
+    private static Brush MutedBrush() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
 
     /// <summary>Legend of the disk map: existing partitions and found regions.</summary>
     private static UIElement Lg()
@@ -52,7 +52,7 @@ public sealed class LostPartitionDialog : PDialog
         StackPanel Key(Brush b, string t) => new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 0), Children =
         {
             new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(3), Background = b, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center },
-            new TextBlock { Text = t, FontSize = 11, Foreground = FGM(), VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = t, FontSize = 11, Foreground = MutedBrush(), VerticalAlignment = VerticalAlignment.Center },
         } };
         return new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children =
         {
@@ -101,7 +101,7 @@ public sealed class LostPartitionDialog : PDialog
             Text = L("Ổ: ", "Disk: ") + disk.Label + "   GUID đĩa: " + disk.Signature.ToUpperInvariant() +
                    "   " + disk.Style,
             FontSize = 12,
-            Foreground = FGM(),
+            Foreground = MutedBrush(),
             Margin = new Thickness(0, 0, 0, 10)
         };
 
@@ -147,7 +147,7 @@ public sealed class LostPartitionDialog : PDialog
             Text = L("Khôi phục phân vùng = CÓ THAO TÁC GHI lên đĩa (chỉ ghi bảng phân vùng, sao lưu bảng cũ trước).",
                  "Restoring a partition = a WRITE operation on the disk (partition table only, old table backed up first)."),
             FontSize = 10.5,
-            Foreground = FGM(),
+            Foreground = MutedBrush(),
             Margin = new Thickness(2, 6, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
