@@ -47,7 +47,7 @@ public sealed class LostPartitionDialog : PDialog
     private static Brush MutedBrush() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
 
     /// <summary>Legend of the disk map: existing partitions and found regions.</summary>
-    private static UIElement Lg()
+    private static UIElement Legend()
     {
         StackPanel Key(Brush b, string t) => new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 0), Children =
         {
@@ -111,7 +111,7 @@ public sealed class LostPartitionDialog : PDialog
 
         _map = new DiskMap { Disk = disk, Sector = sector, Height = 34, Margin = new Thickness(0, 0, 0, 8) };
         sp.Children.Add(_map);
-        sp.Children.Add(Lg());
+        sp.Children.Add(Legend());
 
         // ---------------- OPTIONS ----------------
         AddHead(sp, L("1. Cách tìm", "1. How to search"));
@@ -196,7 +196,7 @@ public sealed class LostPartitionDialog : PDialog
         };
         _st.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
         sp.Children.Add(_st);
-        sp.Children.Add(Lg());
+        sp.Children.Add(Legend());
 
         // ---------------- RESULTS ----------------
         AddHead(sp, L("2. Phân vùng có thể bị mất", "2. Possibly lost partitions"));
