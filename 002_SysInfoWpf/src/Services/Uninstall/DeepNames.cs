@@ -93,17 +93,17 @@ namespace SysInfoWpf.Services.Uninstall
             // c drops brackets, versions and architecture and raw keeps them, so a match against
             // either is accepted.
             string c = Norm(Clean(candidate)), raw = Norm(candidate);
-            bool ac(string x) { string nx = Norm(x); return nx.Length >= 3 && (nx == c || nx == raw); }
+            bool Matches(string x) { string nx = Norm(x); return nx.Length >= 3 && (nx == c || nx == raw); }
             // A candidate that is under three characters after cleaning, or is a generic word,
             // never matches anything.
             if (c.Length < 3 || Generic.Contains(c)) return NameHit.None;
             // Joining publisher and product lets "Acme" plus "Tool" match a folder named
             // "AcmeTool". The exe name counts only with four or more normalized characters.
-            if (ac(n.Product) || ac(n.Folder) || (Norm(n.Exe).Length >= 4 && ac(n.Exe))
-                || (n.Publisher.Length > 0 && ac(n.Publisher + " " + n.Product)))
+            if (Matches(n.Product) || Matches(n.Folder) || (Norm(n.Exe).Length >= 4 && Matches(n.Exe))
+                || (n.Publisher.Length > 0 && Matches(n.Publisher + " " + n.Product)))
                 return NameHit.Exact;
             // A publisher hit needs a publisher that isn't itself a generic word.
-            if (n.Publisher.Length > 0 && ac(n.Publisher) && !Generic.Contains(Norm(n.Publisher)))
+            if (n.Publisher.Length > 0 && Matches(n.Publisher) && !Generic.Contains(Norm(n.Publisher)))
                 return NameHit.Publisher;
 
             var toks = n.Tokens;
