@@ -110,14 +110,14 @@ public sealed class SerialDialog : PDialog
 public sealed class PMsg : PDialog
 {
     public MessageBoxResult Result;
-    private bool _ync;
+    private bool _yesNoCancel;
 
     protected override bool AutoCard => false;
 
     protected override void CloseButtonClicked()
     {
         // In Yes/No/Cancel mode, the title-bar close button counts as Cancel.
-        if (_ync) { Result = MessageBoxResult.Cancel; return; }
+        if (_yesNoCancel) { Result = MessageBoxResult.Cancel; return; }
         base.CloseButtonClicked();
     }
 
@@ -140,7 +140,7 @@ public sealed class PMsg : PDialog
         else Cancel.Content = btn == MessageBoxButton.YesNoCancel ? "Không" : "Không";
         if (btn == MessageBoxButton.YesNoCancel)
         {
-            _ync = true;
+            _yesNoCancel = true;
             // This adds a separate "Hủy" button ahead of "Không" and moves IsCancel to it, so Esc
             // returns Cancel instead of No.
             var no = new Button { Content = "Hủy", MinWidth = 96, MinHeight = 32, Padding = new Thickness(18, 4, 18, 4), Margin = new Thickness(8, 0, 0, 0) };
