@@ -83,9 +83,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
                     {
                         NewPcPlan.SetGroup(list, kvp.Value.Selected);
                     }
-                    foreach (NewPcTask item2 in list)
+                    foreach (NewPcTask child in list)
                     {
-                        Remember(item2);
+                        Remember(child);
                     }
                     this.SelectionChanged?.Invoke(newPcTask);
                 }
@@ -231,12 +231,12 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
     {
         try
         {
-            Dictionary<string, string> dictionary = Prefs?.Get<Dictionary<string, string>>(OptKey(t.Id));
-            if (dictionary != null)
+            Dictionary<string, string> saved = Prefs?.Get<Dictionary<string, string>>(OptKey(t.Id));
+            if (saved != null)
             {
                 // Only keys that PersistOption accepts are loaded, matching what SaveOptions
                 // writes.
-                foreach (KeyValuePair<string, string> item in dictionary.Where((KeyValuePair<string, string> kv) => NewPcSystemLogic.PersistOption(kv.Key)))
+                foreach (KeyValuePair<string, string> item in saved.Where((KeyValuePair<string, string> kv) => NewPcSystemLogic.PersistOption(kv.Key)))
                 {
                     t.Options[item.Key] = item.Value;
                 }
@@ -303,8 +303,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // Scroll offset and focused button name are captured before the cards are rebuilt, so both
         // can be restored afterwards.
         double verticalOffset = Host.Cards.Scroll.VerticalOffset;
-        Button button = Keyboard.FocusedElement as Button;
-        string focusName = ((button != null && Host.Cards.Panel.IsAncestorOf(button)) ? AutomationProperties.GetName(button) : null);
+        Button focused = Keyboard.FocusedElement as Button;
+        string focusName = ((focused != null && Host.Cards.Panel.IsAncestorOf(focused)) ? AutomationProperties.GetName(focused) : null);
         HubStartTiming hubStartTiming = (LastRefreshTiming = new HubStartTiming());
         FitCellForTab();
         List<PickCardItem> list;
@@ -350,11 +350,11 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             }
             if (focusName != null)
             {
-                Button button2 = Host.Cards.Panel.Children.OfType<PickCard>().SelectMany((PickCard c) => LogicalDescendants(c)).OfType<Button>()
+                Button refocus = Host.Cards.Panel.Children.OfType<PickCard>().SelectMany((PickCard c) => LogicalDescendants(c)).OfType<Button>()
                     .FirstOrDefault((Button b) => AutomationProperties.GetName(b) == focusName && b.IsEnabled);
-                if (button2 != null)
+                if (refocus != null)
                 {
-                    button2.Focus();
+                    refocus.Focus();
                 }
             }
             using (hubStartTiming.Step("layout"))
@@ -421,65 +421,63 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         {
             return false;
         }
-        IReadOnlyList<PickCardItem> items2 = Host.Items;
-        if (items2.Count == 0 || items2.Count != items.Count)
+        IReadOnlyList<PickCardItem> hostItems = Host.Items;
+        if (hostItems.Count == 0 || hostItems.Count != items.Count)
         {
             return false;
         }
         for (int i = 0; i < items.Count; i++)
         {
-            if (items2[i] != items[i])
+            if (hostItems[i] != items[i])
             {
                 return false;
             }
         }
         IReadOnlyList<PickCardItem> shown = Host.Cards.Shown;
-        List<PickCardItem> list = items.Where((PickCardItem it) => ((IWizardFlow)this).Matches(it, _chip, "")).ToList();
-        if (list.Count != shown.Count)
+        List<PickCardItem> wanted = items.Where((PickCardItem it) => ((IWizardFlow)this).Matches(it, _chip, "")).ToList();
+        if (wanted.Count != shown.Count)
         {
             return false;
         }
-        for (int j = 0; j < list.Count; j++)
+        for (int j = 0; j < wanted.Count; j++)
         {
-            if (list[j] != shown[j])
+            if (wanted[j] != shown[j])
             {
                 return false;
             }
         }
-        List<PickCard> list2 = Host.Cards.Panel.Children.OfType<PickCard>().ToList();
-        List<(PickCard, PickCardItem)> list3 = new List<(PickCard, PickCardItem)>();
-        foreach (PickCard item in list2)
+        List<PickCard> cards = Host.Cards.Panel.Children.OfType<PickCard>().ToList();
+        List<(PickCard, PickCardItem)> changed = new List<(PickCard, PickCardItem)>();
+        foreach (PickCard card in cards)
         {
             // A card with no recorded signature cannot be compared, so a full rebuild is forced.
-            if (!(item.Tag is PickCardItem pickCardItem) || !_cardSig.TryGetValue(item, out string value))
+            if (!(card.Tag is PickCardItem cardItem) || !_cardSig.TryGetValue(card, out string sig))
             {
                 return false;
             }
-            if (!(value == CardSig(pickCardItem)))
+            if (!(sig == CardSig(cardItem)))
             {
                 // Only toggle cards on the toggle tab can be redecorated in place. Any other
                 // changed card needs a full rebuild.
-                if (!ToggleTab || !IsToggleCard(pickCardItem))
+                if (!ToggleTab || !IsToggleCard(cardItem))
                 {
                     return false;
                 }
-                list3.Add((item, pickCardItem));
+                changed.Add((card, cardItem));
             }
         }
         double verticalOffset = Host.Cards.Scroll.VerticalOffset;
-        foreach (var item2 in list3)
+        foreach (var pair in changed)
         {
-            PickCard item3 = item2.Item1;
-            PickCardItem item4 = item2.Item2;
-            DecorateCard(item3, item4);
+            DecorateCard(pair.Item1, pair.Item2);
         }
         Host.SyncPicked();
         PaintTabs();
-        if (list3.Count > 0)
+        if (changed.Count > 0)
         {
             if (focusName != null)
             {
-                Button button = list3.SelectMany(((PickCard Card, PickCardItem Item) r) => LogicalDescendants(r.Card)).OfType<Button>()
+                Button button = changed.SelectMany(((PickCard Card, PickCardItem Item) r) => LogicalDescendants(r.Card)).OfType<Button>()
                     .FirstOrDefault((Button b) => AutomationProperties.GetName(b) == focusName && b.IsEnabled);
                 if (button != null)
                 {
@@ -500,9 +498,9 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         foreach (DependencyObject item in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
         {
             yield return item;
-            foreach (DependencyObject item2 in LogicalDescendants(item))
+            foreach (DependencyObject descendant in LogicalDescendants(item))
             {
-                yield return item2;
+                yield return descendant;
             }
         }
     }

@@ -44,15 +44,15 @@ public sealed class LostPartitionDialog : PDialog
     private static Brush LostBrush() => new SolidColorBrush(Color.FromRgb(220, 38, 38));
 
     /// <summary>Muted text brush of the current theme.</summary>
-    private static Brush FGM() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
+    private static Brush MutedBrush() => Application.Current?.TryFindResource("TextMutedBrush") as Brush ?? Brushes.Gray;
 
     /// <summary>Legend of the disk map: existing partitions and found regions.</summary>
-    private static UIElement Lg()
+    private static UIElement Legend()
     {
         StackPanel Key(Brush b, string t) => new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 14, 0), Children =
         {
             new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(3), Background = b, Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center },
-            new TextBlock { Text = t, FontSize = 11, Foreground = FGM(), VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = t, FontSize = 11, Foreground = MutedBrush(), VerticalAlignment = VerticalAlignment.Center },
         } };
         return new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children =
         {
@@ -101,7 +101,7 @@ public sealed class LostPartitionDialog : PDialog
             Text = L("Ổ: ", "Disk: ") + disk.Label + "   GUID đĩa: " + disk.Signature.ToUpperInvariant() +
                    "   " + disk.Style,
             FontSize = 12,
-            Foreground = FGM(),
+            Foreground = MutedBrush(),
             Margin = new Thickness(0, 0, 0, 10)
         };
 
@@ -111,7 +111,7 @@ public sealed class LostPartitionDialog : PDialog
 
         _map = new DiskMap { Disk = disk, Sector = sector, Height = 34, Margin = new Thickness(0, 0, 0, 8) };
         sp.Children.Add(_map);
-        sp.Children.Add(Lg());
+        sp.Children.Add(Legend());
 
         // ---------------- OPTIONS ----------------
         AddHead(sp, L("1. Cách tìm", "1. How to search"));
@@ -147,7 +147,7 @@ public sealed class LostPartitionDialog : PDialog
             Text = L("Khôi phục phân vùng = CÓ THAO TÁC GHI lên đĩa (chỉ ghi bảng phân vùng, sao lưu bảng cũ trước).",
                  "Restoring a partition = a WRITE operation on the disk (partition table only, old table backed up first)."),
             FontSize = 10.5,
-            Foreground = FGM(),
+            Foreground = MutedBrush(),
             Margin = new Thickness(2, 6, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -196,7 +196,7 @@ public sealed class LostPartitionDialog : PDialog
         };
         _st.SetResourceReference(TextBlock.ForegroundProperty, "TextMutedBrush");
         sp.Children.Add(_st);
-        sp.Children.Add(Lg());
+        sp.Children.Add(Legend());
 
         // ---------------- RESULTS ----------------
         AddHead(sp, L("2. Phân vùng có thể bị mất", "2. Possibly lost partitions"));
