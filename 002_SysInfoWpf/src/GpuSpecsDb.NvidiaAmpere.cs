@@ -17,10 +17,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using SysInfoWpf.Models;
-using WinForms = System.Windows.Forms;
-using DrawingColor = System.Drawing.Color;
-using DrawingPoint = System.Drawing.Point;
-using DrawingSystemIcons = System.Drawing.SystemIcons;
 #pragma warning disable CA1416
 namespace SysInfoWpf
 {

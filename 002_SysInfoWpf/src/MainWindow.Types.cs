@@ -22,14 +22,6 @@ using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Automation.Peers;
 using Microsoft.Win32;
-using WindowsApplication = System.Windows.Application;
-using WindowsWindowState   = System.Windows.WindowState;
-using WindowsVisibility    = System.Windows.Visibility;
-using WindowsForms   = System.Windows.Forms;
-using DrawingColor   = System.Drawing.Color;
-using DrawingPoint   = System.Drawing.Point;
-using DrawingSize    = System.Drawing.Size;
-using DrawingBitmap  = System.Drawing.Bitmap;
 
 namespace SysInfoWpf
 {

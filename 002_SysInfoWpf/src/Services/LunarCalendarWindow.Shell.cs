@@ -9,11 +9,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Lunar;
-using WpfDrawing = System.Windows.Media;
-using WpfPoint = System.Windows.Point;
-using Path = System.Windows.Shapes.Path;
 using Thickness = System.Windows.Thickness;
-using WpfCursors = System.Windows.Input.Cursors;
 
 namespace SysInfoWpf.Services;
 

@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using WpfButton = System.Windows.Controls.Button;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfKeyboard = System.Windows.Input.Keyboard;
-using WpfRtb = System.Windows.Controls.RichTextBox;
 using WpfStyle = System.Windows.Style;
 using WpfTextBox = System.Windows.Controls.TextBox;
 

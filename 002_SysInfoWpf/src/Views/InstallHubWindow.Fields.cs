@@ -21,7 +21,6 @@ using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Install;
 using SysInfoWpf.Services.Uninstall;
 using Button = System.Windows.Controls.Button;
-using MessageBox = SysInfoWpf.Services.RestartDialog.DarkMessageBox;
 using UserControl = System.Windows.Controls.UserControl;
 using UninstallEntry = SysInfoWpf.Services.UninstallEntry;
 

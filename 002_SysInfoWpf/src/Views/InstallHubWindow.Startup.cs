@@ -25,8 +25,6 @@ using SysInfoWpf.Services.SoftwareCenter;
 using SysInfoWpf.Services.SoftwareCenter.Trust;
 using SysInfoWpf.Services.SoftwareCenter.Inventory;
 
-using SIcon = Wpf.Ui.Controls.SymbolIcon;
-
 namespace SysInfoWpf.Views
 {
     /// <summary>

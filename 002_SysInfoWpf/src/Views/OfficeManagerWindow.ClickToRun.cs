@@ -9,17 +9,7 @@ using Microsoft.Win32;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Office;
-using Forms = System.Windows.Forms;
-using WpfButton = System.Windows.Controls.Button;
-using WpfImage = System.Windows.Controls.Image;
-using WpfLabel = System.Windows.Controls.Label;
-using WpfMenu = System.Windows.Controls.ContextMenu;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
-using WpfProgress = System.Windows.Controls.ProgressBar;
 using WpfStack = System.Windows.Controls.StackPanel;
-using WpfStates = System.Windows.VisualStateManager;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaColor = System.Windows.Media.Color;
 
 namespace SysInfoWpf.Views;
 

@@ -2,14 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.Services.Office;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxButton = System.Windows.MessageBoxButton;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfApplication = System.Windows.Application;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WinFormsOpenFileDialog = System.Windows.Forms.OpenFileDialog;
 
 namespace SysInfoWpf.Views
 {
