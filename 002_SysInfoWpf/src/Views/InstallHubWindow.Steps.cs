@@ -9,7 +9,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using WinBorders = System.Windows.Controls.Border;
 using SysInfoWpf.Controls;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
@@ -245,7 +244,7 @@ namespace SysInfoWpf.Views
             DockPanel.SetDock(toggle, Dock.Right);
             row.Children.Add(toggle);
             row.Children.Add(_chipBar);
-            _navRow = new WinBorders
+            _navRow = new Border
             {
                 Child = row,
                 Margin = new Thickness(20, 10, 20, 2)
