@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Office;
-using WpfStack = System.Windows.Controls.StackPanel;
 
 namespace SysInfoWpf.Views;
 
@@ -389,7 +388,7 @@ internal sealed partial class OfficeManagerWindow : Window
             (L("Giấy phép", "License"), _stLicense),
         })
         {
-            var row = new WpfStack { Width = 180, Margin = new Thickness(0, 0, 12, 10) };
+            var row = new StackPanel { Width = 180, Margin = new Thickness(0, 0, 12, 10) };
             row.Children.Add(Text(label, _sub, 13, new Thickness(0, 0, 0, 2)));
             Styled(value, _fg).FontSize = 14;
             value.FontWeight = FontWeights.SemiBold;
@@ -401,7 +400,7 @@ internal sealed partial class OfficeManagerWindow : Window
         // Set after the loop so it replaces the dash for the license field only.
         _stLicense.Text = L("Chưa kiểm tra", "Not checked yet");
         Styled(_toolsNote, _sub).Margin = new Thickness(20, 0, 20, 14);
-        var body = new WpfStack();
+        var body = new StackPanel();
         body.Children.Add(fields);
         body.Children.Add(_toolsNote);
         return SectionI("\uE946", "#F97316", "#C2410C", L("Office trên máy này", "Office on this PC"),
