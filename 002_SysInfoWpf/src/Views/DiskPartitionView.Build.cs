@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SysInfoWpf.ViewModels;
 using SysInfoWpf.Services;
-using P = SysInfoWpf.Services.Partition;
+using SysInfoWpf.Services.Partition;
 
 namespace SysInfoWpf.Views;
 
@@ -31,7 +31,7 @@ public partial class DiskPartitionView
         Top.Children.Add(ToolBarUi());                // command bar
 
         var grid = new Grid();
-        var side = new ColumnDefinition { Width = new GridLength(P.PartitionLayoutMath.SideWidth(ActualWidth)) };
+        var side = new ColumnDefinition { Width = new GridLength(PartitionLayoutMath.SideWidth(ActualWidth)) };
         var gap = new ColumnDefinition { Width = new GridLength(12) };
         grid.ColumnDefinitions.Add(side);
         grid.ColumnDefinitions.Add(gap);
