@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using SysInfoWpf.Models;
 using SysInfoWpf.Services;
 using SysInfoWpf.Views;
-using ToolsH = SysInfoWpf.Services.ToolsI18n;
 
 namespace SysInfoWpf;
 
@@ -351,14 +350,14 @@ public partial class MainWindow : Window
         foreach (var t in GpuTabs) t.NotifyLanguageChanged();
         BuildTree(_page);
         UpdateGlance();
-        ToolsH.Apply(this, LanguageManager.IsEnglish);
+        ToolsI18n.Apply(this, LanguageManager.IsEnglish);
         Dispatcher.BeginInvoke(new Action(() =>
         {
             if (IsLoaded && !_loading && _all.Count > 0)
                 ShowPage(_page);
             if (_ramSel >= 0 && RamOverlay.Visibility == Visibility.Visible)
                 ShowRamDetail(_ramSel);
-            ToolsH.Apply(this, LanguageManager.IsEnglish);
+            ToolsI18n.Apply(this, LanguageManager.IsEnglish);
         }), DispatcherPriority.Loaded);
     }
 
