@@ -17,7 +17,6 @@ using SysInfoWpf.Controls.Wizard;
 using SysInfoWpf.Services.Office;
 using SysInfoWpf.Services;
 using SysInfoWpf.Services.Prefs;
-using OStrings = SysInfoWpf.Services.Office.OfficeResources;
 using Wizard = SysInfoWpf.Controls.Wizard;
 namespace SysInfoWpf.Views;
 
@@ -140,7 +139,7 @@ internal sealed partial class OfficeManagerWindow : Window
         _rollVer.TextChanged += (_, _) => _btnRoll.IsEnabled = Ver.TryParse(_rollVer.Text.Trim(), out _);
         _btnRoll = Btn(L("Về bản này", "Go to Build"), _card, _line, (_, _) => Rollback());
         AddGroupCard("update", "update", G("\uE895", "#06B6D4", "#0E7490"), "Cập nhật Office ngay", "Update Office Now", "Bản vá mới nhất của kênh", "Latest build of the channel",
-            () => UpdatesBusy(OStrings.UpdCheckingFor, OfficeToolsLogic.UpdateNow));
+            () => UpdatesBusy(OfficeResources.UpdCheckingFor, OfficeToolsLogic.UpdateNow));
         AddGroupCard("update", "autoupd", G("\uE777", "#64748B", "#334155"), "Cập nhật tự động", "Automatic Updates", "Bật / tắt tự cập nhật", "Turn updates on or off", () => RunOfficeUpdate("Automatic Updates", L("Đã tắt tự cập nhật.", "Automatic updates turned off."), L("Đã bật tự cập nhật.", "Automatic updates turned on.")));
         AddGroupCard("update", "channel", G("\uE8AB", "#8B5CF6", "#6D28D9"), "Kênh cập nhật", "Update Channel", "Hằng tháng, 6 tháng…", "Monthly, every 6 months…",
             Expand("\uE8AB", "#8B5CF6", "#6D28D9", "Kênh cập nhật", "Update Channel",
