@@ -13,7 +13,7 @@ namespace SysInfoWpf.Models
         private string _field;
         private string _value;
 
-        // Track C4 — nguồn gốc dữ liệu, gắn dưới ô TRỊ. `SourceKey` là nhãn CHUẨN HOÁ (ProvenanceSource),
+        // Nguồn gốc dữ liệu, gắn dưới ô TRỊ. `SourceKey` là nhãn CHUẨN HOÁ (ProvenanceSource),
         // dùng khi enforce khoá i18n / so khớp chính xác; rỗng → PageStatus vẫn suy được nguồn từ tip.
         public string Source { get; set; }
         public ProvenanceSource? SourceKey { get; set; }
@@ -75,7 +75,7 @@ namespace SysInfoWpf.Models
             get => _field;
             set
             {
-                // Track C6 — gán cùng giá trị thì KHÔNG Raise. _tempDone/_helpKeyDone reset để giá trị mới
+                // Gán cùng giá trị thì KHÔNG Raise. _tempDone/_helpKeyDone reset để giá trị mới
                 // được infer lại.
                 if (string.Equals(_field, value, StringComparison.Ordinal)) return;
                 // TempLevel depends on Field and HelpKey on Page + Field, so both caches are
@@ -90,7 +90,7 @@ namespace SysInfoWpf.Models
             }
         }
 
-        // Track A5 — đọc nhãn HIỆN TẠI của hàng; mặc định null → field tĩnh.
+        // Đọc nhãn HIỆN TẠI của hàng; mặc định null → field tĩnh.
         public Func<string> LiveField
         {
             get; set;
@@ -132,7 +132,7 @@ namespace SysInfoWpf.Models
         /// </summary>
         public bool IsGuess => IsWebGuess || string.Equals(EffectiveState, "Est", StringComparison.Ordinal);
 
-        // Track B1 — giá trị hiển thị (qua GuessNotice), dịch sang tiếng Anh khi ngôn ngữ hiện hành là Anh.
+        // Giá trị hiển thị (qua GuessNotice), dịch sang tiếng Anh khi ngôn ngữ hiện hành là Anh.
         public string DisplayValue
         {
             get
@@ -145,7 +145,7 @@ namespace SysInfoWpf.Models
         // "Google" ngắn gọn — nhãn link cột Tra cứu web (tooltip đầy đủ ở GoogleTip)
         public string GoogleShortText => "Google";
 
-        // Track C1 — giá trị là PHỎNG ĐOÁN web-search; suy thuần từ Value nên luôn đúng.
+        // Giá trị là PHỎNG ĐOÁN web-search; suy thuần từ Value nên luôn đúng.
         public bool IsWebGuess => GuessNotice.IsWebGuessText(_value);
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace SysInfoWpf.Models
         // Nhãn tag ước tính theo ngôn ngữ hiện hành.
         public string EstimateTagText => LanguageManager.IsEnglish ? "~ estimate" : "~ ước tính";
 
-        // Ước lượng không đến từ web-search (Track C1).
+        // Ước lượng không đến từ web-search.
         public bool IsEstimateOnly => !IsWebGuess && string.Equals(EffectiveState, "Est", StringComparison.Ordinal);
 
         // Ngữ cảnh ước lượng — nếu null, suy từ Page.
@@ -241,7 +241,7 @@ namespace SysInfoWpf.Models
             }
         }
 
-        // Track B6 — từ khóa tra cứu (phần ?q= của URL), dùng cho ToolTip.
+        // Từ khóa tra cứu (phần ?q= của URL), dùng cho ToolTip.
         public string GoogleQuery => QueryOf(_googleUrl);
 
         public string GoogleTip
@@ -290,7 +290,7 @@ namespace SysInfoWpf.Models
         // Manual external lookup only.
         public bool OpenGoogle() => OpenExternal(_googleUrl);
 
-        // Track B6 — Google tìm THÔNG SỐ THIẾT BỊ: tên gọn + "thông số kỹ thuật"/"specs";
+        // Google tìm THÔNG SỐ THIẾT BỊ: tên gọn + "thông số kỹ thuật"/"specs";
         // (R)/(TM)/CPU/Processor/tần số sau @/Gen-số thứ-tự là nhiễu được khử. Null nếu không có tên thiết bị.
         public static string GoogleSpecSearchUrl(string deviceName)
         {
@@ -372,7 +372,7 @@ namespace SysInfoWpf.Models
             get; set;
         }
 
-        // Track A2 — bản sao đầy đủ của hàng với Section mới.
+        // Bản sao đầy đủ của hàng với Section mới.
         public InfoRow CloneWithSection(string section) => new()
         {
             Page = Page,
@@ -470,7 +470,7 @@ namespace SysInfoWpf.Models
 
         public object Help => HasHelp ? HelpContent.ForRow(this) : null;
 
-        // Track C4 — phân loại nguồn dữ liệu ủy quyền cho Provenance.Kind.
+        // Phân loại nguồn dữ liệu ủy quyền cho Provenance.Kind.
         public ProvenanceKind ProvenanceKind => Provenance.Kind(SourceKey, Source, Tip, IsGuess);
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace SysInfoWpf.Models
         public string ProvenanceText => HelpCatalog.Ui(ProvenanceKind == ProvenanceKind.Db ? "tag.db" : "tag.hw", LanguageManager.IsEnglish);
         public string ProvenanceTip => HelpCatalog.Ui(ProvenanceKind == ProvenanceKind.Db ? "tag.db.tip" : "tag.hw.tip", LanguageManager.IsEnglish);
 
-        // Track C4 — nhãn CHUNG duy nhất cho mọi thứ "tra thay vì đo".
+        // Nhãn CHUNG duy nhất cho mọi thứ "tra thay vì đo".
         public bool IsLookedUp => Provenance.IsLookedUp(ProvenanceKind, IsEstimateOnly, IsHyperlink, EffectiveState);
 
         public string LookedUpText =>
@@ -510,7 +510,7 @@ namespace SysInfoWpf.Models
             get; set;
         }
 
-        // Track C2 — phần trăm đã dùng: nếu có, cột Trị vẽ thanh. UsageValue = % kẹp [0,100];
+        // Phần trăm đã dùng: nếu có, cột Trị vẽ thanh. UsageValue = % kẹp [0,100];
         // UsageLevel: >90 Crit, >=80 Warn, còn lại Ok; rỗng khi không có %.
         public double? UsedPercentage
         {

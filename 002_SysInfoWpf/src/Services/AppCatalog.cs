@@ -397,7 +397,7 @@ internal static class AppCatalog
     /// <summary>
     /// Index installed packages by the winget id (PackageIdentifier) — NEVER by
     /// the localized display name, which is shared by several packages
-    /// (audit: "Python" is 3.12 and 3.14). Unusable ids are dropped.
+    /// (for example, "Python" is 3.12 and 3.14). Unusable ids are dropped.
     /// </summary>
     public static Dictionary<string, WingetRow> IndexInstalled(IEnumerable<WingetRow> installed)
     {

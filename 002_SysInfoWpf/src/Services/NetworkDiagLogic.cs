@@ -3,14 +3,14 @@ using System.Text;
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Logic thuần cho công cụ Chẩn đoán mạng (v3.0.1). Tách khỏi UI để đóng băng
+/// Logic thuần cho công cụ Chẩn đoán mạng. Tách khỏi UI để đóng băng
 /// bằng test: TEST-NETDIAG-01..06 & 09..15, TEST-TRACE-01..06.
 ///
 /// Chỉ ĐỌC trạng thái mạng — TUYỆT ĐỐI không bật/tắt adapter, không đổi DNS, không
 /// xóa route, không flush DNS. Lý do: tool chạy quyền admin; chỉ xem nhầm một
 /// adapter (vEthernet/WSL/Hyper-V/Docker) là tắt luôn Wi-Fi thật của khách. Mọi
 /// hành động "tự sửa" sẽ là thao tác có ý thức, in lệnh ra trước, trên một hộp
-/// thoại riêng (giai đoạn khác) — KHÔNG nằm ở đây.
+/// thoại riêng — KHÔNG nằm ở đây.
 /// </summary>
 public static class NetworkDiagLogic
 {

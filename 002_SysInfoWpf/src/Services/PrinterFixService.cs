@@ -21,7 +21,7 @@ namespace SysInfoWpf.Services
         /// </summary>
         private static string CL(string vi, string en) => LanguageManager.IsEnglish ? en : vi;
 
-        // ═══════════════ Bước 2 — cổng USB-printer ═══════════════
+        // ═══════════════ Cổng USB-printer ═══════════════
         private const string UsbPrintIfaceKey = @"SYSTEM\CurrentControlSet\Control\DeviceClasses\{28d78fad-5a12-11d1-ae5b-0000f803a8c2}";
         private const string UsbPortListKey = @"SYSTEM\CurrentControlSet\Control\Print\Monitors\USB Monitor\Usbportlist";
         private const string AutoRediscoverTaskName = "QA98 Rediscover Printers";
@@ -93,7 +93,7 @@ namespace SysInfoWpf.Services
         }
 
         /// <summary>
-        /// Bước 2 — Canon CAPT có thể gắn port sai. Nếu queue Canon hiện tại không nằm trên cổng
+        /// Canon CAPT có thể gắn port sai. Nếu queue Canon hiện tại không nằm trên cổng
         /// USB đang cắm thực, chuyển queue sang cổng đó (tạo lại queue hoặc đổi PortName) và tắt
         /// giao tiếp 2 chiều. Xóa Usbportlist để Windows dựng lại — backup Usbportlist trước khi đụng.
         /// </summary>

@@ -85,7 +85,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
                 en + ". Restart the PC yourself, then reopen New PC Setup to continue with the remaining items.");
         else Say(vi, en);
         _summaryShown = true;
-        // Self-healing memory (B8): settings provably in effect need not
+        // Self-healing memory: settings provably in effect need not
         // come back to the screen next run.
         List<string> forgot = NewPcSystemLogic.ForgetAfterRun(_job!);
         // Nothing is written unless something was forgotten and the remembered set is loaded. The
@@ -98,8 +98,8 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             Prefs?.Set(OptKey(BatteryCardId),
                 new Dictionary<string, string> { ["mode"] = forgot[0] });
         }
-        // Resume points stay until the software pass is done (C9's rule:
-        // a leftover file means "Resume" is still truthful).
+        // Resume points stay until the software pass is done:
+        // a leftover file means "Resume" is still truthful.
         if (NewPcRunLogic.HasPending(_job!, _cancelled))
         {
             // A checkpoint is written only while work is pending. Otherwise any old file is
@@ -114,7 +114,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             ProfileRunState.Clear(ProfileRunState.DefaultPath);
         // Refresh inventory state so other panels see what just changed.
         InventoryService.Invalidate();
-        // Legacy VC++ rows can appear once a parent install finished (F6).
+        // Legacy VC++ rows can appear once a parent install finished.
         DetectVcAsync(afterSession: true);
     }
 
@@ -227,7 +227,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
             body.Children.Add(LinkButton(L("Trang Microsoft", "Microsoft page"), () => OpenUrl(Net35Url)));
     }
 
-    // ---- "Other apps": extra catalog apps (A16) ----------------------
+    // ---- "Other apps": extra catalog apps ----------------------
 
     /// <summary>Supplies the catalog's (package, group) entries for the
     /// picker.</summary>

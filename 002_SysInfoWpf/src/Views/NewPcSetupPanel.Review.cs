@@ -30,7 +30,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
 
         // Paint EVERY toggle card from its saved choice — the category cards are built
         // collapsed and are otherwise never painted, so opening them here revealed
-        // unselected Packages over a "Selected: category/all" heading (QA 97 v3.0.1 §4.10.3).
+        // unselected Packages over a "Selected: category/all" heading.
         foreach (PickCardItem it in _items.Values)
         {
             // The battery card is never painted from a task, even when its Tag holds one.
@@ -86,7 +86,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         // The grouped "what happens" list.
         _ = review.Children.Add(ReviewSteps(runnable));
 
-        // ⚠ Microsoft 365 Apps boundary (QA 97 v3.0.1 §4.11.11).
+        // ⚠ Microsoft 365 Apps boundary.
         FrameworkElement? office = OfficeReviewNote();
         if (office != null)
         {
@@ -118,7 +118,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
                 L("Điều khoản thuộc về từng nhà phát hành; đã cài không có nghĩa là đã có bản quyền. Windows có thể hỏi quyền quản trị (UAC).",
                   "Terms belong to each publisher; installed does not mean licensed. Windows may ask for administrator permission (UAC)."), 12.5));
 
-            // SAME CARD INSTANCES as the Output tab (QA 97 v3.0.1 C1) — one copy per app.
+            // SAME CARD INSTANCES as the Output tab — one copy per app.
             foreach (string tid in tos)
             {
                 // Terms cards are made once per id and reused. A null result from the hub is not
@@ -229,7 +229,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         _ = panel.Children.Add(head);
 
         // One determinate bar for the whole run; the two phases below say what each part is
-        // doing (action checklist §1.4 — never a spinner in a queued list, never a fake 90%).
+        // doing (never a spinner in a queued list, never a fake 90%).
         var bar = new System.Windows.Controls.ProgressBar { Minimum = 0, Maximum = 100, Value = pct, Height = 8, Margin = new Thickness(0, 8, 0, 10) };
         AutomationProperties.SetName(bar, L($"Tiến độ {pct} %", $"Progress {pct} %"));
         _ = panel.Children.Add(bar);
@@ -267,7 +267,7 @@ internal sealed partial class NewPcSetupPanel : UserControl, IWizardFlow
         else if (v.SessionEnded)
         {
             // Each fragment carries TWO meanings — colour and wording — so the outcome is
-            // read as TEXT, never inferred from hue (v3.0.1 §5.3, non-colour-only).
+            // read as TEXT, never inferred from hue (non-colour-only).
             var sum = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13.5, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0) };
             void Part(string text, string? brush)
             {

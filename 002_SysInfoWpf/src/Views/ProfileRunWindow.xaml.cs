@@ -11,8 +11,8 @@ namespace SysInfoWpf.Views;
 /// "Run profile": takeover screen for running one approved profile. Opens, verifies and
 /// summarizes the file, then hands the run to InstallHubWindow.NewPc — which already
 /// checks what this PC has, shows installed/update/not-applicable, the one-time terms gate
-/// and the reboot flow. Nothing is installed until the user confirms there (audit P0-12:
-/// no installation action is simulated here).
+/// and the reboot flow. Nothing is installed until the user confirms there:
+/// no installation action is simulated here.
 /// </summary>
 sealed class ProfileRunWindow : Window
 {
@@ -68,7 +68,7 @@ sealed class ProfileRunWindow : Window
                     : ""),
                 12.5, secondary: true));
 
-            // Resume cue (audit P0-04): if this exact profile was mid-run, say so here
+            // Resume cue: if this exact profile was mid-run, say so here
             // rather than making someone guess from the per-item rows below.
             var run = ProfileRunState.Load(ProfileRunState.DefaultPath);
             var checkpoint = NewPcCheckpoint.Load(NewPcCheckpoint.DefaultPath);

@@ -16,12 +16,12 @@ public static class WheelRouter
     /// </summary>
     private static readonly ConditionalWeakTable<Window, object> _hooked = new();
 
-    // Gate E5: the previous target for re-anchoring after a middle-button autoscroll.
+    // The previous target for re-anchoring after a middle-button autoscroll.
     private static WeakReference<ScrollViewer>? _lastSv;
     private static double _lastTarget = double.NaN;
     private static double _lastSeen;
 
-    // Element-based entry from Page.OnLoaded (Gate M3B-4C). The page never holds a window
+    // Element-based entry from Page.OnLoaded. The page never holds a window
     // reference, so a recreated window simply re-hooks on its next load.
     public static void AttachTo(DependencyObject element)
     {
@@ -46,7 +46,7 @@ public static class WheelRouter
         var visual = FirstVisual(src);
         // Events whose source belongs to another presentation root are ignored.
         if (visual == null || PresentationSource.FromVisual(visual)?.RootVisual != window)
-            return;                                                  // E2: same-Window only
+            return;                                                  // Same-Window only
 
         ScrollViewer? target = null;
         // Viewers that cannot move in this direction are passed over, so an outer one takes the
@@ -57,7 +57,7 @@ public static class WheelRouter
             if (d is ScrollViewer sv
                 && WheelRoute.CanScroll(sv.VerticalScrollBarVisibility == ScrollBarVisibility.Disabled,
                                         sv.ScrollableHeight, sv.VerticalOffset, e.Delta))
-            { target = sv; break; }                                  // E1: direct target scrolls; no chaining
+            { target = sv; break; }                                  // Direct target scrolls; no chaining
         }
         if (target == null) return;                                  // E8b: leave the event alone
 
@@ -67,14 +67,14 @@ public static class WheelRouter
         e.Handled = true;                                            // E9
     }
 
-    // E5: re-anchor the next wheel step to the previous target, but only while the offset is
+    // Re-anchor the next wheel step to the previous target, but only while the offset is
     // still the one we set (any other mover changes it → clear the anchor and move from the live
     // position).
     internal static void ScrollBy(ScrollViewer sv, int delta)
     {
         int lines = SystemParameters.WheelScrollLines;
         int notches = WheelRoute.Notches(delta);
-        if (lines < 0)                                               // E7: whole viewport
+        if (lines < 0)                                               // Whole viewport
         {
             for (int i = 0; i < notches; i++)
                 if (delta > 0) sv.PageUp(); else sv.PageDown();

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest
 {
     /// <summary>
-    /// REQ-RAM-022/023 — capability phải tồn tại trước khi test engine được gọi.
+    /// Capability phải tồn tại trước khi test engine được gọi.
     /// </summary>
     public sealed class RamDeepCapability
     {

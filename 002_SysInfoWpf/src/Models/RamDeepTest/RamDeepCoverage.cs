@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest
 {
     /// <summary>
-    /// REQ-RAM-001/005/006/015/025 + DF-RAM-003.
     /// `VerifiedOfInstalled` = VerifiedBytes / InstalledBytes; `VerifiedOfAllocated` = / AllocatedBytes.
     /// </summary>
     public sealed class RamDeepCoverage

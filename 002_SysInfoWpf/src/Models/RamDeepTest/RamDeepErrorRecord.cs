@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest;
 
 /// <summary>
-/// 5.0.0 — một ghi nhận lỗi RAM dạng có cấu trúc (JSON Lines).
+/// Một ghi nhận lỗi RAM dạng có cấu trúc (JSON Lines).
 /// Ghi trung thực: không suy diễn “hỏng ô nhớ fisicals” nếu không chứng minh được.
 /// </summary>
 public sealed class RamDeepErrorRecord
@@ -31,7 +31,7 @@ public sealed class RamDeepErrorRecord
     [JsonPropertyName("popcount")] public int Popcount { get; set; }
     [JsonPropertyName("is_reread")] public bool IsReread { get; set; }
 
-    // 8.0.0 — schema luôn có, nhưng validator phải từ chối record thiếu/null.
+    // Schema luôn có, nhưng validator phải từ chối record thiếu/null.
     [JsonPropertyName("session_id")] public string SessionId { get; set; } = "";
     [JsonPropertyName("run_id")] public string RunId { get; set; } = "";
     [JsonPropertyName("engine_version")] public string EngineVersion { get; set; } = "";

@@ -9,7 +9,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest;
 
 /// <summary>
-/// 8.0.0 — Run Manifest bền vững + schema versioned với kiểm tra tương thích cứng.
+/// Run Manifest bền vững + schema versioned với kiểm tra tương thích cứng.
 ///
 /// Khác <see cref="RamDeepCheckpoint"/>: manifest mô tả CHÍNH CÁCH chạy (Intent), tách khỏi
 /// trạng thái runtime (checkpoint nội bộ của engine). Một manifest có <c>checksum_sha256</c>

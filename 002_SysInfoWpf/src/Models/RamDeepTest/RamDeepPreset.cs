@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest;
 
 /// <summary>
-/// 6.0.0 — một giai đoạn trong preset: thuật toán + fault model + phạm vi + cách sắp xếp.
+/// Một giai đoạn trong preset: thuật toán + fault model + phạm vi + cách sắp xếp.
 /// Ghi rõ fault model (test pattern KHÔNG phải mô phỏng sự cố vật lý) và ordering
 /// để hiểu đúng độ phủ, không gọi mọi thuật toán là "quét toàn bộ vật lý".
 /// </summary>
@@ -28,7 +28,7 @@ public sealed class RamDeepPhaseSpec
     /// No built-in phase sets CachePolicy, so every built-in phase keeps the enum's default value.
     /// </summary>
     [JsonPropertyName("cache_policy")] public RamDeepCachePolicy CachePolicy { get; set; }
-    // 9.1.0 — Full sweep = quét toàn bộ vùng theo phase; StressOnly chỉ chạy dưới load;
+    // Full sweep = quét toàn bộ vùng theo phase; StressOnly chỉ chạy dưới load;
     // Dwell = giữ dữ liệu rồi verify.
     [JsonPropertyName("sweep_kind")] public RamDeepSweepKind SweepKind { get; set; }
     //dwell thời gian giữ pattern (phút), 0 = không dwell

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest;
 
 /// <summary>
-/// 6.0.0 — Báo cáo / kết quả cuối của một session RAM deep (machine-readable part).
+/// Báo cáo / kết quả cuối của một session RAM deep (machine-readable part).
 /// Wording khách quan, không kết luận "bộ nhớ hỏng" nếu chưa chứng minh được.
 /// </summary>
 public sealed class RamDeepReport
@@ -43,6 +43,6 @@ public sealed class RamDeepReport
     [JsonPropertyName("is_partial")] public bool IsPartial { get; set; }
     [JsonPropertyName("limitations")] public List<string> Limitations { get; set; } = new();
     [JsonPropertyName("verification_steps")] public List<string> VerificationSteps { get; set; } = new();
-    /// <summary>9.1.0 — true nếu backend là giả lập logic (SimulatedBackend).</summary>
+    /// <summary>True nếu backend là giả lập logic (SimulatedBackend).</summary>
     [JsonPropertyName("is_simulated")] public bool IsSimulated { get; set; }
 }

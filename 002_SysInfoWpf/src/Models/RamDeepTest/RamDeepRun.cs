@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace SysInfoWpf.Models.RamDeepTest;
 
 /// <summary>
-/// 8.0.0 — Catalog entry mô tả một run (manifest path + report path).
+/// Catalog entry mô tả một run (manifest path + report path).
 /// Catalog giữ thông tin để mở lại session và xác thực manifest/report liên kết nhau.
 /// </summary>
 public sealed class RamDeepRun
@@ -36,6 +36,6 @@ public sealed class RamDeepRun
     [JsonPropertyName("report_path")] public string ReportPath { get; set; } = "";
     [JsonPropertyName("coverage")] public RamDeepCoverage Coverage { get; set; } = new();
     [JsonPropertyName("notes")] public List<string> Notes { get; set; } = new();
-    //8.0.0 — catalog giữ danh sách lỗi bounded để qa-readback có thể xử lý ngay.
+    //Catalog giữ danh sách lỗi bounded để qa-readback có thể xử lý ngay.
     [JsonPropertyName("errors")] public List<RamDeepErrorRecord> Errors { get; set; } = new();
 }

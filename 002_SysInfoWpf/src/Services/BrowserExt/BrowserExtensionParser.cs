@@ -25,7 +25,7 @@ public static class BrowserExtensionParser
     public const string ChromeStoreUpdateUrl = "https://clients2.google.com/service/update2/crx";
     public const string EdgeStoreUpdateUrl = "https://edge.microsoft.com/extensionwebstorebase/v1/crx";
 
-    // §7 zip ingress bounds
+    // zip ingress bounds
     public const long MaxZipBytes = 104_857_600; // 100 MB
 
     private static readonly Regex ExtIdRe = new("^[a-p]{32}$", RegexOptions.CultureInvariant);
@@ -231,7 +231,7 @@ public static class BrowserExtensionParser
         (item.ChromeId, item.ChromeUpdateUrl, item.ChromeStoreUrl) = Side(e, BrowserKind.Chrome, "chrome");
         (item.EdgeId, item.EdgeUpdateUrl, item.EdgeStoreUrl) = Side(e, BrowserKind.Edge, "edge");
 
-        // ── §7.1 zip ingress validation ─────────────────────────────
+        // ── zip ingress validation ─────────────────────────────
         (item.ZipUrl, item.ZipSha256, item.ZipSize, item.ZipVersion) = Zip(e, item.Id);
 
         // Same survival rule as in ParseExtensions, applied before duplicate store ids are

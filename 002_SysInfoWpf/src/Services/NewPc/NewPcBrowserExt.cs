@@ -4,7 +4,7 @@ using SysInfoWpf.Services.Profiles;
 namespace SysInfoWpf.Services.NewPc;
 
 /// <summary>
-/// New PC Setup's "Browser extensions" group (v3.0.1) — a section alongside Tinh chỉnh / Ứng dụng: one header
+/// New PC Setup's "Browser extensions" group — a section alongside Tinh chỉnh / Ứng dụng: one header
 /// ("Tiện ích trình duyệt" / "Browser extensions") carrying the group verb, with one child per extension in the
 /// APPROVED catalog (<see cref="BrowserExtCatalog"/>, id <c>bext:&lt;catalog id&gt;</c>) or picked from a Chrome Web
 /// Store search. Ticking the group header ticks every child that defaults to install; on run, each selected child
@@ -97,7 +97,7 @@ public static class NewPcBrowserExt
         return (NewPcState.Pending, "", "");
     }
 
-    // ---- search results (v3.0.1 P3) --------------------------------------------------------------------
+    // ---- search results --------------------------------------------------------------------
     public static bool IsChild(NewPcTask t) =>
         t is { IsGroup: false } && t.Id.StartsWith(Prefix, StringComparison.Ordinal);
 
@@ -255,7 +255,7 @@ public static class NewPcBrowserExt
         }
     }
 
-    // ---- inventory collapse (v3.0.1 P2) ---------------------------------------------------------------------
+    // ---- inventory collapse ---------------------------------------------------------------------
     /// <summary>How many inventory rows the selected <paramref name="tasks"/> show: every selected non-group task
     /// outside the group, plus one row for all selected children together.</summary>
     public static int CountCollapsed(IEnumerable<NewPcTask> tasks)
@@ -266,7 +266,7 @@ public static class NewPcBrowserExt
         return kept.Count(t => !IsChild(t)) + (kept.Any(IsChild) ? 1 : 0);
     }
 
-    // ---- per-profile cross-browser targeting (v3.0.1 P4) -----------------------------------------------
+    // ---- per-profile cross-browser targeting -----------------------------------------------
     /// <summary>Pure — the ZIP tri-state's base: installed, update available, or Pending (EVVOVO unpacks the
     /// personal build, the staff load it in the browser).</summary>
     public static (NewPcState State, string Vi, string En) ZipBaseState(ExtZipState s) => s switch

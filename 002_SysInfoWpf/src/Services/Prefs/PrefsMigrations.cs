@@ -47,7 +47,7 @@ public static class PrefsMigrations {
         return null;
     }
 
-    /// <summary>Back-write view (§8): the offline fallback reads clean.scan_prefs from
+    /// <summary>Back-write view: the offline fallback reads clean.scan_prefs from
     /// TempScanPrefs, tray.fixed_color / tray.font from the usual tray INI keys. Inverse of FromIni
     /// for the scalar kinds; null for list/object (no INI twin by design).</summary>
     public static string ToIni(PrefDef def, JsonNode v) {
@@ -132,7 +132,7 @@ public static class PrefsMigrations {
         });
     }
 
-    /// <summary>Import of the five pre-v3 sources (§16.2), schema 0→1 leg. Values go
+    /// <summary>Import of the five pre-v3 sources, schema 0→1 leg. Values go
     /// in via JsonValue.Create directly (typed long/bool/string), never via ToIni→FromIni, and
     /// never through SaveDebounced.</summary>
     private static void ImportLegacy(PrefsDoc doc, LegacySources src, long nowMs)
@@ -212,7 +212,7 @@ public static class PrefsMigrations {
                 // Any ActionKey other than "Shutdown" (case-insensitive) becomes "None".
                 Put(doc, nowMs, "battest.post_action",
                     JsonValue.Create(string.Equals(ak.GetString(), "Shutdown", StringComparison.OrdinalIgnoreCase) ? "Shutdown" : "None"));
-                // "HibernateOrSuspend" folds to "None" (§16.1)
+                // "HibernateOrSuspend" folds to "None"
             }
         });
         // Reads the same file as the schema 2 "tech2" stage, but only the dir and write flag.
@@ -244,7 +244,7 @@ public static class PrefsMigrations {
             return;
         }
 
-        // Sync-scoped imports count as changes since the last push (§9) — already claimed/owned
+        // Sync-scoped imports count as changes since the last push — already claimed/owned
         // values are by definition not in the doc, so dirty never leaks onto a member's account.
         doc.Items[key] = new PrefItem { V = v, T = nowMs, Dirty = def.Scope == PrefScope.Sync };
     }
@@ -257,7 +257,7 @@ public static class PrefsMigrations {
         catch (Exception ex) { Diag.Silent("Prefs.migrate." + what, ex); }
     }
 
-    /// <summary>settings.ini key → canonical doc key. Every key in the 19 canonical files (§18).</summary>
+    /// <summary>settings.ini key → canonical doc key. Every key in the 19 canonical files.</summary>
     public static readonly IReadOnlyDictionary<string, string> IniMap = new Dictionary<string, string>(StringComparer.Ordinal) {
         // consent.json
         ["AutoCheckUpdates"] = "ui.auto_check_updates",

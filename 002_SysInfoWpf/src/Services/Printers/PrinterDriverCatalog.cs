@@ -49,7 +49,7 @@ public static class PrinterDriverCatalog
     /// </summary>
     public const long MaxDownloadBytes = 1024L * 1024 * 1024; // hard ceiling even when the catalogue abstains from declaring a size
 
-    /// <summary>How many bytes into the file the HTML check looks — headers and the page `&lt;title&gt;` (O7).</summary>
+    /// <summary>How many bytes into the file the HTML check looks — headers and the page `&lt;title&gt;`.</summary>
     private const int HtmlSniffBytes = 64;
 
     /// <summary>HTTP redirects the download is allowed to follow before it calls the link broken — it re-checks the host on every hop.</summary>
@@ -194,7 +194,7 @@ public static class PrinterDriverCatalog
     }
 
     /// <summary>
-    /// Remediation rules keyed by exit code (F13/F14). Values are validated against the closed `RetryKind`
+    /// Remediation rules keyed by exit code. Values are validated against the closed `RetryKind`
     /// set — we never execute a string from the catalogue. An unknown action is skipped with a warning so a
     /// newer catalogue can still carry rules this build does not understand.
     /// </summary>
@@ -322,7 +322,7 @@ public static class PrinterDriverCatalog
             if (d.Sha256.Length == 0) { bad = d.Id + ": sha256 required"; return null; }
         }
 
-        // The mirror triple is all-or-nothing AND its URL must clear its own allow-list (F11) — a host we were
+        // The mirror triple is all-or-nothing AND its URL must clear its own allow-list — a host we were
         // never asked to trust is dropped, leaving the driver single-origin.
         if (d.MirrorUrl.Length > 0 && (d.Sha256.Length == 0 || !SoftwareCatalogParser.HostAllowed(d.MirrorUrl, d.MirrorHosts)))
         { d.MirrorUrl = ""; d.MirrorHosts.Clear(); }
@@ -467,7 +467,7 @@ public static class PrinterDriverCatalog
     };
 
     /// <summary>
-    /// Where to fetch a driver, in priority order (F11): `url` (or the resolver's fresh link, supplied by the
+    /// Where to fetch a driver, in priority order: `url` (or the resolver's fresh link, supplied by the
     /// caller) first, then the mirror when the catalogue has one. Each candidate keeps its own allow-list.
     /// `useMirror` marks the mirror entry.
     /// </summary>
@@ -482,7 +482,7 @@ public static class PrinterDriverCatalog
             if (!string.IsNullOrEmpty(resolvedUrl)) list.Add((resolvedUrl, d.Resolve.FileHosts, false));
         }
         else list.Add((d.Url, d.Hosts, false));
-        // The mirror is strictly a fallback (F11) AND strictly pinned — a mirror without a pin is refused,
+        // The mirror is strictly a fallback AND strictly pinned — a mirror without a pin is refused,
         // because upgrading an unpinned miss from "broken primary" to "trusted secondary" would be wrong.
         if (d.MirrorUrl.Length > 0 && d.Sha256.Length > 0) list.Add((d.MirrorUrl, d.MirrorHosts, true));
         // The list order is the fallback order: primary first, mirror last.
@@ -506,7 +506,7 @@ public static class PrinterDriverCatalog
         // apply to InstallFailed.
         if (e == PrinterDriverError.Network) return RetryKind.Retry; // connection dropped mid-transfer
         if (e != PrinterDriverError.InstallFailed) return RetryKind.None;
-        // A catalogue rule for this exact code wins (F14). A signed rule can reword a prompt or add a hint
+        // A catalogue rule for this exact code wins. A signed rule can reword a prompt or add a hint
         // but can never run anything: the action is an enum and its commands are ours.
         var rule = FixFor(rules, exitCode);
         // A catalogue rule is checked before the built-in codes, so it can override the handling
@@ -521,13 +521,13 @@ public static class PrinterDriverCatalog
         return RetryKind.RepairThenRetry;            // damaged/partial installer → repair then retry
     }
 
-    /// <summary>Network failures deserve the mirror (F11); a hash/host/signer refusal never does — a tampered
+    /// <summary>Network failures deserve the mirror; a hash/host/signer refusal never does — a tampered
     /// copy must not be laundered into a trusted one by falling through to it.</summary>
     public static bool ShouldTryMirror(PrinterDriverError e) => e is PrinterDriverError.Network or PrinterDriverError.NotFound;
 
     /// <summary>
     /// Size + SHA-256 pin before anything executes, then signature and signer. The pin is enforced wherever
-    /// it applies (F11): the mirror is a convenience, never a second root of trust. The verdict names the
+    /// it applies: the mirror is a convenience, never a second root of trust. The verdict names the
     /// file — the caller falls through to the next source instead of failing the whole job on one bad copy.
     /// </summary>
     public static PrinterDriverError CheckFile(PrinterDriver d, string actualSha, long actualSize,
@@ -757,7 +757,7 @@ public static class PrinterDriverCatalog
     }
 
     /// <summary>
-    /// Stream an allow-listed download with hard size ceilings (F12) — used by both the primary source and
+    /// Stream an allow-listed download with hard size ceilings — used by both the primary source and
     /// the mirror, since a mirror is a LAST resort, not a trust bypass.
     /// </summary>
     public static async Task<PrinterDriverError> DownloadAsync(HttpClient http, string url, IReadOnlyCollection<string> hosts,

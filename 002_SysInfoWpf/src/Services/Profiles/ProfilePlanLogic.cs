@@ -41,7 +41,7 @@ public static class ProfilePlanLogic
     private static (string Vi, string En) Bi(string vi, string en) => (vi, en);
 
     // ------------------------------------------------------------------
-    // Build (§4): New PC tasks → profile
+    // Build: New PC tasks → profile
     // ------------------------------------------------------------------
 
     /// <summary>True for a present toggle row that is marked with <see cref="MetKey"/>.</summary>
@@ -214,7 +214,7 @@ public static class ProfilePlanLogic
     }
 
     // ------------------------------------------------------------------
-    // Apply (§5): profile → the next plan
+    // Apply: profile → the next plan
     // ------------------------------------------------------------------
 
     /// <summary>Profile entries the plan has no row for.</summary>
@@ -325,7 +325,7 @@ public static class ProfilePlanLogic
     public static ExtTarget? BextTargetOf(Profile p) => BrowserExtTarget.Parse(p?.NewPcOptions?.BextTarget);
 
     // ------------------------------------------------------------------
-    // Preview (§5) — honest per-row states
+    // Preview — honest per-row states
     // ------------------------------------------------------------------
 
     /// <summary>Counts for a profile load: named rows that will run, plus named rows already on this

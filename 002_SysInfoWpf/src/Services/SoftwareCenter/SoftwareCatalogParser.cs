@@ -26,7 +26,7 @@ public static class SoftwareCatalogParser
     public const int SupportedSchema = 1;
     public const int MaxSupportedSchema = 2;
 
-    // §6 cấm trong mọi item/source/fallback. Match theo TÊN FIELD (không phân biệt
+    // Cấm trong mọi item/source/fallback. Match theo TÊN FIELD (không phân biệt
     // hoa thường) trên `JsonDocument` — không regex trên string thô.
     private static readonly string[] ForbiddenFields =
     {

@@ -127,7 +127,7 @@ namespace SysInfoWpf.Services.SoftwareCenter
         }
 
         /// <summary>
-        /// Verify EVERY candidate before making protection decisions (doc §14).
+        /// Verify EVERY candidate before making protection decisions.
         /// A revision is never raised from an unverified payload.
         /// </summary>
         public CatalogLoadResult Load(string fetched, string fetchError, LicenseKeyRing ring, long nowUnix, string fetchedFreshness)
@@ -138,12 +138,12 @@ namespace SysInfoWpf.Services.SoftwareCenter
             // below, where a rollback gets its own detail.
             var cacheTrust = cached.Length > 0 ? SoftwareCatalogTrust.Verify(cached, ring, nowUnix, 0) : null;
             long cachedRevision = cacheTrust?.Catalog?.Revision ?? 0;
-            // PC-4 / REP-F7: an EXPIRED cached catalog must still anchor the floor
+            // An EXPIRED cached catalog must still anchor the floor
             // — it is exactly the one on disk during the machine-off outage. Every
             // other trust error stays at 0 ("never trust a field you don't have").
             // The revision still does NOT ride in on cacheTrust.Catalog itself,
             // which only exists when fully verified; it comes from SoftwareCatalogTrust.
-            // CachedRevision's shared core, so this cannot drift from Verify (REP-F7).
+            // CachedRevision's shared core, so this cannot drift from Verify.
             if (cacheTrust != null && cacheTrust.Error == CatalogTrustError.Expired)
                 cachedRevision = SoftwareCatalogTrust.CachedRevision(cached, ring, nowUnix);
             // The floor is the higher of the local file and the durable store, so deleting either
@@ -269,7 +269,7 @@ namespace SysInfoWpf.Services.SoftwareCenter
         /// bricked by the feature meant to protect it.
         ///
         /// A failed freshness check is a DOWNGRADE, same doctrine as a catalog
-        /// outage (doc §18): the signed catalog stays cached and usable, and
+        /// outage: the signed catalog stays cached and usable, and
         /// ONLY new installs are held back.
         /// </summary>
         private FreshnessEval EvalFreshness(CatalogTrustResult trust, string fetchedFreshness,

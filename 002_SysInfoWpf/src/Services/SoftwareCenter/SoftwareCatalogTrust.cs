@@ -46,7 +46,7 @@ namespace SysInfoWpf.Services.SoftwareCenter
 
         /// <summary>CachedRevision – resolve an EXPIRED catalog's
         /// revision through the exact path the ordinary Verify uses, so the
-        /// durable floor can never key off a field nobody verified (REP-F7). Not
+        /// durable floor can never key off a field nobody verified. Not
         /// a bypass: the one thing it skips is the expiry gate, whose consequence
         /// "catalog expired" is preserved by the caller. Do not add a second,
         /// lenient verifier here.</summary>
@@ -65,10 +65,10 @@ namespace SysInfoWpf.Services.SoftwareCenter
             {
                 case SignedBlob.Error.NoKey: return Fail(r, CatalogTrustError.NoKey, "no pinned catalog key");
                 case SignedBlob.Error.BadEnvelope: return Fail(r, CatalogTrustError.BadEnvelope, "envelope format / size");
-                // PC-6: a fault while checking the signature is reported as a
+                // A fault while checking the signature is reported as a
                 // fault, NOT as a forged catalog — so callers can raise an
                 // observable failure instead of silently falling back to the
-                // stale cache as if the signature had been checked (REP-F4).
+                // stale cache as if the signature had been checked.
                 case SignedBlob.Error.CryptoFailed: return Fail(r, CatalogTrustError.CryptoFailed, "signature");
                 case SignedBlob.Error.None: break;
                 default: return Fail(r, CatalogTrustError.BadSignature, "signature");

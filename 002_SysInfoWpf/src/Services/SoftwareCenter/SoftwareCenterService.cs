@@ -41,7 +41,7 @@ namespace SysInfoWpf.Services.SoftwareCenter
         /// </summary>
         public bool UsedFallback;
         public SysInfoWpf.Services.SoftwareCenter.Trust.SignatureFailure SignatureFailure;
-        public bool FromCache;              // PC-2: bytes came from the UUID cache, not a fresh verified download
+        public bool FromCache;              // bytes came from the UUID cache, not a fresh verified download
         /// <summary>
         /// Error stays None for this case, so Ok is true. Callers must check this flag to tell the
         /// no-op from a real install.
@@ -53,7 +53,7 @@ namespace SysInfoWpf.Services.SoftwareCenter
 
     public sealed class SoftwareInstallRequest
     {
-        public bool PrefetchOnly;           // PC-4: verify + stage only
+        public bool PrefetchOnly;           // verify + stage only
         public SoftwarePackage Package;
         /// <summary>
         /// May differ from the catalog's default version. This is what gets installed or staged.

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace SysInfoWpf.Services.SoftwareCenter;
 
-/// Mapping + payload cho phản hồi cài phần mềm (v2.5). Class này nhận primitive nên test chạy được
+/// Mapping + payload cho phản hồi cài phần mềm. Class này nhận primitive nên test chạy được
 /// mà không cần dựng QueueState/SoftwareInstallResult.
 public static class SoftwareFeedbackLogic
 {
@@ -15,7 +15,7 @@ public static class SoftwareFeedbackLogic
     public const string HashMismatch = "HASH_MISMATCH";
     public const string SignatureInvalid = "SIGNATURE_INVALID";
     public const string InstallFailed = "FAILED";
-    public const string AlreadyInstalled = "ALREADY_INSTALLED"; // v2.6: nâng/cài trùng, máy đã có
+    public const string AlreadyInstalled = "ALREADY_INSTALLED"; // nâng/cài trùng, máy đã có
     /// Khớp backend.
     public static readonly IReadOnlyList<string> AllowedResults = new[] {
         Success, Unverified, Cancelled, DownloadFailed, HashMismatch, SignatureInvalid, InstallFailed };
@@ -35,7 +35,7 @@ public static class SoftwareFeedbackLogic
         if (done)
         {
             if (!resultOk) return Unverified; // chạy được nhưng máy không xác nhận — không báo Success
-            // v2.6 cố tình: ALREADY_INSTALLED chỉ khi máy đã xác nhận có app.
+            // Cố tình: ALREADY_INSTALLED chỉ khi máy đã xác nhận có app.
             return HubWorkLogic.AlreadyPresentExit(exitCode) ? AlreadyInstalled : Success;
         }
         // Neither done nor failed means the item is still pending or running; null makes TryReport

@@ -7,7 +7,7 @@ using SysInfoWpf.Services.SoftwareCenter.Trust;
 
 namespace SysInfoWpf.Services.SoftwareCenter;
 
-/// v2.4 — hàng đợi cài: TỐI ĐA 1 tiến trình cài một thời điểm (không cài song song).
+/// Hàng đợi cài: TỐI ĐA 1 tiến trình cài một thời điểm (không cài song song).
 /// Cancel một app không chạm app khác: mỗi item một CancellationTokenSource riêng.
 public sealed class SoftwareInstallQueue
 {
@@ -22,7 +22,7 @@ public sealed class SoftwareInstallQueue
     /// Báo thay đổi trạng thái (handler dispatcher UI).
     public event Action<SoftwareQueueItem>? Changed;
 
-    /// v2.5: sau khi installer báo xong, query detector để xác minh máy thật có app — exit code ≠ sự thật.
+    /// Sau khi installer báo xong, query detector để xác minh máy thật có app — exit code ≠ sự thật.
     /// Không detector hoặc cài lỗi trước đó → không phí chạy dò lại.
     public int VerifyAttempts { get; set; } = 3;
     public TimeSpan VerifyRetryDelay { get; set; } = TimeSpan.FromSeconds(3);

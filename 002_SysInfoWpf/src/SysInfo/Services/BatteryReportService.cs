@@ -573,7 +573,7 @@ namespace SysInfo.Services
         }
 
         /// <summary>
-        /// Ghi atomic (V3.0.8). Dùng .tmp + Attributes.Normal + Move+fallback,
+        /// Ghi atomic. Dùng .tmp + Attributes.Normal + Move+fallback,
         /// tránh exception 'Access denied' khi file đã có attribute Hidden.
         /// </summary>
         private static void AtomicWrite(string path, byte[] bytes, bool hidden)

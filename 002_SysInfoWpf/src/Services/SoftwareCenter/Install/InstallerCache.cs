@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace SysInfoWpf.Services.SoftwareCenter.Install
 {
     /// <summary>
-    /// C4 — LRU cache for application installers, keyed by (lower-case) SHA-256. The key is the
+    /// LRU cache for application installers, keyed by (lower-case) SHA-256. The key is the
     /// integrity anchor, so identity = hash and a healthy cached file is byte-identical to the one
     /// that was verified. Startup work is a bounded directory scan (default 10 GB); nothing needs a
     /// full index file.

@@ -16,18 +16,18 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
         public string Action { get; set; } = "";      // install | update
         public JobState State { get; set; }
         public JobState Phase { get; set; }
-        public string TargetVersion { get; set; } = "";   // version actually fetched (F7)
-        public string FromVersion { get; set; } = "";     // pre-detect version (update jobs, F7)
+        public string TargetVersion { get; set; } = "";   // version actually fetched
+        public string FromVersion { get; set; } = "";     // pre-detect version (update jobs)
         public string Source { get; set; } = "";          // winget | curated
         public string TempPath { get; set; } = "";    // "" once wiped
         public string ETag { get; set; } = "";
         public string LastModified { get; set; } = "";
-        public double? Percent { get; set; }          // 0..100 download progress (FC-15)
-        public long ContentLength { get; set; }       // FC-15
+        public double? Percent { get; set; }          // 0..100 download progress
+        public long ContentLength { get; set; }
         public string ErrorCode { get; set; } = "";   // stable id (hash_mismatch, launch_failed…)
         public string MessageVi { get; set; } = "";
         public string MessageEn { get; set; } = "";
-        public bool PendingReboot { get; set; }       // F7
+        public bool PendingReboot { get; set; }
         public string DownloadHost { get; set; } = "";
         public int Pid { get; set; }                  // installer process id
         public DateTime HeartbeatUtc { get; set; }
@@ -47,7 +47,7 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
         public InstallJob Clone() => (InstallJob)MemberwiseClone();
     }
 
-    /// <summary>The serial save queue the remote handlers flush through (v3 I-01 piece).</summary>
+    /// <summary>The serial save queue the remote handlers flush through.</summary>
     public sealed class InstallJobSaveQueue
     {
         private readonly object _gate = new();
@@ -102,7 +102,7 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
     }
 
     /// <summary>
-    /// F6 — enough of the exit contract that the shared runner owns timeout + classification
+    /// Enough of the exit contract that the shared runner owns timeout + classification
     /// instead of every caller interpreting exits locally (batch exits at cmd level not service
     /// level; remote DUP 2 was a false failure).
     /// </summary>
@@ -122,7 +122,7 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
         /// exit code as an int.
         /// </summary>
         public const int WingetHashMismatch = unchecked((int)0x8A150011);  // installer changed under us
-        public const int WingetUpdateNotApplicable = unchecked((int)0x8A15002B); // already current (F7/v3)
+        public const int WingetUpdateNotApplicable = unchecked((int)0x8A15002B); // already current
         public const int WingetRebootToFinish = unchecked((int)0x8A150109);      // package done; reboot to finish
         public const int NsisMultiUserBadParams = 666660;   // stale AllUsers param (likely 'All Users' display string)
         /// <summary>
@@ -173,7 +173,7 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
             kind == SoftwareInstallEngine.ExeKind.Nsis && perMachine == null && ranSilent &&
             exitCode == NsisMultiUserBadParams && !alreadyRetried;
 
-        /// <summary>F5: Single family→exit table (superset of the prior per-caller tables).</summary>
+        /// <summary>Single family→exit table (superset of the prior per-caller tables).</summary>
         public static ExitClass Classify(InstallerFamily family, int code)
         {
             // Dup is handled first and strictly: 3010, 1641 and 1223 from Dup all classify as
@@ -203,7 +203,7 @@ namespace SysInfoWpf.Services.SoftwareCenter.Install
         }
 
         /// <summary>
-        /// F5: Shared runner family mapping — detected/declared InstallerKind onto exit-table
+        /// Shared runner family mapping — detected/declared InstallerKind onto exit-table
         /// families, so the runner classifies by what the artifact really is rather than by
         /// package heuristics.
         /// </summary>
