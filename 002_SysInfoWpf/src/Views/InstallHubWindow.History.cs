@@ -19,7 +19,7 @@ namespace SysInfoWpf.Views;
 internal sealed partial class InstallHubWindow
 {
     // ════════════════════════════════════════════════════════════════════════════
-    // R1 — ẩn tạm theo sức khoẻ liên kết: gói có nguồn tải không còn khớp NGUỒN
+    // Ẩn tạm theo sức khoẻ liên kết: gói có nguồn tải không còn khớp NGUỒN
     // ĐÃ DUYỆT thì tạm ẩn. Không được bỏ gói khỏi mã.
     // ════════════════════════════════════════════════════════════════════════════
     private void ApplyHealth()

@@ -142,7 +142,7 @@ internal sealed partial class InstallHubWindow
             _unApps.Clear(); _unApps.AddRange(apps); _unPrefetch = prefetch; SetUnItems(); PaintUnInfo();
         });
     }
-    /// <summary>Dựng lại danh sách 1 lần/lần tải (mục chọn không đổi qua lọc — §a.2). Icon tải nền.</summary>
+    /// <summary>Dựng lại danh sách 1 lần/lần tải (mục chọn không đổi qua lọc). Icon tải nền.</summary>
     private void SetUnItems()
     {
         if (_unWiz == null) return;
@@ -160,7 +160,7 @@ internal sealed partial class InstallHubWindow
             // right app.
             for (int n = 2; !used.Add(id); n++) id = a.Key + "#" + n;
             // A NoRemove app is never selected, even if its id was ticked before.
-            a.Selected = !a.NoRemove && prev.Contains(id);   // "Gỡ sạch N" đếm mọi app đã tick (§a.4)
+            a.Selected = !a.NoRemove && prev.Contains(id);   // "Gỡ sạch N" đếm mọi app đã tick
             _unItemOf[a] = new PickCardItem { Id = id, Title = a.Name, Sub = UnSub(a), Badge = UnBadge(a), BadgeTone = UnTone(a),
                 Icon = a.Icon as ImageSource, Enabled = !a.NoRemove, Selected = a.Selected, Tag = a };
         }
