@@ -105,16 +105,8 @@ namespace SysInfoWpf.Services
         private static uint ToNum(IPAddress a) { var b = a.GetAddressBytes(); return (uint)(b[0] << 24) | (uint)(b[1] << 16) | (uint)(b[2] << 8) | b[3]; }
         private static string FromNum(uint n) => $"{n >> 24}.{(n >> 16) & 255}.{(n >> 8) & 255}.{n & 255}";
 
-        private static bool TryV4(string s, out uint n)
-        {
-            n = 0;
-            var parts = (s ?? "").Split('.');
-            // Each segment must be 1-3 digits, so int.Parse cannot overflow and "1..2.3" fails.
-            // The segments are read as decimal only after this check passes.
-            if (parts.Length != 4 || parts.Any(p => p.Length == 0 || p.Length > 3 || !p.All(char.IsDigit) || int.Parse(p, CultureInfo.InvariantCulture) > 255)) return false;
-            n = parts.Aggregate(0u, (acc, p) => (acc << 8) | uint.Parse(p, CultureInfo.InvariantCulture));
-            return true;
-        }
+        // Four decimal segments of 1-3 digits each, so "010" is 10, not octal.
+        private static bool TryV4(string s, out uint n) => PrinterNetScanLogic.TryParseIPv4(s, out n);
 
         /// <summary> PHÂN TÍCH 1 mục nhập về mặt CÚ PHÁP (chưa soi nguy hiểm): đơn lẻ, dải có dấu gạch ngang <c>a-b</c>, CIDR <c>x/n</c>, dấu sao <c>a.b.*</c>.
         /// V6: chỉ nhận địa chỉ đơn lẻ (bỏ scope-id <c>%</c> đuôi). null = sai cú pháp.</summary>
@@ -135,11 +127,10 @@ namespace SysInfoWpf.Services
             // Dạng chuẩn CIDR a/n.
             int slash = s.IndexOf('/');
             int prefix;
-            string baseIp;
+            uint baseNum;
             if (slash > 0)
             {
-                baseIp = s.Substring(0, slash);
-                if (!TryV4(baseIp, out _)) return null;
+                if (!TryV4(s.Substring(0, slash), out baseNum)) return null;
                 var tail = s.Substring(slash + 1);
                 // NumberStyles.None rejects signs and spaces, so "/+24" and "/ 24" fail. /0 is
                 // refused as well.
@@ -153,8 +144,7 @@ namespace SysInfoWpf.Services
                 var segsS = core.Split('.');
                 if (segsS.Length > 3) return null;
                 prefix = 8 * segsS.Length;
-                if (!TryV4(string.Join(".", segsS.Concat(Enumerable.Repeat("0", 4 - segsS.Length))), out _)) return null;
-                baseIp = string.Join(".", segsS.Concat(Enumerable.Repeat("0", 4 - segsS.Length)));
+                if (!TryV4(string.Join(".", segsS.Concat(Enumerable.Repeat("0", 4 - segsS.Length))), out baseNum)) return null;
             }
             // Địa chỉ đơn lẻ, chấp nhận IPv6. Phải tỏ ra IP rõ ràng (có ':' hoặc 4 phần) để chuỗi bậy kiểu "a.b" không lọt.
             else
@@ -171,7 +161,7 @@ namespace SysInfoWpf.Services
             // Prefix 32 needs its own branch because C# masks a uint shift count to five bits.
             // 0xFFFFFFFF >> 32 shifts by 0, and the mask would come out as 0.
             uint mask  = prefix == 32 ? 0xFFFFFFFFu : ~(0xFFFFFFFFu >> prefix);
-            uint start = (TryV4(baseIp, out var baseNum) ? baseNum : 0u) & mask, end = start | ~mask;
+            uint start = baseNum & mask, end = start | ~mask;
             // /32 = đúng 1 máy, không phải "dải": bỏ "/32" khỏi nhãn.
             return prefix == 32 ? Single(FromNum(start), start)
                                 : new NetBlockTarget { Key = FromNum(start) + "/" + prefix, IsRange = true, Start = start, End = end };
