@@ -1,7 +1,7 @@
 namespace SysInfoWpf.Services;
 
 /// <summary>
-/// Logic thuần quyết định con lăn chuột trong ScrollViewer tuỳ biến (8.5.4): viewer này cuộn
+/// Logic thuần quyết định con lăn chuột trong ScrollViewer tuỳ biến: viewer này cuộn
 /// hay để sự kiện nổi lên viewer ngoài. Tách thành hàm thuần để khoá bằng test.
 /// </summary>
 internal static class WheelRoute

@@ -53,18 +53,18 @@ public static class WheelRouter
         // wheel. At most one viewer moves per event.
         for (DependencyObject? d = src; d != null; d = Parent(d))
         {
-            if (d is ComboBox { IsDropDownOpen: true }) return;      // E8a
+            if (d is ComboBox { IsDropDownOpen: true }) return;
             if (d is ScrollViewer sv
                 && WheelRoute.CanScroll(sv.VerticalScrollBarVisibility == ScrollBarVisibility.Disabled,
                                         sv.ScrollableHeight, sv.VerticalOffset, e.Delta))
             { target = sv; break; }                                  // Direct target scrolls; no chaining
         }
-        if (target == null) return;                                  // E8b: leave the event alone
+        if (target == null) return;                                  // Leave the event alone
 
         ScrollBy(target, e.Delta);
         // Handling the preview also marks the paired bubbling event, so the viewer's own wheel
         // handling does not scroll a second time.
-        e.Handled = true;                                            // E9
+        e.Handled = true;
     }
 
     // Re-anchor the next wheel step to the previous target, but only while the offset is
