@@ -385,7 +385,7 @@ namespace SysInfoWpf
 
         private static string TipFor(string badge)
         {
-            if (badge == "[HW]") return GpuHelpText.T("");
+            if (badge == "[HW]") return GpuHelpText.T("src.hw");
             if (badge == "[DRV]") return GpuHelpText.T("src.drv");
             if (badge == "[REF]") return GpuHelpText.T("src.ref");
             return string.Empty;
