@@ -102,6 +102,15 @@ public class LunarTests
     }
 
     [Fact]
+    public void QuickReminder_MinuteUnitIsNotHours()
+    {
+        var now = new DateTime(2025, 5, 1, 10, 0, 0);
+        Assert.Equal(30, QuickReminderParser.Parse("nhắc tôi đứng dậy mỗi 30 phút", now)!.IntervalMinutes);
+        Assert.Equal(now.AddMinutes(15), QuickReminderParser.Parse("sau 15 phút gọi mẹ", now)!.At);
+        Assert.Equal(now.AddHours(2), QuickReminderParser.Parse("sau 2 tiếng gọi mẹ", now)!.At);
+    }
+
+    [Fact]
     public void Health_WaterSlotFiresOnceWithinGrace()
     {
         var s = new HealthSettings();

@@ -220,7 +220,7 @@ public static class QuickReminderParser
     }
 
     // ── helpers ──
-    static bool IsHourUnit(string u) => Is(u, "giờ|giờ|g|h|tiếng|hour|hours");
+    static bool IsHourUnit(string u) => Is(u, "^(giờ|giờ|g|h|tiếng|hour|hours)$");
     static bool Is(string? w, string pattern) => w != null && Regex.IsMatch(w, pattern, O);
 
     static int WeekdayIndex(string w)
