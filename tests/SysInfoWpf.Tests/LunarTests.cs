@@ -111,6 +111,17 @@ public class LunarTests
     }
 
     [Fact]
+    public void QuickReminder_NoonWordKeepsLateMorningAndEarlyAfternoon()
+    {
+        var now = new DateTime(2025, 5, 1, 10, 0, 0);
+        TimeSpan At(string s) => QuickReminderParser.Parse(s, now)!.At!.Value.TimeOfDay;
+        Assert.Equal(new TimeSpan(11, 0, 0), At("ăn cơm lúc 11 giờ trưa"));
+        Assert.Equal(new TimeSpan(12, 0, 0), At("ăn cơm lúc 12 giờ trưa"));
+        Assert.Equal(new TimeSpan(13, 0, 0), At("ăn cơm lúc 1 giờ trưa"));
+        Assert.Equal(new TimeSpan(16, 0, 0), At("họp chiều 4h"));
+    }
+
+    [Fact]
     public void Health_WaterSlotFiresOnceWithinGrace()
     {
         var s = new HealthSettings();

@@ -185,7 +185,7 @@ public static class QuickReminderParser
             int hourPart = tt / 60;
             if (Is(period, "chiều|tối|đêm") && hourPart < 12) tod += 720;            // chiều/tối = PM
             else if (Is(period, "sáng") && hourPart < 5) tod += 720;
-            else if (Is(period, "trưa") && hourPart >= 9 && hourPart < 12) tod += 720;
+            else if (Is(period, "trưa") && hourPart < 5) tod += 720;
         }
 
         if (tod == null && period != null)
