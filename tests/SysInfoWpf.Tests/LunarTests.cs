@@ -122,6 +122,18 @@ public class LunarTests
     }
 
     [Fact]
+    public void QuickReminder_MorningAndNightWordsKeepSmallHours()
+    {
+        var now = new DateTime(2025, 5, 1, 10, 0, 0);
+        TimeSpan At(string s) => QuickReminderParser.Parse(s, now)!.At!.Value.TimeOfDay;
+        Assert.Equal(new TimeSpan(4, 0, 0), At("dậy lúc 4 giờ sáng"));
+        Assert.Equal(new TimeSpan(20, 0, 0), At("gọi mẹ 8 giờ tối"));
+        Assert.Equal(new TimeSpan(22, 0, 0), At("ngủ lúc 10 giờ đêm"));
+        Assert.Equal(new TimeSpan(2, 0, 0), At("xem trận bóng lúc 2 giờ đêm"));
+        Assert.Equal(new TimeSpan(23, 0, 0), At("tắt máy lúc 11 giờ khuya"));
+    }
+
+    [Fact]
     public void Health_WaterSlotFiresOnceWithinGrace()
     {
         var s = new HealthSettings();

@@ -183,8 +183,8 @@ public static class QuickReminderParser
         if (tod is { } tt && period != null)
         {
             int hourPart = tt / 60;
-            if (Is(period, "chiều|tối|đêm") && hourPart < 12) tod += 720;            // chiều/tối = PM
-            else if (Is(period, "sáng") && hourPart < 5) tod += 720;
+            if (Is(period, "chiều|tối") && hourPart < 12) tod += 720;            // chiều/tối = PM
+            else if (Is(period, "đêm|khuya") && hourPart >= 5 && hourPart < 12) tod += 720;
             else if (Is(period, "trưa") && hourPart < 5) tod += 720;
         }
 
