@@ -134,6 +134,15 @@ public class LunarTests
     }
 
     [Fact]
+    public void QuickReminder_DailyPeriodOnWeekdayRepeatsOnThatDay()
+    {
+        var r = QuickReminderParser.Parse("mỗi sáng thứ 2 họp nhóm", new DateTime(2025, 5, 1, 10, 0, 0))!;
+        Assert.Equal(1, r.Days);
+        Assert.Equal([480], r.Times);
+        Assert.Equal("Họp nhóm", r.Title);
+    }
+
+    [Fact]
     public void Health_WaterSlotFiresOnceWithinGrace()
     {
         var s = new HealthSettings();

@@ -83,20 +83,21 @@ public static class QuickReminderParser
         }
 
         // ── lặp theo ngày — "mỗi ngày/sáng/tối/chiều/trưa" ──
-        bool repeatsDaily = false;
+        bool repeatsDaily = false, dailyPeriod = false;
         m = Regex.Match(t, @"\s(mỗi|hằng|hàng)\s+(ngày|sáng|tối|chiều|trưa)\s|\s(every\s*day|daily)\s", O);
         if (m.Success)
         {
             repeatsDaily = true;
             string g = m.Groups[2].Value;
-            t = t.Remove(m.Index, m.Length).Insert(m.Index, Is(g, "sáng|tối|chiều|trưa") ? " " + g + " " : " ");
+            dailyPeriod = Is(g, "sáng|tối|chiều|trưa");
+            t = t.Remove(m.Index, m.Length).Insert(m.Index, dailyPeriod ? " " + g + " " : " ");
         }
 
         // ── thứ trong tuần — "thứ 3 hàng tuần", "chủ nhật", "mỗi sáng thứ 2" ──
         int weekDays = 0;
         foreach (Match wm in Regex.Matches(t, @"\s(?:(mỗi|hằng|hàng|every)\s+)?(thứ\s*(\d|hai|ba|tư|năm|sáu|bảy)|chủ\s*nhật|cn)(\s+(hằng|hàng)\s+tuần)?(?=\s)", O))
         {
-            bool rec = wm.Groups[1].Success || wm.Groups[4].Success;
+            bool rec = wm.Groups[1].Success || wm.Groups[4].Success || dailyPeriod;
             if (rec) weekDays |= 1 << WeekdayIndex(wm.Groups[2].Value);
         }
         if (weekDays != 0)
