@@ -111,7 +111,7 @@ public class LunarTests
     }
 
     [Fact]
-    public void QuickReminder_NoonWordKeepsLateMorningAndEarlyAfternoon()
+    public void QuickReminder_PeriodWordsShiftOnlyTheHoursTheyMean()
     {
         var now = new DateTime(2025, 5, 1, 10, 0, 0);
         TimeSpan At(string s) => QuickReminderParser.Parse(s, now)!.At!.Value.TimeOfDay;
@@ -119,13 +119,6 @@ public class LunarTests
         Assert.Equal(new TimeSpan(12, 0, 0), At("ăn cơm lúc 12 giờ trưa"));
         Assert.Equal(new TimeSpan(13, 0, 0), At("ăn cơm lúc 1 giờ trưa"));
         Assert.Equal(new TimeSpan(16, 0, 0), At("họp chiều 4h"));
-    }
-
-    [Fact]
-    public void QuickReminder_MorningAndNightWordsKeepSmallHours()
-    {
-        var now = new DateTime(2025, 5, 1, 10, 0, 0);
-        TimeSpan At(string s) => QuickReminderParser.Parse(s, now)!.At!.Value.TimeOfDay;
         Assert.Equal(new TimeSpan(4, 0, 0), At("dậy lúc 4 giờ sáng"));
         Assert.Equal(new TimeSpan(20, 0, 0), At("gọi mẹ 8 giờ tối"));
         Assert.Equal(new TimeSpan(22, 0, 0), At("ngủ lúc 10 giờ đêm"));
